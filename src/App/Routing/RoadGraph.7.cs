@@ -1,0 +1,380 @@
+using System;
+using System.Collections.Generic;
+using System.Runtime.InteropServices;
+using System.IO;
+
+using RenroRo.Network;
+using RenroRo.OSM;
+using RenroRo.Shared;
+using RenroRo.StreetManager;
+
+
+using Resources;
+using Routing;
+
+namespace App.Routing
+{
+    internal sealed partial class RoadGraph : IProgressProducer, IReadWriteLocker        
+    {
+        /// <summary>
+        /// Read locks held by this thread are released while waiting on the jobs and re-entered
+        /// afterwards, so the caller holds the same read locks on return.
+        /// </summary>
+        public void ApplyUpdate(TaskPool map, TaskJob[] tnodes)
+        {
+            // The flag is set before the locks are dropped and cleared only after they are
+            // re-entered, so it covers the whole time the locks are released.
+            rwLock.WakeOnlyAppend = true;
+            rwLock.ExitAllReadLocks();
+            try
+            {
+                map.WaitForTasks(tnodes);
+            }
+            finally
+            {
+                // This runs in finally so the read locks are restored and the flag reset even when
+                // WaitForTasks throws.
+                rwLock.ReEnterAllReadLocks();
+                rwLock.WakeOnlyAppend = false;
+            }
+        }
+
+        /// <summary>
+        /// Holds the progress sink, the column list and the two delegates. Both constructors leave
+        /// Entries as a non-null list, but the Entries setter accepts null.
+        /// </summary>
+        public class GraphSource
+        {
+            IRouteProgress progress;
+
+            public IRouteProgress Progress
+            {
+                get { return progress; }
+                set { progress = value; }
+            }
+
+            List<ColumnKind> entries;
+
+            public List<ColumnKind> Entries
+            {
+                get { return entries; }
+                set { entries = value; }
+            }
+
+            FetchHandler fetcher;
+
+            public FetchHandler Fetcher
+            {
+                get { return fetcher; }
+                set { fetcher = value; }
+            }
+
+            LinkFilter lookup;
+
+            public LinkFilter Lookup
+            {
+                get { return lookup; }
+                set { lookup = value; }
+            }
+
+            public GraphSource()
+            {
+                this.Entries = new List<ColumnKind>();
+            }
+
+            public GraphSource(IRouteProgress progress, List<ColumnKind> types,
+                FetchHandler get_del, LinkFilter set_del)
+                : this()
+            {
+                this.Progress = progress;
+                // A null list keeps the empty list created by this(), so Entries stays non-null.
+                if (types != null)
+                    this.Entries = types;
+                this.Fetcher = get_del;
+                this.Lookup = set_del;
+            }
+        }
+
+        public enum ColumnKind
+        {
+            Step0,
+            Step1,
+            Step2,
+            Step3,
+            Step4,
+            Step5,
+            Step6,
+            Step7,
+            Step8,
+            Step9,
+            Step10,
+            Step11,
+            Step12,
+            Step13
+        }
+
+        /// <summary>
+        /// Explicit offsets pack the fields with no padding: 8 (double) + 3 × 4 (ints) + 2 (ushort)
+        /// + 1 + 1 = 24 bytes. LinkStatus has exactly one byte, at offset 22.
+        /// </summary>
+        [StructLayout(LayoutKind.Explicit, Size = 24)]
+        internal struct LinkRecord
+        {
+            [FieldOffset(0)]
+            public double Length;
+
+            [FieldOffset(8)]
+            public int FromNode;
+
+            [FieldOffset(12)]
+            public int ToNode;
+
+            [FieldOffset(16)]
+            public int Lanes;
+
+            [FieldOffset(20)]
+            public ushort Flags;
+
+            [FieldOffset(22)]
+            public LinkState LinkStatus;
+
+            [FieldOffset(23)]
+            public byte Priority;
+        }
+
+        /// <summary>
+        /// 4 × 4 (ints) + 1 + 1 = 18 bytes. The explicit size stops the struct being padded to a
+        /// multiple of 4.
+        /// </summary>
+        [StructLayout(LayoutKind.Explicit, Size = 18)]
+        internal struct NodeRecord
+        {
+            [FieldOffset(0)]
+            public int Row;
+
+            [FieldOffset(4)]
+            public int Column;
+
+            [FieldOffset(8)]
+            public int Section;
+
+            [FieldOffset(12)]
+            public int Index;
+
+            [FieldOffset(16)]
+            public NodeState NodeStatus;
+
+            [FieldOffset(17)]
+            public byte Marker;
+        }
+
+        public delegate object[] FetchHandler(string lat, string lon);
+
+        public delegate void ConverterSettings(string lat, string lon, object[] tags);
+
+        public delegate object[] LinkFilter(string lat, string lon);
+
+        public delegate void ImporterSettings(string lat, string lon, object[] tags);
+
+        private struct ClipPoint
+        {
+            public Mode Zone;
+            public double Latitude;
+            public double Longitude;
+            public bool IsValid;
+
+            public override string ToString()
+            {
+                // Coordinates are rounded to 7 decimals with Math.Round's default midpoint-to-even
+                // rule, e.g. 12.345678949 prints as 12.3456789.
+                return Zone.ToString() + StringTable.GetString121() + Math.Round(Latitude, 7) + StringTable.GetString121() + Math.Round(Longitude, 7) + StringTable.GetEntry950() + IsValid.ToString();
+            }
+
+        }
+
+        private enum Mode
+        {
+            First,
+            Second,
+            Third
+        }
+
+        /// <summary>
+        /// A plain property bag. Several public names and backing fields are crossed (Height2 wraps
+        /// Height, NodeCount wraps NodeCount2), so rename each pair together.
+        /// </summary>
+        public class NetworkStatistics
+        {
+            private int NodeCount2;
+            private int LinkCount2;
+            private int Depth2;
+            private int Width2;
+            private int Height;
+            private double Weight;
+            private double Cost;
+            private double Distance;
+            private double Latency;
+            private int Rank;
+            private int Level;
+            private double Score;
+            private ushort Port;
+            private ushort SourcePort;
+            private int Capacity;
+            private double Ratio;
+            private int Total;
+            private double Threshold;
+            private int[] Path;
+            private int[] Sequence;
+
+            public int NodeCount
+            {
+                get { return NodeCount2; }
+                set { NodeCount2 = value; }
+            }
+
+            public int LinkCount
+            {
+                get { return LinkCount2; }
+                set { LinkCount2 = value; }
+            }
+
+            public int Depth
+            {
+                get { return Depth2; }
+                set { Depth2 = value; }
+            }
+
+            public int Width
+            {
+                get { return Width2; }
+                set { Width2 = value; }
+            }
+
+            public int Height2
+            {
+                get { return Height; }
+                set { Height = value; }
+            }
+
+            public double Weight2
+            {
+                get { return Weight; }
+                set { Weight = value; }
+            }
+
+            public double Cost2
+            {
+                get { return Cost; }
+                set { Cost = value; }
+            }
+
+            public double Distance2
+            {
+                get { return Distance; }
+                set { Distance = value; }
+            }
+
+            public double Latency2
+            {
+                get { return Latency; }
+                set { Latency = value; }
+            }
+
+            public int Rank2
+            {
+                get { return Rank; }
+                set { Rank = value; }
+            }
+
+            public int Level2
+            {
+                get { return Level; }
+                set { Level = value; }
+            }
+
+            public double Score2
+            {
+                get { return Score; }
+                set { Score = value; }
+            }
+
+            public ushort Port2
+            {
+                get { return Port; }
+                set { Port = value; }
+            }
+
+            public ushort SourcePort2
+            {
+                get { return SourcePort; }
+                set { SourcePort = value; }
+            }
+
+            public int Capacity2
+            {
+                get { return Capacity; }
+                set { Capacity = value; }
+            }
+
+            public double Ratio2
+            {
+                get { return Ratio; }
+                set { Ratio = value; }
+            }
+
+            public int Total2
+            {
+                get { return Total; }
+                set { Total = value; }
+            }
+
+            public double Threshold2
+            {
+                get { return Threshold; }
+                set { Threshold = value; }
+            }
+
+            /// <summary>
+            /// The stored array reference is returned and assigned as is, so callers share it with
+            /// this object.
+            /// </summary>
+            public int[] Path2
+            {
+                get { return Path; }
+                set { Path = value; }
+            }
+
+            public int[] Sequence2
+            {
+                get { return Sequence; }
+                set { Sequence = value; }
+            }
+        }
+
+        private struct ColumnDescriptor
+        {
+            public ColumnKind Stage;
+            public string Label;
+            public string PropertyName;
+            public bool Enabled;
+
+            public ColumnDescriptor(ColumnKind type, string key, string value, bool matching)
+            {
+                this.Stage = type;
+                this.Label = key;
+                this.PropertyName = value;
+                this.Enabled = matching;
+            }
+
+            /// <summary>
+            /// Looks up PropertyName on the runtime type of info. A missing property or a missing
+            /// public getter leads to a NullReferenceException, and a non-bool value throws
+            /// InvalidCastException.
+            /// </summary>
+            public bool ReadPropertyFlag(StorageInfo info)
+            {
+                return (bool)info.GetType().GetProperty(PropertyName).GetGetMethod().Invoke(info, null);
+            }
+        }
+    }
+}

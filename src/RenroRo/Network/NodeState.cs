@@ -1,0 +1,14 @@
+namespace RenroRo.Network
+{
+    public enum NodeState : byte
+    {
+        /// <summary>
+        /// Open is 0, so a zero-initialised NodeState reads as open.
+        /// </summary>
+        Open = 0,
+        Disabled = 1,
+        Deleted = 2,
+        NonExistant = 3,
+        Edge = 4
+    };
+}

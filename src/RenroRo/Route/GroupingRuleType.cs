@@ -1,0 +1,13 @@
+using RenroRo.Network;
+
+namespace RenroRo.Route
+{
+    public enum GroupingRuleType
+    {
+        /// <summary>
+        /// Allow is 0, so an unset GroupingRuleType defaults to Allow.
+        /// </summary>
+        Allow = 0,
+        Deny = 1
+    }
+}
