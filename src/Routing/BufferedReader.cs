@@ -3,8 +3,6 @@ using System.IO;
 
 using RenroRo.Network;
 using RenroRo.Shared;
-using RenroRo.OSM;
-using RenroRo.ServerRoute;
 
 using Resources;
 using App.Routing;

@@ -3,7 +3,6 @@ using System.IO;
 
 using RenroRo.Network;
 using RenroRo.Shared;
-using RenroRo.Update;
 
 using Resources;
 using App.Routing;

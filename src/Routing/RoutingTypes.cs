@@ -1,4 +1,5 @@
 using System;
+using RenroRo.Tasks;
 
 namespace Routing
 {

@@ -8,30 +8,6 @@ namespace App.Routing
     internal sealed partial class RoadGraph
     {
         /// <summary>
-        /// Both indexes are checked before anything changes, so a bad index leaves the link as it
-        /// was. A deleted link becomes Normal again.
-        /// </summary>
-        public void RelinkLink(int linkIndex, int startNode, int endNode)
-        {
-            rwLock.EnterWriteLock(false);
-            try
-            {
-                CheckLinkIndex(linkIndex);
-                CheckNodeIndexes(startNode, endNode);
-                SetStartNode(linkIndex, startNode);
-                SetEndNode(linkIndex, endNode);
-                if (Links[linkIndex].LinkStatus == LinkState.Deleted)
-                {
-                    SetLinkState(linkIndex, LinkState.Normal);
-                }
-            }
-            finally
-            {
-                rwLock.ExitWriteLock();
-            }
-        }
-
-        /// <summary>
         /// Detaches one link from a node's adjacency list and keeps the remaining links in their
         /// slot order. Marker is the link count. Up to four links sit inline in Row, Column,
         /// Section and Index. With five or more, the first three stay inline and Index becomes an

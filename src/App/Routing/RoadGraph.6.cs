@@ -8,6 +8,7 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using RenroRo.Network;
 using RenroRo.Shared;
+using RenroRo.Tasks;
 
 namespace App.Routing
 {

@@ -4,9 +4,8 @@ using System.Runtime.InteropServices;
 using System.IO;
 
 using RenroRo.Network;
-using RenroRo.OSM;
 using RenroRo.Shared;
-using RenroRo.StreetManager;
+using RenroRo.Tasks;
 
 
 using Resources;

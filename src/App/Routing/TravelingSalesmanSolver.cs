@@ -1874,6 +1874,10 @@ namespace App.Routing
             Path = 10,
             Cycle = 11,
             Open = 12,
+            StartToEnd = Path,
+            RoundTrip = Cycle,
+            OpenEnd = Open,
+            YankedTo = Path,
         }
 
         /// <summary>

@@ -1,6 +1,7 @@
 using System;
 using App.Routing;
 using Routing;
+using FleetRouteCalculator = Routing.FleetRouteCalculator;
 using RenroRo.Shared;
 
 namespace RenroRo.FleetRoute

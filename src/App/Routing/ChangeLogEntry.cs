@@ -1,0 +1,8 @@
+using System;
+
+namespace App.Routing
+{
+    internal class ChangeLogEntry
+    {
+    }
+}

@@ -1,0 +1,8 @@
+using System;
+
+namespace RenroRo.FleetRoute
+{
+    public class FleetResult
+    {
+    }
+}

@@ -1,0 +1,8 @@
+using System;
+
+namespace RenroRo.Network
+{
+    internal class DynamicLoaderSettings
+    {
+    }
+}

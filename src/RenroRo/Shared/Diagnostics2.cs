@@ -1,0 +1,8 @@
+using System;
+
+namespace RenroRo.Shared
+{
+    internal static class Diagnostics2
+    {
+    }
+}

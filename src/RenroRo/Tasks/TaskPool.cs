@@ -1,0 +1,8 @@
+using System;
+
+namespace RenroRo.Tasks
+{
+    internal class TaskPool
+    {
+    }
+}

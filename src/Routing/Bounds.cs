@@ -1,0 +1,8 @@
+using System;
+
+namespace Routing
+{
+    internal class Bounds
+    {
+    }
+}
