@@ -61,8 +61,8 @@ namespace Routing
             {
                 // Holds its own Clone() of the options, which GetProfile compares with Equals to
                 // match this profile.
-                Options = calculator.Options().Clone();
-                Vehicle = calculator.Network();
+                Options = calculator.Options.Clone();
+                Vehicle = calculator.Network;
                 entries = new List<MatrixEntry>();
                 comparer = new EntryComparer();
             }
@@ -320,13 +320,13 @@ namespace Routing
                     // -1, and Shortest stores the time with distance -1. Other modes store nothing
                     // here, so HasAllPairs keeps failing for two or more stops and the calculator
                     // is asked again on each call.
-                    if (calculator.Options().GetRouteKind() == ComputeMode.Distance)
+                    if (calculator.Options.GetRouteKind() == ComputeMode.Distance)
                     {
                         profile.Store(stops[i].NodeIndex, stops[j].NodeIndex, dst[i][j], -1d);
                     }
                     else
                     {
-                        if (calculator.Options().GetRouteKind() == ComputeMode.Shortest)
+                        if (calculator.Options.GetRouteKind() == ComputeMode.Shortest)
                         {
                             profile.Store(stops[i].NodeIndex, stops[j].NodeIndex, -1d, dst[i][j]);
                         }
@@ -350,7 +350,7 @@ namespace Routing
                     }
                     // Only Best mode caches here, with X as distance and Y as time.
                     // BuildPairMatrix reads them back in the same order.
-                    if (calculator.Options().GetRouteKind() == ComputeMode.Best)
+                    if (calculator.Options.GetRouteKind() == ComputeMode.Best)
                     {
                         profile.Store(stops[i].NodeIndex, stops[j].NodeIndex, dst[i][j].X, dst[i][j].Y);
                     }
@@ -369,7 +369,7 @@ namespace Routing
             ProfileCache profile = null;
             for (int i = 0; i < profiles.Count; i++)
             {
-                if (profiles[i].Vehicle == calculator.Network() && calculator.Options().Equals(profiles[i].Options))
+                if (profiles[i].Vehicle == calculator.Network && calculator.Options.Equals(profiles[i].Options))
                 {
                     profile = profiles[i];
                 }
@@ -518,7 +518,7 @@ namespace Routing
             {
                 return ComputeDistanceMatrix(calculator, stops, profile);
             }
-            var dst = BuildDistanceMatrix(calculator.Options().GetRouteKind(), profile, stops);
+            var dst = BuildDistanceMatrix(calculator.Options.GetRouteKind(), profile, stops);
             Trim();
             return dst;
         }
@@ -725,9 +725,9 @@ namespace Routing
                     return -1d;
                 }
                 App.Routing.RoadGraph network = Vehicle;
-                var km = network.DistanceGrid().Convert(TotalDistance, network.ElevationUnit(), Unit.Kilometer);
+                var km = network.DistanceGrid.ConvertDistance(TotalDistance, network.ElevationUnit, Unit.Kilometer);
                 var n = ServiceTime.TotalSeconds / 3600d;
-                return network.DistanceGrid().Convert(km / n, SpeedUnit.KmPerHour, network.SpeedMeasure());
+                return network.DistanceGrid.ConvertSpeed(km / n, SpeedUnit.KmPerHour, network.SpeedMeasure());
             }
         }
 

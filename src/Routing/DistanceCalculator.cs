@@ -575,11 +575,11 @@ namespace Routing
         }
 
         public double GetDistance( NetworkNode a, NetworkNode b) {
-            return ComputeDistance( method, distanceUnit, a.X(), a.Y(), b.X(), b.Y() );
+            return ComputeDistance( method, distanceUnit, a.X, a.Y, b.X, b.Y );
         }
 
         public double GetDistanceToCoordinate( NetworkNode node, double x, double y ) {
-            return ComputeDistance( method, distanceUnit, node.X(), node.Y(), x, y );
+            return ComputeDistance( method, distanceUnit, node.X, node.Y, x, y );
         }
 
         public double GetRouteDistance( RoadGraph graph, int from, int to ) {
@@ -891,8 +891,8 @@ namespace Routing
             if ( route.NodeCount() == 1 ) {
                 // No link specified.
 
-                nearestX = route[0].X();
-                nearestY = route[0].Y();
+                nearestX = route[0].X;
+                nearestY = route[0].Y;
 
                 return GetPlanarDistance( nearestX, nearestY, x, y );
             }
@@ -1516,17 +1516,17 @@ namespace Routing
         }
 
         public CompassPoint GetCompassDirection( NetworkNode from, NetworkNode to ) {
-            return GetCompassPoint( from.X(),
-                       from.Y(),
-                       to.X(),
-                       to.Y() );
+            return GetCompassPoint( from.X,
+                       from.Y,
+                       to.X,
+                       to.Y );
         }
 
         public CompassPoint GetLinkCompassDirection( RouteLink link ) {
-            return GetCompassPoint( link.StartNode().X(),
-                       link.StartNode().Y(),
-                       link.EndNode().X(),
-                       link.EndNode().Y() );
+            return GetCompassPoint( link.StartNode().X,
+                       link.StartNode().Y,
+                       link.EndNode().X,
+                       link.EndNode().Y );
         }
         
 
@@ -1689,9 +1689,9 @@ namespace Routing
         /// <returns></returns>
         public TurnType GetTurnTypeForPoints( NetworkNode from, NetworkNode via, NetworkNode to ) {
             return GetTurnTypeAtNode( from.Graph,
-                       from.Index(),
-                       via.Index(),
-                       to.Index() );
+                       from.Index,
+                       via.Index,
+                       to.Index );
         }
 
         // Returns the shape point of the link next to the given end node,
@@ -1887,26 +1887,26 @@ namespace Routing
         }
 
         public double GetLinkBearing( RouteLink link, bool degrees ) {
-            return GetBearingDegrees( link.StartNode().X(),
-                                      link.StartNode().Y(),
-                                      link.EndNode().X(),
-                                      link.EndNode().Y(), degrees );
+            return GetBearingDegrees( link.StartNode().X,
+                                      link.StartNode().Y,
+                                      link.EndNode().X,
+                                      link.EndNode().Y, degrees );
         }
 
         public double GetBearingForPoints( NetworkNode from, NetworkNode to, bool degrees ) {
-            return GetBearingDegrees( from.X(),
-                                      from.Y(),
-                                      to.X(),
-                                      to.Y(), degrees );
+            return GetBearingDegrees( from.X,
+                                      from.Y,
+                                      to.X,
+                                      to.Y, degrees );
         }
         
         public double GetAngleForPoints( NetworkNode from, NetworkNode via, NetworkNode to, bool degrees ) {
-            return GetAngleDifference( from.X(),
-                              from.Y(),
-                              via.X(),
-                              via.Y(),
-                              to.X(),
-                              to.Y(), degrees );
+            return GetAngleDifference( from.X,
+                              from.Y,
+                              via.X,
+                              via.Y,
+                              to.X,
+                              to.Y, degrees );
         }
 
         /// <summary>

@@ -210,7 +210,7 @@ namespace Routing
 			points[points.Length - 1].X = endX;
 			points[points.Length - 1].Y = endY;
 
-			double length = graph.DistanceGrid.PolylineLength( points );
+			double length = graph.DistanceGrid.GetPathLength( points );
 			int linkId = graph.AddLink( index, neighborIndex, length );
 			graph.SetLinkShape( linkId, points );
 			return RouteLink.FromId( graph, linkId );

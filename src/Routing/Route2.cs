@@ -37,7 +37,7 @@ namespace Routing
         /// Nodes are converted to network ids before the main constructor runs.
         /// </summary>
         public Route2(App.Routing.FleetRouteCalculator calculator, NetworkNode[] _points, RouteStop from, RouteStop to, RouteMode _rType, DateTime time)
-            : this(calculator, calculator.Network().NodeIds(_points), from, to, _rType, time)
+            : this(calculator, calculator.Network.NodeIds(_points), from, to, _rType, time)
         {
         }
 
@@ -46,7 +46,7 @@ namespace Routing
         public Route2(App.Routing.FleetRouteCalculator calculator, int[] _points, RouteStop from, RouteStop to, RouteMode _rType, DateTime time)
         {
             // Uses the calculator's current options, which Initialize clones.
-            this.Initialize(calculator, _points, _points.Length, true, calculator.Options(), time, from, to, _rType, null);
+            this.Initialize(calculator, _points, _points.Length, true, calculator.Options, time, from, to, _rType, null);
         }
 
         public void Recalculate(bool checkBarrier)
@@ -70,7 +70,7 @@ namespace Routing
 
         internal Route2(App.Routing.FleetRouteCalculator calculator, RouteOptions _strategies, App.Routing.Tracker<int> tracker, RouteStop from, RouteStop to, RouteMode _rType, DateTime time)
         {
-            this.Initialize(calculator, tracker.deh(), tracker.deg(), true, _strategies, time, from, to, _rType, null);
+            this.Initialize(calculator, tracker.Items, tracker.Count, true, _strategies, time, from, to, _rType, null);
         }
 
         /// <summary>
@@ -194,10 +194,10 @@ namespace Routing
                         if (index < _count - 1)
                         {
                             // Every consecutive pair of nodes must share a link.
-                            if (!calculator.Network().AreNodesAdjacent(this.nodeIndices[index], this.nodeIndices[index + 1]))
+                            if (!calculator.Network.AreNodesAdjacent(this.nodeIndices[index], this.nodeIndices[index + 1]))
                                 throw new InvalidArgumentRouteException(Resources.StringTable.GetString209());
-                            totalDistance += calculator.Network().GetLinkLength(calculator.Network().FindLinkBetween(this.nodeIndices[index], this.nodeIndices[index + 1]));
-                            if (calculator.Network().HasWeights())
+                            totalDistance += calculator.Network.GetLinkLength(calculator.Network.FindLinkBetween(this.nodeIndices[index], this.nodeIndices[index + 1]));
+                            if (calculator.Network.HasWeights())
                             {
                                 // Arrival times from the search are absolute, so they replace the
                                 // running sum instead of adding to it. Otherwise the route kind is
@@ -212,7 +212,7 @@ namespace Routing
                                 {
                                     ComputeMode savedKind = this.options.GetRouteKind();
                                     this.options.SetRouteKind(ComputeMode.RUNS_TIME);
-                                    totalTime += calculator.Cache().bcc(this.options, previousNode, this.nodeIndices[index], this.nodeIndices[index + 1], false) / this.costScale;
+                                    totalTime += calculator.Cache.bcc(this.options, previousNode, this.nodeIndices[index], this.nodeIndices[index + 1], false) / this.costScale;
                                     this.options.SetRouteKind(savedKind);
                                 }
                             }
@@ -304,7 +304,7 @@ namespace Routing
         [SpecialName]
         public App.Routing.RoadGraph Graph()
         {
-            return this.calculator.Network();
+            return this.calculator.Network;
         }
 
         [SpecialName]
@@ -471,14 +471,14 @@ namespace Routing
             if (this.NodeCount() == 1)
                 return new PointD[1]
     {
-      new PointD(this.calculator.Network().GetNodeX(this.nodeIndices[0]), this.calculator.Network().GetNodeY(this.nodeIndices[0]))
+      new PointD(this.calculator.Network.GetNodeX(this.nodeIndices[0]), this.calculator.Network.GetNodeY(this.nodeIndices[0]))
     };
             // Shared endpoints of consecutive links appear once, because a point equal to the last
             // one added is dropped.
             List<PointD> pointDList = new List<PointD>();
             for (int index1 = 0; index1 < this.NodeCount() - 1; ++index1)
             {
-                PointD[] pointDs = this.calculator.Network().GetOrientedGeometry(this.nodeIndices[index1], this.nodeIndices[index1 + 1]);
+                PointD[] pointDs = this.calculator.Network.GetOrientedGeometry(this.nodeIndices[index1], this.nodeIndices[index1 + 1]);
                 for (int index2 = 0; index2 < pointDs.Length; ++index2)
                 {
                     if (pointDList.Count == 0 || pointDs[index2] != pointDList[pointDList.Count - 1])
@@ -520,7 +520,7 @@ namespace Routing
             // Built lazily. Initialize resets it to null, so it is rebuilt after each
             // recalculation.
             if (this.navigator == null)
-                this.navigator = new RoadDescriptionList(this.calculator.Network(), this);
+                this.navigator = new RoadDescriptionList(this.calculator.Network, this);
             return this.navigator;
         }
 
@@ -558,13 +558,13 @@ namespace Routing
                 return null;
             NetworkNode[] nodes = new NetworkNode[this.nodeIndices.Length];
             for (int index = 0; index < this.nodeIndices.Length; ++index)
-                nodes[index] = NetworkNode.Create(this.calculator.Network(), this.nodeIndices[index]);
+                nodes[index] = NetworkNode.Create(this.calculator.Network, this.nodeIndices[index]);
             return nodes;
         }
 
         public NetworkNode GetStop(int _i)
         {
-            return this.calculator.Network().xb(this.nodeIndices[_i]);
+            return this.calculator.Network.xb(this.nodeIndices[_i]);
         }
 
         public int GetNodeId(int _i)
@@ -577,7 +577,7 @@ namespace Routing
         [SpecialName]
         public NetworkNode FirstStop()
         {
-            return NetworkNode.Create(this.calculator.Network(), this.FirstNodeId());
+            return NetworkNode.Create(this.calculator.Network, this.FirstNodeId());
         }
 
         /// <summary>
@@ -593,7 +593,7 @@ namespace Routing
         [SpecialName]
         public NetworkNode LastStop()
         {
-            return NetworkNode.Create(this.calculator.Network(), this.LastNodeId());
+            return NetworkNode.Create(this.calculator.Network, this.LastNodeId());
         }
 
         [SpecialName]
@@ -616,7 +616,7 @@ namespace Routing
                 return null;
             RouteLink[] links = new RouteLink[this.nodeIndices.Length - 1];
             for (int index = 0; index < this.nodeIndices.Length - 1; ++index)
-                links[index] = RouteLink.FromNodeIds(this.calculator.Network(), this.nodeIndices[index], this.nodeIndices[index + 1]);
+                links[index] = RouteLink.FromNodeIds(this.calculator.Network, this.nodeIndices[index], this.nodeIndices[index + 1]);
             return links;
         }
 
@@ -626,18 +626,18 @@ namespace Routing
                 return null;
             int[] numArray = new int[this.nodeIndices.Length - 1];
             for (int index = 0; index < this.nodeIndices.Length - 1; ++index)
-                numArray[index] = this.calculator.Network().FindLinkBetween(this.nodeIndices[index], this.nodeIndices[index + 1]);
+                numArray[index] = this.calculator.Network.FindLinkBetween(this.nodeIndices[index], this.nodeIndices[index + 1]);
             return numArray;
         }
 
         public RouteLink GetLink(int _i)
         {
-            return RouteLink.FromNodeIds(this.calculator.Network(), this.nodeIndices[_i], this.nodeIndices[_i + 1]);
+            return RouteLink.FromNodeIds(this.calculator.Network, this.nodeIndices[_i], this.nodeIndices[_i + 1]);
         }
 
         public int GetLinkId(int _i)
         {
-            return this.calculator.Network().FindLinkBetween(this.nodeIndices[_i], this.nodeIndices[_i + 1]);
+            return this.calculator.Network.FindLinkBetween(this.nodeIndices[_i], this.nodeIndices[_i + 1]);
         }
 
         [SpecialName]
@@ -664,7 +664,7 @@ namespace Routing
             // Returns -1 without weights or without a cost function. A profile on timeProfile
             // takes precedence over the options' constraints. The time passed excludes break
             // arrival seconds.
-            if (!this.calculator.Network().HasWeights())
+            if (!this.calculator.Network.HasWeights())
                 return -1.0;
             CostFunction function = null;
             if (this.timeProfile != null && this.timeProfile.get_Profile() != null)
@@ -747,11 +747,11 @@ namespace Routing
         [SpecialName]
         public double AverageSpeed()
         {
-            double number = this.Graph().DistanceGrid().kv(this.TotalDistance(), this.Graph().ElevationUnit(), RenroRo.Network.Unit.Kilometer);
+            double number = this.Graph().DistanceGrid.ConvertDistance(this.TotalDistance(), this.Graph().ElevationUnit, RenroRo.Network.Unit.Kilometer);
             double hours = this.lastSegmentCost / 3600.0;
             if (hours == 0.0)
                 return 0.0;
-            return this.Graph().DistanceGrid().kv(number / hours, RenroRo.Network.SpeedUnit.KmPerHour, this.Graph().SpeedMeasure());
+            return this.Graph().DistanceGrid.ConvertSpeed(number / hours, RenroRo.Network.SpeedUnit.KmPerHour, this.Graph().SpeedMeasure());
         }
 
         public double GetDistance(int _i)
@@ -761,14 +761,14 @@ namespace Routing
 
         public double GetCumulativeTime(int _i)
         {
-            if (!this.calculator.Network().HasWeights())
+            if (!this.calculator.Network.HasWeights())
                 return -1.0;
             return this.cumulativeTimes[_i];
         }
 
         public double GetReliableTime(int _i)
         {
-            if (!this.calculator.Network().HasWeights())
+            if (!this.calculator.Network.HasWeights())
                 return -1.0;
             CostFunction function = null;
             if (this.timeProfile != null && this.timeProfile.get_Profile() != null)
@@ -779,7 +779,7 @@ namespace Routing
                 return -1.0;
             // The distance is converted into the unit the cost function expects before it is
             // evaluated.
-            double number = this.calculator.Network().DistanceGrid().kv(this.distances[_i], this.calculator.Network().ElevationUnit(), function.ciq());
+            double number = this.calculator.Network.DistanceGrid.ConvertDistance(this.distances[_i], this.calculator.Network.ElevationUnit, function.ciq());
             return function.cip(this.cumulativeTimes[_i], number, true);
         }
 
@@ -808,13 +808,13 @@ namespace Routing
         {
             get
             {
-                return NetworkNode.Create(this.calculator.Network(), this.nodeIndices[_i]);
+                return NetworkNode.Create(this.calculator.Network, this.nodeIndices[_i]);
             }
             set
             {
                 // Only the node changes. Distances and times stay stale until Recalculate, which
                 // still requires the first and last nodes to match origin and destination.
-                this.nodeIndices[_i] = value.Index();
+                this.nodeIndices[_i] = value.Index;
             }
         }
 
@@ -879,7 +879,7 @@ namespace Routing
                 return -1;
             for (int index = 0; index < this.nodeIndices.Length - 1; ++index)
             {
-                if (this.calculator.Network().FindLinkBetween(this.nodeIndices[index], this.nodeIndices[index + 1]) == _segment.LinkId())
+                if (this.calculator.Network.FindLinkBetween(this.nodeIndices[index], this.nodeIndices[index + 1]) == _segment.LinkId())
                     return index;
             }
             return -1;
@@ -889,7 +889,7 @@ namespace Routing
         {
             for (int index = 0; index < this.NodeCount() - 1; ++index)
             {
-                if (this.calculator.Network().FindLinkBetween(this.nodeIndices[index], this.nodeIndices[index + 1]) == _segment.LinkId())
+                if (this.calculator.Network.FindLinkBetween(this.nodeIndices[index], this.nodeIndices[index + 1]) == _segment.LinkId())
                     return true;
             }
             return false;
@@ -904,7 +904,7 @@ namespace Routing
             int[] numArray = new int[this.Count + 1];
             for (int index = 0; index < this.Count; ++index)
                 numArray[index] = this.nodeIndices[index];
-            numArray[this.Count] = _item.Index();
+            numArray[this.Count] = _item.Index;
             this.nodeIndices = numArray;
         }
 
@@ -920,7 +920,7 @@ namespace Routing
         {
             for (int index = 0; index < this.Count; ++index)
             {
-                if (this.nodeIndices[index] == _item.Index())
+                if (this.nodeIndices[index] == _item.Index)
                     return true;
             }
             return false;
@@ -959,7 +959,7 @@ namespace Routing
             for (int index = 0; index < this.Count; ++index)
             {
                 // Only the first occurrence of the node is removed.
-                if (this.nodeIndices[index] == _item.Index())
+                if (this.nodeIndices[index] == _item.Index)
                 {
                     this.nodeIndices = ArrayMethods.RemoveAndResize<int>(this.nodeIndices, index);
                     return true;
@@ -972,19 +972,19 @@ namespace Routing
         {
             // The enumerator walks a node array built at this call, so later node edits do not
             // reach it.
-            return new StopEnumerator(this.calculator.Network().ToNodes(this.nodeIndices));
+            return new StopEnumerator(this.calculator.Network.ToNodes(this.nodeIndices));
         }
 
         IEnumerator IEnumerable.GetEnumerator()
         {
-            return new StopEnumerator(this.calculator.Network().ToNodes(this.nodeIndices));
+            return new StopEnumerator(this.calculator.Network.ToNodes(this.nodeIndices));
         }
 
         public int IndexOf(NetworkNode _item)
         {
             for (int index = 0; index < this.nodeIndices.Length; ++index)
             {
-                if (this.nodeIndices[index] == _item.Index())
+                if (this.nodeIndices[index] == _item.Index)
                     return index;
             }
             return -1;
@@ -994,7 +994,7 @@ namespace Routing
         {
             // The array grows by one before the node is placed at the index.
             Array.Resize<int>(ref this.nodeIndices, this.nodeIndices.Length + 1);
-            ArrayMethods.Insert<int>(this.nodeIndices, _item.Index(), index);
+            ArrayMethods.Insert<int>(this.nodeIndices, _item.Index, index);
         }
 
         public void RemoveAt(int index)

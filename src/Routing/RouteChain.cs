@@ -725,13 +725,13 @@ namespace Routing
             // The distance is the sum of the sections' TotalDistance, converted from the graph's
             // unit to kilometres. Example: 30 km over 5400 s is 1.5 h, so 20 km/h before
             // conversion to the graph's speed unit.
-            double drivedistance = C.DistanceGrid().kv(TotalPenalty(), C.ElevationUnit(), RenroRo.Network.Unit.Kilometer);
+            double drivedistance = C.DistanceGrid.ConvertDistance(TotalPenalty(), C.ElevationUnit, RenroRo.Network.Unit.Kilometer);
             double drivehours = BaseDuration().TotalSeconds / 3600;
             
             if (drivehours == 0)
                 return 0;
 
-            return C.DistanceGrid().kv(drivedistance / drivehours, RenroRo.Network.SpeedUnit.KmPerHour, C.SpeedMeasure());
+            return C.DistanceGrid.ConvertSpeed(drivedistance / drivehours, RenroRo.Network.SpeedUnit.KmPerHour, C.SpeedMeasure());
         }
 
         /// <summary>

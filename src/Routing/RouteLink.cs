@@ -30,7 +30,7 @@ namespace Routing
         {
             network = map;
             // AddLink's return value becomes this handle's id.
-            id = network.AddLink(startNode.Index(), endNode.Index(), length);
+            id = network.AddLink(startNode.Index, endNode.Index, length);
         }
 
         /// <summary>
@@ -41,7 +41,7 @@ namespace Routing
         {
             network = map;
             // This overload passes default(LinkState) as the state.
-            id = network.AddRoadNamed(startNode.Index(), endNode.Index(), name, length, default(LinkState));
+            id = network.AddRoadNamed(startNode.Index, endNode.Index, name, length, default(LinkState));
         }
 
         /// <summary>
@@ -51,7 +51,7 @@ namespace Routing
         public RouteLink(RoadGraph map, NetworkNode startNode, NetworkNode endNode, double length, string name, LinkState state)
         {
             network = map;
-            id = network.AddRoadNamed(startNode.Index(), endNode.Index(), name, length, state);
+            id = network.AddRoadNamed(startNode.Index, endNode.Index, name, length, state);
         }
 
         /// <summary>
@@ -85,7 +85,7 @@ namespace Routing
 
         public static RouteLink FromNodes(RoadGraph map, NetworkNode startNode, NetworkNode endNode)
         {
-            return FromNodeIds(map, startNode.Index(), endNode.Index());
+            return FromNodeIds(map, startNode.Index, endNode.Index);
         }
 
         public static RouteLink FromNodeIds(RoadGraph map, int startNode, int endNode)
@@ -106,7 +106,7 @@ namespace Routing
         /// </summary>
         public RouteShape ShapeBetween(NetworkNode first, NetworkNode second)
         {
-            return this.ShapeBetween(first.Index(), second.Index());
+            return this.ShapeBetween(first.Index, second.Index);
         }
 
         /// <summary>
@@ -160,7 +160,7 @@ namespace Routing
 
         public void StartNode(NetworkNode node)
         {
-            network.SetStartNode(id, node.Index());
+            network.SetStartNode(id, node.Index);
         }
 
         /// <summary>
@@ -173,7 +173,7 @@ namespace Routing
 
         public void EndNode(NetworkNode node)
         {
-            network.SetEndNode(id, node.Index());
+            network.SetEndNode(id, node.Index);
         }
 
         public int LinkId()
@@ -341,7 +341,7 @@ namespace Routing
         public override string ToString()
         {
             // Builds two node handles and reads the graph on every call.
-            return StringTable.GetString3() + id + StringTable.GetString4() + StartNode().Index().ToString() + StringTable.GetString5() + EndNode().Index().ToString() + StringTable.GetString6() + Cost().ToString() + StringTable.GetString7() + State().ToString();
+            return StringTable.GetString3() + id + StringTable.GetString4() + StartNode().Index.ToString() + StringTable.GetString5() + EndNode().Index.ToString() + StringTable.GetString6() + Cost().ToString() + StringTable.GetString7() + State().ToString();
         }
 
         public static bool operator == (RouteLink l1, RouteLink l2)

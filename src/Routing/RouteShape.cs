@@ -109,7 +109,7 @@ namespace Routing
             // well as for no points.
             for (int i = 0; i < points.Length - 1; i++)
             {
-                total += network.DistanceGrid().Distance(points[i].X, points[i].Y, points[i + 1].X, points[i + 1].Y);
+                total += network.DistanceGrid.GetPlanarDistance(points[i].X, points[i].Y, points[i + 1].X, points[i + 1].Y);
             }
             return total;
         }

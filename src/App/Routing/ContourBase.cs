@@ -1,8 +1,9 @@
-using System;
-
 namespace App.Routing
 {
-    internal class ContourBase
+    /// <summary>
+    /// Common base of the engine's calculators.
+    /// </summary>
+    internal abstract class ContourBase
     {
     }
 }

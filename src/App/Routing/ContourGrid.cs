@@ -374,7 +374,7 @@ internal sealed class ContourGrid : ContourBase, IDisposable, IProgressProducer
 		halfCellWidth = cellWidth / 2.0;
 		halfCellHeight = cellHeight / 2.0;
 		filledRatio = -1.0;
-		gridWidthDistance = roadGraph.DistanceGrid().Distance(left, (bottom + top) / 2.0, right, (bottom + top) / 2.0);
+		gridWidthDistance = roadGraph.DistanceGrid.GetPlanarDistance(left, (bottom + top) / 2.0, right, (bottom + top) / 2.0);
 		if (!openOutside && !boundaryLinks)
 		{
 			border = false;
@@ -460,7 +460,7 @@ internal sealed class ContourGrid : ContourBase, IDisposable, IProgressProducer
 	[SpecialName]
 	public void ParallelTasks(int value)
 	{
-		Diagnostics2.Check(Title(), value, parallelTasks, executor);
+		Diagnostics2.Trace(Title(), value, parallelTasks, executor);
 		parallelTasks = value;
 	}
 
@@ -473,7 +473,7 @@ internal sealed class ContourGrid : ContourBase, IDisposable, IProgressProducer
 	[SpecialName]
 	public void Executor(SingleInstanceGuard value)
 	{
-		Diagnostics2.Check(value);
+		Diagnostics2.Trace(value);
 		// Without an executor, work runs on the calling thread as a single task.
 		if (value == null)
 		{
@@ -1238,7 +1238,7 @@ internal sealed class ContourGrid : ContourBase, IDisposable, IProgressProducer
 				jobArgs[k].LinkCount = linkIds.Length;
 				TaskJob job = new TaskJob(new TaskDelegateArg(RasterizeWorker), jobArgs[k]);
 				jobs.Add(job);
-				executor.Worker().Enqueue(job);
+				executor.Worker.Enqueue(job);
 			}
 			graph.ApplySections(executor, jobs.ToArray());
 		}
@@ -1453,7 +1453,7 @@ internal sealed class ContourGrid : ContourBase, IDisposable, IProgressProducer
 						}
 						else
 						{
-							distance += graph.DistanceGrid().Distance(points[k].X, points[k].Y, points[k + 1].X, points[k + 1].Y);
+							distance += graph.DistanceGrid.GetPlanarDistance(points[k].X, points[k].Y, points[k + 1].X, points[k + 1].Y);
 						}
 						// Segments inside one cell still add to the distance but are not drawn.
 						// The last segment is always drawn.
@@ -1637,9 +1637,9 @@ internal sealed class ContourGrid : ContourBase, IDisposable, IProgressProducer
 		double centerY = (maxY + minY) / 2.0;
 		if (horizontal)
 		{
-			return graph.DistanceGrid().Distance(centerX, centerY, centerX + cellCount * cellWidth, centerY);
+			return graph.DistanceGrid.GetPlanarDistance(centerX, centerY, centerX + cellCount * cellWidth, centerY);
 		}
-		return graph.DistanceGrid().Distance(centerX, centerY, centerX, centerY + cellCount * cellHeight);
+		return graph.DistanceGrid.GetPlanarDistance(centerX, centerY, centerX, centerY + cellCount * cellHeight);
 	}
 
 	/// <summary>
@@ -1652,9 +1652,9 @@ internal sealed class ContourGrid : ContourBase, IDisposable, IProgressProducer
 		double centerY = (maxY + minY) / 2.0;
 		if (horizontal)
 		{
-			return distance / graph.DistanceGrid().Distance(centerX, centerY, centerX + cellWidth, centerY);
+			return distance / graph.DistanceGrid.GetPlanarDistance(centerX, centerY, centerX + cellWidth, centerY);
 		}
-		return distance / graph.DistanceGrid().Distance(centerX, centerY, centerX, centerY + cellHeight);
+		return distance / graph.DistanceGrid.GetPlanarDistance(centerX, centerY, centerX, centerY + cellHeight);
 	}
 
 	/// <summary>
@@ -2155,8 +2155,8 @@ internal sealed class ContourGrid : ContourBase, IDisposable, IProgressProducer
 		Array.Sort(levels);
 		// Segment length bounds are half and 1.5 times the cell diagonal, measured at the grid
 		// centre.
-		minSegmentLength = graph.DistanceGrid().Distance((maxX + minX) / 2.0, (maxY + minY) / 2.0, cellWidth + (maxX + minX) / 2.0, cellHeight + (maxY + minY) / 2.0) / 2.0;
-		maxSegmentLength = graph.DistanceGrid().Distance((maxX + minX) / 2.0, (maxY + minY) / 2.0, cellWidth + (maxX + minX) / 2.0, cellHeight + (maxY + minY) / 2.0) * 1.5;
+		minSegmentLength = graph.DistanceGrid.GetPlanarDistance((maxX + minX) / 2.0, (maxY + minY) / 2.0, cellWidth + (maxX + minX) / 2.0, cellHeight + (maxY + minY) / 2.0) / 2.0;
+		maxSegmentLength = graph.DistanceGrid.GetPlanarDistance((maxX + minX) / 2.0, (maxY + minY) / 2.0, cellWidth + (maxX + minX) / 2.0, cellHeight + (maxY + minY) / 2.0) * 1.5;
 		bool uniform = true;
 		bool byGroup = exactLevels;
 		double firstLevel = levels[0];
@@ -2673,7 +2673,7 @@ internal sealed class ContourGrid : ContourBase, IDisposable, IProgressProducer
 			}
 			TaskJob job = new TaskJob(new TaskDelegateArg(ColorWorker), args);
 			jobs.Add(job);
-			executor.Worker().Enqueue(job);
+			executor.Worker.Enqueue(job);
 		}
 		if (executor != null)
 		{
@@ -2759,7 +2759,7 @@ internal sealed class ContourGrid : ContourBase, IDisposable, IProgressProducer
 				Array.Sort(columns[k], new Comparison<Cell>(CompareByRow));
 			}
 		}
-		if (executor == null || executor.Worker() == null)
+		if (executor == null || executor.Worker == null)
 		{
 			BlurWorker(new BlurArgs(0, radius, columns));
 		}
@@ -2769,7 +2769,7 @@ internal sealed class ContourGrid : ContourBase, IDisposable, IProgressProducer
 			for (int l = 0; l < parallelTasks; l++)
 			{
 				BlurArgs blurArgs = new BlurArgs(l, radius, columns);
-				jobs[l] = executor.Worker().Enqueue(new TaskJob(new TaskDelegateArg(BlurWorker), blurArgs));
+				jobs[l] = executor.Worker.Enqueue(new TaskJob(new TaskDelegateArg(BlurWorker), blurArgs));
 			}
 			graph.ApplySections(executor, jobs);
 		}
@@ -2959,7 +2959,7 @@ internal sealed class ContourGrid : ContourBase, IDisposable, IProgressProducer
 			fillArgs.Visited = visited;
 			if (executor != null)
 			{
-				jobs[j] = executor.Worker().Enqueue(new TaskJob(new TaskDelegateArg(FillWorker), fillArgs));
+				jobs[j] = executor.Worker.Enqueue(new TaskJob(new TaskDelegateArg(FillWorker), fillArgs));
 			}
 			else
 			{

@@ -152,7 +152,7 @@ namespace App.Routing
 
 			set
 			{
-				Diagnostics2.TrackScheduler(Label, value, taskCount, scheduler);
+				Diagnostics2.Trace(Label, value, taskCount, scheduler);
 				taskCount = value;
 			}
 		}
@@ -171,7 +171,7 @@ namespace App.Routing
 			{
 				// A null scheduler means the work is sequential, so the task count drops to 1.
 				if (value == null) taskCount = 1;
-				Diagnostics2.TrackScheduler(value);
+				Diagnostics2.Trace(value);
 				scheduler = value;
 			}
 		}
@@ -719,7 +719,7 @@ namespace App.Routing
 
 					TaskJob job = new TaskJob(ScanCells, tasks[index]);
 					jobs.Add(job);
-					scheduler.Worker.Add(job);
+					scheduler.Worker.Enqueue(job);
 				}
 
 				graph.ApplySections(scheduler, jobs.ToArray());
@@ -1179,7 +1179,7 @@ namespace App.Routing
 
 						TaskJob job = new TaskJob(FillCells, task);
 						jobs.Add(job);
-						scheduler.Worker.Add(job);
+						scheduler.Worker.Enqueue(job);
 					}
 
 					graph.ApplySections(scheduler, jobs.ToArray());

@@ -2819,7 +2819,7 @@ namespace App.Routing
                                 int matches = 0;
                                 for (int k = 0; k < vehicle.Location.Rules.Length; k++)
                                 {
-                                    if (vehicle.Location.Rules[k].Matches(candidate))
+                                    if (vehicle.Location.Rules[k].Applies(candidate))
                                     {
                                         matches++;
                                     }
@@ -3271,10 +3271,10 @@ namespace App.Routing
                 {
                     if (i != j)
                     {
-                        row[j] = _network.DistanceGrid.Measure(_network.GetNodeX(nodes[i]), _network.GetNodeY(nodes[i]), _network.GetNodeX(nodes[j]), _network.GetNodeY(nodes[j]));
+                        row[j] = _network.DistanceGrid.GetPlanarDistance(_network.GetNodeX(nodes[i]), _network.GetNodeY(nodes[i]), _network.GetNodeX(nodes[j]), _network.GetNodeY(nodes[j]));
                         if (_options.GetRouteKind() == ComputeMode.Fastest)
                         {
-                            row[j] = _network.DistanceGrid.Measure(row[j], _network.AverageLinkWeight);
+                            row[j] = _network.DistanceGrid.ComputeTravelTime(row[j], _network.AverageLinkWeight);
                         }
                     }
                     else
@@ -3305,8 +3305,8 @@ namespace App.Routing
                     }
                     if (i != j)
                     {
-                        row[j].Y = _network.DistanceGrid.Measure(_network.GetNodeX(nodes[i]), _network.GetNodeY(nodes[i]), _network.GetNodeX(nodes[j]), _network.GetNodeY(nodes[j]));
-                        row[j].X = _network.DistanceGrid.Measure(row[j].Y, _network.AverageLinkWeight);
+                        row[j].Y = _network.DistanceGrid.GetPlanarDistance(_network.GetNodeX(nodes[i]), _network.GetNodeY(nodes[i]), _network.GetNodeX(nodes[j]), _network.GetNodeY(nodes[j]));
+                        row[j].X = _network.DistanceGrid.ComputeTravelTime(row[j].Y, _network.AverageLinkWeight);
                     }
                 }
             }

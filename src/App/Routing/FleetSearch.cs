@@ -15,11 +15,11 @@ namespace App.Routing
 	/// </summary>
 	internal sealed class FleetSearch : ContourBase, System.IDisposable, RenroRo.Shared.IProgressProducer
 	{
-		private RouteSearch search;
+		private global::Routing.RouteSearch search;
 		private int[] syncRoot = new int[] { 1, 2, 3 };
 
 		private int costLimit;
-		private System.Collections.Generic.List<RouteSearch> workers;
+		private System.Collections.Generic.List<global::Routing.RouteSearch> workers;
 		private RenroRo.FleetRoute.FleetResult[] workerResults;
 		/******************************************************************
 		 * Initializes a new instance of the FleetSearch class.
@@ -27,10 +27,10 @@ namespace App.Routing
 		internal FleetSearch(FleetCalculationOptions calculationOptions)
 		{
 			options = calculationOptions;
-			search = new RouteSearch(this, calculationOptions);
+			search = new global::Routing.RouteSearch(this, calculationOptions);
 			bestResult = null;
 			costLimit = 50000000;
-			workers = new System.Collections.Generic.List<RouteSearch>();
+			workers = new System.Collections.Generic.List<global::Routing.RouteSearch>();
 			search.Parallelism = 1;
 		}
 		internal FleetSearch(SingleInstanceGuard solution, int workerCount, FleetCalculationOptions calculationOptions)
@@ -189,7 +189,7 @@ namespace App.Routing
 			bool improved = false;
 			if (result != null)
 			{
-				if (bestResult == null || RouteSearch.CompareFull(result, bestResult) == -1)
+				if (bestResult == null || global::Routing.RouteSearch.CompareFull(result, bestResult) == -1)
 				{
 					bestResult = result;
 					improved = true;
@@ -232,7 +232,7 @@ namespace App.Routing
 		private object RunWorker(object state)
 		{
 			ParallelTaskArg arg = (ParallelTaskArg)state;
-			RouteSearch worker;
+			global::Routing.RouteSearch worker;
 			RenroRo.FleetRoute.FleetResult result;
 			// Several workers run at once. Cloning search and appending to the shared list happen
 			// under one lock, because List is not thread-safe.
@@ -262,14 +262,14 @@ namespace App.Routing
 		{
 			if (workers != null)
 			{
-				foreach (RouteSearch worker in workers)
+				foreach (global::Routing.RouteSearch worker in workers)
 				{
 					if (worker != null)
 					{
 						RenroRo.FleetRoute.FleetResult found = worker.BestResult;
 						if (found != null)
 						{
-							if (bestResult == null || RouteSearch.CompareFull(found, bestResult) == -1)
+							if (bestResult == null || global::Routing.RouteSearch.CompareFull(found, bestResult) == -1)
 							{
 								bestResult = found.CloneResult(null, true);
 							}
@@ -283,7 +283,7 @@ namespace App.Routing
 		/// Only running workers other than the caller are considered. The winner is cloned so the
 		/// caller does not share the stored slot.
 		/// </summary>
-		internal RenroRo.FleetRoute.FleetResult GetBestExcluding(RouteSearch excluded)
+		internal RenroRo.FleetRoute.FleetResult GetBestExcluding(global::Routing.RouteSearch excluded)
 		{
 			RenroRo.FleetRoute.FleetResult best = null;
 			if (workers != null)
@@ -297,7 +297,7 @@ namespace App.Routing
 						RenroRo.FleetRoute.FleetResult candidate = workerResults[w];
 						if (candidate != null)
 						{
-							if (best == null || RouteSearch.CompareFull(candidate, best) == -1)
+							if (best == null || global::Routing.RouteSearch.CompareFull(candidate, best) == -1)
 							{
 								best = candidate.CloneResult(null, true);
 							}
@@ -311,7 +311,7 @@ namespace App.Routing
 		/// Slots in workerResults follow the order in which workers were added to the list, not
 		/// WorkerIndex. The previous copy is returned to the worker's pool before being replaced.
 		/// </summary>
-		internal void StoreWorkerResult(RenroRo.FleetRoute.FleetResult result, RouteSearch worker)
+		internal void StoreWorkerResult(RenroRo.FleetRoute.FleetResult result, global::Routing.RouteSearch worker)
 		{
 			if (workers != null)
 			{
@@ -359,7 +359,7 @@ namespace App.Routing
 			search.StopRequested = true;
 			if (workers != null)
 			{
-				foreach (RouteSearch worker in workers)
+				foreach (global::Routing.RouteSearch worker in workers)
 				{
 					if (worker != null)
 					{
@@ -1289,11 +1289,11 @@ namespace App.Routing
 							start = initial.CloneResult(null, true);
 						}
 						workerArg.Result = start;
-						jobs[w] = search.Neighborhood.Worker.Submit(new TaskJob(new RenroRo.Tasks.TaskDelegateArg(RunWorker), workerArg));
+						jobs[w] = search.Neighborhood.Worker.Enqueue(new TaskJob(new RenroRo.Tasks.TaskDelegateArg(RunWorker), workerArg));
 					}
 					// All jobs must finish before CollectBestResult reads each worker's
 					// BestResult.
-					search.Neighborhood.Worker.WaitAll(jobs);
+					search.Neighborhood.Worker.WaitForTasks(jobs);
 					best = CollectBestResult();
 				}
 			}

@@ -36,7 +36,7 @@ namespace App.Routing
 			}
 			// The default limit of 15000 is held in metres and converted to the network's
 			// elevation unit.
-			this.maxCost = network.DistanceGrid.Convert(this.maxCost, Unit.Meter, network.ElevationUnit);
+			this.maxCost = network.DistanceGrid.ConvertDistance(this.maxCost, Unit.Meter, network.ElevationUnit);
 			this.engine.Options.SetRouteKind(ComputeMode.Time);
 			this.engine.Options.SetOptimized(true);
 			this.sharedEngine = false;
@@ -57,7 +57,7 @@ namespace App.Routing
 			{
 				this.Profile = null;
 			}
-			this.maxCost = engine.Network.DistanceGrid.Convert(this.maxCost, Unit.Meter, engine.Network.ElevationUnit);
+			this.maxCost = engine.Network.DistanceGrid.ConvertDistance(this.maxCost, Unit.Meter, engine.Network.ElevationUnit);
 			this.progress = engine.ProgressReporter;
 		}
 
@@ -697,7 +697,7 @@ namespace App.Routing
 				}
 				double costPerHour = this.Options.GetConstraints().GetCostPerHour();
 				double costPerDistance = this.Options.GetConstraints().GetCostPerDistance();
-				double extra = this.engine.Network.DistanceGrid.Convert(this.maxCost, this.engine.Network.ElevationUnit, this.Options.GetConstraints().GetDistanceUnit()) * costPerDistance + this.maxDistance * costPerHour / 3600.0;
+				double extra = this.engine.Network.DistanceGrid.ConvertDistance(this.maxCost, this.engine.Network.ElevationUnit, this.Options.GetConstraints().GetDistanceUnit()) * costPerDistance + this.maxDistance * costPerHour / 3600.0;
 				return level + extra;
 			}
 			case ComputeMode.Time:
@@ -831,10 +831,10 @@ namespace App.Routing
 							double centerY = (maxY + minY) / 2.0;
 							double cellWidth = (maxX - minX) / (double)width;
 							double cellHeight = (maxY - minY) / (double)height;
-							innerLayers = this.primaryRange / this.engine.Network.DistanceGrid.Distance(centerX, centerY, centerX + cellWidth, centerY);
-							innerLayers += this.primaryRange / this.engine.Network.DistanceGrid.Distance(centerX, centerY, centerX, centerY + cellHeight);
-							outerLayers = this.spacing / this.engine.Network.DistanceGrid.Distance(centerX, centerY, centerX + cellWidth, centerY);
-							outerLayers += this.spacing / this.engine.Network.DistanceGrid.Distance(centerX, centerY, centerX, centerY + cellHeight);
+							innerLayers = this.primaryRange / this.engine.Network.DistanceGrid.GetPlanarDistance(centerX, centerY, centerX + cellWidth, centerY);
+							innerLayers += this.primaryRange / this.engine.Network.DistanceGrid.GetPlanarDistance(centerX, centerY, centerX, centerY + cellHeight);
+							outerLayers = this.spacing / this.engine.Network.DistanceGrid.GetPlanarDistance(centerX, centerY, centerX + cellWidth, centerY);
+							outerLayers += this.spacing / this.engine.Network.DistanceGrid.GetPlanarDistance(centerX, centerY, centerX, centerY + cellHeight);
 							innerLayers *= 0.5;
 							outerLayers *= 0.5;
 						}
@@ -1274,7 +1274,7 @@ namespace App.Routing
 				maxY += (maxY - minY) * 0.1;
 				// Cell size is the mean of the padded width and height, divided by 1000. That
 				// gives about 1000 cells across. For example, 10000 by 8000 gives cells of 9.
-				double cellSize = (this.engine.Network.DistanceGrid.Distance(minX, (minY + maxY) / 2.0, maxX, (minY + maxY) / 2.0) + this.engine.Network.DistanceGrid.Distance((minX + maxX) / 2.0, minY, (minX + maxX) / 2.0, maxY)) / 2000.0;
+				double cellSize = (this.engine.Network.DistanceGrid.GetPlanarDistance(minX, (minY + maxY) / 2.0, maxX, (minY + maxY) / 2.0) + this.engine.Network.DistanceGrid.GetPlanarDistance((minX + maxX) / 2.0, minY, (minX + maxX) / 2.0, maxY)) / 2000.0;
 				CoverageGrid coverage = new CoverageGrid(this.engine.Network, this.cachedRoute, cellSize, minX, minY, maxX, maxY);
 				coverage.Rasterize(true, false);
 				if (this.scaleMode == ScaleMode2.Pixels)
@@ -1338,7 +1338,7 @@ namespace App.Routing
 			{
 				// The value reaches the engine only when the engine is owned, and reaches the grid
 				// only when one exists.
-				Diagnostics2.Validate(this.Label, value, this.precision, this.profile);
+				Diagnostics2.Trace(this.Label, value, this.precision, this.profile);
 				if (!this.sharedEngine && this.engine != null)
 				{
 					this.engine.Threads = value;
@@ -1359,7 +1359,7 @@ namespace App.Routing
 			}
 			set
 			{
-				Diagnostics2.Validate(value);
+				Diagnostics2.Trace(value);
 				if (value == null)
 				{
 					this.precision = 1;

@@ -930,7 +930,7 @@ namespace App.Routing
 			}
 
 			//calculate the vertical line length from middle of display
-			double permittedLength = 0.5 * geoData.DistanceGrid.Kernel(converter.RasterTopLeftX, (converter.RasterTopLeftY + converter.RasterBottomLeftY) / 2d, converter.RasterBottomLeftX, (converter.RasterTopLeftY + converter.RasterBottomLeftY) / 2d) / converter.ImageWidth;
+			double permittedLength = 0.5 * geoData.DistanceGrid.GetPlanarDistance(converter.RasterTopLeftX, (converter.RasterTopLeftY + converter.RasterBottomLeftY) / 2d, converter.RasterBottomLeftX, (converter.RasterTopLeftY + converter.RasterBottomLeftY) / 2d) / converter.ImageWidth;
 
 			for(int i = 0; i < geoData.LinkCount2; i += jumps)
 			{

@@ -408,7 +408,7 @@ namespace App.Routing
 
 		public RouteLink[] GetLinksAtNode(NetworkNode node)
 		{
-			int[] ids = GetNodeLinkIds(node.Index());
+			int[] ids = GetNodeLinkIds(node.Index);
 			RouteLink[] links = new RouteLink[ids.Length];
 			for (int i = 0; i < ids.Length; i++)
 			{
@@ -419,7 +419,7 @@ namespace App.Routing
 
 		public RouteLink[] GetOutgoingLinks(NetworkNode node)
 		{
-			int[] ids = GetActiveLinkIds(node.Index());
+			int[] ids = GetActiveLinkIds(node.Index);
 			RouteLink[] links = new RouteLink[ids.Length];
 			for (int i = 0; i < ids.Length; i++)
 			{
@@ -438,7 +438,7 @@ namespace App.Routing
 			rwLock.EnterWriteLock(false);
 			try
 			{
-				int linkId = CreateLink(from.Index(), to.Index(), length);
+				int linkId = CreateLink(from.Index, to.Index, length);
 				return RouteLink.FromId(this, linkId);
 			}
 			finally
@@ -452,7 +452,7 @@ namespace App.Routing
 			rwLock.EnterWriteLock(false);
 			try
 			{
-				int linkId = CreateLink(from.Index(), to.Index(), length);
+				int linkId = CreateLink(from.Index, to.Index, length);
 				SetSpeedLimit(linkId, speed);
 				return RouteLink.FromId(this, linkId);
 			}
@@ -467,7 +467,7 @@ namespace App.Routing
 			rwLock.EnterWriteLock(false);
 			try
 			{
-				int linkId = CreateLink(from.Index(), to.Index(), length);
+				int linkId = CreateLink(from.Index, to.Index, length);
 				SetName(linkId, name);
 				return RouteLink.FromId(this, linkId);
 			}
@@ -482,7 +482,7 @@ namespace App.Routing
 			rwLock.EnterWriteLock(false);
 			try
 			{
-				int linkId = CreateLink(from.Index(), to.Index(), length);
+				int linkId = CreateLink(from.Index, to.Index, length);
 				SetName(linkId, name);
 				SetSpeedLimit(linkId, speed);
 				return RouteLink.FromId(this, linkId);
@@ -547,7 +547,7 @@ namespace App.Routing
 			{
 				for (int i = 0; i < nodes.Length; i++)
 				{
-					RemoveNode(nodes[i].Index());
+					RemoveNode(nodes[i].Index);
 				}
 				CheckMemoryUsage(true);
 			}
@@ -559,12 +559,12 @@ namespace App.Routing
 
 		public void RemoveNodeHandle(NetworkNode node)
 		{
-			RemoveNode(node.Index());
+			RemoveNode(node.Index);
 		}
 
 		public void DisconnectNodes(NetworkNode from, NetworkNode to)
 		{
-			RemoveLinkBetween(from.Index(), to.Index());
+			RemoveLinkBetween(from.Index, to.Index);
 		}
 
 		public void DeleteLink(RouteLink link)
@@ -574,7 +574,7 @@ namespace App.Routing
 
 		public void ClearNodeLinks(NetworkNode node)
 		{
-			ClearNodeLinksByIndex(node.Index());
+			ClearNodeLinksByIndex(node.Index);
 		}
 
 		/// <summary>
@@ -584,7 +584,7 @@ namespace App.Routing
 		{
 			if (start == 0 && count == node.LinkCount())
 			{
-				ClearNodeLinksByIndex(node.Index());
+				ClearNodeLinksByIndex(node.Index);
 				return;
 			}
 			rwLock.EnterWriteLock(false);
@@ -594,7 +594,7 @@ namespace App.Routing
 				// from the node's list, as the slot 0 loop in ClearNodeLinksByIndex does.
 				for (int i = 0; i < count; i++)
 				{
-					OpenLink(GetNodeLinkId(node.Index(), start));
+					OpenLink(GetNodeLinkId(node.Index, start));
 				}
 			}
 			finally

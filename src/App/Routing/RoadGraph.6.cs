@@ -883,24 +883,24 @@ namespace App.Routing
             }
         }
         [SpecialName]
-        public int LinkCount2() {
-            return this.LinkCount;
+        public int LinkCount2 {
+            get { return this.LinkCount; }
         }
         [SpecialName]
-        public int DeletedLinkCount2() {
-            return this.DeletedLinkCount;
+        public int DeletedLinkCount2 {
+            get { return this.DeletedLinkCount; }
         }
         [SpecialName]
         public int ActiveLinkCount() {
             return this.LinkCount - this.DeletedLinkCount;
         }
         [SpecialName]
-        public int NodeCount2() {
-            return this.NodeCount;
+        public int NodeCount2 {
+            get { return this.NodeCount; }
         }
         [SpecialName]
-        public int DeletedNodeCount2() {
-            return this.DeletedNodeCount;
+        public int DeletedNodeCount2 {
+            get { return this.DeletedNodeCount; }
         }
         [SpecialName]
         public int ActiveNodeCount() {
@@ -915,24 +915,21 @@ namespace App.Routing
             return this.GetAllLinkHandles();
         }
         [SpecialName]
-        public bool HasLengths() {
-            return this.NodeCosts != null;
+        public bool HasLengths {
+            get { return this.NodeCosts != null; }
         }
         [SpecialName]
-        public DistanceCalculator DistanceGrid() {
-            return this.calculator;
+        public DistanceCalculator DistanceGrid {
+            get { return this.calculator; }
+            set { this.calculator = value; }
         }
         [SpecialName]
-        public void DistanceGrid(DistanceCalculator a) {
-            this.calculator = a;
+        public RenroRo.Network.Unit LengthUnit {
+            get { return this.calculator.GetCoordinateUnit(); }
         }
         [SpecialName]
-        public RenroRo.Network.Unit LengthUnit() {
-            return this.calculator.GetCoordinateUnit();
-        }
-        [SpecialName]
-        public RenroRo.Network.Unit ElevationUnit() {
-            return this.calculator.GetDistanceUnit();
+        public RenroRo.Network.Unit ElevationUnit {
+            get { return this.calculator.GetDistanceUnit(); }
         }
         [SpecialName]
         public SpeedUnit SpeedMeasure() {
@@ -943,16 +940,13 @@ namespace App.Routing
             this.calculator.SetSpeedUnit(a);
         }
         [SpecialName]
-        public RoadTypes RoadClasses() {
-            return this.roadTypes;
+        public RoadTypes RoadClasses {
+            get { return this.roadTypes; }
+            set { this.roadTypes = value; }
         }
         [SpecialName]
-        public void RoadClasses(RoadTypes a) {
-            this.roadTypes = a;
-        }
-        [SpecialName]
-        public Bounds Bounds() {
-            return this.bounds;
+        public Bounds Bounds {
+            get { return this.bounds; }
         }
         [SpecialName]
         public DateTime LastModified() {
@@ -963,67 +957,64 @@ namespace App.Routing
             this.lastModified = a;
         }
         [SpecialName]
-        public bool HasNodeTypes() {
-            return this.NodeFlags != null;
+        public bool HasNodeTypes {
+            get { return this.NodeFlags != null; }
         }
         [SpecialName]
-        public bool HasCoordinates() {
-            return this.NodeX != null && this.NodeY != null;
+        public bool HasCoordinates {
+            get { return this.NodeX != null && this.NodeY != null; }
         }
         [SpecialName]
-        public bool HasExtraNodeData() {
-            return this.ExtraNodeData != null;
+        public bool HasExtraNodeData {
+            get { return this.ExtraNodeData != null; }
         }
         [SpecialName]
-        public bool HasLinkIndices() {
-            return this.LinkBits != null;
+        public bool HasLinkIndices {
+            get { return this.LinkBits != null; }
         }
         [SpecialName]
-        public bool HasWeights() {
-            return this.hasAttributeData;
+        public bool HasWeights {
+            get { return this.hasAttributeData; }
         }
         [SpecialName]
-        public bool HasLinkShapes() {
-            return this.LinkShapes != null;
+        public bool HasLinkShapes {
+            get { return this.LinkShapes != null; }
         }
         [SpecialName]
-        public bool HasExtraLinkData() {
-            return this.ExtraLinkData != null;
+        public bool HasExtraLinkData {
+            get { return this.ExtraLinkData != null; }
         }
         [SpecialName]
-        public bool HasLinkNames() {
-            return this.LinkNames != null;
+        public bool HasLinkNames {
+            get { return this.LinkNames != null; }
         }
         [SpecialName]
-        public bool HasExtraFlags() {
-            return this.hasExtraFlags;
+        public bool HasExtraFlags {
+            get { return this.hasExtraFlags; }
         }
         [SpecialName]
-        public bool HasBaseRoadTypes() {
-            return this.LinkRoadTypes != null;
+        public bool HasBaseRoadTypes {
+            get { return this.LinkRoadTypes != null; }
         }
         [SpecialName]
-        public bool HasFlags() {
-            return this.hasFlags;
+        public bool HasFlags {
+            get { return this.hasFlags; }
         }
         [SpecialName]
-        public bool HasRoadClasses() {
-            return this.roadTypes != null;
+        public bool HasRoadClasses {
+            get { return this.roadTypes != null; }
         }
         [SpecialName]
         public RectangleD Extent() {
             if (this.bounds != null) {
-                return new RectangleD(this.bounds.MinX(), this.bounds.MinY(), this.bounds.MaxX(), this.bounds.MaxY());
+                return new RectangleD(this.bounds.MinX, this.bounds.MinY, this.bounds.MaxX, this.bounds.MaxY);
             }
             return new RectangleD(0.0, 0.0, 0.0, 0.0);
         }
         [SpecialName]
-        public bool HasExternalData() {
-            return this.compactFile;
-        }
-        [SpecialName]
-        public void HasExternalData(bool a) {
-            this.compactFile = a;
+        public bool HasExternalData {
+            get { return this.compactFile; }
+            set { this.compactFile = value; }
         }
         [SpecialName]
         public List<ColumnKind> SkippedSections() {
@@ -1076,11 +1067,13 @@ namespace App.Routing
             return this.maxSpeed;
         }
         [SpecialName]
-        public ushort MaxLinkWeight() {
-            if (!this.cacheValid) {
-                this.ComputeLinkWeights();
+        public ushort MaxLinkWeight {
+            get {
+                if (!this.cacheValid) {
+                    this.ComputeLinkWeights();
+                }
+                return this.maxLinkWeight;
             }
-            return this.maxLinkWeight;
         }
         [SpecialName]
         public int ScaleFactor() {
@@ -1112,18 +1105,20 @@ namespace App.Routing
             return this.changeCount;
         }
         [SpecialName]
-        public double AverageLinkWeight() {
-            if (!this.cacheValid) {
-                this.ComputeLinkWeights();
+        public double AverageLinkWeight {
+            get {
+                if (!this.cacheValid) {
+                    this.ComputeLinkWeights();
+                }
+                return this.averageLinkWeight;
             }
-            return this.averageLinkWeight;
         }
         /// <summary>
         /// Reads the settings through the accessor, so this is false when no settings are set.
         /// </summary>
         [SpecialName]
-        public bool HasDividedLoader() {
-            return this.LoaderSettings() != null && this.loaderSettings.IsDivided;
+        public bool HasDividedLoader {
+            get { return this.LoaderSettings() != null && this.loaderSettings.IsDivided; }
         }
         [SpecialName]
         public DynamicLoaderSettings LoaderSettings() {
@@ -1159,7 +1154,7 @@ namespace App.Routing
             }
             int[] array = new int[a.Length];
             for (int i = 0; i < a.Length; i++) {
-                array[i] = a[i].Index();
+                array[i] = a[i].Index;
             }
             return array;
         }
@@ -1170,7 +1165,7 @@ namespace App.Routing
             }
             int[] array = new int[a.Length];
             for (int i = 0; i < a.Length; i++) {
-                array[i] = a[i].Node.Index();
+                array[i] = a[i].Node.Index;
             }
             return array;
         }
@@ -1218,15 +1213,12 @@ namespace App.Routing
             return ReadWriteLockStatus.NotLocked;
         }
         [SpecialName]
-        public ReadWriteLocker LockHandle() {
-            return this.rwLock;
-        }
-        [SpecialName]
-        public void LockHandle(ReadWriteLocker a) {
-            this.rwLock = a;
+        public ReadWriteLocker LockHandle {
+            get { return this.rwLock; }
+            set { this.rwLock = value; }
         }
         public void ApplySections(SingleInstanceGuard a, TaskJob[] b) {
-            this.ApplyUpdate(a.Worker(), b);
+            this.ApplyUpdate(a.Worker, b);
         }
     }
 }

@@ -1379,7 +1379,7 @@ namespace App.Routing
                 // runs inline. With geometry requested and more than one thread, both directions
                 // run as parallel pool jobs. With a pool only, one job runs the two-ended search;
                 // otherwise it runs inline.
-                TaskPool pool = owner.WorkerPool == null ? null : owner.WorkerPool.GetTaskPool();
+                TaskPool pool = owner.WorkerPool == null ? null : owner.WorkerPool.Worker;
                 if (options.GetAllowUnpaved())
                 {
                     network.LockHandle.EnterReadLock();
@@ -1481,7 +1481,7 @@ namespace App.Routing
                     BeginWorkers(1);
                     SearchRequest request = new SearchRequest(false, options, ownerThread, activeForward, start, end, false, heuristic, startMessage);
                     TaskJob job = new TaskJob(new TaskDelegateArg(RunSearch), request);
-                    pool.AddTask(job);
+                    pool.Enqueue(job);
                     network.ApplyUpdate(pool, new TaskJob[] { job });
                     if (job.Error != null)
                     {

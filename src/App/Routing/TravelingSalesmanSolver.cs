@@ -81,7 +81,7 @@ namespace App.Routing
             get { return this.parallelism; }
             set
             {
-                Diagnostics2.ddw(this.Label, value, this.parallelism, this.executor);
+                Diagnostics2.Trace(this.Label, value, this.parallelism, this.executor);
                 this.parallelism = value;
             }
         }
@@ -97,7 +97,7 @@ namespace App.Routing
                 {
                     this.parallelism = 1;
                 }
-                Diagnostics2.ddw(value);
+                Diagnostics2.Trace(value);
                 this.executor = value;
             }
         }
@@ -163,7 +163,7 @@ namespace App.Routing
                 TaskJob[] jobs = new TaskJob[this.parallelism];
                 for (int k = 0; k < this.parallelism; k++)
                 {
-                    jobs[k] = this.executor.Worker.ahg(new TaskJob(new TaskDelegateArg(this.BuildNeighborLists), k));
+                    jobs[k] = this.executor.Worker.Enqueue(new TaskJob(new TaskDelegateArg(this.BuildNeighborLists), k));
                 }
                 this.graph.ApplySections(this.executor, jobs);
             }
@@ -1619,7 +1619,7 @@ namespace App.Routing
             jobs = new TaskJob[workers];
             for (int j = 0; j < workers; j++)
             {
-                jobs[j] = this.executor.Worker.ahg(new TaskJob(new TaskDelegateArg(this.RunSolveTask), tasks[j]));
+                jobs[j] = this.executor.Worker.Enqueue(new TaskJob(new TaskDelegateArg(this.RunSolveTask), tasks[j]));
             }
             this.graph.ApplySections(this.executor, jobs);
             // Results are read as soon as ApplySections returns, so it must return only after

@@ -285,13 +285,13 @@ namespace RenroRo.FleetRoute
                 compInd = table.FindRuleIndex(cargo);
 
             // Loading adds and unloading subtracts, so the totals are the net load.
-            bool loading = cargo.CargoType() == ToggleState.Off;
+            bool loading = cargo.CargoType == ToggleState.Off;
 
             if (compInd == -1)
             {
                 // Masks only narrow. The AND keeps the groups that every node on the route allows.
                 if (options.BalanceLoad)
-                    groupMask &= cargo.GroupMask();
+                    groupMask &= cargo.GroupMask;
 
                 ChangeTotals(cargo, loading);
                 return;
@@ -300,18 +300,18 @@ namespace RenroRo.FleetRoute
             if (Compartments == null)
             {
                 // Compartments are created on first use, one per rule, with all group bits set.
-                Compartments = new RoutePoint[table.Rules().Length];
+                Compartments = new RoutePoint[table.Rules.Length];
                 for (int i = 0; i < Compartments.Length; i++)
                     Compartments[i].Key = ulong.MaxValue;
             }
 
             if (options.BalanceLoad)
-                Compartments[compInd].Key &= cargo.GroupMask();
+                Compartments[compInd].Key &= cargo.GroupMask;
 
             ChangeCompartment(compInd, cargo, loading);
 
             //Cargo in a shared compartment also counts for the route totals
-            if (table.Rules()[compInd].Zone() == 0)
+            if (table.Rules[compInd].Zone == 0)
                 ChangeTotals(cargo, loading);
         }
 
@@ -332,7 +332,7 @@ namespace RenroRo.FleetRoute
                     if (options.ForceFullSearch)
                         compInd = table.FindRuleIndex(cargo);
 
-                    bool loading = cargo.CargoType() == ToggleState.Off;
+                    bool loading = cargo.CargoType == ToggleState.Off;
 
                     if (compInd == -1)
                     {
@@ -343,7 +343,7 @@ namespace RenroRo.FleetRoute
                     {
                         ChangeCompartment(compInd, cargo, !loading);
 
-                        if (table.Rules()[compInd].Zone() == 0)
+                        if (table.Rules[compInd].Zone == 0)
                             ChangeTotals(cargo, !loading);
                     }
                 }
@@ -371,9 +371,9 @@ namespace RenroRo.FleetRoute
                             compInd = table.FindRuleIndex(cargo);
 
                         if (compInd == -1)
-                            groupMask &= cargo.GroupMask();
+                            groupMask &= cargo.GroupMask;
                         else
-                            Compartments[compInd].Key &= cargo.GroupMask();
+                            Compartments[compInd].Key &= cargo.GroupMask;
                     }
                 }
             }
@@ -433,7 +433,7 @@ namespace RenroRo.FleetRoute
         private static bool CountsForRule(RoutingTable table, RouteCandidate cargo, int rule)
         {
             int index = table.FindRuleIndex(cargo) + 1;
-            return index == rule || rule == 0 && index > 0 && table.Rules()[index - 1].Zone() == 0;
+            return index == rule || rule == 0 && index > 0 && table.Rules[index - 1].Zone == 0;
         }
 
         private static bool AddToTrackers(RouteCandidate cargo, bool tracked,
@@ -441,7 +441,7 @@ namespace RenroRo.FleetRoute
         {
             // CargoType Off means loading and any other value means unloading. The first measure
             // that fails stops the check.
-            bool loading = cargo.CargoType() == ToggleState.Off;
+            bool loading = cargo.CargoType == ToggleState.Off;
             return distance.Add(cargo.distance, loading, tracked)
                 && weight.Add(cargo.weight, loading, tracked)
                 && order.Add(cargo.order, loading, tracked);
@@ -461,7 +461,7 @@ namespace RenroRo.FleetRoute
                 return true;
 
             RoutingTable table = GetVehicle(options);
-            int ruleCount = table.Rules() == null || table.Rules().Length == 0 ? 0 : table.Rules().Length;
+            int ruleCount = table.Rules == null || table.Rules.Length == 0 ? 0 : table.Rules.Length;
             // When the route holds cargo nodes, loads and unloads are tracked against the peak.
             // Otherwise every amount is simply summed.
             bool tracked = CargoCount > 0;
@@ -481,7 +481,7 @@ namespace RenroRo.FleetRoute
                 }
                 else
                 {
-                    RoutingRule routingRule = table.Rules()[rule - 1];
+                    RoutingRule routingRule = table.Rules[rule - 1];
                     distance = new LoadTracker(routingRule.Lower() + tolerance);
                     weight = new LoadTracker(routingRule.Upper() + tolerance);
                     order = new LoadTracker(routingRule.Depth());
@@ -605,17 +605,17 @@ namespace RenroRo.FleetRoute
                 SortedTriple area;
                 if (ind == -1)
                 {
-                    area = table.Area();
+                    area = table.Area;
                 }
                 else
                 {
-                    rule = table.Rules()[ind];
-                    area = rule.Area();
+                    rule = table.Rules[ind];
+                    area = rule.Area;
                 }
 
                 // When both are set, the cargo area must be at least the area of its compartment
                 // or of the vehicle.
-                if (area != null && cargo.Area() != null && !cargo.Area().IsAtLeast(area))
+                if (area != null && cargo.Area != null && !cargo.Area.IsAtLeast(area))
                     return false;
 
                 // Non-zero vehicle types must all match: a node of type 2 cannot join a route
@@ -638,14 +638,14 @@ namespace RenroRo.FleetRoute
                         // The group bit must still be set in the mask that AddCargo narrows. A
                         // shift of a long uses only the low six bits of GroupIndex, so index 64
                         // tests bit 0.
-                        if (((1L << cargo.GroupIndex()) & (long)groupMask) == 0L)
+                        if (((1L << cargo.GroupIndex) & (long)groupMask) == 0L)
                             return false;
                     }
                     else
                     {
-                        if (!table.Rules()[compIndex].Applies(cargo))
+                        if (!table.Rules[compIndex].Applies(cargo))
                             return false;
-                        if (Compartments != null && ((1L << cargo.GroupIndex()) & (long)Compartments[compIndex].Key) == 0L)
+                        if (Compartments != null && ((1L << cargo.GroupIndex) & (long)Compartments[compIndex].Key) == 0L)
                             return false;
                     }
                 }
@@ -685,7 +685,7 @@ namespace RenroRo.FleetRoute
                     else
                     {
                         if (rule == null)
-                            rule = table.Rules()[ind];
+                            rule = table.Rules[ind];
 
                         if (rule == null)
                             return false;
@@ -700,7 +700,7 @@ namespace RenroRo.FleetRoute
                             return false;
 
                         //Always check the total as well..
-                        if (rule.Zone() == 0)
+                        if (rule.Zone == 0)
                         {
                             // Only compartments of zone 0 add to the route totals in AddCargo, so
                             // only they are also held to the vehicle limits.
@@ -732,12 +732,12 @@ namespace RenroRo.FleetRoute
             for (int i = 0; i < NodeCount; i++)
             {
                 RouteCandidate cargo = nd[Nodes[i]].cargo;
-                if (cargo != null && cargo.Priority() != 0)
+                if (cargo != null && cargo.Priority != 0)
                 {
-                    if (wantedPriority != 0 && cargo.Priority() > wantedPriority)
+                    if (wantedPriority != 0 && cargo.Priority > wantedPriority)
                         return false;
 
-                    wantedPriority = cargo.Priority();
+                    wantedPriority = cargo.Priority;
                 }
             }
             return true;
@@ -756,16 +756,16 @@ namespace RenroRo.FleetRoute
 
             RouteCandidate cargo = nd[node].cargo;
 
-            if (cargo != null && cargo.Priority() != 0)
+            if (cargo != null && cargo.Priority != 0)
             {
-                int priority = cargo.Priority();
+                int priority = cargo.Priority;
                 int p = pos;
 
                 while (--p > 0)
                 {
-                    if (nd[Nodes[p]].cargo.Priority() != 0)
+                    if (nd[Nodes[p]].cargo.Priority != 0)
                     {
-                        if (nd[Nodes[p]].cargo.Priority() >= priority)
+                        if (nd[Nodes[p]].cargo.Priority >= priority)
                             break;
                         return false;
                     }
@@ -776,9 +776,9 @@ namespace RenroRo.FleetRoute
 
                 while (++p < NodeCount)
                 {
-                    if (Nodes[p] != 0 && nd[Nodes[p]].cargo.Priority() != 0)
+                    if (Nodes[p] != 0 && nd[Nodes[p]].cargo.Priority != 0)
                     {
-                        if (nd[Nodes[p]].cargo.Priority() <= priority)
+                        if (nd[Nodes[p]].cargo.Priority <= priority)
                             break;
                         return false;
                     }
@@ -945,23 +945,23 @@ namespace RenroRo.FleetRoute
 
                     RouteCandidate cargo = options.Constraints[node].cargo;
 
-                    if (priority != 0 && cargo.Priority() != 0 && priority < cargo.Priority())
+                    if (priority != 0 && cargo.Priority != 0 && priority < cargo.Priority)
                         return FailReason(Resources.StringTable.GetString156());
 
-                    if (cargo.Priority() != 0)
-                        priority = cargo.Priority();
+                    if (cargo.Priority != 0)
+                        priority = cargo.Priority;
 
                     int compIndex = table.FindRuleIndex(cargo);
                     if (compIndex >= 0)
                     {
-                        RoutingRule rule = table.Rules()[compIndex];
+                        RoutingRule rule = table.Rules[compIndex];
                         if (rule == null)
                             return FailReason(Resources.StringTable.GetString157());
 
-                        if (cargo.Area() != null && rule.Area() != null && !cargo.Area().IsAtLeast(rule.Area()))
+                        if (cargo.Area != null && rule.Area != null && !cargo.Area.IsAtLeast(rule.Area))
                             return FailReason(Resources.StringTable.GetString158());
                     }
-                    else if (cargo.Area() != null && table != null && table.Area() != null && !cargo.Area().IsAtLeast(table.Area()))
+                    else if (cargo.Area != null && table != null && table.Area != null && !cargo.Area.IsAtLeast(table.Area))
                     {
                         return FailReason(Resources.StringTable.GetString159());
                     }

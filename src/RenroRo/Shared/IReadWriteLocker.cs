@@ -1,7 +1,8 @@
-using System;
-
 namespace RenroRo.Shared
 {
+    /// <summary>
+    /// Marks a class guarded by a ReadWriteLocker.
+    /// </summary>
     internal interface IReadWriteLocker
     {
     }
