@@ -84,9 +84,9 @@ namespace Routing
             // The cell side is the map-unit length of 2 km at the map's center latitude. Divisions
             // are 1 + extent / side, truncated, so a 10-unit width with a 2-unit side gives 6
             // columns, each 10 / 6 ≈ 1.67 units wide.
-            double cellSize = map.Metric().Distance(2.0, Unit.Kilometer, map.Metric().CenterLatitude());
-            int horizontalDivisions = (int) (1.0 + map.Width() / cellSize);
-            int verticalDivisions = (int) (1.0 + map.Height() / cellSize);
+            double cellSize = map.GetCoordinateLength(2.0, Unit.Kilometer);
+            int horizontalDivisions = (int) (1.0 + map.Width / cellSize);
+            int verticalDivisions = (int) (1.0 + map.Height / cellSize);
             // Each axis is capped on its own at 1000, well under the 10000 that Initialize
             // rejects, so capping only one axis makes the cells non-square.
             if (horizontalDivisions > 1000)
@@ -97,7 +97,7 @@ namespace Routing
             {
                 verticalDivisions = 1000;
             }
-            Initialize(map, horizontalDivisions, verticalDivisions, map.MinX(), map.MinY(), map.MaxX(), map.MaxY());
+            Initialize(map, horizontalDivisions, verticalDivisions, map.MinX, map.MinY, map.MaxX, map.MaxY);
         }
 
         /// <summary>
@@ -108,7 +108,7 @@ namespace Routing
         /// <param name="verticalDivisions">number of vertical divisions of the grid</param>
         public CellGrid(Bounds map, int horizontalDivisions, int verticalDivisions)
         {
-            Initialize(map, horizontalDivisions, verticalDivisions, map.MinX(), map.MinY(), map.MaxX(), map.MaxY());
+            Initialize(map, horizontalDivisions, verticalDivisions, map.MinX, map.MinY, map.MaxX, map.MaxY);
         }
 
         /// <summary>
@@ -118,12 +118,12 @@ namespace Routing
         /// <param name="cellSize">Size of a cell side in kilometers</param>
         public CellGrid(Bounds map, double cellSize)
         {
-            // cellSize is divided straight into map.Width(), so it must be in the map's own units.
+            // cellSize is divided straight into map.Width, so it must be in the map's own units.
             // There is no cap here: a size small enough to need more than 10000 divisions makes
             // Initialize throw.
-            int horizontalDivisions = (int) (1.0 + map.Width() / cellSize);
-            int verticalDivisions = (int) (1.0 + map.Height() / cellSize);
-            Initialize(map, horizontalDivisions, verticalDivisions, map.MinX(), map.MinY(), map.MaxX(), map.MaxY());
+            int horizontalDivisions = (int) (1.0 + map.Width / cellSize);
+            int verticalDivisions = (int) (1.0 + map.Height / cellSize);
+            Initialize(map, horizontalDivisions, verticalDivisions, map.MinX, map.MinY, map.MaxX, map.MaxY);
         }
 
         /// <summary>

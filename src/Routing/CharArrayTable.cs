@@ -183,7 +183,7 @@ namespace Routing
             this.count = index;
         }
 
-        public int Count { get { return count; } }
+        public int Count() { return count; }
 
         /// <summary>
         /// Returns the internal array itself, including unused slots past Count.
@@ -193,7 +193,7 @@ namespace Routing
             return entries;
         }
 
-        public int TotalLength { get { return totalLength; } }
+        public int TotalLength() { return totalLength; }
 
         public int IndexOf(string st)
         {

@@ -263,7 +263,7 @@ namespace Routing
         public void GetScalesFor( Bounds bounds, out double xScale, out double yScale )
         {
             if ( coordinateUnit == Unit.LatLong ) {
-                double latitude = (bounds.py() + bounds.qa()) / 2.0; // the middle latitude
+                double latitude = (bounds.MinY + bounds.MaxY) / 2.0; // the middle latitude
 
                 xScale = GetEastScaleAt( latitude );
                 yScale = GetNorthScaleAt( latitude );
@@ -308,12 +308,12 @@ namespace Routing
             method = value;
         }
 
-        public bool HasNegativeX() {
-            return distPerX < 0;
+        public bool HasNegativeX {
+            get { return distPerX < 0; }
         }
 
-        public bool HasNegativeY() {
-            return distPerY < 0;
+        public bool HasNegativeY {
+            get { return distPerY < 0; }
         }
 
         //
@@ -888,7 +888,7 @@ namespace Routing
 
             // A single-node route gives the distance to that node, with linkId and segmentIndex
             // left at -1.
-            if ( route.NodeCount() == 1 ) {
+            if ( route.NodeCount == 1 ) {
                 // No link specified.
 
                 nearestX = route[0].X;
@@ -1523,10 +1523,10 @@ namespace Routing
         }
 
         public CompassPoint GetLinkCompassDirection( RouteLink link ) {
-            return GetCompassPoint( link.StartNode().X,
-                       link.StartNode().Y,
-                       link.EndNode().X,
-                       link.EndNode().Y );
+            return GetCompassPoint( link.StartNode.X,
+                       link.StartNode.Y,
+                       link.EndNode.X,
+                       link.EndNode.Y );
         }
         
 
@@ -1887,10 +1887,10 @@ namespace Routing
         }
 
         public double GetLinkBearing( RouteLink link, bool degrees ) {
-            return GetBearingDegrees( link.StartNode().X,
-                                      link.StartNode().Y,
-                                      link.EndNode().X,
-                                      link.EndNode().Y, degrees );
+            return GetBearingDegrees( link.StartNode.X,
+                                      link.StartNode.Y,
+                                      link.EndNode.X,
+                                      link.EndNode.Y, degrees );
         }
 
         public double GetBearingForPoints( NetworkNode from, NetworkNode to, bool degrees ) {
@@ -1993,6 +1993,11 @@ namespace Routing
             SharpRight = 6,
             Right = 7,
             SlightRight = 8,
+            // None: no turn computed. Stop: a halt on the route, such as a break. Prohibited: the
+            // route ends, no turn follows.
+            None = Unknown,
+            Stop = 9,
+            Prohibited = 10,
         }
 
         /// <summary>

@@ -100,9 +100,8 @@ namespace Routing
         internal FleetRouteCalculator(FleetCalculationOptions options)
         {
             this.options = options;
-            this.Route = options.Equipment;
-            this.UseSplitting = options.EquipmentKind.UseSplitting;
-            this.Settings = options.EquipmentKind;
+            this.Settings = options.Equipment;
+            this.SettingsKind = options.EquipmentKind;
             // -1 marks the figures as not yet computed; see LoadStatistics.
             this.firstCost = -1;
         }

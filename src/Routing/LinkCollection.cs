@@ -123,7 +123,7 @@ namespace Routing
 
 		public bool ContainsLink( RouteLink link )
 		{
-			return present[link.LinkId];
+			return present[link.LinkId()];
 		}
 
 		/// <summary>
@@ -156,7 +156,7 @@ namespace Routing
 
 		public LinkRecord FindByLink( RouteLink link )
 		{
-			return this.FindById( link.LinkId );
+			return this.FindById( link.LinkId() );
 		}
 
 		public void CopyTo( LinkRecord[] array, int arrayIndex )
@@ -216,7 +216,7 @@ namespace Routing
 
 		public bool RemoveByLink( RouteLink link )
 		{
-			return this.RemoveById( link.LinkId );
+			return this.RemoveById( link.LinkId() );
 		}
 
 		public void RemoveAt( int index )

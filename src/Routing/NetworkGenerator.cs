@@ -169,11 +169,12 @@ namespace Routing
 
 					List<NetworkNode> candidates = new List<NetworkNode>( nearby );
 					int linkIndex = existingLinks;
-					while ( linkIndex < targetLinks )
+					while ( linkIndex < targetLinks && candidates.Count > 0 )
 					{
 						NetworkNode neighbor = candidates[random.Next( candidates.Count )];
 						if ( neighbor.Index == nodes[i].Index )
 						{
+							candidates.Remove( neighbor );
 							continue;
 						}
 

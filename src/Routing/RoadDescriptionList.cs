@@ -50,7 +50,7 @@ namespace Routing
 			{
 				double totalSeconds = 0.0;
 				double totalDistance = 0.0;
-				items.Add(new RoadDescription((chain[0].Origin.GetLabel() != null) ? chain[0].Origin.GetLabel() : StringTable.GetString243(), 0, 0.0, TimeSpan.FromSeconds(0.0), new PointD[1] { new PointD(chain[0].FirstStop.X, chain[0].FirstStop.Y) }, StringTable.GetString244(), 0.0, TimeSpan.FromSeconds(0.0), RoadDescriptionType.Start));
+				items.Add(new RoadDescription((chain[0].Origin().GetLabel() != null) ? chain[0].Origin().GetLabel() : StringTable.GetString243(), 0, 0.0, TimeSpan.FromSeconds(0.0), new PointD[1] { new PointD(chain[0].FirstStop.X, chain[0].FirstStop.Y) }, StringTable.GetString244(), 0.0, TimeSpan.FromSeconds(0.0), RoadDescriptionType.Start));
 				int i;
 				for (i = 0; i < chain.Count; i++)
 				{
@@ -60,9 +60,9 @@ namespace Routing
 					string stopName;
 					// A missing, null or GetString113 label falls back to a generated name
 					// numbered from 1, so the first intermediate stop gets suffix 1.
-					if (chain[i].Destination != null && chain[i].Destination.GetLabel() != null && chain[i].Destination.GetLabel() != StringTable.GetString113())
+					if (chain[i].Destination() != null && chain[i].Destination().GetLabel() != null && chain[i].Destination().GetLabel() != StringTable.GetString113())
 					{
-						stopName = chain[i].Destination.GetLabel();
+						stopName = chain[i].Destination().GetLabel();
 					}
 					else
 					{
@@ -81,7 +81,7 @@ namespace Routing
 						int next = FindNextRouteWithNodes(chain, i);
 						if (previous >= 0 && next >= 0)
 						{
-							int lastLink = chain[previous].GetLinkId(chain[previous].LastIndex - 1);
+							int lastLink = chain[previous].GetLinkId(chain[previous].LastIndex() - 1);
 							int firstLink = chain[next].GetLinkId(0);
 							if (lastLink == -1 || firstLink == -1)
 							{
@@ -106,14 +106,14 @@ namespace Routing
 					}
 					else
 					{
-						items.Add(new RoadDescription((chain[i].Destination.GetLabel() != null) ? chain[i].Destination.GetLabel() : StringTable.GetString247(), 0, 0.0, TimeSpan.FromSeconds(0.0), new PointD[1] { new PointD(chain[i].LastStop.X, chain[i].LastStop.Y) }, StringTable.GetString244(), totalDistance, TimeSpan.FromSeconds(totalSeconds), RoadDescriptionType.Stop));
+						items.Add(new RoadDescription((chain[i].Destination().GetLabel() != null) ? chain[i].Destination().GetLabel() : StringTable.GetString247(), 0, 0.0, TimeSpan.FromSeconds(0.0), new PointD[1] { new PointD(chain[i].LastStop.X, chain[i].LastStop.Y) }, StringTable.GetString244(), totalDistance, TimeSpan.FromSeconds(totalSeconds), RoadDescriptionType.Stop));
 					}
 				}
-				distance = chain.WeightedSeconds;
-				duration = chain.TotalPenalty;
+				distance = chain.TotalPenalty();
+				duration = chain.WeightedSeconds();
 				cost = chain.ComputeCost(null);
 				profile = graph.ElevationUnit.ToString();
-				vehicleType = graph.SpeedMeasure.ToString();
+				vehicleType = graph.SpeedMeasure().ToString();
 				routeName = graph.Storage.Name;
 			}
 			finally
@@ -163,11 +163,11 @@ namespace Routing
 			try
 			{
 				items = DescribeRoute(graph, route, 0.0, 0.0);
-				distance = route.TotalSeconds;
-				duration = route.TotalDistance;
+				distance = route.TotalDistance;
+				duration = route.TotalSeconds;
 				cost = route.ReliabilityEstimate;
 				profile = graph.ElevationUnit.ToString();
-				vehicleType = graph.SpeedMeasure.ToString();
+				vehicleType = graph.SpeedMeasure().ToString();
 				routeName = graph.Storage.Name;
 			}
 			finally
@@ -269,7 +269,7 @@ namespace Routing
 		{
 			int index = 0;
 			List<RoadDescription> list = new List<RoadDescription>();
-			int[] linkIds = route.LinkIds;
+			int[] linkIds = route.LinkIds();
 			int[] nodeIds = route.NodeIds;
 			double totalDistance = 0.0;
 			double totalTime = 0.0;
@@ -277,7 +277,7 @@ namespace Routing
 			// A route without links still reports the breaks at its origin.
 			if (linkIds == null || linkIds.Length == 0)
 			{
-				List<RouteVisit> originVisits = GetVisitsAtNode(route, route.Origin.NodeIndex);
+				List<RouteVisit> originVisits = GetVisitsAtNode(route, route.Origin().NodeIndex);
 				if (originVisits != null)
 				{
 					for (int j = 0; j < originVisits.Count; j++)
@@ -297,7 +297,7 @@ namespace Routing
 				List<PointD> shape = new List<PointD>();
 				if (index == 0)
 				{
-					List<RouteVisit> startVisits = GetVisitsAtNode(route, route.Origin.NodeIndex);
+					List<RouteVisit> startVisits = GetVisitsAtNode(route, route.Origin().NodeIndex);
 					if (startVisits != null)
 					{
 						for (int k = 0; k < startVisits.Count; k++)
@@ -329,7 +329,7 @@ namespace Routing
 					// The last link has no successor, so its turn is Prohibited, which also ends
 					// the merge.
 					turnType = ((index != linkIds.Length - 1) ? graph.DistanceGrid.GetTurnTypeForEdges(graph, linkIds[index], linkIds[index + 1]) : DistanceCalculator.TurnType.Prohibited);
-					isContinuation = turnType == DistanceCalculator.TurnType.Stop || turnType == DistanceCalculator.TurnType.Nominal || turnType == DistanceCalculator.TurnType.Client;
+					isContinuation = turnType == DistanceCalculator.TurnType.Straight || turnType == DistanceCalculator.TurnType.SlightLeft || turnType == DistanceCalculator.TurnType.SlightRight;
 					endVisits = GetVisitsAtNode(route, nodeIds[index + 1]);
 					index++;
 				}

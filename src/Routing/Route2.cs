@@ -197,7 +197,7 @@ namespace Routing
                             if (!calculator.Network.AreNodesAdjacent(this.nodeIndices[index], this.nodeIndices[index + 1]))
                                 throw new InvalidArgumentRouteException(Resources.StringTable.GetString209());
                             totalDistance += calculator.Network.GetLinkLength(calculator.Network.FindLinkBetween(this.nodeIndices[index], this.nodeIndices[index + 1]));
-                            if (calculator.Network.HasWeights())
+                            if (calculator.Network.HasWeights)
                             {
                                 // Arrival times from the search are absolute, so they replace the
                                 // running sum instead of adding to it. Otherwise the route kind is
@@ -212,7 +212,7 @@ namespace Routing
                                 {
                                     ComputeMode savedKind = this.options.GetRouteKind();
                                     this.options.SetRouteKind(ComputeMode.RUNS_TIME);
-                                    totalTime += calculator.Cache.bcc(this.options, previousNode, this.nodeIndices[index], this.nodeIndices[index + 1], false) / this.costScale;
+                                    totalTime += calculator.Cache.GetTransitionCost(this.options, previousNode, this.nodeIndices[index], this.nodeIndices[index + 1], false) / this.costScale;
                                     this.options.SetRouteKind(savedKind);
                                 }
                             }
@@ -355,16 +355,16 @@ namespace Routing
             this.destination = value;
         }
 
-        [SpecialName]
-        public double CostScale()
+        public double CostScale
         {
-            return this.costScale;
-        }
-
-        [SpecialName]
-        public void CostScale(double value)
-        {
-            this.costScale = value;
+            get
+            {
+                return this.costScale;
+            }
+            set
+            {
+                this.costScale = value;
+            }
         }
 
         [SpecialName]
@@ -382,7 +382,7 @@ namespace Routing
         [SpecialName]
         public DateTime ArrivalTime()
         {
-            return this.departureTime.AddSeconds(this.TotalSeconds());
+            return this.departureTime.AddSeconds(this.TotalSeconds);
         }
 
         /// <summary>
@@ -416,29 +416,29 @@ namespace Routing
             this.mode = value;
         }
 
-        [SpecialName]
-        public List<RouteVisit> Breaks()
-        {
-            return this.breaks;
-        }
-
         /// <summary>
         ///   Provision duration will be recalculated afterwards. </summary>
-        [SpecialName]
-        public void Breaks(List<RouteVisit> value)
+        public List<RouteVisit> Breaks
         {
-            // Every visit must belong to this route. A null list is accepted and replaced by an
-            // empty one during the full recalculation that follows.
-            if (value != null)
+            get
             {
-                for (int index = 0; index < value.Count; ++index)
-                {
-                    if (value[index].GetSegment() != this)
-                        throw new InvalidOperationRouteException(Resources.StringTable.GetString210());
-                }
+                return this.breaks;
             }
-            this.breaks = value;
-            this.Recalculate(true);
+            set
+            {
+                // Every visit must belong to this route. A null list is accepted and replaced by an
+                // empty one during the full recalculation that follows.
+                if (value != null)
+                {
+                    for (int index = 0; index < value.Count; ++index)
+                    {
+                        if (value[index].GetSegment() != this)
+                            throw new InvalidOperationRouteException(Resources.StringTable.GetString210());
+                    }
+                }
+                this.breaks = value;
+                this.Recalculate(true);
+            }
         }
 
         [SpecialName]
@@ -468,7 +468,7 @@ namespace Routing
         [SpecialName]
         public PointD[] Geometry()
         {
-            if (this.NodeCount() == 1)
+            if (this.NodeCount == 1)
                 return new PointD[1]
     {
       new PointD(this.calculator.Network.GetNodeX(this.nodeIndices[0]), this.calculator.Network.GetNodeY(this.nodeIndices[0]))
@@ -476,7 +476,7 @@ namespace Routing
             // Shared endpoints of consecutive links appear once, because a point equal to the last
             // one added is dropped.
             List<PointD> pointDList = new List<PointD>();
-            for (int index1 = 0; index1 < this.NodeCount() - 1; ++index1)
+            for (int index1 = 0; index1 < this.NodeCount - 1; ++index1)
             {
                 PointD[] pointDs = this.calculator.Network.GetOrientedGeometry(this.nodeIndices[index1], this.nodeIndices[index1 + 1]);
                 for (int index2 = 0; index2 < pointDs.Length; ++index2)
@@ -526,12 +526,14 @@ namespace Routing
 
         /// <summary>
         ///   Number of nodes. </summary>
-        [SpecialName]
-        public int NodeCount()
+        public int NodeCount
         {
-            if (this.nodeIndices != null)
-                return this.nodeIndices.Length;
-            return 0;
+            get
+            {
+                if (this.nodeIndices != null)
+                    return this.nodeIndices.Length;
+                return 0;
+            }
         }
 
         /// <summary>
@@ -564,7 +566,7 @@ namespace Routing
 
         public NetworkNode GetStop(int _i)
         {
-            return this.calculator.Network.xb(this.nodeIndices[_i]);
+            return this.calculator.Network.GetNode(this.nodeIndices[_i]);
         }
 
         public int GetNodeId(int _i)
@@ -574,10 +576,12 @@ namespace Routing
 
         /// <summary>
         ///   The start point of the path. </summary>
-        [SpecialName]
-        public NetworkNode FirstStop()
+        public NetworkNode FirstStop
         {
-            return NetworkNode.Create(this.calculator.Network, this.FirstNodeId());
+            get
+            {
+                return NetworkNode.Create(this.calculator.Network, this.FirstNodeId());
+            }
         }
 
         /// <summary>
@@ -590,10 +594,12 @@ namespace Routing
             return this.nodeIndices[0];
         }
 
-        [SpecialName]
-        public NetworkNode LastStop()
+        public NetworkNode LastStop
         {
-            return NetworkNode.Create(this.calculator.Network, this.LastNodeId());
+            get
+            {
+                return NetworkNode.Create(this.calculator.Network, this.LastNodeId());
+            }
         }
 
         [SpecialName]
@@ -640,10 +646,12 @@ namespace Routing
             return this.calculator.Network.FindLinkBetween(this.nodeIndices[_i], this.nodeIndices[_i + 1]);
         }
 
-        [SpecialName]
-        public int[] NodeIds()
+        public int[] NodeIds
         {
-            return this.nodeIndices;
+            get
+            {
+                return this.nodeIndices;
+            }
         }
 
         /// <summary>
@@ -654,46 +662,52 @@ namespace Routing
             // For time routing the total includes waiting, service and breaks, not just the
             // driving time at the last node.
             if (this.options.GetRouteKind() == ComputeMode.RUNS_TIME)
-                return this.TotalSeconds();
+                return this.TotalSeconds;
             return this.GetCostAt(this.nodeIndices.Length - 1);
         }
 
-        [SpecialName]
-        public double ReliabilityEstimate()
+        public double ReliabilityEstimate
         {
-            // Returns -1 without weights or without a cost function. A profile on timeProfile
-            // takes precedence over the options' constraints. The time passed excludes break
-            // arrival seconds.
-            if (!this.calculator.Network.HasWeights())
-                return -1.0;
-            CostFunction function = null;
-            if (this.timeProfile != null && this.timeProfile.get_Profile() != null)
-                function = this.timeProfile.get_Profile();
-            else
-                function = this.options.GetConstraints();
-            if (function == null)
-                return -1.0;
-            return function.cip(this.TotalSeconds() - this.travelSeconds, this.TotalDistance(), true);
+            get
+            {
+                // Returns -1 without weights or without a cost function. A profile on timeProfile
+                // takes precedence over the options' constraints. The time passed excludes break
+                // arrival seconds.
+                if (!this.calculator.Network.HasWeights)
+                    return -1.0;
+                CostFunction function = null;
+                if (this.timeProfile != null && this.timeProfile.Profile != null)
+                    function = this.timeProfile.Profile;
+                else
+                    function = this.options.GetConstraints();
+                if (function == null)
+                    return -1.0;
+                return function.GetCost(this.TotalSeconds - this.travelSeconds, this.TotalDistance, true);
+            }
         }
 
-        [SpecialName]
-        public double TotalDistance()
+        public double TotalDistance
         {
-            return this.GetDistance(this.nodeIndices.Length - 1);
+            get
+            {
+                return this.GetDistance(this.nodeIndices.Length - 1);
+            }
         }
 
-        [SpecialName]
-        public double TotalSeconds()
+        public double TotalSeconds
         {
-            // Example: 3600 s driving + 600 s waiting + 300 s service + 900 s break arrivals − 120
-            // s adjustment = 5280 s.
-            return this.GetCumulativeTime(this.nodeIndices.Length - 1) + this.waitingSeconds + this.restSeconds + this.travelSeconds - this.adjustmentSeconds;
+            get
+            {
+                // Example: 3600 s driving + 600 s waiting + 300 s service + 900 s break arrivals − 120
+                // s adjustment = 5280 s.
+                return this.GetCumulativeTime(this.nodeIndices.Length - 1) + this.waitingSeconds + this.restSeconds + this.travelSeconds - this.adjustmentSeconds;
+            }
         }
 
         [SpecialName]
         public TimeSpan TotalDuration()
         {
-            return TimeSpan.FromSeconds(this.TotalSeconds());
+            return TimeSpan.FromSeconds(this.TotalSeconds);
         }
 
         [SpecialName]
@@ -747,7 +761,7 @@ namespace Routing
         [SpecialName]
         public double AverageSpeed()
         {
-            double number = this.Graph().DistanceGrid.ConvertDistance(this.TotalDistance(), this.Graph().ElevationUnit, RenroRo.Network.Unit.Kilometer);
+            double number = this.Graph().DistanceGrid.ConvertDistance(this.TotalDistance, this.Graph().ElevationUnit, RenroRo.Network.Unit.Kilometer);
             double hours = this.lastSegmentCost / 3600.0;
             if (hours == 0.0)
                 return 0.0;
@@ -761,26 +775,26 @@ namespace Routing
 
         public double GetCumulativeTime(int _i)
         {
-            if (!this.calculator.Network.HasWeights())
+            if (!this.calculator.Network.HasWeights)
                 return -1.0;
             return this.cumulativeTimes[_i];
         }
 
         public double GetReliableTime(int _i)
         {
-            if (!this.calculator.Network.HasWeights())
+            if (!this.calculator.Network.HasWeights)
                 return -1.0;
             CostFunction function = null;
-            if (this.timeProfile != null && this.timeProfile.get_Profile() != null)
-                function = this.timeProfile.get_Profile();
+            if (this.timeProfile != null && this.timeProfile.Profile != null)
+                function = this.timeProfile.Profile;
             else
                 function = this.options.GetConstraints();
             if (function == null)
                 return -1.0;
             // The distance is converted into the unit the cost function expects before it is
             // evaluated.
-            double number = this.calculator.Network.DistanceGrid.ConvertDistance(this.distances[_i], this.calculator.Network.ElevationUnit, function.ciq());
-            return function.cip(this.cumulativeTimes[_i], number, true);
+            double number = this.calculator.Network.DistanceGrid.ConvertDistance(this.distances[_i], this.calculator.Network.ElevationUnit, function.GetDistanceUnit());
+            return function.GetCost(this.cumulativeTimes[_i], number, true);
         }
 
         /// <summary>
@@ -845,7 +859,7 @@ namespace Routing
                 if (index < this.nodeIndices.Length - 1 && (this.distances[index] != other.distances[index] || this.cumulativeTimes[index] != other.cumulativeTimes[index]))
                     return false;
             }
-            if (Math.Round(this.TotalDistance(), 5) == Math.Round(other.TotalDistance(), 5))
+            if (Math.Round(this.TotalDistance, 5) == Math.Round(other.TotalDistance, 5))
                 return true;
             return false;
         }
@@ -853,7 +867,7 @@ namespace Routing
         public override int GetHashCode()
         {
             // The weighted sum is truncated toward zero by the int cast.
-            return (int)(this.ReliabilityEstimate() * 3.3245 + this.TotalDistance() * 123.1250132 + this.TotalSeconds() * 3456.844532);
+            return (int)(this.ReliabilityEstimate * 3.3245 + this.TotalDistance * 123.1250132 + this.TotalSeconds * 3456.844532);
         }
 
         public override string ToString()
@@ -861,11 +875,11 @@ namespace Routing
             switch (this.options.GetRouteKind())
             {
                 case ComputeMode.FUEL:
-                    return Resources.StringTable.GetString212() + this.TotalDistance() + Resources.StringTable.GetString213() + this.TotalSeconds() + Resources.StringTable.GetString214() + this.ReliabilityEstimate();
+                    return Resources.StringTable.GetString212() + this.TotalDistance + Resources.StringTable.GetString213() + this.TotalSeconds + Resources.StringTable.GetString214() + this.ReliabilityEstimate;
                 case ComputeMode.RUNS_TOLL_EURO:
-                    return Resources.StringTable.GetString215() + this.ReliabilityEstimate() + Resources.StringTable.GetString216() + this.TotalDistance() + Resources.StringTable.GetString213() + this.TotalSeconds();
+                    return Resources.StringTable.GetString215() + this.ReliabilityEstimate + Resources.StringTable.GetString216() + this.TotalDistance + Resources.StringTable.GetString213() + this.TotalSeconds;
                 case ComputeMode.RUNS_TIME:
-                    return Resources.StringTable.GetString217() + this.TotalSeconds() + Resources.StringTable.GetString216() + this.TotalDistance() + Resources.StringTable.GetString214() + this.ReliabilityEstimate();
+                    return Resources.StringTable.GetString217() + this.TotalSeconds + Resources.StringTable.GetString216() + this.TotalDistance + Resources.StringTable.GetString214() + this.ReliabilityEstimate;
                 case ComputeMode.RUNS_DISTANCE:
                     return Resources.StringTable.GetString218() + this.TotalCost();
                 default:
@@ -887,7 +901,7 @@ namespace Routing
 
         public bool ContainsLink(RouteLink _segment)
         {
-            for (int index = 0; index < this.NodeCount() - 1; ++index)
+            for (int index = 0; index < this.NodeCount - 1; ++index)
             {
                 if (this.calculator.Network.FindLinkBetween(this.nodeIndices[index], this.nodeIndices[index + 1]) == _segment.LinkId())
                     return true;
@@ -1009,6 +1023,16 @@ namespace Routing
             Hybrid,
             Scheduled,
             Fixed,
+            // The names RouteChain gives its section modes: None for independent sections,
+            // Forward/Backward for the Start/End chain modes and Reference/ReverseReference for the
+            // chain modes of the same name, which check the destination's time window.
+            Normal = Distance,
+            None = Normal,
+            Default = Normal,
+            Forward = Time,
+            Backward = Hybrid,
+            Reference = Scheduled,
+            ReverseReference = Fixed,
         }
 
         private class StopEnumerator : IEnumerator<NetworkNode>, IDisposable, IEnumerator

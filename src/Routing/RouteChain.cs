@@ -46,7 +46,7 @@ namespace Routing
 
             // The field still holds its default (None) until this call, which sets the requested
             // mode and runs ApplyMode for every section.
-            Mode(timeMode);
+            Mode = timeMode;
         }
         /// <summary>
         /// Creates a new route sections list with specified route section.
@@ -62,20 +62,19 @@ namespace Routing
 
         #region Properties
         /// <summary>
-        /// returns the current time mode
+        /// gets or sets the current time mode
         /// </summary>
-        /// <returns>current time mode</returns>
-        public ChainMode Mode()
+        public ChainMode Mode
         {
-            return _bTimeMode;
-        }
-        /// <summary>
-        /// sets the current time mode
-        /// </summary>
-        public void Mode(ChainMode value)
-        {
-            _bTimeMode = value;
-            ApplyMode();
+            get
+            {
+                return _bTimeMode;
+            }
+            set
+            {
+                _bTimeMode = value;
+                ApplyMode();
+            }
         }
 
         /// <summary>
@@ -178,14 +177,14 @@ namespace Routing
             for (int i = 0; i < Count; i++)
             {
                 // Slack is waiting time plus the time left until the destination window closes,
-                // minus every break whose cvg() holds.
+                // minus every break taken while waiting.
                 TimeSpan slack = _lstSections[i].WaitingTime() + (_lstSections[i].Destination().GetTimeWindowEnd() - _lstSections[i].EstimatedArrival());
-                if (_lstSections[i].Breaks() != null)
+                if (_lstSections[i].Breaks != null)
                 {
-                    for (int j = 0; j < _lstSections[i].Breaks().Count; j++)
+                    for (int j = 0; j < _lstSections[i].Breaks.Count; j++)
                     {
-                        if (_lstSections[i].Breaks()[j].cvg())
-                            slack -= _lstSections[i].Breaks()[j].cvj();
+                        if (_lstSections[i].Breaks[j].IsWaiting())
+                            slack -= _lstSections[i].Breaks[j].GetWaitTime();
                     }
                 }
                 // Only positive slack counts, and the smallest one wins. Example: slacks of 600 s,
@@ -519,28 +518,27 @@ namespace Routing
         }
 
         /// <summary>
-        /// returns the segment settings used to calculate this route
+        /// gets or sets the segment settings used to calculate this route
         /// </summary>
-        /// <returns>segment settings used to calculate this route</returns>
-        public RouteSegment Options()
+        public RouteSegment Options
         {
-            return _fKnapsackParameters;
-        }
-        /// <summary>
-        /// sets the segment settings used to calculate this route
-        /// </summary>
-        public void Options(RouteSegment value)
-        {
-            _fKnapsackParameters = value;
-
-            // Only sections already in the list receive the settings. Add and Insert do not pass
-            // them on.
-            if (_lstSections != null)
+            get
             {
-                for (int i = 0; i < _lstSections.Count; i++)
+                return _fKnapsackParameters;
+            }
+            set
+            {
+                _fKnapsackParameters = value;
+
+                // Only sections already in the list receive the settings. Add and Insert do not pass
+                // them on.
+                if (_lstSections != null)
                 {
-                    if (_lstSections[i] != null)
-                        _lstSections[i].TimeProfile(value);
+                    for (int i = 0; i < _lstSections.Count; i++)
+                    {
+                        if (_lstSections[i] != null)
+                            _lstSections[i].TimeProfile(value);
+                    }
                 }
             }
         }
@@ -663,7 +661,7 @@ namespace Routing
             for (int i = 0; i < _lstSections.Count; i++)
             {
                 if (_lstSections[i] != null)
-                    all += _lstSections[i].TotalSeconds();
+                    all += _lstSections[i].TotalSeconds;
             }
 
             return all;
@@ -759,7 +757,7 @@ namespace Routing
                         // The delay is the TotalSeconds of every earlier section plus this
                         // section's lastSegmentCost.
                         for (int j = 0; j < i; j++)
-                            delay += _lstSections[j].TotalSeconds();
+                            delay += _lstSections[j].TotalSeconds;
 
                         delay += _lstSections[i].lastSegmentCost;
 
@@ -824,7 +822,7 @@ namespace Routing
             for (int i = 0; i < _lstSections.Count; i++)
             {
                 if (_lstSections[i] != null)
-                    all += _lstSections[i].TotalDistance();
+                    all += _lstSections[i].TotalDistance;
             }
 
             return all;
@@ -850,9 +848,9 @@ namespace Routing
             if (_dep == null)
                 return -1;
 
-            // The time passed to cip is WeightedSeconds minus Duration. Example: 4000 s - 3600 s =
+            // The time passed to GetCost is WeightedSeconds minus Duration. Example: 4000 s - 3600 s =
             // 400 s.
-            return _dep.cip(WeightedSeconds() - Duration().TotalSeconds, TotalPenalty(), true, costElements);
+            return _dep.GetCost(WeightedSeconds() - Duration().TotalSeconds, TotalPenalty(), true, costElements);
         }
         /// <summary>
         /// returns the sum of the section seconds as a time span
@@ -877,7 +875,7 @@ namespace Routing
             for (int i = 0; i < _lstSections.Count; i++)
             {
                 if (_lstSections[i] != null)
-                    all += _lstSections[i].NodeCount();
+                    all += _lstSections[i].NodeCount;
             }
 
             return all;
@@ -1065,6 +1063,16 @@ namespace Routing
             /// references from end and calculates his previous
             /// </summary>
             ReverseReference = 4,
+            /// <summary>
+            /// the names the route calculations use: independent segments, a tour or fleet
+            /// timed from its start, and the same with the stops' time windows checked
+            /// </summary>
+            Default = None,
+            Segments = None,
+            Tour = Start,
+            Fleet = Start,
+            TourWithTimeWindows = Reference,
+            FleetWithTimeWindows = Reference,
         }
     }
 }

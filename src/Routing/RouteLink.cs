@@ -72,8 +72,8 @@ namespace Routing
         {
             // Out-of-range ids give null rather than an exception. FromNodes and FromNodeIds pass
             // FindLinkBetween's result through this check, so they return null for any result
-            // outside 0 to LinkCount2() - 1.
-            if (id < 0 || id >= map.LinkCount2())
+            // outside 0 to LinkCount2 - 1.
+            if (id < 0 || id >= map.LinkCount2)
             {
                 return null;
             }
@@ -153,27 +153,19 @@ namespace Routing
         /// <summary>
         /// Reference Node ID
         /// </summary>
-        public NetworkNode StartNode()
+        public NetworkNode StartNode
         {
-            return NetworkNode.Create(network, network.GetStartNode(id));
-        }
-
-        public void StartNode(NetworkNode node)
-        {
-            network.SetStartNode(id, node.Index);
+            get { return NetworkNode.Create(network, network.GetStartNode(id)); }
+            set { network.SetStartNode(id, value.Index); }
         }
 
         /// <summary>
         /// Second Node ID
         /// </summary>
-        public NetworkNode EndNode()
+        public NetworkNode EndNode
         {
-            return NetworkNode.Create(network, network.GetEndNode(id));
-        }
-
-        public void EndNode(NetworkNode node)
-        {
-            network.SetEndNode(id, node.Index);
+            get { return NetworkNode.Create(network, network.GetEndNode(id)); }
+            set { network.SetEndNode(id, value.Index); }
         }
 
         public int LinkId()
@@ -263,15 +255,11 @@ namespace Routing
         /// <summary>
         /// Road average speed (used to calculate the fastest route).
         /// </summary>
-        public ushort Weight()
+        public ushort Weight
         {
             // Backed by the graph's speed limit.
-            return network.GetSpeedLimit(id);
-        }
-
-        public void Weight(ushort value)
-        {
-            network.SetSpeedLimit(id, value);
+            get { return network.GetSpeedLimit(id); }
+            set { network.SetSpeedLimit(id, value); }
         }
 
         /// <summary>
@@ -341,7 +329,7 @@ namespace Routing
         public override string ToString()
         {
             // Builds two node handles and reads the graph on every call.
-            return StringTable.GetString3() + id + StringTable.GetString4() + StartNode().Index.ToString() + StringTable.GetString5() + EndNode().Index.ToString() + StringTable.GetString6() + Cost().ToString() + StringTable.GetString7() + State().ToString();
+            return StringTable.GetString3() + id + StringTable.GetString4() + StartNode.Index.ToString() + StringTable.GetString5() + EndNode.Index.ToString() + StringTable.GetString6() + Cost().ToString() + StringTable.GetString7() + State().ToString();
         }
 
         public static bool operator == (RouteLink l1, RouteLink l2)

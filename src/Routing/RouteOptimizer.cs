@@ -66,11 +66,11 @@ namespace Routing
 
             // One write lock covers all three steps; the finally block releases it even when a
             // step throws.
-            _cMap.LockHandle().EnterWriteLock(false);
+            _cMap.LockHandle.EnterWriteLock(false);
             try
             {
                 RouteGroupAnalyzer _lstroadclosures = new RouteGroupAnalyzer(_cMap);
-                _lstroadclosures.Progress(_fbProgress);
+                _lstroadclosures.Progress = _fbProgress;
 
                 // removing small separated node groups
 
@@ -91,7 +91,7 @@ namespace Routing
                         {
                             // The comparison is strict. With the limit at 100, a group of 99 nodes
                             // is removed and one of 100 is kept.
-                            if (((_iRoundAboutWithNodeCountMoreThan == -1) || (_lstlayers[i].Count() < _iRoundAboutWithNodeCountMoreThan)))
+                            if (((_iRoundAboutWithNodeCountMoreThan == -1) || (_lstlayers[i].Count < _iRoundAboutWithNodeCountMoreThan)))
                             {
                                 _cMap.RemoveNodeBatch(_lstlayers[i]);
                                 res = true;
@@ -154,7 +154,7 @@ namespace Routing
             }
             finally
             {
-                _cMap.LockHandle().ExitWriteLock();
+                _cMap.LockHandle.ExitWriteLock();
             }
             // Validation runs after the lock is released and is reached only when no step threw.
             _cMap.ValidateIntegrity();

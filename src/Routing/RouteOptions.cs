@@ -80,6 +80,7 @@ namespace Routing
 
 		private RouteSchedule penalties;
 
+		[System.NonSerialized]
 		private LinkCollection roadModifications;
 
 		private LinkData[] singleRoadModifications;
@@ -1287,18 +1288,16 @@ namespace Routing
 		}
 
 		/// <summary>
-		/// RoadModifications is XmlIgnore, so it is turned into the serializable array first;
+		/// RoadModifications is not saved, so it is turned into the serializable array first;
 		/// without this step a save writes stale or missing modifications.
 		/// </summary>
 		public void Save(string path)
 		{
 			this.singleRoadModifications = LinkData.ToData(this.roadModifications);
-			System.Xml.Serialization.XmlSerializer xmlSerializer =
-				new System.Xml.Serialization.XmlSerializer(typeof(RouteOptions));
 			// FileMode.Create replaces an existing file at the path.
 			using (System.IO.FileStream fileStream = new System.IO.FileStream(path, System.IO.FileMode.Create))
 			{
-				xmlSerializer.Serialize(fileStream, this);
+				RouteOptions.WriteValue("RouteOptions", this).Save(fileStream);
 			}
 		}
 
@@ -1312,12 +1311,10 @@ namespace Routing
 				throw new System.IO.FileNotFoundException(Resources.StringTable.GetString277() + path + Resources.StringTable.GetString278());
 			}
 
-			System.Xml.Serialization.XmlSerializer xmlSerializer =
-				new System.Xml.Serialization.XmlSerializer(typeof(RouteOptions));
 			RouteOptions result;
 			using (System.IO.FileStream fileStream = new System.IO.FileStream(path, System.IO.FileMode.Open))
 			{
-				RouteOptions options = (RouteOptions)xmlSerializer.Deserialize(fileStream);
+				RouteOptions options = (RouteOptions)RouteOptions.ReadValue(System.Xml.Linq.XElement.Load(fileStream), typeof(RouteOptions));
 				// The XML holds only the flat array; the collection the rest of the class uses is
 				// rebuilt from it here.
 				options.RoadModifications = LinkData.ToCollection(graph, options.SingleRoadModifications);
@@ -1325,6 +1322,139 @@ namespace Routing
 			}
 
 			return result;
+		}
+
+		/// <summary>
+		/// XmlSerializer takes only public types, and these options and the classes they hold are
+		/// internal, so Save writes them field by field: one element per field (NonSerialized and
+		/// delegate fields left out), arrays as Item elements, nested objects and structs by their
+		/// own fields, null as nil. On load a field without an element keeps its default.
+		/// </summary>
+		private static System.Xml.Linq.XElement WriteValue(string name, object value)
+		{
+			System.Xml.Linq.XElement element = new System.Xml.Linq.XElement(System.Xml.XmlConvert.EncodeLocalName(name));
+			if (value == null)
+			{
+				element.SetAttributeValue("nil", true);
+			}
+			else if (value is string || value is System.Enum)
+			{
+				element.Value = value.ToString();
+			}
+			else if (value is System.TimeSpan || value is System.DateTime)
+			{
+				element.Value = (value is System.TimeSpan ? ((System.TimeSpan)value).Ticks : ((System.DateTime)value).Ticks).ToString(System.Globalization.CultureInfo.InvariantCulture);
+			}
+			else if (value.GetType().IsPrimitive || value is decimal)
+			{
+				element.Value = value is double ? ((double)value).ToString("R", System.Globalization.CultureInfo.InvariantCulture) :
+				                value is float ? ((float)value).ToString("R", System.Globalization.CultureInfo.InvariantCulture) :
+				                System.Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture);
+			}
+			else if (value is System.Array)
+			{
+				foreach (object item in (System.Array)value)
+				{
+					element.Add(RouteOptions.WriteValue("Item", item));
+				}
+			}
+			else
+			{
+				foreach (System.Reflection.FieldInfo field in RouteOptions.SavedFields(value.GetType()))
+				{
+					element.Add(RouteOptions.WriteValue(field.Name, field.GetValue(value)));
+				}
+			}
+
+			return element;
+		}
+
+		private static object ReadValue(System.Xml.Linq.XElement element, System.Type type)
+		{
+			if ((bool?)element.Attribute("nil") == true)
+			{
+				return null;
+			}
+
+			if (type == typeof(string))
+			{
+				return element.Value;
+			}
+
+			if (type.IsEnum)
+			{
+				return System.Enum.Parse(type, element.Value);
+			}
+
+			if (type == typeof(System.TimeSpan) || type == typeof(System.DateTime))
+			{
+				long ticks = long.Parse(element.Value, System.Globalization.CultureInfo.InvariantCulture);
+				return type == typeof(System.TimeSpan) ? (object)new System.TimeSpan(ticks) : new System.DateTime(ticks);
+			}
+
+			if (type.IsPrimitive || type == typeof(decimal))
+			{
+				return System.Convert.ChangeType(element.Value, type, System.Globalization.CultureInfo.InvariantCulture);
+			}
+
+			if (type.IsArray)
+			{
+				System.Collections.Generic.List<System.Xml.Linq.XElement> items = new System.Collections.Generic.List<System.Xml.Linq.XElement>(element.Elements("Item"));
+				System.Array array = System.Array.CreateInstance(type.GetElementType(), items.Count);
+				for (int i = 0; i < items.Count; i++)
+				{
+					array.SetValue(RouteOptions.ReadValue(items[i], type.GetElementType()), i);
+				}
+
+				return array;
+			}
+
+			// Classes are built by their parameterless constructor, public or not, so fields the
+			// file lacks keep their defaults; a class without one starts with every field zero.
+			object result = type.IsValueType || type.GetConstructor(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic, null, System.Type.EmptyTypes, null) != null
+				? System.Activator.CreateInstance(type, true)
+				: System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(type);
+			foreach (System.Reflection.FieldInfo field in RouteOptions.SavedFields(type))
+			{
+				System.Xml.Linq.XElement child = element.Element(System.Xml.XmlConvert.EncodeLocalName(field.Name));
+				if (child != null)
+				{
+					field.SetValue(result, RouteOptions.ReadValue(child, field.FieldType));
+				}
+			}
+
+			return result;
+		}
+
+		private static System.Collections.Generic.List<System.Reflection.FieldInfo> SavedFields(System.Type type)
+		{
+			System.Collections.Generic.List<System.Reflection.FieldInfo> fields = new System.Collections.Generic.List<System.Reflection.FieldInfo>();
+			for (System.Type current = type; current != null && current != typeof(object); current = current.BaseType)
+			{
+				foreach (System.Reflection.FieldInfo field in current.GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly))
+				{
+					if (!field.IsDefined(typeof(System.NonSerializedAttribute), false) && !typeof(System.Delegate).IsAssignableFrom(field.FieldType) && field.FieldType != typeof(App.Routing.RoadGraph))
+					{
+						fields.Add(field);
+					}
+				}
+			}
+
+			return fields;
+		}
+
+		/// <summary>
+		/// The cost function for vehicles without their own profile: the constraints when set,
+		/// otherwise one that prices nothing.
+		/// </summary>
+		public Routing.CostFunction DefaultProfile()
+		{
+			if (this.constraints != null)
+			{
+				return this.constraints;
+			}
+
+			return new Routing.CostFunction(RenroRo.Network.Unit.Kilometer, 0d, 0d);
 		}
 
 		public delegate double CostFunction(int fromId, int toId, int linkId, double length, double cost);

@@ -927,7 +927,7 @@ namespace Routing
             {
                 for (int i = 0; i < mMainSettings.Vehicles.Length; i++)
                 {
-                    double t = mMainSettings.Vehicles[i].GetSpeedFactor();
+                    double t = mMainSettings.Vehicles[i].Duration;
                     if (t > maxEm1)
                         maxEm1 = t;
                 }
@@ -968,7 +968,7 @@ namespace Routing
             {
                 for (int i = 0; i < mMainSettings.Vehicles.Length; i++)
                 {
-                    double t = mMainSettings.Vehicles[i].GetSpeedFactor();
+                    double t = mMainSettings.Vehicles[i].Duration;
                     if (t > maxEm1)
                         maxEm1 = t;
                 }

@@ -20,7 +20,16 @@ namespace Routing
 			Waypoint,
 			Viapoint,
 			Timed,
-			Scheduled
+			Scheduled,
+			// First and last stop of a route or tour.
+			Start,
+			End,
+			// A fleet stop carries a time window, service time and load, as Scheduled does.
+			Destination = Scheduled,
+			Position = Scheduled,
+			// Set by RouteChain: Stand ends hold time windows, Fixed ends are passed in order.
+			Stand = Timed,
+			Fixed = Viapoint
 		}
 
 		/// <summary>
@@ -38,52 +47,52 @@ namespace Routing
 
 			private double y;
 
-			[global::System.Runtime.CompilerServices.SpecialName]
-			public NodeState GetState()
+			public NodeState State
 			{
-				return state;
+				get
+				{
+					return state;
+				}
+				set
+				{
+					state = value;
+				}
 			}
 
-			[global::System.Runtime.CompilerServices.SpecialName]
-			public void SetState(NodeState value)
+			public double Weight
 			{
-				state = value;
+				get
+				{
+					return offset;
+				}
+				set
+				{
+					offset = value;
+				}
 			}
 
-			[global::System.Runtime.CompilerServices.SpecialName]
-			public double GetOffset()
+			public double X
 			{
-				return offset;
+				get
+				{
+					return x;
+				}
+				set
+				{
+					x = value;
+				}
 			}
 
-			[global::System.Runtime.CompilerServices.SpecialName]
-			public void SetOffset(double value)
+			public double Y
 			{
-				offset = value;
-			}
-
-			[global::System.Runtime.CompilerServices.SpecialName]
-			public double GetX()
-			{
-				return x;
-			}
-
-			[global::System.Runtime.CompilerServices.SpecialName]
-			public void SetX(double value)
-			{
-				x = value;
-			}
-
-			[global::System.Runtime.CompilerServices.SpecialName]
-			public double GetY()
-			{
-				return y;
-			}
-
-			[global::System.Runtime.CompilerServices.SpecialName]
-			public void SetY(double value)
-			{
-				y = value;
+				get
+				{
+					return y;
+				}
+				set
+				{
+					y = value;
+				}
 			}
 
 			public NodeSnapshot()
@@ -95,22 +104,22 @@ namespace Routing
 				// A null node, or a node without a graph, leaves every field at its default.
 				if (node != null && node.Graph != null)
 				{
-					SetState(node.State);
-					SetOffset(node.Weight);
-					SetX(node.X);
-					SetY(node.Y);
+					State = node.State;
+					Weight = node.Weight;
+					X = node.X;
+					Y = node.Y;
 				}
 			}
 
 			/// <summary>
-			/// Gets a node from graph.Bounds.pk at the stored coordinates and reapplies the saved
+			/// Gets a node from graph.Bounds.FindNearestNode at the stored coordinates and reapplies the saved
 			/// state and weight. A null graph throws.
 			/// </summary>
 			public NetworkNode ToRouteNode(RoadGraph graph)
 			{
-				NetworkNode node = graph.Bounds.pk(GetX(), GetY(), true);
-				node.State = GetState();
-				node.Weight = GetOffset();
+				NetworkNode node = graph.Bounds.FindNearestNode(X, Y, true);
+				node.State = State;
+				node.Weight = Weight;
 				return node;
 			}
 		}
@@ -576,12 +585,13 @@ namespace Routing
 		}
 
 		/// <summary>
-		/// Only Waypoint stops may carry a planned time. Zero is always accepted.
+		/// Only Waypoint and Start stops may carry a planned time; a route's departure is read from
+		/// its Start stop. Zero is always accepted.
 		/// </summary>
 		[global::System.Runtime.CompilerServices.SpecialName]
 		public void SetPlannedTime(DateTime value)
 		{
-			if (kind != StopKind.Waypoint && value.Ticks != 0)
+			if (kind != StopKind.Waypoint && kind != StopKind.Start && value.Ticks != 0)
 			{
 				throw new RenroRo.Shared.InvalidArgumentRouteException(StringTable.GetString253());
 			}

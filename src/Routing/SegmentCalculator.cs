@@ -13,16 +13,16 @@ namespace Routing
         private bool _bb;
         private bool _bbf;
         private RoadGraph _cMap;
-        private RouteSearch _cSearchableMap;
+        private App.Routing.RouteSearch _cSearchableMap;
         private LinkTable _lstVics;
         private LinkTable _lstvifs;
 
-        public SegmentCalculator(RouteSearch searchableMap, LinkTable vics, LinkTable vifs,
+        public SegmentCalculator(App.Routing.RouteSearch searchableMap, LinkTable vics, LinkTable vifs,
             bool isInReverse, bool isUsingStaticAdvantage)
             : this(searchableMap, vics, vifs, null, null, isInReverse, isUsingStaticAdvantage)
         {
         }
-        public SegmentCalculator(RouteSearch searchableMap, LinkTable vics, LinkTable vifs,
+        public SegmentCalculator(App.Routing.RouteSearch searchableMap, LinkTable vics, LinkTable vifs,
             DynamicArray<double> @in, DynamicArray<double> inf,
             bool isInReverse, bool isUsingStaticAdvantage)
         {
@@ -41,10 +41,10 @@ namespace Routing
         /// </summary>
         public void Release()
         {
-            // The tables get czx() before the references are dropped. After this the instance
+            // The tables get Release() before the references are dropped. After this the instance
             // holds no map or tables.
-            if (_lstVics != null) _lstVics.czx();
-            if (_lstvifs != null) _lstvifs.czx();
+            if (_lstVics != null) _lstVics.Release();
+            if (_lstvifs != null) _lstvifs.Release();
 
             _lstVics = _lstvifs = null;
             _fIn = _fInF = null;
@@ -56,14 +56,14 @@ namespace Routing
         /// is this instance built from the specified search data?
         /// </summary>
         /// <returns>true if this instance matches the specified search data</returns>
-        public bool Matches(RouteSearch map, LinkTable vics, LinkTable vifs, DynamicArray<double> @in, DynamicArray<double> inf, bool isInReverse, bool isUsingStaticAdvantage)
+        public bool Matches(App.Routing.RouteSearch map, LinkTable vics, LinkTable vifs, DynamicArray<double> @in, DynamicArray<double> inf, bool isInReverse, bool isUsingStaticAdvantage)
         {
             // The map and the arrays are compared by reference; the tables are compared through
-            // czx.
+            // Equals.
             return ReferenceEquals(_cSearchableMap, map)
                 &&
-                _lstVics.czx(vics) &&
-                _lstvifs.czx(vifs) &&
+                _lstVics.Equals(vics) &&
+                _lstvifs.Equals(vifs) &&
                 ReferenceEquals(_fIn, @in) &&
                 ReferenceEquals(_fInF, inf) &&
                 _bb == isInReverse &&
@@ -71,12 +71,12 @@ namespace Routing
         }
 
         /// <summary>
-        /// resets the table entries of the specified node
+        /// grows the tables to the specified number of entries
         /// </summary>
         public void Reset(int nodeIndex)
         {
-            if (_lstVics != null) _lstVics.czx(nodeIndex);
-            if (_lstvifs != null) _lstvifs.czx(nodeIndex);
+            if (_lstVics != null) _lstVics.Grow(nodeIndex);
+            if (_lstvifs != null) _lstvifs.Grow(nodeIndex);
         }
 
         /// <summary>
@@ -86,8 +86,8 @@ namespace Routing
         public int Size()
         {
             // The size comes from the first source present: vics, then vifs, then the in array.
-            if (_lstVics != null) return _lstVics.daa();
-            if (_lstvifs != null) return _lstvifs.daa();
+            if (_lstVics != null) return _lstVics.Capacity;
+            if (_lstvifs != null) return _lstvifs.Capacity;
 
             if (_fIn != null) return _fIn.Length;
 
@@ -107,7 +107,7 @@ namespace Routing
                 // This also rewrites the successor table: the predecessor's entry takes over this
                 // link's successor.
                 TakePredecessor(linkIndex, out neighbor);
-                int _previous = _lstVics.czy(neighbor);
+                int _previous = _lstVics.GetParent(neighbor);
                 if (_previous == -2147483646)
                     forward = startNode == _cMap.GetStartNode(neighbor);
                 else
@@ -126,8 +126,8 @@ namespace Routing
 
         private void TakePredecessor(int linkIndex, out int previous)
         {
-            previous = _lstVics.czy(linkIndex);
-            _lstvifs.czx(previous, _lstvifs.czy(linkIndex));
+            previous = _lstVics.GetParent(linkIndex);
+            _lstvifs.SetParent(previous, _lstvifs.GetParent(linkIndex));
         }
 
         private bool IsSharedJunction(int linkIndex)
@@ -136,8 +136,8 @@ namespace Routing
             if (!_bb)
                 return false;
 
-            int _previous = _lstVics.czy(linkIndex);
-            int _next = _lstvifs.czy(linkIndex);
+            int _previous = _lstVics.GetParent(linkIndex);
+            int _next = _lstvifs.GetParent(linkIndex);
             if (_previous == -2147483646 || _next == -2147483646)
                 return false;
 
@@ -156,10 +156,10 @@ namespace Routing
         {
             double _result = 0d;
             int _node = nodeIndex;
-            int _next = _lstvifs.czy(nodeIndex);
-            int _previous = _lstVics.czy(nodeIndex);
+            int _next = _lstvifs.GetParent(nodeIndex);
+            int _previous = _lstVics.GetParent(nodeIndex);
 
-            pathList.dei();
+            pathList.Clear();
 
             // -2147483647 on either side fails the walk. Failure always returns twice the driver
             // offset with success false.
@@ -170,7 +170,7 @@ namespace Routing
             }
 
             // Any turn stage other than None at the first node also fails the walk.
-            if (_next != -2147483646 && _cSearchableMap.bcf(driver, _previous, nodeIndex, _next, _cMap.FindLinkBetween(nodeIndex, _next), false) != SearchStage.None)
+            if (_next != -2147483646 && _cSearchableMap.CheckTransition(driver, _previous, nodeIndex, _next, _cMap.FindLinkBetween(nodeIndex, _next), false) != SearchStage.None)
             {
                 success = false;
                 return driver.GetOffset() * 2d;
@@ -180,27 +180,27 @@ namespace Routing
             // after it. The walk stops once the predecessor entry is -2147483646.
             while (_node != -2147483646)
             {
-                _previous = _lstVics.czy(_node);
+                _previous = _lstVics.GetParent(_node);
                 if (_next != -2147483646)
-                    _result += _cSearchableMap.bcc(driver, _previous, _node, _next, _cMap.FindLinkBetween(_node, _next), false);
+                    _result += _cSearchableMap.GetLinkCost(driver, _previous, _node, _next, _cMap.FindLinkBetween(_node, _next), false);
                 _next = _node;
-                pathList.dee(_node);
+                pathList.Add(_node);
                 _node = _previous;
             }
-            // def() must run after the backward walk and before the forward nodes are added.
-            pathList.def();
+            // Reverse() must run after the backward walk and before the forward nodes are added.
+            pathList.Reverse();
 
             // The forward walk starts after nodeIndex, whose own turn was already costed in the
             // backward loop.
-            _node = _lstvifs.czy(nodeIndex);
+            _node = _lstvifs.GetParent(nodeIndex);
             _previous = nodeIndex;
             for (; _node != -2147483646; _node = _next)
             {
-                _next = _lstvifs.czy(_node);
+                _next = _lstvifs.GetParent(_node);
                 if (_next != -2147483646)
-                    _result += _cSearchableMap.bcc(driver, _previous, _node, _next, _cMap.FindLinkBetween(_node, _next), false);
+                    _result += _cSearchableMap.GetLinkCost(driver, _previous, _node, _next, _cMap.FindLinkBetween(_node, _next), false);
                 _previous = _node;
-                pathList.dee(_node);
+                pathList.Add(_node);
             }
 
             success = true;
@@ -231,13 +231,13 @@ namespace Routing
             if (isOutReverse)
                 reversed = !reversed;
 
-            pathList.dei();
+            pathList.Clear();
 
             if (useDirections)
             {
                 // With directions, the link is walkable only when neither table flags it in its
                 // direction.
-                _canWalk = !_lstVics.czx(_link, reversed) && !_lstvifs.czx(_link, !reversed);
+                _canWalk = !_lstVics.IsOpen(_link, reversed) && !_lstvifs.IsOpen(_link, !reversed);
             }
             else
             {
@@ -246,8 +246,8 @@ namespace Routing
                 if (IsSharedJunction(linkIndex))
                 {
                     int _junction = linkIndex;
-                    linkIndex = _lstvifs.czy(_junction);
-                    _junctionPrevious = _lstVics.czy(_junction);
+                    linkIndex = _lstvifs.GetParent(_junction);
+                    _junctionPrevious = _lstVics.GetParent(_junction);
                     if (_junctionPrevious == -2147483646)
                         reversed = startNode == _cMap.GetStartNode(linkIndex);
                     else
@@ -255,8 +255,8 @@ namespace Routing
                     _link = linkIndex;
                 }
 
-                _previous = _junctionPrevious == -1 ? _lstVics.czy(_link) : _junctionPrevious;
-                _next = _lstvifs.czy(_link);
+                _previous = _junctionPrevious == -1 ? _lstVics.GetParent(_link) : _junctionPrevious;
+                _next = _lstvifs.GetParent(_link);
 
                 // -2147483647 on either side makes the link not walkable.
                 if (_previous == -2147483647 || _next == -2147483647)
@@ -265,17 +265,17 @@ namespace Routing
                 {
                     int _from, _via, _to;
                     _canWalk = true;
-                    // Both end turns must pass bcf with stage None; a turn is only checked where a
+                    // Both end turns must pass CheckTransition with stage None; a turn is only checked where a
                     // neighbour exists.
                     if (_previous != -2147483646)
                     {
                         _cMap.GetAdjacentLinkEnds(_previous, _link, out _from, out _via, out _to);
-                        _canWalk = _canWalk && _cSearchableMap.bcf(driver, _from, _via, _to, _cMap.FindLinkBetween(_via, _to), false) == SearchStage.None;
+                        _canWalk = _canWalk && _cSearchableMap.CheckTransition(driver, _from, _via, _to, _cMap.FindLinkBetween(_via, _to), false) == SearchStage.None;
                     }
                     if (_canWalk && _next != -2147483646)
                     {
                         _cMap.GetAdjacentLinkEnds(_link, _next, out _from, out _via, out _to);
-                        _canWalk = _canWalk && _cSearchableMap.bcf(driver, _from, _via, _to, _cMap.FindLinkBetween(_via, _to), false) == SearchStage.None;
+                        _canWalk = _canWalk && _cSearchableMap.CheckTransition(driver, _from, _via, _to, _cMap.FindLinkBetween(_via, _to), false) == SearchStage.None;
                     }
                 }
             }
@@ -292,9 +292,9 @@ namespace Routing
             while (_link != -2147483646)
             {
                 bool _wasReversed = reversed;
-                pathList.dee(_node);
+                pathList.Add(_node);
                 if (useDirections)
-                    _previous = _lstVics.czx(_link, reversed, out reversed);
+                    _previous = _lstVics.GetParent(_link, reversed, out reversed);
                 else
                 {
                     // The remembered junction predecessor is used once, then cleared.
@@ -304,7 +304,7 @@ namespace Routing
                         _junctionPrevious = -1;
                     }
                     else
-                        _previous = _lstVics.czy(_link);
+                        _previous = _lstVics.GetParent(_link);
 
                     // The previous link counts as reversed when its end node touches either end of
                     // the current link.
@@ -319,18 +319,18 @@ namespace Routing
                 if (_previous == -2147483646)
                 {
                     if (reversed)
-                        _result += _cSearchableMap.bcc(driver, -2147483646, startNode, _cMap.GetEndNode(_link), _link, false);
+                        _result += _cSearchableMap.GetLinkCost(driver, -2147483646, startNode, _cMap.GetEndNode(_link), _link, false);
                     else
-                        _result += _cSearchableMap.bcc(driver, -2147483646, startNode, _cMap.GetStartNode(_link), _link, false);
+                        _result += _cSearchableMap.GetLinkCost(driver, -2147483646, startNode, _cMap.GetStartNode(_link), _link, false);
                 }
                 else
-                    _result += _cSearchableMap.bcc(driver, _previous, _link, _wasReversed, true, false);
+                    _result += _cSearchableMap.GetLinkCostAtEnd(driver, _previous, _link, _wasReversed, true, false);
 
                 _link = _previous;
                 if (_link != -2147483646)
                     _node = reversed ? _cMap.GetStartNode(_link) : _cMap.GetEndNode(_link);
             }
-            pathList.def();
+            pathList.Reverse();
 
             // walking forward through the successors
             _link = linkIndex;
@@ -340,12 +340,12 @@ namespace Routing
             // The do-while records the current node even when the link has no successor.
             do
             {
-                pathList.dee(_node);
+                pathList.Add(_node);
                 if (useDirections)
-                    _next = _lstvifs.czx(_link, reversed, out reversed);
+                    _next = _lstvifs.GetParent(_link, reversed, out reversed);
                 else
                 {
-                    _next = _lstvifs.czy(_link);
+                    _next = _lstvifs.GetParent(_link);
                     if (_next != -2147483646)
                         reversed = _cMap.GetEndNode(_next) == _cMap.GetStartNode(_link) || _cMap.GetEndNode(_next) == _cMap.GetEndNode(_link);
                 }
@@ -353,7 +353,7 @@ namespace Routing
                 if (_next != -2147483646)
                 {
                     // Cost is added only when a successor exists.
-                    _result += _cSearchableMap.bcc(driver, _link, _next, !reversed, true, false);
+                    _result += _cSearchableMap.GetLinkCostAtEnd(driver, _link, _next, !reversed, true, false);
                     _node = reversed ? _cMap.GetStartNode(_next) : _cMap.GetEndNode(_next);
                 }
                 _link = _next;

@@ -65,6 +65,7 @@ namespace Routing {
 			pvtaCount = 0;
 			errorCount = 0;
 			failureCount = 0;
+			completedCycles = 0;
 
 			// A fixed seed gives the same starting sequence of draws. Otherwise the seed is the
 			// current millisecond, 0 to 999.
@@ -163,7 +164,7 @@ namespace Routing {
 			// The third argument is true or false with equal chance.
 			double x = random.NextDouble() * (graph.Extent().XMax - graph.Extent().XMin) + graph.Extent().XMin;
 			double y = random.NextDouble() * (graph.Extent().YMax - graph.Extent().YMin) + graph.Extent().YMin;
-			return graph.Bounds().FindNearestNode(x, y, random.Next(0, 2) == 0);
+			return graph.Bounds.FindNearestNode(x, y, random.Next(0, 2) == 0);
 		}
 
 		private Int32 RandomSlot(SingleInstanceGuard owner) {
@@ -171,84 +172,84 @@ namespace Routing {
 			return random.Next(1, owner.Capacity());
 		}
 
-		private void RandomizeOptions(FleetRouteCalculator calculator, Boolean fullOptions) {
+		private void RandomizeOptions(App.Routing.FleetRouteCalculator calculator, Boolean fullOptions) {
 			// Half of the draws reach 1 and are clamped there. The rest are uniform below 1.
-			calculator.Options().SetTolerance(Math.Min(1, random.NextDouble() * 2));
+			calculator.Options.SetTolerance(Math.Min(1, random.NextDouble() * 2));
 			// A test Next(0, k) == 0 holds with chance 1 in k, and != 0 with chance (k - 1) in k.
-			calculator.Options().SetRoundTrip(random.Next(0, 5) == 0);
+			calculator.Options.SetRoundTrip(random.Next(0, 5) == 0);
 
 			if (random.Next(0, 5) == 0)
-				calculator.Options().SetMaxStops(50);
+				calculator.Options.SetMaxStops(50);
 
 			if (random.Next(0, 5) == 0)
-				calculator.Options().SetMaxSearchRadius(random.NextDouble() + 0.5);
+				calculator.Options.SetMaxSearchRadius(random.NextDouble() + 0.5);
 
 			if (random.Next(0, 3) == 0)
-				calculator.Options().SetPriority(calculator.Network().SpeedMeasure() == SpeedUnit.MetersPerSecond ? (UInt16) 70 : (UInt16) 100);
+				calculator.Options.SetPriority(calculator.Network.SpeedMeasure() == SpeedUnit.MetersPerSecond ? (UInt16) 70 : (UInt16) 100);
 
-			calculator.Options().SetOptimized(random.Next(0, 5) == 0);
-			calculator.Options().SetIncludeGeometry(random.Next(0, 4) != 0);
-			calculator.Options().SetAvoidFerries(fullOptions);
-			calculator.Options().SetOptimizeRoute(random.Next(0, 3) != 0);
-			calculator.Options().SetAllowUnpaved(random.Next(0, 10) == 0);
+			calculator.Options.SetOptimized(random.Next(0, 5) == 0);
+			calculator.Options.SetIncludeGeometry(random.Next(0, 4) != 0);
+			calculator.Options.SetAvoidFerries(fullOptions);
+			calculator.Options.SetOptimizeRoute(random.Next(0, 3) != 0);
+			calculator.Options.SetAllowUnpaved(random.Next(0, 10) == 0);
 			// The second value lies in 0 to 5 and the third in 100 to 200.
-			calculator.Options().SetConstraints(new CostFunction(Unit.Kilometer, random.NextDouble() * 5, random.NextDouble() * 100 + 100));
+			calculator.Options.SetConstraints(new CostFunction(Unit.Kilometer, random.NextDouble() * 5, random.NextDouble() * 100 + 100));
 
 			switch (random.Next(0, 4)) {
 				case 0:
-					calculator.Options().SetRouteKind(ComputeMode.Cars);
+					calculator.Options.SetRouteKind(ComputeMode.Cars);
 					break;
 				case 1:
-					calculator.Options().SetRouteKind(ComputeMode.Trucks);
+					calculator.Options.SetRouteKind(ComputeMode.Trucks);
 					break;
 				case 2:
-					calculator.Options().SetRouteKind(ComputeMode.Bicycles);
+					calculator.Options.SetRouteKind(ComputeMode.Bicycles);
 					break;
 				case 3:
-					calculator.Options().SetRouteKind(ComputeMode.Pedestrians);
+					calculator.Options.SetRouteKind(ComputeMode.Pedestrians);
 					break;
 			}
 
 			if (fullOptions) {
 				switch (random.Next(0, 6)) {
 					case 0:
-						calculator.Options().SetVehicleType(Vehicles.Automobile);
+						calculator.Options.SetVehicleType(Vehicles.Automobile);
 						break;
 					case 1:
-						calculator.Options().SetVehicleType(Vehicles.Truck);
+						calculator.Options.SetVehicleType(Vehicles.Truck);
 						break;
 					case 2:
-						calculator.Options().SetVehicleType(Vehicles.Van);
+						calculator.Options.SetVehicleType(Vehicles.Van);
 						break;
 					case 3:
-						calculator.Options().SetVehicleType(Vehicles.Bus);
+						calculator.Options.SetVehicleType(Vehicles.Bus);
 						break;
 					case 4:
-						calculator.Options().SetVehicleType(Vehicles.Emergency);
+						calculator.Options.SetVehicleType(Vehicles.Emergency);
 						break;
 					case 5:
-						calculator.Options().SetVehicleType(Vehicles.ConstructionMaintenance);
+						calculator.Options.SetVehicleType(Vehicles.ConstructionMaintenance);
 						break;
 				}
 
-				calculator.Options().SetCostModel(new CostModel(5.0, 10.0, 3.0, 7.0, 15.0, 5.0, 3.0, 5.0, 2.0, 30.0));
-				calculator.Options().SetAvoidTolls(true);
+				calculator.Options.SetCostModel(new CostModel(5.0, 10.0, 3.0, 7.0, 15.0, 5.0, 3.0, 5.0, 2.0, 30.0));
+				calculator.Options.SetAvoidTolls(true);
 			}
 			else {
-				calculator.Options().SetAvoidTolls(false);
-				calculator.Options().SetCostModel((CostModel) null);
+				calculator.Options.SetAvoidTolls(false);
+				calculator.Options.SetCostModel((CostModel) null);
 			}
 		}
 
 		private void DoRouteTest(Boolean withWaypoints, Boolean fullOptions) {
 			Int32 i = random.Next(0, datasets.Length);
 			RoadGraph graph = datasets[i];
-			FleetRouteCalculator network = new FleetRouteCalculator(guard, RandomSlot(guard), graph);
+			App.Routing.FleetRouteCalculator network = new App.Routing.FleetRouteCalculator(guard, RandomSlot(guard), graph);
 			RandomizeOptions(network, fullOptions);
 
 			// Nodes are chosen and routes computed only while the read lock is held. The finally
 			// block releases it even when the calculation throws.
-			graph.LockHandle().EnterReadLock();
+			graph.LockHandle.EnterReadLock();
 
 			try {
 				NetworkNode origin = RandomNode(graph);
@@ -262,22 +263,22 @@ namespace Routing {
 
 					// Waypoint routes always run without a cost model, even when RandomizeOptions
 					// set one for full options.
-					network.Options().SetCostModel((CostModel) null);
+					network.Options.SetCostModel((CostModel) null);
 
 					if (network.CalculateNodeRoute(origin, destination, waypoints, TravelingSalesmanSolver.TourKind.YankedTo) == null)
 						Interlocked.Increment(ref failureCount);
 				}
-				else if (network.GetDistanceBetweenNodes(origin, destination) == -1) {
+				else if (network.GetDistanceBetweenNodes(origin, destination) == null) {
 					Interlocked.Increment(ref failureCount);
 				}
 
 				// Only graphs with a divided loader are rebuilt, in about 1 of 10 route tests,
 				// while the read lock is held.
-				if (graph.HasDividedLoader() && random.Next(0, 10) == 0)
+				if (graph.HasDividedLoader && random.Next(0, 10) == 0)
 					graph.Rebuild();
 			}
 			finally {
-				graph.LockHandle().ExitReadLock();
+				graph.LockHandle.ExitReadLock();
 			}
 		}
 
@@ -309,13 +310,13 @@ namespace Routing {
 
 			Int32 i = random.Next(0, datasets.Length);
 			RoadGraph graph = datasets[i];
-			FleetRouteCalculator network = new FleetRouteCalculator(guard, RandomSlot(guard), graph);
+			App.Routing.FleetRouteCalculator network = new App.Routing.FleetRouteCalculator(guard, RandomSlot(guard), graph);
 			RandomizeOptions(network, true);
 
 			// Between minTrips and maxTrips stops, inclusive, 10 to 50 by default. The stops are
 			// filled inside the lock because RandomNode reads the graph.
 			RouteStop[] fleets = new RouteStop[random.Next(minTrips, maxTrips + 1)];
-			graph.LockHandle().EnterReadLock();
+			graph.LockHandle.EnterReadLock();
 
 			try {
 				for (Int32 j = 0; j < fleets.Length; ++j) {
@@ -341,14 +342,14 @@ namespace Routing {
 				}
 
 				// The first routing table value lies between 500 and 1500.
-				FleetRouteCalculator.FleetRouteOptions focus = new FleetRouteCalculator.FleetRouteOptions(
+				App.Routing.FleetRouteCalculator.FleetRouteOptions focus = new App.Routing.FleetRouteCalculator.FleetRouteOptions(
 					destination, fleets, routeType, new RoutingTable(random.NextDouble() * 1000 + 500, 0, 0));
 
 				if (network.CalculateRoute(focus) == null)
 					Interlocked.Increment(ref failureCount);
 			}
 			finally {
-				graph.LockHandle().ExitReadLock();
+				graph.LockHandle.ExitReadLock();
 			}
 		}
 
@@ -357,31 +358,31 @@ namespace Routing {
 
 			Int32 i = random.Next(0, datasets.Length);
 			RoadGraph graph = datasets[i];
-			FleetRouteCalculator network = new FleetRouteCalculator(guard, RandomSlot(guard), graph);
+			App.Routing.FleetRouteCalculator network = new App.Routing.FleetRouteCalculator(guard, RandomSlot(guard), graph);
 			RandomizeOptions(network, true);
 
 			IsochroneCalculator focus = new IsochroneCalculator(network);
 
-			focus.ConsiderTerrain(random.Next(0, 2) == 0);
-			focus.ScaleMode(IsochroneCalculator.ScaleMode2.SimpleFill);
-			focus.PrimaryRange(10.0);
+			focus.ConsiderTerrain = random.Next(0, 2) == 0;
+			focus.ScaleMode = IsochroneCalculator.ScaleMode2.SimpleFill;
+			focus.PrimaryRange = 10.0;
 			// Spacing is a whole number from 0 to 4, and smoothing below is 0 to 19.
-			focus.Spacing((double) random.Next(0, 5));
-			focus.IncludeOutside(random.Next(0, 2) == 0);
-			focus.CloseEdges(random.Next(0, 2) == 0);
-			focus.MergeShapes(random.Next(0, 2) == 0);
-			focus.Smoothing(random.Next(0, 20));
+			focus.Spacing = (double) random.Next(0, 5);
+			focus.IncludeOutside = random.Next(0, 2) == 0;
+			focus.CloseEdges = random.Next(0, 2) == 0;
+			focus.MergeShapes = random.Next(0, 2) == 0;
+			focus.Smoothing = random.Next(0, 20);
 
 			// Draws 1 to 9 source nodes, since the upper bound is exclusive.
 			var points = new NetworkNode[random.Next(1, 10)];
 
-			graph.LockHandle().EnterReadLock();
+			graph.LockHandle.EnterReadLock();
 
 			try {
 				for (Int32 j = 0; j < points.Length; ++j)
 					points[j] = RandomNode(graph);
 
-				focus.SourceNodes(points);
+				focus.SourceNodes = points;
 
 				if (random.Next(0, 3) == 0) {
 					// The early return still passes through the finally block, so the lock is
@@ -396,7 +397,7 @@ namespace Routing {
 				}
 			}
 			finally {
-				graph.LockHandle().ExitReadLock();
+				graph.LockHandle.ExitReadLock();
 			}
 		}
 
@@ -405,7 +406,7 @@ namespace Routing {
 
 			Int32 i = random.Next(0, datasets.Length);
 			RoadGraph graph = datasets[i];
-			FleetRouteCalculator network = new FleetRouteCalculator(guard, RandomSlot(guard), graph);
+			App.Routing.FleetRouteCalculator network = new App.Routing.FleetRouteCalculator(guard, RandomSlot(guard), graph);
 			RandomizeOptions(network, true);
 
 			IsochroneCalculator focus = new IsochroneCalculator(network);
@@ -424,7 +425,7 @@ namespace Routing {
 			var color = new DrawColor(gradient, 0.0, d);
 			var points = new NetworkNode[random.Next(1, 10)];
 
-			graph.LockHandle().EnterReadLock();
+			graph.LockHandle.EnterReadLock();
 
 			try {
 				// A 1000 by 1000 image covering the whole graph extent, built under the lock
@@ -433,18 +434,18 @@ namespace Routing {
 					1000, 1000, 
 					graph.Extent().XMin, graph.Extent().YMin, 
 					graph.Extent().XMax, graph.Extent().YMax, 
-					graph.Storage().XIsReversed, graph.Storage().YIsReversed);
+					graph.Storage.XIsReversed, graph.Storage.YIsReversed);
 
 				for (Int32 j = 0; j < points.Length; ++j)
 					points[j] = RandomNode(graph);
 
-				focus.SourceNodes(points);
+				focus.SourceNodes = points;
 
 				if (focus.RenderArea(color, viewCoords, false) == null)
 					Interlocked.Increment(ref failureCount);
 			}
 			finally {
-				graph.LockHandle().ExitReadLock();
+				graph.LockHandle.ExitReadLock();
 			}
 		}
 

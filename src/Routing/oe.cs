@@ -20,7 +20,7 @@ namespace Routing
         /// </summary>
         public ResultBucket(RenroRo.FleetRoute.FleetResult result, ref RenroRo.FleetRoute.FleetResult[] history, ObjectPool<RenroRo.FleetRoute.FleetResult> pool, bool single)
         {
-            this.Results = new RenroRo.FleetRoute.FleetResult[result.alj.ajd.Length];
+            this.Results = new RenroRo.FleetRoute.FleetResult[result.Options.Constraints.Length];
             this.MinRoutes = int.MaxValue;
             this.MaxRoutes = int.MinValue;
             // In single mode nothing is taken from history. MinRoutes and MaxRoutes stay at their
@@ -43,7 +43,7 @@ namespace Routing
                         }
                         if (history[i].NrRoutes == result.NrRoutes)
                         {
-                            this.Results[i] = result.alo(pool, false);
+                            this.Results[i] = result.CloneResult(pool, false);
                             break;
                         }
                         this.Results[i] = history[i];
@@ -150,10 +150,13 @@ namespace Routing
             this.best = null;
             this.liveBuckets = 0;
         }
-        public double Progress()
+        public double Progress
         {
-            bool dummy;
-            return this.CalculateProgress(out dummy);
+            get
+            {
+                bool dummy;
+                return this.CalculateProgress(out dummy);
+            }
         }
         /// <summary>
         /// Returns progress clamped to 0..1 and reports whether the search should stop.
@@ -296,7 +299,7 @@ namespace Routing
                             }
                             else
                             {
-                                result = tempGenerations.Results[num].alo(pool, false);
+                                result = tempGenerations.Results[num].CloneResult(pool, false);
                             }
                             break;
                         }
@@ -344,7 +347,7 @@ namespace Routing
                     {
                         pool.Return(ref this.best);
                     }
-                    this.best = result.alo(pool, false);
+                    this.best = result.CloneResult(pool, false);
                     if (this.timing.TimeType == TimingType.SecondsSinceLastImprovement)
                     {
                         // Restarts the clock, so the deadline counts from this improvement.
@@ -384,7 +387,7 @@ namespace Routing
                         {
                             pool.Return(ref tempGenerations.Results[result.NrRoutes]);
                         }
-                        tempGenerations.Results[result.NrRoutes] = result.alo(pool, false);
+                        tempGenerations.Results[result.NrRoutes] = result.CloneResult(pool, false);
                         if (tempGenerations.MinRoutes > result.NrRoutes)
                         {
                             tempGenerations.MinRoutes = result.NrRoutes;

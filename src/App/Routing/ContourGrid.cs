@@ -92,13 +92,15 @@ internal sealed class ContourGrid : ContourBase, IDisposable, IProgressProducer
 		Inverse,
 		Nearest,
 		Average,
-		Smooth
+		Smooth,
+		Solid = Average
 	}
 
 	internal enum ColorFormat : int
 	{
 		Argb = 1,
-		Rgba
+		Rgba,
+		Bgra = Argb
 	}
 
 	private class ColorFillArgs
@@ -429,8 +431,8 @@ internal sealed class ContourGrid : ContourBase, IDisposable, IProgressProducer
 		clampMaxY = rows - margin - 1;
 		if (guard != null)
 		{
-			Executor(guard);
-			ParallelTasks(tasks);
+			Executor = guard;
+			ParallelTasks = tasks;
 		}
 		else
 		{
@@ -451,35 +453,35 @@ internal sealed class ContourGrid : ContourBase, IDisposable, IProgressProducer
 		title = value;
 	}
 
-	[SpecialName]
-	public int ParallelTasks()
+	public int ParallelTasks
 	{
-		return parallelTasks;
-	}
-
-	[SpecialName]
-	public void ParallelTasks(int value)
-	{
-		Diagnostics2.Trace(Title(), value, parallelTasks, executor);
-		parallelTasks = value;
-	}
-
-	[SpecialName]
-	public SingleInstanceGuard Executor()
-	{
-		return executor;
-	}
-
-	[SpecialName]
-	public void Executor(SingleInstanceGuard value)
-	{
-		Diagnostics2.Trace(value);
-		// Without an executor, work runs on the calling thread as a single task.
-		if (value == null)
+		get
 		{
-			parallelTasks = 1;
+			return parallelTasks;
 		}
-		executor = value;
+		set
+		{
+			Diagnostics2.Trace(Title(), value, parallelTasks, executor);
+			parallelTasks = value;
+		}
+	}
+
+	public SingleInstanceGuard Executor
+	{
+		get
+		{
+			return executor;
+		}
+		set
+		{
+			Diagnostics2.Trace(value);
+			// Without an executor, work runs on the calling thread as a single task.
+			if (value == null)
+			{
+				parallelTasks = 1;
+			}
+			executor = value;
+		}
 	}
 
 	public void Dispose()
@@ -495,7 +497,7 @@ internal sealed class ContourGrid : ContourBase, IDisposable, IProgressProducer
 			disposed = true;
 			if (disposing)
 			{
-				Executor(null);
+				Executor = null;
 			}
 		}
 	}
@@ -524,34 +526,40 @@ internal sealed class ContourGrid : ContourBase, IDisposable, IProgressProducer
 		return minX;
 	}
 
-	[SpecialName]
-	public double Threshold()
+	public double Threshold
 	{
-		return threshold;
+		get
+		{
+			return threshold;
+		}
+		set
+		{
+			threshold = value;
+		}
 	}
 
-	[SpecialName]
-	public void Threshold(double value)
+	public int GridHeight2
 	{
-		threshold = value;
+		get
+		{
+			return gridHeight;
+		}
 	}
 
-	[SpecialName]
-	public int GridHeight2()
+	public int GridWidth2
 	{
-		return gridHeight;
+		get
+		{
+			return gridWidth;
+		}
 	}
 
-	[SpecialName]
-	public int GridWidth2()
+	public int Margin
 	{
-		return gridWidth;
-	}
-
-	[SpecialName]
-	public int Margin()
-	{
-		return margin;
+		get
+		{
+			return margin;
+		}
 	}
 
 	[SpecialName]
@@ -566,40 +574,40 @@ internal sealed class ContourGrid : ContourBase, IDisposable, IProgressProducer
 		return cellWidth;
 	}
 
-	[SpecialName]
-	public int MinCellsForLine()
+	public int MinCellsForLine
 	{
-		return minCellsForLine;
+		get
+		{
+			return minCellsForLine;
+		}
+		set
+		{
+			minCellsForLine = Math.Max(value, 0);
+		}
 	}
 
-	[SpecialName]
-	public void MinCellsForLine(int value)
+	public int MinCellsForSmallLine
 	{
-		minCellsForLine = Math.Max(value, 0);
+		get
+		{
+			return minCellsForSmallLine;
+		}
+		set
+		{
+			minCellsForSmallLine = Math.Max(value, 0);
+		}
 	}
 
-	[SpecialName]
-	public int MinCellsForSmallLine()
+	public bool ExactLevels
 	{
-		return minCellsForSmallLine;
-	}
-
-	[SpecialName]
-	public void MinCellsForSmallLine(int value)
-	{
-		minCellsForSmallLine = Math.Max(value, 0);
-	}
-
-	[SpecialName]
-	public bool ExactLevels()
-	{
-		return exactLevels;
-	}
-
-	[SpecialName]
-	public void ExactLevels(bool value)
-	{
-		exactLevels = value;
+		get
+		{
+			return exactLevels;
+		}
+		set
+		{
+			exactLevels = value;
+		}
 	}
 
 	[SpecialName]
@@ -614,34 +622,36 @@ internal sealed class ContourGrid : ContourBase, IDisposable, IProgressProducer
 		progress = value;
 	}
 
-	[SpecialName]
-	public bool HasBorder()
+	public bool HasBorder
 	{
-		return hasBorder;
+		get
+		{
+			return hasBorder;
+		}
 	}
 
-	[SpecialName]
-	public bool UseCustomBreaks()
+	public bool UseCustomBreaks
 	{
-		return useCustomBreaks;
+		get
+		{
+			return useCustomBreaks;
+		}
+		set
+		{
+			useCustomBreaks = value;
+		}
 	}
 
-	[SpecialName]
-	public void UseCustomBreaks(bool value)
+	public double[] Breaks
 	{
-		useCustomBreaks = value;
-	}
-
-	[SpecialName]
-	public double[] Breaks()
-	{
-		return breaks;
-	}
-
-	[SpecialName]
-	public void Breaks(double[] value)
-	{
-		breaks = value;
+		get
+		{
+			return breaks;
+		}
+		set
+		{
+			breaks = value;
+		}
 	}
 
 	[SpecialName]
@@ -656,52 +666,52 @@ internal sealed class ContourGrid : ContourBase, IDisposable, IProgressProducer
 		return cells[ColumnAt(x)][RowAt(y)];
 	}
 
-	[SpecialName]
-	public bool Dirty()
+	public bool Dirty
 	{
-		return dirty;
+		get
+		{
+			return dirty;
+		}
+		set
+		{
+			dirty = value;
+		}
 	}
 
-	[SpecialName]
-	public void Dirty(bool value)
+	public bool SmoothEdges
 	{
-		dirty = value;
+		get
+		{
+			return smoothEdges;
+		}
+		set
+		{
+			smoothEdges = value;
+		}
 	}
 
-	[SpecialName]
-	public bool SmoothEdges()
+	public int SmoothPasses
 	{
-		return smoothEdges;
+		get
+		{
+			return smoothPasses;
+		}
+		set
+		{
+			smoothPasses = value;
+		}
 	}
 
-	[SpecialName]
-	public void SmoothEdges(bool value)
+	public double LineWeight
 	{
-		smoothEdges = value;
-	}
-
-	[SpecialName]
-	public int SmoothPasses()
-	{
-		return smoothPasses;
-	}
-
-	[SpecialName]
-	public void SmoothPasses(int value)
-	{
-		smoothPasses = value;
-	}
-
-	[SpecialName]
-	public double LineWeight()
-	{
-		return lineWeight;
-	}
-
-	[SpecialName]
-	public void LineWeight(double value)
-	{
-		lineWeight = value;
+		get
+		{
+			return lineWeight;
+		}
+		set
+		{
+			lineWeight = value;
+		}
 	}
 
 	public void SetClampRange(int minColumn, int minRow, int maxColumn, int maxRow)
@@ -743,16 +753,20 @@ internal sealed class ContourGrid : ContourBase, IDisposable, IProgressProducer
 		return row;
 	}
 
-	[SpecialName]
-	public int InnerLayers()
+	public int InnerLayers
 	{
-		return innerLayers;
+		get
+		{
+			return innerLayers;
+		}
 	}
 
-	[SpecialName]
-	public int OuterLayers()
+	public int OuterLayers
 	{
-		return outerLayers;
+		get
+		{
+			return outerLayers;
+		}
 	}
 
 	public double CellCenterX(int column, bool center)
@@ -1208,7 +1222,7 @@ internal sealed class ContourGrid : ContourBase, IDisposable, IProgressProducer
 		// Forces the offset table to be rebuilt on the next fill.
 		offsetRadius = -1;
 		generatingThreadId = Thread.CurrentThread.ManagedThreadId;
-		int[] nodeIds = nodeGroup.NodeIds();
+		int[] nodeIds = nodeGroup.NodeIds;
 		int[] linkIds = nodeGroup.GetIndicesOfKind(RouteGroupAnalyzer.NodeKind.Link);
 		if (executor == null)
 		{
@@ -1284,7 +1298,7 @@ internal sealed class ContourGrid : ContourBase, IDisposable, IProgressProducer
 		}
 		// Empty pockets around boundary link ends that are fully walled by Line cells are opened.
 		// visited is shared, so each pocket is tested only once.
-		if (markBoundary && nodeGroup.JunctionCount() > 0)
+		if (markBoundary && nodeGroup.JunctionCount > 0)
 		{
 			int[] boundaryLinks = nodeGroup.GetIndicesOfKind(RouteGroupAnalyzer.NodeKind.BoundaryLink);
 			if (boundaryLinks != null && boundaryLinks.Length != 0)
@@ -1383,7 +1397,7 @@ internal sealed class ContourGrid : ContourBase, IDisposable, IProgressProducer
 				{
 					cells[column][row].Kind = CellKind.Line;
 					cells[column][row].Value = value;
-					cells[column][row].Group = nodeGroup.Sequence()[node];
+					cells[column][row].Group = nodeGroup.Sequence[node];
 				}
 			}
 		}
@@ -1428,8 +1442,8 @@ internal sealed class ContourGrid : ContourBase, IDisposable, IProgressProducer
 					continue;
 				}
 				PointD[] points = graph.GetLinkPoints(link);
-				int fromGroup = nodeGroup.Sequence()[fromNode];
-				int toGroup = nodeGroup.Sequence()[toNode];
+				int fromGroup = nodeGroup.Sequence[fromNode];
+				int toGroup = nodeGroup.Sequence[toNode];
 				if (points != null)
 				{
 					int segmentCount = points.Length - 1;
@@ -1568,11 +1582,11 @@ internal sealed class ContourGrid : ContourBase, IDisposable, IProgressProducer
 		{
 			for (int j = 0; j < gridHeight; j++)
 			{
-				if (cells[i][j].Value > nodeGroup.MaxThreshold())
+				if (cells[i][j].Value > nodeGroup.MaxThreshold)
 				{
-					cells[i][j].Value = nodeGroup.MaxThreshold();
+					cells[i][j].Value = nodeGroup.MaxThreshold;
 				}
-				if (cells[i][j].Value >= nodeGroup.MinThreshold())
+				if (cells[i][j].Value >= nodeGroup.MinThreshold)
 				{
 					cells[i][j].Kind = CellKind.Line;
 				}
@@ -2171,7 +2185,7 @@ internal sealed class ContourGrid : ContourBase, IDisposable, IProgressProducer
 		// Used only on the uniform path, where the first level equals the spacing.
 		double inverseStep = 1.0 / firstLevel;
 		ContourCollection contours = new ContourCollection();
-		BoolGrid[] grids = (byGroup ? new BoolGrid[nodeGroup.PathIndices().Length] : new BoolGrid[levels.Length]);
+		BoolGrid[] grids = (byGroup ? new BoolGrid[nodeGroup.PathIndices.Length] : new BoolGrid[levels.Length]);
 		for (int k = 0; k < grids.Length; k++)
 		{
 			ContourLevel contourLevel = new ContourLevel();
@@ -2180,7 +2194,7 @@ internal sealed class ContourGrid : ContourBase, IDisposable, IProgressProducer
 			{
 				contourLevel.SetMinValue(0.0);
 				contourLevel.SetMaxValue(levels[0]);
-				contourLevel.SetGroup(nodeGroup.PathIndices()[k]);
+				contourLevel.SetGroup(nodeGroup.PathIndices[k]);
 			}
 			else
 			{
@@ -2289,9 +2303,9 @@ internal sealed class ContourGrid : ContourBase, IDisposable, IProgressProducer
 					{
 						if (byGroup)
 						{
-							for (int p = 0; p < nodeGroup.PathIndices().Length; p++)
+							for (int p = 0; p < nodeGroup.PathIndices.Length; p++)
 							{
-								if (group == nodeGroup.PathIndices()[p])
+								if (group == nodeGroup.PathIndices[p])
 								{
 									grid = grids[p];
 								}
@@ -3079,10 +3093,10 @@ internal sealed class ContourGrid : ContourBase, IDisposable, IProgressProducer
 					InterpolateInverseDistance(contourXs, contourYs, fillXs, fillYs, contourCount, fillCount, args.SampleCount);
 					continue;
 				case FillMode.Average:
-					InterpolateNearest(contourXs, contourYs, fillXs, fillYs, contourCount, fillCount, args.SampleCount);
+					InterpolateAverage(contourXs, contourYs, fillXs, fillYs, contourCount, fillCount, args.SampleCount);
 					continue;
 				case FillMode.Nearest:
-					InterpolateAverage(contourXs, contourYs, fillXs, fillYs, contourCount, fillCount, args.SampleCount);
+					InterpolateNearest(contourXs, contourYs, fillXs, fillYs, contourCount, fillCount, args.SampleCount);
 					continue;
 				default:
 					continue;

@@ -632,7 +632,7 @@ namespace App.Routing
 
 			if (collectPoints)
 			{
-				int found = graph.Bounds.Search(ref nodeIds, minX, minY, maxX, maxY);
+				int found = graph.Bounds.GetObjects(ref nodeIds, minX, minY, maxX, maxY);
 
 				linkIds = new int[found*2];
 
@@ -640,7 +640,7 @@ namespace App.Routing
 
 				for (int index = 0; index < found; ++index)
 				{
-					for (int link = 0; link < graph.Nodes[nodeIds[index]].LinkCount; ++link)
+					for (int link = 0; link < graph.Nodes[nodeIds[index]].Marker; ++link)
 					{
 						int neighbour = graph.GetLinkOtherNode(nodeIds[index], link);
 

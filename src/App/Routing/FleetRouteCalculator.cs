@@ -429,7 +429,7 @@ namespace App.Routing
 
         public SearchStage GetSearchStage(int limit, int from, int to)
         {
-            return _search.Calculate(_options, limit, from, to);
+            return _search.GetTransitionStage(_options, limit, from, to);
         }
 
         public SearchStage GetSearchStage(NetworkNode limit, NetworkNode from, NetworkNode to)
@@ -444,17 +444,17 @@ namespace App.Routing
 
         public double GetViaCost(int limit, int from, int to, bool flag)
         {
-            return _search.Calculate(_options, limit, from, to, flag);
+            return _search.GetTransitionCost(_options, limit, from, to, flag);
         }
 
         public int CountPathNodes(int from, int to)
         {
-            return _search.Calculate(_options, from, to);
+            return _search.GetLinkParent(_options, from, to);
         }
 
         public int CountReachableNodes(int node)
         {
-            return _search.CountReachable(_options, node);
+            return _search.GetNodeParent(_options, node);
         }
 
         public Route2 GetDistanceBetweenStops(RouteStop from, RouteStop to)
@@ -464,7 +464,7 @@ namespace App.Routing
             {
                 ValidateNodes(from, to);
 
-                Route2 results = _search.Calculate(_options.Clone(), from, to, _options.ComputeSpreadFactor(), StringTable.GetEntry879(), StringTable.GetEntry880());
+                Route2 results = _search.FindRoute(_options.Clone(), from, to, _options.ComputeSpreadFactor(), StringTable.GetEntry879(), StringTable.GetEntry880());
 
                 // When ReuseCache is true, the search state is reset after each query. The same
                 // step follows every single-query method below.
@@ -523,7 +523,7 @@ namespace App.Routing
                 ValidateNode(start);
                 ValidateArray(targets);
 
-                RouteChain results = _search.Calculate(_options.Clone(), _ownerThreadId, start, targets, StringTable.GetEntry879(), StringTable.GetEntry880(), false, limit);
+                RouteChain results = _search.FindRoutes(_options.Clone(), _ownerThreadId, start, targets, StringTable.GetEntry879(), StringTable.GetEntry880(), false, limit);
 
                 if (_reuseCache)
                 {
@@ -583,7 +583,7 @@ namespace App.Routing
                 ValidateNode(start);
                 ValidateArray(targets);
 
-                RouteChain results = _search.Calculate(_options.Clone(), _ownerThreadId, start, targets, StringTable.GetEntry879(), StringTable.GetEntry880(), false, -1);
+                RouteChain results = _search.FindRoutes(_options.Clone(), _ownerThreadId, start, targets, StringTable.GetEntry879(), StringTable.GetEntry880(), false, -1);
 
                 if (_reuseCache)
                 {
@@ -655,13 +655,13 @@ namespace App.Routing
                     else if (fromFraction > 0.999)
                         from = fromLink.EndNode.Index;
                     else
-                        from = _network.SplitLink(fromLink.LinkId, fromFraction);
+                        from = _network.SplitLink(fromLink.LinkId(), fromFraction);
                     if (toFraction < 0.001)
                         to = toLink.StartNode.Index;
                     else if (toFraction > 0.999)
                         to = toLink.EndNode.Index;
                     else
-                        to = _network.SplitLink(toLink.LinkId, toFraction);
+                        to = _network.SplitLink(toLink.LinkId(), toFraction);
                 }
                 else
                 {
@@ -697,7 +697,7 @@ namespace App.Routing
             try
             {
                 ValidateNodeIndices(from, to);
-                double results = _search.Calculate(_options.Clone(), from, to, _options.ComputeSpreadFactor(), StringTable.GetEntry879(), StringTable.GetEntry880(), true);
+                double results = _search.FindCost(_options.Clone(), from, to, _options.ComputeSpreadFactor(), StringTable.GetEntry879(), StringTable.GetEntry880(), true);
 
                 if (_reuseCache)
                 {
@@ -729,7 +729,7 @@ namespace App.Routing
             {
                 ValidateNodeIndex(from);
 
-                DynamicArray<double> results = _search.Calculate(_options.Clone(), _ownerThreadId, new int[] { from }, targets, _options.GetOffset(), StringTable.GetEntry879(), StringTable.GetEntry880(), false, -1);
+                DynamicArray<double> results = _search.ComputeMatrix(_options.Clone(), _ownerThreadId, new int[] { from }, targets, _options.GetOffset(), StringTable.GetEntry879(), StringTable.GetEntry880(), false, -1);
 
                 if (_reuseCache)
                 {
@@ -761,7 +761,7 @@ namespace App.Routing
             {
                 ValidateNodeIndex(from);
 
-                DynamicArray<double> results = _search.Calculate(_options.Clone(), _ownerThreadId, new int[] { from }, targets, _options.GetOffset(), StringTable.GetEntry879(), StringTable.GetEntry880(), false, limit);
+                DynamicArray<double> results = _search.ComputeMatrix(_options.Clone(), _ownerThreadId, new int[] { from }, targets, _options.GetOffset(), StringTable.GetEntry879(), StringTable.GetEntry880(), false, limit);
 
                 if (_reuseCache)
                 {
@@ -793,13 +793,13 @@ namespace App.Routing
                     else if (fromFraction > 0.999)
                         from = fromLink.EndNode.Index;
                     else
-                        from = _network.SplitLink(fromLink.LinkId, fromFraction);
+                        from = _network.SplitLink(fromLink.LinkId(), fromFraction);
                     if (toFraction < 0.001)
                         to = toLink.StartNode.Index;
                     else if (toFraction > 0.999)
                         to = toLink.EndNode.Index;
                     else
-                        to = _network.SplitLink(toLink.LinkId, toFraction);
+                        to = _network.SplitLink(toLink.LinkId(), toFraction);
                 }
                 else
                 {
@@ -835,7 +835,7 @@ namespace App.Routing
             try
             {
                 ValidateNodeIndices(from, to);
-                Route2 route = _search.Calculate(_options.Clone(), new RouteStop(_network, from, StopKind.Start), new RouteStop(_network, to, StopKind.End), _options.ComputeSpreadFactor(), StringTable.GetEntry879(), StringTable.GetEntry880());
+                Route2 route = _search.FindRoute(_options.Clone(), new RouteStop(_network, from, StopKind.Start), new RouteStop(_network, to, StopKind.End), _options.ComputeSpreadFactor(), StringTable.GetEntry879(), StringTable.GetEntry880());
 
                 if (_reuseCache)
                 {
@@ -868,7 +868,7 @@ namespace App.Routing
             {
                 ValidateNodeIndex(from);
 
-                DynamicArray<Coordinate> results = _search.Calculate(_options.Clone(), _ownerThreadId, from, targets, _options.GetOffset(), StringTable.GetEntry879(), StringTable.GetEntry880(), false, -1);
+                DynamicArray<Coordinate> results = _search.GetDistanceAndTime(_options.Clone(), _ownerThreadId, from, targets, _options.GetOffset(), StringTable.GetEntry879(), StringTable.GetEntry880(), false, -1);
 
                 if (_reuseCache)
                 {
@@ -900,7 +900,7 @@ namespace App.Routing
             {
                 ValidateNodeIndex(from);
 
-                DynamicArray<Coordinate> results = _search.Calculate(_options.Clone(), _ownerThreadId, from, targets, _options.GetOffset(), StringTable.GetEntry879(), StringTable.GetEntry880(), false, limit);
+                DynamicArray<Coordinate> results = _search.GetDistanceAndTime(_options.Clone(), _ownerThreadId, from, targets, _options.GetOffset(), StringTable.GetEntry879(), StringTable.GetEntry880(), false, limit);
 
                 if (_reuseCache)
                 {
@@ -932,13 +932,13 @@ namespace App.Routing
                     else if (fromFraction > 0.999)
                         from = fromLink.EndNode.Index;
                     else
-                        from = _network.SplitLink(fromLink.LinkId, fromFraction);
+                        from = _network.SplitLink(fromLink.LinkId(), fromFraction);
                     if (toFraction < 0.001)
                         to = toLink.StartNode.Index;
                     else if (toFraction > 0.999)
                         to = toLink.EndNode.Index;
                     else
-                        to = _network.SplitLink(toLink.LinkId, toFraction);
+                        to = _network.SplitLink(toLink.LinkId(), toFraction);
                 }
                 else
                 {
@@ -1646,7 +1646,7 @@ namespace App.Routing
                 RouteStop[][] targets = new RouteStop[result.NrRoutes][];
                 for (int j = 0; j < result.NrRoutes; j++)
                 {
-                    var route = result.all[j];
+                    var route = result.Routes[j];
                     origins[j] = new RouteStop[route.NodeCount - 1];
                     targets[j] = new RouteStop[route.NodeCount - 1];
                     for (int i = 0; i < route.NodeCount - 1; i++)
@@ -1679,21 +1679,21 @@ namespace App.Routing
                         // when time windows are used or the chain options are fixed.
                         if (request.UseTimeWindows || (chains[i].Options != null && chains[i].Options.IsFixed))
                         {
-                            double delay = result.all[i].GetStartDelay(settings);
+                            double delay = result.Routes[i].GetSlack(settings);
                             departure = request.Start.GetPlannedTime().AddSeconds(delay);
                         }
                     }
 
                     // The first origin is marked Start. For Inbound the last destination is also
                     // marked End.
-                    chains[i][0].Origin.SetKind(StopKind.Start);
+                    chains[i][0].Origin().SetKind(StopKind.Start);
                     chains[i].ReanchorStartQuiet(departure);
                     if (request.RouteType2 == FleetRouteType.Inbound)
-                        chains[i][chains[i].Count - 1].Destination.SetKind(StopKind.End);
+                        chains[i][chains[i].Count - 1].Destination().SetKind(StopKind.End);
 
                     // A negative StopIndex means no vehicle is assigned to the route. The
                     // vehicle's Duration then scales every leg when it differs from 1.
-                    int vehicle = result.all[i].StopIndex;
+                    int vehicle = result.Routes[i].StopIndex;
                     if (settings.Vehicles != null && vehicle >= 0)
                     {
                         if (settings.Vehicles[vehicle].Duration != 1.0d)
@@ -1927,12 +1927,12 @@ namespace App.Routing
                 // The points go in the order start, waypoints, end. For tours other than
                 // StartToEnd, the end point becomes one more waypoint.
                 List<NetworkNode> nodes = new List<NetworkNode>();
-                nodes.Add(_network.Bounds.SnapNode(startX, startY, snap));
+                nodes.Add(_network.Bounds.FindNearestNode(startX, startY, snap));
                 for (int j = 0; j < viaX.Length; j++)
                 {
-                    nodes.Add(_network.Bounds.SnapNode(viaX[j], viaY[j], snap));
+                    nodes.Add(_network.Bounds.FindNearestNode(viaX[j], viaY[j], snap));
                 }
-                nodes.Add(_network.Bounds.SnapNode(endX, endY, snap));
+                nodes.Add(_network.Bounds.FindNearestNode(endX, endY, snap));
                 return CalculateNodeRouteKind(nodes.ToArray(), kind);
             }
             finally
@@ -2370,7 +2370,7 @@ namespace App.Routing
             _network.LockHandle.EnterReadLock();
             try
             {
-                RouteSearch.CacheResult reach = _search.Calculate(_options.Clone(), _ownerThreadId, request.NodeIndices2, request.MaxDuration2, request.Speeds2, StringTable.GetEntry897(), StringTable.GetEntry898());
+                RouteSearch.CacheResult reach = _search.ComputeReach(_options.Clone(), _ownerThreadId, request.NodeIndices2, request.MaxDuration2, request.Speeds2, StringTable.GetEntry897(), StringTable.GetEntry898());
                 if (_reuseCache)
                 {
                     _search.ResetSearchState();
@@ -2502,7 +2502,7 @@ namespace App.Routing
                 {
                     offset = _options.GetOffset();
                 }
-                DynamicArray<double> results = _search.Calculate(_options.Clone(), _ownerThreadId, origins, targets, offset, StringTable.GetEntry879(), StringTable.GetEntry880(), false, 0);
+                DynamicArray<double> results = _search.ComputeMatrix(_options.Clone(), _ownerThreadId, origins, targets, offset, StringTable.GetEntry879(), StringTable.GetEntry880(), false, 0);
                 if (_reuseCache)
                 {
                     _search.ResetSearchState();
@@ -2591,7 +2591,7 @@ namespace App.Routing
                 RouteSearch.CacheResult reach;
                 try
                 {
-                    reach = _search.Calculate(_options.Clone(), _ownerThreadId, request.NodeIndices2, request.MaxDuration2, request.Speeds2, StringTable.GetEntry897(), StringTable.GetEntry898());
+                    reach = _search.ComputeReach(_options.Clone(), _ownerThreadId, request.NodeIndices2, request.MaxDuration2, request.Speeds2, StringTable.GetEntry897(), StringTable.GetEntry898());
                 }
                 finally
                 {
@@ -2606,7 +2606,7 @@ namespace App.Routing
                 }
                 // Nodes with a non-negative cost count as reached. The array is sized by
                 // ReachedCount, so the two counts must agree.
-                int[] reached = new int[reach.ReachedCount];
+                int[] reached = new int[reach.ExpandedCount];
                 int count = 0;
                 for (int i = 0; i < reach.Costs.Length; i++)
                 {
@@ -2615,7 +2615,7 @@ namespace App.Routing
                         reached[count++] = i;
                     }
                 }
-                RouteGroupAnalyzer.ThresholdNodeGroup group = new RouteGroupAnalyzer.ThresholdNodeGroup(_network, reached, reach.Order, reach.Predecessors, reach.Visited, reach.PredecessorLinks, reach.Distances, reach.Durations, reach.Costs, request.NodeIndices2, 0d, request.MaxDuration2);
+                RouteGroupAnalyzer.ThresholdNodeGroup group = new RouteGroupAnalyzer.ThresholdNodeGroup(_network, reached, reach.LinkKinds, reach.ReachedLinks, reach.BlockedLinks, reach.FrontierLinks, reach.Parents, reach.Origins, reach.Costs, request.NodeIndices2, 0d, request.MaxDuration2);
                 if (_reuseCache)
                 {
                     _search.ResetSearchState();
@@ -2868,7 +2868,7 @@ namespace App.Routing
                     {
                         hasKinds = true;
                     }
-                    if (rules[i].HasEarliest || rules[i].HasLatest)
+                    if (rules[i].HasReadyTime || rules[i].HasDueTime)
                     {
                         hasTimeWindows = true;
                     }
@@ -3682,7 +3682,7 @@ namespace App.Routing
                             matrix[i][j] = pairs[i][j].X;
                             break;
                         case MatrixSelection.CombinedCost:
-                            matrix[i][j] = _options.GetConstraints().TimePrice * pairs[i][j].X * 0d + _options.GetConstraints().DistancePrice * pairs[i][j].Y;
+                            matrix[i][j] = _options.GetConstraints().TimePrice * pairs[i][j].X / 3600.0 + _options.GetConstraints().DistancePrice * pairs[i][j].Y;
                             break;
                         default:
                             throw new InvalidArgumentRouteException(StringTable.GetEntry931() + selection.ToString());
@@ -3750,7 +3750,7 @@ namespace App.Routing
                                 // claims next, so the rows of one worker are not contiguous.
                                 while (item < args.ItemCount)
                                 {
-                                    chains[item] = _workerSearches[args.CacheIndex].Calculate(args.Network, args.CacheIndex, origins[item], targets[item], args.ProgressText, StringTable.GetEntry932(), args.Flag, -1);
+                                    chains[item] = _workerSearches[args.CacheIndex].FindRoutes(args.Network, args.CacheIndex, origins[item], targets[item], args.ProgressText, StringTable.GetEntry932(), args.Flag, -1);
                                     item = Interlocked.Increment(ref _nextItem);
                                     if (_cancelled)
                                     {
@@ -3770,7 +3770,7 @@ namespace App.Routing
                                 int[][] targets = (int[][])args.ArgsB;
                                 while (item < args.ItemCount)
                                 {
-                                    DynamicArray<double> row = _workerSearches[args.CacheIndex].Calculate(args.Network, args.CacheIndex, new int[] { origins[item] }, targets[item], _options.GetOffset(), args.ProgressText, StringTable.GetEntry932(), args.Flag, -1);
+                                    DynamicArray<double> row = _workerSearches[args.CacheIndex].ComputeMatrix(args.Network, args.CacheIndex, new int[] { origins[item] }, targets[item], _options.GetOffset(), args.ProgressText, StringTable.GetEntry932(), args.Flag, -1);
                                     matrix[item] = row.ToArray();
                                     item = Interlocked.Increment(ref _nextItem);
                                     if (_cancelled)
@@ -3791,7 +3791,7 @@ namespace App.Routing
                                 int[][] targets = (int[][])args.ArgsB;
                                 while (item < args.ItemCount)
                                 {
-                                    DynamicArray<Coordinate> row = _workerSearches[args.CacheIndex].Calculate(args.Network, args.CacheIndex, origins[item], targets[item], _options.GetOffset(), args.ProgressText, StringTable.GetEntry932(), args.Flag, -1);
+                                    DynamicArray<Coordinate> row = _workerSearches[args.CacheIndex].GetDistanceAndTime(args.Network, args.CacheIndex, origins[item], targets[item], _options.GetOffset(), args.ProgressText, StringTable.GetEntry932(), args.Flag, -1);
                                     matrix[item] = row.ToArray();
                                     item = Interlocked.Increment(ref _nextItem);
                                     if (_cancelled)
@@ -3821,7 +3821,7 @@ namespace App.Routing
                                 RouteStop[] targets = (RouteStop[])args.ArgsB;
                                 while (item < args.ItemCount)
                                 {
-                                    routes[item] = _workerSearches[args.CacheIndex].Calculate(args.Network, origins[item], targets[item], args.Network.ComputeSpreadFactor(), args.ProgressText, StringTable.GetEntry932());
+                                    routes[item] = _workerSearches[args.CacheIndex].FindRoute(args.Network, origins[item], targets[item], args.Network.ComputeSpreadFactor(), args.ProgressText, StringTable.GetEntry932());
                                     item = Interlocked.Increment(ref _nextItem);
                                     if (_cancelled)
                                     {
@@ -3853,7 +3853,7 @@ namespace App.Routing
                                 int[] targets = (int[])args.ArgsB;
                                 while (item < args.ItemCount)
                                 {
-                                    costs[item] = _workerSearches[args.CacheIndex].Calculate(args.Network, origins[item], targets[item], args.Network.ComputeSpreadFactor(), args.ProgressText, StringTable.GetEntry932(), true);
+                                    costs[item] = _workerSearches[args.CacheIndex].FindCost(args.Network, origins[item], targets[item], args.Network.ComputeSpreadFactor(), args.ProgressText, StringTable.GetEntry932(), true);
                                     item = Interlocked.Increment(ref _nextItem);
                                     if (_cancelled)
                                     {
@@ -4304,12 +4304,33 @@ namespace App.Routing
             }
 
             /// <summary>
+            /// The stops in node order: node n of the fleet problem is stop n - 1.
+            /// </summary>
+            internal RouteStop[] GetStops()
+            {
+                return Destinations;
+            }
+
+            internal RouteStop[] GetItems()
+            {
+                return Destinations;
+            }
+
+            /// <summary>
+            /// The depot, node 0 of the fleet problem.
+            /// </summary>
+            internal RouteStop GetDepot()
+            {
+                return Start;
+            }
+
+            /// <summary>
             /// Saves the options to an XML file.
             /// </summary>
             /// <param name="fileName">The file name.</param>
             public void SaveToFile(string fileName)
             {
-                XmlSerializer serializer = new XmlSerializer(typeof(FleetRouteOptions));
+                OptionsXmlSerializer serializer = new OptionsXmlSerializer(typeof(FleetRouteOptions));
                 // FileMode.Create overwrites an existing file. Settings and ExtraObject are not
                 // written.
                 using (FileStream stream = new FileStream(fileName, FileMode.Create))
@@ -4329,7 +4350,7 @@ namespace App.Routing
                     return;
                 }
                 stop.Route = network;
-                stop.Node = network.Bounds.SnapNode(stop.Snapshot.X, stop.Snapshot.Y, true);
+                stop.Node = network.Bounds.FindNearestNode(stop.Snapshot.X, stop.Snapshot.Y, true);
                 stop.Node.Weight = stop.Snapshot.Weight;
                 stop.Node.State = stop.Snapshot.State;
             }
@@ -4341,7 +4362,7 @@ namespace App.Routing
                     throw new FileNotFoundException(StringTable.GetString277() + fileName + StringTable.GetString278());
                 }
 
-                XmlSerializer serializer = new XmlSerializer(typeof(FleetRouteOptions));
+                OptionsXmlSerializer serializer = new OptionsXmlSerializer(typeof(FleetRouteOptions));
                 FleetRouteOptions results;
                 using (FileStream stream = new FileStream(fileName, FileMode.Open))
                 {
@@ -4436,6 +4457,304 @@ namespace App.Routing
             RouteResults = 1,
             SingleValues = 2,
             CostPairs = 3,
+        }
+    }
+}
+
+namespace App.Routing
+{
+    using System.Collections;
+    using System.Globalization;
+    using System.Reflection;
+    using System.Xml;
+    using System.Xml.Linq;
+
+    /// <summary>
+    /// Writes and reads an object as XML the way XmlSerializer does: public read-write
+    /// properties and public fields, base class first and in declaration order, [XmlIgnore]
+    /// members left out, [XmlElement] names kept and null members not written. XmlSerializer
+    /// itself takes only public types, and the options and what they hold are internal.
+    /// </summary>
+    internal sealed class OptionsXmlSerializer
+    {
+        private const string ItemName = "Item";
+        private const string NilName = "nil";
+        private const int MaxDepth = 64;
+        private readonly Type _type;
+
+        public OptionsXmlSerializer(Type type)
+        {
+            _type = type;
+        }
+
+        public void Serialize(Stream stream, object value)
+        {
+            XmlWriterSettings settings = new XmlWriterSettings();
+            settings.Indent = true;
+            using (XmlWriter writer = XmlWriter.Create(stream, settings))
+            {
+                writer.WriteStartDocument();
+                WriteValue(writer, _type.Name, _type, value, 0);
+                writer.WriteEndDocument();
+            }
+        }
+
+        public object Deserialize(Stream stream)
+        {
+            XElement root = XDocument.Load(stream).Root;
+            if (root == null || root.Name.LocalName != _type.Name)
+            {
+                throw new InvalidOperationException(_type.Name);
+            }
+            return ReadValue(root, _type);
+        }
+
+        private static bool IsSimple(Type type)
+        {
+            return type.IsPrimitive || type.IsEnum || type == typeof(string) || type == typeof(decimal)
+                || type == typeof(DateTime) || type == typeof(TimeSpan) || type == typeof(Guid);
+        }
+
+        private static bool IsList(Type type)
+        {
+            return type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>);
+        }
+
+        /// <summary>
+        /// One member written as an element: a field, a property, or a decompiled accessor pair
+        /// (GetX()/SetX(value) marked [SpecialName], which were properties in the original).
+        /// </summary>
+        private sealed class XmlMember
+        {
+            public string Name;
+            public Type Type;
+            public FieldInfo Field;
+            public MethodInfo Getter;
+            public MethodInfo Setter;
+            public int Order;
+
+            public object GetValue(object target)
+            {
+                return Field != null ? Field.GetValue(target) : Getter.Invoke(target, null);
+            }
+
+            public void SetValue(object target, object value)
+            {
+                if (Field != null)
+                {
+                    Field.SetValue(target, value);
+                }
+                else
+                {
+                    Setter.Invoke(target, new object[] { value });
+                }
+            }
+        }
+
+        private static bool IsWritable(Type type)
+        {
+            return !type.IsInterface && type != typeof(object) && !typeof(Delegate).IsAssignableFrom(type);
+        }
+
+        /// <summary>
+        /// Members of types that XmlSerializer can't write (interfaces, delegates, plain object)
+        /// are passed over; so are accessor pairs of a type without a parameterless constructor.
+        /// Setters run in declaration order, so one that checks an earlier member sees it set.
+        /// </summary>
+        private static List<XmlMember> GetMembers(Type type)
+        {
+            List<XmlMember> members = new List<XmlMember>();
+            if (type.BaseType != null && type.BaseType != typeof(object) && type.BaseType != typeof(ValueType))
+            {
+                members.AddRange(GetMembers(type.BaseType));
+            }
+            List<XmlMember> own = new List<XmlMember>();
+            BindingFlags flags = BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly;
+            foreach (FieldInfo field in type.GetFields(flags))
+            {
+                if (!field.IsInitOnly && !field.IsLiteral && !field.IsDefined(typeof(XmlIgnoreAttribute), true) && IsWritable(field.FieldType))
+                {
+                    own.Add(new XmlMember { Name = GetName(field), Type = field.FieldType, Field = field, Order = field.MetadataToken - int.MaxValue });
+                }
+            }
+            foreach (PropertyInfo property in type.GetProperties(flags))
+            {
+                MethodInfo getter = property.GetGetMethod();
+                MethodInfo setter = property.GetSetMethod();
+                if (getter != null && setter != null && property.GetIndexParameters().Length == 0
+                    && !property.IsDefined(typeof(XmlIgnoreAttribute), true) && IsWritable(property.PropertyType))
+                {
+                    own.Add(new XmlMember { Name = GetName(property), Type = property.PropertyType, Getter = getter, Setter = setter, Order = setter.MetadataToken });
+                }
+            }
+            foreach (MethodInfo setter in type.GetMethods(flags))
+            {
+                ParameterInfo[] parameters = setter.GetParameters();
+                if (!setter.IsSpecialName || !setter.Name.StartsWith("Set", StringComparison.Ordinal) || parameters.Length != 1)
+                {
+                    continue;
+                }
+                string name = setter.Name.Substring(3);
+                Type memberType = parameters[0].ParameterType;
+                MethodInfo getter = type.GetMethod("Get" + name, flags, null, Type.EmptyTypes, null);
+                if (getter == null || !getter.IsSpecialName || getter.ReturnType != memberType || !IsWritable(memberType)
+                    || type.GetProperty(name, flags) != null || type.GetField(name, flags) != null
+                    || !IsSimple(memberType) && !memberType.IsArray && !memberType.IsValueType && memberType.GetConstructor(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance, null, Type.EmptyTypes, null) == null)
+                {
+                    continue;
+                }
+                own.Add(new XmlMember { Name = name, Type = memberType, Getter = getter, Setter = setter, Order = setter.MetadataToken });
+            }
+            own.Sort((a, b) => a.Order.CompareTo(b.Order));
+            members.AddRange(own);
+            return members;
+        }
+
+        private static string GetName(MemberInfo member)
+        {
+            XmlElementAttribute element = (XmlElementAttribute)Attribute.GetCustomAttribute(member, typeof(XmlElementAttribute));
+            return element != null && !string.IsNullOrEmpty(element.ElementName) ? element.ElementName : member.Name;
+        }
+
+        private static void WriteValue(XmlWriter writer, string name, Type type, object value, int depth)
+        {
+            if (depth > MaxDepth)
+            {
+                throw new InvalidOperationException(name);
+            }
+            type = Nullable.GetUnderlyingType(type) ?? type;
+            writer.WriteStartElement(name);
+            if (value == null)
+            {
+                writer.WriteAttributeString(NilName, XmlConvert.ToString(true));
+            }
+            else if (IsSimple(type))
+            {
+                writer.WriteString(ToText(value));
+            }
+            else if (type.IsArray || IsList(type))
+            {
+                Type itemType = type.IsArray ? type.GetElementType() : type.GetGenericArguments()[0];
+                foreach (object item in (IEnumerable)value)
+                {
+                    WriteValue(writer, ItemName, itemType, item, depth + 1);
+                }
+            }
+            else
+            {
+                foreach (XmlMember member in GetMembers(type))
+                {
+                    object memberValue = member.GetValue(value);
+                    if (memberValue != null)
+                    {
+                        WriteValue(writer, member.Name, member.Type, memberValue, depth + 1);
+                    }
+                }
+            }
+            writer.WriteEndElement();
+        }
+
+        private static object ReadValue(XElement element, Type type)
+        {
+            XAttribute nil = element.Attribute(NilName);
+            if (nil != null && XmlConvert.ToBoolean(nil.Value))
+            {
+                return null;
+            }
+            type = Nullable.GetUnderlyingType(type) ?? type;
+            if (IsSimple(type))
+            {
+                return FromText(element.Value, type);
+            }
+            if (type.IsArray)
+            {
+                List<XElement> items = new List<XElement>(element.Elements(ItemName));
+                Array array = Array.CreateInstance(type.GetElementType(), items.Count);
+                for (int i = 0; i < items.Count; i++)
+                {
+                    array.SetValue(ReadValue(items[i], type.GetElementType()), i);
+                }
+                return array;
+            }
+            object result = Activator.CreateInstance(type, true);
+            if (IsList(type))
+            {
+                foreach (XElement item in element.Elements(ItemName))
+                {
+                    ((IList)result).Add(ReadValue(item, type.GetGenericArguments()[0]));
+                }
+                return result;
+            }
+            // Members are set in declaration order, so setters that depend on earlier members
+            // (CalculationTimeout before CalculationTiming2, a stop's kind before its window) see
+            // them set.
+            foreach (XmlMember member in GetMembers(type))
+            {
+                XElement child = element.Element(member.Name);
+                if (child != null)
+                {
+                    member.SetValue(result, ReadValue(child, member.Type));
+                }
+            }
+            return result;
+        }
+
+        private static string ToText(object value)
+        {
+            if (value is DateTime)
+            {
+                return XmlConvert.ToString((DateTime)value, XmlDateTimeSerializationMode.RoundtripKind);
+            }
+            if (value is TimeSpan)
+            {
+                return XmlConvert.ToString((TimeSpan)value);
+            }
+            if (value is bool)
+            {
+                return XmlConvert.ToString((bool)value);
+            }
+            if (value is Enum || value is string || value is Guid)
+            {
+                return value.ToString();
+            }
+            if (value is char)
+            {
+                return XmlConvert.ToString((int)(char)value);
+            }
+            return Convert.ToString(value, CultureInfo.InvariantCulture);
+        }
+
+        private static object FromText(string text, Type type)
+        {
+            if (type == typeof(string))
+            {
+                return text;
+            }
+            if (type == typeof(DateTime))
+            {
+                return XmlConvert.ToDateTime(text, XmlDateTimeSerializationMode.RoundtripKind);
+            }
+            if (type == typeof(TimeSpan))
+            {
+                return XmlConvert.ToTimeSpan(text);
+            }
+            if (type == typeof(bool))
+            {
+                return XmlConvert.ToBoolean(text);
+            }
+            if (type.IsEnum)
+            {
+                return Enum.Parse(type, text);
+            }
+            if (type == typeof(Guid))
+            {
+                return Guid.Parse(text);
+            }
+            if (type == typeof(char))
+            {
+                return (char)XmlConvert.ToInt32(text);
+            }
+            return Convert.ChangeType(text, type, CultureInfo.InvariantCulture);
         }
     }
 }

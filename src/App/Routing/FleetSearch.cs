@@ -328,10 +328,8 @@ namespace App.Routing
 				}
 			}
 		}
-		internal int CountActiveWorkers
+		internal int CountActiveWorkers()
 		{
-			get
-			{
 				int count = 0;
 				if (workers != null)
 				{
@@ -344,7 +342,6 @@ namespace App.Routing
 					}
 				}
 				return count;
-			}
 		}
 		private RenroRo.FleetRoute.FleetResult CloneForOutput(RenroRo.FleetRoute.FleetResult result, ObjectPool<RenroRo.FleetRoute.FleetResult> pool)
 		{
@@ -387,7 +384,7 @@ namespace App.Routing
 			}
 			int[] visits = new int[options.Constraints.Length];
 			double expectedTotal = 0;
-			RenroRo.FleetRoute.FleetRoute[] routes = result.AllRoutes;
+			RenroRo.FleetRoute.FleetRoute[] routes = result.Routes;
 			for (int r = 0; r < result.NrRoutes; r++)
 			{
 				int count = routes[r].NodeCount;
@@ -422,9 +419,10 @@ namespace App.Routing
 					if (p < count - 1)
 					{
 						short next = routes[r].Nodes[p + 1];
+						// After Run the copies are dropped and options holds the caller's matrices again.
 						double leg = options.Solver == ComputeMode.Euclidean3DCost
-							? originalSegments[node][next].X
-							: originalCosts[node][next];
+							? (originalSegments ?? options.SegmentMatrix)[node][next].X
+							: (originalCosts ?? options.CostMatrix)[node][next];
 						if (options.ReportProgress)
 						{
 							result.Routes[r].ScaleByCompartment(options, ref leg);
@@ -828,7 +826,7 @@ namespace App.Routing
 					if (!assigned[i])
 					{
 						missing += (missing == StringTable.GetString113() ? StringTable.GetString113() : StringTable.CachedString575()) +
-							(options.EquipmentKind.GetItems()[i - 1].GetName() != null ? options.EquipmentKind.GetItems()[i - 1].GetName() : (i - 1).ToString());
+							(options.EquipmentKind.GetItems()[i - 1].GetLabel() != null ? options.EquipmentKind.GetItems()[i - 1].GetLabel() : (i - 1).ToString());
 					}
 				}
 				this.StatusMessage = StringTable.GetEntry772() + missing + StringTable.GetEntry773();
@@ -846,7 +844,7 @@ namespace App.Routing
 			result.Refresh(true);
 			double previousRatio = -1;
 			double ratio = -1;
-			bool[] visited = new bool[result.AllRoutes.Length];
+			bool[] visited = new bool[result.Routes.Length];
 			// The most loaded route without a vehicle is found. If its load ratio is at least 0.5,
 			// it swaps with the first route that has a vehicle, is below 0.499 and can be swapped.
 			// The loop stops when no route is left, the ratio drops below 0.5, or the ratio
@@ -860,15 +858,15 @@ namespace App.Routing
 				}
 				visited[heaviest] = true;
 				previousRatio = ratio;
-				ratio = result.AllRoutes[heaviest].GetLoadRatio(options);
+				ratio = result.Routes[heaviest].GetLoadRatio(options);
 				if (ratio < 0.5)
 				{
 					break;
 				}
-				for (short other = 0; other < result.AllRoutes.Length; other++)
+				for (short other = 0; other < result.Routes.Length; other++)
 				{
-					if (result.AllRoutes[other].StopIndex >= 0
-						&& result.AllRoutes[other].GetLoadRatio(options) < 0.499
+					if (result.Routes[other].StopIndex >= 0
+						&& result.Routes[other].GetLoadRatio(options) < 0.499
 						&& result.CanSwapRoutes(other, heaviest, true))
 					{
 						result.SwapRoutes(other, heaviest);
@@ -881,9 +879,9 @@ namespace App.Routing
 			{
 				throw new RenroRo.Shared.InternalErrorRouteException(StringTable.GetEntry774());
 			}
-			for (int i = 0; i < result.AllRoutes.Length; i++)
+			for (int i = 0; i < result.Routes.Length; i++)
 			{
-				if (!result.AllRoutes[i].IsValidExceptCost(options, false))
+				if (!result.Routes[i].IsValidExceptCost(options, false))
 				{
 					throw new RenroRo.Shared.InternalErrorRouteException(StringTable.GetEntry775() + i + StringTable.GetEntry776());
 				}
@@ -894,7 +892,7 @@ namespace App.Routing
 		{
 			double highest = -1;
 			short heaviest = -1;
-			RenroRo.FleetRoute.FleetRoute[] routes = result.AllRoutes;
+			RenroRo.FleetRoute.FleetRoute[] routes = result.Routes;
 			for (short i = 0; i < routes.Length; i++)
 			{
 				if (routes[i].StopIndex < 0 && !visited[i])
@@ -929,7 +927,7 @@ namespace App.Routing
 					if (allPriced)
 					{
 						System.Collections.Generic.List<RouteSegment> free = new System.Collections.Generic.List<RouteSegment>(options.Vehicles);
-						foreach (RenroRo.FleetRoute.FleetRoute route in result.AllRoutes)
+						foreach (RenroRo.FleetRoute.FleetRoute route in result.Routes)
 						{
 							if (route.StopIndex >= 0)
 							{
@@ -947,13 +945,13 @@ namespace App.Routing
 						}
 						for (int r = 0; r < result.NrRoutes; r++)
 						{
-							if (result.AllRoutes[r].StopIndex >= 0)
+							if (result.Routes[r].StopIndex >= 0)
 							{
-								double bestCost = result.AllRoutes[r].GetTotalCost(options);
+								double bestCost = result.Routes[r].GetTotalCost(options);
 								short bestVehicle = -1;
 								foreach (RouteSegment vehicle in free)
 								{
-									short current = result.AllRoutes[r].StopIndex;
+									short current = result.Routes[r].StopIndex;
 									short index = -1;
 									for (int v = 0; v < options.Vehicles.Length; v++)
 									{
@@ -965,9 +963,9 @@ namespace App.Routing
 									}
 									if (index >= 0)
 									{
-										result.AllRoutes[r].StopIndex = index;
-										double cost = result.AllRoutes[r].GetTotalCost(options);
-										if (cost < bestCost && result.AllRoutes[r].IsValidExceptCost(options, true))
+										result.Routes[r].StopIndex = index;
+										double cost = result.Routes[r].GetTotalCost(options);
+										if (cost < bestCost && result.Routes[r].IsValidExceptCost(options, true))
 										{
 											bestCost = cost;
 											bestVehicle = index;
@@ -975,15 +973,15 @@ namespace App.Routing
 									}
 									// The route's vehicle is put back after each trial, so only
 									// the final choice below changes it.
-									result.AllRoutes[r].StopIndex = current;
+									result.Routes[r].StopIndex = current;
 								}
 								if (bestVehicle != -1)
 								{
 									// The old vehicle is freed before the new one is taken, so it
 									// can serve later routes.
-									free.Add(options.Vehicles[result.AllRoutes[r].StopIndex]);
+									free.Add(options.Vehicles[result.Routes[r].StopIndex]);
 									free.Remove(options.Vehicles[bestVehicle]);
-									result.AllRoutes[r].StopIndex = bestVehicle;
+									result.Routes[r].StopIndex = bestVehicle;
 								}
 							}
 						}
@@ -1113,7 +1111,7 @@ namespace App.Routing
 						}
 					}
 				}
-				if (options.Constraints[i1].HasWindowStart && options.Constraints[i1].HasWindowEnd && options.Constraints[i1].WindowStart > options.Constraints[i1].WindowEnd)
+				if (options.Constraints[i1].HasReadyTime && options.Constraints[i1].HasDueTime && options.Constraints[i1].ReadyTime > options.Constraints[i1].DueTime)
 				{
 					throw new RenroRo.Shared.InvalidArgumentRouteException(StringTable.GetEntry787());
 				}

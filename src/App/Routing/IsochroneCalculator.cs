@@ -537,12 +537,12 @@ namespace App.Routing
 			{
 				throw new InvalidOperationRouteException(StringTable.GetEntry856());
 			}
-			return this.contourGrid.CellAt(x, y).Value;
+			return this.contourGrid.GetCellAt(x, y).Value;
 		}
 
 		public void SetSourceAt(double x, double y)
 		{
-			int index = this.engine.Network.Bounds.FindNodeIndex(x, y, true);
+			int index = this.engine.Network.Bounds.FindNearest(x, y, true);
 			this.SetSourceIndices(new int[]
 			{
 				index
@@ -775,7 +775,7 @@ namespace App.Routing
 							for (int j = 0; j < this.engine.Network.GetNodeLinkCount(this.sourceIndices[i]); j++)
 							{
 								int link = this.engine.Network.GetNodeLinkId(this.sourceIndices[i], j);
-								double linkCost = this.engine.GetLinkCost(-2147483646, this.engine.Network.GetStartNode(link), this.engine.Network.GetEndNode(link), false);
+								double linkCost = this.engine.GetViaCost(-2147483646, this.engine.Network.GetStartNode(link), this.engine.Network.GetEndNode(link), false);
 								if (linkCost < this.engine.Options.GetOffset())
 								{
 									longestLink = Math.Max(longestLink, linkCost);
@@ -863,7 +863,7 @@ namespace App.Routing
 						this.contourGrid.SetClampRange(this.clipLeft, this.clipTop, this.clipRight, this.clipBottom);
 					}
 					this.contourGrid.Generate(true);
-					this.contourGrid.SetFillMode(ContourGrid.FillMode.Solid);
+					this.contourGrid.Fill(ContourGrid.FillMode.Solid);
 				}
 				this.engine.Network.CheckMemoryUsage(true);
 			}
@@ -902,7 +902,7 @@ namespace App.Routing
 			{
 				throw new InvalidArgumentRouteException(StringTable.GetEntry861());
 			}
-			this.CalculateGrid(level, viewport.MinX, viewport.MinY, viewport.MaxX, viewport.MaxY, viewport.Width, viewport.Height);
+			this.CalculateGrid(level, viewport.MinX, viewport.MinY, viewport.MaxX, viewport.MaxY, viewport.ImageWidth, viewport.ImageHeight);
 		}
 
 		public void CalculateGrid(double level, double minX, double minY, double maxX, double maxY, int width, int height)
@@ -994,12 +994,12 @@ namespace App.Routing
 
 		public byte[] RenderArea(DrawColor color, ImageViewport viewport, bool bgra)
 		{
-			return this.RenderBoxOverlay(color, viewport.Width, viewport.Height, viewport.MinX, viewport.MinY, viewport.MaxX, viewport.MaxY, bgra, null);
+			return this.RenderBoxOverlay(color, viewport.ImageWidth, viewport.ImageHeight, viewport.MinX, viewport.MinY, viewport.MaxX, viewport.MaxY, bgra, null);
 		}
 
 		public byte[] RenderAreaOverlay(DrawColor color, ImageViewport viewport, bool bgra, ContourLevel overlay)
 		{
-			return this.RenderBoxOverlay(color, viewport.Width, viewport.Height, viewport.MinX, viewport.MinY, viewport.MaxX, viewport.MaxY, bgra, overlay);
+			return this.RenderBoxOverlay(color, viewport.ImageWidth, viewport.ImageHeight, viewport.MinX, viewport.MinY, viewport.MaxX, viewport.MaxY, bgra, overlay);
 		}
 
 		public byte[] RenderBox(DrawColor color, int width, int height, double minX, double minY, double maxX, double maxY, bool bgra)
@@ -1045,10 +1045,10 @@ namespace App.Routing
 				// is not fitted to the route.
 				if (this.returnsBuffer)
 				{
-					this.pixelCount = this.contourGrid.RenderImage(format, color, 1.0, false, ref this.imageBuffer, this.clipLeft, this.clipTop, 1 + this.clipRight - this.clipLeft, 1 + this.clipBottom - this.clipTop);
+					this.pixelCount = this.contourGrid.RenderBitmap(format, color, 1.0, false, ref this.imageBuffer, this.clipLeft, this.clipTop, 1 + this.clipRight - this.clipLeft, 1 + this.clipBottom - this.clipTop);
 					return this.imageBuffer;
 				}
-				return this.contourGrid.RenderImage(format, color, 1.0, false, this.clipLeft, this.clipTop, width, height, out this.pixelCount);
+				return this.contourGrid.RenderBitmap(format, color, 1.0, false, this.clipLeft, this.clipTop, width, height, out this.pixelCount);
 			}
 			finally
 			{
@@ -1062,7 +1062,7 @@ namespace App.Routing
 			ContourCollection result;
 			try
 			{
-				int index = this.engine.Network.Bounds.NearestNodeIndex(x, y);
+				int index = this.engine.Network.Bounds.FindNearest(x, y);
 				this.SetSourceIndex(index);
 				result = this.ShapesForLevels(new double[]
 				{
@@ -1082,7 +1082,7 @@ namespace App.Routing
 			ContourCollection result;
 			try
 			{
-				int index = this.engine.Network.Bounds.NearestNodeIndex(x, y);
+				int index = this.engine.Network.Bounds.FindNearest(x, y);
 				this.SetSourceIndex(index);
 				result = this.ShapesForLevels(levels);
 			}
@@ -1197,7 +1197,7 @@ namespace App.Routing
 			ContourCollection result;
 			try
 			{
-				if (this.sourceIndices == null || this.sourceIndices.Length == 0)
+				if (indices == null || indices.Length == 0)
 				{
 					result = null;
 				}
@@ -1239,7 +1239,7 @@ namespace App.Routing
 			ContourLevel result;
 			try
 			{
-				int index = this.engine.Network.Bounds.NearestNodeIndex(x, y);
+				int index = this.engine.Network.Bounds.FindNearest(x, y);
 				this.SetSourceIndex(index);
 				result = this.ContourAtLevel(level);
 			}
@@ -1414,7 +1414,8 @@ namespace App.Routing
 		public enum ScaleMode2
 		{
 			Scaled = 1,
-			Pixels = 2
+			Pixels = 2,
+			SimpleFill = Pixels
 		}
 
 		public enum ContourInterval2
@@ -1424,7 +1425,8 @@ namespace App.Routing
 			Interval10 = 3,
 			Interval15 = 4,
 			Interval25 = 5,
-			Interval50 = 6
+			Interval50 = 6,
+			Pixel = Interval10
 		}
 	}
 }

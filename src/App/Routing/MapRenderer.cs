@@ -1037,13 +1037,13 @@ namespace App.Routing
 			// bold selects the 2 px pen, otherwise the pen is 1 px.
 			System.Drawing.Pen pen = bold ? pPathAvoidable : pPathTimeCode;
 
-			for(int i = 0; i < contour.OuterLines.Count; i++)
+			for(int i = 0; i < contour.Outlines().Count; i++)
 			{
-				DrawContour(contour.OuterLines[i], g, pen, converter);
+				DrawContour(contour.Outlines()[i], g, pen, converter);
 			}
-			for(int i = 0; i < contour.InnerLines.Count; i++)
+			for(int i = 0; i < contour.Holes().Count; i++)
 			{
-				DrawContour(contour.InnerLines[i], g, pen, converter);
+				DrawContour(contour.Holes()[i], g, pen, converter);
 			}
 
 			heatmapImage.AddDirtyRect(new Int32Rect(0, 0, heatmapImage.PixelWidth, heatmapImage.PixelHeight));
@@ -1083,12 +1083,12 @@ namespace App.Routing
 			var builder = calculator.ContourBuilder;
 
 			// Colors are given in order of first appearance while scanning column by column. The
-			// sixth distinct region uses LightBlue again. Cells with RegionId -1 stay transparent.
-			for(int x = 0; x < builder.ColumnCount; x++)
+			// sixth distinct region uses LightBlue again. Cells with Group -1 stay transparent.
+			for(int x = 0; x < builder.GridWidth2; x++)
 			{
-				for(int y = 0; y < builder.RowCount; y++)
+				for(int y = 0; y < builder.GridHeight2; y++)
 				{
-					int regionId = builder.GetCell(x, y).RegionId;
+					int regionId = builder.GetCell(x, y).Group;
 					if(regionId == -1)
 					{
 						continue;
@@ -1102,10 +1102,10 @@ namespace App.Routing
 					}
 					System.Drawing.Color cellColor = regionColors[colorIndex % regionColors.Length];
 
-					double left = builder.GetColumnPosition(x, false);
-					double top = builder.GetRowPosition(y, false);
-					double right = builder.GetColumnPosition(x + 1, false);
-					double bottom = builder.GetRowPosition(y + 1, false);
+					double left = builder.CellCenterX(x, false);
+					double top = builder.CellCenterY(y, false);
+					double right = builder.CellCenterX(x + 1, false);
+					double bottom = builder.CellCenterY(y + 1, false);
 					converter.ConvertToBitmapCoordinates(ref left, ref top);
 					converter.ConvertToBitmapCoordinates(ref right, ref bottom);
 
@@ -1159,7 +1159,7 @@ namespace App.Routing
 			{
 				ContourLevel c = contourmap[i];
 
-				if(c.OuterLines.Count <= 0)
+				if(c.Outlines().Count <= 0)
 				{
 					continue;
 				}
@@ -1175,14 +1175,14 @@ namespace App.Routing
 				{
 					// Stepwise levels take the color of their midpoint. Bounds 200 and 400 give
 					// the color for 300.
-					double value = (c.Lowerbound + c.Upperbound) / 2;
+					double value = (c.MinValue() + c.MaxValue()) / 2;
 					areacolor = style.GetColor(value);
 				}
 
 				// outer lines first, then inner lines
-				for(int p = 0; p < c.OuterLines.Count + c.InnerLines.Count; p++)
+				for(int p = 0; p < c.Outlines().Count + c.Holes().Count; p++)
 				{
-					Polyline2 polygon = c.OuterLines.Count <= p ? c.InnerLines[p - c.OuterLines.Count] : c.OuterLines[p];
+					Polyline2 polygon = c.Outlines().Count <= p ? c.Holes()[p - c.Outlines().Count] : c.Outlines()[p];
 
 					// Polygons with 3 or fewer points are left out of the path.
 					if(polygon.Count > 3)

@@ -511,9 +511,9 @@ namespace App.Routing
 			rwLock.EnterWriteLock(false);
 			try
 			{
-				for (int i = 0; i < group.Count(); i++)
+				for (int i = 0; i < group.Count; i++)
 				{
-					RemoveNode(group.NodeIds()[i]);
+					RemoveNode(group.NodeIds[i]);
 				}
 				// The memory check runs once per group, after all its nodes are removed.
 				CheckMemoryUsage(true);
@@ -569,7 +569,7 @@ namespace App.Routing
 
 		public void DeleteLink(RouteLink link)
 		{
-			DisconnectNodes(link.StartNode(), link.EndNode());
+			DisconnectNodes(link.StartNode, link.EndNode);
 		}
 
 		public void ClearNodeLinks(NetworkNode node)
@@ -582,7 +582,7 @@ namespace App.Routing
 		/// </summary>
 		public void DisableNodeLinks(NetworkNode node, int start, int count)
 		{
-			if (start == 0 && count == node.LinkCount())
+			if (start == 0 && count == node.LinkCount)
 			{
 				ClearNodeLinksByIndex(node.Index);
 				return;
@@ -1312,7 +1312,7 @@ namespace App.Routing
 				// bounds is rebuilt with the same extents once the new nodes exist.
 				if (bounds != null)
 				{
-					bounds = new Bounds(this, calculator, bounds.MinX(), bounds.MinY(), bounds.MaxX(), bounds.MaxY());
+					bounds = new Bounds(this, calculator, bounds.MinX, bounds.MinY, bounds.MaxX, bounds.MaxY);
 				}
 			}
 			finally

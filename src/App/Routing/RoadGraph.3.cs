@@ -1352,7 +1352,7 @@ namespace App.Routing
 
         public override string ToString()
         {
-            return StringTable.CachedString701() + Storage().Name + StringTable.CachedString575() + NodeCount + StringTable.CachedString702() + LinkCount + StringTable.CachedString703();
+            return StringTable.CachedString701() + Storage.Name + StringTable.CachedString575() + NodeCount + StringTable.CachedString702() + LinkCount + StringTable.CachedString703();
         }
 
         /// <summary>

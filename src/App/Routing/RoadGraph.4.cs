@@ -990,10 +990,10 @@ this.RecordChange(System.Reflection.MethodBase.GetCurrentMethod().Name,
                     {
                         this.storageInfo.MapWidth = this.Bounds.MapWidth;
                         this.storageInfo.MapHeight = this.Bounds.MapHeight;
-                        this.storageInfo.XMin = this.Bounds.XMin;
-                        this.storageInfo.YMin = this.Bounds.YMin;
-                        this.storageInfo.XMax = this.Bounds.XMax;
-                        this.storageInfo.YMax = this.Bounds.YMax;
+                        this.storageInfo.XMin = this.Bounds.MinX;
+                        this.storageInfo.YMin = this.Bounds.MinY;
+                        this.storageInfo.XMax = this.Bounds.MaxX;
+                        this.storageInfo.YMax = this.Bounds.MaxY;
 
                         double xScale;
                         double yScale;
@@ -1055,7 +1055,7 @@ this.RecordChange(System.Reflection.MethodBase.GetCurrentMethod().Name,
                     cells[column, row].Name = (StringTable.GetEntry713() + (column + (StringTable.GetEntry714() + row)));
                     if ((column == 0))
                     {
-                        cells[column, row].XMin = this.Extent.XMin;
+                        cells[column, row].XMin = this.Extent().XMin;
                     }
                     else
                     {
@@ -1065,15 +1065,15 @@ this.RecordChange(System.Reflection.MethodBase.GetCurrentMethod().Name,
                     }
                     if ((row == 0))
                     {
-                        cells[column, row].YMin = this.Extent.YMin;
+                        cells[column, row].YMin = this.Extent().YMin;
                     }
                     else
                     {
                         cells[column, row].YMin = cells[column, (row - 1)].YMax;
                     }
 
-                    cells[column, row].XMax = (((this.Extent.Width * (column + 1)) / this.loaderSettings.GridWidth) + this.Extent.XMin);
-                    cells[column, row].YMax = (((this.Extent.Height * (row + 1)) / this.loaderSettings.GridHeight) + this.Extent.YMin);
+                    cells[column, row].XMax = (((this.Extent().Width * (column + 1)) / this.loaderSettings.GridWidth) + this.Extent().XMin);
+                    cells[column, row].YMax = (((this.Extent().Height * (row + 1)) / this.loaderSettings.GridHeight) + this.Extent().YMin);
                     cells[column, row].IsLoaded = false;
                 }
             }
@@ -1119,8 +1119,8 @@ this.RecordChange(System.Reflection.MethodBase.GetCurrentMethod().Name,
         /// </summary>
         public RenroRo.Network.DynamicLoaderCell GetLoaderCellAt(double x, double y)
         {
-            if ((((x >= this.bounds.XMin) && (x <= this.bounds.XMax)) && 
-            ((y >= this.bounds.YMin) && (y <= this.bounds.YMax))))
+            if ((((x >= this.bounds.MinX) && (x <= this.bounds.MaxX)) && 
+            ((y >= this.bounds.MinY) && (y <= this.bounds.MaxY))))
             {
                 int column;
                 int row;
@@ -1149,19 +1149,19 @@ this.RecordChange(System.Reflection.MethodBase.GetCurrentMethod().Name,
                 throw new InvalidOperationRouteException(StringTable.GetEntry719());
             }
             column = (int)(this.loaderSettings.GridWidth *
-                            (x - this.bounds.XMin) /
+                            (x - this.bounds.MinX) /
                             this.bounds.Width);
             row = (int)(this.loaderSettings.GridHeight *
-                            (y - this.bounds.YMin) /
+                            (y - this.bounds.MinY) /
                             this.bounds.Height);
 
             // A point on the maximum edge would index one past the grid, so it is moved into the
             // last cell. For example, x = 100 gives 4, which becomes 3.
-            if ((x == this.bounds.XMax))
+            if ((x == this.bounds.MaxX))
             {
                 column--;
             }
-            if ((y == this.bounds.YMax))
+            if ((y == this.bounds.MaxY))
             {
                 row--;
             }

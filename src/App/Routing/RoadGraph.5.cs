@@ -403,7 +403,7 @@ namespace App.Routing
                     {
                         // Add nodes of the other graph to the new area.
                         for (int i = firstCopiedNode; i < NodeCount; i++)
-                            bounds.AddObject(i);
+                            bounds.AddNode(i);
                     }
                 }
                 else
@@ -450,8 +450,11 @@ namespace App.Routing
                                     int nodeToRemove = nodesThatMightBeSplit[j];
                                     if (Nodes[nodeToRemove].NodeStatus == NodeState.Edge)
                                     {
-                                        for (int k = 0; k < Nodes[nodeToRemove].Marker; k++)
-                                            RelinkLink(GetNodeLinkId(nodeToRemove, k), nodeToRemove, keptNode);
+                                        // A moved link leaves the node's list, so the slot is
+                                        // only passed when the link stays.
+                                        for (int k = 0; k < Nodes[nodeToRemove].Marker;)
+                                            if (!RelinkLink(GetNodeLinkId(nodeToRemove, k), nodeToRemove, keptNode))
+                                                k++;
                                         if (Nodes[nodeToRemove].Marker == 0)
                                             RemoveNode(nodeToRemove);
                                         else if (Nodes[nodeToRemove].NodeStatus == NodeState.Edge)
@@ -770,7 +773,8 @@ namespace App.Routing
                 if (LengthUnit == Unit.LatLong)
                 {
                     double east, north;
-                    calculator.GetOffsetCoordinates(x, y, radius, radius, out east, out north);
+                    double offsetDistance = calculator.ConvertDistance(radius, Unit.Kilometer, ElevationUnit);
+                    calculator.GetOffsetCoordinates(x, y, offsetDistance, offsetDistance, out east, out north);
                     left = x - (east - x);
                     bottom = y - (north - y);
                     right = east;
@@ -778,7 +782,8 @@ namespace App.Routing
                 }
                 else
                 {
-                    double offset = calculator.ConvertDistance(radius, ElevationUnit, LengthUnit);
+                    // radius is in kilometres by now.
+                    double offset = calculator.ConvertDistance(radius, Unit.Kilometer, LengthUnit);
                     left = x - offset;
                     bottom = y - offset;
                     right = x + offset;

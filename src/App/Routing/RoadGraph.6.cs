@@ -36,29 +36,29 @@ namespace App.Routing
                 double num4 = b - num2;
                 double num5 = a + num;
                 double num6 = b + num2;
-                if (num3 < this.bounds.MinX()) {
-                    num3 = this.bounds.MinX();
+                if (num3 < this.bounds.MinX) {
+                    num3 = this.bounds.MinX;
                 }
-                if (num3 > this.bounds.MaxX()) {
-                    num3 = this.bounds.MaxX();
+                if (num3 > this.bounds.MaxX) {
+                    num3 = this.bounds.MaxX;
                 }
-                if (num4 < this.bounds.MinY()) {
-                    num4 = this.bounds.MinY();
+                if (num4 < this.bounds.MinY) {
+                    num4 = this.bounds.MinY;
                 }
-                if (num4 > this.bounds.MaxY()) {
-                    num4 = this.bounds.MaxY();
+                if (num4 > this.bounds.MaxY) {
+                    num4 = this.bounds.MaxY;
                 }
-                if (num5 < this.bounds.MinX()) {
-                    num5 = this.bounds.MinX();
+                if (num5 < this.bounds.MinX) {
+                    num5 = this.bounds.MinX;
                 }
-                if (num5 > this.bounds.MaxX()) {
-                    num5 = this.bounds.MaxX();
+                if (num5 > this.bounds.MaxX) {
+                    num5 = this.bounds.MaxX;
                 }
-                if (num6 < this.bounds.MinY()) {
-                    num6 = this.bounds.MinY();
+                if (num6 < this.bounds.MinY) {
+                    num6 = this.bounds.MinY;
                 }
-                if (num6 > this.bounds.MaxY()) {
-                    num6 = this.bounds.MaxY();
+                if (num6 > this.bounds.MaxY) {
+                    num6 = this.bounds.MaxY;
                 }
                 this.FindCellIndex(num3, num4, out i, out o);
                 this.FindCellIndex(num5, num6, out int j, out int k);
@@ -101,10 +101,10 @@ namespace App.Routing
             Interlocked.Increment(ref this.Generation);
             this.rwLock.EnterReadLock();
             try {
-                a = Math.Max(a, this.bounds.MinX());
-                b = Math.Max(b, this.bounds.MinY());
-                e = Math.Min(e, this.bounds.MaxX());
-                g = Math.Min(g, this.bounds.MaxY());
+                a = Math.Max(a, this.bounds.MinX);
+                b = Math.Max(b, this.bounds.MinY);
+                e = Math.Min(e, this.bounds.MaxX);
+                g = Math.Min(g, this.bounds.MaxY);
                 this.FindCellIndex(a, b, out int j, out int k);
                 this.FindCellIndex(e, g, out int l, out int m);
                 for (int o = j; o <= l; o++) {
@@ -124,7 +124,7 @@ namespace App.Routing
             bool result;
             // A point outside the bounds returns false without touching the cell table; points on
             // the edges count as inside. Locking is left to LoadCell.
-            if (a < this.bounds.MinX() || a > this.bounds.MaxX() || b < this.bounds.MinY() || b > this.bounds.MaxY()) {
+            if (a < this.bounds.MinX || a > this.bounds.MaxX || b < this.bounds.MinY || b > this.bounds.MaxY) {
                 result = false;
             } else {
                 this.FindCellIndex(a, b, out int i, out int j);
@@ -723,7 +723,7 @@ namespace App.Routing
             this.LinkNames = new char[num + 10000][];
             for (int l = 0; l < num; l++) {
                 if (array[l] >= 0) {
-                    this.LinkNames[l] = this.routeSnapshot.GetChars(array[l]);
+                    this.LinkNames[l] = this.routeSnapshot[array[l]];
                 } else {
                     this.LinkNames[l] = null;
                 }

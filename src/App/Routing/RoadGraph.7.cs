@@ -109,7 +109,44 @@ namespace App.Routing
             Step10,
             Step11,
             Step12,
-            Step13
+            Step13,
+
+            // Names of the descriptor table (RoadGraph.cs), one per step in table order.
+            Header = Step0,
+            Nodes = Step1,
+            Links = Step2,
+            LoaderCells = Step3,
+            RoadTypes = Step4,
+            NodeX = Step5,
+            NodeY = Step6,
+            NodeData = Step7,
+            LinkData = Step8,
+            NodeCosts = Step9,
+            NodeFlags = Step10,
+            LinkNames = Step11,
+            LinkShapes = Step12,
+            LinkSubnets = Step13,
+
+            // Names used by ClearStorageSection for the arrays the steps hold.
+            Adjacency = Header,
+            LinkRoadTypes = LoaderCells,
+            LinkBits = LinkSubnets,
+
+            // Section codes of ReadSection, ParseSection and WriteSection.
+            LinkIdList = Header,
+            NodeList = Nodes,
+            LinkList = Links,
+            BaseRoadTypes = LoaderCells,
+            Dynamics = RoadTypes,
+            YList = NodeX,
+            XList = NodeY,
+            TrajsSubStore = NodeData,
+            TurnRestrictionsSubStore = LinkData,
+            LengthList = NodeCosts,
+            NodeIdList = NodeFlags,
+            RoadNames = LinkNames,
+            Geometries = LinkShapes,
+            FirstLinkChainId = LinkSubnets
         }
 
         /// <summary>
@@ -195,7 +232,10 @@ namespace App.Routing
         {
             First,
             Second,
-            Third
+            Third,
+            Inside = First,
+            OnEdge = Second,
+            Outside = Third
         }
 
         /// <summary>

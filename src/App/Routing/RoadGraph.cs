@@ -213,7 +213,7 @@ namespace App.Routing
             {
                 // Only a graph loaded with a divided loader can be rebuilt. Any other graph gets
                 // an exception before anything is reset.
-                if (!HasDividedLoader())
+                if (!HasDividedLoader)
                     throw new InvalidOperationRouteException(StringTable.CachedString625());
 
                 // Bounds is emptied before Initialize resets the node arrays, so it holds no node
@@ -275,28 +275,28 @@ namespace App.Routing
                 if (info != null)
                 {
                     //Describing the arrays used with nodes
-                    if (HasCoordinates())
+                    if (HasCoordinates)
                     {
                         NodeX = new double[NodeCapacity];
                         NodeY = new double[NodeCapacity];
                     }
-                    if (HasLengths())
+                    if (HasLengths)
                         NodeCosts = new double[NodeCapacity];
-                    if (HasExtraNodeData())
+                    if (HasExtraNodeData)
                         ExtraNodeData = new object[NodeCapacity];
-                    if (HasNodeTypes())
+                    if (HasNodeTypes)
                         NodeFlags = new int[NodeCapacity];
 
                     //Describing the arrays used with links
-                    if (HasExtraLinkData())
+                    if (HasExtraLinkData)
                         ExtraLinkData = new object[LinkCapacity];
-                    if (HasLinkIndices())
+                    if (HasLinkIndices)
                         LinkBits = new int[LinkCapacity];
-                    if (HasLinkShapes())
+                    if (HasLinkShapes)
                         LinkShapes = new PointD[LinkCapacity][];
-                    if (HasLinkNames())
+                    if (HasLinkNames)
                         LinkNames = new char[LinkCapacity][];
-                    if (HasBaseRoadTypes())
+                    if (HasBaseRoadTypes)
                         LinkRoadTypes = new BaseRoadType[LinkCapacity];
 
                     // The three attribute flags come straight from the storage info. Without

@@ -152,12 +152,22 @@ namespace App.Routing
 			}
 		}
 
+		/// <summary>
+		/// Also the class of a link in a reach search: Regular (0) is not classed yet, Inside was
+		/// reached, Blocked is closed or banned, Frontier leads out of the reached area.
+		/// </summary>
 		public enum NodeKind : byte
 		{
 			Regular,
 			Origin,
 			Destination,
-			Junction
+			Junction,
+			Inside = Origin,
+			Link = Origin,
+			YEL1 = Origin,
+			Blocked = Destination,
+			Frontier = Junction,
+			BoundaryLink = Junction
 		}
 
 		[Serializable]
@@ -518,10 +528,10 @@ namespace App.Routing
 								Array.Resize(ref found, (int)(count * 1.5) + 1000);
 							}
 							found[count++] = node;
-							for (int linkTotal = network.Nodes[node].ys, i = 0; i < linkTotal; i++)
+							for (int linkTotal = network.Nodes[node].Marker, i = 0; i < linkTotal; i++)
 							{
 								int link = network.GetNodeLinkId(node, i);
-								int other = (network.Links[link].yh == node) ? network.Links[link].yi : network.Links[link].yh;
+								int other = (network.Links[link].FromNode == node) ? network.Links[link].ToNode : network.Links[link].FromNode;
 								if (!visited[other] && IsWithinThreshold(other))
 								{
 									stack.Push(other);
@@ -642,10 +652,10 @@ namespace App.Routing
 					first = indexStack.Pop();
 				}
 				descended = false;
-				for (int linkTotal = network.Nodes[current].ys, j = first; j < linkTotal; j++)
+				for (int linkTotal = network.Nodes[current].Marker, j = first; j < linkTotal; j++)
 				{
 					int link = network.GetNodeLinkId(current, j);
-					int other = (network.Links[link].yh == current) ? network.Links[link].yi : network.Links[link].yh;
+					int other = (network.Links[link].FromNode == current) ? network.Links[link].ToNode : network.Links[link].FromNode;
 					if (network.IsLinkTraversable(current, other))
 					{
 						if (order[other] == 0)
@@ -735,10 +745,10 @@ namespace App.Routing
 					first = indexStack.Pop();
 				}
 				descended = false;
-				for (int linkTotal = network.Nodes[current].ys, j = first; j < linkTotal; j++)
+				for (int linkTotal = network.Nodes[current].Marker, j = first; j < linkTotal; j++)
 				{
 					int link = network.GetNodeLinkId(current, j);
-					int other = (network.Links[link].yh == current) ? network.Links[link].yi : network.Links[link].yh;
+					int other = (network.Links[link].FromNode == current) ? network.Links[link].ToNode : network.Links[link].FromNode;
 					if (order[other] == -1)
 					{
 						descended = true;
@@ -764,13 +774,13 @@ namespace App.Routing
 				{
 					low[start] = low[current];
 				}
-				// The link to the parent is recorded when nothing below current reaches above the
-				// parent; a parent with order 1 is never tested.
-				if (low[current] >= order[start] && order[start] != 1)
+				// The link to the parent is recorded when nothing below current reaches the parent
+				// or above it.
+				if (low[current] > order[start])
 				{
 					int link = network.FindLinkBetween(current, start);
 					// With oneWayOnly set, only OneWayFromTo and OneWayToFrom links are recorded.
-					if (!oneWayOnly || network.Links[link].yl == LinkState.OneWayFromTo || network.Links[link].yl == LinkState.OneWayToFrom)
+					if (!oneWayOnly || network.Links[link].LinkStatus == LinkState.OneWayFromTo || network.Links[link].LinkStatus == LinkState.OneWayToFrom)
 					{
 						bridges[link] = true;
 						bridgeCount++;
@@ -964,16 +974,16 @@ namespace App.Routing
 								first = indexStack.Pop();
 							}
 							descended = false;
-							linkTotal = network.Nodes[current].ys;
+							linkTotal = network.Nodes[current].Marker;
 							for (int j = first; j < linkTotal; j++)
 							{
 								link = network.GetNodeLinkId(current, j);
 								// Links in any state other than default, OneWayFromTo or
 								// OneWayToFrom are ignored here, in FloodBlock and in
 								// GetConnectedGroups.
-								if (network.Links[link].yl == default(LinkState) || network.Links[link].yl == LinkState.OneWayFromTo || network.Links[link].yl == LinkState.OneWayToFrom)
+								if (network.Links[link].LinkStatus == default(LinkState) || network.Links[link].LinkStatus == LinkState.OneWayFromTo || network.Links[link].LinkStatus == LinkState.OneWayToFrom)
 								{
-									int other = (network.Links[link].yh == current) ? network.Links[link].yi : network.Links[link].yh;
+									int other = (network.Links[link].FromNode == current) ? network.Links[link].ToNode : network.Links[link].FromNode;
 									if (network.IsNodeActive(other))
 									{
 										if (order[other] == 0)
@@ -1079,7 +1089,7 @@ namespace App.Routing
 				int largestBlock = (largestLink >= 0) ? linkBlocks[largestLink] : 0;
 				for (int l = 0; l < linkBlocks.Length; l++)
 				{
-					if (network.Links[l].yl == default(LinkState) || network.Links[l].yl == LinkState.OneWayFromTo || network.Links[l].yl == LinkState.OneWayToFrom)
+					if (network.Links[l].LinkStatus == default(LinkState) || network.Links[l].LinkStatus == LinkState.OneWayFromTo || network.Links[l].LinkStatus == LinkState.OneWayToFrom)
 					{
 						if (linkBlocks[l] != largestBlock && linkBlocks[l] >= 0)
 						{
@@ -1259,12 +1269,12 @@ namespace App.Routing
 					}
 					visited[node] = true;
 					members[count++] = node;
-					for (int linkTotal = network.Nodes[node].ys, j = 0; j < linkTotal; j++)
+					for (int linkTotal = network.Nodes[node].Marker, j = 0; j < linkTotal; j++)
 					{
 						int link = network.GetNodeLinkId(node, j);
-						if (network.Links[link].yl == default(LinkState) || network.Links[link].yl == LinkState.OneWayToFrom || network.Links[link].yl == LinkState.OneWayFromTo)
+						if (network.Links[link].LinkStatus == default(LinkState) || network.Links[link].LinkStatus == LinkState.OneWayToFrom || network.Links[link].LinkStatus == LinkState.OneWayFromTo)
 						{
-							int other = (network.Links[link].yh == node) ? network.Links[link].yi : network.Links[link].yh;
+							int other = (network.Links[link].FromNode == node) ? network.Links[link].ToNode : network.Links[link].FromNode;
 							if (!visited[other] && network.IsNodeActive(other))
 							{
 								stack.Push(other);
@@ -1368,10 +1378,10 @@ namespace App.Routing
 					{
 						reached[node] = true;
 						count++;
-						for (int linkTotal = network.Nodes[node].ys, i = 0; i < linkTotal; i++)
+						for (int linkTotal = network.Nodes[node].Marker, i = 0; i < linkTotal; i++)
 						{
 							int link = network.GetNodeLinkId(node, i);
-							int other = (network.Links[link].yh == node) ? network.Links[link].yi : network.Links[link].yh;
+							int other = (network.Links[link].FromNode == node) ? network.Links[link].ToNode : network.Links[link].FromNode;
 							if (!reached[other])
 							{
 								stack.Push(other);
@@ -1435,10 +1445,10 @@ namespace App.Routing
 					}
 					reached[node] = true;
 					members[count++] = node;
-					for (int linkTotal = network.Nodes[node].ys, i = 0; i < linkTotal; i++)
+					for (int linkTotal = network.Nodes[node].Marker, i = 0; i < linkTotal; i++)
 					{
 						int link = network.GetNodeLinkId(node, i);
-						int other = (network.Links[link].yh == node) ? network.Links[link].yi : network.Links[link].yh;
+						int other = (network.Links[link].FromNode == node) ? network.Links[link].ToNode : network.Links[link].FromNode;
 						if (!reached[other])
 						{
 							stack.Push(other);
@@ -1479,7 +1489,7 @@ namespace App.Routing
 				{
 					continue;
 				}
-				if (network.Links[link].yl == default(LinkState) || network.Links[link].yl == LinkState.OneWayFromTo || network.Links[link].yl == LinkState.OneWayToFrom)
+				if (network.Links[link].LinkStatus == default(LinkState) || network.Links[link].LinkStatus == LinkState.OneWayFromTo || network.Links[link].LinkStatus == LinkState.OneWayToFrom)
 				{
 					linkBlocks[link] = blockId;
 					linkCount++;
@@ -1495,25 +1505,25 @@ namespace App.Routing
 						nodeBlocks[endNode] = blockId;
 						nodeCount++;
 					}
-					int linkTotal = network.Nodes[startNode].ys;
+					int linkTotal = network.Nodes[startNode].Marker;
 					for (int j = 0; j < linkTotal; j++)
 					{
 						int next = network.GetNodeLinkId(startNode, j);
 						if (linkBlocks[next] != excludedBlock && linkBlocks[next] != blockId)
 						{
-							if (network.Links[next].yl == default(LinkState) || network.Links[next].yl == LinkState.OneWayFromTo || network.Links[next].yl == LinkState.OneWayToFrom)
+							if (network.Links[next].LinkStatus == default(LinkState) || network.Links[next].LinkStatus == LinkState.OneWayFromTo || network.Links[next].LinkStatus == LinkState.OneWayToFrom)
 							{
 								stack.Push(next);
 							}
 						}
 					}
-					linkTotal = network.Nodes[endNode].ys;
+					linkTotal = network.Nodes[endNode].Marker;
 					for (int j = 0; j < linkTotal; j++)
 					{
 						int next = network.GetNodeLinkId(endNode, j);
 						if (linkBlocks[next] != excludedBlock && linkBlocks[next] != blockId)
 						{
-							if (network.Links[next].yl == default(LinkState) || network.Links[next].yl == LinkState.OneWayFromTo || network.Links[next].yl == LinkState.OneWayToFrom)
+							if (network.Links[next].LinkStatus == default(LinkState) || network.Links[next].LinkStatus == LinkState.OneWayFromTo || network.Links[next].LinkStatus == LinkState.OneWayToFrom)
 							{
 								stack.Push(next);
 							}

@@ -340,9 +340,9 @@ namespace App.Routing
                 SolverOptions flags = options.GetDistanceLimit();
                 // The link's Flags field serves as its speed.
                 double speed = network.Links[link].Flags;
-                if (options.RoadModifications != null && options.RoadModifications.Contains(link))
+                if (options.RoadModifications != null && options.RoadModifications.ContainsId(link))
                 {
-                    speed = options.RoadModifications.Get(link).GetSpeed();
+                    speed = options.RoadModifications.FindById(link).GetWeight();
                 }
                 // Base road settings are indexed by road type and change the speed, not the time.
                 // Add adds to it and Multiply scales it; Extra takes part only when BaseRoadsExtra
@@ -866,7 +866,7 @@ namespace App.Routing
                             // (600 + 60) / 6 = 110.
                             speed = (5d * network.MaxLinkWeight + network.AverageLinkWeight) / 6d;
                         }
-                        else if (network.SpeedMeasure == SpeedUnit.MilesPerHour)
+                        else if (network.SpeedMeasure() == SpeedUnit.MilesPerHour)
                         {
                             speed = 70d;
                         }
@@ -1710,7 +1710,7 @@ namespace App.Routing
             {
                 // The destination's service time is added to both the expected and the summed
                 // cost, so it cancels in the final comparison.
-                expectedCost += route.Destination.ServiceDuration.TotalSeconds;
+                expectedCost += route.Destination().ServiceDuration.TotalSeconds;
             }
             for (int i = 0; i < nodes.Count - 1; i++)
             {
@@ -1744,7 +1744,7 @@ namespace App.Routing
             }
             if (route != null)
             {
-                total += route.Destination.ServiceDuration.TotalSeconds;
+                total += route.Destination().ServiceDuration.TotalSeconds;
             }
             // With a CostHandler the totals are not compared.
             return options.CostHandler != null || !MyMath.Diff(total, expectedCost) || ValidationFailed();
@@ -1870,9 +1870,9 @@ namespace App.Routing
             }
             LinkState state = network.Links[link].LinkStatus;
             // A road modification overrides the stored link state.
-            if (options.RoadModifications != null && options.RoadModifications.Contains(link))
+            if (options.RoadModifications != null && options.RoadModifications.ContainsId(link))
             {
-                state = options.RoadModifications.Get(link).GetState();
+                state = options.RoadModifications.FindById(link).GetState();
             }
             // The handler sees cost 0 here and can block the link.
             if (options.ResultHandler != null)
@@ -2160,7 +2160,7 @@ namespace App.Routing
                     double x = network.NodeX[node];
                     double y = network.NodeY[node];
                     // A node outside the map bounds cannot be loaded around.
-                    if (x < network.Bounds.XMin || x > network.Bounds.XMax || y < network.Bounds.YMin || y > network.Bounds.YMax)
+                    if (x < network.Bounds.MinX || x > network.Bounds.MaxX || y < network.Bounds.MinY || y > network.Bounds.MaxY)
                     {
                         throw new InvalidOperationRouteException(StringTable.GetEntry832());
                     }
@@ -3099,7 +3099,19 @@ namespace App.Routing
             // Cloned because the route kind is switched for each link below.
             options = options.Clone();
             ComputeMode kind = options.GetRouteKind();
-            DynamicArray<double> costs = ComputeMatrix(options, ownerThread, new int[] { source }, targets, limit, startMessage, endMessage, quick, maxTargets);
+            // The walk below reads the predecessors of a full expansion, which the cached and the
+            // quick paths of ComputeMatrix do not fill, so both are bypassed here.
+            RouteResultCache cache = routeCache;
+            routeCache = null;
+            DynamicArray<double> costs;
+            try
+            {
+                costs = ComputeMatrix(options, ownerThread, new int[] { source }, targets, limit, startMessage, endMessage, false, maxTargets);
+            }
+            finally
+            {
+                routeCache = cache;
+            }
             if (costs == null)
             {
                 return null;
@@ -3232,7 +3244,7 @@ namespace App.Routing
                 // set back to its earlier value afterwards.
                 if (quick && maxTargets <= 8 && plain && sources.Length == 1 && targets != null)
                 {
-                    bool parallel = options.GetIncludeGeometry();
+                    bool parallel = options.GetAvoidTolls();
                     options.SetAvoidTolls(false);
                     for (int i = 0; i < targets.Length; i++)
                     {
@@ -3499,7 +3511,7 @@ namespace App.Routing
                 }
                 if (quick && maxTargets <= 8 && plain)
                 {
-                    bool parallel = options.GetIncludeGeometry();
+                    bool parallel = options.GetAvoidTolls();
                     options.SetAvoidTolls(false);
                     for (int i = 0; i < destinations.Length; i++)
                     {

@@ -240,15 +240,15 @@ namespace RenroRo.FleetRoute
         {
             if (add)
             {
-                TotalWeight += (float)cargo.Distance();
-                TotalVolume += (float)cargo.Weight();
-                totalOrder += cargo.Order();
+                TotalWeight += (float)cargo.Distance;
+                TotalVolume += (float)cargo.Weight;
+                totalOrder += cargo.Order;
             }
             else
             {
-                TotalWeight -= (float)cargo.Distance();
-                TotalVolume -= (float)cargo.Weight();
-                totalOrder -= cargo.Order();
+                TotalWeight -= (float)cargo.Distance;
+                TotalVolume -= (float)cargo.Weight;
+                totalOrder -= cargo.Order;
             }
         }
 
@@ -259,15 +259,15 @@ namespace RenroRo.FleetRoute
         {
             if (add)
             {
-                Compartments[index].X += cargo.Distance();
-                Compartments[index].Y += cargo.Weight();
-                Compartments[index].Index += cargo.Order();
+                Compartments[index].X += cargo.Distance;
+                Compartments[index].Y += cargo.Weight;
+                Compartments[index].Index += cargo.Order;
             }
             else
             {
-                Compartments[index].X -= cargo.Distance();
-                Compartments[index].Y -= cargo.Weight();
-                Compartments[index].Index -= cargo.Order();
+                Compartments[index].X -= cargo.Distance;
+                Compartments[index].Y -= cargo.Weight;
+                Compartments[index].Index -= cargo.Order;
             }
         }
 
@@ -475,16 +475,16 @@ namespace RenroRo.FleetRoute
 
                 if (rule == 0)
                 {
-                    distance = new LoadTracker(table.Lower() + tolerance);
-                    weight = new LoadTracker(table.Upper() + tolerance);
-                    order = new LoadTracker(table.Depth());
+                    distance = new LoadTracker(table.Lower + tolerance);
+                    weight = new LoadTracker(table.Upper + tolerance);
+                    order = new LoadTracker(table.Depth);
                 }
                 else
                 {
                     RoutingRule routingRule = table.Rules[rule - 1];
-                    distance = new LoadTracker(routingRule.Lower() + tolerance);
-                    weight = new LoadTracker(routingRule.Upper() + tolerance);
-                    order = new LoadTracker(routingRule.Depth());
+                    distance = new LoadTracker(routingRule.Lower + tolerance);
+                    weight = new LoadTracker(routingRule.Upper + tolerance);
+                    order = new LoadTracker(routingRule.Depth);
                 }
 
                 // col runs up to NodeCount inclusive, so an insertion at the end (insertPos ==
@@ -675,11 +675,11 @@ namespace RenroRo.FleetRoute
                         // These follow the pairing in ChangeTotals: TotalVolume with weight
                         // against Upper, TotalWeight with distance against Lower, and totalOrder
                         // with order against Depth.
-                        if (TotalVolume + cargo.weight > table.Upper())
+                        if (TotalVolume + cargo.weight > table.Upper)
                             return false;
-                        if (TotalWeight + cargo.distance > table.Lower())
+                        if (TotalWeight + cargo.distance > table.Lower)
                             return false;
-                        if (totalOrder + cargo.order > table.Depth())
+                        if (totalOrder + cargo.order > table.Depth)
                             return false;
                     }
                     else
@@ -692,11 +692,11 @@ namespace RenroRo.FleetRoute
 
                         // Compartment loads: Y against Upper, X against Lower and Index against
                         // Depth. A null Compartments array counts as empty.
-                        if (rule.Upper() < cargo.weight + (Compartments == null ? 0d : Compartments[ind].Y))
+                        if (rule.Upper < cargo.weight + (Compartments == null ? 0d : Compartments[ind].Y))
                             return false;
-                        if (rule.Lower() < cargo.distance + (Compartments == null ? 0d : Compartments[ind].X))
+                        if (rule.Lower < cargo.distance + (Compartments == null ? 0d : Compartments[ind].X))
                             return false;
-                        if (rule.Depth() < cargo.order + (Compartments == null ? 0 : Compartments[ind].Index))
+                        if (rule.Depth < cargo.order + (Compartments == null ? 0 : Compartments[ind].Index))
                             return false;
 
                         //Always check the total as well..
@@ -704,11 +704,11 @@ namespace RenroRo.FleetRoute
                         {
                             // Only compartments of zone 0 add to the route totals in AddCargo, so
                             // only they are also held to the vehicle limits.
-                            if (TotalVolume + cargo.weight > table.Upper())
+                            if (TotalVolume + cargo.weight > table.Upper)
                                 return false;
-                            if (TotalWeight + cargo.distance > table.Lower())
+                            if (TotalWeight + cargo.distance > table.Lower)
                                 return false;
-                            if (totalOrder + cargo.order > table.Depth())
+                            if (totalOrder + cargo.order > table.Depth)
                                 return false;
                         }
                     }
@@ -1059,9 +1059,9 @@ namespace RenroRo.FleetRoute
             }
             else
             {
-                calculator.Stats.Distance((double)TotalWeight);
-                calculator.Stats.Weight((double)TotalVolume);
-                calculator.Stats.Order(totalOrder);
+                calculator.Stats.Distance = (double)TotalWeight;
+                calculator.Stats.Weight = (double)TotalVolume;
+                calculator.Stats.Order = totalOrder;
             }
 
             calculator.UseCapacity = skip;
@@ -2013,7 +2013,7 @@ namespace RenroRo.FleetRoute
             short cnt = nodeIndex;
             short cntRemoved = 0;
 
-            FleetCalculationOptions p = res.problem;
+            FleetCalculationOptions p = res.Options;
             ConstraintRule[] nodes = p.Constraints;
 
             RemoveCargo(p, nodeIndex, nrNodesToRemove);
@@ -2041,8 +2041,8 @@ namespace RenroRo.FleetRoute
                     // Each entry packs the route into the low 16 bits and the position above them.
                     // Route 3 at position 5 gives 3 | (5 << 16) = 327683. A negative routeIndex
                     // leaves the table alone.
-                    if (res.nodeToRouteIndex != null && routeIndex >= 0 && Nodes[cnt] != 0)
-                        res.nodeToRouteIndex[Nodes[cnt]] = routeIndex | (cnt << 16);
+                    if (res.NodeLocations != null && routeIndex >= 0 && Nodes[cnt] != 0)
+                        res.NodeLocations[Nodes[cnt]] = routeIndex | (cnt << 16);
 
                     cnt++;
                 }
@@ -2061,17 +2061,17 @@ namespace RenroRo.FleetRoute
         internal void SetRouteIndices(int routeIndex, FleetResult res)
         {
             // The table has one entry per constraint and is created on first use.
-            if (res.nodeToRouteIndex == null)
-                res.nodeToRouteIndex = new int[res.problem.Constraints.Length];
+            if (res.NodeLocations == null)
+                res.NodeLocations = new int[res.Options.Constraints.Length];
 
             for (int i = 0; i < NodeCount; i++)
             {
                 if (Nodes[i] != 0)
-                    res.nodeToRouteIndex[Nodes[i]] = routeIndex | (i << 16);
+                    res.NodeLocations[Nodes[i]] = routeIndex | (i << 16);
             }
 
             // Node 0 stands on every route, so its entry is -1.
-            res.nodeToRouteIndex[0] = -1;
+            res.NodeLocations[0] = -1;
         }
 
         internal double GetNodeWeightFactor(FleetCalculationOptions options, short nodeIndex)
@@ -2086,14 +2086,14 @@ namespace RenroRo.FleetRoute
             // loaded and 10 added gives 2. A zero load leaves the factor at 1.
             double load = cargo.distance + TotalWeight;
             if (load > 0d)
-                distanceFactor = table.Lower() / load;
+                distanceFactor = table.Lower / load;
 
             load = cargo.weight + TotalVolume;
             if (load > 0d)
-                weightFactor = table.Upper() / load;
+                weightFactor = table.Upper / load;
 
             if (cargo.order + totalOrder > 0)
-                orderFactor = (double)table.Depth() / (double)(cargo.order + totalOrder);
+                orderFactor = (double)table.Depth / (double)(cargo.order + totalOrder);
 
             return distanceFactor * weightFactor * orderFactor;
         }
@@ -2122,14 +2122,14 @@ namespace RenroRo.FleetRoute
 
             // A product of usage fractions, with a zero limit counting as 1. Example: 0.5 * 0.5 *
             // 1 = 0.25.
-            if (table.Lower() > 0d)
-                distanceUsage = TotalWeight / table.Lower();
+            if (table.Lower > 0d)
+                distanceUsage = TotalWeight / table.Lower;
 
-            if (table.Upper() > 0d)
-                weightUsage = TotalVolume / table.Upper();
+            if (table.Upper > 0d)
+                weightUsage = TotalVolume / table.Upper;
 
-            if (table.Depth() > 0)
-                orderUsage = (double)totalOrder / (double)table.Depth();
+            if (table.Depth > 0)
+                orderUsage = (double)totalOrder / (double)table.Depth;
 
             return distanceUsage * weightUsage * orderUsage;
         }
@@ -2140,13 +2140,13 @@ namespace RenroRo.FleetRoute
         /// </summary>
         public void AddNodes(FleetResult res, short routeIndex, short[] nodeArr, int offSet, short nrNodesToAdd, short startIndex, double costChange)
         {
-            FleetCalculationOptions p = res.problem;
+            FleetCalculationOptions p = res.Options;
 
             // The test keeps at least one spare slot after the new nodes.
             if (Nodes == null || Nodes.Length <= NodeCount + nrNodesToAdd)
                 IncreaseNodeArraySize(p, nrNodesToAdd);
 
-            if (res.nodeToRouteIndex != null && routeIndex >= 0)
+            if (res.NodeLocations != null && routeIndex >= 0)
             {
                 // Shifting runs from the end backwards so that the moved range does not overwrite
                 // itself. Moved nodes get their new positions in the table.
@@ -2154,7 +2154,7 @@ namespace RenroRo.FleetRoute
                 {
                     Nodes[i] = Nodes[i - nrNodesToAdd];
                     if (Nodes[i] != 0)
-                        res.nodeToRouteIndex[Nodes[i]] = routeIndex | (i << 16);
+                        res.NodeLocations[Nodes[i]] = routeIndex | (i << 16);
                 }
             }
             else
@@ -2176,8 +2176,8 @@ namespace RenroRo.FleetRoute
                 if (nodes[nodeArr[i + offSet]].HaveBaseType(p))
                     CargoCount++;
 
-                if (res.nodeToRouteIndex != null && routeIndex >= 0)
-                    res.nodeToRouteIndex[nodeArr[i + offSet]] = routeIndex | ((i + startIndex) << 16);
+                if (res.NodeLocations != null && routeIndex >= 0)
+                    res.NodeLocations[nodeArr[i + offSet]] = routeIndex | ((i + startIndex) << 16);
             }
 
             NodeCount += nrNodesToAdd;
@@ -2195,15 +2195,15 @@ namespace RenroRo.FleetRoute
         public void AddNode(FleetResult res, short routeIndex, short node, short nodeIndex, double costChange)
         {
             if (Nodes == null || Nodes.Length <= NodeCount)
-                IncreaseNodeArraySize(res.problem, 1);
+                IncreaseNodeArraySize(res.Options, 1);
 
-            if (res.nodeToRouteIndex != null && routeIndex >= 0)
+            if (res.NodeLocations != null && routeIndex >= 0)
             {
                 for (int i = NodeCount; i >= nodeIndex + 1; i--)
                 {
                     Nodes[i] = Nodes[i - 1];
                     if (Nodes[i] != 0)
-                        res.nodeToRouteIndex[Nodes[i]] = routeIndex | (i << 16);
+                        res.NodeLocations[Nodes[i]] = routeIndex | (i << 16);
                 }
             }
             else
@@ -2215,13 +2215,13 @@ namespace RenroRo.FleetRoute
             Nodes[nodeIndex] = node;
             NodeCount++;
 
-            ConstraintRule[] nodes = res.problem.Constraints;
-            AddCargo(res.problem, node);
+            ConstraintRule[] nodes = res.Options.Constraints;
+            AddCargo(res.Options, node);
             if (nodes[node].IsLoading())
                 LoadingCount++;
             if (nodes[node].IsUnloading())
                 UnloadingCount++;
-            if (nodes[node].HaveBaseType(res.problem))
+            if (nodes[node].HaveBaseType(res.Options))
                 CargoCount++;
 
             //Since we are just moving around an existing route
@@ -2231,8 +2231,8 @@ namespace RenroRo.FleetRoute
 
             cachedHash = uint.MaxValue;
 
-            if (res.nodeToRouteIndex != null && routeIndex >= 0)
-                res.nodeToRouteIndex[node] = routeIndex | (nodeIndex << 16);
+            if (res.NodeLocations != null && routeIndex >= 0)
+                res.NodeLocations[node] = routeIndex | (nodeIndex << 16);
 
             Revision++;
         }
@@ -2245,20 +2245,20 @@ namespace RenroRo.FleetRoute
         public void AddNode(FleetResult res, short routeIndex, short node, int nodeIndex)
         {
             if (Nodes == null || Nodes.Length <= NodeCount)
-                IncreaseNodeArraySize(res.problem, 1);
+                IncreaseNodeArraySize(res.Options, 1);
 
-            ConstraintRule[] nodes = res.problem.Constraints;
+            ConstraintRule[] nodes = res.Options.Constraints;
             // AddCargo reads only the constraint and the loads, so calling it before the shift
             // gives the same result.
-            AddCargo(res.problem, node);
+            AddCargo(res.Options, node);
 
-            if (res.nodeToRouteIndex != null && routeIndex >= 0)
+            if (res.NodeLocations != null && routeIndex >= 0)
             {
                 for (int i = NodeCount; i >= nodeIndex + 1; i--)
                 {
                     Nodes[i] = Nodes[i - 1];
                     if (Nodes[i] != 0)
-                        res.nodeToRouteIndex[Nodes[i]] = routeIndex | (i << 16);
+                        res.NodeLocations[Nodes[i]] = routeIndex | (i << 16);
                 }
             }
             else
@@ -2275,15 +2275,15 @@ namespace RenroRo.FleetRoute
                 LoadingCount++;
             if (nodes[node].IsUnloading())
                 UnloadingCount++;
-            if (nodes[node].HaveBaseType(res.problem))
+            if (nodes[node].HaveBaseType(res.Options))
                 CargoCount++;
 
             Cost = -1;//Update the cost after our change
             cachedHash = uint.MaxValue;
             Revision++;
 
-            if (res.nodeToRouteIndex != null && routeIndex >= 0)
-                res.nodeToRouteIndex[node] = routeIndex | (nodeIndex << 16);
+            if (res.NodeLocations != null && routeIndex >= 0)
+                res.NodeLocations[node] = routeIndex | (nodeIndex << 16);
         }
 
         //removed = cost change of taking out [start; start+length), segment = cost inside that range
@@ -2867,7 +2867,7 @@ namespace RenroRo.FleetRoute
 
             Revision = 0;
 
-            FleetCalculationOptions options = result.problem;
+            FleetCalculationOptions options = result.Options;
             // Any of these makes the plain matrix moves unsuitable, so segment relocation with the
             // full checks is used.
             bool complex = options.TimeWindowCost != TimeWindowCostOptions.BasicCost && LoadingCount > 0
@@ -2919,7 +2919,7 @@ namespace RenroRo.FleetRoute
             // Tries every segment of length 2 up to 4 (or up to the end when limitLength is
             // false). Each is removed from a trial copy and its nodes are put back one by one,
             // last first, at their best positions. Only gains below -1e-07 count.
-            FleetCalculationOptions options = result.problem;
+            FleetCalculationOptions options = result.Options;
             double best = -1e-07;
             double delta, cost;
             short start, maxLength, i, k, length, pos;

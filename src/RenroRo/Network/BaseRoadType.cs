@@ -33,6 +33,30 @@ namespace RenroRo.Network
         /// NrRoadTypes is the count of the members above (0 to 23), not a road type, so new types
         /// go before it.
         /// </summary>
-        NrRoadTypes = 24
+        NrRoadTypes = 24,
+
+        // Names of the default RoadTypes table, each the declared type nearest in meaning, so road
+        // types stay within the 24 slots that road-class settings index.
+        Motorroad = Trunk,
+        Interchange = MotorwayRamp,
+        Crossing = Roundabout,
+        InRamp = TrunkRamp,
+        OutRamp = PrimaryRamp,
+        PeripheralRingRoad = Trunk,
+        MainRoad = Primary,
+        FirstClassRoad = Secondary,
+        SecondClassRoad = Tertiary,
+        PreferredRoadM = Primary,
+        MotorizedTrafficArea = Private,
+        BuiltUpAreaRoad = Residential,
+        NonMotorizedTrafficArea = LivingStreet,
+        PreferredRoadU = Quarternary,
+        Lane = ResidentialNarrow,
+        Parking = Private,
+        BusLane = Buslane,
+        OtherNS = Unpaved,
+        Cycleway = Bikeway,
+        Footway = Footpath,
+        Last = NrRoadTypes
     }
 }

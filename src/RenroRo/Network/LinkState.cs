@@ -6,6 +6,7 @@ namespace RenroRo.Network
         /// TwoWay is 0, so a zero-initialised LinkState reads as two-way.
         /// </summary>
         TwoWay = 0,
+        Normal = TwoWay,
         OneWayFromTo = 1,
         OneWayToFrom = 2,
         Disabled = 3,

@@ -6,6 +6,7 @@ namespace RenroRo.Network
         /// Open is 0, so a zero-initialised NodeState reads as open.
         /// </summary>
         Open = 0,
+        Normal = Open,
         Disabled = 1,
         Deleted = 2,
         NonExistant = 3,

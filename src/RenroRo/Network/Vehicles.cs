@@ -19,6 +19,13 @@ namespace RenroRo.Network
         LongerHeavyVehicle = 8,
         Horse = 9,
         Agriculture = 10,
-        Forestry = 11
+        Forestry = 11,
+
+        // Other names for the vehicles above: a van or automobile drives as a car, a truck as a
+        // heavy vehicle, and construction and maintenance machines as slow work vehicles.
+        Automobile = Car,
+        Van = Car,
+        Truck = HeavyVehicle,
+        ConstructionMaintenance = Agriculture
     };
 }
