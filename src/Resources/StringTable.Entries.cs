@@ -1,6 +1,7 @@
 // Stand-in for the hidden texts of the string store: the packed texts are not in the repository.
 // Every entry gives a placeholder, S followed by its number, made once and kept in Cache; entry 113
-// is the empty text that all its callers take it for. Nothing here decodes anything.
+// is the empty text that all its callers take it for, and entry 736 the folder separator that all its
+// callers end a directory path with. Nothing here decodes anything.
 namespace Resources
 {
     internal partial class StringTable
@@ -9,6 +10,8 @@ namespace Resources
 
         private static string DecodeString(int slot, int offset, int length)
         {
+            if (slot == 736)
+                return Cache[slot] = System.IO.Path.DirectorySeparatorChar.ToString();
             return Cache[slot] = slot == 113 ? string.Empty : "S" + slot;
         }
 

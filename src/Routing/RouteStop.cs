@@ -27,7 +27,8 @@ namespace Routing
 			// A fleet stop carries a time window, service time and load, as Scheduled does.
 			Destination = Scheduled,
 			Position = Scheduled,
-			// Set by RouteChain: Stand ends hold time windows, Fixed ends are passed in order.
+			// RouteChain marks section ends Stand in its reference modes, where their time windows
+			// count, and Fixed in its Start and End modes.
 			Stand = Timed,
 			Fixed = Viapoint
 		}

@@ -85,6 +85,9 @@ internal sealed class ContourGrid : ContourBase, IDisposable, IProgressProducer
 		public int Group;
 	}
 
+	/// <summary>
+	/// Solid is Average: every cell of an enclosed region gets the mean of the region's edge.
+	/// </summary>
 	internal enum FillMode : int
 	{
 		None,
@@ -96,6 +99,10 @@ internal sealed class ContourGrid : ContourBase, IDisposable, IProgressProducer
 		Solid = Average
 	}
 
+	/// <summary>
+	/// Byte order of a rendered pixel: Rgba writes B, G, R, A; Argb, also called Bgra, writes A,
+	/// R, G, B.
+	/// </summary>
 	internal enum ColorFormat : int
 	{
 		Argb = 1,

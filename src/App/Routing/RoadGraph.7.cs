@@ -406,13 +406,26 @@ namespace App.Routing
             }
 
             /// <summary>
-            /// Looks up PropertyName on the runtime type of info. A missing property or a missing
-            /// public getter leads to a NullReferenceException, and a non-bool value throws
-            /// InvalidCastException.
+            /// Reads the storage info flag that tells whether this column is present. PropertyName
+            /// comes from the hidden string store, so the flag is picked by the column it belongs to.
             /// </summary>
             public bool ReadPropertyFlag(StorageInfo info)
             {
-                return (bool)info.GetType().GetProperty(PropertyName).GetGetMethod().Invoke(info, null);
+                switch (Stage)
+                {
+                    case ColumnKind.LoaderCells: return info.LinksHasRoadTypes;
+                    case ColumnKind.RoadTypes: return info.HasRoadTypeList;
+                    case ColumnKind.NodeX:
+                    case ColumnKind.NodeY: return info.NodesHasCoord;
+                    case ColumnKind.NodeData: return info.NodesHasExtraData;
+                    case ColumnKind.LinkData: return info.LinksHasExtraData;
+                    case ColumnKind.NodeCosts: return info.NodesHasCost;
+                    case ColumnKind.NodeFlags: return info.NodesHasFlag;
+                    case ColumnKind.LinkNames: return info.LinksHasName;
+                    case ColumnKind.LinkShapes: return info.LinksHasGeometry;
+                    case ColumnKind.LinkSubnets: return info.LinksHasSubnetId;
+                    default: return true;
+                }
             }
         }
     }
