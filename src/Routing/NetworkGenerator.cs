@@ -179,7 +179,7 @@ namespace Routing
 						}
 
 						candidates.Remove( neighbor );
-						double distance = Distance( nodes[i], neighbor );
+						double distance = graph.DistanceGrid.GetDistance( nodes[i], neighbor );
 						if ( !nodes[i].HasNeighbor( neighbor ) )
 						{
 							// Links are added in both directions, each with its own random weight

@@ -597,7 +597,8 @@ namespace Routing
         {
             // Repeats rounds of moves until no step improves, a stop is requested, or the
             // terminator flags the result Terminal, which returns null. The caller's input is
-            // never returned to the pool here.
+            // never returned to the pool here, nor handed back: with no gain a copy comes back,
+            // since CalculateProgress pools the result it replaces.
             FleetResult current = input;
             int size = mMainSettings.Constraints.Length + 1;
             int partialStreak = 0;
@@ -804,7 +805,7 @@ namespace Routing
                 branch.ReleaseExcept(current);
             if (mTerminator != null)
                 mTerminator.SetFlags(current, true, true);
-            return current;
+            return current == input ? input.CloneResult(mAllOptimalResults, true) : current;
         }
 
         private FleetResult CalculateProgress(FleetResult input)

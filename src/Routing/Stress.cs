@@ -325,7 +325,7 @@ namespace Routing {
 					fleets[j].SetRestrictions(new RouteCandidate(ToggleState.seconds, random.NextDouble() * 10 + 5, 0, 0));
 				}
 
-				RouteStop destination = new RouteStop(graph, RandomNode(graph), RouteStop.StopKind.Destination);
+				RouteStop destination = new RouteStop(graph, RandomNode(graph), RouteStop.StopKind.Start);
 
 				RenroRo.Shared.FleetRouteType routeType;
 
@@ -702,9 +702,9 @@ namespace Routing {
 		//	The constructor takes all relevant parameters
 		//----------------------------------------------------------------------
 
-		public RoadDescription(string name, UInt16 roadCode, Double startKm, TimeSpan elapsed, 
-				  PointD[] shape, string instruction, Double lengthKm, 
-				  TimeSpan duration, RoadDescriptionType type) {
+		public RoadDescription(string name, UInt16 roadCode, Double lengthKm, TimeSpan duration, 
+				  PointD[] shape, string instruction, Double startKm, 
+				  TimeSpan elapsed, RoadDescriptionType type) {
 			Name = name;
 			RoadCode = roadCode;
 			StartKm = startKm;

@@ -3210,7 +3210,9 @@ namespace App.Routing
                         emptyList.CostModel = _fleetSearch;
                         return emptyList;
                     }
-                    RouteChain[] chains = BuildFleetRoutes(result, settings, request, request.Start, request.Destinations);
+                    // The chains set their stops' kinds, so they get copies and the request stays valid
+                    // for another run or a save.
+                    RouteChain[] chains = BuildFleetRoutes(result, settings, request, request.Start.Clone(), Array.ConvertAll(request.Destinations, stop => stop.Clone()));
                     if (chains != null)
                     {
                         RouteList routeList = new RouteList(chains, request, resultMatrix);

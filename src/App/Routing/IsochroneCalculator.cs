@@ -728,6 +728,11 @@ namespace App.Routing
 				{
 					throw new InvalidOperationRouteException(StringTable.GetEntry860());
 				}
+				// A grid built for path groups (PreserveLayout) can't give bands, nor the reverse.
+				if (this.contourGrid != null && this.contourGrid.ExactLevels != this.preserveLayout)
+				{
+					this.contourGrid = null;
+				}
 				if (this.contourGrid != null && this.cachedOptions != null && this.cachedOptions.Equals(this.engine.Options) && level <= this.lastLevel && width == this.lastWidth && height == this.lastHeight && minX == this.lastMinX && minY == this.lastMinY && maxX == this.lastMaxX && maxY == this.lastMaxY && buildGrid == this.lastBuildGrid && fitToRoute == this.lastFitToRoute)
 				{
 					return;
@@ -1266,6 +1271,12 @@ namespace App.Routing
 				double savedMaxCost = this.maxCost;
 				this.maxDistance = 0.0;
 				this.maxCost = 0.0;
+				// A route kept from a call with the allowances would reach past the level.
+				if (this.cachedRoute != null && this.cachedRoute.OriginalMaxThreshold != level)
+				{
+					this.cachedRoute = null;
+					this.contourGrid = null;
+				}
 				this.CalculateSingle(level);
 				this.cachedRoute.GetBounds(out double minX, out double minY, out double maxX, out double maxY);
 				minX -= (maxX - minX) * 0.1;

@@ -84,7 +84,8 @@ namespace App.Routing
                 subGraph.linkFilter = linkFilter;
                 subGraph.compactFile = compactFile;
                 subGraph.cacheValid = false;
-                subGraph.ComputeLinkWeights();
+                if (subGraph.hasAttributeData)
+                    subGraph.ComputeLinkWeights();
                 subGraph.roadTypes = roadTypes;
                 subGraph.autoIndex = autoIndex;
                 subGraph.Storage.Name = Storage.Name == null
@@ -686,8 +687,8 @@ namespace App.Routing
         }
 
         /// <summary>
-        /// Returns kilometres of road per unit of the given area. A link whose start and end node
-        /// are the same is never counted.
+        /// Returns kilometres of road per unit of the given area. A link counts when its start node
+        /// is among the given nodes.
         /// </summary>
         private double MeasureRoadLength(int[] nodes, int nodeCount, double area)
         {
@@ -697,8 +698,8 @@ namespace App.Routing
                 for (int j = 0; j < GetNodeLinkCount(nodes[i]); j++)
                 {
                     int link = GetNodeLinkId(nodes[i], j);
-                    // Count every link only once.
-                    if (GetStartNode(link) < GetEndNode(link))
+                    // Count every link only once, from its start node.
+                    if (GetStartNode(link) == nodes[i])
                         totalLength += calculator.ConvertDistance(GetLinkLength(link), ElevationUnit, Unit.Kilometer);
                 }
             }

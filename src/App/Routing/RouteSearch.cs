@@ -3777,7 +3777,7 @@ namespace App.Routing
                     // when the table is built.
                     costs[sources[s]] = 123d;
                 }
-                expandedCount = sources.Length;
+                expandedCount = new HashSet<int>(sources).Count;
                 int pending = queue.Count;
                 while (pending > 0)
                 {
@@ -3841,10 +3841,18 @@ namespace App.Routing
                         }
                         // A closed, banned or unavailable link becomes Blocked, replacing any
                         // earlier class. A link whose far node has any cost becomes Inside,
-                        // leaving Frontier if it was there. Otherwise, for wrong way or over the
-                        // limit, it becomes Frontier if still unclassed.
+                        // leaving Frontier or Blocked if it was there. Otherwise, for wrong way or
+                        // over the limit, it becomes Frontier if still unclassed.
                         if (stage == SearchStage.ForbiddenRoadType || stage == SearchStage.NodeUnavailable || stage == SearchStage.LinkClosed)
                         {
+                            if (linkKinds[link] == RouteGroupAnalyzer.NodeKind.Inside)
+                            {
+                                reachedLinks--;
+                            }
+                            else if (linkKinds[link] == RouteGroupAnalyzer.NodeKind.Frontier)
+                            {
+                                frontierLinks--;
+                            }
                             if (linkKinds[link] != RouteGroupAnalyzer.NodeKind.Blocked)
                             {
                                 linkKinds[link] = RouteGroupAnalyzer.NodeKind.Blocked;
@@ -3856,6 +3864,10 @@ namespace App.Routing
                             if (linkKinds[link] == RouteGroupAnalyzer.NodeKind.Frontier)
                             {
                                 frontierLinks--;
+                            }
+                            else if (linkKinds[link] == RouteGroupAnalyzer.NodeKind.Blocked)
+                            {
+                                blockedLinks--;
                             }
                             if (linkKinds[link] != RouteGroupAnalyzer.NodeKind.Inside)
                             {

@@ -1,0 +1,254 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using App.Routing;
+using RenroRo.Network;
+using RenroRo.Shared;
+using Routing;
+using Xunit;
+using FleetRouteCalculator = App.Routing.FleetRouteCalculator;
+using TourKind = App.Routing.TravelingSalesmanSolver.TourKind;
+
+namespace WeldaRa.Tests
+{
+    public class FleetTests
+    {
+        private static RoadGraph Network(int seed)
+        {
+            var graph = new RoadGraph(new DistanceCalculator(Unit.Meter, Unit.Meter, SpeedUnit.MetersPerSecond), 0, 0, 5000, 5000);
+            new NetworkGenerator(new Random(seed), 120, 3, 0, 0, 5000, 5000).Generate(graph);
+            return graph;
+        }
+
+        // Every order of the cities between first (fixed) and, for a path, last (fixed).
+        private static IEnumerable<int[]> Orders(int[] cities)
+        {
+            if (cities.Length <= 1)
+            {
+                yield return cities;
+                yield break;
+            }
+            for (int i = 0; i < cities.Length; i++)
+            {
+                foreach (int[] rest in Orders(cities.Where((c, j) => j != i).ToArray()))
+                {
+                    yield return new[] { cities[i] }.Concat(rest).ToArray();
+                }
+            }
+        }
+
+        // Cost of visiting order[0..] and, for a round trip, back to order[0].
+        private static double Cost(double[][] m, int[] order, bool back)
+        {
+            double sum = 0;
+            for (int i = 0; i + 1 < order.Length; i++)
+            {
+                sum += m[order[i]][order[i + 1]];
+            }
+            return back ? sum + m[order[order.Length - 1]][order[0]] : sum;
+        }
+
+        // The best tour over all orders: start 0, end n-1 for a path.
+        private static double Best(double[][] m, TourKind kind)
+        {
+            int n = m.Length;
+            int[] middle = Enumerable.Range(1, kind == TourKind.StartToEnd ? n - 2 : n - 1).ToArray();
+            return Orders(middle).Min(o =>
+            {
+                int[] order = new[] { 0 }.Concat(o).Concat(kind == TourKind.StartToEnd ? new[] { n - 1 } : new int[0]).ToArray();
+                return Cost(m, order, kind == TourKind.RoundTrip);
+            });
+        }
+
+        [Fact]
+        public void TourOverStopsIsBestOrderForEachKind()
+        {
+            RoadGraph graph = Network(11);
+            var calc = new FleetRouteCalculator(graph);
+            int[] ids = { 3, 90, 17, 55, 101, 40, 77 };
+            NetworkNode[] nodes = ids.Select(i => NetworkNode.Create(graph, i)).ToArray();
+            double[][] m = nodes.Select(a => nodes.Select(b => a.Index == b.Index ? 0 : calc.GetCost(a, b)).ToArray()).ToArray();
+
+            foreach (TourKind kind in new[] { TourKind.StartToEnd, TourKind.RoundTrip, TourKind.OpenEnd })
+            {
+                NetworkNode[] via = nodes.Skip(1).Take(kind == TourKind.StartToEnd ? nodes.Length - 2 : nodes.Length - 1).ToArray();
+                RouteChain chain = calc.CalculateNodeRoute(nodes[0], nodes[nodes.Length - 1], via, kind);
+                int[] visit = Enumerable.Range(0, chain.Count).Select(i => Array.IndexOf(ids, chain[i].Origin().NodeIndex))
+                    .Concat(new[] { Array.IndexOf(ids, chain[chain.Count - 1].Destination().NodeIndex) }).ToArray();
+                // Every stop once, from the start, and back to it or on to the end as asked.
+                Assert.Equal(0, visit[0]);
+                Assert.Equal(kind == TourKind.RoundTrip ? 0 : kind == TourKind.StartToEnd ? ids.Length - 1 : visit.Last(), visit.Last());
+                Assert.Equal(Enumerable.Range(0, ids.Length), visit.Take(ids.Length).OrderBy(i => i));
+                double cost = Enumerable.Range(0, chain.Count).Sum(i => chain[i].TotalCost());
+                Assert.Equal(Cost(m, visit, false), cost, 6);
+                // The given order is no better, and here worse: the order was chosen.
+                Assert.True(cost < Cost(m, Enumerable.Range(0, ids.Length).ToArray(), kind == TourKind.RoundTrip));
+                Assert.Equal(Best(m, kind), cost, 6);
+            }
+
+            // CalculateRouteWithLimits on stops of its own: the given order is kept out of it.
+            RouteStop[] stops = ids.Select((id, i) => new RouteStop(graph, id, i == 0 ? RouteStop.StopKind.Start : RouteStop.StopKind.Waypoint)).ToArray();
+            RouteChain round = calc.CalculateRouteWithLimits(stops, TourKind.RoundTrip, 0, 1);
+            Assert.Equal(ids.Length, round.Count);
+            Assert.Equal(Best(m, TourKind.RoundTrip), Enumerable.Range(0, round.Count).Sum(i => round[i].TotalCost()), 6);
+        }
+
+        [Fact]
+        public void SolverFindsBestTourOfMatrix()
+        {
+            var random = new Random(5);
+            double[][] m = new double[7][];
+            for (int i = 0; i < m.Length; i++)
+            {
+                m[i] = new double[m.Length];
+            }
+            for (int i = 0; i < m.Length; i++)
+            {
+                for (int j = i + 1; j < m.Length; j++)
+                {
+                    m[i][j] = m[j][i] = 1 + random.Next(100);
+                }
+            }
+            var solver = new TravelingSalesmanSolver(null, 1, null, m);
+            foreach (TourKind kind in new[] { TourKind.StartToEnd, TourKind.RoundTrip, TourKind.OpenEnd })
+            {
+                var result = solver.SolveWithTimeLimit(kind, 0, kind == TourKind.StartToEnd ? m.Length - 1 : -1, 0, 0.5);
+                Assert.Equal(0, result.Cities[0]);
+                Assert.Equal(Enumerable.Range(0, m.Length), result.Cities.OrderBy(c => c));
+                if (kind == TourKind.StartToEnd)
+                {
+                    Assert.Equal(m.Length - 1, result.Cities.Last());
+                }
+                Assert.Equal(Best(m, kind), result.Cost, 6);
+                Assert.Equal(Best(m, kind), Cost(m, result.Cities, kind == TourKind.RoundTrip), 6);
+            }
+        }
+
+        private static readonly DateTime Morning = new DateTime(2024, 3, 4, 8, 0, 0);
+
+        // A depot and eight stops with loads 1..3 and staggered windows of 15 minutes; two
+        // vehicles of capacity 9 and 7 (the loads add up to 15).
+        private static FleetRouteCalculator.FleetRouteOptions Request(RoadGraph graph)
+        {
+            var start = new RouteStop(graph, 0, RouteStop.StopKind.Start);
+            start.SetPlannedTime(Morning);
+            int[] ids = { 12, 25, 38, 51, 64, 77, 90, 103 };
+            RouteStop[] stops = ids.Select((id, i) => new RouteStop(graph, id, new RouteCandidate(ToggleState.Off, 1 + i % 3, 0, 0),
+                TimeSpan.FromMinutes(2), Morning.AddMinutes(10 * i), Morning.AddMinutes(10 * i + 15))).ToArray();
+            var request = new FleetRouteCalculator.FleetRouteOptions(start, stops, FleetRouteType.TwoWay, new RoutingTable(0, 0, 0));
+            request.Vehicles = new SegmentList(new[] { new RouteSegment(new RoutingTable(9, 0, 0)), new RouteSegment(new RoutingTable(7, 0, 0)) });
+            return request;
+        }
+
+        // Checks each route of the plan: its vehicle's capacity, and every window on a timeline
+        // walked with the network's own leg times. Returns the stops served.
+        private static List<RouteStop> Served(FleetRouteCalculator calc, RouteList plan)
+        {
+            var served = new List<RouteStop>();
+            foreach (RouteChain chain in plan)
+            {
+                Assert.True(chain.Nodes().Skip(1).Sum(s => s.GetRestrictions().Distance) <= chain.Options.Location.Lower);
+                DateTime clock = Morning;
+                for (int i = 0; i < chain.Count; i++)
+                {
+                    RouteStop to = chain[i].Destination();
+                    clock = clock.AddSeconds(calc.GetCost(chain[i].Origin().NodeIndex, to.NodeIndex));
+                    if (to.GetTimeWindowStart().Ticks > 0 && clock < to.GetTimeWindowStart())
+                    {
+                        clock = to.GetTimeWindowStart();
+                    }
+                    Assert.True(to.GetTimeWindowEnd().Ticks == 0 || clock <= to.GetTimeWindowEnd(), to.NodeIndex + " late at " + clock);
+                    clock += to.ServiceDuration;
+                    if (i < chain.Count - 1)
+                    {
+                        served.Add(to);
+                    }
+                }
+            }
+            return served;
+        }
+
+        [Fact]
+        public void FleetServesEveryStopWithinCapacityAndWindow()
+        {
+            RoadGraph graph = Network(21);
+            var calc = new FleetRouteCalculator(graph, ComputeMode.Fastest);
+            var request = Request(graph);
+            RouteList plan = calc.CalculateRoute(request);
+            Assert.True(plan.CostModel.ValidateResult(plan.Result, true));
+            Assert.Equal(2, plan.Count);
+            Assert.Equal(request.Destinations.Select(s => s.NodeIndex).OrderBy(n => n), Served(calc, plan).Select(s => s.NodeIndex).OrderBy(n => n));
+        }
+
+        [Fact]
+        public void FleetRulesAndErrorPaths()
+        {
+            RoadGraph graph = Network(21);
+            var calc = new FleetRouteCalculator(graph, ComputeMode.Fastest);
+
+            // Windows count under BasicCost too (only IgnoreTimeWindows drops them), and the same
+            // request runs twice: a run leaves the request's stops as they were.
+            var request = Request(graph);
+            request.TimeWindowCost = TimeWindowCostOptions.BasicCost;
+            foreach (int run in new[] { 1, 2 })
+            {
+                Assert.Equal(8, Served(calc, calc.CalculateRoute(request)).Count);
+            }
+            Assert.All(request.Destinations, d => Assert.Equal(RouteStop.StopKind.Destination, d.GetKind()));
+
+            // A stop heavier than every vehicle: no plan, and the reason is left in LastError.
+            var big = new RouteStop(graph, 115, new RouteCandidate(ToggleState.Off, 20, 0, 0), TimeSpan.Zero, new DateTime(0L), new DateTime(0L));
+            request.Destinations = request.Destinations.Concat(new[] { big }).ToArray();
+            Assert.Null(calc.CalculateRoute(request));
+            Assert.NotNull(calc.LastError);
+
+            // A cost pair matrix gives money as time price per hour plus distance price.
+            calc.Options.SetConstraints(new CostFunction(Unit.Meter, 2, 36));
+            var pairs = new[] { new[] { new Coordinate { X = 100, Y = 1000 } } };
+            Assert.Equal(36 * 100 / 3600.0 + 2 * 1000, calc.ExtractMatrix(pairs, FleetRouteCalculator.MatrixSelection.CombinedCost)[0][0], 9);
+        }
+
+        [Fact]
+        public void FleetOptionsSaveAndLoadKeepStopsVehiclesAndLimits()
+        {
+            RoadGraph graph = Network(21);
+            var calc = new FleetRouteCalculator(graph, ComputeMode.Fastest);
+            var request = Request(graph);
+            request.TimeLimitA = TimeSpan.FromHours(3);
+            request.VehicleCount = 2;
+            Assert.NotNull(calc.CalculateRoute(request));
+            string file = Path.Combine(Path.GetTempPath(), "tfleet_" + Guid.NewGuid().ToString("N") + ".xml");
+            try
+            {
+                request.SaveToFile(file);
+                var loaded = FleetRouteCalculator.FleetRouteOptions.LoadFromFile(graph, file);
+                Assert.Equal(request.Start.NodeIndex, loaded.Start.NodeIndex);
+                Assert.Equal(Morning, loaded.Start.GetPlannedTime());
+                Assert.Equal(request.Destinations.Length, loaded.Destinations.Length);
+                for (int i = 0; i < request.Destinations.Length; i++)
+                {
+                    RouteStop a = request.Destinations[i], b = loaded.Destinations[i];
+                    Assert.Equal(a.NodeIndex, b.NodeIndex);
+                    Assert.Equal(a.GetKind(), b.GetKind());
+                    Assert.Equal(a.GetRestrictions().Distance, b.GetRestrictions().Distance);
+                    Assert.Equal(a.ServiceDuration, b.ServiceDuration);
+                    Assert.Equal(a.GetTimeWindowStart(), b.GetTimeWindowStart());
+                    Assert.Equal(a.GetTimeWindowEnd(), b.GetTimeWindowEnd());
+                }
+                Assert.Equal(new[] { 9.0, 7.0 }, loaded.Vehicles.Segments.Select(v => v.Location.Lower));
+                Assert.Equal(TimeSpan.FromHours(3), loaded.TimeLimitA);
+                Assert.Equal(TimeSpan.MaxValue, loaded.TimeLimitB);
+                Assert.Equal(request.CalculationTimeout, loaded.CalculationTimeout);
+                Assert.Equal(2, loaded.VehicleCount);
+                Assert.Equal(request.TimeWindowCost, loaded.TimeWindowCost);
+                Assert.Equal(request.RouteType2, loaded.RouteType2);
+                Assert.Equal(8, Served(calc, calc.CalculateRoute(loaded)).Count);
+            }
+            finally
+            {
+                File.Delete(file);
+            }
+        }
+    }
+}
