@@ -3210,8 +3210,8 @@ namespace App.Routing
                         emptyList.CostModel = _fleetSearch;
                         return emptyList;
                     }
-                    // The chains set their stops' kinds, so they get copies and the request stays valid
-                    // for another run or a save.
+                    // The chains set their stops' kinds, so they get copies: the request stays
+                    // valid for another run or a save.
                     RouteChain[] chains = BuildFleetRoutes(result, settings, request, request.Start.Clone(), Array.ConvertAll(request.Destinations, stop => stop.Clone()));
                     if (chains != null)
                     {

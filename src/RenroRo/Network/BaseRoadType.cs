@@ -35,26 +35,26 @@ namespace RenroRo.Network
         /// </summary>
         NrRoadTypes = 24,
 
-        // Names of the default RoadTypes table, each the declared type nearest in meaning, so road
-        // types stay within the 24 slots that road-class settings index.
+        // Names of the default RoadTypes table, one declared type each, near in meaning, so the
+        // table covers all 24 slots that road-class settings index.
         Motorroad = Trunk,
         Interchange = MotorwayRamp,
         Crossing = Roundabout,
         InRamp = TrunkRamp,
         OutRamp = PrimaryRamp,
-        PeripheralRingRoad = Trunk,
-        MainRoad = Primary,
-        FirstClassRoad = Secondary,
-        SecondClassRoad = Tertiary,
-        PreferredRoadM = Primary,
-        MotorizedTrafficArea = Private,
+        PeripheralRingRoad = Primary,
+        MainRoad = Secondary,
+        FirstClassRoad = Tertiary,
+        SecondClassRoad = Quarternary,
+        PreferredRoadM = Private,
+        MotorizedTrafficArea = Unpaved,
         BuiltUpAreaRoad = Residential,
         NonMotorizedTrafficArea = LivingStreet,
-        PreferredRoadU = Quarternary,
-        Lane = ResidentialNarrow,
-        Parking = Private,
+        PreferredRoadU = ResidentialNarrow,
+        Lane = LivingStreetNarrow,
+        Parking = Closed,
         BusLane = Buslane,
-        OtherNS = Unpaved,
+        OtherNS = Path,
         Cycleway = Bikeway,
         Footway = Footpath,
         Last = NrRoadTypes
