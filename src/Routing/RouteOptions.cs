@@ -1325,12 +1325,12 @@ namespace Routing
 		}
 
 		/// <summary>
-		/// XmlSerializer takes only public types, and these options and the classes they hold are
-		/// internal, so Save writes them field by field: one element per field (NonSerialized and
+		/// XmlSerializer takes only public types, and these options, the fleet options and the
+		/// classes they hold are internal, so Save writes them field by field: one element per field (NonSerialized and
 		/// delegate fields left out), arrays as Item elements, nested objects and structs by their
 		/// own fields, null as nil. On load a field without an element keeps its default.
 		/// </summary>
-		private static System.Xml.Linq.XElement WriteValue(string name, object value)
+		internal static System.Xml.Linq.XElement WriteValue(string name, object value)
 		{
 			System.Xml.Linq.XElement element = new System.Xml.Linq.XElement(System.Xml.XmlConvert.EncodeLocalName(name));
 			if (value == null)
@@ -1369,7 +1369,7 @@ namespace Routing
 			return element;
 		}
 
-		private static object ReadValue(System.Xml.Linq.XElement element, System.Type type)
+		internal static object ReadValue(System.Xml.Linq.XElement element, System.Type type)
 		{
 			if ((bool?)element.Attribute("nil") == true)
 			{

@@ -4166,6 +4166,7 @@ namespace App.Routing
             public bool RoundTrips { get; set; }
 
             [XmlIgnore]
+            [field: NonSerialized]
             public object ExtraObject { get; set; }
 
             public SegmentList Vehicles { get; set; }
@@ -4332,12 +4333,11 @@ namespace App.Routing
             /// <param name="fileName">The file name.</param>
             public void SaveToFile(string fileName)
             {
-                OptionsXmlSerializer serializer = new OptionsXmlSerializer(typeof(FleetRouteOptions));
                 // FileMode.Create overwrites an existing file. Settings and ExtraObject are not
                 // written.
                 using (FileStream stream = new FileStream(fileName, FileMode.Create))
                 {
-                    serializer.Serialize(stream, this);
+                    RouteOptions.WriteValue("FleetRouteOptions", this).Save(stream);
                 }
             }
 
@@ -4364,11 +4364,10 @@ namespace App.Routing
                     throw new FileNotFoundException(StringTable.GetString277() + fileName + StringTable.GetString278());
                 }
 
-                OptionsXmlSerializer serializer = new OptionsXmlSerializer(typeof(FleetRouteOptions));
                 FleetRouteOptions results;
                 using (FileStream stream = new FileStream(fileName, FileMode.Open))
                 {
-                    results = (FleetRouteOptions)serializer.Deserialize(stream);
+                    results = (FleetRouteOptions)RouteOptions.ReadValue(System.Xml.Linq.XElement.Load(stream), typeof(FleetRouteOptions));
                 }
 
                 // Restoring changes nodes, so the write lock is held for all stops.
@@ -4459,304 +4458,6 @@ namespace App.Routing
             RouteResults = 1,
             SingleValues = 2,
             CostPairs = 3,
-        }
-    }
-}
-
-namespace App.Routing
-{
-    using System.Collections;
-    using System.Globalization;
-    using System.Reflection;
-    using System.Xml;
-    using System.Xml.Linq;
-
-    /// <summary>
-    /// Writes and reads an object as XML the way XmlSerializer does: public read-write
-    /// properties and public fields, base class first and in declaration order, [XmlIgnore]
-    /// members left out, [XmlElement] names kept and null members not written. XmlSerializer
-    /// itself takes only public types, and the options and what they hold are internal.
-    /// </summary>
-    internal sealed class OptionsXmlSerializer
-    {
-        private const string ItemName = "Item";
-        private const string NilName = "nil";
-        private const int MaxDepth = 64;
-        private readonly Type _type;
-
-        public OptionsXmlSerializer(Type type)
-        {
-            _type = type;
-        }
-
-        public void Serialize(Stream stream, object value)
-        {
-            XmlWriterSettings settings = new XmlWriterSettings();
-            settings.Indent = true;
-            using (XmlWriter writer = XmlWriter.Create(stream, settings))
-            {
-                writer.WriteStartDocument();
-                WriteValue(writer, _type.Name, _type, value, 0);
-                writer.WriteEndDocument();
-            }
-        }
-
-        public object Deserialize(Stream stream)
-        {
-            XElement root = XDocument.Load(stream).Root;
-            if (root == null || root.Name.LocalName != _type.Name)
-            {
-                throw new InvalidOperationException(_type.Name);
-            }
-            return ReadValue(root, _type);
-        }
-
-        private static bool IsSimple(Type type)
-        {
-            return type.IsPrimitive || type.IsEnum || type == typeof(string) || type == typeof(decimal)
-                || type == typeof(DateTime) || type == typeof(TimeSpan) || type == typeof(Guid);
-        }
-
-        private static bool IsList(Type type)
-        {
-            return type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>);
-        }
-
-        /// <summary>
-        /// One member written as an element: a field, a property, or a decompiled accessor pair
-        /// (GetX()/SetX(value) marked [SpecialName], which were properties in the original).
-        /// </summary>
-        private sealed class XmlMember
-        {
-            public string Name;
-            public Type Type;
-            public FieldInfo Field;
-            public MethodInfo Getter;
-            public MethodInfo Setter;
-            public int Order;
-
-            public object GetValue(object target)
-            {
-                return Field != null ? Field.GetValue(target) : Getter.Invoke(target, null);
-            }
-
-            public void SetValue(object target, object value)
-            {
-                if (Field != null)
-                {
-                    Field.SetValue(target, value);
-                }
-                else
-                {
-                    Setter.Invoke(target, new object[] { value });
-                }
-            }
-        }
-
-        private static bool IsWritable(Type type)
-        {
-            return !type.IsInterface && type != typeof(object) && !typeof(Delegate).IsAssignableFrom(type);
-        }
-
-        /// <summary>
-        /// Members of types that XmlSerializer can't write (interfaces, delegates, plain object)
-        /// are passed over; so are accessor pairs of a type without a parameterless constructor.
-        /// Setters run in declaration order, so one that checks an earlier member sees it set.
-        /// </summary>
-        private static List<XmlMember> GetMembers(Type type)
-        {
-            List<XmlMember> members = new List<XmlMember>();
-            if (type.BaseType != null && type.BaseType != typeof(object) && type.BaseType != typeof(ValueType))
-            {
-                members.AddRange(GetMembers(type.BaseType));
-            }
-            List<XmlMember> own = new List<XmlMember>();
-            BindingFlags flags = BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly;
-            foreach (FieldInfo field in type.GetFields(flags))
-            {
-                if (!field.IsInitOnly && !field.IsLiteral && !field.IsDefined(typeof(XmlIgnoreAttribute), true) && IsWritable(field.FieldType))
-                {
-                    own.Add(new XmlMember { Name = GetName(field), Type = field.FieldType, Field = field, Order = field.MetadataToken - int.MaxValue });
-                }
-            }
-            foreach (PropertyInfo property in type.GetProperties(flags))
-            {
-                MethodInfo getter = property.GetGetMethod();
-                MethodInfo setter = property.GetSetMethod();
-                if (getter != null && setter != null && property.GetIndexParameters().Length == 0
-                    && !property.IsDefined(typeof(XmlIgnoreAttribute), true) && IsWritable(property.PropertyType))
-                {
-                    own.Add(new XmlMember { Name = GetName(property), Type = property.PropertyType, Getter = getter, Setter = setter, Order = setter.MetadataToken });
-                }
-            }
-            foreach (MethodInfo setter in type.GetMethods(flags))
-            {
-                ParameterInfo[] parameters = setter.GetParameters();
-                if (!setter.IsSpecialName || !setter.Name.StartsWith("Set", StringComparison.Ordinal) || parameters.Length != 1)
-                {
-                    continue;
-                }
-                string name = setter.Name.Substring(3);
-                Type memberType = parameters[0].ParameterType;
-                MethodInfo getter = type.GetMethod("Get" + name, flags, null, Type.EmptyTypes, null);
-                if (getter == null || !getter.IsSpecialName || getter.ReturnType != memberType || !IsWritable(memberType)
-                    || type.GetProperty(name, flags) != null || type.GetField(name, flags) != null
-                    || !IsSimple(memberType) && !memberType.IsArray && !memberType.IsValueType && memberType.GetConstructor(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance, null, Type.EmptyTypes, null) == null)
-                {
-                    continue;
-                }
-                own.Add(new XmlMember { Name = name, Type = memberType, Getter = getter, Setter = setter, Order = setter.MetadataToken });
-            }
-            own.Sort((a, b) => a.Order.CompareTo(b.Order));
-            members.AddRange(own);
-            return members;
-        }
-
-        private static string GetName(MemberInfo member)
-        {
-            XmlElementAttribute element = (XmlElementAttribute)Attribute.GetCustomAttribute(member, typeof(XmlElementAttribute));
-            return element != null && !string.IsNullOrEmpty(element.ElementName) ? element.ElementName : member.Name;
-        }
-
-        private static void WriteValue(XmlWriter writer, string name, Type type, object value, int depth)
-        {
-            if (depth > MaxDepth)
-            {
-                throw new InvalidOperationException(name);
-            }
-            type = Nullable.GetUnderlyingType(type) ?? type;
-            writer.WriteStartElement(name);
-            if (value == null)
-            {
-                writer.WriteAttributeString(NilName, XmlConvert.ToString(true));
-            }
-            else if (IsSimple(type))
-            {
-                writer.WriteString(ToText(value));
-            }
-            else if (type.IsArray || IsList(type))
-            {
-                Type itemType = type.IsArray ? type.GetElementType() : type.GetGenericArguments()[0];
-                foreach (object item in (IEnumerable)value)
-                {
-                    WriteValue(writer, ItemName, itemType, item, depth + 1);
-                }
-            }
-            else
-            {
-                foreach (XmlMember member in GetMembers(type))
-                {
-                    object memberValue = member.GetValue(value);
-                    if (memberValue != null)
-                    {
-                        WriteValue(writer, member.Name, member.Type, memberValue, depth + 1);
-                    }
-                }
-            }
-            writer.WriteEndElement();
-        }
-
-        private static object ReadValue(XElement element, Type type)
-        {
-            XAttribute nil = element.Attribute(NilName);
-            if (nil != null && XmlConvert.ToBoolean(nil.Value))
-            {
-                return null;
-            }
-            type = Nullable.GetUnderlyingType(type) ?? type;
-            if (IsSimple(type))
-            {
-                return FromText(element.Value, type);
-            }
-            if (type.IsArray)
-            {
-                List<XElement> items = new List<XElement>(element.Elements(ItemName));
-                Array array = Array.CreateInstance(type.GetElementType(), items.Count);
-                for (int i = 0; i < items.Count; i++)
-                {
-                    array.SetValue(ReadValue(items[i], type.GetElementType()), i);
-                }
-                return array;
-            }
-            object result = Activator.CreateInstance(type, true);
-            if (IsList(type))
-            {
-                foreach (XElement item in element.Elements(ItemName))
-                {
-                    ((IList)result).Add(ReadValue(item, type.GetGenericArguments()[0]));
-                }
-                return result;
-            }
-            // Members are set in declaration order, so setters that depend on earlier members
-            // (CalculationTimeout before CalculationTiming2, a stop's kind before its window) see
-            // them set.
-            foreach (XmlMember member in GetMembers(type))
-            {
-                XElement child = element.Element(member.Name);
-                if (child != null)
-                {
-                    member.SetValue(result, ReadValue(child, member.Type));
-                }
-            }
-            return result;
-        }
-
-        private static string ToText(object value)
-        {
-            if (value is DateTime)
-            {
-                return XmlConvert.ToString((DateTime)value, XmlDateTimeSerializationMode.RoundtripKind);
-            }
-            if (value is TimeSpan)
-            {
-                return XmlConvert.ToString((TimeSpan)value);
-            }
-            if (value is bool)
-            {
-                return XmlConvert.ToString((bool)value);
-            }
-            if (value is Enum || value is string || value is Guid)
-            {
-                return value.ToString();
-            }
-            if (value is char)
-            {
-                return XmlConvert.ToString((int)(char)value);
-            }
-            return Convert.ToString(value, CultureInfo.InvariantCulture);
-        }
-
-        private static object FromText(string text, Type type)
-        {
-            if (type == typeof(string))
-            {
-                return text;
-            }
-            if (type == typeof(DateTime))
-            {
-                return XmlConvert.ToDateTime(text, XmlDateTimeSerializationMode.RoundtripKind);
-            }
-            if (type == typeof(TimeSpan))
-            {
-                return XmlConvert.ToTimeSpan(text);
-            }
-            if (type == typeof(bool))
-            {
-                return XmlConvert.ToBoolean(text);
-            }
-            if (type.IsEnum)
-            {
-                return Enum.Parse(type, text);
-            }
-            if (type == typeof(Guid))
-            {
-                return Guid.Parse(text);
-            }
-            if (type == typeof(char))
-            {
-                return (char)XmlConvert.ToInt32(text);
-            }
-            return Convert.ChangeType(text, type, CultureInfo.InvariantCulture);
         }
     }
 }
