@@ -173,9 +173,15 @@ namespace WeldaRa.Tests
         public void FleetServesEveryStopWithinCapacityAndWindow()
         {
             RoadGraph graph = Network(21);
-            var calc = new FleetRouteCalculator(graph, ComputeMode.Fastest);
+            // The program's progress reporter, as the window hands it to the long jobs.
+            var progress = new WeldaRa.RouteProgress();
+            var reports = new List<RouteEventArgs>();
+            progress.Progress += (sender, e) => reports.Add(e);
+            var calc = new FleetRouteCalculator(graph, ComputeMode.Fastest, progress);
             var request = Request(graph);
             RouteList plan = calc.CalculateRoute(request);
+            Assert.Contains(reports, e => e.Finished);
+            Assert.Equal(reports.Count, progress.NrRaisedEvents);
             Assert.True(plan.CostModel.ValidateResult(plan.Result, true));
             Assert.Equal(2, plan.Count);
             Assert.Equal(request.Destinations.Select(s => s.NodeIndex).OrderBy(n => n), Served(calc, plan).Select(s => s.NodeIndex).OrderBy(n => n));
