@@ -87,7 +87,10 @@ namespace WeldaRa
             Title = network.Info;
             viewport = new ImageViewport(MapWidth, (int)(MapWidth * (network.YMax - network.YMin) / (network.XMax - network.XMin)),
                 network.XMin, network.YMin, network.XMax, network.YMax, false, false);
-            graph = new RoadGraph(new DistanceCalculator(Unit.Kilometer, Unit.Kilometer, SpeedUnit.KmPerHour), network.XMin, network.YMin, network.XMax, network.YMax);
+            // The networks' bounds are longitude/latitude, but for the last one's unit square.
+            Unit coordinates = network == RoadNetworks.Networks[RoadNetworks.Networks.Length - 1] ? Unit.Kilometer : Unit.LatLong;
+            graph = new RoadGraph(new DistanceCalculator(coordinates, Unit.Kilometer, SpeedUnit.KmPerHour, network.XMin, network.YMin, network.XMax, network.YMax),
+                network.XMin, network.YMin, network.XMax, network.YMax);
             new NetworkGenerator(new Random(1), 2000, 3, network.XMin, network.YMin, network.XMax, network.YMax).Generate(graph);
             calculator = new FleetRouteCalculator(graph, new RouteOptions(), progress);
             calculator.Options.SetConstraints(new CostFunction(Unit.Kilometer, 1, 30));
@@ -166,6 +169,11 @@ namespace WeldaRa
             RouteChain route = via.Length == 0
                 ? calculator.GetRoutesFrom(points[0], new[] { points[1] })
                 : calculator.CalculateNodeRoute(points[0], points[points.Count - 1], via);
+            if (route == null || route.Contains(null))
+            {
+                status.Text = "Route: no route between the points";
+                return;
+            }
             MapRenderer.DrawRouteWithMarkers(graph, viewport, route, canvas, Colors.Crimson, null);
         }
 
