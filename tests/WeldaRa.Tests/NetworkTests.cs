@@ -156,6 +156,65 @@ namespace WeldaRa.Tests
         }
 
         [Fact]
+        public void SaveKeepsLinkSubnetBitsAndRelinkPriorities()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "tnet-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            try
+            {
+                // Subnet bits without priorities, then priorities without subnet bits.
+                RoadGraph graph = Generated(5, 60, 1000);
+                for (int l = 0; l < graph.LinkCount2; l++)
+                    graph.SetLinkSubnet(l, l % 4);
+                graph.SaveNetwork(dir, "bits");
+                RoadGraph loaded = new RoadGraph(dir, "bits");
+                for (int l = 0; l < graph.LinkCount2; l++)
+                    Assert.Equal(l % 4, loaded.GetLinkSubnet(l));
+
+                RoadGraph relinked = Generated(5, 60, 1000);
+                new RouteOptimizer(relinked).Optimize(RouteOptimizer.OptimizeFlags.Relink);
+                relinked.SaveNetwork(dir, "relinked");
+                loaded = new RoadGraph(dir, "relinked");
+                Assert.False(loaded.HasLinkIndices);
+                for (int l = 0; l < relinked.LinkCount2; l++)
+                    Assert.Equal(relinked.GetPriority(l), loaded.GetPriority(l));
+            }
+            finally
+            {
+                Directory.Delete(dir, true);
+            }
+        }
+
+        [Fact]
+        public void NetworkLoadedWithoutNamesTakesNames()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "tnet-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            try
+            {
+                DistanceCalculator calculator = new DistanceCalculator(Unit.Meter, Unit.Meter, SpeedUnit.KmPerHour);
+                RoadGraph left = new RoadGraph(calculator, 0, 0, 500, 1000);
+                int west = left.AddLink(left.AddNodeAtPoint(100, 500), left.AddNodeAtPoint(300, 500), 200);
+                left.SaveNetwork(dir, "unnamed");
+                RoadGraph loaded = new RoadGraph(dir, "unnamed");
+                loaded.SetName(west, "west");
+                Assert.Equal("west", loaded.GetName(west));
+
+                // A named network merged in keeps its name next to the one set by hand.
+                RoadGraph right = new RoadGraph(calculator.Clone(), 500, 0, 1000, 1000);
+                right.SetName(right.AddLink(right.AddNodeAtPoint(700, 500), right.AddNodeAtPoint(900, 500), 200), "east");
+                loaded.Merge(right);
+                int east = loaded.FindLinkBetween(loaded.Bounds.FindNodeAt(700, 500, 1e-9), loaded.Bounds.FindNodeAt(900, 500, 1e-9));
+                Assert.Equal("east", loaded.GetName(east));
+                Assert.Equal("west", loaded.GetName(west));
+            }
+            finally
+            {
+                Directory.Delete(dir, true);
+            }
+        }
+
+        [Fact]
         public void EditSplitMergeUndoAndCompact()
         {
             // a(0,0) - b(100,0) - c(200,0), and b - d(100,100).
@@ -207,6 +266,25 @@ namespace WeldaRa.Tests
             Assert.Equal(100, graph.GetLinkLength(linkMap[merged]), 9);
             Assert.Equal(linkMap[bc], graph.FindLinkBetween(nodeMap[b], nodeMap[c]));
             Assert.Equal(BaseRoadType.Primary, graph.GetRoadType(linkMap[merged]));
+        }
+
+        [Fact]
+        public void CompactAfterRemovingNodeWithoutLinks()
+        {
+            // a(0,0) - b(100,0) - c(200,0) and a lone node at (50,50) between a and b in index order.
+            RoadGraph graph = NewGraph(200);
+            int a = graph.AddNodeAtPoint(0, 0), lone = graph.AddNodeAtPoint(50, 50);
+            int b = graph.AddNodeAtPoint(100, 0), c = graph.AddNodeAtPoint(200, 0);
+            graph.AddLink(a, b, 100);
+            graph.AddLink(b, c, 100);
+            graph.RemoveNode(lone);
+
+            // b and c move down one place, so both links must follow them.
+            Assert.True(graph.TryCompact());
+            Assert.Equal(3, graph.NodeCount2);
+            Assert.Equal(new double[] { 0, 100 }, new[] { graph.GetNodeX(graph.GetStartNode(0)), graph.GetNodeX(graph.GetEndNode(0)) });
+            Assert.Equal(new double[] { 100, 200 }, new[] { graph.GetNodeX(graph.GetStartNode(1)), graph.GetNodeX(graph.GetEndNode(1)) });
+            Assert.Equal(1, graph.FindLinkBetween(1, 2));
         }
 
         private static double TotalLength(RoadGraph graph)
@@ -316,6 +394,30 @@ namespace WeldaRa.Tests
             Assert.Equal(2, graph.CountRoadTypes()[(int)BaseRoadType.Motorway]);
             Assert.Equal(1, graph.CountRoadType(BaseRoadType.Residential));
             Assert.Equal(0, graph.CountRoadType(BaseRoadType.Track));
+        }
+
+        [Fact]
+        public void AreaEstimatesScanWholeBoxAndMeasureRadiusAsDistance()
+        {
+            // 2 km x 1 km in metres: the coverage grid has 10 x 10 cells of 200 m x 100 m. The
+            // nodes sit in cells (1,0), (5,0) and (5,9), none of them with occupied neighbours, so
+            // 1.5 of 100 cells count; 1.7 km of road over 2 km² is 0.85.
+            RoadGraph graph = NewGraph(2000);
+            int a = graph.AddNodeAtPoint(300, 50), b = graph.AddNodeAtPoint(1100, 50), c = graph.AddNodeAtPoint(1100, 950);
+            graph.AddLink(a, b, 800);
+            graph.AddLink(b, c, 900);
+            Assert.Equal(0.85 * 100 / 1.5, graph.EstimateCoveredArea(0, 0, 2000, 1000, true), 9);
+
+            // Metre coordinates, kilometre lengths: a radius of 1200 map units is 1.2 km.
+            RoadGraph km = new RoadGraph(new DistanceCalculator(Unit.Meter, Unit.Kilometer, SpeedUnit.KmPerHour), 0, 0, 2000, 2000);
+            km.AddLink(km.AddNodeAtPoint(100, 100), km.AddNodeAtPoint(900, 100), 0.8);
+            Assert.Equal(0.8 / (Math.PI * 1.44), km.EstimateReachableArea(100, 100, 1200, false), 9);
+
+            // Lat/long on the equator: 0.01 degree east is 40075.017 km / 36000 = 1.1132 km.
+            RoadGraph latLong = new RoadGraph(new DistanceCalculator(Unit.LatLong, Unit.Kilometer, SpeedUnit.KmPerHour), 9, -1, 11, 1);
+            latLong.AddLink(latLong.AddNodeAtPoint(10, 0), latLong.AddNodeAtPoint(10.005, 0), 0.5566);
+            double radius = 40075.017 / 36000;
+            Assert.InRange(latLong.EstimateReachableArea(10, 0, 0.01, false) * Math.PI * radius * radius / 0.5566, 0.999, 1.001);
         }
 
         [Fact]

@@ -1037,8 +1037,8 @@ namespace App.Routing
         /// <summary>
         /// Removes deleted nodes and links and renumbers the survivors, keeping their relative
         /// order. nodeMap and linkMap give each old index its new one, with -1 for removed items.
-        /// Each stays null when nothing of its kind was deleted. An empty graph returns false
-        /// without raising any progress events.
+        /// nodeMap stays null when no node was deleted, linkMap when nothing was. An empty graph
+        /// returns false without raising any progress events.
         /// </summary>
         public bool CompactCore(out int[] nodeMap, out int[] linkMap, bool shrinkArrays)
         {
@@ -1114,7 +1114,7 @@ namespace App.Routing
                     {
                         progressReporter.RaiseEvent(this, StringTable.CachedString696(), 0.2, false, null);
                     }
-                    if (DeletedLinkCount > 0)
+                    if (DeletedLinkCount > 0 || nodeMap != null)
                     {
                         removed = 0;
                         linkMap = new int[LinkCount];

@@ -718,11 +718,11 @@ namespace App.Routing
 
             if (correctForCoverage)
             {
-                double stepX = (maxX - minX) / 100d;
-                double stepY = (maxY - minY) / 100d;
                 // The coverage grid has between 10 and 100 cells per side, about 1.5 cells per
                 // kilometre. Example: 20 km × 10 km gives 45.
                 int cells = Math.Max(10, Math.Min(100, (int)(3d * (width + height) / 2d)));
+                double stepX = (maxX - minX) / cells;
+                double stepY = (maxY - minY) / cells;
                 bool[,] occupied = new bool[cells, cells];
                 for (int column = 0; column < cells; column++)
                 {
@@ -759,10 +759,10 @@ namespace App.Routing
         public double EstimateReachableArea(double x, double y, double radius, bool correctForCoverage)
         {
             int[] nodes = new int[100000];
-            // The node query uses the radius in map units; the radius is converted to kilometres
-            // only afterwards.
+            // The node query uses the radius in map units; it is then measured east of the centre
+            // and converted to kilometres.
             int nodeCount = bounds.GetObjects(ref nodes, x, y, radius);
-            radius = calculator.ConvertDistance(radius, ElevationUnit, Unit.Kilometer);
+            radius = calculator.ConvertDistance(calculator.GetPlanarDistance(x, y, x + radius, y), ElevationUnit, Unit.Kilometer);
             double density = MeasureRoadLength(nodes, nodeCount, Math.PI * radius * radius);
 
             // Only corrected when some road length was measured.

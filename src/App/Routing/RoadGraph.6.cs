@@ -209,6 +209,7 @@ namespace App.Routing
                 string text = a + b;
                 // Old data is dropped before anything new is read.
                 this.Clear();
+                this.routeSnapshot = new CharArrayTable();
                 this.storageInfo = this.LoadStorageInfo(text + StringTable.CachedString451());
                 this.calculator = new DistanceCalculator(this.storageInfo);
                 // In divided mode only the road types and the cell table are read here. Node and

@@ -423,7 +423,7 @@ namespace App.Routing
                     case ColumnKind.NodeFlags: return info.NodesHasFlag;
                     case ColumnKind.LinkNames: return info.LinksHasName;
                     case ColumnKind.LinkShapes: return info.LinksHasGeometry;
-                    case ColumnKind.LinkSubnets: return info.LinksHasSubnetId;
+                    case ColumnKind.LinkSubnets: return info.LinksHasFlag;
                     default: return true;
                 }
             }
