@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Threading.Tasks;
 using App.Routing;
 using RenroRo.Network;
 using RenroRo.Shared;
@@ -33,6 +34,22 @@ namespace WeldaRa.Tests
         private static double Seconds(int node)
         {
             return 100 * (Math.Abs(node % N - 4) + Math.Abs(node / N - 4));
+        }
+
+        // Star of four 1000 m spokes from the hub 0 at (3000, 3000): to 1 (east) and 2 (north)
+        // at 36 km/h, 100 s; to 3 (west) at 24 km/h, 150 s; to 4 (south) at 18 km/h, 200 s.
+        private static RoadGraph Star()
+        {
+            RoadGraph graph = new RoadGraph(DistanceCalculator.Create(Unit.Meter, Unit.Meter, SpeedUnit.KmPerHour), 0, 0, 6000, 6000);
+            graph.AddNodeAtPoint(3000, 3000);
+            int[] dx = { 1, 0, -1, 0 }, dy = { 0, 1, 0, -1 };
+            ushort[] speeds = { 36, 36, 24, 18 };
+            for (int i = 0; i < 4; i++)
+            {
+                graph.AddNodeAtPoint(3000 + 1000 * dx[i], 3000 + 1000 * dy[i]);
+                graph.AddLinkSpeed(0, i + 1, 1000, speeds[i]);
+            }
+            return graph;
         }
 
         [Fact]
@@ -169,6 +186,51 @@ namespace WeldaRa.Tests
             int[] nodeBlocks, linkBlocks;
             Assert.Equal(3, analyzer.FindBridges(out nodeBlocks, out linkBlocks));
             Assert.Equal(new[] { 1, 1, 1, 1, 1, 0, 0, 0, 0, 2, 2 }, linkBlocks);
+        }
+
+        [Fact]
+        public void LinksOutOfTheSourceCountOnlyWithinTheLimit()
+        {
+            // Within 120 s of the hub lie nodes 1 and 2; the spokes to 3 and 4 lead out.
+            RouteGroupAnalyzer.ThresholdNodeGroup star = new FleetRouteCalculator(Star()).CalculateRouteRequest(new FleetRouteCalculator.RouteRequest(new int[] { 0 }, 120));
+            Assert.Equal(new[] { 0, 1, 2 }, star.NodeIds.OrderBy(i => i).ToArray());
+            Assert.Equal(-1, star.GetNodeValue(3));
+            Assert.Equal(new[] { 0, 1 }, star.GetIndicesOfKind(NodeKind.Inside).OrderBy(i => i).ToArray());
+            Assert.Equal(new[] { 2, 3 }, star.GetIndicesOfKind(NodeKind.Frontier).OrderBy(i => i).ToArray());
+            // 30 s is short of every 100 s link out of the grid's centre.
+            RouteGroupAnalyzer.ThresholdNodeGroup grid = new FleetRouteCalculator(Grid()).CalculateRouteRequest(new FleetRouteCalculator.RouteRequest(new int[] { Centre }, 30));
+            Assert.Equal(new[] { Centre }, grid.NodeIds);
+            Assert.Empty(grid.GetIndicesOfKind(NodeKind.Inside));
+        }
+
+        [Fact]
+        public void ContourAtLevelStopsAtTheLevel()
+        {
+            // The 200 s spoke must not stretch the search past 120 s: nodes 3 and 4 stay outside.
+            RoadGraph graph = Star();
+            IsochroneCalculator iso = new IsochroneCalculator(new FleetRouteCalculator(graph));
+            iso.SetSourceIndex(0);
+            ContourLevel level = iso.ContourAtLevel(120);
+            for (int i = 0; i < 5; i++)
+                Assert.Equal(i < 3, level.Contains(graph.GetNode(i).X, graph.GetNode(i).Y));
+        }
+
+        [Fact]
+        public async Task ContoursWithNodesExactlyOnALevelFinish()
+        {
+            // Nodes 1 and 2 lie exactly on the 100 s level, which belongs to the band at or below
+            // it. One level and evenly spaced levels both take the uniform band path. A hang
+            // fails with a TimeoutException instead of holding up the run.
+            RoadGraph graph = Star();
+            IsochroneCalculator iso = new IsochroneCalculator(new FleetRouteCalculator(graph));
+            ContourCollection single = await Task.Run(() => iso.ShapesForSource(graph.GetNode(0), 100)).WaitAsync(TimeSpan.FromSeconds(20));
+            Assert.True(single[0].Contains(3500, 3000));
+            Assert.False(single[0].Contains(2000, 3000));
+            ContourCollection bands = await Task.Run(() => iso.ShapesForLevels(new double[] { 50, 100, 150 })).WaitAsync(TimeSpan.FromSeconds(20));
+            // 30 s and 70 s along the east spoke, 120 s along the west one.
+            Assert.True(bands[0].Contains(3300, 3000));
+            Assert.True(bands[1].Contains(3700, 3000));
+            Assert.True(bands[2].Contains(2200, 3000));
         }
     }
 }

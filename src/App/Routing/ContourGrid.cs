@@ -2262,6 +2262,12 @@ internal sealed class ContourGrid : ContourBase, IDisposable, IProgressProducer
 					// Uniform spacing: band = value / first level, truncated. With levels 5, 10,
 					// 15, the value 7 gives band 1.
 					band = (short)(value * inverseStep);
+					// A value not above the level below that band drops one band, as TraceOutline
+					// counts it: the value 10 gives 2, then band 1.
+					if (band > 0 && band <= levelCount && value <= levels[band - 1])
+					{
+						band--;
+					}
 				}
 				else
 				{

@@ -115,6 +115,8 @@ namespace App.Routing
 
 		private bool reportProgress;
 
+		private bool exactLimit;
+
 		private IRouteProgress progress;
 
 		private double primaryRange = 5.0;
@@ -774,6 +776,7 @@ namespace App.Routing
 						// source. Links whose cost is not below the options offset are left out.
 						// For example, a link costing 1000 with a limit of 800 raises the limit to
 						// 1100, so the nodes next to each source are still reached.
+						// ContourAtLevel sets exactLimit to keep its search at the level.
 						double longestLink = 0.0;
 						for (int i = 0; i < this.sourceIndices.Length; i++)
 						{
@@ -788,7 +791,7 @@ namespace App.Routing
 							}
 						}
 						double limit = this.ExtendedLimit(level);
-						if (longestLink * 1.1 > limit)
+						if (!this.exactLimit && longestLink * 1.1 > limit)
 						{
 							limit = longestLink * 1.1;
 						}
@@ -1265,12 +1268,13 @@ namespace App.Routing
 			try
 			{
 				// With both allowances zeroed, ExtendedLimit adds nothing in Distance and Time
-				// mode, so the search stops at the level itself. Both values are put back before
-				// tracing.
+				// mode, and exactLimit keeps Prepare from raising it, so the search stops at the
+				// level itself. Both values are put back before tracing.
 				double savedMaxDistance = this.maxDistance;
 				double savedMaxCost = this.maxCost;
 				this.maxDistance = 0.0;
 				this.maxCost = 0.0;
+				this.exactLimit = true;
 				// A route kept from a call with the allowances would reach past the level.
 				if (this.cachedRoute != null && this.cachedRoute.OriginalMaxThreshold != level)
 				{
@@ -1278,6 +1282,7 @@ namespace App.Routing
 					this.contourGrid = null;
 				}
 				this.CalculateSingle(level);
+				this.exactLimit = false;
 				this.cachedRoute.GetBounds(out double minX, out double minY, out double maxX, out double maxY);
 				minX -= (maxX - minX) * 0.1;
 				maxX += (maxX - minX) * 0.1;

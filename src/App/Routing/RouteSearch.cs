@@ -3733,12 +3733,6 @@ namespace App.Routing
                             stage = CheckTransition(options, NoNode, sources[s], next, link, false);
                             if (stage == SearchStage.Passable)
                             {
-                                // Zero means the link is not classed yet.
-                                if (linkKinds[link] == 0)
-                                {
-                                    linkKinds[link] = RouteGroupAnalyzer.NodeKind.Inside;
-                                    reachedLinks++;
-                                }
                                 if (parents[next] != NoNode)
                                 {
                                     double cost = GetLinkCost(options, NoNode, sources[s], next, link, false);
@@ -3746,13 +3740,25 @@ namespace App.Routing
                                     {
                                         cost *= weights[s];
                                     }
-                                    if (costs[next] == 0d || cost < -costs[next])
+                                    if (cost <= limit && (costs[next] == 0d || cost < -costs[next]))
                                     {
                                         costs[next] = -cost;
                                         queue.Enqueue(next, s, cost);
                                         parents[next] = sources[s];
                                         origins[next] = sources[s];
                                     }
+                                }
+                                // Zero means the link is not classed yet. As in the main loop, a
+                                // link to a node not reached within the limit becomes Frontier.
+                                if (linkKinds[link] == 0 && costs[next] == 0d && parents[next] != NoNode)
+                                {
+                                    linkKinds[link] = RouteGroupAnalyzer.NodeKind.Frontier;
+                                    frontierLinks++;
+                                }
+                                else if (linkKinds[link] == 0)
+                                {
+                                    linkKinds[link] = RouteGroupAnalyzer.NodeKind.Inside;
+                                    reachedLinks++;
                                 }
                             }
                             else if (stage == SearchStage.ForbiddenRoadType || stage == SearchStage.NodeUnavailable || stage == SearchStage.LinkClosed)
