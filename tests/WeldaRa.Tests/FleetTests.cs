@@ -215,6 +215,44 @@ namespace WeldaRa.Tests
             Assert.Equal(36 * 100 / 3600.0 + 2 * 1000, calc.ExtractMatrix(pairs, FleetRouteCalculator.MatrixSelection.CombinedCost)[0][0], 9);
         }
 
+        // An H of roads at 36 km/h (a minute per 600 m), the depot mid-bar. Each side has a stop 2
+        // min out, one at the bar's end 4 min out, and one 1 min up and one 1 min down from that
+        // end; loads 4, four vehicles of 20. A side in one route takes 12 min, its bar stops with
+        // the up or the down stop 10, the up or down stop alone 10. So 11 min leaves a plan and 9
+        // none: the four up and down stops can only go alone, and take all four vehicles.
+        [Fact]
+        public void FleetKeepsRouteTimeLimitWithoutWindows()
+        {
+            var graph = new RoadGraph(DistanceCalculator.Create(Unit.Meter, Unit.Meter, SpeedUnit.KmPerHour), 0, 0, 4800, 1200);
+            int depot = graph.AddNodeAtPoint(2400, 600);
+            var nodes = new List<int>();
+            foreach (int side in new[] { 1, -1 })
+            {
+                int near = graph.AddNodeAtPoint(2400 + side * 1200, 600), end = graph.AddNodeAtPoint(2400 + side * 2400, 600);
+                int up = graph.AddNodeAtPoint(2400 + side * 2400, 1200), down = graph.AddNodeAtPoint(2400 + side * 2400, 0);
+                graph.AddLinkSpeed(depot, near, 1200, 36);
+                graph.AddLinkSpeed(near, end, 1200, 36);
+                graph.AddLinkSpeed(end, up, 600, 36);
+                graph.AddLinkSpeed(end, down, 600, 36);
+                nodes.AddRange(new[] { up, end, down, near });
+            }
+            var calc = new FleetRouteCalculator(graph, ComputeMode.Fastest);
+            var start = new RouteStop(graph, depot, RouteStop.StopKind.Start);
+            start.SetPlannedTime(Morning);
+            RouteStop[] stops = nodes.Select(n => new RouteStop(graph, n, new RouteCandidate(ToggleState.Off, 4, 0, 0), TimeSpan.Zero, new DateTime(0L), new DateTime(0L))).ToArray();
+            var request = new FleetRouteCalculator.FleetRouteOptions(start, stops, FleetRouteType.TwoWay, new RoutingTable(0, 0, 0));
+            request.Vehicles = new SegmentList(Enumerable.Range(0, 4).Select(v => new RouteSegment(new RoutingTable(20, 0, 0))).ToArray());
+
+            request.TimeLimitB = TimeSpan.FromMinutes(11);
+            RouteList plan = calc.CalculateRoute(request);
+            Assert.All(plan, chain => Assert.True(Enumerable.Range(0, chain.Count).Sum(i => calc.GetCost(chain[i].Origin().NodeIndex, chain[i].Destination().NodeIndex)) <= 660));
+            Assert.Equal(nodes.OrderBy(n => n), Served(calc, plan).Select(s => s.NodeIndex).OrderBy(n => n));
+
+            request.TimeLimitB = TimeSpan.FromMinutes(9);
+            Assert.Null(calc.CalculateRoute(request));
+            Assert.NotNull(calc.LastError);
+        }
+
         [Fact]
         public void FleetOptionsSaveAndLoadKeepStopsVehiclesAndLimits()
         {

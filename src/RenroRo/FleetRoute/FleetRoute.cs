@@ -2472,6 +2472,10 @@ namespace RenroRo.FleetRoute
                     if (options.ReportProgress)
                         ScaleByCompartment(options, ref best);
 
+                    // The route's travel after insertion may not pass MaxLoad, as in CombineCost.
+                    if (options.MaxLoad < 1e+100 && ComputeCostByOption(options, TimeWindowCostOptions.TravelCost) + best > options.MaxLoad)
+                        position = -1;
+
                     // The node's service is added unless only travel counts.
                     if (options.TimeWindowCost != TimeWindowCostOptions.TravelCost)
                         best += options.Constraints[node].serviceTime;
@@ -2621,6 +2625,10 @@ namespace RenroRo.FleetRoute
                 {
                     if (options.ReportProgress)
                         ScaleByCompartment(options, ref best);
+
+                    // The route's travel after insertion may not pass MaxLoad, as in CombineCost.
+                    if (options.MaxLoad < 1e+100 && ComputeCostByOption(options, TimeWindowCostOptions.TravelCost) + best > options.MaxLoad)
+                        position = -1;
 
                     if (options.TimeWindowCost != TimeWindowCostOptions.TravelCost)
                         best += nd[node].serviceTime;
