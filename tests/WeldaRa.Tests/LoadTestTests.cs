@@ -59,7 +59,7 @@ namespace WeldaRa.Tests
             return runner;
         }
 
-        private static void InTempFolder(Action<string> test)
+        internal static void InTempFolder(Action<string> test)
         {
             string dir = Path.Combine(Path.GetTempPath(), "tload_" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);

@@ -130,9 +130,7 @@ namespace WeldaRa.Tests
         [Fact]
         public void SaveAndLoadGiveSameNetwork()
         {
-            string dir = Path.Combine(Path.GetTempPath(), "tnet-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            try
+            LoadTestTests.InTempFolder(dir =>
             {
                 RoadGraph graph = Generated(5, 60, 1000);
                 for (int l = 0; l < graph.LinkCount2; l++)
@@ -148,19 +146,13 @@ namespace WeldaRa.Tests
                 RoadGraph compact = new RoadGraph(dir, "compact");
                 Assert.True(compact.HasExternalData);
                 AssertSameNetwork(graph, compact);
-            }
-            finally
-            {
-                Directory.Delete(dir, true);
-            }
+            });
         }
 
         [Fact]
         public void SaveKeepsLinkSubnetBitsAndRelinkPriorities()
         {
-            string dir = Path.Combine(Path.GetTempPath(), "tnet-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            try
+            LoadTestTests.InTempFolder(dir =>
             {
                 // Subnet bits without priorities, then priorities without subnet bits.
                 RoadGraph graph = Generated(5, 60, 1000);
@@ -178,19 +170,13 @@ namespace WeldaRa.Tests
                 Assert.False(loaded.HasLinkIndices);
                 for (int l = 0; l < relinked.LinkCount2; l++)
                     Assert.Equal(relinked.GetPriority(l), loaded.GetPriority(l));
-            }
-            finally
-            {
-                Directory.Delete(dir, true);
-            }
+            });
         }
 
         [Fact]
         public void NetworkLoadedWithoutNamesTakesNames()
         {
-            string dir = Path.Combine(Path.GetTempPath(), "tnet-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            try
+            LoadTestTests.InTempFolder(dir =>
             {
                 DistanceCalculator calculator = new DistanceCalculator(Unit.Meter, Unit.Meter, SpeedUnit.KmPerHour);
                 RoadGraph left = new RoadGraph(calculator, 0, 0, 500, 1000);
@@ -207,11 +193,7 @@ namespace WeldaRa.Tests
                 int east = loaded.FindLinkBetween(loaded.Bounds.FindNodeAt(700, 500, 1e-9), loaded.Bounds.FindNodeAt(900, 500, 1e-9));
                 Assert.Equal("east", loaded.GetName(east));
                 Assert.Equal("west", loaded.GetName(west));
-            }
-            finally
-            {
-                Directory.Delete(dir, true);
-            }
+            });
         }
 
         [Fact]
@@ -313,9 +295,7 @@ namespace WeldaRa.Tests
             for (int n = 0; n < graph.NodeCount2; n++)
                 Assert.True(left.Bounds.FindNodeAt(graph.GetNodeX(n), graph.GetNodeY(n), 1e-9) >= 0);
 
-            string dir = Path.Combine(Path.GetTempPath(), "tnet-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            try
+            LoadTestTests.InTempFolder(dir =>
             {
                 graph.LoaderSettings(new DynamicLoaderSettings { IsDivided = true, GridWidth = 2, GridHeight = 2 });
                 graph.SaveNetwork(dir, "tiled");
@@ -327,11 +307,7 @@ namespace WeldaRa.Tests
                 Assert.False(tiled.LoadCell(0, 0, false));
                 tiled.LoadRegion(0, 0, 1000, 1000, false);
                 Assert.Equal(TotalLength(graph), TotalLength(tiled), 6);
-            }
-            finally
-            {
-                Directory.Delete(dir, true);
-            }
+            });
         }
 
         [Fact]
