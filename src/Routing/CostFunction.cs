@@ -67,17 +67,7 @@ namespace Routing
             return this.distancePrice;
         }
 
-        public double GetDistanceCost()
-        {
-            return this.distancePrice;
-        }
-
         public double GetCostPerHour()
-        {
-            return this.timePrice;
-        }
-
-        public double GetTimeCost()
         {
             return this.timePrice;
         }
@@ -88,22 +78,6 @@ namespace Routing
         public double MaxCost()
         {
             return this.maxCost;
-        }
-
-        // The fingerprint of RouteOptions folds in the two prices and the unit.
-        public double GetWeight()
-        {
-            return this.distancePrice;
-        }
-
-        public double GetValue()
-        {
-            return this.timePrice;
-        }
-
-        public Unit GetMode()
-        {
-            return this.distanceUnit;
         }
 
         /// <summary>

@@ -416,8 +416,8 @@ namespace Routing
 			// field moves three weights earlier.
 			if (this.constraints != null)
 			{
-				num += (double)this.constraints.GetWeight() * this.NextFactor(ref factor) + (double)this.constraints.GetValue() * this.NextFactor(ref factor) +
-				       (double)((int)this.constraints.GetMode()) * this.NextFactor(ref factor);
+				num += (double)this.constraints.GetCostPerDistance() * this.NextFactor(ref factor) + (double)this.constraints.GetCostPerHour() * this.NextFactor(ref factor) +
+				       (double)((int)this.constraints.GetDistanceUnit()) * this.NextFactor(ref factor);
 			}
 
 			// The default offset of 1e+100 makes this term far larger than the small fields, so in

@@ -1103,11 +1103,11 @@ namespace App.Routing
                 timeFactor = network.DistanceGrid.ComputeTravelTime(1d, 1d);
                 if (options.GetConstraints() != null)
                 {
-                    distanceCostFactor = options.GetConstraints().GetDistanceCost() * network.DistanceGrid.ConvertDistance(1d, network.ElevationUnit, options.GetConstraints().GetDistanceUnit());
+                    distanceCostFactor = options.GetConstraints().GetCostPerDistance() * network.DistanceGrid.ConvertDistance(1d, network.ElevationUnit, options.GetConstraints().GetDistanceUnit());
                     // Time cost is per hour, so it is divided by 3600: 36 per hour gives 0.01 per
                     // second.
-                    timeCostFactor = options.GetConstraints().GetTimeCost() * timeFactor / 3600d;
-                    timeCostPerSecond = options.GetConstraints().GetTimeCost() / 3600d;
+                    timeCostFactor = options.GetConstraints().GetCostPerHour() * timeFactor / 3600d;
+                    timeCostPerSecond = options.GetConstraints().GetCostPerHour() / 3600d;
                 }
                 hasExtraClassCosts = GetRestrictionLevel(options, options.GetExtraClassSettings()) != RestrictionLevel.None;
                 hasCustomClassCosts = GetRestrictionLevel(options, options.GetCustomClassSettings()) != RestrictionLevel.None;
