@@ -1130,6 +1130,12 @@ namespace App.Routing
 			}
 			RenroRo.FleetRoute.FleetResult best = null;
 			ResultFlagTable table = null;
+			originalCosts = costs;
+			originalSegments = segments;
+			if (workers == null)
+			{
+				workers = new System.Collections.Generic.List<global::Routing.RouteSearch>();
+			}
 			try
 			{
 				table = new ResultFlagTable();
