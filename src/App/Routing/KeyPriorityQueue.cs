@@ -32,6 +32,10 @@ namespace App.Routing
 			// that slots 0 to Count - 1 cover every item.
 			if (pendingKey >= 0)
 			{
+				if (count == capacity)
+				{
+					Capacity = Capacity * 2;
+				}
 				keys[count] = pendingKey;
 				priorities[count] = pendingPriority;
 				SiftUp(count);
@@ -45,6 +49,10 @@ namespace App.Routing
 		{
 			if (pendingKey >= 0)
 			{
+				if (count == capacity)
+				{
+					Capacity = Capacity * 2;
+				}
 				keys[count] = pendingKey;
 				priorities[count] = pendingPriority;
 				SiftUp(count);
@@ -62,6 +70,10 @@ namespace App.Routing
 				// entries are items, in heap order.
 				if (pendingKey >= 0)
 				{
+					if (count == capacity)
+					{
+						Capacity = Capacity * 2;
+					}
 					keys[count] = pendingKey;
 					priorities[count] = pendingPriority;
 					SiftUp(count);
@@ -83,6 +95,10 @@ namespace App.Routing
 			{
 				if (pendingKey >= 0)
 				{
+					if (count == capacity)
+					{
+						Capacity = Capacity * 2;
+					}
 					keys[count] = pendingKey;
 					priorities[count] = pendingPriority;
 					SiftUp(count);
@@ -160,7 +176,7 @@ namespace App.Routing
 			}
 			else
 			{
-				// Only this branch stores into keys[count], so capacity is checked here and
+				// This branch stores into keys[count], so capacity is checked here and
 				// doubled when full.
 				if (count == capacity)
 				{
