@@ -111,11 +111,10 @@ namespace WeldaRa
             {
                 background.Source = MapRenderer.LoadCachedImage(network.Image);
             }
-            catch (Exception e) when (e is UriFormatException || e is InvalidOperationException)
+            catch (UriFormatException)
             {
-                // No map file: the web address is not one (UriFormatException), or its download
-                // has not finished and cannot be frozen (InvalidOperationException). The
-                // background stays blank.
+                // No map file and the web address is not one: the background stays blank. An
+                // image still downloading is shown once it arrives.
             }
             MapRenderer.FillGradientOverlay(graph, roads, viewport, Colors.Transparent, Colors.DimGray);
             Animations.Opacity(roads, 0, 1, TimeSpan.FromSeconds(0.5));

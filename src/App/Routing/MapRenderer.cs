@@ -107,7 +107,10 @@ namespace App.Routing
 				var encoder = new PngBitmapEncoder();
 				encoder.Frames.Add(BitmapFrame.Create(rtb));
 				encoder.Save(stream);
-				return (Bitmap)System.Drawing.Image.FromStream(stream);
+				using(var loaded = System.Drawing.Image.FromStream(stream))
+				{
+					return new Bitmap(loaded);
+				}
 			}
 		}
 
@@ -180,8 +183,12 @@ namespace App.Routing
 			}
 
 			image.EndInit();
-			// Freezing makes the image read-only, so it can be used from other threads.
-			image.Freeze();
+			// Freezing makes the image read-only, so it can be used from other threads. An image
+			// that is still downloading cannot be frozen and is returned unfrozen.
+			if(image.CanFreeze)
+			{
+				image.Freeze();
+			}
 			return image;
 		}
 
@@ -1371,7 +1378,7 @@ namespace App.Routing
 
 			// The capture is always taken at the full rendered size and the given DPI. It is
 			// scaled only when the requested size differs.
-			var rtb2 = new System.Windows.Media.Imaging.RenderTargetBitmap((int)Maxwidth, (int)Maxhight, DPI, DPI, System.Windows.Media.PixelFormats.Pbgra32);
+			var rtb2 = new System.Windows.Media.Imaging.RenderTargetBitmap((int)(Maxwidth * DPI / 96), (int)(Maxhight * DPI / 96), DPI, DPI, System.Windows.Media.PixelFormats.Pbgra32);
 			var sourceBrush = new VisualBrush(e);
 
 			var dv2 = new DrawingVisual();
