@@ -64,6 +64,10 @@ namespace App.Routing
 		{
 			if (pendingId >= 0)
 			{
+				if (count == capacity)
+				{
+					Capacity = Capacity * 2;
+				}
 				nodes[count].Id = pendingId;
 				nodes[count].Tag = pendingTag;
 				nodes[count].Priority = pendingPriority;
@@ -78,6 +82,10 @@ namespace App.Routing
 		{
 			if (pendingId >= 0)
 			{
+				if (count == capacity)
+				{
+					Capacity = Capacity * 2;
+				}
 				nodes[count].Id = pendingId;
 				nodes[count].Tag = pendingTag;
 				nodes[count].Priority = pendingPriority;
@@ -115,7 +123,7 @@ namespace App.Routing
 			}
 			else
 			{
-				// Only this branch writes nodes[count], so capacity is doubled here when full.
+				// This branch writes nodes[count], so capacity is doubled here when full.
 				if (count == capacity)
 				{
 					Capacity = Capacity * 2;
