@@ -77,6 +77,10 @@ namespace App.Routing
 		{
 			if (pendingId >= 0)
 			{
+				if (count == capacity)
+				{
+					Capacity = Capacity * 2;
+				}
 				nodes[count].Id = pendingId;
 				nodes[count].Tag = pendingTag;
 				nodes[count].Priority = pendingPriority;
@@ -92,6 +96,10 @@ namespace App.Routing
 		{
 			if (pendingId >= 0)
 			{
+				if (count == capacity)
+				{
+					Capacity = Capacity * 2;
+				}
 				nodes[count].Id = pendingId;
 				nodes[count].Tag = pendingTag;
 				nodes[count].Priority = pendingPriority;
@@ -134,7 +142,7 @@ namespace App.Routing
 			}
 			else
 			{
-				// Only this branch writes nodes[count], so capacity is doubled here when the heap
+				// This branch writes nodes[count], so capacity is doubled here when the heap
 				// is full.
 				if (count == capacity)
 				{
