@@ -46,7 +46,7 @@ namespace App.Routing
 			int count = 0;
 			for (int i = 0; i < LinkCount; i++)
 			{
-				if (IsLinkActive(i) && (LinkBits[i] & mask) > 0)
+				if (IsLinkActive(i) && (LinkBits[i] & mask) != 0)
 				{
 					count++;
 				}

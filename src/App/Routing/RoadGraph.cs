@@ -1702,7 +1702,7 @@ namespace App.Routing
             if (LinkBits == null)
                 return false;
 
-            return (LinkBits[index] & 1 << bit) > 0;
+            return (LinkBits[index] & 1 << bit) != 0;
         }
 
         /// <summary>
