@@ -150,7 +150,7 @@ namespace App.Routing
                                 {
                                     shift = 1;
                                 }
-                                if (shift > 0)
+                                if (shift > 0 && i + shift < Nodes[nodeIndex].Index + Nodes[nodeIndex].Marker - 3)
                                 {
                                     AdjacencyPool[i] = AdjacencyPool[i + shift];
                                 }
@@ -487,7 +487,7 @@ namespace App.Routing
             {
                 return CollectGarbageIfOverLimit(usedMegabytes);
             }
-            int generation = GC.GetGeneration(target);
+            int generation = target == null ? 0 : GC.GetGeneration(target);
             if (generation >= 1)
             {
                 GC.Collect(generation, GCCollectionMode.Optimized);
