@@ -19,7 +19,7 @@ namespace App.Routing
         public void SetLinkGeometryFromPoints(int link, RenroRo.Shared.PointD[] points, int start, int count)
         {
             this.CheckLinkIndex(link);
-            if ((count == 0) || ((((count == 2) && (points[start].X == this.NodeX[this.Links[link].FromNode])) && (points[(start + 1)].X == this.NodeX[this.Links[link].ToNode])) && ((points[start].Y == this.NodeY[this.Links[link].FromNode]) && (points[(start + 1)].Y == this.NodeY[this.Links[link].ToNode]))))
+            if ((count == 0) || ((((count == 2) && (this.NodeX != null) && (points[start].X == this.NodeX[this.Links[link].FromNode])) && (points[(start + 1)].X == this.NodeX[this.Links[link].ToNode])) && ((points[start].Y == this.NodeY[this.Links[link].FromNode]) && (points[(start + 1)].Y == this.NodeY[this.Links[link].ToNode]))))
             {
                 return;
             }
@@ -95,9 +95,10 @@ namespace App.Routing
             }
             else
             {
-                for (int k = 0; (k < points.Length); k = (k + 1))
+                this.LinkShapes[link] = new PointD[count];
+                for (int k = 0; (k < count); k = (k + 1))
                 {
-                    this.LinkShapes[link][k] = points[k];
+                    this.LinkShapes[link][k] = points[(k + start)];
                 }
             }
         }
@@ -118,7 +119,7 @@ namespace App.Routing
         {
             this.CheckLinkIndex(link);
             if (((count == 0) || 
-            (((((count == 2) && (xs[start] == this.NodeX[this.Links[link].FromNode])) && 
+            (((((count == 2) && (this.NodeX != null) && (xs[start] == this.NodeX[this.Links[link].FromNode])) && 
             (xs[(start + 1)] == this.NodeX[this.Links[link].ToNode])) && (ys[start] == this.NodeY[this.Links[link].FromNode])) && 
             (ys[(start + 1)] == this.NodeY[this.Links[link].ToNode]))))
             {
@@ -186,10 +187,11 @@ this.RecordChange(System.Reflection.MethodBase.GetCurrentMethod().Name,
             }
             else
             {
-                for (int k = 0; (k < xs.Length); k = (k + 1))
+                this.LinkShapes[link] = new RenroRo.Shared.PointD[count];
+                for (int k = 0; (k < count); k = (k + 1))
                 {
-                    this.LinkShapes[link][k].X = xs[k];
-                    this.LinkShapes[link][k].Y = ys[k];
+                    this.LinkShapes[link][k].X = xs[(k + start)];
+                    this.LinkShapes[link][k].Y = ys[(k + start)];
                 }
             }
         }
@@ -788,7 +790,7 @@ this.RecordChange(System.Reflection.MethodBase.GetCurrentMethod().Name,
             {
                 return false;
             }
-            if (((this.LinkNames != null) && (this.LinkNames[first] != this.LinkNames[second])))
+            if (((this.LinkNames != null) && (new string(this.LinkNames[first]) != new string(this.LinkNames[second]))))
             {
                 return false;
             }
@@ -842,7 +844,7 @@ this.RecordChange(System.Reflection.MethodBase.GetCurrentMethod().Name,
                 {
                     throw new InvalidOperationRouteException(StringTable.GetEntry707());
                 }
-                if (((this.LinkNames != null) && (this.LinkNames[first] != this.LinkNames[second])))
+                if (((this.LinkNames != null) && (new string(this.LinkNames[first]) != new string(this.LinkNames[second]))))
                 {
                     throw new InvalidOperationRouteException(StringTable.GetEntry708());
                 }
