@@ -562,7 +562,14 @@ namespace App.Routing
                         num5 = num3 * sizeT - b * sizeT;
                     }
                     //每次读取内存大小为预期大小（如果上述循环判定没修改预期值）
-                    int num7 = a.Read(array, 0, num5);
+                    int num7 = 0;
+                    while (num7 < num5) {
+                        int num8 = a.Read(array, num7, num5 - num7);
+                        if (num8 == 0) {
+                            throw new EndOfStreamException();
+                        }
+                        num7 += num8;
+                    }
                     //从缓冲数组将前预期大小的内存复制给我们要用的接受数组
                     Marshal.Copy(array, 0, intPtr, num7);
                     // Turns the byte count of this read into an element count before copying.
