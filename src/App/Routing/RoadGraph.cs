@@ -510,9 +510,14 @@ namespace App.Routing
                 // The undo method is found by name on this type, so it must stay a public instance
                 // method whose parameters match the logged undo arguments. Renaming a setter
                 // breaks undo of any entries already logged under the old name.
-                GetType().InvokeMember(entry.UndoMethod, BindingFlags.Instance | BindingFlags.Public | BindingFlags.InvokeMethod, null, this, entry.UndoArguments);
-
-                hasPendingChanges = true;
+                try
+                {
+                    GetType().InvokeMember(entry.UndoMethod, BindingFlags.Instance | BindingFlags.Public | BindingFlags.InvokeMethod, null, this, entry.UndoArguments);
+                }
+                finally
+                {
+                    hasPendingChanges = true;
+                }
                 return true;
             }
             finally
@@ -1508,6 +1513,14 @@ namespace App.Routing
 
             if (Links[index].LinkStatus != value)
             {
+                // A link can be set to a live state only while neither end node is deleted.
+                if (value != LinkState.Deleted)
+                {
+                    // Test if adding link with deleted endpoints
+                    if (Nodes[Links[index].FromNode].NodeStatus == NodeState.Deleted || Nodes[Links[index].ToNode].NodeStatus == NodeState.Deleted)
+                        throw new InvalidOperationRouteException(StringTable.CachedString641());
+                }
+
                 // Setup for Undo
                 if (hasPendingChanges)
                     RecordChange(MethodBase.GetCurrentMethod().Name, new object[] { index, value }, MethodBase.GetCurrentMethod().Name, new object[] { index, Links[index].LinkStatus });
@@ -1520,14 +1533,6 @@ namespace App.Routing
 
                 // Any state change marks cached data as stale.
                 cacheValid = false;
-
-                // A link can be set to a live state only while neither end node is deleted.
-                if (value != LinkState.Deleted)
-                {
-                    // Test if adding link with deleted endpoints
-                    if (Nodes[Links[index].FromNode].NodeStatus == NodeState.Deleted || Nodes[Links[index].ToNode].NodeStatus == NodeState.Deleted)
-                        throw new InvalidOperationRouteException(StringTable.CachedString641());
-                }
 
                 // Set new state
                 Links[index].LinkStatus = value;
