@@ -1083,8 +1083,8 @@ namespace App.Routing
 				// Reuses the order array as node labels. After the search every entry is 0
 				// (unvisited) or a positive order, so only FloodBlock can make one negative.
 				nodeBlocks = order;
-				int[] blockNodeCounts = new int[blockCount];
-				int[] blockLinkCounts = new int[blockCount];
+				int[] blockNodeCounts = new int[blockCount + 1];
+				int[] blockLinkCounts = new int[blockCount + 1];
 				// With no closed block, largestLink stays -1 and the excluded label is 0.
 				int largestBlock = (largestLink >= 0) ? linkBlocks[largestLink] : 0;
 				for (int l = 0; l < linkBlocks.Length; l++)
