@@ -157,7 +157,10 @@ namespace App.Routing
                 this.neighbors = new int[this.cityCount][];
                 if (this.executor == null || this.executor.Worker == null)
                 {
-                    this.BuildNeighborLists(0);
+                    for (int k = 0; k < this.parallelism; k++)
+                    {
+                        this.BuildNeighborLists(k);
+                    }
                     return;
                 }
                 TaskJob[] jobs = new TaskJob[this.parallelism];
@@ -1353,7 +1356,12 @@ namespace App.Routing
         private ConstructionKind PickRandomKind()
         {
             // Next(0, 3) yields 0, 1 or 2, so the throw below is never reached.
-            switch (this.random.Next(0, 3))
+            int pick;
+            lock (this.random)
+            {
+                pick = this.random.Next(0, 3);
+            }
+            switch (pick)
             {
                 case 0:
                     return ConstructionKind.NearestPerturbed;
