@@ -58,9 +58,10 @@ namespace RenroRo.Shared
                     if (lastBitSet == -1 || lastBitSet < index)
                         lastBitSet = index;
                 
-                    array[index >> 5] |= (uint)((int)1 << (index & 31)); dy++;
+                    if (!this[index]) dy++;
+                    array[index >> 5] |= (uint)((int)1 << (index & 31));
                 }
-                else array[index >> 5] &= ~(uint)((int)1 << (index & 31));
+                else if (this[index]) { array[index >> 5] &= ~(uint)((int)1 << (index & 31)); dy--; }
             }
         }
 
