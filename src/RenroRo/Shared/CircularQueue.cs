@@ -112,7 +112,7 @@ namespace RenroRo.Shared
 
                 if (array[ArrayIndex] == task)
                 {
-                    ArrayMethods.RemoveAt(array, ArrayIndex);
+                    RemoveSlot(ArrayIndex);
                     count--;
                     t--;
                 }
@@ -129,10 +129,30 @@ namespace RenroRo.Shared
 
             if (ArrayIndex >= 0 && index < count)
             {
-                ArrayMethods.RemoveAt(array, ArrayIndex);
+                RemoveSlot(ArrayIndex);
                 count--;
             }
             else throw new ArgumentOutOfRangeRouteException(Resources.StringTable.GetString280());
+        }
+
+        private void RemoveSlot(int arrayIndex)
+        {
+            int next;
+            int last = firstInLine + count - 1;
+
+            if (last >= array.Length)
+                last -= array.Length;
+
+            while (arrayIndex != last)
+            {
+                next = arrayIndex + 1;
+                if (next >= array.Length)
+                    next = 0;
+                array[arrayIndex] = array[next];
+                arrayIndex = next;
+            }
+
+            array[last] = null;
         }
 
         public void Clear()
