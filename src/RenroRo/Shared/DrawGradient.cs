@@ -52,8 +52,8 @@ namespace RenroRo.Shared
         }
 
         /// <summary>
-        /// The Colors and Positions setters skip the constructor's checks and leave Length
-        /// unchanged.
+        /// The Colors and Positions setters skip the constructor's checks; setting Colors also
+        /// updates Length.
         /// </summary>
         public SimpleColor[] Colors
         {
@@ -61,6 +61,7 @@ namespace RenroRo.Shared
             set
             {
                 colors = value;
+                gradientLength = value == null ? 0 : value.Length;
             }
         }
 
