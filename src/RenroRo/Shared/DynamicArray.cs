@@ -99,6 +99,9 @@ namespace RenroRo.Shared
             nrParts = dynArray.nrParts;
             len = dynArray.len;
             cntAccess = dynArray.cntAccess;
+            allocatedParts = dynArray.allocatedParts;
+            defaultValue = dynArray.defaultValue;
+            bnrDefaultValue = dynArray.bnrDefaultValue;
             parts = new T[nrParts][];
             for (var i = 0; i < nrParts; i++)
             {
@@ -211,6 +214,7 @@ namespace RenroRo.Shared
                         for (int i = 0; i < PartitionCount; i++)
                             part[i] = defaultValue;
                     parts[outerIndex] = part;
+                    allocatedParts++;
                 }
 
                 parts[outerIndex][index & IndexInnerMask] = value;
