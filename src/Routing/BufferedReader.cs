@@ -33,11 +33,7 @@ namespace Routing
 
         public int ReadInt32()
         {
-            if (bufferPosition >= bufferLength)
-                FillBuffer();
-
-            Buffer.BlockCopy(buffer, bufferPosition, intBuffer, 0, 4);
-            bufferPosition += 4;
+            ReadInt32Array(1, intBuffer);
             return this.intBuffer[0];
         }
 
