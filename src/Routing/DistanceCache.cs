@@ -493,7 +493,7 @@ namespace Routing
             }
 
             var profile = GetProfile(calculator);
-            if (!HasAllPairs(calculator, stops, profile))
+            if (!HasAllPairs(calculator, stops, profile) || calculator.Options.GetRouteKind() != ComputeMode.Best)
             {
                 return ComputePairMatrix(calculator, stops, profile);
             }
@@ -514,7 +514,8 @@ namespace Routing
             }
 
             var profile = GetProfile(calculator);
-            if (!HasAllPairs(calculator, stops, profile))
+            if (!HasAllPairs(calculator, stops, profile) ||
+                (calculator.Options.GetRouteKind() != ComputeMode.Distance && calculator.Options.GetRouteKind() != ComputeMode.Shortest))
             {
                 return ComputeDistanceMatrix(calculator, stops, profile);
             }
