@@ -181,7 +181,7 @@ namespace Routing
 		{
 			if ( index < records.Count )
 			{
-				present[records[index].GetLinkId()] = false;
+				present[records[index].GetLinkId()] = true;
 			}
 
 			records.Insert( index, record );
