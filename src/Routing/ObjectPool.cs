@@ -24,7 +24,7 @@ namespace Routing
         }
         public void Clear()
         {
-            this.items = null;
+            this.items = new T0[Capacity];
             this.count = 0;
         }
         /// <summary>
