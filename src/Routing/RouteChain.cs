@@ -176,6 +176,8 @@ namespace Routing
 
             for (int i = 0; i < Count; i++)
             {
+                if (_lstSections[i] == null)
+                    continue;
                 // Slack is waiting time plus the time left until the destination window closes,
                 // minus every break taken while waiting.
                 TimeSpan slack = _lstSections[i].WaitingTime() + (_lstSections[i].Destination().GetTimeWindowEnd() - _lstSections[i].EstimatedArrival());
@@ -445,10 +447,14 @@ namespace Routing
                 return null;
 
             List<RouteStop> all = new List<RouteStop>();
-            all.Add(this[0].Origin());
+            if (this[0] != null)
+                all.Add(this[0].Origin());
 
             for (int i = 0; i < Count; i++)
-                all.Add(this[i].Destination());
+            {
+                if (this[i] != null)
+                    all.Add(this[i].Destination());
+            }
 
             return all.ToArray();
         }
@@ -757,7 +763,8 @@ namespace Routing
                         // The delay is the TotalSeconds of every earlier section plus this
                         // section's lastSegmentCost.
                         for (int j = 0; j < i; j++)
-                            delay += _lstSections[j].TotalSeconds;
+                            if (_lstSections[j] != null)
+                                delay += _lstSections[j].TotalSeconds;
 
                         delay += _lstSections[i].lastSegmentCost;
 
@@ -910,12 +917,12 @@ namespace Routing
             {
                 for (int i = 0; i < _lstSections.Count; i++)
                 {
-                    if (_lstSections[i].Destination().HasTimeWindow && _lstSections[i].Destination().GetKind() == RouteStop.StopKind.Stand)
+                    if (_lstSections[i] != null && _lstSections[i].Destination().HasTimeWindow && _lstSections[i].Destination().GetKind() == RouteStop.StopKind.Stand)
                         all++;
                 }
                 // On a closed route the first origin shares its node with the last destination, so
                 // that node is looked at only once.
-                if (!IsClosed() && _lstSections[0].Origin().HasTimeWindow && _lstSections[0].Origin().GetKind() == RouteStop.StopKind.Stand)
+                if (!IsClosed() && _lstSections[0] != null && _lstSections[0].Origin().HasTimeWindow && _lstSections[0].Origin().GetKind() == RouteStop.StopKind.Stand)
                     all++;
             }
             return all;
@@ -936,7 +943,7 @@ namespace Routing
 
             bool all = true;
             for (int i = 0; i < ss._lstSections.Count; i++)
-                all = all && _lstSections[i].Equals(ss._lstSections[i]);
+                all = all && Equals(_lstSections[i], ss._lstSections[i]);
 
             return all;
         }
