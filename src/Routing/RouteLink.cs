@@ -267,8 +267,8 @@ namespace Routing
         /// </summary>
         public double Length()
         {
-            // Backed by GetLinkTravelTime, not by the value Cost reads. There is no setter.
-            return network.GetLinkTravelTime(id);
+            // Backed by the graph's link length, the value passed to the constructor. There is no setter.
+            return network.GetLinkLength(id);
         }
 
         /// <summary>
