@@ -138,7 +138,7 @@ namespace Routing
 				return true;
 			}
 
-			if (this.costModel != null && !this.costModel.Equals(other.costModel))
+			if (this.costModel == null != (other.costModel == null) || (this.costModel != null && !this.costModel.Equals(other.costModel)))
 			{
 				return false;
 			}
