@@ -33,10 +33,10 @@ namespace Routing
         /// <param name="values">Array containing the shape information points</param>
         public RouteShape(RouteLink parentLink, PointD[] values)
         {
-            // This constructor hands values to the graph but leaves points null. On this instance
-            // Count() is 0 and InsertPoint throws until the shape is reloaded with FromLink.
+            // This constructor hands values to the graph and keeps the same reference locally.
             network = parentLink.Network();
             link = parentLink;
+            points = values;
             network.SetLinkShape(parentLink.LinkId(), values);
         }
 
