@@ -40,7 +40,8 @@ namespace Routing {
 		private Int32 errorCount;
 		private Int32 failureCount;
 		private SingleInstanceGuard guard;
-		private Random random;
+		[ThreadStatic]
+		private static Random random;
 
 		public LoadTestRunner(SingleInstanceGuard network, string[] cultures, string[] languages) {
 			nodeNames = cultures;
@@ -101,8 +102,10 @@ namespace Routing {
 		}
 
 		private void DoStressThread() {
+			Int32 threadSeed = seed;
 			if (!fixedSeed)
-				Interlocked.Increment(ref seed);
+				threadSeed = Interlocked.Increment(ref seed);
+			random = new Random(threadSeed);
 
 			Watch watch = new Watch();
 
