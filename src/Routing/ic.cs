@@ -547,6 +547,9 @@ namespace App.Routing {
       if (another.matchMode != matchMode) {
         return false;
       }
+      if (another.cargoId != cargoId) {
+        return false;
+      }
       if (another.slot != slot) {
         return false;
       }
@@ -599,8 +602,8 @@ namespace App.Routing {
           }
         }
       }
-      // A null tag on this side skips the tag comparison.
-      if (tag != null && !tag.SameIds(another.tag)) {
+      // A null tag counts as a tag with no ids.
+      if (tag != null ? !tag.SameIds(another.tag) : (another.tag != null && another.tag.HasIds)) {
         return false;
       }
       return true;
