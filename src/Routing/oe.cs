@@ -49,6 +49,18 @@ namespace Routing
                         this.Results[i] = history[i];
                     }
                 }
+                if (this.Results[result.NrRoutes] == null)
+                {
+                    this.Results[result.NrRoutes] = result.CloneResult(pool, false);
+                    if (this.MinRoutes > result.NrRoutes)
+                    {
+                        this.MinRoutes = result.NrRoutes;
+                    }
+                    if (this.MaxRoutes < result.NrRoutes)
+                    {
+                        this.MaxRoutes = result.NrRoutes;
+                    }
+                }
                 // The caller gets a fresh empty array. The references moved into Results therefore
                 // aren't reachable from history any more and can't be returned to the pool twice.
                 history = new RenroRo.FleetRoute.FleetResult[history.Length];
