@@ -87,7 +87,7 @@ namespace WeldaRa
             lg.Transform = transform;
             double oldModifier = DurationModifier;
             DurationModifier = 1;
-            Generic(transform, TranslateTransform.XProperty, 0, 100000, TimeSpan.FromSeconds(1000), completed);
+            Generic(transform, TranslateTransform.XProperty, 0, 100000, TimeSpan.FromSeconds(1000));
             Generic(transform, TranslateTransform.YProperty, 0, 100000, TimeSpan.FromSeconds(1000), completed);
             DurationModifier = oldModifier;
         }
@@ -123,6 +123,7 @@ namespace WeldaRa
                 if (EasingFunction != null) animation.EasingFunction = EasingFunction;
                 animation.From = from;
                 animation.To = to;
+                if (completed != null) animation.Completed += completed;
 
                 brush.BeginAnimation(SolidColorBrush.ColorProperty, animation);
             }
@@ -396,7 +397,7 @@ namespace WeldaRa
             scale.CenterY = centerY;
             animElement.RenderTransform = scale;
 
-            Generic(scale, ScaleTransform.ScaleXProperty, fromScaleX, toScaleX, duration, completed);
+            Generic(scale, ScaleTransform.ScaleXProperty, fromScaleX, toScaleX, duration);
             Generic(scale, ScaleTransform.ScaleYProperty, fromScaleY, toScaleY, duration, completed);
         }
 
