@@ -149,8 +149,10 @@ namespace WeldaRa.Tests
             options.EnableBaseRoad(BaseRoadType.Residential);
             Assert.Equal(fastest, Route(calc, 0, 2));
 
+            RouteOptions withoutCostModel = options.Clone();
             options.SetCostModel(new CostModel(100, 100, 100, 100, 100, 100, 0, 0, 0, 0));
             Assert.Equal(new[] { 1, 0, 3 }, Route(calc, 1, 3));
+            Assert.False(withoutCostModel.Equals(options));
 
             // E-F slowed to 10 km/h: A-D-E-F-C takes 480 s.
             options.RoadModifications = new LinkCollection(graph);
@@ -244,6 +246,7 @@ namespace WeldaRa.Tests
             Assert.Equal(new[] { -1.0, 160.0 }, calc.GetCosts(0, new[] { island, 2 }).Select(c => Math.Round(c, 9)));
             RouteChain chain = calc.GetRoutesFrom(0, new[] { island, 2 });
             Assert.Null(chain[0]);
+            Assert.Equal(0, chain.FlaggedCount());
             Assert.Equal(0.0, calc.GetCost(0, 0));
 
             // D-E one way from E to D: A to C must take A-B-C, C to A still runs C-F-E-D-A.
@@ -254,6 +257,8 @@ namespace WeldaRa.Tests
             calc.Options.RoadModifications = new LinkCollection(graph);
             calc.Options.RoadModifications.Add(new LinkRecord(graph, 5, LinkState.Disabled));
             Assert.Equal(new[] { 0, 1, 2 }, Route(calc, 0, 2));
+            calc.Options.RoadModifications.Insert(0, new LinkRecord(graph, 1, LinkState.Disabled));
+            Assert.Equal(LinkState.Disabled, calc.Options.RoadModifications.FindById(5).GetState());
 
             calc.Options.SetRouteKind(ComputeMode.Cost);
             Assert.Throws<InvalidOperationRouteException>(() => calc.GetCost(0, 2));
