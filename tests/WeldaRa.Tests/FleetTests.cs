@@ -123,6 +123,9 @@ namespace WeldaRa.Tests
                 Assert.Equal(Best(m, kind), result.Cost, 6);
                 Assert.Equal(Best(m, kind), Cost(m, result.Cities, kind == TourKind.RoundTrip), 6);
             }
+            // Two workers asked for but no pool: one thread does the work, with every city's neighbours.
+            var alone = new TravelingSalesmanSolver(null, 2, null, m).SolveWithTimeLimit(TourKind.RoundTrip, 0, -1, 0, 0.5);
+            Assert.Equal(Best(m, TourKind.RoundTrip), alone.Cost, 6);
         }
 
         private static readonly DateTime Morning = new DateTime(2024, 3, 4, 8, 0, 0);
@@ -220,6 +223,32 @@ namespace WeldaRa.Tests
         // end; loads 4, four vehicles of 20. A side in one route takes 12 min, its bar stops with
         // the up or the down stop 10, the up or down stop alone 10. So 11 min leaves a plan and 9
         // none: the four up and down stops can only go alone, and take all four vehicles.
+        // Three stops of loads 2, 1 and 1 and two vehicles of 2: the first stop needs a vehicle of
+        // its own, so the other two share one or there is no plan.
+        private static RouteList PlanOfThree(params RouteCandidate[] cargo)
+        {
+            RoadGraph graph = Network(21);
+            RouteStop[] stops = new[] { 12, 25, 38 }.Select((id, i) => new RouteStop(graph, id, cargo[i], TimeSpan.Zero, new DateTime(0L), new DateTime(0L))).ToArray();
+            var request = new FleetRouteCalculator.FleetRouteOptions(new RouteStop(graph, 0, RouteStop.StopKind.Start), stops, FleetRouteType.TwoWay, new RoutingTable(0, 0, 0));
+            request.Vehicles = new SegmentList(new[] { new RouteSegment(new RoutingTable(2, 0, 0)), new RouteSegment(new RoutingTable(2, 0, 0)) });
+            return new FleetRouteCalculator(graph, ComputeMode.Fastest).CalculateRoute(request);
+        }
+
+        [Fact]
+        public void FleetGroupsStopsByCargoIdAndTag()
+        {
+            // The third stop refuses cargo 1 only, so it rides with the cargo 2 stop.
+            var deny = new[] { new RenroRo.Route.GroupingRules { CargoID = 1, Rule = RenroRo.Route.GroupingRuleType.Deny } };
+            RouteList plan = PlanOfThree(new RouteCandidate(ToggleState.Off, 2, 0, 0) { CargoId = 1 },
+                new RouteCandidate(ToggleState.Off, 1, 0, 0) { CargoId = 2 }, new RouteCandidate(ToggleState.Off, 1, 0, 0) { Groups = deny });
+            Assert.Equal(2, plan.Count);
+
+            // Tags 1 and 2 each accept only their own id, so those two stops never share: no plan.
+            Assert.Null(PlanOfThree(new RouteCandidate(ToggleState.Off, 2, 0, 0),
+                new RouteCandidate(ToggleState.Off, 1, 0, 0) { Tag = new RouteTag(1) { Ids = new[] { 1 } } },
+                new RouteCandidate(ToggleState.Off, 1, 0, 0) { Tag = new RouteTag(2) { Ids = new[] { 2 } } }));
+        }
+
         [Fact]
         public void FleetKeepsRouteTimeLimitWithoutWindows()
         {
