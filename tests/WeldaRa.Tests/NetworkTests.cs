@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using App.Routing;
 using RenroRo.Network;
 using Routing;
@@ -269,6 +270,75 @@ namespace WeldaRa.Tests
             Assert.Equal(1, graph.FindLinkBetween(1, 2));
         }
 
+        [Fact]
+        public void RemoveLastPooledLinkAfterCompaction()
+        {
+            // A centre node with seven links keeps four of them in the adjacency pool. After one
+            // link is deleted, compaction packs the pool to exactly the centre's three entries.
+            RoadGraph graph = NewGraph(100);
+            int centre = graph.AddNodeAtPoint(50, 50), last = 0;
+            for (int i = 0; i < 7; i++)
+                last = graph.AddLink(centre, graph.AddNodeAtPoint(i * 10, 0), 60);
+            graph.OpenLink(graph.GetNodeLinkIds(centre).Min());
+            Assert.True(graph.TryCompact());
+            graph.OpenLink(last - 1);
+            Assert.Equal(5, graph.GetNodeLinkCount(centre));
+        }
+
+        [Fact]
+        public void StorageGrowsAgainAfterClear()
+        {
+            RoadGraph graph = NewGraph(100);
+            graph.AddNodeAtPoint(0, 0);
+            graph.Clear();
+            graph.AddNodeAtPoint(10, 10);
+            Assert.Equal(1, graph.NodeCount2);
+        }
+
+        [Fact]
+        public void LinkBitThirtyOneIsFound()
+        {
+            RoadGraph graph = NewGraph(100);
+            int ab = graph.AddLink(graph.AddNodeAtPoint(0, 0), graph.AddNodeAtPoint(10, 0), 10);
+            graph.SetBit(ab, 31, true);
+            Assert.Equal(1, graph.CountLinksWithBit(31));
+            Assert.True(graph.HasTurnRestriction(ab, 31));
+        }
+
+        [Fact]
+        public void GeometryOnGraphWithoutCoordinates()
+        {
+            RoadGraph graph = NewGraph(100);
+            int link = graph.AddLink(graph.AddNode(), graph.AddNode(), 10);
+            graph.SetLinkGeometry(link, new double[] { 1, 2, 3 }, new double[] { 4, 5, 6 });
+            graph.SetLinkGeometryFromPoints(link, new[] { new RenroRo.Shared.PointD(1, 1), new RenroRo.Shared.PointD(2, 2), new RenroRo.Shared.PointD(3, 3) }, 1, 2);
+            Assert.Equal(new[] { 2d, 3d }, graph.GetLinkPoints(link).Select(p => p.X));
+        }
+
+        [Fact]
+        public void BiconnectedGroupsOfGraphWithoutLinks()
+        {
+            RoadGraph graph = NewGraph(100);
+            graph.AddNodeAtPoint(0, 0);
+            Assert.Single(new RouteGroupAnalyzer(graph).GetGroups(RouteGroupAnalyzer.GroupKind.Biconnected));
+        }
+
+        [Fact]
+        public void TruncatedSectionFileIsReported()
+        {
+            LoadTestTests.InTempFolder(dir =>
+            {
+                Generated(5, 60, 1000).SaveNetwork(dir, "net");
+                string largest = Directory.GetFiles(dir).OrderBy(f => new FileInfo(f).Length).Last();
+                using (FileStream stream = new FileStream(largest, FileMode.Open))
+                    stream.SetLength(stream.Length - 10);
+                // Loading must end with an error rather than wait for bytes that never come.
+                Task<RoadGraph> load = Task.Run(() => new RoadGraph(dir, "net"));
+                Assert.Equal(0, Task.WaitAny(load, Task.Delay(10000)));
+                Assert.IsType<EndOfStreamException>(load.Exception.InnerException);
+            });
+        }
+
         private static double TotalLength(RoadGraph graph)
         {
             double total = 0;
@@ -441,6 +511,9 @@ namespace WeldaRa.Tests
             graph.RemoveNode(c);
             Assert.Throws<RenroRo.Shared.InvalidOperationRouteException>(() => graph.AddLink(b, c, 10));
             Assert.Equal(1, graph.ActiveLinkCount());
+            graph.RemoveNode(b);
+            Assert.Throws<RenroRo.Shared.InvalidOperationRouteException>(() => graph.SetLinkState(ab, LinkState.TwoWay));
+            Assert.Equal(1, graph.DeletedLinkCount2);
 
             // Bounds only grow; a graph saved whole has no cells to load.
             Assert.Throws<RenroRo.Shared.InvalidArgumentRouteException>(() => graph.SetBounds(0, 0, 50, 100));
