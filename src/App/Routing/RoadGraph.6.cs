@@ -20,69 +20,69 @@ namespace App.Routing
         /// merged data, not merely when a cell is near.
         /// </summary>
         public bool HasCellNear(double a, double b, double e, bool g) {
-            bool flag = false;
+            bool anyLoaded = false;
             // Generation is raised for the whole call and lowered in finally, so it counts calls
             // still in progress.
             Interlocked.Increment(ref this.Generation);
             this.rwLock.EnterReadLock();
             try {
-                int i;
-                int o;
-                // num and num2 give the half-width and half-height of the search box around the
-                // point. The box is clipped to the network bounds so both corners map to valid
-                // cell indices.
-                this.calculator.GetScalesAt(a, b, out double num, out double num2);
-                double num3 = a - num;
-                double num4 = b - num2;
-                double num5 = a + num;
-                double num6 = b + num2;
-                if (num3 < this.bounds.MinX) {
-                    num3 = this.bounds.MinX;
+                int firstColumn;
+                int firstRow;
+                // halfWidth and halfHeight give the half-width and half-height of the search box
+                // around the point. The box is clipped to the network bounds so both corners map to
+                // valid cell indices.
+                this.calculator.GetScalesAt(a, b, out double halfWidth, out double halfHeight);
+                double minX = a - halfWidth;
+                double minY = b - halfHeight;
+                double maxX = a + halfWidth;
+                double maxY = b + halfHeight;
+                if (minX < this.bounds.MinX) {
+                    minX = this.bounds.MinX;
                 }
-                if (num3 > this.bounds.MaxX) {
-                    num3 = this.bounds.MaxX;
+                if (minX > this.bounds.MaxX) {
+                    minX = this.bounds.MaxX;
                 }
-                if (num4 < this.bounds.MinY) {
-                    num4 = this.bounds.MinY;
+                if (minY < this.bounds.MinY) {
+                    minY = this.bounds.MinY;
                 }
-                if (num4 > this.bounds.MaxY) {
-                    num4 = this.bounds.MaxY;
+                if (minY > this.bounds.MaxY) {
+                    minY = this.bounds.MaxY;
                 }
-                if (num5 < this.bounds.MinX) {
-                    num5 = this.bounds.MinX;
+                if (maxX < this.bounds.MinX) {
+                    maxX = this.bounds.MinX;
                 }
-                if (num5 > this.bounds.MaxX) {
-                    num5 = this.bounds.MaxX;
+                if (maxX > this.bounds.MaxX) {
+                    maxX = this.bounds.MaxX;
                 }
-                if (num6 < this.bounds.MinY) {
-                    num6 = this.bounds.MinY;
+                if (maxY < this.bounds.MinY) {
+                    maxY = this.bounds.MinY;
                 }
-                if (num6 > this.bounds.MaxY) {
-                    num6 = this.bounds.MaxY;
+                if (maxY > this.bounds.MaxY) {
+                    maxY = this.bounds.MaxY;
                 }
-                this.FindCellIndex(num3, num4, out i, out o);
-                this.FindCellIndex(num5, num6, out int j, out int k);
-                for (int n = i; n <= j; n++) {
-                    for (int l = o; l <= k; l++) {
+                this.FindCellIndex(minX, minY, out firstColumn, out firstRow);
+                this.FindCellIndex(maxX, maxY, out int lastColumn, out int lastRow);
+                for (int column = firstColumn; column <= lastColumn; column++) {
+                    for (int row = firstRow; row <= lastRow; row++) {
                         // Clamps the point into the cell rectangle to find the cell's nearest
                         // point. For a cell spanning X 10 to 20 and Y 0 to 5, point (25, 3) gives
                         // (20, 3) at a planar distance of 5. A point inside the cell gives
                         // distance 0 without calling the calculator.
-                        double x;
-                        if (this.loaderCells[n, l].XMax < a) {
-                            x = this.loaderCells[n, l].XMax;
+                        double nearestX;
+                        if (this.loaderCells[column, row].XMax < a) {
+                            nearestX = this.loaderCells[column, row].XMax;
                         } else {
-                            x = ((this.loaderCells[n, l].XMin <= a) ? a : this.loaderCells[n, l].XMin);
+                            nearestX = ((this.loaderCells[column, row].XMin <= a) ? a : this.loaderCells[column, row].XMin);
                         }
-                        double num7;
-                        if (this.loaderCells[n, l].YMax < b) {
-                            num7 = this.loaderCells[n, l].YMax;
+                        double nearestY;
+                        if (this.loaderCells[column, row].YMax < b) {
+                            nearestY = this.loaderCells[column, row].YMax;
                         } else {
-                            num7 = ((this.loaderCells[n, l].YMin <= b) ? b : this.loaderCells[n, l].YMin);
+                            nearestY = ((this.loaderCells[column, row].YMin <= b) ? b : this.loaderCells[column, row].YMin);
                         }
-                        double num8 = (x == a && num7 == b) ? 0.0 : this.calculator.GetPlanarDistance(a, b, x, num7);
-                        if (num8 <= e && this.LoadCell(n, l, g)) {
-                            flag = true;
+                        double distance = (nearestX == a && nearestY == b) ? 0.0 : this.calculator.GetPlanarDistance(a, b, nearestX, nearestY);
+                        if (distance <= e && this.LoadCell(column, row, g)) {
+                            anyLoaded = true;
                         }
                     }
                 }
@@ -90,14 +90,14 @@ namespace App.Routing
                 this.rwLock.ExitReadLock();
                 Interlocked.Decrement(ref this.Generation);
             }
-            return flag;
+            return anyLoaded;
         }
         /// <summary>
         /// Loads every cell overlapping the rectangle from (a, b) to (e, g), clipped to the network
         /// bounds. i forces a reload of cells already loaded.
         /// </summary>
         public bool LoadRegion(double a, double b, double e, double g, bool i) {
-            bool flag = false;
+            bool anyLoaded = false;
             Interlocked.Increment(ref this.Generation);
             this.rwLock.EnterReadLock();
             try {
@@ -105,12 +105,12 @@ namespace App.Routing
                 b = Math.Max(b, this.bounds.MinY);
                 e = Math.Min(e, this.bounds.MaxX);
                 g = Math.Min(g, this.bounds.MaxY);
-                this.FindCellIndex(a, b, out int j, out int k);
-                this.FindCellIndex(e, g, out int l, out int m);
-                for (int o = j; o <= l; o++) {
-                    for (int n = k; n <= m; n++) {
-                        if (this.LoadCell(o, n, i)) {
-                            flag = true;
+                this.FindCellIndex(a, b, out int firstColumn, out int firstRow);
+                this.FindCellIndex(e, g, out int lastColumn, out int lastRow);
+                for (int column = firstColumn; column <= lastColumn; column++) {
+                    for (int row = firstRow; row <= lastRow; row++) {
+                        if (this.LoadCell(column, row, i)) {
+                            anyLoaded = true;
                         }
                     }
                 }
@@ -118,7 +118,7 @@ namespace App.Routing
                 this.rwLock.ExitReadLock();
                 Interlocked.Decrement(ref this.Generation);
             }
-            return flag;
+            return anyLoaded;
         }
         public bool LoadCellAt(double a, double b, bool e) {
             bool result;
@@ -127,8 +127,8 @@ namespace App.Routing
             if (a < this.bounds.MinX || a > this.bounds.MaxX || b < this.bounds.MinY || b > this.bounds.MaxY) {
                 result = false;
             } else {
-                this.FindCellIndex(a, b, out int i, out int j);
-                result = this.LoadCell(i, j, e);
+                this.FindCellIndex(a, b, out int column, out int row);
+                result = this.LoadCell(column, row, e);
             }
             return result;
         }
@@ -153,8 +153,8 @@ namespace App.Routing
                         // The cell is marked loaded before the file check, so a cell whose file is
                         // missing is not looked up on later calls. It is also marked empty.
                         this.loaderCells[a, b].IsLoaded = true;
-                        string text = this.loaderSettings.DataDirectory + this.loaderCells[a, b].Name + StringTable.CachedString451();
-                        if (!File.Exists(text)) {
+                        string cellFile = this.loaderSettings.DataDirectory + this.loaderCells[a, b].Name + StringTable.CachedString451();
+                        if (!File.Exists(cellFile)) {
                             this.loaderCells[a, b].IsEmpty = true;
                             result = false;
                         } else {
@@ -206,11 +206,11 @@ namespace App.Routing
                 if (!a.EndsWith(StringTable.GetEntry736())) {
                     a += StringTable.GetEntry736();
                 }
-                string text = a + b;
+                string basePath = a + b;
                 // Old data is dropped before anything new is read.
                 this.Clear();
                 this.routeSnapshot = new CharArrayTable();
-                this.storageInfo = this.LoadStorageInfo(text + StringTable.CachedString451());
+                this.storageInfo = this.LoadStorageInfo(basePath + StringTable.CachedString451());
                 this.calculator = new DistanceCalculator(this.storageInfo);
                 // In divided mode only the road types and the cell table are read here. Node and
                 // link data arrive cell by cell through LoadCell.
@@ -218,7 +218,7 @@ namespace App.Routing
                     this.Initialize(this.calculator, new Bounds(this, this.calculator, this.storageInfo.XMin, this.storageInfo.YMin, this.storageInfo.XMax, this.storageInfo.YMax), this.storageInfo);
                     ColumnDescriptor descriptor = this.FindStorageEntry(ColumnKind.Dynamics);
                     if (descriptor.ReadPropertyFlag(this.storageInfo)) {
-                        this.ReadSectionFile(ColumnKind.Dynamics, text + descriptor.Label);
+                        this.ReadSectionFile(ColumnKind.Dynamics, basePath + descriptor.Label);
                     }
                     this.loaderCells = this.BuildLoaderCells();
                 } else {
@@ -226,7 +226,7 @@ namespace App.Routing
                     // enabled section must be either parsed or skipped to keep the stream position
                     // right.
                     if (this.compactFile) {
-                        binaryReader = new BinaryReader(File.Open(text + StringTable.GetEntry738(), FileMode.Open, FileAccess.Read));
+                        binaryReader = new BinaryReader(File.Open(basePath + StringTable.GetEntry738(), FileMode.Open, FileAccess.Read));
                     }
                     for (int i = 0; i < this.columnDescriptors.Length; i++) {
                         ColumnDescriptor column = this.columnDescriptors[i];
@@ -253,7 +253,7 @@ namespace App.Routing
                                     this.ParseSection(column.Stage, binaryReader);
                                 }
                             } else if (!this.IsSectionLoaded(column.Stage)) {
-                                this.ReadSectionFile(column.Stage, text + column.Label);
+                                this.ReadSectionFile(column.Stage, basePath + column.Label);
                             }
                         }
                         if (this.progressReporter != null) {
@@ -452,10 +452,10 @@ namespace App.Routing
                         this.LinkBits = this.ReadArray<int>(b);
                         break;
                     case ColumnKind.BaseRoadTypes: {
-                        byte[] array = this.ReadArray<byte>(b);
-                        this.LinkRoadTypes = new BaseRoadType[array.Length];
-                        for (int k = 0; k < array.Length; k++) {
-                            this.LinkRoadTypes[k] = (BaseRoadType)array[k];
+                        byte[] roadTypeBytes = this.ReadArray<byte>(b);
+                        this.LinkRoadTypes = new BaseRoadType[roadTypeBytes.Length];
+                        for (int k = 0; k < roadTypeBytes.Length; k++) {
+                            this.LinkRoadTypes[k] = (BaseRoadType)roadTypeBytes[k];
                         }
                         break;
                     }
@@ -513,13 +513,13 @@ namespace App.Routing
         /// offset.
         /// </summary>
         private void SkipArray<T>(BinaryReader a) where T : struct {
-            int num = a.ReadInt32();
-            int num2 = Marshal.SizeOf(typeof(T));
-            a.BaseStream.Seek((long)(num * num2), SeekOrigin.Current);
+            int count = a.ReadInt32();
+            int elementSize = Marshal.SizeOf(typeof(T));
+            a.BaseStream.Seek((long)(count * elementSize), SeekOrigin.Current);
         }
         private T[] ReadArray<T>(BinaryReader a) where T : struct {
-            int num = 0;
-            return this.ReadArrayWithCount<T>(a, out num);
+            int count = 0;
+            return this.ReadArrayWithCount<T>(a, out count);
         }
         /// <summary>
         /// Reads the layout WriteArray produces: an Int32 element count followed by count raw
@@ -534,52 +534,52 @@ namespace App.Routing
                 // Define and instantiate current size of T
                 int sizeT = Marshal.SizeOf(typeof(T));
                 //读取我们要使用的Array的数目，当我们写入的时候，先是写入数目然后是结构体
-                int num3 = a.ReadInt32();
+                int count = a.ReadInt32();
 
                 //我们使用一个缓冲数组，有那么些成员，当最后一次读的时候，大小自动调整
-                int num4 = 100000;
+                int chunkLength = 100000;
                 // Bytes arrive in chunks of at most 100000 elements. With 250000 doubles the reads
                 // are 800000, 800000 and 400000 bytes, the last cut to (250000 - 200000) * 8.
-                byte[] array = new byte[sizeT * num4];
+                byte[] byteBuffer = new byte[sizeT * chunkLength];
 
                 //我们命名一个目标数组（就是复制内存的时候用，复制到数组去的内存）
-                T[] array2 = new T[num3 + 10000];
+                T[] result = new T[count + 10000];
                 //我们命名一个接收数组（就是复制内存的时候用，从数组复制出来的内存）
 
-                T[] array3 = new T[num4];
+                T[] chunk = new T[chunkLength];
                 //然后固定接受数组的内存
-                gchandle = GCHandle.Alloc(array3, GCHandleType.Pinned);
+                gchandle = GCHandle.Alloc(chunk, GCHandleType.Pinned);
                 //接受数组内存地址
-                IntPtr intPtr = gchandle.AddrOfPinnedObject();
+                IntPtr chunkAddress = gchandle.AddrOfPinnedObject();
 
                 //以缓冲大小循环读取，可能一次读完，可能读几次，直到把预期的内存大小读出来为止
-                while (b < num3) {
+                while (b < count) {
                     //定义预期大小，如果预期大小大于了缓冲大小，则预期大小为缓冲大小
-                    int num5 = sizeT * num4;
+                    int wantedBytes = sizeT * chunkLength;
                     //如果下次循环读取已经剩余的数目小于预期值，则修改预期值
-                    if (b + num4 > num3) {
+                    if (b + chunkLength > count) {
                         //获取剩余数目（转为内存大小）
-                        num5 = num3 * sizeT - b * sizeT;
+                        wantedBytes = count * sizeT - b * sizeT;
                     }
                     //每次读取内存大小为预期大小（如果上述循环判定没修改预期值）
-                    int num7 = 0;
-                    while (num7 < num5) {
-                        int num8 = a.Read(array, num7, num5 - num7);
-                        if (num8 == 0) {
+                    int received = 0;
+                    while (received < wantedBytes) {
+                        int lastRead = a.Read(byteBuffer, received, wantedBytes - received);
+                        if (lastRead == 0) {
                             throw new EndOfStreamException();
                         }
-                        num7 += num8;
+                        received += lastRead;
                     }
                     //从缓冲数组将前预期大小的内存复制给我们要用的接受数组
-                    Marshal.Copy(array, 0, intPtr, num7);
+                    Marshal.Copy(byteBuffer, 0, chunkAddress, received);
                     // Turns the byte count of this read into an element count before copying.
-                    num7 /= sizeT;
+                    received /= sizeT;
                     //将接受数组复制到目标数组
-                    for (int i = 0; i < num7; i++) {
-                        array2[b++] = array3[i];
+                    for (int i = 0; i < received; i++) {
+                        result[b++] = chunk[i];
                     }
                 }
-                return array2;
+                return result;
             } finally {
                 if (gchandle.IsAllocated) {
                     gchandle.Free();
@@ -594,25 +594,25 @@ namespace App.Routing
         private void WriteArray<T>(BinaryWriter a, T[] b, int e) where T : struct {
             GCHandle gchandle = default(GCHandle);
             try {
-                int num = 0;
+                int written = 0;
                 int sizeT = Marshal.SizeOf(typeof(T));
-                int num2 = 100000;
-                byte[] array = new byte[sizeT * num2];
-                T[] array2 = new T[num2];
+                int chunkLength = 100000;
+                byte[] byteBuffer = new byte[sizeT * chunkLength];
+                T[] chunk = new T[chunkLength];
                 a.Write(e);
-                gchandle = GCHandle.Alloc(array2, GCHandleType.Pinned);
-                IntPtr intPtr = gchandle.AddrOfPinnedObject();
-                while (num < e) {
-                    int num3 = num2;
-                    if (num + num2 > e) {
-                        num3 = e - num;
+                gchandle = GCHandle.Alloc(chunk, GCHandleType.Pinned);
+                IntPtr chunkAddress = gchandle.AddrOfPinnedObject();
+                while (written < e) {
+                    int chunkCount = chunkLength;
+                    if (written + chunkLength > e) {
+                        chunkCount = e - written;
                     }
-                    for (int i = num; i < num + num3; i++) {
-                        array2[i - num] = b[i];
+                    for (int i = written; i < written + chunkCount; i++) {
+                        chunk[i - written] = b[i];
                     }
-                    Marshal.Copy(intPtr, array, 0, num3 * sizeT);
-                    a.Write(array, 0, num3 * sizeT);
-                    num += num3;
+                    Marshal.Copy(chunkAddress, byteBuffer, 0, chunkCount * sizeT);
+                    a.Write(byteBuffer, 0, chunkCount * sizeT);
+                    written += chunkCount;
                 }
             } finally {
                 if (gchandle.IsAllocated) {
@@ -628,15 +628,15 @@ namespace App.Routing
         private void SkipNodeLinks(BinaryReader a) {
             BufferedReader reader = new BufferedReader(a, 100000, 0);
             reader.ReadInt32();
-            int[] array = (int[])reader.ReadArray(this.LinkCount, typeof(int));
-            long num = 0L;
-            for (int i = 0; i < array.Length; i++) {
-                num += (long)array[i];
+            int[] pointCounts = (int[])reader.ReadArray(this.LinkCount, typeof(int));
+            long totalPoints = 0L;
+            for (int i = 0; i < pointCounts.Length; i++) {
+                totalPoints += (long)pointCounts[i];
             }
             // Hands back bytes the buffered reader fetched past the counts, so the seek starts
             // right after them.
             reader.SeekBackUnread();
-            a.BaseStream.Seek(num * 8L * 2L, SeekOrigin.Current);
+            a.BaseStream.Seek(totalPoints * 8L * 2L, SeekOrigin.Current);
         }
         /// <summary>
         /// Layout as written by WriteLinkShapes: link count, one point count per link, then for
@@ -645,27 +645,27 @@ namespace App.Routing
         /// </summary>
         private void ReadLinkShapes(BinaryReader a) {
             BufferedReader reader = new BufferedReader(a, 100000, 0);
-            int num = reader.ReadInt32();
+            int storedCount = reader.ReadInt32();
             // Point counts are read for LinkCount links while the loop runs over the stored count,
             // so the stored count must not exceed LinkCount.
-            int[] array = (int[])reader.ReadArray(this.LinkCount, typeof(int));
+            int[] pointCounts = (int[])reader.ReadArray(this.LinkCount, typeof(int));
             this.LinkShapes = new PointD[this.LinkCount + 10000][];
-            double[] array2 = new double[1000];
-            double[] array3 = new double[1000];
-            for (int j = 0; j < num; j++) {
-                if (array[j] > 0) {
+            double[] xValues = new double[1000];
+            double[] yValues = new double[1000];
+            for (int j = 0; j < storedCount; j++) {
+                if (pointCounts[j] > 0) {
                     // The scratch buffers start at 1000 values and are replaced by larger ones
                     // only when a link has more points.
-                    if (array[j] > array2.Length) {
-                        array2 = new double[array[j]];
-                        array3 = new double[array[j]];
+                    if (pointCounts[j] > xValues.Length) {
+                        xValues = new double[pointCounts[j]];
+                        yValues = new double[pointCounts[j]];
                     }
-                    this.LinkShapes[j] = new PointD[array[j]];
-                    reader.ReadDoubleArray(array[j], array2);
-                    reader.ReadDoubleArray(array[j], array3);
+                    this.LinkShapes[j] = new PointD[pointCounts[j]];
+                    reader.ReadDoubleArray(pointCounts[j], xValues);
+                    reader.ReadDoubleArray(pointCounts[j], yValues);
                     for (int k = 0; k < this.LinkShapes[j].Length; k++) {
-                        this.LinkShapes[j][k].X = array2[k];
-                        this.LinkShapes[j][k].Y = array3[k];
+                        this.LinkShapes[j][k].X = xValues[k];
+                        this.LinkShapes[j][k].Y = yValues[k];
                     }
                 } else {
                     this.LinkShapes[j] = null;
@@ -684,16 +684,16 @@ namespace App.Routing
         /// </summary>
         private void SkipLinkNames(BinaryReader a) {
             BufferedReader reader = new BufferedReader(a, 100000, 0);
-            int num = reader.ReadInt32();
-            reader.ReadArray(num, typeof(int));
-            int num2 = reader.ReadInt32();
-            ushort[] array2 = (ushort[])reader.ReadArray(num2, typeof(ushort));
-            int num3 = 0;
-            for (int i = 0; i < num2; i++) {
-                num3 += (int)array2[i];
+            int linkCount = reader.ReadInt32();
+            reader.ReadArray(linkCount, typeof(int));
+            int nameCount = reader.ReadInt32();
+            ushort[] nameLengths = (ushort[])reader.ReadArray(nameCount, typeof(ushort));
+            int totalChars = 0;
+            for (int i = 0; i < nameCount; i++) {
+                totalChars += (int)nameLengths[i];
             }
             reader.SeekBackUnread();
-            a.BaseStream.Seek((long)(num3 * 2), SeekOrigin.Current);
+            a.BaseStream.Seek((long)(totalChars * 2), SeekOrigin.Current);
         }
         /// <summary>
         /// Names are stored once and shared. Each link holds an index into the name table, or a
@@ -703,35 +703,35 @@ namespace App.Routing
         /// </summary>
         private void ReadLinkNames(BinaryReader a) {
             BufferedReader reader = new BufferedReader(a, 100000, 0);
-            int num = reader.ReadInt32();
-            int[] array = (int[])reader.ReadArray(num, typeof(int));
-            int num2 = reader.ReadInt32();
-            ushort[] array2 = (ushort[])reader.ReadArray(num2, typeof(ushort));
-            int num3 = 0;
-            for (int i = 0; i < num2; i++) {
-                num3 += (int)array2[i];
+            int linkCount = reader.ReadInt32();
+            int[] nameIndices = (int[])reader.ReadArray(linkCount, typeof(int));
+            int nameCount = reader.ReadInt32();
+            ushort[] nameLengths = (ushort[])reader.ReadArray(nameCount, typeof(ushort));
+            int totalChars = 0;
+            for (int i = 0; i < nameCount; i++) {
+                totalChars += (int)nameLengths[i];
             }
-            char[] array3 = (char[])reader.ReadArray(num3, typeof(char));
-            char[][] array4 = new char[num2][];
-            int num4 = 0;
-            int num5 = 0;
-            for (int j = 0; j < num2; j++) {
-                if (array2[j] > 0) {
-                    array4[j] = new char[(int)array2[j]];
-                    num5 += (int)array2[j];
-                    for (int k = 0; k < array2[j]; k++) {
-                        array4[j][k] = array3[k + num4];
+            char[] chars = (char[])reader.ReadArray(totalChars, typeof(char));
+            char[][] names = new char[nameCount][];
+            int charOffset = 0;
+            int totalLength = 0;
+            for (int j = 0; j < nameCount; j++) {
+                if (nameLengths[j] > 0) {
+                    names[j] = new char[(int)nameLengths[j]];
+                    totalLength += (int)nameLengths[j];
+                    for (int k = 0; k < nameLengths[j]; k++) {
+                        names[j][k] = chars[k + charOffset];
                     }
-                    num4 += (int)array2[j];
+                    charOffset += (int)nameLengths[j];
                 }
             }
-            this.routeSnapshot = new CharArrayTable(array4, num5);
+            this.routeSnapshot = new CharArrayTable(names, totalLength);
             // The link name array gets 10000 spare slots beyond the stored count, like the other
             // per-link arrays.
-            this.LinkNames = new char[num + 10000][];
-            for (int l = 0; l < num; l++) {
-                if (array[l] >= 0) {
-                    this.LinkNames[l] = this.routeSnapshot[array[l]];
+            this.LinkNames = new char[linkCount + 10000][];
+            for (int l = 0; l < linkCount; l++) {
+                if (nameIndices[l] >= 0) {
+                    this.LinkNames[l] = this.routeSnapshot[nameIndices[l]];
                 } else {
                     this.LinkNames[l] = null;
                 }
@@ -778,9 +778,9 @@ namespace App.Routing
                         // Nothing is written when there are no base road types, leaving an empty
                         // section.
                         if (this.LinkRoadTypes != null && this.LinkRoadTypes.Length != 0) {
-                            byte[] array = new byte[this.LinkCount];
-                            Array.Copy(this.LinkRoadTypes, array, this.LinkCount);
-                            this.WriteArray<byte>(b, array, this.LinkCount);
+                            byte[] roadTypeBytes = new byte[this.LinkCount];
+                            Array.Copy(this.LinkRoadTypes, roadTypeBytes, this.LinkCount);
+                            this.WriteArray<byte>(b, roadTypeBytes, this.LinkCount);
                         }
                         break;
                     case ColumnKind.TurnRestrictionsSubStore:
@@ -842,18 +842,18 @@ namespace App.Routing
                     }
                 }
                 writer.Write(this.routeSnapshot.Count());
-                ushort[] array = new ushort[this.routeSnapshot.Count()];
-                char[][] array2 = this.routeSnapshot.GetEntries();
+                ushort[] nameLengths = new ushort[this.routeSnapshot.Count()];
+                char[][] names = this.routeSnapshot.GetEntries();
                 for (int j = 0; j < this.routeSnapshot.Count(); j++) {
-                    int num2 = (array2[j] == null) ? 0 : array2[j].Length;
+                    int length = (names[j] == null) ? 0 : names[j].Length;
                     // Lengths are stored as ushort, so only the first 65535 characters of a longer
                     // name are written.
-                    array[j] = (ushort)Math.Min(num2, 65535);
+                    nameLengths[j] = (ushort)Math.Min(length, 65535);
                 }
-                writer.Write(array, this.routeSnapshot.Count());
+                writer.Write(nameLengths, this.routeSnapshot.Count());
                 for (int k = 0; k < this.routeSnapshot.Count(); k++) {
-                    if (array[k] > 0) {
-                        writer.Write(array2[k], (int)array[k]);
+                    if (nameLengths[k] > 0) {
+                        writer.Write(names[k], (int)nameLengths[k]);
                     }
                 }
                 writer.Flush();
@@ -870,21 +870,21 @@ namespace App.Routing
                 for (int i = 0; i < this.LinkCount; i++) {
                     writer.Write((this.LinkShapes[i] != null) ? this.LinkShapes[i].Length : 0);
                 }
-                double[] array = new double[10000];
-                double[] array2 = new double[10000];
+                double[] xValues = new double[10000];
+                double[] yValues = new double[10000];
                 for (int k = 0; k < this.LinkCount; k++) {
                     if (this.LinkShapes[k] != null && this.LinkShapes[k].Length != 0) {
-                        PointD[] array3 = this.LinkShapes[k];
-                        if (array.Length < array3.Length) {
-                            array = new double[array3.Length];
-                            array2 = new double[array3.Length];
+                        PointD[] shape = this.LinkShapes[k];
+                        if (xValues.Length < shape.Length) {
+                            xValues = new double[shape.Length];
+                            yValues = new double[shape.Length];
                         }
-                        for (int j = 0; j < array3.Length; j++) {
-                            array[j] = array3[j].X;
-                            array2[j] = array3[j].Y;
+                        for (int j = 0; j < shape.Length; j++) {
+                            xValues[j] = shape[j].X;
+                            yValues[j] = shape[j].Y;
                         }
-                        writer.Write(array, array3.Length);
-                        writer.Write(array2, array3.Length);
+                        writer.Write(xValues, shape.Length);
+                        writer.Write(yValues, shape.Length);
                     }
                 }
                 writer.Flush();
@@ -1047,8 +1047,8 @@ namespace App.Routing
                 // The minimum is kept in maxSpeed and starts at ushort.MaxValue so any real value
                 // replaces it.
                 this.maxSpeed = ushort.MaxValue;
-                double num = 0.0;
-                int num2 = 0;
+                double weightSum = 0.0;
+                int weightCount = 0;
                 for (int i = 0; i < this.LinkCount; i++) {
                     if (this.Links[i].LinkStatus == LinkState.Normal || this.Links[i].LinkStatus == LinkState.OneWayFromTo || this.Links[i].LinkStatus == LinkState.OneWayToFrom) {
                         if (this.Links[i].Flags > this.maxLinkWeight) {
@@ -1057,13 +1057,13 @@ namespace App.Routing
                         if (this.Links[i].Flags < this.maxSpeed) {
                             this.maxSpeed = this.Links[i].Flags;
                         }
-                        num += (double)this.Links[i].Flags;
-                        num2++;
+                        weightSum += (double)this.Links[i].Flags;
+                        weightCount++;
                     }
                 }
-                // With no qualifying links num2 is 0, so the mean is NaN, the minimum stays 65535
-                // and the maximum stays 0.
-                this.averageLinkWeight = num / (double)num2;
+                // With no qualifying links weightCount is 0, so the mean is NaN, the minimum stays
+                // 65535 and the maximum stays 0.
+                this.averageLinkWeight = weightSum / (double)weightCount;
                 this.cacheValid = true;
             }
         }
@@ -1160,33 +1160,33 @@ namespace App.Routing
             if (a == null || a.Length == 0) {
                 return null;
             }
-            int[] array = new int[a.Length];
+            int[] ids = new int[a.Length];
             for (int i = 0; i < a.Length; i++) {
-                array[i] = a[i].Index;
+                ids[i] = a[i].Index;
             }
-            return array;
+            return ids;
         }
 
         public int[] CollectStartNodeIds(RouteStop[] a) {
             if (a == null || a.Length == 0) {
                 return null;
             }
-            int[] array = new int[a.Length];
+            int[] ids = new int[a.Length];
             for (int i = 0; i < a.Length; i++) {
-                array[i] = a[i].Node.Index;
+                ids[i] = a[i].Node.Index;
             }
-            return array;
+            return ids;
         }
 
         public NetworkNode[] ToNodes(int[] a) {
             if (a == null || a.Length == 0) {
                 return null;
             }
-            NetworkNode[] array = new NetworkNode[a.Length];
+            NetworkNode[] nodes = new NetworkNode[a.Length];
             for (int i = 0; i < a.Length; i++) {
-                array[i] = NetworkNode.Create(this, a[i]);
+                nodes[i] = NetworkNode.Create(this, a[i]);
             }
-            return array;
+            return nodes;
         }
 
         [SpecialName]
