@@ -388,16 +388,16 @@ namespace Routing
 		/// </summary>
 		public double ComputeFingerprint()
 		{
-			double num = 0.0;
+			double fingerprint = 0.0;
 			double factor = 1.0;
 			if (this.costModel != null)
 			{
-				num += this.costModel.ComputeFingerprint();
+				fingerprint += this.costModel.ComputeFingerprint();
 			}
 
 			// Sixteen flags. Only the presence of four handlers counts here; ResultHandler is left
 			// out, and so is which delegate is set.
-			num += this.NextFactor(ref factor, new bool[]
+			fingerprint += this.NextFactor(ref factor, new bool[]
 			{
 				this.allowUturns, this.optimized, this.optimizeRoute, this.includeGeometry, this.allowUnpaved, this.roundTrip, this.avoidTolls, this.avoidFerries, this.allowTurns, this.useTraffic,
 				this.enableCaching, this.logSearch,
@@ -405,58 +405,58 @@ namespace Routing
 			});
 			// C# evaluates operands left to right, so tolerance gets the first weight after the
 			// flags, then routeKind, then matrixAccuracy.
-			num += this.tolerance * this.NextFactor(ref factor) + (double)((int)this.routeKind) * this.NextFactor(ref factor) +
+			fingerprint += this.tolerance * this.NextFactor(ref factor) + (double)((int)this.routeKind) * this.NextFactor(ref factor) +
 			       (double)((int)this.matrixAccuracy) * this.NextFactor(ref factor);
 			if (this.penalties != null)
 			{
-				num += this.penalties.WeightedScore();
+				fingerprint += this.penalties.WeightedScore();
 			}
 
 			// The weights here are drawn only when constraints are set. Without them, every later
 			// field moves three weights earlier.
 			if (this.constraints != null)
 			{
-				num += (double)this.constraints.GetCostPerDistance() * this.NextFactor(ref factor) + (double)this.constraints.GetCostPerHour() * this.NextFactor(ref factor) +
+				fingerprint += (double)this.constraints.GetCostPerDistance() * this.NextFactor(ref factor) + (double)this.constraints.GetCostPerHour() * this.NextFactor(ref factor) +
 				       (double)((int)this.constraints.GetDistanceUnit()) * this.NextFactor(ref factor);
 			}
 
 			// The default offset of 1e+100 makes this term far larger than the small fields, so in
 			// the sum those fields have little or no effect.
-			num += (double)this.maxStops * this.NextFactor(ref factor) + (double)((int)this.distanceLimit) * this.NextFactor(ref factor) +
+			fingerprint += (double)this.maxStops * this.NextFactor(ref factor) + (double)((int)this.distanceLimit) * this.NextFactor(ref factor) +
 			       this.maxSearchRadius * this.NextFactor(ref factor) + (double)this.priority * this.NextFactor(ref factor) + this.offset * this.NextFactor(ref factor);
-			num += (double)((byte)this.vehicleType) * this.NextFactor(ref factor);
+			fingerprint += (double)((byte)this.vehicleType) * this.NextFactor(ref factor);
 			// The array length is folded in before the entries, so arrays of different lengths
 			// differ even when their leading entries match. Null and empty arrays both add
 			// nothing.
 			if (this.baseRoadSettings != null && this.baseRoadSettings.Length != 0)
 			{
-				num += (double)this.baseRoadSettings.Length * this.NextFactor(ref factor);
+				fingerprint += (double)this.baseRoadSettings.Length * this.NextFactor(ref factor);
 				for (int i = 0; i < this.baseRoadSettings.Length; i++)
 				{
-					num += (double)((int)this.baseRoadSettings[i].GetOrientation()) * this.NextFactor(ref factor);
-					num += (double)this.baseRoadSettings[i].GetLimit() * this.NextFactor(ref factor) +
+					fingerprint += (double)((int)this.baseRoadSettings[i].GetOrientation()) * this.NextFactor(ref factor);
+					fingerprint += (double)this.baseRoadSettings[i].GetLimit() * this.NextFactor(ref factor) +
 					       (double)this.baseRoadSettings[i].GetFactor() * this.NextFactor(ref factor);
 				}
 			}
 
 			if (this.extraClassSettings != null && this.extraClassSettings.Length != 0)
 			{
-				num += (double)this.extraClassSettings.Length * this.NextFactor(ref factor);
+				fingerprint += (double)this.extraClassSettings.Length * this.NextFactor(ref factor);
 				for (int j = 0; j < this.extraClassSettings.Length; j++)
 				{
-					num += (double)((int)this.extraClassSettings[j].GetOrientation()) * this.NextFactor(ref factor);
-					num += (double)this.extraClassSettings[j].GetLimit() * this.NextFactor(ref factor) +
+					fingerprint += (double)((int)this.extraClassSettings[j].GetOrientation()) * this.NextFactor(ref factor);
+					fingerprint += (double)this.extraClassSettings[j].GetLimit() * this.NextFactor(ref factor) +
 					       (double)this.extraClassSettings[j].GetFactor() * this.NextFactor(ref factor);
 				}
 			}
 
 			if (this.customClassSettings != null && this.customClassSettings.Length != 0)
 			{
-				num += (double)this.customClassSettings.Length * this.NextFactor(ref factor);
+				fingerprint += (double)this.customClassSettings.Length * this.NextFactor(ref factor);
 				for (int k = 0; k < this.customClassSettings.Length; k++)
 				{
-					num += (double)((int)this.customClassSettings[k].GetOrientation()) * this.NextFactor(ref factor);
-					num += (double)this.customClassSettings[k].GetLimit() * this.NextFactor(ref factor) +
+					fingerprint += (double)((int)this.customClassSettings[k].GetOrientation()) * this.NextFactor(ref factor);
+					fingerprint += (double)this.customClassSettings[k].GetLimit() * this.NextFactor(ref factor) +
 					       (double)this.customClassSettings[k].GetFactor() * this.NextFactor(ref factor);
 				}
 			}
@@ -467,12 +467,12 @@ namespace Routing
 			{
 				foreach (LinkRecord current in this.roadModifications)
 				{
-					num += current.GetWeight() * this.NextFactor(ref factor) + current.GetLinkId() * this.NextFactor(ref factor) +
+					fingerprint += current.GetWeight() * this.NextFactor(ref factor) + current.GetLinkId() * this.NextFactor(ref factor) +
 					       (double)((byte)current.GetState()) * this.NextFactor(ref factor);
 				}
 			}
 
-			return num;
+			return fingerprint;
 		}
 
 		/// <summary>
@@ -1083,9 +1083,10 @@ namespace Routing
 		/// </summary>
 		public void SetBaseRoad(RenroRo.Network.BaseRoadType roadType, Orientation orientation, double factor, double limit, bool disabled)
 		{
-			// The byte cast means num cannot be negative, so only the upper bound of 23 can fail.
-			int num = (byte)roadType;
-			if (num < 0 || num >= 24)
+			// The byte cast means typeIndex cannot be negative, so only the upper bound of 23 can
+			// fail.
+			int typeIndex = (byte)roadType;
+			if (typeIndex < 0 || typeIndex >= 24)
 			{
 				throw new RenroRo.Shared.InvalidArgumentRouteException(Resources.StringTable.GetString274() +
 				                                                           RenroRo.Network.BaseRoadType
@@ -1104,19 +1105,19 @@ namespace Routing
 
 			if (disabled || (limit == -1.0 && factor == -1.0))
 			{
-				this.baseRoadSettings[num] = default(RoadClassSetting);
-				this.baseRoadSettings[num].SetDisabled(true);
+				this.baseRoadSettings[typeIndex] = default(RoadClassSetting);
+				this.baseRoadSettings[typeIndex].SetDisabled(true);
 			}
 			else
 			{
-				this.baseRoadSettings[num].SetDisabled(false);
+				this.baseRoadSettings[typeIndex].SetDisabled(false);
 				if (limit != -1.0)
 				{
-					this.baseRoadSettings[num] = new RoadClassSetting(orientation, factor, limit);
+					this.baseRoadSettings[typeIndex] = new RoadClassSetting(orientation, factor, limit);
 				}
 				else
 				{
-					this.baseRoadSettings[num] = new RoadClassSetting(orientation, factor);
+					this.baseRoadSettings[typeIndex] = new RoadClassSetting(orientation, factor);
 				}
 			}
 		}
@@ -1212,23 +1213,23 @@ namespace Routing
 		[System.Runtime.CompilerServices.SpecialName]
 		public double ComputeToleranceCurve()
 		{
-			double[] array = new double[]
+			double[] curve = new double[]
 			{
 				0.0, 0.001, 0.004, 0.02, 0.06, 0.13, 0.26, 0.43, 0.56, 0.88,
 				1.0
 			};
 			// Tolerance must be within 0 to 1, as SetTolerance enforces, or this index falls
 			// outside the table.
-			int num = (int)((1.0 - this.tolerance) * 10.0);
-			double num2 = array[num];
+			int step = (int)((1.0 - this.tolerance) * 10.0);
+			double value = curve[step];
 			// At tolerance 0 the index is 10, the last entry, and there is no next point to
 			// interpolate toward.
-			if (num < array.Length - 1)
+			if (step < curve.Length - 1)
 			{
-				num2 += ((1.0 - this.tolerance) * 10.0 - (double)num) * (array[num + 1] - array[num]);
+				value += ((1.0 - this.tolerance) * 10.0 - (double)step) * (curve[step + 1] - curve[step]);
 			}
 
-			return num2;
+			return value;
 		}
 
 
