@@ -26,8 +26,6 @@ namespace App.Routing
             Interlocked.Increment(ref this.Generation);
             this.rwLock.EnterReadLock();
             try {
-                int firstColumn;
-                int firstRow;
                 // halfWidth and halfHeight give the half-width and half-height of the search box
                 // around the point. The box is clipped to the network bounds so both corners map to
                 // valid cell indices.
@@ -60,7 +58,7 @@ namespace App.Routing
                 if (maxY > this.bounds.MaxY) {
                     maxY = this.bounds.MaxY;
                 }
-                this.FindCellIndex(minX, minY, out firstColumn, out firstRow);
+                this.FindCellIndex(minX, minY, out int firstColumn, out int firstRow);
                 this.FindCellIndex(maxX, maxY, out int lastColumn, out int lastRow);
                 for (int column = firstColumn; column <= lastColumn; column++) {
                     for (int row = firstRow; row <= lastRow; row++) {
@@ -259,7 +257,7 @@ namespace App.Routing
                         if (this.progressReporter != null) {
                             // Progress is the share of descriptors handled; after 3 of 13 it
                             // reports about 0.23.
-                            this.progressReporter.RaiseEvent(this, StringTable.GetEntry741(), (double)(i + 1) / (double)this.columnDescriptors.Length, false, null);
+                            this.progressReporter.RaiseEvent(this, StringTable.GetEntry741(), (double)(i + 1) / this.columnDescriptors.Length, false, null);
                         }
                     }
                     // Without node coordinates there are no bounds, and Extent then reports an
@@ -515,11 +513,10 @@ namespace App.Routing
         private void SkipArray<T>(BinaryReader a) where T : struct {
             int count = a.ReadInt32();
             int elementSize = Marshal.SizeOf(typeof(T));
-            a.BaseStream.Seek((long)(count * elementSize), SeekOrigin.Current);
+            a.BaseStream.Seek(count * elementSize, SeekOrigin.Current);
         }
         private T[] ReadArray<T>(BinaryReader a) where T : struct {
-            int count = 0;
-            return this.ReadArrayWithCount<T>(a, out count);
+            return this.ReadArrayWithCount<T>(a, out _);
         }
         /// <summary>
         /// Reads the layout WriteArray produces: an Int32 element count followed by count raw
@@ -631,7 +628,7 @@ namespace App.Routing
             int[] pointCounts = (int[])reader.ReadArray(this.LinkCount, typeof(int));
             long totalPoints = 0L;
             for (int i = 0; i < pointCounts.Length; i++) {
-                totalPoints += (long)pointCounts[i];
+                totalPoints += pointCounts[i];
             }
             // Hands back bytes the buffered reader fetched past the counts, so the seek starts
             // right after them.
@@ -690,10 +687,10 @@ namespace App.Routing
             ushort[] nameLengths = (ushort[])reader.ReadArray(nameCount, typeof(ushort));
             int totalChars = 0;
             for (int i = 0; i < nameCount; i++) {
-                totalChars += (int)nameLengths[i];
+                totalChars += nameLengths[i];
             }
             reader.SeekBackUnread();
-            a.BaseStream.Seek((long)(totalChars * 2), SeekOrigin.Current);
+            a.BaseStream.Seek(totalChars * 2, SeekOrigin.Current);
         }
         /// <summary>
         /// Names are stored once and shared. Each link holds an index into the name table, or a
@@ -709,7 +706,7 @@ namespace App.Routing
             ushort[] nameLengths = (ushort[])reader.ReadArray(nameCount, typeof(ushort));
             int totalChars = 0;
             for (int i = 0; i < nameCount; i++) {
-                totalChars += (int)nameLengths[i];
+                totalChars += nameLengths[i];
             }
             char[] chars = (char[])reader.ReadArray(totalChars, typeof(char));
             char[][] names = new char[nameCount][];
@@ -717,12 +714,12 @@ namespace App.Routing
             int totalLength = 0;
             for (int j = 0; j < nameCount; j++) {
                 if (nameLengths[j] > 0) {
-                    names[j] = new char[(int)nameLengths[j]];
-                    totalLength += (int)nameLengths[j];
+                    names[j] = new char[nameLengths[j]];
+                    totalLength += nameLengths[j];
                     for (int k = 0; k < nameLengths[j]; k++) {
                         names[j][k] = chars[k + charOffset];
                     }
-                    charOffset += (int)nameLengths[j];
+                    charOffset += nameLengths[j];
                 }
             }
             this.routeSnapshot = new CharArrayTable(names, totalLength);
@@ -853,7 +850,7 @@ namespace App.Routing
                 writer.Write(nameLengths, this.routeSnapshot.Count());
                 for (int k = 0; k < this.routeSnapshot.Count(); k++) {
                     if (nameLengths[k] > 0) {
-                        writer.Write(names[k], (int)nameLengths[k]);
+                        writer.Write(names[k], nameLengths[k]);
                     }
                 }
                 writer.Flush();
@@ -1057,13 +1054,13 @@ namespace App.Routing
                         if (this.Links[i].Flags < this.maxSpeed) {
                             this.maxSpeed = this.Links[i].Flags;
                         }
-                        weightSum += (double)this.Links[i].Flags;
+                        weightSum += this.Links[i].Flags;
                         weightCount++;
                     }
                 }
                 // With no qualifying links weightCount is 0, so the mean is NaN, the minimum stays
                 // 65535 and the maximum stays 0.
-                this.averageLinkWeight = weightSum / (double)weightCount;
+                this.averageLinkWeight = weightSum / weightCount;
                 this.cacheValid = true;
             }
         }
