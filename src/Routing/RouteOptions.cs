@@ -145,13 +145,13 @@ namespace Routing
 
 			if (other.routeKind != this.routeKind || other.vehicleType != this.vehicleType || other.tolerance != this.tolerance ||
 			    other.includeGeometry != this.includeGeometry || other.optimizeRoute != this.optimizeRoute || other.allowUnpaved != this.allowUnpaved ||
-			    (System.Delegate)other.costHandler != (System.Delegate)this.costHandler || other.allowTurns != this.allowTurns ||
+			    other.costHandler != this.costHandler || other.allowTurns != this.allowTurns ||
 			    other.matrixAccuracy != this.matrixAccuracy ||
 			    other.offset != this.offset || other.allowUturns != this.allowUturns || other.optimized != this.optimized || other.roundTrip != this.roundTrip || other.maxStops != this.maxStops ||
 			    other.distanceLimit != this.distanceLimit || other.maxSearchRadius != this.maxSearchRadius || other.priority != this.priority || other.avoidTolls != this.avoidTolls ||
 			    other.avoidFerries != this.avoidFerries || other.useTraffic != this.useTraffic || other.enableCaching != this.enableCaching || other.logSearch != this.logSearch ||
-			    (System.Delegate)other.lookupHandler != (System.Delegate)this.lookupHandler || (System.Delegate)other.assignHandler != (System.Delegate)this.assignHandler || (System.Delegate)other.changeHandler != (System.Delegate)this.changeHandler ||
-			    (System.Delegate)other.resultHandler != (System.Delegate)this.resultHandler)
+			    other.lookupHandler != this.lookupHandler || other.assignHandler != this.assignHandler || other.changeHandler != this.changeHandler ||
+			    other.resultHandler != this.resultHandler)
 			{
 				return false;
 			}
@@ -405,8 +405,8 @@ namespace Routing
 			});
 			// C# evaluates operands left to right, so tolerance gets the first weight after the
 			// flags, then routeKind, then matrixAccuracy.
-			fingerprint += this.tolerance * this.NextFactor(ref factor) + (double)((int)this.routeKind) * this.NextFactor(ref factor) +
-			       (double)((int)this.matrixAccuracy) * this.NextFactor(ref factor);
+			fingerprint += this.tolerance * this.NextFactor(ref factor) + (int)this.routeKind * this.NextFactor(ref factor) +
+			       (int)this.matrixAccuracy * this.NextFactor(ref factor);
 			if (this.penalties != null)
 			{
 				fingerprint += this.penalties.WeightedScore();
@@ -416,48 +416,48 @@ namespace Routing
 			// field moves three weights earlier.
 			if (this.constraints != null)
 			{
-				fingerprint += (double)this.constraints.GetCostPerDistance() * this.NextFactor(ref factor) + (double)this.constraints.GetCostPerHour() * this.NextFactor(ref factor) +
-				       (double)((int)this.constraints.GetDistanceUnit()) * this.NextFactor(ref factor);
+				fingerprint += this.constraints.GetCostPerDistance() * this.NextFactor(ref factor) + this.constraints.GetCostPerHour() * this.NextFactor(ref factor) +
+				       (int)this.constraints.GetDistanceUnit() * this.NextFactor(ref factor);
 			}
 
 			// The default offset of 1e+100 makes this term far larger than the small fields, so in
 			// the sum those fields have little or no effect.
-			fingerprint += (double)this.maxStops * this.NextFactor(ref factor) + (double)((int)this.distanceLimit) * this.NextFactor(ref factor) +
-			       this.maxSearchRadius * this.NextFactor(ref factor) + (double)this.priority * this.NextFactor(ref factor) + this.offset * this.NextFactor(ref factor);
-			fingerprint += (double)((byte)this.vehicleType) * this.NextFactor(ref factor);
+			fingerprint += this.maxStops * this.NextFactor(ref factor) + (int)this.distanceLimit * this.NextFactor(ref factor) +
+			       this.maxSearchRadius * this.NextFactor(ref factor) + this.priority * this.NextFactor(ref factor) + this.offset * this.NextFactor(ref factor);
+			fingerprint += (byte)this.vehicleType * this.NextFactor(ref factor);
 			// The array length is folded in before the entries, so arrays of different lengths
 			// differ even when their leading entries match. Null and empty arrays both add
 			// nothing.
 			if (this.baseRoadSettings != null && this.baseRoadSettings.Length != 0)
 			{
-				fingerprint += (double)this.baseRoadSettings.Length * this.NextFactor(ref factor);
+				fingerprint += this.baseRoadSettings.Length * this.NextFactor(ref factor);
 				for (int i = 0; i < this.baseRoadSettings.Length; i++)
 				{
-					fingerprint += (double)((int)this.baseRoadSettings[i].GetOrientation()) * this.NextFactor(ref factor);
-					fingerprint += (double)this.baseRoadSettings[i].GetLimit() * this.NextFactor(ref factor) +
-					       (double)this.baseRoadSettings[i].GetFactor() * this.NextFactor(ref factor);
+					fingerprint += (int)this.baseRoadSettings[i].GetOrientation() * this.NextFactor(ref factor);
+					fingerprint += this.baseRoadSettings[i].GetLimit() * this.NextFactor(ref factor) +
+					       this.baseRoadSettings[i].GetFactor() * this.NextFactor(ref factor);
 				}
 			}
 
 			if (this.extraClassSettings != null && this.extraClassSettings.Length != 0)
 			{
-				fingerprint += (double)this.extraClassSettings.Length * this.NextFactor(ref factor);
+				fingerprint += this.extraClassSettings.Length * this.NextFactor(ref factor);
 				for (int j = 0; j < this.extraClassSettings.Length; j++)
 				{
-					fingerprint += (double)((int)this.extraClassSettings[j].GetOrientation()) * this.NextFactor(ref factor);
-					fingerprint += (double)this.extraClassSettings[j].GetLimit() * this.NextFactor(ref factor) +
-					       (double)this.extraClassSettings[j].GetFactor() * this.NextFactor(ref factor);
+					fingerprint += (int)this.extraClassSettings[j].GetOrientation() * this.NextFactor(ref factor);
+					fingerprint += this.extraClassSettings[j].GetLimit() * this.NextFactor(ref factor) +
+					       this.extraClassSettings[j].GetFactor() * this.NextFactor(ref factor);
 				}
 			}
 
 			if (this.customClassSettings != null && this.customClassSettings.Length != 0)
 			{
-				fingerprint += (double)this.customClassSettings.Length * this.NextFactor(ref factor);
+				fingerprint += this.customClassSettings.Length * this.NextFactor(ref factor);
 				for (int k = 0; k < this.customClassSettings.Length; k++)
 				{
-					fingerprint += (double)((int)this.customClassSettings[k].GetOrientation()) * this.NextFactor(ref factor);
-					fingerprint += (double)this.customClassSettings[k].GetLimit() * this.NextFactor(ref factor) +
-					       (double)this.customClassSettings[k].GetFactor() * this.NextFactor(ref factor);
+					fingerprint += (int)this.customClassSettings[k].GetOrientation() * this.NextFactor(ref factor);
+					fingerprint += this.customClassSettings[k].GetLimit() * this.NextFactor(ref factor) +
+					       this.customClassSettings[k].GetFactor() * this.NextFactor(ref factor);
 				}
 			}
 
@@ -468,7 +468,7 @@ namespace Routing
 				foreach (LinkRecord current in this.roadModifications)
 				{
 					fingerprint += current.GetWeight() * this.NextFactor(ref factor) + current.GetLinkId() * this.NextFactor(ref factor) +
-					       (double)((byte)current.GetState()) * this.NextFactor(ref factor);
+					       (byte)current.GetState() * this.NextFactor(ref factor);
 				}
 			}
 
@@ -1226,7 +1226,7 @@ namespace Routing
 			// interpolate toward.
 			if (step < curve.Length - 1)
 			{
-				value += ((1.0 - this.tolerance) * 10.0 - (double)step) * (curve[step + 1] - curve[step]);
+				value += ((1.0 - this.tolerance) * 10.0 - step) * (curve[step + 1] - curve[step]);
 			}
 
 			return value;
@@ -1312,17 +1312,14 @@ namespace Routing
 				throw new System.IO.FileNotFoundException(Resources.StringTable.GetString277() + path + Resources.StringTable.GetString278());
 			}
 
-			RouteOptions result;
 			using (System.IO.FileStream fileStream = new System.IO.FileStream(path, System.IO.FileMode.Open))
 			{
 				RouteOptions options = (RouteOptions)RouteOptions.ReadValue(System.Xml.Linq.XElement.Load(fileStream), typeof(RouteOptions));
 				// The XML holds only the flat array; the collection the rest of the class uses is
 				// rebuilt from it here.
 				options.RoadModifications = LinkData.ToCollection(graph, options.SingleRoadModifications);
-				result = options;
+				return options;
 			}
-
-			return result;
 		}
 
 		/// <summary>
