@@ -845,7 +845,7 @@ namespace App.Routing
                     int length = (names[j] == null) ? 0 : names[j].Length;
                     // Lengths are stored as ushort, so only the first 65535 characters of a longer
                     // name are written.
-                    nameLengths[j] = (ushort)Math.Min(length, 65535);
+                    nameLengths[j] = (ushort)Math.Min(length, ushort.MaxValue);
                 }
                 writer.Write(nameLengths, this.routeSnapshot.Count());
                 for (int k = 0; k < this.routeSnapshot.Count(); k++) {
@@ -1089,7 +1089,7 @@ namespace App.Routing
         /// </summary>
         [SpecialName]
         public void ScaleFactor(int a) {
-            if (a > 255) {
+            if (a > byte.MaxValue) {
                 throw new InvalidArgumentRouteException(StringTable.GetEntry749());
             }
             if (a < 1) {
