@@ -270,7 +270,7 @@ namespace Routing
 		/// </summary>
 		public override int GetHashCode()
 		{
-			return (int)(this.ComputeFingerprint() % 2147483647.0);
+			return (int)(this.ComputeFingerprint() % int.MaxValue);
 		}
 
 		/// <summary>
@@ -1086,7 +1086,7 @@ namespace Routing
 			// The byte cast means typeIndex cannot be negative, so only the upper bound of 23 can
 			// fail.
 			int typeIndex = (byte)roadType;
-			if (typeIndex < 0 || typeIndex >= 24)
+			if (typeIndex < 0 || typeIndex >= (int)RenroRo.Network.BaseRoadType.NrRoadTypes)
 			{
 				throw new RenroRo.Shared.InvalidArgumentRouteException(Resources.StringTable.GetString274() +
 				                                                           RenroRo.Network.BaseRoadType
@@ -1095,12 +1095,12 @@ namespace Routing
 
 			if (this.baseRoadSettings == null)
 			{
-				this.baseRoadSettings = new RoadClassSetting[24];
+				this.baseRoadSettings = new RoadClassSetting[(int)RenroRo.Network.BaseRoadType.NrRoadTypes];
 			}
 
-			if (this.baseRoadSettings.Length < 24)
+			if (this.baseRoadSettings.Length < (int)RenroRo.Network.BaseRoadType.NrRoadTypes)
 			{
-				System.Array.Resize<RoadClassSetting>(ref this.baseRoadSettings, 24);
+				System.Array.Resize<RoadClassSetting>(ref this.baseRoadSettings, (int)RenroRo.Network.BaseRoadType.NrRoadTypes);
 			}
 
 			if (disabled || (limit == -1.0 && factor == -1.0))
