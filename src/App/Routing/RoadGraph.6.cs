@@ -15,11 +15,11 @@ namespace App.Routing
     internal sealed partial class RoadGraph : IProgressProducer, IReadWriteLocker
     {
         /// <summary>
-        /// Loads every cell whose rectangle lies within distance e of point (a, b), with g forcing
-        /// a reload of cells already loaded. The result is true only if at least one cell actually
-        /// merged data, not merely when a cell is near.
+        /// Loads every cell whose rectangle lies within distance maxDistance of point (x, y), with
+        /// forceReload forcing a reload of cells already loaded. The result is true only if at
+        /// least one cell actually merged data, not merely when a cell is near.
         /// </summary>
-        public bool HasCellNear(double a, double b, double e, bool g) {
+        public bool HasCellNear(double x, double y, double maxDistance, bool forceReload) {
             bool anyLoaded = false;
             // Generation is raised for the whole call and lowered in finally, so it counts calls
             // still in progress.
@@ -29,11 +29,11 @@ namespace App.Routing
                 // halfWidth and halfHeight give the half-width and half-height of the search box
                 // around the point. The box is clipped to the network bounds so both corners map to
                 // valid cell indices.
-                this.calculator.GetScalesAt(a, b, out double halfWidth, out double halfHeight);
-                double minX = a - halfWidth;
-                double minY = b - halfHeight;
-                double maxX = a + halfWidth;
-                double maxY = b + halfHeight;
+                this.calculator.GetScalesAt(x, y, out double halfWidth, out double halfHeight);
+                double minX = x - halfWidth;
+                double minY = y - halfHeight;
+                double maxX = x + halfWidth;
+                double maxY = y + halfHeight;
                 if (minX < this.bounds.MinX) {
                     minX = this.bounds.MinX;
                 }
@@ -67,19 +67,19 @@ namespace App.Routing
                         // (20, 3) at a planar distance of 5. A point inside the cell gives
                         // distance 0 without calling the calculator.
                         double nearestX;
-                        if (this.loaderCells[column, row].XMax < a) {
+                        if (this.loaderCells[column, row].XMax < x) {
                             nearestX = this.loaderCells[column, row].XMax;
                         } else {
-                            nearestX = ((this.loaderCells[column, row].XMin <= a) ? a : this.loaderCells[column, row].XMin);
+                            nearestX = ((this.loaderCells[column, row].XMin <= x) ? x : this.loaderCells[column, row].XMin);
                         }
                         double nearestY;
-                        if (this.loaderCells[column, row].YMax < b) {
+                        if (this.loaderCells[column, row].YMax < y) {
                             nearestY = this.loaderCells[column, row].YMax;
                         } else {
-                            nearestY = ((this.loaderCells[column, row].YMin <= b) ? b : this.loaderCells[column, row].YMin);
+                            nearestY = ((this.loaderCells[column, row].YMin <= y) ? y : this.loaderCells[column, row].YMin);
                         }
-                        double distance = (nearestX == a && nearestY == b) ? 0.0 : this.calculator.GetPlanarDistance(a, b, nearestX, nearestY);
-                        if (distance <= e && this.LoadCell(column, row, g)) {
+                        double distance = (nearestX == x && nearestY == y) ? 0.0 : this.calculator.GetPlanarDistance(x, y, nearestX, nearestY);
+                        if (distance <= maxDistance && this.LoadCell(column, row, forceReload)) {
                             anyLoaded = true;
                         }
                     }
@@ -91,23 +91,23 @@ namespace App.Routing
             return anyLoaded;
         }
         /// <summary>
-        /// Loads every cell overlapping the rectangle from (a, b) to (e, g), clipped to the network
-        /// bounds. i forces a reload of cells already loaded.
+        /// Loads every cell overlapping the rectangle from (minX, minY) to (maxX, maxY), clipped to
+        /// the network bounds. forceReload forces a reload of cells already loaded.
         /// </summary>
-        public bool LoadRegion(double a, double b, double e, double g, bool i) {
+        public bool LoadRegion(double minX, double minY, double maxX, double maxY, bool forceReload) {
             bool anyLoaded = false;
             Interlocked.Increment(ref this.Generation);
             this.rwLock.EnterReadLock();
             try {
-                a = Math.Max(a, this.bounds.MinX);
-                b = Math.Max(b, this.bounds.MinY);
-                e = Math.Min(e, this.bounds.MaxX);
-                g = Math.Min(g, this.bounds.MaxY);
-                this.FindCellIndex(a, b, out int firstColumn, out int firstRow);
-                this.FindCellIndex(e, g, out int lastColumn, out int lastRow);
+                minX = Math.Max(minX, this.bounds.MinX);
+                minY = Math.Max(minY, this.bounds.MinY);
+                maxX = Math.Min(maxX, this.bounds.MaxX);
+                maxY = Math.Min(maxY, this.bounds.MaxY);
+                this.FindCellIndex(minX, minY, out int firstColumn, out int firstRow);
+                this.FindCellIndex(maxX, maxY, out int lastColumn, out int lastRow);
                 for (int column = firstColumn; column <= lastColumn; column++) {
                     for (int row = firstRow; row <= lastRow; row++) {
-                        if (this.LoadCell(column, row, i)) {
+                        if (this.LoadCell(column, row, forceReload)) {
                             anyLoaded = true;
                         }
                     }
@@ -118,23 +118,23 @@ namespace App.Routing
             }
             return anyLoaded;
         }
-        public bool LoadCellAt(double a, double b, bool e) {
+        public bool LoadCellAt(double x, double y, bool forceReload) {
             bool result;
             // A point outside the bounds returns false without touching the cell table; points on
             // the edges count as inside. Locking is left to LoadCell.
-            if (a < this.bounds.MinX || a > this.bounds.MaxX || b < this.bounds.MinY || b > this.bounds.MaxY) {
+            if (x < this.bounds.MinX || x > this.bounds.MaxX || y < this.bounds.MinY || y > this.bounds.MaxY) {
                 result = false;
             } else {
-                this.FindCellIndex(a, b, out int column, out int row);
-                result = this.LoadCell(column, row, e);
+                this.FindCellIndex(x, y, out int column, out int row);
+                result = this.LoadCell(column, row, forceReload);
             }
             return result;
         }
         /// <summary>
         /// Returns true only when the cell's file was found and merged. A cell marked empty is
-        /// never tried again, and an already loaded cell is skipped unless e is true.
+        /// never tried again, and an already loaded cell is skipped unless forceReload is true.
         /// </summary>
-        public bool LoadCell(int a, int b, bool e) {
+        public bool LoadCell(int column, int row, bool forceReload) {
             bool result;
             Interlocked.Increment(ref this.Generation);
             this.rwLock.EnterReadLock();
@@ -142,23 +142,23 @@ namespace App.Routing
                 if (this.loaderCells == null || this.loaderSettings == null) {
                     throw new RenroRo.Shared.InvalidOperationRouteException(StringTable.GetEntry740());
                 }
-                if (this.loaderCells[a, b].IsEmpty) {
+                if (this.loaderCells[column, row].IsEmpty) {
                     result = false;
                 } else {
-                    if (this.loaderCells[a, b].IsLoaded && !e) {
+                    if (this.loaderCells[column, row].IsLoaded && !forceReload) {
                         result = false;
                     } else {
                         // The cell is marked loaded before the file check, so a cell whose file is
                         // missing is not looked up on later calls. It is also marked empty.
-                        this.loaderCells[a, b].IsLoaded = true;
-                        string cellFile = this.loaderSettings.DataDirectory + this.loaderCells[a, b].Name + StringTable.CachedString451();
+                        this.loaderCells[column, row].IsLoaded = true;
+                        string cellFile = this.loaderSettings.DataDirectory + this.loaderCells[column, row].Name + StringTable.CachedString451();
                         if (!File.Exists(cellFile)) {
-                            this.loaderCells[a, b].IsEmpty = true;
+                            this.loaderCells[column, row].IsEmpty = true;
                             result = false;
                         } else {
                             // The cell is opened as a separate graph with the same filters and
                             // skip list and no progress reporter, then merged into this one.
-                            RoadGraph graph = new RoadGraph(this.loaderSettings.DataDirectory, this.loaderCells[a, b].Name, this.nodeFilter, this.linkFilter, null, this.columnKinds);
+                            RoadGraph graph = new RoadGraph(this.loaderSettings.DataDirectory, this.loaderCells[column, row].Name, this.nodeFilter, this.linkFilter, null, this.columnKinds);
                             this.Merge(graph);
                             result = true;
                         }
@@ -174,13 +174,13 @@ namespace App.Routing
         /// True when the kind is listed in columnKinds, and LoadStorage treats a listed section as
         /// one to skip. A null or empty list skips nothing.
         /// </summary>
-        private bool IsSectionLoaded(ColumnKind a) {
+        private bool IsSectionLoaded(ColumnKind kind) {
             bool result;
             if (this.columnKinds == null || this.columnKinds.Count == 0) {
                 result = false;
             } else {
                 for (int i = 0; i < this.columnKinds.Count; i++) {
-                    if (a == this.columnKinds[i]) {
+                    if (kind == this.columnKinds[i]) {
                         result = true;
                         return result;
                     }
@@ -190,10 +190,11 @@ namespace App.Routing
             return result;
         }
         /// <summary>
-        /// Loads the network stored in directory a under base name b, replacing everything held
-        /// now. Progress always ends with 1.0 and the finished flag, even when loading throws.
+        /// Loads the network stored in directory folderPath under base name fileName, replacing
+        /// everything held now. Progress always ends with 1.0 and the finished flag, even when
+        /// loading throws.
         /// </summary>
-        public StorageInfo LoadStorage(string a, string b) {
+        public StorageInfo LoadStorage(string folderPath, string fileName) {
             BinaryReader binaryReader = null;
             StorageInfo result;
             this.rwLock.EnterWriteLock(false);
@@ -201,10 +202,10 @@ namespace App.Routing
                 if (this.progressReporter != null) {
                     this.progressReporter.RaiseEvent(this, StringTable.GetEntry741(), 0.0, false, null);
                 }
-                if (!a.EndsWith(StringTable.GetEntry736())) {
-                    a += StringTable.GetEntry736();
+                if (!folderPath.EndsWith(StringTable.GetEntry736())) {
+                    folderPath += StringTable.GetEntry736();
                 }
-                string basePath = a + b;
+                string basePath = folderPath + fileName;
                 // Old data is dropped before anything new is read.
                 this.Clear();
                 this.routeSnapshot = new CharArrayTable();
@@ -233,7 +234,7 @@ namespace App.Routing
                         if (column.PropertyName == null || column.ReadPropertyFlag(this.storageInfo)) {
                             if (column.Stage == ColumnKind.TrajsSubStore) {
                                 if (this.GetSaveStartedHandler() != null) {
-                                    this.ExtraNodeData = this.GetSaveStartedHandler()(a, b);
+                                    this.ExtraNodeData = this.GetSaveStartedHandler()(folderPath, fileName);
                                     // The arrays from the handlers are resized to the current
                                     // capacities, so the node and link lists must come before
                                     // these sub-stores in descriptor order.
@@ -241,7 +242,7 @@ namespace App.Routing
                                 }
                             } else if (column.Stage == ColumnKind.TurnRestrictionsSubStore) {
                                 if (this.GetValidationHandler() != null) {
-                                    this.ExtraLinkData = this.GetValidationHandler()(a, b);
+                                    this.ExtraLinkData = this.GetValidationHandler()(folderPath, fileName);
                                     Array.Resize<object>(ref this.ExtraLinkData, this.LinkCapacity);
                                 }
                             } else if (this.compactFile && column.Enabled) {
@@ -287,28 +288,28 @@ namespace App.Routing
             }
             return result;
         }
-        public static RoadGraph Open(string a, string b) {
-            return RoadGraph.Open(a, b, null, null, null);
+        public static RoadGraph Open(string folderPath, string fileName) {
+            return RoadGraph.Open(folderPath, fileName, null, null, null);
         }
 
-        public static RoadGraph Open(string a, string b, IRouteProgress e) {
-            return RoadGraph.Open(a, b, null, null, e);
+        public static RoadGraph Open(string folderPath, string fileName, IRouteProgress progress) {
+            return RoadGraph.Open(folderPath, fileName, null, null, progress);
         }
 
 
-        public static RoadGraph Open(string a, string b, FetchHandler e, LinkFilter g) {
-            return RoadGraph.Open(a, b, e, g, null);
+        public static RoadGraph Open(string folderPath, string fileName, FetchHandler fetcher, LinkFilter linkFilter) {
+            return RoadGraph.Open(folderPath, fileName, fetcher, linkFilter, null);
         }
 
         /// <summary>
         /// The directory gets the same trailing separator that LoadStorage appends, so callers may
         /// pass it with or without one.
         /// </summary>
-        public static RoadGraph Open(string a, string b, FetchHandler e, LinkFilter g, IRouteProgress i) {
-            if (!a.EndsWith(StringTable.GetEntry736())) {
-                a += StringTable.GetEntry736();
+        public static RoadGraph Open(string folderPath, string fileName, FetchHandler fetcher, LinkFilter linkFilter, IRouteProgress progress) {
+            if (!folderPath.EndsWith(StringTable.GetEntry736())) {
+                folderPath += StringTable.GetEntry736();
             }
-            return new RoadGraph(a, b, e, g, i);
+            return new RoadGraph(folderPath, fileName, fetcher, linkFilter, progress);
         }
 
 
@@ -317,39 +318,39 @@ namespace App.Routing
         /// Skips one section in a shared stream without keeping its data. Each case must advance
         /// the stream by the same number of bytes the matching ParseSection case reads.
         /// </summary>
-        public void ReadSection(ColumnKind a, BinaryReader b) {
+        public void ReadSection(ColumnKind kind, BinaryReader binaryReader) {
             this.rwLock.EnterWriteLock(false);
             try {
                 if (this.changeLog != null) {
                     this.changeLog.Clear();
                 }
-                switch (a) {
+                switch (kind) {
                     case ColumnKind.YList:
-                        this.SkipArray<double>(b);
+                        this.SkipArray<double>(binaryReader);
                         break;
                     case ColumnKind.XList:
-                        this.SkipArray<double>(b);
+                        this.SkipArray<double>(binaryReader);
                         break;
                     case ColumnKind.NodeIdList:
-                        this.SkipArray<int>(b);
+                        this.SkipArray<int>(binaryReader);
                         break;
                     case ColumnKind.LinkIdList:
-                        this.SkipArray<int>(b);
+                        this.SkipArray<int>(binaryReader);
                         break;
                     case ColumnKind.LengthList:
-                        this.SkipArray<double>(b);
+                        this.SkipArray<double>(binaryReader);
                         break;
                     case ColumnKind.NodeList:
-                        this.SkipArray<NodeRecord>(b);
+                        this.SkipArray<NodeRecord>(binaryReader);
                         break;
                     case ColumnKind.LinkList:
-                        this.SkipArray<LinkRecord>(b);
+                        this.SkipArray<LinkRecord>(binaryReader);
                         break;
                     case ColumnKind.FirstLinkChainId:
-                        this.SkipArray<int>(b);
+                        this.SkipArray<int>(binaryReader);
                         break;
                     case ColumnKind.BaseRoadTypes:
-                        this.SkipArray<byte>(b);
+                        this.SkipArray<byte>(binaryReader);
                         break;
                     // The two sub-stores are supplied by handlers in LoadStorage and never pass
                     // through section reading.
@@ -358,13 +359,13 @@ namespace App.Routing
                     case ColumnKind.TurnRestrictionsSubStore:
                         throw new InvalidOperationRouteException(StringTable.GetEntry742());
                     case ColumnKind.Geometries:
-                        this.SkipNodeLinks(b);
+                        this.SkipNodeLinks(binaryReader);
                         break;
                     case ColumnKind.RoadNames:
-                        this.SkipLinkNames(b);
+                        this.SkipLinkNames(binaryReader);
                         break;
                     default:
-                        throw new InvalidArgumentRouteException(StringTable.GetEntry743() + a.ToString());
+                        throw new InvalidArgumentRouteException(StringTable.GetEntry743() + kind.ToString());
                     // Dynamics reads nothing here, so the stream is not moved.
                     case ColumnKind.Dynamics:
                         break;
@@ -374,36 +375,37 @@ namespace App.Routing
             }
         }
         /// <summary>
-        /// Replaces the in-memory data of one section with what b holds. Any recorded changes are
-        /// dropped first, and the memory check in finally runs even when parsing throws.
+        /// Replaces the in-memory data of one section with what binaryReader holds. Any recorded
+        /// changes are dropped first, and the memory check in finally runs even when parsing
+        /// throws.
         /// </summary>
-        public void ParseSection(ColumnKind a, BinaryReader b) {
+        public void ParseSection(ColumnKind kind, BinaryReader binaryReader) {
             this.rwLock.EnterWriteLock(false);
             try {
                 if (this.changeLog != null) {
                     this.changeLog.Clear();
                 }
-                switch (a) {
+                switch (kind) {
                     // YList fills NodeX and XList fills NodeY. WriteSection uses the same pairing,
                     // and both must change together or coordinates come back swapped.
                     case ColumnKind.YList:
-                        this.NodeX = this.ReadArray<double>(b);
+                        this.NodeX = this.ReadArray<double>(binaryReader);
                         break;
                     case ColumnKind.XList:
-                        this.NodeY = this.ReadArray<double>(b);
+                        this.NodeY = this.ReadArray<double>(binaryReader);
                         break;
                     case ColumnKind.NodeIdList:
-                        this.NodeFlags = this.ReadArray<int>(b);
+                        this.NodeFlags = this.ReadArray<int>(binaryReader);
                         break;
                     case ColumnKind.LengthList:
-                        this.NodeCosts = this.ReadArray<double>(b);
+                        this.NodeCosts = this.ReadArray<double>(binaryReader);
                         break;
                     case ColumnKind.TrajsSubStore:
                         throw new InvalidOperationRouteException(StringTable.GetEntry744());
                     case ColumnKind.NodeList:
                         // Deleted nodes stay in the array and are only counted, so NodeCount
                         // includes them.
-                        this.Nodes = this.ReadArrayWithCount<NodeRecord>(b, out this.NodeCount);
+                        this.Nodes = this.ReadArrayWithCount<NodeRecord>(binaryReader, out this.NodeCount);
                         this.DeletedNodeCount = 0;
                         for (int i = 0; i < this.NodeCount; i++) {
                             if (this.Nodes[i].NodeStatus == NodeState.Deleted) {
@@ -414,12 +416,12 @@ namespace App.Routing
                         this.NodeCapacity = this.Nodes.Length;
                         break;
                     case ColumnKind.LinkIdList:
-                        this.AdjacencyPool = this.ReadArrayWithCount<int>(b, out this.adjacencyPoolLength);
+                        this.AdjacencyPool = this.ReadArrayWithCount<int>(binaryReader, out this.adjacencyPoolLength);
                         break;
                     case ColumnKind.LinkList:
                         // The three flags become true when any link, deleted ones included, has a
                         // non-zero value in the matching field.
-                        this.Links = this.ReadArrayWithCount<LinkRecord>(b, out this.LinkCount);
+                        this.Links = this.ReadArrayWithCount<LinkRecord>(binaryReader, out this.LinkCount);
                         this.DeletedLinkCount = 0;
                         this.hasAttributeData = false;
                         this.hasFlags = false;
@@ -447,10 +449,10 @@ namespace App.Routing
                         }
                         break;
                     case ColumnKind.FirstLinkChainId:
-                        this.LinkBits = this.ReadArray<int>(b);
+                        this.LinkBits = this.ReadArray<int>(binaryReader);
                         break;
                     case ColumnKind.BaseRoadTypes: {
-                        byte[] roadTypeBytes = this.ReadArray<byte>(b);
+                        byte[] roadTypeBytes = this.ReadArray<byte>(binaryReader);
                         this.LinkRoadTypes = new BaseRoadType[roadTypeBytes.Length];
                         for (int k = 0; k < roadTypeBytes.Length; k++) {
                             this.LinkRoadTypes[k] = (BaseRoadType)roadTypeBytes[k];
@@ -460,16 +462,16 @@ namespace App.Routing
                     case ColumnKind.TurnRestrictionsSubStore:
                         throw new InvalidOperationRouteException(StringTable.GetEntry745());
                     case ColumnKind.Geometries:
-                        this.ReadLinkShapes(b);
+                        this.ReadLinkShapes(binaryReader);
                         break;
                     case ColumnKind.RoadNames:
-                        this.ReadLinkNames(b);
+                        this.ReadLinkNames(binaryReader);
                         break;
                     case ColumnKind.Dynamics:
-                        this.roadTypes = this.ReadRoadTypes(b.BaseStream);
+                        this.roadTypes = this.ReadRoadTypes(binaryReader.BaseStream);
                         break;
                     default:
-                        throw new InvalidArgumentRouteException(StringTable.GetEntry743() + a.ToString());
+                        throw new InvalidArgumentRouteException(StringTable.GetEntry743() + kind.ToString());
                 }
             } finally {
                 this.CheckMemoryUsage(true);
@@ -480,12 +482,12 @@ namespace App.Routing
         /// ParseSection enters the write lock again while this call holds it, so rwLock must allow
         /// the same thread to take it recursively.
         /// </summary>
-        public void ReadSectionFile(ColumnKind a, string b) {
+        public void ReadSectionFile(ColumnKind kind, string filePath) {
             this.rwLock.EnterWriteLock(false);
             try {
-                using (FileStream fileStream = new FileStream(b, FileMode.Open, FileAccess.Read)) {
+                using (FileStream fileStream = new FileStream(filePath, FileMode.Open, FileAccess.Read)) {
                     using (BinaryReader binaryReader = new BinaryReader(fileStream)) {
-                        this.ParseSection(a, binaryReader);
+                        this.ParseSection(kind, binaryReader);
                     }
                 }
             } finally {
@@ -493,13 +495,13 @@ namespace App.Routing
             }
         }
 
-        private void ReadSectionFrom(ColumnKind a, string b, BinaryReader e) {
+        private void ReadSectionFrom(ColumnKind kind, string filePath, BinaryReader binaryReader) {
             this.rwLock.EnterWriteLock(false);
             try {
-                if (e != null) {
-                    this.ParseSection(a, e);
+                if (binaryReader != null) {
+                    this.ParseSection(kind, binaryReader);
                 } else {
-                    this.ReadSectionFile(a, b);
+                    this.ReadSectionFile(kind, filePath);
                 }
             } finally {
                 this.rwLock.ExitWriteLock();
@@ -510,28 +512,28 @@ namespace App.Routing
         /// Marshal.SizeOf(T) bytes, or every later section in a shared file is read from the wrong
         /// offset.
         /// </summary>
-        private void SkipArray<T>(BinaryReader a) where T : struct {
-            int count = a.ReadInt32();
+        private void SkipArray<T>(BinaryReader binaryReader) where T : struct {
+            int count = binaryReader.ReadInt32();
             int elementSize = Marshal.SizeOf(typeof(T));
-            a.BaseStream.Seek(count * elementSize, SeekOrigin.Current);
+            binaryReader.BaseStream.Seek(count * elementSize, SeekOrigin.Current);
         }
-        private T[] ReadArray<T>(BinaryReader a) where T : struct {
-            return this.ReadArrayWithCount<T>(a, out _);
+        private T[] ReadArray<T>(BinaryReader binaryReader) where T : struct {
+            return this.ReadArrayWithCount<T>(binaryReader, out _);
         }
         /// <summary>
         /// Reads the layout WriteArray produces: an Int32 element count followed by count raw
         /// structs of Marshal.SizeOf(T) bytes each. The result is count plus 10000 elements long,
-        /// and b reports how many were filled; for the node and link lists that length becomes the
-        /// capacity.
+        /// and readCount reports how many were filled; for the node and link lists that length
+        /// becomes the capacity.
         /// </summary>
-        private T[] ReadArrayWithCount<T>(BinaryReader a, out int b) where T : struct {
+        private T[] ReadArrayWithCount<T>(BinaryReader binaryReader, out int readCount) where T : struct {
             GCHandle gchandle = default(GCHandle);
             try {
-                b = 0;
+                readCount = 0;
                 // Define and instantiate current size of T
                 int sizeT = Marshal.SizeOf(typeof(T));
                 //读取我们要使用的Array的数目，当我们写入的时候，先是写入数目然后是结构体
-                int count = a.ReadInt32();
+                int count = binaryReader.ReadInt32();
 
                 //我们使用一个缓冲数组，有那么些成员，当最后一次读的时候，大小自动调整
                 int chunkLength = 100000;
@@ -550,18 +552,18 @@ namespace App.Routing
                 IntPtr chunkAddress = gchandle.AddrOfPinnedObject();
 
                 //以缓冲大小循环读取，可能一次读完，可能读几次，直到把预期的内存大小读出来为止
-                while (b < count) {
+                while (readCount < count) {
                     //定义预期大小，如果预期大小大于了缓冲大小，则预期大小为缓冲大小
                     int wantedBytes = sizeT * chunkLength;
                     //如果下次循环读取已经剩余的数目小于预期值，则修改预期值
-                    if (b + chunkLength > count) {
+                    if (readCount + chunkLength > count) {
                         //获取剩余数目（转为内存大小）
-                        wantedBytes = count * sizeT - b * sizeT;
+                        wantedBytes = count * sizeT - readCount * sizeT;
                     }
                     //每次读取内存大小为预期大小（如果上述循环判定没修改预期值）
                     int received = 0;
                     while (received < wantedBytes) {
-                        int lastRead = a.Read(byteBuffer, received, wantedBytes - received);
+                        int lastRead = binaryReader.Read(byteBuffer, received, wantedBytes - received);
                         if (lastRead == 0) {
                             throw new EndOfStreamException();
                         }
@@ -573,7 +575,7 @@ namespace App.Routing
                     received /= sizeT;
                     //将接受数组复制到目标数组
                     for (int i = 0; i < received; i++) {
-                        result[b++] = chunk[i];
+                        result[readCount++] = chunk[i];
                     }
                 }
                 return result;
@@ -584,11 +586,11 @@ namespace App.Routing
             }
         }
         /// <summary>
-        /// Writes an Int32 count e, then the first e elements of b as raw bytes through a pinned
-        /// staging array, 100000 at a time. Slots past e are never written, and an e of zero writes
-        /// only the count.
+        /// Writes the Int32 count, then the first count elements of items as raw bytes through a
+        /// pinned staging array, 100000 at a time. Slots past count are never written, and a count
+        /// of zero writes only the count.
         /// </summary>
-        private void WriteArray<T>(BinaryWriter a, T[] b, int e) where T : struct {
+        private void WriteArray<T>(BinaryWriter binaryWriter, T[] items, int count) where T : struct {
             GCHandle gchandle = default(GCHandle);
             try {
                 int written = 0;
@@ -596,19 +598,19 @@ namespace App.Routing
                 int chunkLength = 100000;
                 byte[] byteBuffer = new byte[sizeT * chunkLength];
                 T[] chunk = new T[chunkLength];
-                a.Write(e);
+                binaryWriter.Write(count);
                 gchandle = GCHandle.Alloc(chunk, GCHandleType.Pinned);
                 IntPtr chunkAddress = gchandle.AddrOfPinnedObject();
-                while (written < e) {
+                while (written < count) {
                     int chunkCount = chunkLength;
-                    if (written + chunkLength > e) {
-                        chunkCount = e - written;
+                    if (written + chunkLength > count) {
+                        chunkCount = count - written;
                     }
                     for (int i = written; i < written + chunkCount; i++) {
-                        chunk[i - written] = b[i];
+                        chunk[i - written] = items[i];
                     }
                     Marshal.Copy(chunkAddress, byteBuffer, 0, chunkCount * sizeT);
-                    a.Write(byteBuffer, 0, chunkCount * sizeT);
+                    binaryWriter.Write(byteBuffer, 0, chunkCount * sizeT);
                     written += chunkCount;
                 }
             } finally {
@@ -622,8 +624,8 @@ namespace App.Routing
         /// double for each point. Points of 2, 0 and 5 give 7 points and a 112 byte seek. The
         /// current LinkCount must match the count the section was written with.
         /// </summary>
-        private void SkipNodeLinks(BinaryReader a) {
-            BufferedReader reader = new BufferedReader(a, 100000, 0);
+        private void SkipNodeLinks(BinaryReader binaryReader) {
+            BufferedReader reader = new BufferedReader(binaryReader, 100000, 0);
             reader.ReadInt32();
             int[] pointCounts = (int[])reader.ReadArray(this.LinkCount, typeof(int));
             long totalPoints = 0L;
@@ -633,15 +635,15 @@ namespace App.Routing
             // Hands back bytes the buffered reader fetched past the counts, so the seek starts
             // right after them.
             reader.SeekBackUnread();
-            a.BaseStream.Seek(totalPoints * 8L * 2L, SeekOrigin.Current);
+            binaryReader.BaseStream.Seek(totalPoints * 8L * 2L, SeekOrigin.Current);
         }
         /// <summary>
         /// Layout as written by WriteLinkShapes: link count, one point count per link, then for
         /// each link with points all its X values followed by all its Y values. A link with zero
         /// points reads no coordinates and keeps a null shape.
         /// </summary>
-        private void ReadLinkShapes(BinaryReader a) {
-            BufferedReader reader = new BufferedReader(a, 100000, 0);
+        private void ReadLinkShapes(BinaryReader binaryReader) {
+            BufferedReader reader = new BufferedReader(binaryReader, 100000, 0);
             int storedCount = reader.ReadInt32();
             // Point counts are read for LinkCount links while the loop runs over the stored count,
             // so the stored count must not exceed LinkCount.
@@ -679,8 +681,8 @@ namespace App.Routing
         /// one ushort length per name, then all name characters back to back. The seek assumes two
         /// bytes per stored character.
         /// </summary>
-        private void SkipLinkNames(BinaryReader a) {
-            BufferedReader reader = new BufferedReader(a, 100000, 0);
+        private void SkipLinkNames(BinaryReader binaryReader) {
+            BufferedReader reader = new BufferedReader(binaryReader, 100000, 0);
             int linkCount = reader.ReadInt32();
             reader.ReadArray(linkCount, typeof(int));
             int nameCount = reader.ReadInt32();
@@ -690,7 +692,7 @@ namespace App.Routing
                 totalChars += nameLengths[i];
             }
             reader.SeekBackUnread();
-            a.BaseStream.Seek(totalChars * 2, SeekOrigin.Current);
+            binaryReader.BaseStream.Seek(totalChars * 2, SeekOrigin.Current);
         }
         /// <summary>
         /// Names are stored once and shared. Each link holds an index into the name table, or a
@@ -698,8 +700,8 @@ namespace App.Routing
         /// characters: name 0 takes characters 0 to 2, name 1 stays null and name 2 takes
         /// characters 3 to 6.
         /// </summary>
-        private void ReadLinkNames(BinaryReader a) {
-            BufferedReader reader = new BufferedReader(a, 100000, 0);
+        private void ReadLinkNames(BinaryReader binaryReader) {
+            BufferedReader reader = new BufferedReader(binaryReader, 100000, 0);
             int linkCount = reader.ReadInt32();
             int[] nameIndices = (int[])reader.ReadArray(linkCount, typeof(int));
             int nameCount = reader.ReadInt32();
@@ -741,35 +743,35 @@ namespace App.Routing
         /// Writes the in-memory data of one section in the layout ParseSection reads. Only the
         /// first NodeCount or LinkCount entries are written, so the spare slots are not stored.
         /// </summary>
-        public void WriteSection(ColumnKind a, BinaryWriter b) {
+        public void WriteSection(ColumnKind kind, BinaryWriter binaryWriter) {
             this.rwLock.EnterWriteLock(false);
             try {
-                switch (a) {
+                switch (kind) {
                     case ColumnKind.YList:
-                        this.WriteArray<double>(b, this.NodeX, this.NodeCount);
+                        this.WriteArray<double>(binaryWriter, this.NodeX, this.NodeCount);
                         break;
                     case ColumnKind.XList:
-                        this.WriteArray<double>(b, this.NodeY, this.NodeCount);
+                        this.WriteArray<double>(binaryWriter, this.NodeY, this.NodeCount);
                         break;
                     case ColumnKind.NodeIdList:
-                        this.WriteArray<int>(b, this.NodeFlags, this.NodeCount);
+                        this.WriteArray<int>(binaryWriter, this.NodeFlags, this.NodeCount);
                         break;
                     case ColumnKind.LengthList:
-                        this.WriteArray<double>(b, this.NodeCosts, this.NodeCount);
+                        this.WriteArray<double>(binaryWriter, this.NodeCosts, this.NodeCount);
                         break;
                     case ColumnKind.TrajsSubStore:
                         throw new InvalidOperationRouteException(StringTable.GetEntry746());
                     case ColumnKind.NodeList:
-                        this.WriteArray<NodeRecord>(b, this.Nodes, this.NodeCount);
+                        this.WriteArray<NodeRecord>(binaryWriter, this.Nodes, this.NodeCount);
                         break;
                     case ColumnKind.LinkIdList:
-                        this.WriteArray<int>(b, this.AdjacencyPool, this.adjacencyPoolLength);
+                        this.WriteArray<int>(binaryWriter, this.AdjacencyPool, this.adjacencyPoolLength);
                         break;
                     case ColumnKind.LinkList:
-                        this.WriteArray<LinkRecord>(b, this.Links, this.LinkCount);
+                        this.WriteArray<LinkRecord>(binaryWriter, this.Links, this.LinkCount);
                         break;
                     case ColumnKind.FirstLinkChainId:
-                        this.WriteArray<int>(b, this.LinkBits, this.LinkCount);
+                        this.WriteArray<int>(binaryWriter, this.LinkBits, this.LinkCount);
                         break;
                     case ColumnKind.BaseRoadTypes:
                         // Nothing is written when there are no base road types, leaving an empty
@@ -777,22 +779,22 @@ namespace App.Routing
                         if (this.LinkRoadTypes != null && this.LinkRoadTypes.Length != 0) {
                             byte[] roadTypeBytes = new byte[this.LinkCount];
                             Array.Copy(this.LinkRoadTypes, roadTypeBytes, this.LinkCount);
-                            this.WriteArray<byte>(b, roadTypeBytes, this.LinkCount);
+                            this.WriteArray<byte>(binaryWriter, roadTypeBytes, this.LinkCount);
                         }
                         break;
                     case ColumnKind.TurnRestrictionsSubStore:
                         throw new InvalidOperationRouteException(StringTable.GetEntry747());
                     case ColumnKind.Geometries:
-                        this.WriteLinkShapes(b);
+                        this.WriteLinkShapes(binaryWriter);
                         break;
                     case ColumnKind.RoadNames:
-                        this.WriteLinkNames(b);
+                        this.WriteLinkNames(binaryWriter);
                         break;
                     case ColumnKind.Dynamics:
-                        this.SaveRoadTypes(b);
+                        this.SaveRoadTypes(binaryWriter);
                         break;
                     default:
-                        throw new InvalidArgumentRouteException(StringTable.GetEntry743() + a.ToString());
+                        throw new InvalidArgumentRouteException(StringTable.GetEntry743() + kind.ToString());
                 }
             } finally {
                 this.rwLock.ExitWriteLock();
@@ -802,20 +804,20 @@ namespace App.Routing
         /// Any previous file is removed first. A section that wrote no bytes leaves no file at all,
         /// so an absent file stands for an empty section.
         /// </summary>
-        public void WriteSectionFile(ColumnKind a, string b) {
+        public void WriteSectionFile(ColumnKind kind, string filePath) {
             this.rwLock.EnterWriteLock(false);
             try {
-                if (File.Exists(b)) {
-                    File.Delete(b);
+                if (File.Exists(filePath)) {
+                    File.Delete(filePath);
                 }
-                using (FileStream fileStream = new FileStream(b, FileMode.Create)) {
+                using (FileStream fileStream = new FileStream(filePath, FileMode.Create)) {
                     using (BinaryWriter binaryWriter = new BinaryWriter(fileStream)) {
-                        this.WriteSection(a, binaryWriter);
+                        this.WriteSection(kind, binaryWriter);
                     }
                 }
-                FileInfo fileInfo = new FileInfo(b);
+                FileInfo fileInfo = new FileInfo(filePath);
                 if (fileInfo.Length == 0L) {
-                    File.Delete(b);
+                    File.Delete(filePath);
                 }
             } finally {
                 this.rwLock.ExitWriteLock();
@@ -825,9 +827,9 @@ namespace App.Routing
         /// Writes nothing when there are no names. This leaves a zero-length file, which
         /// WriteSectionFile removes.
         /// </summary>
-        private void WriteLinkNames(BinaryWriter a) {
+        private void WriteLinkNames(BinaryWriter binaryWriter) {
             if (this.LinkNames != null && this.LinkNames.Length != 0) {
-                BufferedWriter writer = new BufferedWriter(a, 100000);
+                BufferedWriter writer = new BufferedWriter(binaryWriter, 100000);
                 writer.Write(this.LinkCount);
                 for (int i = 0; i < this.LinkCount; i++) {
                     if (this.LinkNames[i] == null || this.LinkNames[i].Length == 0) {
@@ -860,9 +862,9 @@ namespace App.Routing
         /// Null and empty shapes are written as a zero point count and contribute no coordinates,
         /// matching what ReadLinkShapes expects.
         /// </summary>
-        private void WriteLinkShapes(BinaryWriter a) {
+        private void WriteLinkShapes(BinaryWriter binaryWriter) {
             if (this.LinkShapes != null && this.LinkShapes.Length != 0) {
-                BufferedWriter writer = new BufferedWriter(a, 100000);
+                BufferedWriter writer = new BufferedWriter(binaryWriter, 100000);
                 writer.Write(this.LinkCount);
                 for (int i = 0; i < this.LinkCount; i++) {
                     writer.Write((this.LinkShapes[i] != null) ? this.LinkShapes[i].Length : 0);
@@ -941,8 +943,8 @@ namespace App.Routing
             return this.calculator.GetSpeedUnit();
         }
         [SpecialName]
-        public void SpeedMeasure(SpeedUnit a) {
-            this.calculator.SetSpeedUnit(a);
+        public void SpeedMeasure(SpeedUnit value) {
+            this.calculator.SetSpeedUnit(value);
         }
         [SpecialName]
         public RoadTypes RoadClasses {
@@ -958,8 +960,8 @@ namespace App.Routing
             return this.lastModified;
         }
         [SpecialName]
-        public void LastModified(DateTime a) {
-            this.lastModified = a;
+        public void LastModified(DateTime value) {
+            this.lastModified = value;
         }
         [SpecialName]
         public bool HasNodeTypes {
@@ -1026,8 +1028,8 @@ namespace App.Routing
             return this.columnKinds;
         }
         [SpecialName]
-        public void SkippedSections(List<ColumnKind> a) {
-            this.columnKinds = a;
+        public void SkippedSections(List<ColumnKind> value) {
+            this.columnKinds = value;
         }
         /// <summary>
         /// Computes the minimum, maximum and mean of Flags over normal and one-way links, leaving
@@ -1088,22 +1090,22 @@ namespace App.Routing
         /// Accepts 1 to 255 inclusive; anything else throws before the field changes.
         /// </summary>
         [SpecialName]
-        public void ScaleFactor(int a) {
-            if (a > byte.MaxValue) {
+        public void ScaleFactor(int value) {
+            if (value > byte.MaxValue) {
                 throw new InvalidArgumentRouteException(StringTable.GetEntry749());
             }
-            if (a < 1) {
+            if (value < 1) {
                 throw new InvalidArgumentRouteException(StringTable.GetEntry750());
             }
-            this.maxDegree = a;
+            this.maxDegree = value;
         }
         [SpecialName]
         public int LinkOffset() {
             return this.lastIndex;
         }
         [SpecialName]
-        public void LinkOffset(int a) {
-            this.lastIndex = a;
+        public void LinkOffset(int value) {
+            this.lastIndex = value;
         }
         [SpecialName]
         public int ChangeCount() {
@@ -1130,79 +1132,79 @@ namespace App.Routing
             return this.loaderSettings;
         }
         [SpecialName]
-        public void LoaderSettings(DynamicLoaderSettings a) {
-            this.loaderSettings = a;
+        public void LoaderSettings(DynamicLoaderSettings value) {
+            this.loaderSettings = value;
         }
         [SpecialName]
         public DynamicLoaderCell[,] Cells() {
             return this.loaderCells;
         }
         [SpecialName]
-        public void Cells(DynamicLoaderCell[,] a) {
-            this.loaderCells = a;
+        public void Cells(DynamicLoaderCell[,] value) {
+            this.loaderCells = value;
         }
         [SpecialName]
         public bool IsModified() {
             return this.autoIndex;
         }
         [SpecialName]
-        public void IsModified(bool a) {
-            this.autoIndex = a;
+        public void IsModified(bool value) {
+            this.autoIndex = value;
         }
         /// <summary>
         /// Null or empty input gives null rather than an empty array. The same holds for the two
         /// methods below.
         /// </summary>
-        public int[] NodeIds(NetworkNode[] a) {
-            if (a == null || a.Length == 0) {
+        public int[] NodeIds(NetworkNode[] nodes) {
+            if (nodes == null || nodes.Length == 0) {
                 return null;
             }
-            int[] ids = new int[a.Length];
-            for (int i = 0; i < a.Length; i++) {
-                ids[i] = a[i].Index;
+            int[] ids = new int[nodes.Length];
+            for (int i = 0; i < nodes.Length; i++) {
+                ids[i] = nodes[i].Index;
             }
             return ids;
         }
 
-        public int[] CollectStartNodeIds(RouteStop[] a) {
-            if (a == null || a.Length == 0) {
+        public int[] CollectStartNodeIds(RouteStop[] stops) {
+            if (stops == null || stops.Length == 0) {
                 return null;
             }
-            int[] ids = new int[a.Length];
-            for (int i = 0; i < a.Length; i++) {
-                ids[i] = a[i].Node.Index;
+            int[] ids = new int[stops.Length];
+            for (int i = 0; i < stops.Length; i++) {
+                ids[i] = stops[i].Node.Index;
             }
             return ids;
         }
 
-        public NetworkNode[] ToNodes(int[] a) {
-            if (a == null || a.Length == 0) {
+        public NetworkNode[] ToNodes(int[] nodeIds) {
+            if (nodeIds == null || nodeIds.Length == 0) {
                 return null;
             }
-            NetworkNode[] nodes = new NetworkNode[a.Length];
-            for (int i = 0; i < a.Length; i++) {
-                nodes[i] = NetworkNode.Create(this, a[i]);
+            NetworkNode[] nodes = new NetworkNode[nodeIds.Length];
+            for (int i = 0; i < nodeIds.Length; i++) {
+                nodes[i] = NetworkNode.Create(this, nodeIds[i]);
             }
             return nodes;
         }
 
         [SpecialName]
-        public NetworkNode GetNode(int a) {
-            this.CheckNodeIndex(a);
-            return NetworkNode.Create(this, a);
+        public NetworkNode GetNode(int nodeIndex) {
+            this.CheckNodeIndex(nodeIndex);
+            return NetworkNode.Create(this, nodeIndex);
         }
         [SpecialName]
-        public RouteLink GetNodeLink(int a, int b) {
-            this.CheckNodeIndex(a);
-            return RouteLink.FromId(this, this.GetNodeLinkId(a, b));
+        public RouteLink GetNodeLink(int nodeIndex, int slot) {
+            this.CheckNodeIndex(nodeIndex);
+            return RouteLink.FromId(this, this.GetNodeLinkId(nodeIndex, slot));
         }
         [SpecialName]
         public IRouteProgress ProgressReporter() {
             return this.progressReporter;
         }
         [SpecialName]
-        public void ProgressReporter(IRouteProgress a) {
-            this.progressReporter = a;
+        public void ProgressReporter(IRouteProgress value) {
+            this.progressReporter = value;
         }
         /// <summary>
         /// Write locks take precedence over read locks in the reported status.
@@ -1222,8 +1224,8 @@ namespace App.Routing
             get { return this.rwLock; }
             set { this.rwLock = value; }
         }
-        public void ApplySections(SingleInstanceGuard a, TaskJob[] b) {
-            this.ApplyUpdate(a.Worker, b);
+        public void ApplySections(SingleInstanceGuard executor, TaskJob[] jobs) {
+            this.ApplyUpdate(executor.Worker, jobs);
         }
     }
 }
