@@ -8,32 +8,32 @@ namespace Routing
     /// </summary>
     internal class SegmentCalculator
     {
-        private DynamicArray<double> _fIn;
-        private DynamicArray<double> _fInF;
-        private bool _bb;
-        private bool _bbf;
+        private DynamicArray<double> _fForwardCosts;
+        private DynamicArray<double> _fBackwardCosts;
+        private bool _bIsLinkBased;
+        private bool _bOptimizeRoute;
         private RoadGraph _cMap;
-        private App.Routing.RouteSearch _cSearchableMap;
-        private LinkTable _lstVics;
-        private LinkTable _lstvifs;
+        private App.Routing.RouteSearch _cSearch;
+        private LinkTable _cForwardTable;
+        private LinkTable _cBackwardTable;
 
-        public SegmentCalculator(App.Routing.RouteSearch searchableMap, LinkTable vics, LinkTable vifs,
-            bool isInReverse, bool isUsingStaticAdvantage)
-            : this(searchableMap, vics, vifs, null, null, isInReverse, isUsingStaticAdvantage)
+        public SegmentCalculator(App.Routing.RouteSearch search, LinkTable forwardTable, LinkTable backwardTable,
+            bool isLinkBased, bool optimizeRoute)
+            : this(search, forwardTable, backwardTable, null, null, isLinkBased, optimizeRoute)
         {
         }
-        public SegmentCalculator(App.Routing.RouteSearch searchableMap, LinkTable vics, LinkTable vifs,
-            DynamicArray<double> @in, DynamicArray<double> inf,
-            bool isInReverse, bool isUsingStaticAdvantage)
+        public SegmentCalculator(App.Routing.RouteSearch search, LinkTable forwardTable, LinkTable backwardTable,
+            DynamicArray<double> forwardCosts, DynamicArray<double> backwardCosts,
+            bool isLinkBased, bool optimizeRoute)
         {
-            _fIn = @in;
-            _fInF = inf;
-            _bb = isInReverse;
-            _bbf = isUsingStaticAdvantage;
-            _cSearchableMap = searchableMap;
-            _cMap = searchableMap.GetNetwork();
-            _lstVics = vics;
-            _lstvifs = vifs;
+            _fForwardCosts = forwardCosts;
+            _fBackwardCosts = backwardCosts;
+            _bIsLinkBased = isLinkBased;
+            _bOptimizeRoute = optimizeRoute;
+            _cSearch = search;
+            _cMap = search.GetNetwork();
+            _cForwardTable = forwardTable;
+            _cBackwardTable = backwardTable;
         }
 
         /// <summary>
@@ -43,40 +43,40 @@ namespace Routing
         {
             // The tables get Release() before the references are dropped. After this the instance
             // holds no map or tables.
-            if (_lstVics != null) _lstVics.Release();
-            if (_lstvifs != null) _lstvifs.Release();
+            if (_cForwardTable != null) _cForwardTable.Release();
+            if (_cBackwardTable != null) _cBackwardTable.Release();
 
-            _lstVics = _lstvifs = null;
-            _fIn = _fInF = null;
+            _cForwardTable = _cBackwardTable = null;
+            _fForwardCosts = _fBackwardCosts = null;
             _cMap = null;
-            _cSearchableMap = null;
+            _cSearch = null;
         }
 
         /// <summary>
         /// is this instance built from the specified search data?
         /// </summary>
         /// <returns>true if this instance matches the specified search data</returns>
-        public bool Matches(App.Routing.RouteSearch map, LinkTable vics, LinkTable vifs, DynamicArray<double> @in, DynamicArray<double> inf, bool isInReverse, bool isUsingStaticAdvantage)
+        public bool Matches(App.Routing.RouteSearch search, LinkTable forwardTable, LinkTable backwardTable, DynamicArray<double> forwardCosts, DynamicArray<double> backwardCosts, bool isLinkBased, bool optimizeRoute)
         {
-            // The map and the arrays are compared by reference; the tables are compared through
+            // The search and the arrays are compared by reference; the tables are compared through
             // Equals.
-            return ReferenceEquals(_cSearchableMap, map)
+            return ReferenceEquals(_cSearch, search)
                 &&
-                _lstVics.Equals(vics) &&
-                _lstvifs.Equals(vifs) &&
-                ReferenceEquals(_fIn, @in) &&
-                ReferenceEquals(_fInF, inf) &&
-                _bb == isInReverse &&
-                _bbf == isUsingStaticAdvantage;
+                _cForwardTable.Equals(forwardTable) &&
+                _cBackwardTable.Equals(backwardTable) &&
+                ReferenceEquals(_fForwardCosts, forwardCosts) &&
+                ReferenceEquals(_fBackwardCosts, backwardCosts) &&
+                _bIsLinkBased == isLinkBased &&
+                _bOptimizeRoute == optimizeRoute;
         }
 
         /// <summary>
         /// grows the tables to the specified number of entries
         /// </summary>
-        public void Reset(int nodeIndex)
+        public void Reset(int capacity)
         {
-            if (_lstVics != null) _lstVics.Grow(nodeIndex);
-            if (_lstvifs != null) _lstvifs.Grow(nodeIndex);
+            if (_cForwardTable != null) _cForwardTable.Grow(capacity);
+            if (_cBackwardTable != null) _cBackwardTable.Grow(capacity);
         }
 
         /// <summary>
@@ -85,11 +85,12 @@ namespace Routing
         /// <returns>nodes array length</returns>
         public int Size()
         {
-            // The size comes from the first source present: vics, then vifs, then the in array.
-            if (_lstVics != null) return _lstVics.Capacity;
-            if (_lstvifs != null) return _lstvifs.Capacity;
+            // The size comes from the first source present: forward table, then backward table,
+            // then forward costs.
+            if (_cForwardTable != null) return _cForwardTable.Capacity;
+            if (_cBackwardTable != null) return _cBackwardTable.Capacity;
 
-            if (_fIn != null) return _fIn.Length;
+            if (_fForwardCosts != null) return _fForwardCosts.Length;
 
             return 0;
         }
@@ -100,14 +101,14 @@ namespace Routing
         /// <returns>true if the link lies on a shared junction</returns>
         public bool TryGetNeighbor(RouteOptions driver, int startNode, bool invert, int linkIndex, bool isout, out int neighbor, out bool forward)
         {
-            // This can hold only for a reverse search, because IsSharedJunction returns false
+            // This can hold only for a link-based search, because IsSharedJunction returns false
             // otherwise.
             if (IsSharedJunction(linkIndex))
             {
                 // This also rewrites the successor table: the predecessor's entry takes over this
                 // link's successor.
                 TakePredecessor(linkIndex, out neighbor);
-                int _previous = _lstVics.GetParent(neighbor);
+                int _previous = _cForwardTable.GetParent(neighbor);
                 if (_previous == -2147483646)
                     forward = startNode == _cMap.GetStartNode(neighbor);
                 else
@@ -126,18 +127,18 @@ namespace Routing
 
         private void TakePredecessor(int linkIndex, out int previous)
         {
-            previous = _lstVics.GetParent(linkIndex);
-            _lstvifs.SetParent(previous, _lstvifs.GetParent(linkIndex));
+            previous = _cForwardTable.GetParent(linkIndex);
+            _cBackwardTable.SetParent(previous, _cBackwardTable.GetParent(linkIndex));
         }
 
         private bool IsSharedJunction(int linkIndex)
         {
-            // Forward searches never report a shared junction.
-            if (!_bb)
+            // Node-based searches never report a shared junction.
+            if (!_bIsLinkBased)
                 return false;
 
-            int _previous = _lstVics.GetParent(linkIndex);
-            int _next = _lstvifs.GetParent(linkIndex);
+            int _previous = _cForwardTable.GetParent(linkIndex);
+            int _next = _cBackwardTable.GetParent(linkIndex);
             if (_previous == -2147483646 || _next == -2147483646)
                 return false;
 
@@ -156,8 +157,8 @@ namespace Routing
         {
             double _result = 0d;
             int _node = nodeIndex;
-            int _next = _lstvifs.GetParent(nodeIndex);
-            int _previous = _lstVics.GetParent(nodeIndex);
+            int _next = _cBackwardTable.GetParent(nodeIndex);
+            int _previous = _cForwardTable.GetParent(nodeIndex);
 
             pathList.Clear();
 
@@ -170,7 +171,7 @@ namespace Routing
             }
 
             // Any turn stage other than None at the first node also fails the walk.
-            if (_next != -2147483646 && _cSearchableMap.CheckTransition(driver, _previous, nodeIndex, _next, _cMap.FindLinkBetween(nodeIndex, _next), false) != SearchStage.None)
+            if (_next != -2147483646 && _cSearch.CheckTransition(driver, _previous, nodeIndex, _next, _cMap.FindLinkBetween(nodeIndex, _next), false) != SearchStage.None)
             {
                 success = false;
                 return driver.GetOffset() * 2d;
@@ -180,9 +181,9 @@ namespace Routing
             // after it. The walk stops once the predecessor entry is -2147483646.
             while (_node != -2147483646)
             {
-                _previous = _lstVics.GetParent(_node);
+                _previous = _cForwardTable.GetParent(_node);
                 if (_next != -2147483646)
-                    _result += _cSearchableMap.GetLinkCost(driver, _previous, _node, _next, _cMap.FindLinkBetween(_node, _next), false);
+                    _result += _cSearch.GetLinkCost(driver, _previous, _node, _next, _cMap.FindLinkBetween(_node, _next), false);
                 _next = _node;
                 pathList.Add(_node);
                 _node = _previous;
@@ -192,13 +193,13 @@ namespace Routing
 
             // The forward walk starts after nodeIndex, whose own turn was already costed in the
             // backward loop.
-            _node = _lstvifs.GetParent(nodeIndex);
+            _node = _cBackwardTable.GetParent(nodeIndex);
             _previous = nodeIndex;
             for (; _node != -2147483646; _node = _next)
             {
-                _next = _lstvifs.GetParent(_node);
+                _next = _cBackwardTable.GetParent(_node);
                 if (_next != -2147483646)
-                    _result += _cSearchableMap.GetLinkCost(driver, _previous, _node, _next, _cMap.FindLinkBetween(_node, _next), false);
+                    _result += _cSearch.GetLinkCost(driver, _previous, _node, _next, _cMap.FindLinkBetween(_node, _next), false);
                 _previous = _node;
                 pathList.Add(_node);
             }
@@ -237,7 +238,7 @@ namespace Routing
             {
                 // With directions, the link is walkable only when neither table flags it in its
                 // direction.
-                _canWalk = !_lstVics.IsOpen(_link, reversed) && !_lstvifs.IsOpen(_link, !reversed);
+                _canWalk = !_cForwardTable.IsOpen(_link, reversed) && !_cBackwardTable.IsOpen(_link, !reversed);
             }
             else
             {
@@ -246,8 +247,8 @@ namespace Routing
                 if (IsSharedJunction(linkIndex))
                 {
                     int _junction = linkIndex;
-                    linkIndex = _lstvifs.GetParent(_junction);
-                    _junctionPrevious = _lstVics.GetParent(_junction);
+                    linkIndex = _cBackwardTable.GetParent(_junction);
+                    _junctionPrevious = _cForwardTable.GetParent(_junction);
                     if (_junctionPrevious == -2147483646)
                         reversed = startNode == _cMap.GetStartNode(linkIndex);
                     else
@@ -255,8 +256,8 @@ namespace Routing
                     _link = linkIndex;
                 }
 
-                _previous = _junctionPrevious == -1 ? _lstVics.GetParent(_link) : _junctionPrevious;
-                _next = _lstvifs.GetParent(_link);
+                _previous = _junctionPrevious == -1 ? _cForwardTable.GetParent(_link) : _junctionPrevious;
+                _next = _cBackwardTable.GetParent(_link);
 
                 // -2147483647 on either side makes the link not walkable.
                 if (_previous == -2147483647 || _next == -2147483647)
@@ -270,12 +271,12 @@ namespace Routing
                     if (_previous != -2147483646)
                     {
                         _cMap.GetAdjacentLinkEnds(_previous, _link, out _from, out _via, out _to);
-                        _canWalk = _canWalk && _cSearchableMap.CheckTransition(driver, _from, _via, _to, _cMap.FindLinkBetween(_via, _to), false) == SearchStage.None;
+                        _canWalk = _canWalk && _cSearch.CheckTransition(driver, _from, _via, _to, _cMap.FindLinkBetween(_via, _to), false) == SearchStage.None;
                     }
                     if (_canWalk && _next != -2147483646)
                     {
                         _cMap.GetAdjacentLinkEnds(_link, _next, out _from, out _via, out _to);
-                        _canWalk = _canWalk && _cSearchableMap.CheckTransition(driver, _from, _via, _to, _cMap.FindLinkBetween(_via, _to), false) == SearchStage.None;
+                        _canWalk = _canWalk && _cSearch.CheckTransition(driver, _from, _via, _to, _cMap.FindLinkBetween(_via, _to), false) == SearchStage.None;
                     }
                 }
             }
@@ -294,7 +295,7 @@ namespace Routing
                 bool _wasReversed = reversed;
                 pathList.Add(_node);
                 if (useDirections)
-                    _previous = _lstVics.GetParent(_link, reversed, out reversed);
+                    _previous = _cForwardTable.GetParent(_link, reversed, out reversed);
                 else
                 {
                     // The remembered junction predecessor is used once, then cleared.
@@ -304,7 +305,7 @@ namespace Routing
                         _junctionPrevious = -1;
                     }
                     else
-                        _previous = _lstVics.GetParent(_link);
+                        _previous = _cForwardTable.GetParent(_link);
 
                     // The previous link counts as reversed when its end node touches either end of
                     // the current link.
@@ -319,12 +320,12 @@ namespace Routing
                 if (_previous == -2147483646)
                 {
                     if (reversed)
-                        _result += _cSearchableMap.GetLinkCost(driver, -2147483646, startNode, _cMap.GetEndNode(_link), _link, false);
+                        _result += _cSearch.GetLinkCost(driver, -2147483646, startNode, _cMap.GetEndNode(_link), _link, false);
                     else
-                        _result += _cSearchableMap.GetLinkCost(driver, -2147483646, startNode, _cMap.GetStartNode(_link), _link, false);
+                        _result += _cSearch.GetLinkCost(driver, -2147483646, startNode, _cMap.GetStartNode(_link), _link, false);
                 }
                 else
-                    _result += _cSearchableMap.GetLinkCostAtEnd(driver, _previous, _link, _wasReversed, true, false);
+                    _result += _cSearch.GetLinkCostAtEnd(driver, _previous, _link, _wasReversed, true, false);
 
                 _link = _previous;
                 if (_link != -2147483646)
@@ -342,10 +343,10 @@ namespace Routing
             {
                 pathList.Add(_node);
                 if (useDirections)
-                    _next = _lstvifs.GetParent(_link, reversed, out reversed);
+                    _next = _cBackwardTable.GetParent(_link, reversed, out reversed);
                 else
                 {
-                    _next = _lstvifs.GetParent(_link);
+                    _next = _cBackwardTable.GetParent(_link);
                     if (_next != -2147483646)
                         reversed = _cMap.GetEndNode(_next) == _cMap.GetStartNode(_link) || _cMap.GetEndNode(_next) == _cMap.GetEndNode(_link);
                 }
@@ -353,7 +354,7 @@ namespace Routing
                 if (_next != -2147483646)
                 {
                     // Cost is added only when a successor exists.
-                    _result += _cSearchableMap.GetLinkCostAtEnd(driver, _link, _next, !reversed, true, false);
+                    _result += _cSearch.GetLinkCostAtEnd(driver, _link, _next, !reversed, true, false);
                     _node = reversed ? _cMap.GetStartNode(_next) : _cMap.GetEndNode(_next);
                 }
                 _link = _next;
