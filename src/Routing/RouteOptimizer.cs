@@ -14,7 +14,7 @@ namespace Routing
         /// <summary>
         /// Default limit is 100 nodes; -1 removes every group except the first.
         /// </summary>
-        private int _iRoundAboutWithNodeCountMoreThan = 100;
+        private int _iRemoveGroupsSmallerThan = 100;
        
         /// <summary>
         /// creates a new data editor instance for specified map
@@ -41,7 +41,7 @@ namespace Routing
         /// <returns>only node groups with fewer nodes than this value will be removed, -1 means they will be removed anyway</returns>
         public int MaxSegmentLength()
         {
-            return _iRoundAboutWithNodeCountMoreThan;
+            return _iRemoveGroupsSmallerThan;
         }
         /// <summary>
         /// only node groups with fewer nodes than this value will be removed
@@ -49,7 +49,7 @@ namespace Routing
         /// </summary>
         public void MaxSegmentLength(int value)
         {
-            _iRoundAboutWithNodeCountMoreThan = value;
+            _iRemoveGroupsSmallerThan = value;
         }
 
         /// <summary>
@@ -69,39 +69,39 @@ namespace Routing
             _cMap.LockHandle.EnterWriteLock(false);
             try
             {
-                RouteGroupAnalyzer _lstroadclosures = new RouteGroupAnalyzer(_cMap);
-                _lstroadclosures.Progress = _fbProgress;
+                RouteGroupAnalyzer _analyzer = new RouteGroupAnalyzer(_cMap);
+                _analyzer.Progress = _fbProgress;
 
                 // removing small separated node groups
 
                 if ((option & OptimizeFlags.Prune) != 0)
                 {
-                    RouteGroupAnalyzer.NodeGroup[] _lstlayers;
-                    bool res;
+                    RouteGroupAnalyzer.NodeGroup[] _groups;
+                    bool removed;
 
                     do
                     {
-                        res = false;
+                        removed = false;
                         // Groups are fetched again on every pass because removal and compaction
                         // change the network. The loop repeats until a pass removes nothing.
-                        _lstlayers = _lstroadclosures.GetGroups(RouteGroupAnalyzer.GroupKind.Connected);
+                        _groups = _analyzer.GetGroups(RouteGroupAnalyzer.GroupKind.Connected);
                         // Starting at index 1 keeps the first group from GetGroups whatever its
                         // size.
-                        for (int i = 1; i < _lstlayers.Length; i++)
+                        for (int i = 1; i < _groups.Length; i++)
                         {
                             // The comparison is strict. With the limit at 100, a group of 99 nodes
                             // is removed and one of 100 is kept.
-                            if (((_iRoundAboutWithNodeCountMoreThan == -1) || (_lstlayers[i].Count < _iRoundAboutWithNodeCountMoreThan)))
+                            if (((_iRemoveGroupsSmallerThan == -1) || (_groups[i].Count < _iRemoveGroupsSmallerThan)))
                             {
-                                _cMap.RemoveNodeBatch(_lstlayers[i]);
-                                res = true;
+                                _cMap.RemoveNodeBatch(_groups[i]);
+                                removed = true;
                             }
                         }
                         // Compaction runs once per pass, after all of that pass's removals.
-                        if (res)
+                        if (removed)
                             _cMap.TryCompact();
 
-                    } while (res);
+                    } while (removed);
                 }
 
                 // merging links through nodes with exactly two links
@@ -145,11 +145,11 @@ namespace Routing
 
                 if ((option & OptimizeFlags.Relink) != 0)
                 {
-                    int[] _mapindexcoll, _profileindexcoll;
-                    _lstroadclosures.FindBridges(out _mapindexcoll, out _profileindexcoll);
+                    int[] _nodeBlocks, _linkBlocks;
+                    _analyzer.FindBridges(out _nodeBlocks, out _linkBlocks);
                     // Link t gets the t-th entry of the second array from FindBridges.
-                    for (int t = 0; t < _profileindexcoll.Length; t++)
-                        _cMap.SetPriority(t, _profileindexcoll[t]);
+                    for (int t = 0; t < _linkBlocks.Length; t++)
+                        _cMap.SetPriority(t, _linkBlocks[t]);
                 }
             }
             finally
