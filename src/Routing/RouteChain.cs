@@ -13,9 +13,9 @@ namespace Routing
         : IList<Route2>
     {
         private List<Route2> _lstSections;
-        private RoadDescriptionList _cRouteNodeList;
-        private ChainMode _bTimeMode;
-        private RouteSegment _fKnapsackParameters;
+        private RoadDescriptionList _cDescriptionList;
+        private ChainMode _eTimeMode;
+        private RouteSegment _cSegmentOptions;
         private object _oExtraData;
 
         /// <summary>
@@ -68,11 +68,11 @@ namespace Routing
         {
             get
             {
-                return _bTimeMode;
+                return _eTimeMode;
             }
             set
             {
-                _bTimeMode = value;
+                _eTimeMode = value;
                 ApplyMode();
             }
         }
@@ -209,7 +209,7 @@ namespace Routing
         {
             // Each section is recalculated before the next one reads its ArrivalTime, so this loop
             // must run in index order.
-            switch (_bTimeMode)
+            switch (_eTimeMode)
             {
                 case ChainMode.Start:
                 case ChainMode.End:
@@ -247,7 +247,7 @@ namespace Routing
         /// </summary>
         internal void ApplyMode()
         {
-            switch (_bTimeMode)
+            switch (_eTimeMode)
             {
                 case ChainMode.None:
                     for (int i = 0; i < _lstSections.Count; i++)
@@ -272,8 +272,8 @@ namespace Routing
                         // Only sections not yet in the target mode are changed, so a second call
                         // with the same mode leaves them alone.
                         if (_lstSections[i] != null &&
-                            ((_bTimeMode == ChainMode.Reference && _lstSections[i].Mode() != Route2.RouteMode.Reference) ||
-                             (_bTimeMode == ChainMode.ReverseReference && _lstSections[i].Mode() != Route2.RouteMode.ReverseReference)))
+                            ((_eTimeMode == ChainMode.Reference && _lstSections[i].Mode() != Route2.RouteMode.Reference) ||
+                             (_eTimeMode == ChainMode.ReverseReference && _lstSections[i].Mode() != Route2.RouteMode.ReverseReference)))
                         {
                             // First section: Start at the origin, Stand at the destination. Last
                             // section: only its origin becomes Stand. Sections in between: Stand
@@ -294,7 +294,7 @@ namespace Routing
                                 _lstSections[i].Destination().SetKind(RouteStop.StopKind.Stand);
                             }
 
-                            if (_bTimeMode == ChainMode.Reference)
+                            if (_eTimeMode == ChainMode.Reference)
                                 _lstSections[i].Mode(Route2.RouteMode.Reference);
                             else
                                 _lstSections[i].Mode(Route2.RouteMode.ReverseReference);
@@ -316,8 +316,8 @@ namespace Routing
                     {
                         if (_lstSections[i] != null)
                         {
-                            if ((_bTimeMode == ChainMode.Start && _lstSections[i].Mode() != Route2.RouteMode.Forward) ||
-                                (_bTimeMode == ChainMode.End && _lstSections[i].Mode() != Route2.RouteMode.Backward))
+                            if ((_eTimeMode == ChainMode.Start && _lstSections[i].Mode() != Route2.RouteMode.Forward) ||
+                                (_eTimeMode == ChainMode.End && _lstSections[i].Mode() != Route2.RouteMode.Backward))
                             {
                                 if (i == 0)
                                     _lstSections[i].Origin().SetKind(RouteStop.StopKind.Start);
@@ -332,7 +332,7 @@ namespace Routing
                                 else
                                     _lstSections[i].Destination().SetKind(RouteStop.StopKind.Fixed);
 
-                                if (_bTimeMode == ChainMode.Start)
+                                if (_eTimeMode == ChainMode.Start)
                                     _lstSections[i].Mode(Route2.RouteMode.Forward);
                                 else
                                     _lstSections[i].Mode(Route2.RouteMode.Backward);
@@ -349,7 +349,7 @@ namespace Routing
                     return;
                 default:
                     // Reached only for values outside the declared ChainMode members.
-                    throw new InvalidArgumentRouteException(Resources.StringTable.GetString222() + _bTimeMode.ToString());
+                    throw new InvalidArgumentRouteException(Resources.StringTable.GetString222() + _eTimeMode.ToString());
             }
         }
 
@@ -530,11 +530,11 @@ namespace Routing
         {
             get
             {
-                return _fKnapsackParameters;
+                return _cSegmentOptions;
             }
             set
             {
-                _fKnapsackParameters = value;
+                _cSegmentOptions = value;
 
                 // Only sections already in the list receive the settings. Add and Insert do not pass
                 // them on.
@@ -610,10 +610,10 @@ namespace Routing
 
             // The list is built on the first call and then reused; it is not rebuilt when sections
             // change.
-            if (_cRouteNodeList == null)
-                _cRouteNodeList = new RoadDescriptionList(Network(), this);
+            if (_cDescriptionList == null)
+                _cDescriptionList = new RoadDescriptionList(Network(), this);
 
-            return _cRouteNodeList;
+            return _cDescriptionList;
         }
         /// <summary>
         /// returns the total time calculated to drive through all nodes
@@ -844,20 +844,20 @@ namespace Routing
             if (_lstSections == null || _lstSections.Count == 0)
                 return 0;
 
-            CostFunction _dep = null;
+            CostFunction _costFunction = null;
             // The chain's own profile wins. Otherwise the first section's cost constraints are
             // used, and when neither exists the result is -1.
-            if (this._fKnapsackParameters != null && this._fKnapsackParameters.Profile != null)
-                _dep = _fKnapsackParameters.Profile;
+            if (this._cSegmentOptions != null && this._cSegmentOptions.Profile != null)
+                _costFunction = _cSegmentOptions.Profile;
             else
-                _dep = this._lstSections[0].CostOptions().GetConstraints();
+                _costFunction = this._lstSections[0].CostOptions().GetConstraints();
 
-            if (_dep == null)
+            if (_costFunction == null)
                 return -1;
 
             // The time passed to GetCost is WeightedSeconds minus Duration. Example: 4000 s - 3600 s =
             // 400 s.
-            return _dep.GetCost(WeightedSeconds() - Duration().TotalSeconds, TotalPenalty(), true, costElements);
+            return _costFunction.GetCost(WeightedSeconds() - Duration().TotalSeconds, TotalPenalty(), true, costElements);
         }
         /// <summary>
         /// returns the sum of the section seconds as a time span
