@@ -724,18 +724,18 @@ namespace Routing
             if (_lstSections == null || _lstSections.Count == 0)
                 return -1;
 
-            App.Routing.RoadGraph C = Network();
+            App.Routing.RoadGraph graph = Network();
 
             // The distance is the sum of the sections' TotalDistance, converted from the graph's
             // unit to kilometres. Example: 30 km over 5400 s is 1.5 h, so 20 km/h before
             // conversion to the graph's speed unit.
-            double drivedistance = C.DistanceGrid.ConvertDistance(TotalPenalty(), C.ElevationUnit, RenroRo.Network.Unit.Kilometer);
+            double drivedistance = graph.DistanceGrid.ConvertDistance(TotalPenalty(), graph.ElevationUnit, RenroRo.Network.Unit.Kilometer);
             double drivehours = BaseDuration().TotalSeconds / 3600;
             
             if (drivehours == 0)
                 return 0;
 
-            return C.DistanceGrid.ConvertSpeed(drivedistance / drivehours, RenroRo.Network.SpeedUnit.KmPerHour, C.SpeedMeasure());
+            return graph.DistanceGrid.ConvertSpeed(drivedistance / drivehours, RenroRo.Network.SpeedUnit.KmPerHour, graph.SpeedMeasure());
         }
 
         /// <summary>
@@ -936,14 +936,14 @@ namespace Routing
         {
             if (obj == null) return false;
 
-            RouteChain ss = (RouteChain)obj;
-            if (ss._lstSections == null && _lstSections == null) return true;
-            if (ss._lstSections == null || _lstSections == null) return false;
-            if (ss._lstSections.Count != _lstSections.Count) return false;
+            RouteChain other = (RouteChain)obj;
+            if (other._lstSections == null && _lstSections == null) return true;
+            if (other._lstSections == null || _lstSections == null) return false;
+            if (other._lstSections.Count != _lstSections.Count) return false;
 
             bool all = true;
-            for (int i = 0; i < ss._lstSections.Count; i++)
-                all = all && Equals(_lstSections[i], ss._lstSections[i]);
+            for (int i = 0; i < other._lstSections.Count; i++)
+                all = all && Equals(_lstSections[i], other._lstSections[i]);
 
             return all;
         }
@@ -953,12 +953,12 @@ namespace Routing
        /// <returns></returns>
         public override string ToString()
         {
-            string ss = Resources.StringTable.GetString224() + (_lstSections == null || _lstSections.Count == 0 ? Resources.StringTable.GetString195() : _lstSections.Count.ToString()) + Resources.StringTable.GetString225() + TotalDistance();
+            string text = Resources.StringTable.GetString224() + (_lstSections == null || _lstSections.Count == 0 ? Resources.StringTable.GetString195() : _lstSections.Count.ToString()) + Resources.StringTable.GetString225() + TotalDistance();
             // The flagged count is appended only when it is above zero.
             if (FlaggedCount() > 0)
-                ss += Resources.StringTable.GetString197() + FlaggedCount();
+                text += Resources.StringTable.GetString197() + FlaggedCount();
 
-            return ss;
+            return text;
         }
         /// <summary>
         /// When you override Equals, you must also override GetHashCode; 
