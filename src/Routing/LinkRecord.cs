@@ -31,35 +31,35 @@ namespace Routing
         /// <summary>
         /// constructs the link record from its graph and its index
         /// </summary>
-        /// <param name="_mgr">is the graph</param>
+        /// <param name="_graph">is the graph</param>
         /// <param name="_link">is the link index</param>
-        public LinkRecord(RoadGraph _mgr, int _link)
+        public LinkRecord(RoadGraph _graph, int _link)
         {
-            mgr = _mgr;
+            mgr = _graph;
             link = _link;
 
             // The other constructors chain here and then overwrite one field, so the graph is
             // always queried, and a passed-in weight or state replaces what was read.
-            state = _mgr.GetLinkState(link);
-            cost = _mgr.GetSpeedLimit(link);
+            state = _graph.GetLinkState(link);
+            cost = _graph.GetSpeedLimit(link);
         }
 
         /// <summary>
         /// constructs the link record from its graph and link
         /// </summary>
-        /// <param name="_mgr">is the graph</param>
-        /// <param name="_node">is the link</param>
-        public LinkRecord(RoadGraph _mgr, RouteLink _node) : this(_mgr, _node.LinkId())
+        /// <param name="_graph">is the graph</param>
+        /// <param name="_routeLink">is the link</param>
+        public LinkRecord(RoadGraph _graph, RouteLink _routeLink) : this(_graph, _routeLink.LinkId())
         {
         }
 
         /// <summary>
         /// constructs the link record from its graph, link, and weight
         /// </summary>
-        /// <param name="_mgr">is the graph</param>
-        /// <param name="_node">is the link</param>
+        /// <param name="_graph">is the graph</param>
+        /// <param name="_routeLink">is the link</param>
         /// <param name="_cost">is the weight</param>
-        public LinkRecord(RoadGraph _mgr, RouteLink _node, ushort _cost) : this(_mgr, _node.LinkId())
+        public LinkRecord(RoadGraph _graph, RouteLink _routeLink, ushort _cost) : this(_graph, _routeLink.LinkId())
         {
             cost = _cost;
         }
@@ -67,10 +67,10 @@ namespace Routing
         /// <summary>
         /// constructs the link record from its graph, link index, and weight
         /// </summary>
-        /// <param name="_mgr">is the graph</param>
+        /// <param name="_graph">is the graph</param>
         /// <param name="_link">is the link index</param>
         /// <param name="_cost">is the weight</param>
-        public LinkRecord(RoadGraph _mgr, int _link, ushort _cost) : this(_mgr, _link)
+        public LinkRecord(RoadGraph _graph, int _link, ushort _cost) : this(_graph, _link)
         {
             cost = _cost;
         }
@@ -78,10 +78,10 @@ namespace Routing
         /// <summary>
         /// constructs the link record from its graph, link, and state
         /// </summary>
-        /// <param name="_mgr">is the graph</param>
-        /// <param name="_node">is the link</param>
+        /// <param name="_graph">is the graph</param>
+        /// <param name="_routeLink">is the link</param>
         /// <param name="_state">is the state</param>
-        public LinkRecord(RoadGraph _mgr, RouteLink _node, LinkState _state) : this(_mgr, _node.LinkId())
+        public LinkRecord(RoadGraph _graph, RouteLink _routeLink, LinkState _state) : this(_graph, _routeLink.LinkId())
         {
             state = _state;
         }
@@ -89,10 +89,10 @@ namespace Routing
         /// <summary>
         /// constructs the link record from its graph, link index, and state
         /// </summary>
-        /// <param name="_mgr">is the graph</param>
+        /// <param name="_graph">is the graph</param>
         /// <param name="_link">is the link index</param>
         /// <param name="_state">is the state</param>
-        public LinkRecord(RoadGraph _mgr, int _link, LinkState _state) : this(_mgr, _link)
+        public LinkRecord(RoadGraph _graph, int _link, LinkState _state) : this(_graph, _link)
         {
             state = _state;
         }
