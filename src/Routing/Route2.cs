@@ -36,41 +36,41 @@ namespace Routing
         /// <summary>
         /// Nodes are converted to network ids before the main constructor runs.
         /// </summary>
-        public Route2(App.Routing.FleetRouteCalculator calculator, NetworkNode[] _points, RouteStop from, RouteStop to, RouteMode _rType, DateTime time)
-            : this(calculator, calculator.Network.NodeIds(_points), from, to, _rType, time)
+        public Route2(App.Routing.FleetRouteCalculator calculator, NetworkNode[] _nodes, RouteStop from, RouteStop to, RouteMode _mode, DateTime time)
+            : this(calculator, calculator.Network.NodeIds(_nodes), from, to, _mode, time)
         {
         }
 
         private double costScale = 1.0;
 
-        public Route2(App.Routing.FleetRouteCalculator calculator, int[] _points, RouteStop from, RouteStop to, RouteMode _rType, DateTime time)
+        public Route2(App.Routing.FleetRouteCalculator calculator, int[] _nodeIds, RouteStop from, RouteStop to, RouteMode _mode, DateTime time)
         {
             // Uses the calculator's current options, which Initialize clones.
-            this.Initialize(calculator, _points, _points.Length, true, calculator.Options, time, from, to, _rType, null);
+            this.Initialize(calculator, _nodeIds, _nodeIds.Length, true, calculator.Options, time, from, to, _mode, null);
         }
 
-        public void Recalculate(bool checkBarrier)
+        public void Recalculate(bool computeTimings)
         {
-            this.Initialize(this.calculator, this.nodeIndices, this.nodeIndices.Length, checkBarrier, this.options, this.departureTime, this.origin, this.destination, this.mode, null);
+            this.Initialize(this.calculator, this.nodeIndices, this.nodeIndices.Length, computeTimings, this.options, this.departureTime, this.origin, this.destination, this.mode, null);
         }
 
-        internal Route2(App.Routing.FleetRouteCalculator calculator, RouteOptions _strategies, DynamicArray<int> paths, RouteStop from, RouteStop to, RouteMode _rType, DateTime time, DynamicArray<double> arrivalTimes)
+        internal Route2(App.Routing.FleetRouteCalculator calculator, RouteOptions _options, DynamicArray<int> predecessors, RouteStop from, RouteStop to, RouteMode _mode, DateTime time, DynamicArray<double> arrivalTimes)
         {
-            int[] routePath = Route2.BuildNodePath(to.NodeIndex, paths);
-            this.Initialize(calculator, routePath, routePath.Length, true, _strategies, time, from, to, _rType, arrivalTimes);
+            int[] routePath = Route2.BuildNodePath(to.NodeIndex, predecessors);
+            this.Initialize(calculator, routePath, routePath.Length, true, _options, time, from, to, _mode, arrivalTimes);
             // The flag is set after Initialize, so the first pass still computes timings, using
             // the supplied arrival times. Later Recalculate calls keep those values.
             this.precomputed = true;
         }
 
-        internal Route2(App.Routing.FleetRouteCalculator calculator, RouteOptions _strategies, int[] _points, int _count, RouteStop from, RouteStop to, RouteMode _rType, DateTime time)
+        internal Route2(App.Routing.FleetRouteCalculator calculator, RouteOptions _options, int[] _nodeIds, int _count, RouteStop from, RouteStop to, RouteMode _mode, DateTime time)
         {
-            this.Initialize(calculator, _points, _count, true, _strategies, time, from, to, _rType, null);
+            this.Initialize(calculator, _nodeIds, _count, true, _options, time, from, to, _mode, null);
         }
 
-        internal Route2(App.Routing.FleetRouteCalculator calculator, RouteOptions _strategies, App.Routing.Tracker<int> tracker, RouteStop from, RouteStop to, RouteMode _rType, DateTime time)
+        internal Route2(App.Routing.FleetRouteCalculator calculator, RouteOptions _options, App.Routing.Tracker<int> tracker, RouteStop from, RouteStop to, RouteMode _mode, DateTime time)
         {
-            this.Initialize(calculator, tracker.Items, tracker.Count, true, _strategies, time, from, to, _rType, null);
+            this.Initialize(calculator, tracker.Items, tracker.Count, true, _options, time, from, to, _mode, null);
         }
 
         /// <summary>
@@ -78,22 +78,22 @@ namespace Routing
         /// pass counts the nodes and the second fills the array from the back, giving
         /// origin-to-destination order. Example: 5→3, 3→1 and 1→marker give [1, 3, 5].
         /// </summary>
-        internal static int[] BuildNodePath(int _to, DynamicArray<int> _paths)
+        internal static int[] BuildNodePath(int _to, DynamicArray<int> _predecessors)
         {
             int length = 0;
-            for (int index = _to; index != int.MinValue + 2; index = _paths[index])
+            for (int index = _to; index != int.MinValue + 2; index = _predecessors[index])
                 ++length;
             int node = _to;
             int[] numArray = new int[length];
             while (length-- > 0)
             {
                 numArray[length] = node;
-                node = _paths[node];
+                node = _predecessors[node];
             }
             return numArray;
         }
 
-        private void Initialize(App.Routing.FleetRouteCalculator calculator, int[] _points, int _count, bool check_barriers, RouteOptions _strategies, DateTime time, RouteStop from, RouteStop to, RouteMode _rType, DynamicArray<double> arrivalTimes)
+        private void Initialize(App.Routing.FleetRouteCalculator calculator, int[] _nodeIds, int _count, bool computeTimings, RouteOptions _options, DateTime time, RouteStop from, RouteStop to, RouteMode _mode, DynamicArray<double> arrivalTimes)
         {
             double totalDistance = 0.0;
             double totalTime = 0.0;
@@ -101,35 +101,35 @@ namespace Routing
             double placedSeconds = 0.0;
             // Recalculate passes this.options itself, so the held copy is reused instead of cloned
             // again. The timing pass below changes these options temporarily.
-            if (!object.ReferenceEquals(this.options, _strategies))
-                this.options = _strategies.Clone();
+            if (!object.ReferenceEquals(this.options, _options))
+                this.options = _options.Clone();
             this.calculator = calculator;
             this.navigator = null;
             // The path must be non-empty, fit in the array, start at the origin node and end at
             // the destination node.
-            if (_points == null || _count == 0 || _points.Length < _count)
+            if (_nodeIds == null || _count == 0 || _nodeIds.Length < _count)
                 throw new InvalidArgumentRouteException(Resources.StringTable.GetString206());
-            if (_points[0] != from.NodeIndex)
+            if (_nodeIds[0] != from.NodeIndex)
                 throw new InvalidArgumentRouteException(Resources.StringTable.GetString207());
-            if (_points[_count - 1] != to.NodeIndex)
+            if (_nodeIds[_count - 1] != to.NodeIndex)
                 throw new InvalidArgumentRouteException(Resources.StringTable.GetString208());
             this.origin = from;
             this.destination = to;
             this.departureTime = time;
-            this.mode = _rType;
+            this.mode = _mode;
             this.adjustmentSeconds = 0.0;
             // Recalculate passes the held array, which skips the copy. Any other array has its
             // first _count entries copied in.
-            if (_points != this.nodeIndices)
+            if (_nodeIds != this.nodeIndices)
             {
                 this.nodeIndices = new int[_count];
                 for (int index = 0; index < _count; ++index)
-                    this.nodeIndices[index] = _points[index];
+                    this.nodeIndices[index] = _nodeIds[index];
             }
-            // Once a route has been marked precomputed, and whenever check_barriers is false,
+            // Once a route has been marked precomputed, and whenever computeTimings is false,
             // distances, times, waiting and breaks are kept as they are. Only the node copy and
             // the end checks run.
-            if (!this.precomputed && check_barriers)
+            if (!this.precomputed && computeTimings)
             {
                 this.withinWindow = true;
                 this.waitingSeconds = 0.0;
@@ -232,7 +232,7 @@ namespace Routing
                     // Only Scheduled and Fixed routes check the destination time window. The
                     // expected arrival adds driving time and the arrival seconds of placement-0
                     // breaks to the departure.
-                    if (_rType == RouteMode.Scheduled || _rType == RouteMode.Fixed)
+                    if (_mode == RouteMode.Scheduled || _mode == RouteMode.Fixed)
                     {
                         DateTime time1 = this.DepartureTime().AddSeconds(this.lastSegmentCost + placedSeconds);
                         DateTime time2 = this.destination.GetTimeWindowStart();
@@ -716,10 +716,10 @@ namespace Routing
             return TimeSpan.FromSeconds(this.GetCumulativeTime(this.nodeIndices.Length - 1));
         }
 
-        public TimeSpan GetDuration(bool _prov)
+        public TimeSpan GetDuration(bool _includeService)
         {
-            // With _prov set, service time is included along with waiting.
-            if (_prov)
+            // With _includeService set, service time is included along with waiting.
+            if (_includeService)
                 return TimeSpan.FromSeconds(this.restSeconds + this.waitingSeconds);
             return TimeSpan.FromSeconds(this.waitingSeconds);
         }
@@ -887,23 +887,23 @@ namespace Routing
             }
         }
 
-        public int IndexOfLink(RouteLink _segment)
+        public int IndexOfLink(RouteLink _link)
         {
             if (this.nodeIndices == null || this.nodeIndices.Length == 0)
                 return -1;
             for (int index = 0; index < this.nodeIndices.Length - 1; ++index)
             {
-                if (this.calculator.Network.FindLinkBetween(this.nodeIndices[index], this.nodeIndices[index + 1]) == _segment.LinkId())
+                if (this.calculator.Network.FindLinkBetween(this.nodeIndices[index], this.nodeIndices[index + 1]) == _link.LinkId())
                     return index;
             }
             return -1;
         }
 
-        public bool ContainsLink(RouteLink _segment)
+        public bool ContainsLink(RouteLink _link)
         {
             for (int index = 0; index < this.NodeCount - 1; ++index)
             {
-                if (this.calculator.Network.FindLinkBetween(this.nodeIndices[index], this.nodeIndices[index + 1]) == _segment.LinkId())
+                if (this.calculator.Network.FindLinkBetween(this.nodeIndices[index], this.nodeIndices[index + 1]) == _link.LinkId())
                     return true;
             }
             return false;
