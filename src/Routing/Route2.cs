@@ -84,13 +84,13 @@ namespace Routing
             for (int index = _to; index != int.MinValue + 2; index = _predecessors[index])
                 ++length;
             int node = _to;
-            int[] numArray = new int[length];
+            int[] path = new int[length];
             while (length-- > 0)
             {
-                numArray[length] = node;
+                path[length] = node;
                 node = _predecessors[node];
             }
-            return numArray;
+            return path;
         }
 
         private void Initialize(App.Routing.FleetRouteCalculator calculator, int[] _nodeIds, int _count, bool computeTimings, RouteOptions _options, DateTime time, RouteStop from, RouteStop to, RouteMode _mode, DynamicArray<double> arrivalTimes)
@@ -234,31 +234,31 @@ namespace Routing
                     // breaks to the departure.
                     if (_mode == RouteMode.Scheduled || _mode == RouteMode.Fixed)
                     {
-                        DateTime time1 = this.DepartureTime().AddSeconds(this.lastSegmentCost + placedSeconds);
-                        DateTime time2 = this.destination.GetTimeWindowStart();
-                        DateTime date;
+                        DateTime arrival = this.DepartureTime().AddSeconds(this.lastSegmentCost + placedSeconds);
+                        DateTime windowStart = this.destination.GetTimeWindowStart();
+                        DateTime windowEnd;
                         // For a locked destination with a window end set, the end moves forward
                         // one whole day at a time until the arrival is at most one second past it.
                         // The start moves with it only when it is set. Example: window 08:00–10:00
                         // and arrival at 09:00 the next day gives the window 08:00–10:00 on that
                         // next day.
-                        for (date = this.destination.GetTimeWindowEnd(); this.destination.GetLocked() && date.Ticks > 0L && time1 > date.AddSeconds(1.0); date = date.AddDays(1.0))
+                        for (windowEnd = this.destination.GetTimeWindowEnd(); this.destination.GetLocked() && windowEnd.Ticks > 0L && arrival > windowEnd.AddSeconds(1.0); windowEnd = windowEnd.AddDays(1.0))
                         {
-                            if (time2.Ticks > 0L)
-                                time2 = time2.AddDays(1.0);
+                            if (windowStart.Ticks > 0L)
+                                windowStart = windowStart.AddDays(1.0);
                         }
                         // Arriving before the window start means waiting for the gap, less the
                         // wait credit from breaks. Example: arrival 07:40, start 08:00 and a 300 s
                         // credit give 900 s of waiting. Arrival is then recomputed with the
                         // waiting included.
-                        if (time2 > time1)
+                        if (windowStart > arrival)
                         {
-                            this.waitingSeconds = time2.Subtract(time1).TotalSeconds - waitCredit;
-                            time1 = this.DepartureTime().AddSeconds(this.waitingSeconds + this.lastSegmentCost + placedSeconds);
+                            this.waitingSeconds = windowStart.Subtract(arrival).TotalSeconds - waitCredit;
+                            arrival = this.DepartureTime().AddSeconds(this.waitingSeconds + this.lastSegmentCost + placedSeconds);
                         }
                         // The one-second tolerance matches the day-shifting loop above. Only an
                         // arrival more than one second past the end clears withinWindow.
-                        if (date.Ticks > 0L && time1 > date.AddSeconds(1.0))
+                        if (windowEnd.Ticks > 0L && arrival > windowEnd.AddSeconds(1.0))
                             this.withinWindow = false;
                     }
                     // Service time at the destination is counted in restSeconds.
@@ -392,16 +392,16 @@ namespace Routing
         [SpecialName]
         public DateTime EstimatedArrival()
         {
-            DateTime dateTime = this.DepartureTime() + this.ScheduledTime();
+            DateTime arrival = this.DepartureTime() + this.ScheduledTime();
             if (this.breaks != null)
             {
                 foreach (RouteVisit visit in this.breaks)
                 {
                     if ((int)visit.GetPlacement() == 0)
-                        dateTime += visit.GetArrivalTime();
+                        arrival += visit.GetArrivalTime();
                 }
             }
-            return dateTime;
+            return arrival;
         }
 
         [SpecialName]
@@ -475,17 +475,17 @@ namespace Routing
     };
             // Shared endpoints of consecutive links appear once, because a point equal to the last
             // one added is dropped.
-            List<PointD> pointDList = new List<PointD>();
+            List<PointD> points = new List<PointD>();
             for (int index1 = 0; index1 < this.NodeCount - 1; ++index1)
             {
-                PointD[] pointDs = this.calculator.Network.GetOrientedGeometry(this.nodeIndices[index1], this.nodeIndices[index1 + 1]);
-                for (int index2 = 0; index2 < pointDs.Length; ++index2)
+                PointD[] linkPoints = this.calculator.Network.GetOrientedGeometry(this.nodeIndices[index1], this.nodeIndices[index1 + 1]);
+                for (int index2 = 0; index2 < linkPoints.Length; ++index2)
                 {
-                    if (pointDList.Count == 0 || pointDs[index2] != pointDList[pointDList.Count - 1])
-                        pointDList.Add(pointDs[index2]);
+                    if (points.Count == 0 || linkPoints[index2] != points[points.Count - 1])
+                        points.Add(linkPoints[index2]);
                 }
             }
-            return pointDList.ToArray();
+            return points.ToArray();
         }
 
         /// <summary>
@@ -495,21 +495,21 @@ namespace Routing
         public RectangleD Bounds()
         {
             // Needs at least one point in the geometry.
-            PointD[] pointDs = this.Geometry();
+            PointD[] points = this.Geometry();
             double maxX;
-            double minX = maxX = pointDs[0].X;
+            double minX = maxX = points[0].X;
             double maxY;
-            double minY = maxY = pointDs[0].Y;
-            for (int index = 1; index < pointDs.Length; ++index)
+            double minY = maxY = points[0].Y;
+            for (int index = 1; index < points.Length; ++index)
             {
-                if (minX > pointDs[index].X)
-                    minX = pointDs[index].X;
-                if (minY > pointDs[index].Y)
-                    minY = pointDs[index].Y;
-                if (maxX < pointDs[index].X)
-                    maxX = pointDs[index].X;
-                if (maxY < pointDs[index].Y)
-                    maxY = pointDs[index].Y;
+                if (minX > points[index].X)
+                    minX = points[index].X;
+                if (minY > points[index].Y)
+                    minY = points[index].Y;
+                if (maxX < points[index].X)
+                    maxX = points[index].X;
+                if (maxY < points[index].Y)
+                    maxY = points[index].Y;
             }
             return new RectangleD(minX, minY, maxX, maxY);
         }
@@ -630,10 +630,10 @@ namespace Routing
         {
             if (this.nodeIndices == null || this.nodeIndices.Length < 2)
                 return null;
-            int[] numArray = new int[this.nodeIndices.Length - 1];
+            int[] linkIds = new int[this.nodeIndices.Length - 1];
             for (int index = 0; index < this.nodeIndices.Length - 1; ++index)
-                numArray[index] = this.calculator.Network.FindLinkBetween(this.nodeIndices[index], this.nodeIndices[index + 1]);
-            return numArray;
+                linkIds[index] = this.calculator.Network.FindLinkBetween(this.nodeIndices[index], this.nodeIndices[index + 1]);
+            return linkIds;
         }
 
         public RouteLink GetLink(int _i)
@@ -761,11 +761,11 @@ namespace Routing
         [SpecialName]
         public double AverageSpeed()
         {
-            double number = this.Graph().DistanceGrid.ConvertDistance(this.TotalDistance, this.Graph().ElevationUnit, RenroRo.Network.Unit.Kilometer);
+            double kilometres = this.Graph().DistanceGrid.ConvertDistance(this.TotalDistance, this.Graph().ElevationUnit, RenroRo.Network.Unit.Kilometer);
             double hours = this.lastSegmentCost / 3600.0;
             if (hours == 0.0)
                 return 0.0;
-            return this.Graph().DistanceGrid.ConvertSpeed(number / hours, RenroRo.Network.SpeedUnit.KmPerHour, this.Graph().SpeedMeasure());
+            return this.Graph().DistanceGrid.ConvertSpeed(kilometres / hours, RenroRo.Network.SpeedUnit.KmPerHour, this.Graph().SpeedMeasure());
         }
 
         public double GetDistance(int _i)
@@ -793,8 +793,8 @@ namespace Routing
                 return -1.0;
             // The distance is converted into the unit the cost function expects before it is
             // evaluated.
-            double number = this.calculator.Network.DistanceGrid.ConvertDistance(this.distances[_i], this.calculator.Network.ElevationUnit, function.GetDistanceUnit());
-            return function.GetCost(this.cumulativeTimes[_i], number, true);
+            double distance = this.calculator.Network.DistanceGrid.ConvertDistance(this.distances[_i], this.calculator.Network.ElevationUnit, function.GetDistanceUnit());
+            return function.GetCost(this.cumulativeTimes[_i], distance, true);
         }
 
         /// <summary>
@@ -915,11 +915,11 @@ namespace Routing
         /// </summary>
         public void Add(NetworkNode _item)
         {
-            int[] numArray = new int[this.Count + 1];
+            int[] grown = new int[this.Count + 1];
             for (int index = 0; index < this.Count; ++index)
-                numArray[index] = this.nodeIndices[index];
-            numArray[this.Count] = _item.Index;
-            this.nodeIndices = numArray;
+                grown[index] = this.nodeIndices[index];
+            grown[this.Count] = _item.Index;
+            this.nodeIndices = grown;
         }
 
         public void Clear()
