@@ -28,8 +28,8 @@ namespace Routing
         private object tag;
         internal double waitingSeconds;
         internal double restSeconds;
-        internal double travelSeconds;
-        internal double lastSegmentCost;
+        internal double breakSeconds;
+        internal double drivingSeconds;
         internal double adjustmentSeconds;
         internal bool keepFlags;
 
@@ -133,7 +133,7 @@ namespace Routing
             {
                 this.withinWindow = true;
                 this.waitingSeconds = 0.0;
-                this.travelSeconds = 0.0;
+                this.breakSeconds = 0.0;
                 this.restSeconds = 0.0;
                 if (this.breaks == null)
                     this.breaks = new List<RouteVisit>();
@@ -163,7 +163,7 @@ namespace Routing
                     for (int index = 0; index < _count; ++index)
                     {
                         // Each break whose node matches this position adds its arrival seconds to
-                        // travelSeconds and its extra seconds to adjustmentSeconds, which
+                        // breakSeconds and its extra seconds to adjustmentSeconds, which
                         // TotalSeconds subtracts. Placement 0 also shifts the expected destination
                         // arrival. Any other placement adds wait credit instead. A node that
                         // occurs several times in the path counts its breaks once per occurrence.
@@ -173,7 +173,7 @@ namespace Routing
                             {
                                 if (this.breaks[i].GetNodeIndex() == this.nodeIndices[index])
                                 {
-                                    this.travelSeconds += this.breaks[i].ArrivalSeconds;
+                                    this.breakSeconds += this.breaks[i].ArrivalSeconds;
                                     this.adjustmentSeconds += this.breaks[i].ExtraSeconds;
                                     if ((int)this.breaks[i].GetPlacement() == 0)
                                     {
@@ -226,15 +226,15 @@ namespace Routing
                             previousNode = this.nodeIndices[index];
                         }
                     }
-                    // This holds the driving time summed over all segments, not just the last one.
+                    // This holds the driving time summed over all segments.
                     // AverageSpeed relies on it.
-                    this.lastSegmentCost = totalTime;
+                    this.drivingSeconds = totalTime;
                     // Only Scheduled and Fixed routes check the destination time window. The
                     // expected arrival adds driving time and the arrival seconds of placement-0
                     // breaks to the departure.
                     if (_mode == RouteMode.Scheduled || _mode == RouteMode.Fixed)
                     {
-                        DateTime arrival = this.DepartureTime().AddSeconds(this.lastSegmentCost + placedSeconds);
+                        DateTime arrival = this.DepartureTime().AddSeconds(this.drivingSeconds + placedSeconds);
                         DateTime windowStart = this.destination.GetTimeWindowStart();
                         DateTime windowEnd;
                         // For a locked destination with a window end set, the end moves forward
@@ -254,7 +254,7 @@ namespace Routing
                         if (windowStart > arrival)
                         {
                             this.waitingSeconds = windowStart.Subtract(arrival).TotalSeconds - waitCredit;
-                            arrival = this.DepartureTime().AddSeconds(this.waitingSeconds + this.lastSegmentCost + placedSeconds);
+                            arrival = this.DepartureTime().AddSeconds(this.waitingSeconds + this.drivingSeconds + placedSeconds);
                         }
                         // The one-second tolerance matches the day-shifting loop above. Only an
                         // arrival more than one second past the end clears withinWindow.
@@ -444,7 +444,7 @@ namespace Routing
         [SpecialName]
         public TimeSpan TotalTravelTime()
         {
-            return TimeSpan.FromSeconds(this.travelSeconds);
+            return TimeSpan.FromSeconds(this.breakSeconds);
         }
 
         [SpecialName]
@@ -682,7 +682,7 @@ namespace Routing
                     function = this.options.GetConstraints();
                 if (function == null)
                     return -1.0;
-                return function.GetCost(this.TotalSeconds - this.travelSeconds, this.TotalDistance, true);
+                return function.GetCost(this.TotalSeconds - this.breakSeconds, this.TotalDistance, true);
             }
         }
 
@@ -700,7 +700,7 @@ namespace Routing
             {
                 // Example: 3600 s driving + 600 s waiting + 300 s service + 900 s break arrivals − 120
                 // s adjustment = 5280 s.
-                return this.GetCumulativeTime(this.nodeIndices.Length - 1) + this.waitingSeconds + this.restSeconds + this.travelSeconds - this.adjustmentSeconds;
+                return this.GetCumulativeTime(this.nodeIndices.Length - 1) + this.waitingSeconds + this.restSeconds + this.breakSeconds - this.adjustmentSeconds;
             }
         }
 
@@ -762,7 +762,7 @@ namespace Routing
         public double AverageSpeed()
         {
             double kilometres = this.Graph().DistanceGrid.ConvertDistance(this.TotalDistance, this.Graph().ElevationUnit, RenroRo.Network.Unit.Kilometer);
-            double hours = this.lastSegmentCost / 3600.0;
+            double hours = this.drivingSeconds / 3600.0;
             if (hours == 0.0)
                 return 0.0;
             return this.Graph().DistanceGrid.ConvertSpeed(kilometres / hours, RenroRo.Network.SpeedUnit.KmPerHour, this.Graph().SpeedMeasure());

@@ -629,7 +629,7 @@ namespace Routing
             for (int i = 0; i < _lstSections.Count; i++)
             {
                 if (_lstSections[i] != null)
-                    all += _lstSections[i].travelSeconds;
+                    all += _lstSections[i].breakSeconds;
             }
 
             return TimeSpan.FromSeconds(all);
@@ -673,9 +673,9 @@ namespace Routing
             return all;
         }
         /// <summary>
-        /// returns the sum of the last segment times of the sections
+        /// returns the sum of the driving times of the sections
         /// </summary>
-        /// <returns>the sum of the last segment times of the sections</returns>
+        /// <returns>the sum of the driving times of the sections</returns>
         public TimeSpan BaseDuration()
         {
             double all = 0;
@@ -685,9 +685,9 @@ namespace Routing
 
             for (int i = 0; i < _lstSections.Count; i++)
             {
-                // lastSegmentCost is summed and read as seconds.
+                // drivingSeconds is summed and read as seconds.
                 if (_lstSections[i] != null)
-                    all += _lstSections[i].lastSegmentCost;
+                    all += _lstSections[i].drivingSeconds;
             }
             
             return TimeSpan.FromSeconds(all);
@@ -748,7 +748,7 @@ namespace Routing
             if (_lstSections == null || _lstSections.Count == 0)
                 return new DateTime();
 
-            // This only applies while the summed travel seconds are zero; otherwise it throws.
+            // This only applies while the summed break seconds are zero; otherwise it throws.
             if (Duration().TotalSeconds > 0)
                 throw new InvalidOperationRouteException(Resources.StringTable.GetString223());
 
@@ -761,12 +761,12 @@ namespace Routing
                     {
                         double delay = 0;
                         // The delay is the TotalSeconds of every earlier section plus this
-                        // section's lastSegmentCost.
+                        // section's drivingSeconds.
                         for (int j = 0; j < i; j++)
                             if (_lstSections[j] != null)
                                 delay += _lstSections[j].TotalSeconds;
 
-                        delay += _lstSections[i].lastSegmentCost;
+                        delay += _lstSections[i].drivingSeconds;
 
                         DateTime e = _lstSections[i].Destination().GetTimeWindowStart();
                         DateTime result = e.Subtract(TimeSpan.FromSeconds(delay));
