@@ -81,7 +81,7 @@ namespace App.Routing
 				}
 				// Undo is recorded only when a nonzero speed is replaced, so giving a link its
 				// first speed is not recorded.
-				if (hasPendingChanges && Links[linkId].Flags > 0)
+				if (isLogging && Links[linkId].Flags > 0)
 				{
 					RecordChange(MethodBase.GetCurrentMethod().Name, new object[] { linkId, speed }, MethodBase.GetCurrentMethod().Name, new object[] { linkId, Links[linkId].Flags });
 				}
@@ -107,7 +107,7 @@ namespace App.Routing
 		{
 			CheckLinkIndex(linkId);
 			hasFlags = true;
-			if (hasPendingChanges)
+			if (isLogging)
 			{
 				RecordChange(MethodBase.GetCurrentMethod().Name, new object[] { linkId, priority }, MethodBase.GetCurrentMethod().Name, new object[] { linkId, Links[linkId].Lanes });
 			}
@@ -121,7 +121,7 @@ namespace App.Routing
 		{
 			CheckLinkIndex(linkId);
 			hasExtraFlags = true;
-			if (hasPendingChanges)
+			if (isLogging)
 			{
 				RecordChange(MethodBase.GetCurrentMethod().Name, new object[] { linkId, flags }, MethodBase.GetCurrentMethod().Name, new object[] { linkId, Links[linkId].Priority });
 			}
@@ -253,7 +253,7 @@ namespace App.Routing
 			{
 				LinkNames = new char[LinkCapacity][];
 			}
-			if (hasPendingChanges)
+			if (isLogging)
 			{
 				RecordChange(MethodBase.GetCurrentMethod().Name, new object[] { linkId, name }, MethodBase.GetCurrentMethod().Name, new object[] { linkId, LinkNames[linkId] });
 			}
@@ -282,7 +282,7 @@ namespace App.Routing
 			{
 				LinkNames = new char[LinkCapacity][];
 			}
-			if (hasPendingChanges)
+			if (isLogging)
 			{
 				RecordChange(MethodBase.GetCurrentMethod().Name, new object[] { linkId, name }, MethodBase.GetCurrentMethod().Name, new object[] { linkId, LinkNames[linkId] });
 			}
@@ -314,7 +314,7 @@ namespace App.Routing
 			{
 				ExtraLinkData = new object[LinkCapacity];
 			}
-			if (hasPendingChanges)
+			if (isLogging)
 			{
 				RecordChange(MethodBase.GetCurrentMethod().Name, new object[] { linkId, value }, MethodBase.GetCurrentMethod().Name, new object[] { linkId, ExtraLinkData[linkId] });
 			}
@@ -350,7 +350,7 @@ namespace App.Routing
 			{
 				throw new InvalidOperationRouteException(StringTable.CachedString648());
 			}
-			if (hasPendingChanges)
+			if (isLogging)
 			{
 				RecordChange(MethodBase.GetCurrentMethod().Name, new object[] { linkId, nodeId }, MethodBase.GetCurrentMethod().Name, new object[] { linkId, Links[linkId].FromNode });
 			}
@@ -391,7 +391,7 @@ namespace App.Routing
 			{
 				throw new InvalidOperationRouteException(StringTable.CachedString648());
 			}
-			if (hasPendingChanges)
+			if (isLogging)
 			{
 				RecordChange(MethodBase.GetCurrentMethod().Name, new object[] { linkId, nodeId }, MethodBase.GetCurrentMethod().Name, new object[] { linkId, Links[linkId].ToNode });
 			}
@@ -841,7 +841,7 @@ namespace App.Routing
 			{
 				throw new InvalidOperationRouteException(StringTable.CachedString655());
 			}
-			if (hasPendingChanges)
+			if (isLogging)
 			{
 				RecordChange(MethodBase.GetCurrentMethod().Name, new object[] { fromNode, toNode }, StringTable.CachedString656(), new object[] { fromNode, toNode });
 			}
@@ -1178,7 +1178,7 @@ namespace App.Routing
 			{
 				// The id is taken before storage grows, so EnsureNodeCapacity covers it.
 				nodeId = NodeCount++;
-				if (hasPendingChanges)
+				if (isLogging)
 				{
 					RecordChange(MethodBase.GetCurrentMethod().Name, new object[0], StringTable.CachedString659(), new object[] { nodeId });
 				}
@@ -1284,7 +1284,7 @@ namespace App.Routing
 			rwLock.EnterWriteLock(false);
 			try
 			{
-				if (hasPendingChanges)
+				if (isLogging)
 				{
 					throw new NotSupportedException(StringTable.CachedString660());
 				}

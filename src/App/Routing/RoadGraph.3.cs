@@ -448,7 +448,7 @@ namespace App.Routing
                 NodeCapacity = 0;
                 LinkCapacity = 0;
                 adjacencyPoolLength = 0;
-                hasPendingChanges = false;
+                isLogging = false;
                 if (changeLog != null)
                 {
                     changeLog.Clear();

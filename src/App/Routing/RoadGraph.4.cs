@@ -30,7 +30,7 @@ namespace App.Routing
                 // LinkCapacity.
                 this.LinkShapes = new RenroRo.Shared.PointD[this.LinkCapacity][];
             }
-            if (this.hasPendingChanges)
+            if (this.isLogging)
             {
                        // This stores the call paired with the same method name and the shape the
                        // link holds now. It must run before the shape is replaced below, or the
@@ -132,7 +132,7 @@ namespace App.Routing
             }
             // Records the call with the link's current shape before it is replaced, as in
             // SetLinkGeometryFromPoints.
-            if (this.hasPendingChanges)
+            if (this.isLogging)
             {
 this.RecordChange(System.Reflection.MethodBase.GetCurrentMethod().Name,
                         new object[] {link, xs, ys, start, count}, 
@@ -411,7 +411,7 @@ this.RecordChange(System.Reflection.MethodBase.GetCurrentMethod().Name,
                 return;
             }
 
-            if (this.hasPendingChanges)
+            if (this.isLogging)
             {
                       this.RecordChange(System.Reflection.MethodBase.GetCurrentMethod().Name, 
                         new object[]

@@ -169,7 +169,7 @@ namespace App.Routing
 
         public bool GetMerging()
         {
-            return isClosed;
+            return isMerging;
         }
 
         public int GetGeneration()
@@ -203,7 +203,7 @@ namespace App.Routing
             }
             finally
             {
-                isClosed = false;
+                isMerging = false;
                 isPendingMerge = false;
             }
         }
@@ -216,7 +216,7 @@ namespace App.Routing
             }
             finally
             {
-                isClosed = false;
+                isMerging = false;
                 isPendingMerge = false;
             }
         }
@@ -228,10 +228,10 @@ namespace App.Routing
         private void MergeInternal(RoadGraph other)
         {
             // Marked pending before waiting for the write lock, so GetPending reports a merge that
-            // is still waiting. isClosed is only set once the lock is held.
+            // is still waiting. isMerging is only set once the lock is held.
             isPendingMerge = true;
             rwLock.EnterWriteLock(true);
-            isClosed = true;
+            isMerging = true;
 
             // The divided setting is switched off during the merge and restored in the finally
             // block only if it was on.
@@ -516,12 +516,12 @@ namespace App.Routing
 
         public ConverterSettings GetNodeDataHandler()
         {
-            return converterSettings;
+            return nodeDataHandler;
         }
 
         public void SetNodeDataHandler(ConverterSettings value)
         {
-            converterSettings = value;
+            nodeDataHandler = value;
         }
 
         public LinkFilter GetValidationHandler()
@@ -536,12 +536,12 @@ namespace App.Routing
 
         public ImporterSettings GetLinkDataHandler()
         {
-            return importerSettings;
+            return linkDataHandler;
         }
 
         public void SetLinkDataHandler(ImporterSettings value)
         {
-            importerSettings = value;
+            linkDataHandler = value;
         }
 
         /// <summary>

@@ -37,11 +37,11 @@ namespace App.Routing
         private double averageLinkWeight;
         private ushort maxLinkWeight;
         private ushort maxSpeed;
-        private bool hasPendingChanges;
+        private bool isLogging;
         private bool autoIndex;
         private bool compactFile;
         private bool cacheValid;
-        private bool isClosed;
+        private bool isMerging;
         private bool isPendingMerge;
         private List<ChangeLogEntry> changeLog;
         private StorageInfo storageInfo;
@@ -77,9 +77,9 @@ namespace App.Routing
         internal BaseRoadType[] LinkRoadTypes;
 
         private FetchHandler nodeFilter;
-        private ConverterSettings converterSettings;
+        private ConverterSettings nodeDataHandler;
         private LinkFilter linkFilter;
-        private ImporterSettings importerSettings;
+        private ImporterSettings linkDataHandler;
         private int memoryAfterCollect;
 
         private int maxDegree = 250;
@@ -241,7 +241,7 @@ namespace App.Routing
             {
                 bounds = graphBounds;
                 calculator = distanceCalculator;
-                hasPendingChanges = false;
+                isLogging = false;
                 cacheValid = false;
 
                 if (columnKinds == null)
@@ -265,7 +265,7 @@ namespace App.Routing
                 hasAttributeData = hasFlags = hasExtraFlags = false;
 
                 // The log is emptied but not removed. Logging itself is left off by the reset of
-                // hasPendingChanges above.
+                // isLogging above.
                 if (changeLog != null)
                     changeLog.Clear();
 
@@ -401,7 +401,7 @@ namespace App.Routing
         {
             get
             {
-                return hasPendingChanges;
+                return isLogging;
             }
         }
 
@@ -413,9 +413,8 @@ namespace App.Routing
             rwLock.EnterWriteLock(false);
             try
             {
-                // Logging state is held in hasPendingChanges. Setters read it before recording a
-                // change.
-                hasPendingChanges = enabled;
+                // Setters read isLogging before recording a change.
+                isLogging = enabled;
 
                 if (enabled)
                 {
@@ -444,7 +443,7 @@ namespace App.Routing
         /// </summary>
         private void RecordChange(string method, object[] arguments, string undoMethod, object[] undoArguments)
         {
-            if (hasPendingChanges)
+            if (isLogging)
             {
                 ChangeLogEntry entry = new ChangeLogEntry();
                 entry.MethodArguments = arguments;
@@ -500,7 +499,7 @@ namespace App.Routing
                 // Logging is switched off while the undo call runs. Otherwise the setter being
                 // invoked would log its own call as a new change. It is switched back on once the
                 // undo succeeds.
-                hasPendingChanges = false;
+                isLogging = false;
 
                 ChangeLogEntry entry = changeLog[changeLog.Count - 1];
                 // The entry is removed before its undo runs, so each change can be undone at most
@@ -516,7 +515,7 @@ namespace App.Routing
                 }
                 finally
                 {
-                    hasPendingChanges = true;
+                    isLogging = true;
                 }
                 return true;
             }
@@ -725,7 +724,7 @@ namespace App.Routing
                 }
 
                 // Setup for Undo
-                if (hasPendingChanges)
+                if (isLogging)
                     RecordChange(MethodBase.GetCurrentMethod().Name, new object[] { index, value }, MethodBase.GetCurrentMethod().Name, new object[] { index, oldState });
             }
         }
@@ -755,7 +754,7 @@ namespace App.Routing
                 NodeCosts = new double[NodeCapacity];
 
             // Setup for Undo
-            if (hasPendingChanges)
+            if (isLogging)
                 RecordChange(MethodBase.GetCurrentMethod().Name, new object[] { index, value }, MethodBase.GetCurrentMethod().Name, new object[] { index, NodeCosts[index] });
 
             NodeCosts[index] = value;
@@ -779,7 +778,7 @@ namespace App.Routing
                 NodeFlags = new int[NodeCapacity];
 
             // Setup for Undo
-            if (hasPendingChanges)
+            if (isLogging)
                 RecordChange(MethodBase.GetCurrentMethod().Name, new object[] { index, value }, MethodBase.GetCurrentMethod().Name, new object[] { index, NodeFlags[index] });
 
             NodeFlags[index] = value;
@@ -957,7 +956,7 @@ namespace App.Routing
                 ExtraNodeData = new object[NodeCapacity];
 
             // Setup for Undo
-            if (hasPendingChanges)
+            if (isLogging)
                 RecordChange(MethodBase.GetCurrentMethod().Name, new object[] { index, value }, MethodBase.GetCurrentMethod().Name, new object[] { index, ExtraNodeData[index] });
 
             ExtraNodeData[index] = value;
@@ -983,7 +982,7 @@ namespace App.Routing
                 NodeX = new double[NodeCapacity];
 
             // Setup for Undo
-            if (hasPendingChanges)
+            if (isLogging)
                 RecordChange(MethodBase.GetCurrentMethod().Name, new object[] { index, value }, MethodBase.GetCurrentMethod().Name, new object[] { index, NodeX[index] });
 
             // The value is stored before Bounds is told, so Bounds sees the new position.
@@ -1011,7 +1010,7 @@ namespace App.Routing
                 NodeY = new double[NodeCapacity];
 
             // Setup for Undo
-            if (hasPendingChanges)
+            if (isLogging)
                 RecordChange(MethodBase.GetCurrentMethod().Name, new object[] { index, value }, MethodBase.GetCurrentMethod().Name, new object[] { index, NodeY[index] });
 
             NodeY[index] = value;
@@ -1044,7 +1043,7 @@ namespace App.Routing
                 NodeY = new double[NodeCapacity];
 
             // Setup for Undo
-            if (hasPendingChanges)
+            if (isLogging)
                 RecordChange(MethodBase.GetCurrentMethod().Name, new object[] { index, x, y }, MethodBase.GetCurrentMethod().Name, new object[] { index, NodeX[index], NodeY[index] });
 
             NodeX[index] = x;
@@ -1522,7 +1521,7 @@ namespace App.Routing
                 }
 
                 // Setup for Undo
-                if (hasPendingChanges)
+                if (isLogging)
                     RecordChange(MethodBase.GetCurrentMethod().Name, new object[] { index, value }, MethodBase.GetCurrentMethod().Name, new object[] { index, Links[index].LinkStatus });
 
                 // Keeps DeletedLinkCount in step when a link enters or leaves the Deleted state.
@@ -1591,7 +1590,7 @@ namespace App.Routing
                 throw new InvalidArgumentRouteException(StringTable.CachedString643());
 
             // Setup for Undo
-            if (hasPendingChanges)
+            if (isLogging)
                 RecordChange(MethodBase.GetCurrentMethod().Name, new object[] { index, value }, MethodBase.GetCurrentMethod().Name, new object[] { index, Links[index].Length });
 
             Links[index].Length = value;
@@ -1672,7 +1671,7 @@ namespace App.Routing
                 LinkRoadTypes = new BaseRoadType[LinkCapacity];
 
             // Setup for Undo
-            if (hasPendingChanges)
+            if (isLogging)
                 RecordChange(MethodBase.GetCurrentMethod().Name, new object[] { index, value }, MethodBase.GetCurrentMethod().Name, new object[] { index, LinkRoadTypes[index] });
 
             // Set road type
@@ -1725,7 +1724,7 @@ namespace App.Routing
                 LinkBits = new int[LinkCapacity];
 
             // Setup for Undo
-            if (hasPendingChanges)
+            if (isLogging)
                 RecordChange(MethodBase.GetCurrentMethod().Name, new object[] { index, value }, MethodBase.GetCurrentMethod().Name, new object[] { index, LinkBits[index] });
 
             LinkBits[index] = value;
