@@ -1334,10 +1334,8 @@ this.RecordChange(System.Reflection.MethodBase.GetCurrentMethod().Name,
             int insideCount = 0;
             for (int k = 0; k < points.Length; k++)
             {
-                // ClipPoint's Latitude carries the X value and Longitude carries the Y value. The
-                // pieces built below read them back in that same order.
-                vertex.Latitude = points[k].X;
-                vertex.Longitude = points[k].Y;
+                vertex.X = points[k].X;
+                vertex.Y = points[k].Y;
                 // IsValid tells whether the point lies within this network's bounds. The first
                 // relabelling pass below reads it.
                 vertex.IsValid = this.bounds.Contains(points[k].X, points[k].Y);
@@ -1393,8 +1391,8 @@ this.RecordChange(System.Reflection.MethodBase.GetCurrentMethod().Name,
                         {
                             if (x1 != points[k + 1].X || y1 != points[k + 1].Y)
                             {
-                                crossing.Latitude = x1;
-                                crossing.Longitude = y1;
+                                crossing.X = x1;
+                                crossing.Y = y1;
                                 crossing.IsValid = this.bounds.Contains(x1, y1);
                                 crossing.Zone = Mode.OnEdge;
                                 clipPoints.Add(crossing);
@@ -1406,8 +1404,8 @@ this.RecordChange(System.Reflection.MethodBase.GetCurrentMethod().Name,
                         {
                             if (x2 != points[k + 1].X || y2 != points[k + 1].Y)
                             {
-                                crossing.Latitude = x2;
-                                crossing.Longitude = y2;
+                                crossing.X = x2;
+                                crossing.Y = y2;
                                 crossing.IsValid = this.bounds.Contains(x2, y2);
                                 crossing.Zone = Mode.OnEdge;
                                 clipPoints.Add(crossing);
@@ -1482,7 +1480,7 @@ this.RecordChange(System.Reflection.MethodBase.GetCurrentMethod().Name,
                         PointD[] piece = new PointD[last - first];
                         for (int k = first; k < last; k++)
                         {
-                            piece[k - first] = new PointD(clipPoints[k].Latitude, clipPoints[k].Longitude);
+                            piece[k - first] = new PointD(clipPoints[k].X, clipPoints[k].Y);
                         }
 
                         // Only a piece starting at the link's first point reuses the from node

@@ -19,7 +19,7 @@ namespace App.Routing
         /// Read locks held by this thread are released while waiting on the jobs and re-entered
         /// afterwards, so the caller holds the same read locks on return.
         /// </summary>
-        public void ApplyUpdate(TaskPool map, TaskJob[] tnodes)
+        public void ApplyUpdate(TaskPool pool, TaskJob[] jobs)
         {
             // The flag is set before the locks are dropped and cleared only after they are
             // re-entered, so it covers the whole time the locks are released.
@@ -27,7 +27,7 @@ namespace App.Routing
             rwLock.ExitAllReadLocks();
             try
             {
-                map.WaitForTasks(tnodes);
+                pool.WaitForTasks(jobs);
             }
             finally
             {
@@ -81,16 +81,16 @@ namespace App.Routing
                 this.Entries = new List<ColumnKind>();
             }
 
-            public GraphSource(IRouteProgress progress, List<ColumnKind> types,
-                FetchHandler get_del, LinkFilter set_del)
+            public GraphSource(IRouteProgress progress, List<ColumnKind> entries,
+                FetchHandler fetcher, LinkFilter lookup)
                 : this()
             {
                 this.Progress = progress;
                 // A null list keeps the empty list created by this(), so Entries stays non-null.
-                if (types != null)
-                    this.Entries = types;
-                this.Fetcher = get_del;
-                this.Lookup = set_del;
+                if (entries != null)
+                    this.Entries = entries;
+                this.Fetcher = fetcher;
+                this.Lookup = lookup;
             }
         }
 
@@ -204,26 +204,26 @@ namespace App.Routing
             public byte Marker;
         }
 
-        public delegate object[] FetchHandler(string lat, string lon);
+        public delegate object[] FetchHandler(string directory, string name);
 
-        public delegate void ConverterSettings(string lat, string lon, object[] tags);
+        public delegate void ConverterSettings(string directory, string name, object[] values);
 
-        public delegate object[] LinkFilter(string lat, string lon);
+        public delegate object[] LinkFilter(string directory, string name);
 
-        public delegate void ImporterSettings(string lat, string lon, object[] tags);
+        public delegate void ImporterSettings(string directory, string name, object[] values);
 
         private struct ClipPoint
         {
             public Mode Zone;
-            public double Latitude;
-            public double Longitude;
+            public double X;
+            public double Y;
             public bool IsValid;
 
             public override string ToString()
             {
                 // Coordinates are rounded to 7 decimals with Math.Round's default midpoint-to-even
                 // rule, e.g. 12.345678949 prints as 12.3456789.
-                return Zone.ToString() + StringTable.GetString121() + Math.Round(Latitude, 7) + StringTable.GetString121() + Math.Round(Longitude, 7) + StringTable.GetEntry950() + IsValid.ToString();
+                return Zone.ToString() + StringTable.GetString121() + Math.Round(X, 7) + StringTable.GetString121() + Math.Round(Y, 7) + StringTable.GetEntry950() + IsValid.ToString();
             }
 
         }
@@ -239,138 +239,138 @@ namespace App.Routing
         }
 
         /// <summary>
-        /// A plain property bag. Several public names and backing fields are crossed (Height2 wraps
-        /// Height, NodeCount wraps NodeCount2), so rename each pair together.
+        /// A plain property bag filled by ComputeStatistics. Most public names do not say what they
+        /// hold; each backing field is named for its content (Cost2 wraps shortestLinkLength).
         /// </summary>
         public class NetworkStatistics
         {
-            private int NodeCount2;
-            private int LinkCount2;
-            private int Depth2;
-            private int Width2;
-            private int Height;
-            private double Weight;
-            private double Cost;
-            private double Distance;
-            private double Latency;
-            private int Rank;
-            private int Level;
-            private double Score;
-            private ushort Port;
-            private ushort SourcePort;
-            private int Capacity;
-            private double Ratio;
-            private int Total;
-            private double Threshold;
-            private int[] Path;
-            private int[] Sequence;
+            private int nodeCount;
+            private int linkCount;
+            private int deletedNodeCount;
+            private int deletedLinkCount;
+            private int oneWayLinkCount;
+            private double averageLinkLength;
+            private double shortestLinkLength;
+            private double longestLinkLength;
+            private double totalLinkLength;
+            private int shortestLinkId;
+            private int longestLinkId;
+            private double averageSpeed;
+            private ushort minSpeed;
+            private ushort maxSpeed;
+            private int maxNodeLinkCount;
+            private double averageNodeLinkCount;
+            private int junctionCount;
+            private double linkDensity;
+            private int[] path;
+            private int[] sequence;
 
             public int NodeCount
             {
-                get { return NodeCount2; }
-                set { NodeCount2 = value; }
+                get { return nodeCount; }
+                set { nodeCount = value; }
             }
 
             public int LinkCount
             {
-                get { return LinkCount2; }
-                set { LinkCount2 = value; }
+                get { return linkCount; }
+                set { linkCount = value; }
             }
 
             public int Depth
             {
-                get { return Depth2; }
-                set { Depth2 = value; }
+                get { return deletedNodeCount; }
+                set { deletedNodeCount = value; }
             }
 
             public int Width
             {
-                get { return Width2; }
-                set { Width2 = value; }
+                get { return deletedLinkCount; }
+                set { deletedLinkCount = value; }
             }
 
             public int Height2
             {
-                get { return Height; }
-                set { Height = value; }
+                get { return oneWayLinkCount; }
+                set { oneWayLinkCount = value; }
             }
 
             public double Weight2
             {
-                get { return Weight; }
-                set { Weight = value; }
+                get { return averageLinkLength; }
+                set { averageLinkLength = value; }
             }
 
             public double Cost2
             {
-                get { return Cost; }
-                set { Cost = value; }
+                get { return shortestLinkLength; }
+                set { shortestLinkLength = value; }
             }
 
             public double Distance2
             {
-                get { return Distance; }
-                set { Distance = value; }
+                get { return longestLinkLength; }
+                set { longestLinkLength = value; }
             }
 
             public double Latency2
             {
-                get { return Latency; }
-                set { Latency = value; }
+                get { return totalLinkLength; }
+                set { totalLinkLength = value; }
             }
 
             public int Rank2
             {
-                get { return Rank; }
-                set { Rank = value; }
+                get { return shortestLinkId; }
+                set { shortestLinkId = value; }
             }
 
             public int Level2
             {
-                get { return Level; }
-                set { Level = value; }
+                get { return longestLinkId; }
+                set { longestLinkId = value; }
             }
 
             public double Score2
             {
-                get { return Score; }
-                set { Score = value; }
+                get { return averageSpeed; }
+                set { averageSpeed = value; }
             }
 
             public ushort Port2
             {
-                get { return Port; }
-                set { Port = value; }
+                get { return minSpeed; }
+                set { minSpeed = value; }
             }
 
             public ushort SourcePort2
             {
-                get { return SourcePort; }
-                set { SourcePort = value; }
+                get { return maxSpeed; }
+                set { maxSpeed = value; }
             }
 
             public int Capacity2
             {
-                get { return Capacity; }
-                set { Capacity = value; }
+                get { return maxNodeLinkCount; }
+                set { maxNodeLinkCount = value; }
             }
 
             public double Ratio2
             {
-                get { return Ratio; }
-                set { Ratio = value; }
+                get { return averageNodeLinkCount; }
+                set { averageNodeLinkCount = value; }
             }
 
             public int Total2
             {
-                get { return Total; }
-                set { Total = value; }
+                get { return junctionCount; }
+                set { junctionCount = value; }
             }
 
             public double Threshold2
             {
-                get { return Threshold; }
-                set { Threshold = value; }
+                get { return linkDensity; }
+                set { linkDensity = value; }
             }
 
             /// <summary>
@@ -379,14 +379,14 @@ namespace App.Routing
             /// </summary>
             public int[] Path2
             {
-                get { return Path; }
-                set { Path = value; }
+                get { return path; }
+                set { path = value; }
             }
 
             public int[] Sequence2
             {
-                get { return Sequence; }
-                set { Sequence = value; }
+                get { return sequence; }
+                set { sequence = value; }
             }
         }
 
@@ -397,12 +397,12 @@ namespace App.Routing
             public string PropertyName;
             public bool Enabled;
 
-            public ColumnDescriptor(ColumnKind type, string key, string value, bool matching)
+            public ColumnDescriptor(ColumnKind stage, string label, string propertyName, bool enabled)
             {
-                this.Stage = type;
-                this.Label = key;
-                this.PropertyName = value;
-                this.Enabled = matching;
+                this.Stage = stage;
+                this.Label = label;
+                this.PropertyName = propertyName;
+                this.Enabled = enabled;
             }
 
             /// <summary>
