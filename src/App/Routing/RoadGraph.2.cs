@@ -138,8 +138,8 @@ namespace App.Routing
 		public void SetLowFlags(int linkId, bool bit0, bool bit1, bool bit2, bool bit3)
 		{
 			CheckLinkIndex(linkId);
-			// 240 keeps bits 4–7. Example: flags 0xA5 with only bit0 set become 0xA1.
-			int flags = GetFlags(linkId) & 240;
+			// HighNibbleMask keeps bits 4–7. Example: flags 0xA5 with only bit0 set become 0xA1.
+			int flags = GetFlags(linkId) & HighNibbleMask;
 			flags |= (bit0 ? 1 : 0) | (bit1 ? 2 : 0) | (bit2 ? 4 : 0) | (bit3 ? 8 : 0);
 			SetFlags(linkId, (byte)flags);
 		}
@@ -147,8 +147,8 @@ namespace App.Routing
 		public void SetHighFlags(int linkId, bool bit4, bool bit5, bool bit6, bool bit7)
 		{
 			CheckLinkIndex(linkId);
-			// 15 keeps bits 0–3.
-			int flags = GetFlags(linkId) & 15;
+			// LowNibbleMask keeps bits 0–3.
+			int flags = GetFlags(linkId) & LowNibbleMask;
 			flags |= (bit4 ? 16 : 0) | (bit5 ? 32 : 0) | (bit6 ? 64 : 0) | (bit7 ? 128 : 0);
 			SetFlags(linkId, (byte)flags);
 		}

@@ -469,7 +469,7 @@ this.RecordChange(System.Reflection.MethodBase.GetCurrentMethod().Name,
             // meaning there is no interior point. At the far end, segment holds the last point
             // index, not a segment index. The split methods use segment 0 versus nonzero to pick a
             // side.
-            if ((fraction < 0.001))
+            if ((fraction < Tolerance))
             {
                 segment = 0;
                 x = points[segment].X;
@@ -542,7 +542,7 @@ this.RecordChange(System.Reflection.MethodBase.GetCurrentMethod().Name,
             }
             // In the end cases the input array itself is returned, not a copy, together with null
             // for the other part.
-            if ((fraction < 0.001))
+            if ((fraction < Tolerance))
             {
                 first = points;
                 second = null;
@@ -605,7 +605,7 @@ this.RecordChange(System.Reflection.MethodBase.GetCurrentMethod().Name,
             {
                 throw new RenroRo.Shared.InvalidOperationRouteException(StringTable.GetEntry705());
             }
-            if ((fraction < 0.001))
+            if ((fraction < Tolerance))
             {
                 first = points;
                 second = null;
@@ -676,7 +676,7 @@ this.RecordChange(System.Reflection.MethodBase.GetCurrentMethod().Name,
                     throw new RenroRo.Shared.InvalidOperationRouteException(StringTable.GetEntry706());
                 }
 
-                if ((fraction < 0.001))
+                if ((fraction < Tolerance))
                 {
                     return this.Links[link].FromNode;
                 }

@@ -251,7 +251,7 @@ namespace App.Routing
                 // Capacities are reset here. Every per-node array is sized by NodeCapacity and
                 // every per-link array by LinkCapacity.
                 LinkCapacity = 15000;
-                NodeCapacity = 10000;
+                NodeCapacity = DefaultNodeCapacity;
                 Nodes = new NodeRecord[NodeCapacity];
 
                 //Pool sized to 10% of the node capacity, filled with -1
