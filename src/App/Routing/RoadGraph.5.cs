@@ -551,19 +551,19 @@ namespace App.Routing
         /// </summary>
         public long EstimateMemoryUsage(bool includeShapes)
         {
-            long fileSize = 15000L;
-            fileSize += Marshal.SizeOf(typeof(LinkRecord)) * Links.Length;
-            fileSize += Marshal.SizeOf(typeof(NodeRecord)) * Nodes.Length;
-            fileSize += NodeX == null ? 0 : NodeX.Length * 8;
-            fileSize += NodeY == null ? 0 : NodeY.Length * 8;
-            fileSize += NodeCosts == null ? 0 : NodeCosts.Length * 8;
-            fileSize += ExtraNodeData == null ? 0 : ExtraNodeData.Length * IntPtr.Size;
-            fileSize += NodeFlags == null ? 0 : NodeFlags.Length * 4;
-            fileSize += ExtraLinkData == null ? 0 : ExtraLinkData.Length * IntPtr.Size;
-            fileSize += routeSnapshot == null ? 0 : routeSnapshot.Count() * IntPtr.Size + routeSnapshot.TotalLength() * 2;
-            fileSize += LinkNames == null ? 0 : LinkNames.Length * IntPtr.Size;
-            fileSize += LinkRoadTypes == null ? 0 : LinkRoadTypes.Length;
-            fileSize += AdjacencyPool == null ? 0 : AdjacencyPool.Length * 4;
+            long estimatedBytes = 15000L;
+            estimatedBytes += Marshal.SizeOf(typeof(LinkRecord)) * Links.Length;
+            estimatedBytes += Marshal.SizeOf(typeof(NodeRecord)) * Nodes.Length;
+            estimatedBytes += NodeX == null ? 0 : NodeX.Length * 8;
+            estimatedBytes += NodeY == null ? 0 : NodeY.Length * 8;
+            estimatedBytes += NodeCosts == null ? 0 : NodeCosts.Length * 8;
+            estimatedBytes += ExtraNodeData == null ? 0 : ExtraNodeData.Length * IntPtr.Size;
+            estimatedBytes += NodeFlags == null ? 0 : NodeFlags.Length * 4;
+            estimatedBytes += ExtraLinkData == null ? 0 : ExtraLinkData.Length * IntPtr.Size;
+            estimatedBytes += routeSnapshot == null ? 0 : routeSnapshot.Count() * IntPtr.Size + routeSnapshot.TotalLength() * 2;
+            estimatedBytes += LinkNames == null ? 0 : LinkNames.Length * IntPtr.Size;
+            estimatedBytes += LinkRoadTypes == null ? 0 : LinkRoadTypes.Length;
+            estimatedBytes += AdjacencyPool == null ? 0 : AdjacencyPool.Length * 4;
 
             if (includeShapes && LinkShapes != null)
             {
@@ -571,8 +571,8 @@ namespace App.Routing
                 for (int i = 0; i < LinkCount; i++)
                 {
                     if (LinkShapes[i] != null)
-                        fileSize += pointSize * LinkShapes[i].Length;
-                    fileSize += IntPtr.Size;
+                        estimatedBytes += pointSize * LinkShapes[i].Length;
+                    estimatedBytes += IntPtr.Size;
                 }
             }
             else
@@ -580,9 +580,9 @@ namespace App.Routing
                 // Without measuring shapes, each link shape slot is counted as a reference plus
                 // three points. Example: 1000 slots in a 64-bit process count 1000 × (8 + 3 × the
                 // PointD size).
-                fileSize += LinkShapes == null ? 0 : LinkShapes.Length * (IntPtr.Size + 3 * Marshal.SizeOf(typeof(PointD)));
+                estimatedBytes += LinkShapes == null ? 0 : LinkShapes.Length * (IntPtr.Size + 3 * Marshal.SizeOf(typeof(PointD)));
             }
-            return fileSize;
+            return estimatedBytes;
         }
 
         public NetworkStatistics ComputeStatistics()
