@@ -596,8 +596,8 @@ namespace App.Routing
             // no live link exists, they keep these starting values.
             statistics.Cost2 = double.MaxValue;
             statistics.Distance2 = double.MinValue;
-            statistics.Port2 = (ushort)65535;
-            statistics.SourcePort2 = (ushort)0;
+            statistics.Port2 = 65535;
+            statistics.SourcePort2 = 0;
 
             // Links per square kilometre of the bounds. Example: 5000 links over 10 km × 5 km = 50
             // km² give 100.
@@ -806,7 +806,7 @@ namespace App.Routing
                         // Only cells within cells / 2 of the centre cell, using integer division,
                         // belong to the circle. Only those are checked for roads and counted in
                         // cellsInCircle.
-                        if (Math.Sqrt((double)((column - cells / 2) * (column - cells / 2) + (row - cells / 2) * (row - cells / 2))) <= cells / 2)
+                        if (Math.Sqrt((column - cells / 2) * (column - cells / 2) + (row - cells / 2) * (row - cells / 2)) <= cells / 2)
                         {
                             if (bounds.HasObjects(left + column * stepX, bottom + row * stepY, left + (column + 1) * stepX, bottom + (row + 1) * stepY))
                                 occupied[column, row] = true;
@@ -830,7 +830,7 @@ namespace App.Routing
                 }
                 // Scales the density from the whole circle to the occupied part of it, using the
                 // same half and full cell weights as above.
-                density *= cellsInCircle / (double)coverage;
+                density *= cellsInCircle / coverage;
             }
             return density;
         }
@@ -1083,7 +1083,7 @@ namespace App.Routing
                             }
 
                             if (progressReporter != null)
-                                progressReporter.RaiseEvent(this, StringTable.GetEntry735(), (double)(x + 1) / (double)loaderSettings.GridWidth, false, null);
+                                progressReporter.RaiseEvent(this, StringTable.GetEntry735(), (double)(x + 1) / loaderSettings.GridWidth, false, null);
                         }
                     }
                     finally
@@ -1142,7 +1142,7 @@ namespace App.Routing
                     }
 
                     if (progressReporter != null)
-                        progressReporter.RaiseEvent(this, StringTable.GetEntry735(), (double)(i + 1) / (double)columnDescriptors.Length, false, null);
+                        progressReporter.RaiseEvent(this, StringTable.GetEntry735(), (double)(i + 1) / columnDescriptors.Length, false, null);
                 }
             }
             finally
