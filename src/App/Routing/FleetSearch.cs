@@ -1312,8 +1312,9 @@ namespace App.Routing
 				{
 					table.Reset();
 				}
-				// CostMatrix or SegmentMatrix may hold the penalty version made at 1062 or 1078.
-				// The caller's arrays are restored even when the search throws.
+				// CostMatrix or SegmentMatrix may hold the penalty version made by
+				// ApplyPenaltyMatrix or ApplyPenaltyMatrixArcs. The caller's arrays are restored
+				// even when the search throws.
 				options.CostMatrix = originalCosts;
 				options.SegmentMatrix = originalSegments;
 				originalCosts = null;
