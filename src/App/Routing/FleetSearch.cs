@@ -1075,22 +1075,22 @@ namespace App.Routing
 			{
 				throw new RenroRo.Shared.InvalidOperationRouteException(StringTable.GetEntry784());
 			}
-			int i1;
-			for (i1 = 0; i1 < options.Constraints.Length; i1++)
+			int node;
+			for (node = 0; node < options.Constraints.Length; node++)
 			{
 				if (options.Solver == ComputeMode.Euclidean3DCost)
 				{
-					if (segments[i1].Length != options.Constraints.Length)
+					if (segments[node].Length != options.Constraints.Length)
 					{
 						throw new RenroRo.Shared.InvalidArgumentRouteException(StringTable.GetEntry781());
 					}
 					for (int k = 0; k < options.Constraints.Length; k++)
 					{
-						if (i1 != k)
+						if (node != k)
 						{
 							// Off-diagonal entries need non-negative X and Y. The diagonal is not
 							// checked.
-							if (segments[i1][k].Y < 0 || segments[i1][k].X < 0)
+							if (segments[node][k].Y < 0 || segments[node][k].X < 0)
 							{
 								throw new RenroRo.Shared.InvalidArgumentRouteException(StringTable.GetEntry785());
 							}
@@ -1099,19 +1099,19 @@ namespace App.Routing
 				}
 				else
 				{
-					if (costs[i1].Length != options.Constraints.Length)
+					if (costs[node].Length != options.Constraints.Length)
 					{
 						throw new RenroRo.Shared.InvalidArgumentRouteException(StringTable.GetEntry781());
 					}
 					for (int k = 0; k < options.Constraints.Length; k++)
 					{
-						if (i1 != k && costs[i1][k] < 0)
+						if (node != k && costs[node][k] < 0)
 						{
 							throw new RenroRo.Shared.InvalidArgumentRouteException(StringTable.GetEntry786());
 						}
 					}
 				}
-				if (options.Constraints[i1].HasReadyTime && options.Constraints[i1].HasDueTime && options.Constraints[i1].ReadyTime > options.Constraints[i1].DueTime)
+				if (options.Constraints[node].HasReadyTime && options.Constraints[node].HasDueTime && options.Constraints[node].ReadyTime > options.Constraints[node].DueTime)
 				{
 					throw new RenroRo.Shared.InvalidArgumentRouteException(StringTable.GetEntry787());
 				}
