@@ -291,7 +291,7 @@ namespace App.Routing
 				for (int w = 0; w < workers.Count; w++)
 				{
 					if (workers[w] != null
-						&& (object)workers[w] != (object)excluded
+						&& workers[w] != excluded
 						&& workers[w].IsRunning)
 					{
 						RenroRo.FleetRoute.FleetResult candidate = workerResults[w];
@@ -317,7 +317,7 @@ namespace App.Routing
 			{
 				for (int w = 0; w < workers.Count; w++)
 				{
-					if ((object)workers[w] == (object)worker)
+					if (workers[w] == worker)
 					{
 						if (workerResults[w] != null)
 						{
@@ -933,7 +933,7 @@ namespace App.Routing
 							{
 								foreach (RouteSegment vehicle in free)
 								{
-									if ((object)vehicle == (object)options.Vehicles[route.StopIndex])
+									if (vehicle == options.Vehicles[route.StopIndex])
 									{
 										// The loop must break right after Remove, because a List
 										// enumerator throws once the list changes.
@@ -955,7 +955,7 @@ namespace App.Routing
 									short index = -1;
 									for (int v = 0; v < options.Vehicles.Length; v++)
 									{
-										if ((object)options.Vehicles[v] == (object)vehicle)
+										if (options.Vehicles[v] == vehicle)
 										{
 											index = (short)v;
 											break;
