@@ -407,9 +407,9 @@ namespace App.Routing
 		/// Creates a route layer.
 		/// </summary>
 		/// <param name="cityMap">City map.</param>
-		/// <param name="geoData">Data structure for the positions of the map</param>
+		/// <param name="converter">Data structure for the positions of the map</param>
 		/// <param name="path">Path to draw.</param>
-		public static Polyline DrawRouteLine(RoadGraph cityMap, ImageViewport geoData, Canvas canvas, RouteChain path, System.Windows.Media.Color drawcolor, double width, bool hittestvisible,
+		public static Polyline DrawRouteLine(RoadGraph cityMap, ImageViewport converter, Canvas canvas, RouteChain path, System.Windows.Media.Color drawcolor, double width, bool hittestvisible,
 			System.Windows.Media.Imaging.BitmapImage person)
 		{
 			if(path != null && path.Count > 0)
@@ -431,7 +431,7 @@ namespace App.Routing
 						// add image marker
 						for(int i = 0; i < visit.Breaks.Count; ++i)
 						{
-							System.Windows.Controls.Image img = DrawMarkerAtPoint(person, visit.Breaks[i].Position.X, visit.Breaks[i].Position.Y, false, geoData, canvas);
+							System.Windows.Controls.Image img = DrawMarkerAtPoint(person, visit.Breaks[i].Position.X, visit.Breaks[i].Position.Y, false, converter, canvas);
 							System.TimeSpan tEnter = visit.Breaks[i].Enter;
 							System.TimeSpan tLeave = visit.Breaks[i].Leave;
 							// The tooltip shows the break's enter and leave times.
@@ -449,7 +449,7 @@ namespace App.Routing
 							posX = points[i].X;
 							posY = points[i].Y;
 
-							geoData.ConvertToBitmapCoordinates(ref posX, ref posY);
+							converter.ConvertToBitmapCoordinates(ref posX, ref posY);
 
 							// Each point is kept if it is the first or last of a segment or lies
 							// more than 1 pixel from the last kept point on either axis. After a
@@ -480,15 +480,15 @@ namespace App.Routing
 			return null;
 		}
 
-		public static void DrawRouteWithMarkers(RoadGraph cityMap, ImageViewport geoData, RouteChain path, Canvas canvas, System.Windows.Media.Color color, System.Windows.Media.Imaging.BitmapImage person)
+		public static void DrawRouteWithMarkers(RoadGraph cityMap, ImageViewport converter, RouteChain path, Canvas canvas, System.Windows.Media.Color color, System.Windows.Media.Imaging.BitmapImage person)
 		{
 			if(path != null)
 			{
 				// The black 5 px outline takes the mouse events and carries the tag. The colored 3
 				// px line on top has hit-testing off and draws the break markers, so markers are
 				// created once per route.
-				Polyline outline = DrawRouteLine(cityMap, geoData, canvas, path, System.Windows.Media.Colors.Black, 5, true, null);
-				Polyline line = DrawRouteLine(cityMap, geoData, canvas, path, color, 3, false, person);
+				Polyline outline = DrawRouteLine(cityMap, converter, canvas, path, System.Windows.Media.Colors.Black, 5, true, null);
+				Polyline line = DrawRouteLine(cityMap, converter, canvas, path, color, 3, false, person);
 
 				if(outline != null && outline.Tag != null && outline.Tag is PolylineTag)
 				{
@@ -508,7 +508,7 @@ namespace App.Routing
 		}
 
 		#region 3D lines
-		public static void DrawFleetNodeLines(FleetRoute route, NetworkNode geoData, List<RouteStop> areaList, ImageViewport converter, Canvas CanvasMap, System.Windows.Media.Color color, double thickness)
+		public static void DrawFleetNodeLines(FleetRoute route, NetworkNode startNode, List<RouteStop> areaList, ImageViewport converter, Canvas CanvasMap, System.Windows.Media.Color color, double thickness)
 		{
 			double posX;
 			double posY;
@@ -524,7 +524,7 @@ namespace App.Routing
 
 				if(indexNode1 == 0)
 				{
-					area1 = geoData;
+					area1 = startNode;
 				}
 				else
 				{
@@ -533,7 +533,7 @@ namespace App.Routing
 
 				if(indexNode2 == 0)
 				{
-					area2 = geoData;
+					area2 = startNode;
 				}
 				else
 				{
@@ -629,7 +629,7 @@ namespace App.Routing
 		/// </summary>
 		private static byte[] pixelData = null;
 
-		public static int RunSteps(IsochroneCalculator geoData, bool createnew, int timestamp, int steps,
+		public static int RunSteps(IsochroneCalculator calculator, bool createnew, int timestamp, int steps,
 			RenroRo.Shared.DrawColor style, double opacity,
 			System.Windows.Controls.Image imageColor, System.Windows.Controls.Image imageContour, Canvas CanvasMap,
 			ImageViewport converter, bool[] visible,
@@ -646,7 +646,7 @@ namespace App.Routing
 				style.MaxValue = step * tempMax / steps;
 				style.MinValue = step * tempMin / steps;
 				var watch = new Watch();
-				int tempresult = RenderResult(geoData, createnew, timestamp, style, opacity,
+				int tempresult = RenderResult(calculator, createnew, timestamp, style, opacity,
 					imageColor, imageContour, CanvasMap, converter, visible, contourmap);
 				if(step == steps)
 				{
@@ -688,18 +688,18 @@ namespace App.Routing
 			}
 		}
 
-		public static int RenderResult(IsochroneCalculator geoData, bool createnew, int timestamp,
+		public static int RenderResult(IsochroneCalculator calculator, bool createnew, int timestamp,
 			RenroRo.Shared.DrawColor style, double opacity,
 			System.Windows.Controls.Image imageColor, System.Windows.Controls.Image imageContour, Canvas CanvasMap,
 			ImageViewport converter, bool[] visible,
 			ContourLevel contourmap)
 		{
-			if(geoData != null && geoData.SourceNodes != null && geoData.SourceNodes.Length != 0)
+			if(calculator != null && calculator.SourceNodes != null && calculator.SourceNodes.Length != 0)
 			{
 				// Three modes follow. PreserveLayout draws stored shapes with continuous color,
 				// StepWise draws NrSteps banded levels, and the remaining case writes a per-pixel
 				// heatmap. Both contour modes clear the color image first.
-				if(geoData.PreserveLayout)
+				if(calculator.PreserveLayout)
 				{
 					// remove current color snapshot
 					if(imageColor.Source != null)
@@ -713,11 +713,11 @@ namespace App.Routing
 						imageContour.Source = new System.Windows.Media.Imaging.WriteableBitmap(converter.ImageWidth, converter.ImageHeight, 96, 96, System.Windows.Media.PixelFormats.Pbgra32, null);
 					}
 
-					geoData.Smoothing = timestamp;
+					calculator.Smoothing = timestamp;
 					// FineSteps is timestamp * 5 + 1 here but timestamp * 5 in the stepwise
 					// branch. timestamp 4 gives 21 and 20.
-					geoData.FineSteps = timestamp * 5 + 1;
-					SetTracks(geoData.ShapesForStoredIndices(style.MaxValue));
+					calculator.FineSteps = timestamp * 5 + 1;
+					SetTracks(calculator.ShapesForStoredIndices(style.MaxValue));
 
 					DrawShapes(GetTracks(), style, true, createnew, imageContour, converter, true, visible, contourmap);
 
@@ -745,9 +745,9 @@ namespace App.Routing
 						areas[i] = (style.MaxValue - style.MinValue) * (i + 1) / style.NrSteps;
 					}
 
-					geoData.Smoothing = timestamp;
-					geoData.FineSteps = timestamp * 5;
-					SetTracks(geoData.ShapesForLevels(areas));
+					calculator.Smoothing = timestamp;
+					calculator.FineSteps = timestamp * 5;
+					SetTracks(calculator.ShapesForLevels(areas));
 
 					DrawShapes(GetTracks(), style, false, createnew, imageContour, converter, true, visible, contourmap);
 
@@ -755,8 +755,8 @@ namespace App.Routing
 				}
 				else
 				{
-					geoData.Smoothing = 0;
-					geoData.ContourInterval = IsochroneCalculator.ContourInterval2.Pixel;
+					calculator.Smoothing = 0;
+					calculator.ContourInterval = IsochroneCalculator.ContourInterval2.Pixel;
 					ContourLevel colormap;
 					// create contour map for pixel based heatmaps
 					if(createnew && !style.StepWise)
@@ -769,7 +769,7 @@ namespace App.Routing
 					}
 					// pixelData must hold 4 * ImageWidth * ImageHeight bytes in Pbgra32 order,
 					// matching the stride passed to WritePixels.
-					pixelData = geoData.RenderAreaOverlay(style, converter, false, colormap);
+					pixelData = calculator.RenderAreaOverlay(style, converter, false, colormap);
 
 					// Highlight is null unless createnew was set.
 					SetHighlight(colormap);
@@ -811,7 +811,7 @@ namespace App.Routing
 
 					// Opacity is applied only in the pixel heatmap mode.
 					imageColor.Opacity = opacity;
-					return geoData.PixelCount;
+					return calculator.PixelCount;
 				}
 			}
 			// 0 is returned when there are no source nodes, and nothing is drawn.
@@ -900,7 +900,7 @@ namespace App.Routing
 
 		#region Filled map
 
-		public static void FillGradientOverlay(RoadGraph geoData, Image imageMap, ImageViewport converter, System.Windows.Media.Color backgroundColor, System.Windows.Media.Color frameColor)
+		public static void FillGradientOverlay(RoadGraph cityMap, Image imageMap, ImageViewport converter, System.Windows.Media.Color backgroundColor, System.Windows.Media.Color frameColor)
 		{
 			System.Windows.Media.Imaging.WriteableBitmap heatmapImage;
 
@@ -930,21 +930,21 @@ namespace App.Routing
 
 			// Only every jumps-th link is drawn, capping the work near 500,000 links. 1,200,000
 			// links give jumps 2, and fewer than 1,000,000 give 1.
-			int jumps = geoData.LinkCount2 / 500000;
+			int jumps = cityMap.LinkCount2 / 500000;
 			if(jumps < 1)
 			{
 				jumps = 1;
 			}
 
 			//calculate the vertical line length from middle of display
-			double permittedLength = 0.5 * geoData.DistanceGrid.GetPlanarDistance(converter.RasterTopLeftX, (converter.RasterTopLeftY + converter.RasterBottomLeftY) / 2d, converter.RasterBottomLeftX, (converter.RasterTopLeftY + converter.RasterBottomLeftY) / 2d) / converter.ImageWidth;
+			double permittedLength = 0.5 * cityMap.DistanceGrid.GetPlanarDistance(converter.RasterTopLeftX, (converter.RasterTopLeftY + converter.RasterBottomLeftY) / 2d, converter.RasterBottomLeftX, (converter.RasterTopLeftY + converter.RasterBottomLeftY) / 2d) / converter.ImageWidth;
 
-			for(int i = 0; i < geoData.LinkCount2; i += jumps)
+			for(int i = 0; i < cityMap.LinkCount2; i += jumps)
 			{
-				if(geoData.GetLinkLength(i) > permittedLength)
+				if(cityMap.GetLinkLength(i) > permittedLength)
 				{
 					// get position of vertices and convert to position in image
-					PointD[] apos = geoData.GetLinkPoints(i);
+					PointD[] apos = cityMap.GetLinkPoints(i);
 					System.Drawing.PointF[] posScreen = new System.Drawing.PointF[apos.Length];
 					for(int k = 0; k < posScreen.Length; ++k)
 					{
@@ -1139,7 +1139,7 @@ namespace App.Routing
 			heatmapImage.Unlock();
 		}
 
-		public static void DrawShapes(ContourCollection contourmap, RenroRo.Shared.DrawColor style, bool ContinuousColor, bool createnew, System.Windows.Controls.Image imageContour, ImageViewport converter, bool resetCanvas, bool[] visible, ContourLevel byincluding)
+		public static void DrawShapes(ContourCollection contourmap, RenroRo.Shared.DrawColor style, bool ContinuousColor, bool createnew, System.Windows.Controls.Image imageContour, ImageViewport converter, bool resetCanvas, bool[] visible, ContourLevel highlightLevel)
 		{
 			System.Windows.Media.Imaging.WriteableBitmap heatmapImage = (System.Windows.Media.Imaging.WriteableBitmap)imageContour.Source;
 
@@ -1215,7 +1215,7 @@ namespace App.Routing
 					// draw 
 					var polyColor = new System.Drawing.SolidBrush(System.Drawing.Color.FromArgb(areacolor.A, areacolor.R, areacolor.G, areacolor.B));
 					g.FillPath(polyColor, gPath);
-					if(byincluding != null && ReferenceEquals(c, byincluding))
+					if(highlightLevel != null && ReferenceEquals(c, highlightLevel))
 					{
 						currentPath = gPath;
 					}
@@ -1261,30 +1261,30 @@ namespace App.Routing
 
 		#endregion
 
-		public static void DrawMarkersFromEntries(BitmapImage bitmap, List<RouteStop> stops, ImageViewport geoData, Canvas canvas)
+		public static void DrawMarkersFromEntries(BitmapImage bitmap, List<RouteStop> stops, ImageViewport converter, Canvas canvas)
 		{
 			foreach(RouteStop stop in stops)
 			{
-				DrawMarkerAt(bitmap, stop.Node, false, geoData, canvas);
+				DrawMarkerAt(bitmap, stop.Node, false, converter, canvas);
 			}
 		}
 
-		public static void DrawMarkersFromEntries(BitmapImage bitmap, List<NetworkNode> nodes, ImageViewport geoData, Canvas canvas)
+		public static void DrawMarkersFromEntries(BitmapImage bitmap, List<NetworkNode> nodes, ImageViewport converter, Canvas canvas)
 		{
 			foreach(NetworkNode node in nodes)
 			{
-				DrawMarkerAt(bitmap, node, false, geoData, canvas);
+				DrawMarkerAt(bitmap, node, false, converter, canvas);
 			}
 		}
 
-		public static System.Windows.Controls.Image DrawMarkerAt(BitmapImage bitmap, NetworkNode node, bool temporary, ImageViewport geoData, Canvas canvas)
+		public static System.Windows.Controls.Image DrawMarkerAt(BitmapImage bitmap, NetworkNode node, bool temporary, ImageViewport converter, Canvas canvas)
 		{
-			return DrawMarkerAtPoint(bitmap, node.X, node.Y, temporary, geoData, canvas);
+			return DrawMarkerAtPoint(bitmap, node.X, node.Y, temporary, converter, canvas);
 		}
 
-		public static System.Windows.Controls.Image DrawMarkerAtPoint(BitmapImage bitmap, double x, double y, bool temporary, ImageViewport geoData, Canvas canvas)
+		public static System.Windows.Controls.Image DrawMarkerAtPoint(BitmapImage bitmap, double x, double y, bool temporary, ImageViewport converter, Canvas canvas)
 		{
-			geoData.ConvertToBitmapCoordinates(ref x, ref y);
+			converter.ConvertToBitmapCoordinates(ref x, ref y);
 
 			// bitmap must have a UriSource. Images with that suffix are not centered on the point.
 			// For a 32 x 32 image the offset is (11, 21) instead of (16, 16).
