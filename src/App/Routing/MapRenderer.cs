@@ -332,15 +332,15 @@ namespace App.Routing
 		/// </summary>
 		public static void AddLabel(Canvas canvas, ImageViewport converter, System.Windows.Media.Color color, double mapX, double mapY, string text)
 		{
-			var textChanged = new TextBlock();
-			textChanged.Text = text;
-			textChanged.Foreground = new SolidColorBrush(color);
+			var textBlock = new TextBlock();
+			textBlock.Text = text;
+			textBlock.Foreground = new SolidColorBrush(color);
 			converter.ConvertToBitmapCoordinates(ref mapX, ref mapY);
 
-			Canvas.SetLeft(textChanged, mapX);
-			Canvas.SetTop(textChanged, mapY);
+			Canvas.SetLeft(textBlock, mapX);
+			Canvas.SetTop(textBlock, mapY);
 
-			canvas.Children.Add(textChanged);
+			canvas.Children.Add(textBlock);
 		}
 
 		#endregion
@@ -384,20 +384,20 @@ namespace App.Routing
 
 		private static void Route_MouseMove(object sender, MouseEventArgs e)
 		{
-			var black = (Polyline)sender;
+			var outline = (Polyline)sender;
 
 			// Only polylines tagged by DrawRouteLine raise RouteHovered. Untagged hit-testable
 			// polylines raise only enter and leave. The position is taken relative to the canvas
 			// stored in the tag.
-			if(black.Tag != null && black.Tag is PolylineTag)
+			if(outline.Tag != null && outline.Tag is PolylineTag)
 			{
-				PolylineTag op = (PolylineTag)black.Tag;
+				PolylineTag tag = (PolylineTag)outline.Tag;
 
-				System.Windows.Point p = e.GetPosition(op.canvas);
+				System.Windows.Point p = e.GetPosition(tag.canvas);
 
 				if(RouteHovered != null)
 				{
-					RouteHovered(op.path, black, op.line, p.X, p.Y);
+					RouteHovered(tag.path, outline, tag.line, p.X, p.Y);
 				}
 			}
 		}
@@ -423,7 +423,7 @@ namespace App.Routing
 				double posX;
 				double posY;
 				PointD tempPoint = new PointD();
-				PolylineTag op;
+				PolylineTag tag;
 				foreach(Route2 visit in path)
 				{
 					if(visit.Breaks != null && visit.Breaks.Count > 0 && person != null)
@@ -469,11 +469,11 @@ namespace App.Routing
 				}
 
 				var newPolyline = AddPolyline(canvas, posScreen, drawcolor, width, hittestvisible);
-				op = new PolylineTag();
-				op.canvas = canvas;
-				op.path = path;
+				tag = new PolylineTag();
+				tag.canvas = canvas;
+				tag.path = path;
 
-				newPolyline.Tag = op;
+				newPolyline.Tag = tag;
 				return newPolyline;
 			}
 
@@ -517,36 +517,36 @@ namespace App.Routing
 			// nothing.
 			for(int i = 0; i < route.NrNodes - 1; i++)
 			{
-				NetworkNode area1;
-				NetworkNode area2;
+				NetworkNode fromNode;
+				NetworkNode toNode;
 				int indexNode1 = route.NodeIndexes[i];
 				int indexNode2 = route.NodeIndexes[i + 1];
 
 				if(indexNode1 == 0)
 				{
-					area1 = startNode;
+					fromNode = startNode;
 				}
 				else
 				{
-					area1 = areaList[indexNode1 - 1].Node;
+					fromNode = areaList[indexNode1 - 1].Node;
 				}
 
 				if(indexNode2 == 0)
 				{
-					area2 = startNode;
+					toNode = startNode;
 				}
 				else
 				{
-					area2 = areaList[indexNode2 - 1].Node;
+					toNode = areaList[indexNode2 - 1].Node;
 				}
 
-				posX = area1.X;
-				posY = area1.Y;
+				posX = fromNode.X;
+				posY = fromNode.Y;
 				converter.ConvertToBitmapCoordinates(ref posX, ref posY);
 				var screenpos1 = new PointD(posX, posY);
 
-				posX = area2.X;
-				posY = area2.Y;
+				posX = toNode.X;
+				posY = toNode.Y;
 				converter.ConvertToBitmapCoordinates(ref posX, ref posY);
 				var screenpos2 = new PointD(posX, posY);
 
@@ -926,7 +926,7 @@ namespace App.Routing
 			//clear image
 			g.Clear(System.Drawing.Color.FromArgb(backgroundColor.A, backgroundColor.R, backgroundColor.G, backgroundColor.B));
 
-			System.Drawing.Pen boundaryColor = new System.Drawing.Pen(System.Drawing.Color.FromArgb(frameColor.A, frameColor.R, frameColor.G, frameColor.B), 1);
+			System.Drawing.Pen boundaryPen = new System.Drawing.Pen(System.Drawing.Color.FromArgb(frameColor.A, frameColor.R, frameColor.G, frameColor.B), 1);
 
 			// Only every jumps-th link is drawn, capping the work near 500,000 links. 1,200,000
 			// links give jumps 2, and fewer than 1,000,000 give 1.
@@ -944,18 +944,18 @@ namespace App.Routing
 				if(cityMap.GetLinkLength(i) > permittedLength)
 				{
 					// get position of vertices and convert to position in image
-					PointD[] apos = cityMap.GetLinkPoints(i);
-					System.Drawing.PointF[] posScreen = new System.Drawing.PointF[apos.Length];
+					PointD[] mapPoints = cityMap.GetLinkPoints(i);
+					System.Drawing.PointF[] posScreen = new System.Drawing.PointF[mapPoints.Length];
 					for(int k = 0; k < posScreen.Length; ++k)
 					{
-						double x = apos[k].X;
-						double y = apos[k].Y;
+						double x = mapPoints[k].X;
+						double y = mapPoints[k].Y;
 						converter.ConvertToBitmapCoordinates(ref x, ref y);
 						posScreen[k].X = (float)x;
 						posScreen[k].Y = (float)y;
 					}
 
-					g.DrawLines(boundaryColor, posScreen);
+					g.DrawLines(boundaryPen, posScreen);
 				}
 			}
 
@@ -988,23 +988,23 @@ namespace App.Routing
 
 			//clear image
 			g.Clear(System.Drawing.Color.Transparent);
-			System.Drawing.Pen boundaryColor = pPathTimeCode;
+			System.Drawing.Pen boundaryPen = thinPen;
 
 			for(int i = 0; i < boardersPoints.Length; i++)
 			{
 				// get position of vertices and convert to position in image
-				PointD[] apos = boardersPoints[i];
-				System.Drawing.PointF[] posScreen = new System.Drawing.PointF[apos.Length];
+				PointD[] mapPoints = boardersPoints[i];
+				System.Drawing.PointF[] posScreen = new System.Drawing.PointF[mapPoints.Length];
 				for(int k = 0; k < posScreen.Length; ++k)
 				{
-					double x = apos[k].X;
-					double y = apos[k].Y;
+					double x = mapPoints[k].X;
+					double y = mapPoints[k].Y;
 					converter.ConvertToBitmapCoordinates(ref x, ref y);
 					posScreen[k].X = (float)x;
 					posScreen[k].Y = (float)y;
 				}
 
-				g.DrawLines(boundaryColor, posScreen);
+				g.DrawLines(boundaryPen, posScreen);
 			}
 
 			heatmapImage.AddDirtyRect(new Int32Rect(0, 0, heatmapImage.PixelWidth, heatmapImage.PixelHeight));
@@ -1017,9 +1017,9 @@ namespace App.Routing
 		/// The pens are shared by all drawing calls. 1 px is used for borders and thin lines, 3 px
 		/// for the highlighted level and 2 px for bold lines.
 		/// </summary>
-		private static System.Drawing.Pen pPathTimeCode = new System.Drawing.Pen(System.Drawing.Color.Black, 1);
-		private static System.Drawing.Pen pMarkedPath = new System.Drawing.Pen(System.Drawing.Color.Black, 3);
-		private static System.Drawing.Pen pPathAvoidable = new System.Drawing.Pen(System.Drawing.Color.Black, 2);
+		private static System.Drawing.Pen thinPen = new System.Drawing.Pen(System.Drawing.Color.Black, 1);
+		private static System.Drawing.Pen highlightPen = new System.Drawing.Pen(System.Drawing.Color.Black, 3);
+		private static System.Drawing.Pen boldPen = new System.Drawing.Pen(System.Drawing.Color.Black, 2);
 
 		/// <summary>
 		/// Draws the outer and inner lines of the given contour level on the given layer.
@@ -1042,7 +1042,7 @@ namespace App.Routing
 			g.Clear(System.Drawing.Color.Transparent);
 
 			// bold selects the 2 px pen, otherwise the pen is 1 px.
-			System.Drawing.Pen pen = bold ? pPathAvoidable : pPathTimeCode;
+			System.Drawing.Pen pen = bold ? boldPen : thinPen;
 
 			for(int i = 0; i < contour.Outlines().Count; i++)
 			{
@@ -1213,8 +1213,8 @@ namespace App.Routing
 				if((visible == null || visible[i]) || ContinuousColor)
 				{
 					// draw 
-					var polyColor = new System.Drawing.SolidBrush(System.Drawing.Color.FromArgb(areacolor.A, areacolor.R, areacolor.G, areacolor.B));
-					g.FillPath(polyColor, gPath);
+					var polyBrush = new System.Drawing.SolidBrush(System.Drawing.Color.FromArgb(areacolor.A, areacolor.R, areacolor.G, areacolor.B));
+					g.FillPath(polyBrush, gPath);
 					if(highlightLevel != null && ReferenceEquals(c, highlightLevel))
 					{
 						currentPath = gPath;
@@ -1222,7 +1222,7 @@ namespace App.Routing
 					else if(createnew)
 					{
 						// area bounding
-						g.DrawPath(pPathTimeCode, gPath);
+						g.DrawPath(thinPen, gPath);
 					}
 				}
 			}
@@ -1231,9 +1231,9 @@ namespace App.Routing
 			// color.
 			if(currentPath != null)
 			{
-				g.DrawPath(pMarkedPath, currentPath);
-				System.Drawing.SolidBrush polyColor = new System.Drawing.SolidBrush(System.Drawing.Color.FromArgb(100, System.Drawing.Color.Gray));
-				g.FillPath(polyColor, currentPath);
+				g.DrawPath(highlightPen, currentPath);
+				System.Drawing.SolidBrush polyBrush = new System.Drawing.SolidBrush(System.Drawing.Color.FromArgb(100, System.Drawing.Color.Gray));
+				g.FillPath(polyBrush, currentPath);
 			}
 			heatmapImage.AddDirtyRect(new Int32Rect(0, 0, heatmapImage.PixelWidth, heatmapImage.PixelHeight));
 			heatmapImage.Unlock();
@@ -1364,34 +1364,34 @@ namespace App.Routing
 		public static void SaveElementAsJpeg(UIElement e, string path, double height, double width, int JPGQuality, bool metadata, double DPI)
 		{
 
-			double Maxhight = e.RenderSize.Height;
-			double Maxwidth = e.RenderSize.Width;
+			double renderedHeight = e.RenderSize.Height;
+			double renderedWidth = e.RenderSize.Width;
 			// A height or width of zero or less means the rendered size is used.
 			if(height <= 0)
 			{
-				height = Maxhight;
+				height = renderedHeight;
 			}
 			if(width <= 0)
 			{
-				width = Maxwidth;
+				width = renderedWidth;
 			}
 
 			// The capture is always taken at the full rendered size and the given DPI. It is
 			// scaled only when the requested size differs.
-			var rtb2 = new System.Windows.Media.Imaging.RenderTargetBitmap((int)(Maxwidth * DPI / 96), (int)(Maxhight * DPI / 96), DPI, DPI, System.Windows.Media.PixelFormats.Pbgra32);
+			var rtb = new System.Windows.Media.Imaging.RenderTargetBitmap((int)(renderedWidth * DPI / 96), (int)(renderedHeight * DPI / 96), DPI, DPI, System.Windows.Media.PixelFormats.Pbgra32);
 			var sourceBrush = new VisualBrush(e);
 
-			var dv2 = new DrawingVisual();
-			using(var ctx = dv2.RenderOpen())
+			var dv = new DrawingVisual();
+			using(var ctx = dv.RenderOpen())
 			{
-				ctx.DrawRectangle(sourceBrush, null, new Rect(new System.Windows.Point(0, 0), new System.Windows.Point(Maxwidth, Maxhight)));
+				ctx.DrawRectangle(sourceBrush, null, new Rect(new System.Windows.Point(0, 0), new System.Windows.Point(renderedWidth, renderedHeight)));
 			}
-			rtb2.Render(dv2);
+			rtb.Render(dv);
 
 			var encoder = new System.Windows.Media.Imaging.JpegBitmapEncoder();
 			encoder.QualityLevel = JPGQuality;
 
-			System.Windows.Media.Imaging.BitmapFrame temp;
+			System.Windows.Media.Imaging.BitmapFrame frame;
 
 			if(metadata)
 			{
@@ -1408,22 +1408,22 @@ namespace App.Routing
 				mData.Subject = StringTable.CachedString366();
 				mData.Title = StringTable.CachedString367();
 
-				temp = System.Windows.Media.Imaging.BitmapFrame.Create(
-					rtb2, null, mData, null);
+				frame = System.Windows.Media.Imaging.BitmapFrame.Create(
+					rtb, null, mData, null);
 
 			}
 			else
 			{
-				temp = System.Windows.Media.Imaging.BitmapFrame.Create(rtb2);
+				frame = System.Windows.Media.Imaging.BitmapFrame.Create(rtb);
 			}
 
-			if(height != Maxhight || width != Maxwidth)
+			if(height != renderedHeight || width != renderedWidth)
 			{
-				temp = ScaleBitmapFrame(
-					 temp, (int)width, (int)height, BitmapScalingMode.HighQuality);
+				frame = ScaleBitmapFrame(
+					 frame, (int)width, (int)height, BitmapScalingMode.HighQuality);
 			}
 
-			encoder.Frames.Add(temp);
+			encoder.Frames.Add(frame);
 			using(var fs = new FileStream(path, FileMode.Create, FileAccess.ReadWrite))
 			{
 				encoder.Save(fs);
