@@ -16,7 +16,7 @@ namespace App.Routing
 	internal class IsochroneCalculator : ContourBase, IDisposable, IProgressProducer
 	{
 		public IsochroneCalculator(RoadGraph network)
-			: this((SingleInstanceGuard)null, 1, network)
+			: this(null, 1, network)
 		{
 		}
 
@@ -837,8 +837,8 @@ namespace App.Routing
 						{
 							double centerX = (maxX + minX) / 2.0;
 							double centerY = (maxY + minY) / 2.0;
-							double cellWidth = (maxX - minX) / (double)width;
-							double cellHeight = (maxY - minY) / (double)height;
+							double cellWidth = (maxX - minX) / width;
+							double cellHeight = (maxY - minY) / height;
 							innerLayers = this.primaryRange / this.engine.Network.DistanceGrid.GetPlanarDistance(centerX, centerY, centerX + cellWidth, centerY);
 							innerLayers += this.primaryRange / this.engine.Network.DistanceGrid.GetPlanarDistance(centerX, centerY, centerX, centerY + cellHeight);
 							outerLayers = this.spacing / this.engine.Network.DistanceGrid.GetPlanarDistance(centerX, centerY, centerX + cellWidth, centerY);
@@ -891,17 +891,17 @@ namespace App.Routing
 		private void FitAxis(double margin, double min, double max, double limitMin, double limitMax, int cells, out int firstCell, out int lastCell, out int totalCells, out double newMin, out double newMax)
 		{
 			double padding = margin * (max - min);
-			double cellSize = (max - min) / (double)cells;
-			int paddingCells = (int)(margin * (double)cells);
+			double cellSize = (max - min) / cells;
+			int paddingCells = (int)(margin * cells);
 			double paddedMin = min - padding;
-			int cutBefore = (int)(Math.Max(0.0, limitMin - paddedMin) / (max - min) * (double)cells);
+			int cutBefore = (int)(Math.Max(0.0, limitMin - paddedMin) / (max - min) * cells);
 			firstCell = paddingCells - cutBefore;
 			double paddedMax = max + padding;
-			int cutAfter = (int)(Math.Max(0.0, paddedMax - limitMax) / (max - min) * (double)cells);
+			int cutAfter = (int)(Math.Max(0.0, paddedMax - limitMax) / (max - min) * cells);
 			lastCell = cells + firstCell - 1;
-			totalCells = cells + (int)(margin * (double)cells) * 2 - cutBefore - cutAfter;
-			newMin = min - (double)firstCell * cellSize;
-			newMax = max + (double)(totalCells - lastCell - 1) * cellSize;
+			totalCells = cells + (int)(margin * cells) * 2 - cutBefore - cutAfter;
+			newMin = min - firstCell * cellSize;
+			newMax = max + (totalCells - lastCell - 1) * cellSize;
 		}
 
 		public void CalculateFromRange(double level, ImageViewport viewport)
