@@ -683,7 +683,7 @@ namespace App.Routing
 		/// </summary>
 		private double ExtendedLimit(double level)
 		{
-			if (level == 1.7976931348623157E+308)
+			if (level == double.MaxValue)
 			{
 				return double.MaxValue;
 			}
@@ -766,7 +766,7 @@ namespace App.Routing
 				if (this.cachedRoute == null)
 				{
 					FleetRouteCalculator.RouteRequest request;
-					if (this.ExtendedLimit(level) == 1.7976931348623157E+308)
+					if (this.ExtendedLimit(level) == double.MaxValue)
 					{
 						request = new FleetRouteCalculator.RouteRequest(this.sourceIndices);
 					}
