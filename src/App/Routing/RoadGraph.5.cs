@@ -596,7 +596,7 @@ namespace App.Routing
             // no live link exists, they keep these starting values.
             statistics.Cost2 = double.MaxValue;
             statistics.Distance2 = double.MinValue;
-            statistics.Port2 = 65535;
+            statistics.Port2 = ushort.MaxValue;
             statistics.SourcePort2 = 0;
 
             // Links per square kilometre of the bounds. Example: 5000 links over 10 km × 5 km = 50
