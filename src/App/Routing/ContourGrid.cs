@@ -411,10 +411,10 @@ internal sealed class ContourGrid : ContourBase, IDisposable, IProgressProducer
 			outerLayers = 0;
 			margin = 1;
 		}
-		left -= cellWidth * (double)margin;
-		right += cellWidth * (double)margin;
-		bottom -= cellHeight * (double)margin;
-		top += cellHeight * (double)margin;
+		left -= cellWidth * margin;
+		right += cellWidth * margin;
+		bottom -= cellHeight * margin;
+		top += cellHeight * margin;
 		// 100 requested columns with a margin of 8 give 116.
 		columns += 2 * margin;
 		rows += 2 * margin;
@@ -734,7 +734,7 @@ internal sealed class ContourGrid : ContourBase, IDisposable, IProgressProducer
 	/// </summary>
 	public int ColumnAt(double x)
 	{
-		int column = (int)((double)gridWidth * (x - minX) / (maxX - minX));
+		int column = (int)(gridWidth * (x - minX) / (maxX - minX));
 		if (column >= gridWidth)
 		{
 			column = gridWidth - 1;
@@ -748,7 +748,7 @@ internal sealed class ContourGrid : ContourBase, IDisposable, IProgressProducer
 
 	public int RowAt(double y)
 	{
-		int row = (int)((double)gridHeight * (y - minY) / (maxY - minY));
+		int row = (int)(gridHeight * (y - minY) / (maxY - minY));
 		if (row >= gridHeight)
 		{
 			row = gridHeight - 1;
@@ -780,26 +780,26 @@ internal sealed class ContourGrid : ContourBase, IDisposable, IProgressProducer
 	{
 		if (center)
 		{
-			return minX + ((double)column + 0.5) * cellWidth;
+			return minX + (column + 0.5) * cellWidth;
 		}
-		return minX + (double)column * cellWidth;
+		return minX + column * cellWidth;
 	}
 
 	public double CellCenterY(int row, bool center)
 	{
 		if (center)
 		{
-			return minY + ((double)row + 0.5) * cellHeight;
+			return minY + (row + 0.5) * cellHeight;
 		}
-		return minY + (double)row * cellHeight;
+		return minY + row * cellHeight;
 	}
 
 	public void GetCellBounds(int column, int row, out double left, out double bottom, out double right, out double top)
 	{
-		left = cellWidth * (double)column + minX;
-		bottom = cellHeight * (double)row + minY;
-		right = cellWidth * (double)(column + 1) + minX;
-		top = cellHeight * (double)(row + 1) + minY;
+		left = cellWidth * column + minX;
+		bottom = cellHeight * row + minY;
+		right = cellWidth * (column + 1) + minX;
+		top = cellHeight * (row + 1) + minY;
 	}
 
 	[SpecialName]
@@ -820,7 +820,7 @@ internal sealed class ContourGrid : ContourBase, IDisposable, IProgressProducer
 			}
 			// The ratio of Line and Blocked interior cells to all cells not marked Open. It is
 			// computed once and not refreshed after later changes.
-			filledRatio = (double)count / (double)(gridWidth * gridHeight - openCellCount);
+			filledRatio = (double)count / (gridWidth * gridHeight - openCellCount);
 		}
 		return filledRatio;
 	}
@@ -1146,7 +1146,7 @@ internal sealed class ContourGrid : ContourBase, IDisposable, IProgressProducer
 		int y = y1;
 		// Value change per step along the major axis. If both ends share that coordinate, the loop
 		// below never runs and step goes unused.
-		double step = (value2 - value1) / (double)(x2 - x);
+		double step = (value2 - value1) / (x2 - x);
 		int group = group1;
 		if (steep)
 		{
@@ -1360,7 +1360,7 @@ internal sealed class ContourGrid : ContourBase, IDisposable, IProgressProducer
 			{
 				if (counter == 10000)
 				{
-					progress.RaiseEvent(this, StringTable.GetEntry846(), 0.1 + 0.4 * (double)node / (double)nodeCount, false, null);
+					progress.RaiseEvent(this, StringTable.GetEntry846(), 0.1 + 0.4 * node / nodeCount, false, null);
 					counter = 0;
 				}
 				else
@@ -1419,7 +1419,7 @@ internal sealed class ContourGrid : ContourBase, IDisposable, IProgressProducer
 				{
 					if (progress != null)
 					{
-						progress.RaiseEvent(this, StringTable.GetEntry846(), 0.5 + 0.5 * (double)link / (double)graph.LinkCount, false, null);
+						progress.RaiseEvent(this, StringTable.GetEntry846(), 0.5 + 0.5 * link / graph.LinkCount, false, null);
 					}
 					counter = 0;
 				}
@@ -1840,8 +1840,8 @@ internal sealed class ContourGrid : ContourBase, IDisposable, IProgressProducer
 			PointD point;
 			// Group outlines run along cell corners, while value outlines run through cell
 			// centres.
-			point.X = (double)column * cellWidth + minX;
-			point.Y = (double)row * cellHeight + minY;
+			point.X = column * cellWidth + minX;
+			point.Y = row * cellHeight + minY;
 			int here = cells[column][row].Group;
 			int below = cells[column][row - 1].Group;
 			int left = cells[column - 1][row].Group;
@@ -2040,8 +2040,8 @@ internal sealed class ContourGrid : ContourBase, IDisposable, IProgressProducer
 					if (outside && noDiagonalLeak)
 					{
 						PointD point;
-						point.X = (double)nextColumn * cellWidth + minX + halfCellWidth;
-						point.Y = (double)nextRow * cellHeight + minY + halfCellHeight;
+						point.X = nextColumn * cellWidth + minX + halfCellWidth;
+						point.Y = nextRow * cellHeight + minY + halfCellHeight;
 						point.IsFixed = false;
 						if (nextColumn > 0 && nextColumn < gridWidth - 1 && nextRow > 0 && nextRow < gridHeight - 1 && smoothEdges)
 						{
@@ -2556,14 +2556,14 @@ internal sealed class ContourGrid : ContourBase, IDisposable, IProgressProducer
 				if (args.Color.StepWise)
 				{
 					// Stepwise colouring quantises the fraction. With 4 steps, 0.6 becomes 2/3.
-					fraction = ((stepCount <= 1) ? 0.0 : ((double)(int)(fraction * (double)stepCount) / (double)(stepCount - 1)));
+					fraction = ((stepCount <= 1) ? 0.0 : ((double)(int)(fraction * stepCount) / (stepCount - 1)));
 				}
 				byte red;
 				byte green;
 				byte blue;
 				// The gradient positions must ascend. The search moves the index so that the
 				// fraction lies between positions[position] and the next entry.
-				if ((position = (int)((double)positions.Length * fraction)) >= positions.Length)
+				if ((position = (int)(positions.Length * fraction)) >= positions.Length)
 				{
 					red = colors[positions.Length - 1].R;
 					green = colors[positions.Length - 1].G;
@@ -2593,15 +2593,15 @@ internal sealed class ContourGrid : ContourBase, IDisposable, IProgressProducer
 					// fraction of 0.25 weights each colour 0.5.
 					double weight = (fraction - positions[position + 1]) * inverseSpan;
 					double nextWeight = (fraction - positions[position]) * (0.0 - inverseSpan);
-					red = (byte)((double)(int)colors[position].R * weight + (double)(int)colors[position + 1].R * nextWeight);
-					green = (byte)((double)(int)colors[position].G * weight + (double)(int)colors[position + 1].G * nextWeight);
-					blue = (byte)((double)(int)colors[position].B * weight + (double)(int)colors[position + 1].B * nextWeight);
+					red = (byte)(colors[position].R * weight + colors[position + 1].R * nextWeight);
+					green = (byte)(colors[position].G * weight + colors[position + 1].G * nextWeight);
+					blue = (byte)(colors[position].B * weight + colors[position + 1].B * nextWeight);
 				}
 				// Contrast paints Line cells in grey opposite to their brightness: below 75 white,
 				// above 125 black, and a ramp in between. Brightness 100 gives 127.
 				if (args.Contrast && column[y].Kind == CellKind.Line)
 				{
-					double brightness = (double)((int)red + (int)blue + (int)green) / 3.0;
+					double brightness = (red + blue + green) / 3.0;
 					if (brightness < 75.0)
 					{
 						byte shade = byte.MaxValue;
@@ -2744,8 +2744,8 @@ internal sealed class ContourGrid : ContourBase, IDisposable, IProgressProducer
 		blurMinY = (int)Math.Max(0.0, (bottom - minY) * inverseCellHeight - radius - 5.0);
 		// The blur window covers the group's bounds plus the radius and 5 more cells, clamped to
 		// the grid.
-		blurMaxX = (int)Math.Min(gridWidth, radius + (double)gridWidth - (maxX - right) * inverseCellWidth + 5.0);
-		blurMaxY = (int)Math.Min(gridHeight, radius + (double)gridHeight - (maxY - top) * inverseCellHeight + 5.0);
+		blurMaxX = (int)Math.Min(gridWidth, radius + gridWidth - (maxX - right) * inverseCellWidth + 5.0);
+		blurMaxY = (int)Math.Min(gridHeight, radius + gridHeight - (maxY - top) * inverseCellHeight + 5.0);
 	}
 
 	private void SmoothFill(double radius)
@@ -2825,14 +2825,14 @@ internal sealed class ContourGrid : ContourBase, IDisposable, IProgressProducer
 			// = 1. Index 0 is never used, because only Empty cells are evaluated against Line or
 			// Blocked samples.
 			rowReach[i] = (int)(Math.Sqrt(i) + 0.5);
-			weights[i] = (double)radiusSquared / (double)i;
+			weights[i] = (double)radiusSquared / i;
 		}
 		// Columns are striped across tasks by TaskIndex. Only task 0 reports progress.
 		for (int j = blurMinX + args.TaskIndex; j < blurMaxX; j += parallelTasks)
 		{
 			if (args.TaskIndex == 0 && j > blurMinX && progress != null)
 			{
-				progress.RaiseEvent(this, StringTable.GetEntry853(), (double)(j - blurMinX) / (double)(blurMaxX - blurMinX), false, null);
+				progress.RaiseEvent(this, StringTable.GetEntry853(), (double)(j - blurMinX) / (blurMaxX - blurMinX), false, null);
 			}
 			for (int k = blurMinY; k < blurMaxY; k++)
 			{
@@ -3031,7 +3031,7 @@ internal sealed class ContourGrid : ContourBase, IDisposable, IProgressProducer
 					row++;
 					if (args.TaskIndex == 0 && progress != null)
 					{
-						progress.RaiseEvent(this, StringTable.GetEntry855(), (double)row / (double)(gridHeight - 1), false, null);
+						progress.RaiseEvent(this, StringTable.GetEntry855(), (double)row / (gridHeight - 1), false, null);
 					}
 					if (row >= gridHeight)
 					{
@@ -3157,7 +3157,7 @@ internal sealed class ContourGrid : ContourBase, IDisposable, IProgressProducer
 		int outerSquared = (innerLayers + outerLayers) * (innerLayers + outerLayers);
 		// When outerLayers is 0 the divisor is zero. Only offsets inside the inner radius are then
 		// reached, and those never use scale.
-		double scale = 1.0 / (double)(outerSquared * outerSquared - innerSquared * innerSquared);
+		double scale = 1.0 / (outerSquared * outerSquared - innerSquared * innerSquared);
 		int minColumn = 1;
 		int minRow = 1;
 		int maxColumn = gridWidth - 2;
@@ -3181,7 +3181,7 @@ internal sealed class ContourGrid : ContourBase, IDisposable, IProgressProducer
 			for (int k = 1; k < offsetCount; k++)
 			{
 				double distance = offsets[k].DistanceSquared;
-				if (distance > (double)outerSquared)
+				if (distance > outerSquared)
 				{
 					break;
 				}
@@ -3214,7 +3214,7 @@ internal sealed class ContourGrid : ContourBase, IDisposable, IProgressProducer
 				else if (kind == CellKind.Open || kind == CellKind.Marked)
 				{
 					double newValue;
-					if (distance <= (double)innerSquared)
+					if (distance <= innerSquared)
 					{
 						newValue = value;
 					}
@@ -3224,7 +3224,7 @@ internal sealed class ContourGrid : ContourBase, IDisposable, IProgressProducer
 						// distance and reaches 1.1 × threshold at the outer radius. For inner 2,
 						// outer 2, threshold 10, value 4: scale is 1/240, range is 7, and d² = 9
 						// gives 4 + 7 × (81 − 16)/240 ≈ 5.9. At d² = 16 it gives 11.
-						newValue = value + range * (distance * distance - (double)(innerSquared * innerSquared)) * scale;
+						newValue = value + range * (distance * distance - innerSquared * innerSquared) * scale;
 					}
 					// Open cells are always taken. An already Marked cell is overwritten only by a
 					// lower value, so the nearest or lowest contour wins.
@@ -3280,14 +3280,14 @@ internal sealed class ContourGrid : ContourBase, IDisposable, IProgressProducer
 					weight = weightCache[dx * WeightCacheSize + dy];
 					if (weight == 0.0)
 					{
-						weight = 1.0 / (double)(dx * dx + dy * dy);
+						weight = 1.0 / (dx * dx + dy * dy);
 						weight *= weight;
 						weightCache[dx * WeightCacheSize + dy] = weight;
 					}
 				}
 				else
 				{
-					weight = 1.0 / (double)(dx * dx + dy * dy);
+					weight = 1.0 / (dx * dx + dy * dy);
 					weight *= weight;
 				}
 				if (weight > strongestWeight)
@@ -3358,7 +3358,7 @@ internal sealed class ContourGrid : ContourBase, IDisposable, IProgressProducer
 					nearestDistance = distance;
 					nearestValue = cells[x][y].Value;
 				}
-				if ((double)distance < nearestGroupDistance)
+				if (distance < nearestGroupDistance)
 				{
 					group = cells[x][y].Group;
 					nearestGroupDistance = distance;
@@ -3398,7 +3398,7 @@ internal sealed class ContourGrid : ContourBase, IDisposable, IProgressProducer
 			}
 			if (used > 0)
 			{
-				cells[column][row].Value = sum / (double)used;
+				cells[column][row].Value = sum / used;
 				cells[column][row].Kind = CellKind.Smoothed;
 			}
 		}
@@ -3493,7 +3493,7 @@ internal sealed class ContourGrid : ContourBase, IDisposable, IProgressProducer
 			}
 			if (stackCount + 4 >= stack.Length)
 			{
-				Array.Resize(ref stack, (int)((double)stack.Length * 1.5));
+				Array.Resize(ref stack, (int)(stack.Length * 1.5));
 			}
 			if (column > 0)
 			{
@@ -3544,7 +3544,7 @@ internal sealed class ContourGrid : ContourBase, IDisposable, IProgressProducer
 			visited[column, row] = true;
 			if (count + 4 >= stack.Length)
 			{
-				Array.Resize(ref stack, (int)((double)stack.Length * 1.5));
+				Array.Resize(ref stack, (int)(stack.Length * 1.5));
 			}
 			if (column < gridWidth - 1)
 			{
@@ -3588,7 +3588,7 @@ internal sealed class ContourGrid : ContourBase, IDisposable, IProgressProducer
 			openCellCount++;
 			if (count + 4 >= stack.Length)
 			{
-				Array.Resize(ref stack, (int)((double)stack.Length * 1.5));
+				Array.Resize(ref stack, (int)(stack.Length * 1.5));
 			}
 			if (column < gridWidth - 1 && cells[column + 1][row].Kind == CellKind.Empty)
 			{
@@ -3656,7 +3656,7 @@ internal sealed class ContourGrid : ContourBase, IDisposable, IProgressProducer
 			visited[column, row] = true;
 			if (count + 4 >= stack.Length)
 			{
-				Array.Resize(ref stack, (int)((double)stack.Length * 1.5));
+				Array.Resize(ref stack, (int)(stack.Length * 1.5));
 			}
 			if (column < gridWidth - 1)
 			{
