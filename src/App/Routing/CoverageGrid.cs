@@ -87,10 +87,10 @@ namespace App.Routing
 				cells = new byte[cellsX,cellsY];
 
 			// אורך ריבוע בכוון X
-			cellWidth = (maximumX-minimumX)/(double)cellsX;
+			cellWidth = (maximumX-minimumX)/cellsX;
 
 			// אורך ריבוע בכוון Y
-			cellHeight = (maximumY - minimumY)/(double)cellsY;
+			cellHeight = (maximumY - minimumY)/cellsY;
 
 			// הופכים את האורך לערך יחסי
 			inverseCellWidth = 1 / cellWidth;
