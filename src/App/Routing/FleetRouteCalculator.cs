@@ -3760,7 +3760,7 @@ namespace App.Routing
                                     }
                                     if (args.ProgressText != null && _progress != null)
                                     {
-                                        _progress.RaiseEvent(this, args.ProgressText, (double)item / (double)args.ItemCount, false, null);
+                                        _progress.RaiseEvent(this, args.ProgressText, (double)item / args.ItemCount, false, null);
                                     }
                                 }
                                 return chains;
@@ -3781,7 +3781,7 @@ namespace App.Routing
                                     }
                                     if (args.ProgressText != null && _progress != null)
                                     {
-                                        _progress.RaiseEvent(this, args.ProgressText, (double)item / (double)args.ItemCount, false, null);
+                                        _progress.RaiseEvent(this, args.ProgressText, (double)item / args.ItemCount, false, null);
                                     }
                                 }
                                 return matrix;
@@ -3802,7 +3802,7 @@ namespace App.Routing
                                     }
                                     if (args.ProgressText != null && _progress != null)
                                     {
-                                        _progress.RaiseEvent(this, args.ProgressText, (double)item / (double)args.ItemCount, false, null);
+                                        _progress.RaiseEvent(this, args.ProgressText, (double)item / args.ItemCount, false, null);
                                     }
                                 }
                                 return matrix;
@@ -3831,7 +3831,7 @@ namespace App.Routing
                                     }
                                     if (args.ProgressText != null && _progress != null)
                                     {
-                                        _progress.RaiseEvent(this, args.ProgressText, (double)item / (double)args.ItemCount, false, null);
+                                        _progress.RaiseEvent(this, args.ProgressText, (double)item / args.ItemCount, false, null);
                                     }
                                 }
                                 if (args.Result == ResultKind.RouteResults)
@@ -3863,7 +3863,7 @@ namespace App.Routing
                                     }
                                     if (args.ProgressText != null && _progress != null)
                                     {
-                                        _progress.RaiseEvent(this, args.ProgressText, (double)item / (double)args.ItemCount, false, null);
+                                        _progress.RaiseEvent(this, args.ProgressText, (double)item / args.ItemCount, false, null);
                                     }
                                 }
                                 return costs;

@@ -861,7 +861,7 @@ namespace App.Routing
 							{
 								// counter is the next order number, so after 5000 of 10000 nodes
 								// the reported fraction is 0.5001.
-								progress.RaiseEvent(this, StringTable.GetEntry751(), (double)counter / (double)network.NodeCount, false, null);
+								progress.RaiseEvent(this, StringTable.GetEntry751(), (double)counter / network.NodeCount, false, null);
 							}
 							ticks = 0;
 						}
@@ -1062,7 +1062,7 @@ namespace App.Routing
 							{
 								if (progress != null)
 								{
-									progress.RaiseEvent(this, StringTable.GetEntry751(), (double)counter / (double)network.NodeCount, false, null);
+									progress.RaiseEvent(this, StringTable.GetEntry751(), (double)counter / network.NodeCount, false, null);
 								}
 								ticks = 0;
 							}
@@ -1213,7 +1213,7 @@ namespace App.Routing
 				{
 					if (progress != null)
 					{
-						progress.RaiseEvent(this, StringTable.GetEntry752(), (double)i / (double)network.NodeCount, false, null);
+						progress.RaiseEvent(this, StringTable.GetEntry752(), (double)i / network.NodeCount, false, null);
 					}
 					ticks = 0;
 				}
@@ -1259,7 +1259,7 @@ namespace App.Routing
 						ticks = 0;
 						if (progress != null)
 						{
-							progress.RaiseEvent(this, StringTable.GetEntry752(), (double)count / (double)network.NodeCount, false, null);
+							progress.RaiseEvent(this, StringTable.GetEntry752(), (double)count / network.NodeCount, false, null);
 						}
 					}
 					int node = stack.Pop();
@@ -1370,7 +1370,7 @@ namespace App.Routing
 						ticks = 0;
 						if (progress != null)
 						{
-							progress.RaiseEvent(this, StringTable.GetEntry751(), (double)count / (double)network.NodeCount, false, null);
+							progress.RaiseEvent(this, StringTable.GetEntry751(), (double)count / network.NodeCount, false, null);
 						}
 					}
 					int node = stack.Pop();
@@ -1435,7 +1435,7 @@ namespace App.Routing
 						ticks = 0;
 						if (progress != null)
 						{
-							progress.RaiseEvent(this, StringTable.GetEntry751(), (double)count / (double)network.NodeCount, false, null);
+							progress.RaiseEvent(this, StringTable.GetEntry751(), (double)count / network.NodeCount, false, null);
 						}
 					}
 					int node = stack.Pop();
