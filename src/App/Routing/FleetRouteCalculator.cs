@@ -2170,7 +2170,7 @@ namespace App.Routing
                     state.Calculation.Parallelism = _threads;
                     state.Kind = kind;
                     state.Alpha = alpha;
-                    state.Beta = timeLimit;
+                    state.TimeLimit = timeLimit;
                     state.StartIndex = startIndex;
                     state.EndIndex = endIndex;
                     state.ThreadId = Thread.CurrentThread.ManagedThreadId;
@@ -2355,7 +2355,7 @@ namespace App.Routing
             {
                 _network.LockHandle.WakeOnlyAppend = true;
                 _network.LockHandle.ExitAllReadLocks(state.ThreadId);
-                state.Calculation.SolveWithTimeLimit(state.Kind, state.StartIndex, state.EndIndex, state.Alpha, state.Beta);
+                state.Calculation.SolveWithTimeLimit(state.Kind, state.StartIndex, state.EndIndex, state.Alpha, state.TimeLimit);
             }
             finally
             {
@@ -3723,7 +3723,7 @@ namespace App.Routing
                 if (_workerSearches[args.CacheIndex] == null)
                 {
                     _workerSearches[args.CacheIndex] = _search.CloneForSubsearch();
-                    _workerSearches[args.CacheIndex].SetOwnerThread(args.ThreadNumber);
+                    _workerSearches[args.CacheIndex].SetOwnerThread(args.OwnerThreadId);
                 }
                 // ResetItemCounter sets _nextItem to -1, so the first claim returns index 0. Later
                 // claims in the loops use Interlocked.Increment.
@@ -3744,15 +3744,15 @@ namespace App.Routing
                     {
                         case ResultKind.RouteResults:
                             {
-                                RouteStop[] origins = (RouteStop[])args.ArgsA;
-                                RouteStop[][] targets = (RouteStop[][])args.ArgsB;
+                                RouteStop[] origins = (RouteStop[])args.Origins;
+                                RouteStop[][] targets = (RouteStop[][])args.Targets;
                                 RouteChain[] chains = (RouteChain[])args.Output;
                                 // A worker stops once its claimed index reaches ItemCount. With 10
                                 // items and 3 workers, indices 0 to 9 go to whichever worker
                                 // claims next, so the rows of one worker are not contiguous.
                                 while (item < args.ItemCount)
                                 {
-                                    chains[item] = _workerSearches[args.CacheIndex].FindRoutes(args.Network, args.CacheIndex, origins[item], targets[item], args.ProgressText, StringTable.GetEntry932(), args.Flag, -1);
+                                    chains[item] = _workerSearches[args.CacheIndex].FindRoutes(args.Options, args.CacheIndex, origins[item], targets[item], args.ProgressText, StringTable.GetEntry932(), args.Approximate, -1);
                                     item = Interlocked.Increment(ref _nextItem);
                                     if (_cancelled)
                                     {
@@ -3768,11 +3768,11 @@ namespace App.Routing
                         case ResultKind.SingleValues:
                             {
                                 double[][] matrix = (double[][])args.Output;
-                                int[] origins = (int[])args.ArgsA;
-                                int[][] targets = (int[][])args.ArgsB;
+                                int[] origins = (int[])args.Origins;
+                                int[][] targets = (int[][])args.Targets;
                                 while (item < args.ItemCount)
                                 {
-                                    DynamicArray<double> row = _workerSearches[args.CacheIndex].ComputeMatrix(args.Network, args.CacheIndex, new int[] { origins[item] }, targets[item], _options.GetOffset(), args.ProgressText, StringTable.GetEntry932(), args.Flag, -1);
+                                    DynamicArray<double> row = _workerSearches[args.CacheIndex].ComputeMatrix(args.Options, args.CacheIndex, new int[] { origins[item] }, targets[item], _options.GetOffset(), args.ProgressText, StringTable.GetEntry932(), args.Approximate, -1);
                                     matrix[item] = row.ToArray();
                                     item = Interlocked.Increment(ref _nextItem);
                                     if (_cancelled)
@@ -3789,11 +3789,11 @@ namespace App.Routing
                         case ResultKind.CostPairs:
                             {
                                 Coordinate[][] matrix = (Coordinate[][])args.Output;
-                                int[] origins = (int[])args.ArgsA;
-                                int[][] targets = (int[][])args.ArgsB;
+                                int[] origins = (int[])args.Origins;
+                                int[][] targets = (int[][])args.Targets;
                                 while (item < args.ItemCount)
                                 {
-                                    DynamicArray<Coordinate> row = _workerSearches[args.CacheIndex].GetDistanceAndTime(args.Network, args.CacheIndex, origins[item], targets[item], _options.GetOffset(), args.ProgressText, StringTable.GetEntry932(), args.Flag, -1);
+                                    DynamicArray<Coordinate> row = _workerSearches[args.CacheIndex].GetDistanceAndTime(args.Options, args.CacheIndex, origins[item], targets[item], _options.GetOffset(), args.ProgressText, StringTable.GetEntry932(), args.Approximate, -1);
                                     matrix[item] = row.ToArray();
                                     item = Interlocked.Increment(ref _nextItem);
                                     if (_cancelled)
@@ -3819,11 +3819,11 @@ namespace App.Routing
                         case ResultKind.CostPairs:
                             {
                                 Route2[] routes = (Route2[])args.Output;
-                                RouteStop[] origins = (RouteStop[])args.ArgsA;
-                                RouteStop[] targets = (RouteStop[])args.ArgsB;
+                                RouteStop[] origins = (RouteStop[])args.Origins;
+                                RouteStop[] targets = (RouteStop[])args.Targets;
                                 while (item < args.ItemCount)
                                 {
-                                    routes[item] = _workerSearches[args.CacheIndex].FindRoute(args.Network, origins[item], targets[item], args.Network.ComputeSpreadFactor(), args.ProgressText, StringTable.GetEntry932());
+                                    routes[item] = _workerSearches[args.CacheIndex].FindRoute(args.Options, origins[item], targets[item], args.Options.ComputeSpreadFactor(), args.ProgressText, StringTable.GetEntry932());
                                     item = Interlocked.Increment(ref _nextItem);
                                     if (_cancelled)
                                     {
@@ -3851,11 +3851,11 @@ namespace App.Routing
                         case ResultKind.SingleValues:
                             {
                                 double[] costs = (double[])args.Output;
-                                int[] origins = (int[])args.ArgsA;
-                                int[] targets = (int[])args.ArgsB;
+                                int[] origins = (int[])args.Origins;
+                                int[] targets = (int[])args.Targets;
                                 while (item < args.ItemCount)
                                 {
-                                    costs[item] = _workerSearches[args.CacheIndex].FindCost(args.Network, origins[item], targets[item], args.Network.ComputeSpreadFactor(), args.ProgressText, StringTable.GetEntry932(), true);
+                                    costs[item] = _workerSearches[args.CacheIndex].FindCost(args.Options, origins[item], targets[item], args.Options.ComputeSpreadFactor(), args.ProgressText, StringTable.GetEntry932(), true);
                                     item = Interlocked.Increment(ref _nextItem);
                                     if (_cancelled)
                                     {
@@ -3969,7 +3969,7 @@ namespace App.Routing
             for (int i = 0; i < workers; i++)
             {
                 ParallelTaskArgs args = new ParallelTaskArgs(options, _ownerThreadId, origins, targets, progressText, i, origins.Length, matrix, WorkKind.MatrixWork, ResultKind.SingleValues);
-                args.Flag = approximate;
+                args.Approximate = approximate;
                 jobs[i] = _workerPool.Worker.Enqueue(new TaskJob(new TaskDelegateArg(ProcessWork), args));
             }
             _network.ApplySections(_workerPool, jobs);
@@ -3995,7 +3995,7 @@ namespace App.Routing
             for (int i = 0; i < workers; i++)
             {
                 ParallelTaskArgs args = new ParallelTaskArgs(options, _ownerThreadId, origins, targets, progressText, i, origins.Length, matrix, WorkKind.MatrixWork, ResultKind.CostPairs);
-                args.Flag = approximate;
+                args.Approximate = approximate;
                 jobs[i] = _workerPool.Worker.Enqueue(new TaskJob(new TaskDelegateArg(ProcessWork), args));
             }
             _network.ApplySections(_workerPool, jobs);
@@ -4006,7 +4006,7 @@ namespace App.Routing
         {
             public TravelingSalesmanSolver Calculation;
             public double Alpha;
-            public double Beta;
+            public double TimeLimit;
             public TourKind Kind;
             public int StartIndex;
             public int EndIndex;
@@ -4397,12 +4397,9 @@ namespace App.Routing
         /// </summary>
         private class ParallelTaskArgs
         {
-            /// <summary>
-            /// Holds the RouteOptions passed to the search, despite its name.
-            /// </summary>
-            public RouteOptions Network;
-            public object ArgsA;
-            public object ArgsB;
+            public RouteOptions Options;
+            public object Origins;
+            public object Targets;
             public string ProgressText;
             public int ItemCount;
             /// <summary>
@@ -4412,25 +4409,25 @@ namespace App.Routing
             public object Output;
             public WorkKind Work;
             public ResultKind Result;
-            public bool Flag;
+            public bool Approximate;
             /// <summary>
             /// Every caller passes the owner thread id here.
             /// </summary>
-            public int ThreadNumber;
+            public int OwnerThreadId;
 
-            public ParallelTaskArgs(RouteOptions options, int threadNumber, object argsA, object argsB, string progressText, int cacheIndex, int itemCount, object output, WorkKind work, ResultKind result)
+            public ParallelTaskArgs(RouteOptions options, int ownerThreadId, object origins, object targets, string progressText, int cacheIndex, int itemCount, object output, WorkKind work, ResultKind result)
             {
-                ThreadNumber = threadNumber;
-                Network = options;
-                ArgsA = argsA;
-                ArgsB = argsB;
+                OwnerThreadId = ownerThreadId;
+                Options = options;
+                Origins = origins;
+                Targets = targets;
                 ProgressText = progressText;
                 CacheIndex = cacheIndex;
                 ItemCount = itemCount;
                 Output = output;
                 Work = work;
                 Result = result;
-                Flag = false;
+                Approximate = false;
             }
         }
 
