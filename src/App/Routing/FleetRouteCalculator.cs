@@ -427,24 +427,24 @@ namespace App.Routing
             }
         }
 
-        public SearchStage GetSearchStage(int limit, int from, int to)
+        public SearchStage GetSearchStage(int from, int via, int to)
         {
-            return _search.GetTransitionStage(_options, limit, from, to);
+            return _search.GetTransitionStage(_options, from, via, to);
         }
 
-        public SearchStage GetSearchStage(NetworkNode limit, NetworkNode from, NetworkNode to)
+        public SearchStage GetSearchStage(NetworkNode from, NetworkNode via, NetworkNode to)
         {
-            return GetSearchStage(limit.Index, from.Index, to.Index);
+            return GetSearchStage(from.Index, via.Index, to.Index);
         }
 
-        public double GetViaCost(NetworkNode limit, NetworkNode from, NetworkNode to, bool flag)
+        public double GetViaCost(NetworkNode from, NetworkNode via, NetworkNode to, bool checkRestrictions)
         {
-            return GetViaCost(limit.Index, from.Index, to.Index, flag);
+            return GetViaCost(from.Index, via.Index, to.Index, checkRestrictions);
         }
 
-        public double GetViaCost(int limit, int from, int to, bool flag)
+        public double GetViaCost(int from, int via, int to, bool checkRestrictions)
         {
-            return _search.GetTransitionCost(_options, limit, from, to, flag);
+            return _search.GetTransitionCost(_options, from, via, to, checkRestrictions);
         }
 
         public int CountPathNodes(int from, int to)
