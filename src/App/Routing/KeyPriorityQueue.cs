@@ -215,13 +215,13 @@ namespace App.Routing
 			{
 				throw new InvalidOperationException(Resources.StringTable.GetEntry948());
 			}
-			int result2 = keys[0];
+			int key = keys[0];
 			nextItemValue = priorities[0];
 			count--;
 			keys[0] = keys[count];
 			priorities[0] = priorities[count];
 			SiftDown(0);
-			return result2;
+			return key;
 		}
 
 		public int Dequeue()
@@ -236,12 +236,12 @@ namespace App.Routing
 			{
 				throw new InvalidOperationException(Resources.StringTable.GetEntry948());
 			}
-			int result2 = keys[0];
+			int key = keys[0];
 			count--;
 			keys[0] = keys[count];
 			priorities[0] = priorities[count];
 			SiftDown(0);
-			return result2;
+			return key;
 		}
 
 		private void SiftUp(int index)
