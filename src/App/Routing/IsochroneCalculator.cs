@@ -36,7 +36,7 @@ namespace App.Routing
 			}
 			// The default limit of 15000 is held in metres and converted to the network's
 			// elevation unit.
-			this.maxCost = network.DistanceGrid.ConvertDistance(this.maxCost, Unit.Meter, network.ElevationUnit);
+			this.distanceAllowance = network.DistanceGrid.ConvertDistance(this.distanceAllowance, Unit.Meter, network.ElevationUnit);
 			this.engine.Options.SetRouteKind(ComputeMode.Time);
 			this.engine.Options.SetOptimized(true);
 			this.sharedEngine = false;
@@ -57,7 +57,7 @@ namespace App.Routing
 			{
 				this.Profile = null;
 			}
-			this.maxCost = engine.Network.DistanceGrid.ConvertDistance(this.maxCost, Unit.Meter, engine.Network.ElevationUnit);
+			this.distanceAllowance = engine.Network.DistanceGrid.ConvertDistance(this.distanceAllowance, Unit.Meter, engine.Network.ElevationUnit);
 			this.progress = engine.ProgressReporter;
 		}
 
@@ -125,9 +125,9 @@ namespace App.Routing
 
 		private double secondaryRange = 2.0;
 
-		private double maxDistance = 1200.0;
+		private double timeAllowance = 1200.0;
 
-		private double maxCost = 15000.0;
+		private double distanceAllowance = 15000.0;
 
 		private double extraStep = 1.0;
 
@@ -416,11 +416,11 @@ namespace App.Routing
 		{
 			get
 			{
-				return this.maxCost;
+				return this.distanceAllowance;
 			}
 			set
 			{
-				this.maxCost = value;
+				this.distanceAllowance = value;
 			}
 		}
 
@@ -428,11 +428,11 @@ namespace App.Routing
 		{
 			get
 			{
-				return this.maxDistance;
+				return this.timeAllowance;
 			}
 			set
 			{
-				this.maxDistance = value;
+				this.timeAllowance = value;
 			}
 		}
 
@@ -677,9 +677,9 @@ namespace App.Routing
 
 		/// <summary>
 		/// Search limit for a given level, including the extra allowance. A level of
-		/// double.MaxValue stays unbounded. Example in Cost mode: maxCost converted to 15 units at
-		/// 0.5 per unit, plus maxDistance 1200 seconds at 30 per hour, gives 7.5 + 10 = 17.5 added
-		/// to the level.
+		/// double.MaxValue stays unbounded. Example in Cost mode: distanceAllowance converted to 15
+		/// units at 0.5 per unit, plus timeAllowance 1200 seconds at 30 per hour, gives 7.5 + 10 =
+		/// 17.5 added to the level.
 		/// </summary>
 		private double ExtendedLimit(double level)
 		{
@@ -690,7 +690,7 @@ namespace App.Routing
 			switch (this.Options.GetRouteKind())
 			{
 			case ComputeMode.Distance:
-				return level + this.maxCost;
+				return level + this.distanceAllowance;
 			case ComputeMode.Cost:
 			{
 				if (this.Options.GetConstraints() == null)
@@ -699,11 +699,11 @@ namespace App.Routing
 				}
 				double costPerHour = this.Options.GetConstraints().GetCostPerHour();
 				double costPerDistance = this.Options.GetConstraints().GetCostPerDistance();
-				double extra = this.engine.Network.DistanceGrid.ConvertDistance(this.maxCost, this.engine.Network.ElevationUnit, this.Options.GetConstraints().GetDistanceUnit()) * costPerDistance + this.maxDistance * costPerHour / 3600.0;
+				double extra = this.engine.Network.DistanceGrid.ConvertDistance(this.distanceAllowance, this.engine.Network.ElevationUnit, this.Options.GetConstraints().GetDistanceUnit()) * costPerDistance + this.timeAllowance * costPerHour / 3600.0;
 				return level + extra;
 			}
 			case ComputeMode.Time:
-				return level + this.maxDistance;
+				return level + this.timeAllowance;
 			case ComputeMode.Custom:
 				return level * 1.5;
 			default:
@@ -1270,10 +1270,10 @@ namespace App.Routing
 				// With both allowances zeroed, ExtendedLimit adds nothing in Distance and Time
 				// mode, and exactLimit keeps Prepare from raising it, so the search stops at the
 				// level itself. Both values are put back before tracing.
-				double savedMaxDistance = this.maxDistance;
-				double savedMaxCost = this.maxCost;
-				this.maxDistance = 0.0;
-				this.maxCost = 0.0;
+				double savedTimeAllowance = this.timeAllowance;
+				double savedDistanceAllowance = this.distanceAllowance;
+				this.timeAllowance = 0.0;
+				this.distanceAllowance = 0.0;
 				this.exactLimit = true;
 				// A route kept from a call with the allowances would reach past the level.
 				if (this.cachedRoute != null && this.cachedRoute.OriginalMaxThreshold != level)
@@ -1312,8 +1312,8 @@ namespace App.Routing
 					coverage.EndDistance = this.secondaryRange;
 				}
 				coverage.SmoothEdges = this.secondaryRange >= 0.0;
-				this.maxCost = savedMaxCost;
-				this.maxDistance = savedMaxDistance;
+				this.distanceAllowance = savedDistanceAllowance;
+				this.timeAllowance = savedTimeAllowance;
 				ContourCollection contours = coverage.TraceRoute();
 				// Only the first traced shape is returned, and null when nothing was traced.
 				if (contours.Count > 0)
