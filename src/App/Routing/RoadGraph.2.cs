@@ -236,7 +236,7 @@ namespace App.Routing
 
 		/// <summary>
 		/// A blank name allocates nothing while no names exist. Null or the default name string
-		/// clears the entry. Names are interned through routeSnapshot, so equal names may share one
+		/// clears the entry. Names are interned through linkNameTable, so equal names may share one
 		/// char array.
 		/// </summary>
 		public void SetName(int linkId, string name)
@@ -262,7 +262,7 @@ namespace App.Routing
 				LinkNames[linkId] = null;
 				return;
 			}
-			LinkNames[linkId] = routeSnapshot.Intern(name.ToCharArray());
+			LinkNames[linkId] = linkNameTable.Intern(name.ToCharArray());
 		}
 
 		/// <summary>
@@ -291,7 +291,7 @@ namespace App.Routing
 				LinkNames[linkId] = null;
 				return;
 			}
-			LinkNames[linkId] = routeSnapshot.Intern(name);
+			LinkNames[linkId] = linkNameTable.Intern(name);
 		}
 
 		/// <summary>

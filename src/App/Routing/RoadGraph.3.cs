@@ -419,7 +419,7 @@ namespace App.Routing
 
         /// <summary>
         /// Drops all storage and resets the counters, including the peak memory figure in
-        /// changeCount, then runs the memory check with collection enabled. Nodes and Links stay
+        /// peakMegabytes, then runs the memory check with collection enabled. Nodes and Links stay
         /// null until storage grows again.
         /// </summary>
         public void Clear()
@@ -454,13 +454,13 @@ namespace App.Routing
                     changeLog.Clear();
                 }
                 changeLog = null;
-                if (routeSnapshot != null)
+                if (linkNameTable != null)
                 {
-                    routeSnapshot.Clear();
+                    linkNameTable.Clear();
                 }
-                routeSnapshot = null;
+                linkNameTable = null;
                 roadTypes = null;
-                changeCount = 0;
+                peakMegabytes = 0;
                 CheckMemoryUsage(true);
             }
             finally
@@ -470,8 +470,8 @@ namespace App.Routing
         }
 
         /// <summary>
-        /// Called with an array that has just been replaced. It updates changeCount, which holds
-        /// the highest megabyte figure seen. Above the lastIndex limit it follows the tiered
+        /// Called with an array that has just been replaced. It updates peakMegabytes, which holds
+        /// the highest megabyte figure seen. Above the memoryLimitMegabytes limit it follows the tiered
         /// policy. Otherwise it collects the old array's generation only when that is generation 1
         /// or higher. Returns whether a collection was requested.
         /// </summary>
@@ -479,11 +479,11 @@ namespace App.Routing
         {
             // 1048576 bytes per megabyte. GetTotalMemory(false) does not wait for a collection.
             int usedMegabytes = (int)(GC.GetTotalMemory(false) / 1048576L);
-            if (usedMegabytes > changeCount)
+            if (usedMegabytes > peakMegabytes)
             {
-                changeCount = usedMegabytes;
+                peakMegabytes = usedMegabytes;
             }
-            if (lastIndex > 0 && usedMegabytes > lastIndex)
+            if (memoryLimitMegabytes > 0 && usedMegabytes > memoryLimitMegabytes)
             {
                 return CollectGarbageIfOverLimit(usedMegabytes);
             }
@@ -498,7 +498,7 @@ namespace App.Routing
         }
 
         /// <summary>
-        /// Tiered collection against lastIndex, used as a limit in megabytes; zero or less turns it
+        /// Tiered collection against memoryLimitMegabytes, used as a limit in megabytes; zero or less turns it
         /// off. Nothing happens unless memory grew by at least a tenth of the limit since the last
         /// collection. Example with a limit of 1000 and 900 after the last collection: 950 does
         /// nothing, 1100 forces a generation 1 collection, 1600 requests an optimized generation 0
@@ -507,39 +507,39 @@ namespace App.Routing
         /// </summary>
         private bool CollectGarbageIfOverLimit(int usedMegabytes)
         {
-            if (usedMegabytes > changeCount)
+            if (usedMegabytes > peakMegabytes)
             {
-                changeCount = usedMegabytes;
+                peakMegabytes = usedMegabytes;
             }
-            if (lastIndex <= 0)
+            if (memoryLimitMegabytes <= 0)
             {
                 return false;
             }
-            if (usedMegabytes - memoryAfterCollect < lastIndex / 10)
+            if (usedMegabytes - memoryAfterCollect < memoryLimitMegabytes / 10)
             {
                 return false;
             }
             // Tiers are tested from the highest down, so only the most severe matching one runs.
-            if (usedMegabytes > 2 * lastIndex)
+            if (usedMegabytes > 2 * memoryLimitMegabytes)
             {
                 GC.Collect();
                 // memoryAfterCollect is the baseline for the growth test above.
                 memoryAfterCollect = (int)(GC.GetTotalMemory(false) / 1048576L);
                 return true;
             }
-            if (usedMegabytes > (int)(1.5 * lastIndex))
+            if (usedMegabytes > (int)(1.5 * memoryLimitMegabytes))
             {
                 GC.Collect(0, GCCollectionMode.Optimized);
                 memoryAfterCollect = (int)(GC.GetTotalMemory(false) / 1048576L);
                 return true;
             }
-            if (usedMegabytes > lastIndex)
+            if (usedMegabytes > memoryLimitMegabytes)
             {
                 GC.Collect(1, GCCollectionMode.Forced);
                 memoryAfterCollect = (int)(GC.GetTotalMemory(false) / 1048576L);
                 return true;
             }
-            if (usedMegabytes > (int)(0.75 * lastIndex))
+            if (usedMegabytes > (int)(0.75 * memoryLimitMegabytes))
             {
                 GC.Collect(1, GCCollectionMode.Optimized);
                 memoryAfterCollect = (int)(GC.GetTotalMemory(false) / 1048576L);
@@ -567,11 +567,11 @@ namespace App.Routing
         public int CheckMemoryUsage(bool collect)
         {
             int usedMegabytes = (int)(GC.GetTotalMemory(false) / 1048576L);
-            if (usedMegabytes > changeCount)
+            if (usedMegabytes > peakMegabytes)
             {
-                changeCount = usedMegabytes;
+                peakMegabytes = usedMegabytes;
             }
-            if (collect && lastIndex > 0)
+            if (collect && memoryLimitMegabytes > 0)
             {
                 CollectGarbageIfOverLimit(usedMegabytes);
             }

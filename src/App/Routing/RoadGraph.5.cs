@@ -80,7 +80,7 @@ namespace App.Routing
                 // flag settings above are copied.
                 subGraph.hasFlags = false;
                 subGraph.hasExtraFlags = hasExtraFlags;
-                subGraph.nodeFilter = nodeFilter;
+                subGraph.fetchHandler = fetchHandler;
                 subGraph.linkFilter = linkFilter;
                 subGraph.compactFile = compactFile;
                 subGraph.cacheValid = false;
@@ -291,7 +291,7 @@ namespace App.Routing
                     DeletedNodeCount = other.DeletedNodeCount2;
                     DeletedLinkCount = other.DeletedLinkCount2;
                     adjacencyPoolLength = other.adjacencyPoolLength;
-                    routeSnapshot.Merge(other.routeSnapshot);
+                    linkNameTable.Merge(other.linkNameTable);
 
                     if (bounds != null)
                         bounds.Update(minX, minY, maxX, maxY);
@@ -349,8 +349,8 @@ namespace App.Routing
                     ArrayMethods.Copy<int>(nodesInMarginTop, nodesInMargin, 0,
                         nrNodesInMarginLeft + nrNodesInMarginRight + nrNodesInMarginBottom, nrNodesInMarginTop);
 
-                if (other.routeSnapshot != null && other.routeSnapshot.Count() > 0)
-                    routeSnapshot.Merge(other.routeSnapshot);
+                if (other.linkNameTable != null && other.linkNameTable.Count() > 0)
+                    linkNameTable.Merge(other.linkNameTable);
 
                 int oldNodeCount = NodeCount;
                 int oldLinkCount = LinkCount;
@@ -388,7 +388,7 @@ namespace App.Routing
                     for (int i = firstCopiedLink; i < LinkCount; i++)
                     {
                         if (other.LinkNames[i - firstCopiedLink] != null)
-                            LinkNames[i] = routeSnapshot.Find(other.LinkNames[i - firstCopiedLink]);
+                            LinkNames[i] = linkNameTable.Find(other.LinkNames[i - firstCopiedLink]);
                     }
                 }
 
@@ -506,12 +506,12 @@ namespace App.Routing
 
         public FetchHandler GetSaveStartedHandler()
         {
-            return nodeFilter;
+            return fetchHandler;
         }
 
         public void SetSaveStartedHandler(FetchHandler value)
         {
-            nodeFilter = value;
+            fetchHandler = value;
         }
 
         public ConverterSettings GetNodeDataHandler()
@@ -560,7 +560,7 @@ namespace App.Routing
             estimatedBytes += ExtraNodeData == null ? 0 : ExtraNodeData.Length * IntPtr.Size;
             estimatedBytes += NodeFlags == null ? 0 : NodeFlags.Length * 4;
             estimatedBytes += ExtraLinkData == null ? 0 : ExtraLinkData.Length * IntPtr.Size;
-            estimatedBytes += routeSnapshot == null ? 0 : routeSnapshot.Count() * IntPtr.Size + routeSnapshot.TotalLength() * 2;
+            estimatedBytes += linkNameTable == null ? 0 : linkNameTable.Count() * IntPtr.Size + linkNameTable.TotalLength() * 2;
             estimatedBytes += LinkNames == null ? 0 : LinkNames.Length * IntPtr.Size;
             estimatedBytes += LinkRoadTypes == null ? 0 : LinkRoadTypes.Length;
             estimatedBytes += AdjacencyPool == null ? 0 : AdjacencyPool.Length * 4;
@@ -883,7 +883,7 @@ namespace App.Routing
                         break;
                     case ColumnKind.LinkNames:
                         // Names are cleared together with the table they point into.
-                        routeSnapshot = new CharArrayTable();
+                        linkNameTable = new CharArrayTable();
                         LinkNames = null;
                         break;
                     case ColumnKind.RoadTypes:

@@ -158,7 +158,7 @@ namespace App.Routing
                         } else {
                             // The cell is opened as a separate graph with the same filters and
                             // skip list and no progress reporter, then merged into this one.
-                            RoadGraph graph = new RoadGraph(this.loaderSettings.DataDirectory, this.loaderCells[column, row].Name, this.nodeFilter, this.linkFilter, null, this.columnKinds);
+                            RoadGraph graph = new RoadGraph(this.loaderSettings.DataDirectory, this.loaderCells[column, row].Name, this.fetchHandler, this.linkFilter, null, this.columnKinds);
                             this.Merge(graph);
                             result = true;
                         }
@@ -208,7 +208,7 @@ namespace App.Routing
                 string basePath = folderPath + fileName;
                 // Old data is dropped before anything new is read.
                 this.Clear();
-                this.routeSnapshot = new CharArrayTable();
+                this.linkNameTable = new CharArrayTable();
                 this.storageInfo = this.LoadStorageInfo(basePath + StringTable.CachedString451());
                 this.calculator = new DistanceCalculator(this.storageInfo);
                 // In divided mode only the road types and the cell table are read here. Node and
@@ -273,7 +273,7 @@ namespace App.Routing
                     this.ValidateIntegrity();
                 }
                 // A freshly loaded network counts as unchanged.
-                this.changeCount = 0;
+                this.peakMegabytes = 0;
                 this.CheckMemoryUsage(true);
                 this.lastModified = DateTime.Now;
                 result = this.storageInfo;
@@ -724,13 +724,13 @@ namespace App.Routing
                     charOffset += nameLengths[j];
                 }
             }
-            this.routeSnapshot = new CharArrayTable(names, totalLength);
+            this.linkNameTable = new CharArrayTable(names, totalLength);
             // The link name array gets 10000 spare slots beyond the stored count, like the other
             // per-link arrays.
             this.LinkNames = new char[linkCount + 10000][];
             for (int l = 0; l < linkCount; l++) {
                 if (nameIndices[l] >= 0) {
-                    this.LinkNames[l] = this.routeSnapshot[nameIndices[l]];
+                    this.LinkNames[l] = this.linkNameTable[nameIndices[l]];
                 } else {
                     this.LinkNames[l] = null;
                 }
@@ -837,20 +837,20 @@ namespace App.Routing
                         // rather than as an empty array.
                         writer.Write(-1);
                     } else {
-                        writer.Write(this.routeSnapshot.IndexOf(this.LinkNames[i]));
+                        writer.Write(this.linkNameTable.IndexOf(this.LinkNames[i]));
                     }
                 }
-                writer.Write(this.routeSnapshot.Count());
-                ushort[] nameLengths = new ushort[this.routeSnapshot.Count()];
-                char[][] names = this.routeSnapshot.GetEntries();
-                for (int j = 0; j < this.routeSnapshot.Count(); j++) {
+                writer.Write(this.linkNameTable.Count());
+                ushort[] nameLengths = new ushort[this.linkNameTable.Count()];
+                char[][] names = this.linkNameTable.GetEntries();
+                for (int j = 0; j < this.linkNameTable.Count(); j++) {
                     int length = (names[j] == null) ? 0 : names[j].Length;
                     // Lengths are stored as ushort, so only the first 65535 characters of a longer
                     // name are written.
                     nameLengths[j] = (ushort)Math.Min(length, ushort.MaxValue);
                 }
-                writer.Write(nameLengths, this.routeSnapshot.Count());
-                for (int k = 0; k < this.routeSnapshot.Count(); k++) {
+                writer.Write(nameLengths, this.linkNameTable.Count());
+                for (int k = 0; k < this.linkNameTable.Count(); k++) {
                     if (nameLengths[k] > 0) {
                         writer.Write(names[k], nameLengths[k]);
                     }
@@ -1043,9 +1043,9 @@ namespace App.Routing
             }
             if (!this.cacheValid) {
                 this.maxLinkWeight = 0;
-                // The minimum is kept in maxSpeed and starts at ushort.MaxValue so any real value
+                // The minimum starts at ushort.MaxValue so any real value
                 // replaces it.
-                this.maxSpeed = ushort.MaxValue;
+                this.minLinkWeight = ushort.MaxValue;
                 double weightSum = 0.0;
                 int weightCount = 0;
                 for (int i = 0; i < this.LinkCount; i++) {
@@ -1053,8 +1053,8 @@ namespace App.Routing
                         if (this.Links[i].Flags > this.maxLinkWeight) {
                             this.maxLinkWeight = this.Links[i].Flags;
                         }
-                        if (this.Links[i].Flags < this.maxSpeed) {
-                            this.maxSpeed = this.Links[i].Flags;
+                        if (this.Links[i].Flags < this.minLinkWeight) {
+                            this.minLinkWeight = this.Links[i].Flags;
                         }
                         weightSum += this.Links[i].Flags;
                         weightCount++;
@@ -1071,7 +1071,7 @@ namespace App.Routing
             if (!this.cacheValid) {
                 this.ComputeLinkWeights();
             }
-            return this.maxSpeed;
+            return this.minLinkWeight;
         }
         [SpecialName]
         public ushort MaxLinkWeight {
@@ -1101,15 +1101,15 @@ namespace App.Routing
         }
         [SpecialName]
         public int LinkOffset() {
-            return this.lastIndex;
+            return this.memoryLimitMegabytes;
         }
         [SpecialName]
         public void LinkOffset(int value) {
-            this.lastIndex = value;
+            this.memoryLimitMegabytes = value;
         }
         [SpecialName]
         public int ChangeCount() {
-            return this.changeCount;
+            return this.peakMegabytes;
         }
         [SpecialName]
         public double AverageLinkWeight {

@@ -32,11 +32,11 @@ namespace App.Routing
         internal int DeletedNodeCount;
         internal int DeletedLinkCount;
         private int Generation;
-        private int changeCount;
-        private CharArrayTable routeSnapshot;
+        private int peakMegabytes;
+        private CharArrayTable linkNameTable;
         private double averageLinkWeight;
         private ushort maxLinkWeight;
-        private ushort maxSpeed;
+        private ushort minLinkWeight;
         private bool isLogging;
         private bool autoIndex;
         private bool compactFile;
@@ -76,14 +76,14 @@ namespace App.Routing
         internal int[] LinkBits;
         internal BaseRoadType[] LinkRoadTypes;
 
-        private FetchHandler nodeFilter;
+        private FetchHandler fetchHandler;
         private ConverterSettings nodeDataHandler;
         private LinkFilter linkFilter;
         private ImporterSettings linkDataHandler;
         private int memoryAfterCollect;
 
         private int maxDegree = 250;
-        private int lastIndex = -1;
+        private int memoryLimitMegabytes = -1;
         private int[] defaultPair = new int[] { 1, 2 };
         private ColumnDescriptor[] columnDescriptors = new ColumnDescriptor[]
         {
@@ -191,7 +191,7 @@ namespace App.Routing
         {
             progressReporter = progress;
             SetValidationHandler(lookup);
-            nodeFilter = fetcher;
+            fetchHandler = fetcher;
             columnKinds = list;
             // The lock and a non-null column list must exist before LoadStorage runs.
             rwLock = new ReadWriteLocker();
@@ -247,7 +247,7 @@ namespace App.Routing
                 if (columnKinds == null)
                     columnKinds = new List<ColumnKind>();
 
-                routeSnapshot = new CharArrayTable();
+                linkNameTable = new CharArrayTable();
                 // Capacities are reset here. Every per-node array is sized by NodeCapacity and
                 // every per-link array by LinkCapacity.
                 LinkCapacity = 15000;
