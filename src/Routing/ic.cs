@@ -15,13 +15,13 @@ namespace Routing {
       id = -1;
     }
 
-    public RouteTag(int i) { 
-      id = i;
+    public RouteTag(int tagId) { 
+      id = tagId;
     }
 
-    public RouteTag(int ci, string n) {
-      id = ci; 
-      name = n; 
+    public RouteTag(int tagId, string tagName) {
+      id = tagId; 
+      name = tagName; 
     }
 
     public string Name { 
@@ -61,20 +61,20 @@ namespace Routing {
     /// <summary>
     /// A null argument or a null id list accepts anything; an empty, non-null list accepts no tag.
     /// </summary>
-    internal bool Accepts(RouteTag c) {
-      if (c == null) {
+    internal bool Accepts(RouteTag other) {
+      if (other == null) {
         return true;
       }
 
       if (ids != null) {
-        bool b = false;
+        bool found = false;
         for (int i = 0; i < ids.Length; i++) {
-          if (ids[i] == c.id) {
-            b = true;
+          if (ids[i] == other.id) {
+            found = true;
             break;
           }
         }
-        if (!b) {
+        if (!found) {
           return false;
         }
       }
@@ -90,19 +90,19 @@ namespace Routing {
     /// <summary>
     /// Null and empty id lists count as the same.
     /// </summary>
-    internal bool SameIds(RouteTag c) { 
-      bool b = c != null && c.HasIds;
-      if (HasIds != b) {
+    internal bool SameIds(RouteTag other) { 
+      bool otherHasIds = other != null && other.HasIds;
+      if (HasIds != otherHasIds) {
         return false;
       }
       if (!HasIds) {
         return true;
       }
-      if (ids.Length != c.ids.Length) {
+      if (ids.Length != other.ids.Length) {
         return false;
       }
       for (int i = 0; i < ids.Length; i++) {
-        if (ids[i] != c.ids[i]) {
+        if (ids[i] != other.ids[i]) {
           return false;
         }
       }
@@ -112,12 +112,12 @@ namespace Routing {
     /// <summary>
     /// Equality and hash use the id alone; name and ids are ignored.
     /// </summary>
-    public override bool Equals(object o) {
-      RouteTag c = (RouteTag) o;
-      if (c == null) {
+    public override bool Equals(object obj) {
+      RouteTag other = (RouteTag) obj;
+      if (other == null) {
         return false;
       }
-      return (object) c == (object) this || c.id == id;
+      return (object) other == (object) this || other.id == id;
     }
 
     public override int GetHashCode() {
@@ -129,11 +129,11 @@ namespace Routing {
     }
 
     public RouteTag Clone() {
-      RouteTag c = new RouteTag(id, name);
+      RouteTag copy = new RouteTag(id, name);
       if (ids != null) { 
-        c.ids = (int[]) ids.Clone();
+        copy.ids = (int[]) ids.Clone();
       }
-      return c;
+      return copy;
     }
   }
 
@@ -167,44 +167,44 @@ namespace App.Routing {
 			// Grouping rules are copied field by field, endpoints element by element with the
 			// segments shared, the tag is cloned and the payload shared. Label, group index, mask
 			// and cached flag stay unset, so the copy falls back to rule evaluation.
-			RouteCandidate port = new RouteCandidate(cargoType, distance, weight, order);
-			port.cargoId = cargoId;
-			port.slot = slot;
-			port.matchMode = matchMode;
-      port.priority = priority;
+			RouteCandidate copy = new RouteCandidate(cargoType, distance, weight, order);
+			copy.cargoId = cargoId;
+			copy.slot = slot;
+			copy.matchMode = matchMode;
+      copy.priority = priority;
 			if (groups != null) {
-				port.groups = new RenroRo.Route.GroupingRules[groups.Length];
+				copy.groups = new RenroRo.Route.GroupingRules[groups.Length];
 				for (int i = 0; i < groups.Length; i++) {
-					port.groups[i].CargoID = groups[i].CargoID;
-					port.groups[i].Rule = groups[i].Rule;
+					copy.groups[i].CargoID = groups[i].CargoID;
+					copy.groups[i].Rule = groups[i].Rule;
 				}
 			}
 			if (endpoints != null) {
-				port.endpoints = new RouteSegment[endpoints.Length];
+				copy.endpoints = new RouteSegment[endpoints.Length];
 				for (int i = 0; i < endpoints.Length; i++) {
-					port.endpoints[i] = endpoints[i];
+					copy.endpoints[i] = endpoints[i];
 				}
 			}
 			if (area != null) {
-				port.area = new SortedTriple(area);
+				copy.area = new SortedTriple(area);
 			}
-			port.payload = payload;
+			copy.payload = payload;
       if (tag != null) {
-        port.tag = tag.Clone();
+        copy.tag = tag.Clone();
       }
-			return port;
+			return copy;
 		}
 
-		public override bool Equals(object o) {
-      RouteCandidate p = o as RouteCandidate;
-      if (p == null) {
+		public override bool Equals(object obj) {
+      RouteCandidate other = obj as RouteCandidate;
+      if (other == null) {
         return false;
       }
 			// Arrays and the tag are compared by reference, the area by value.
-			if (p.Endpoints == Endpoints && (object) p.Tag == (object) Tag && p.Slot == Slot && p.MatchMode == MatchMode && p.CargoId == CargoId && p.Label == Label && p.CargoType == CargoType && p.Priority == Priority && p.Order == Order && p.Groups == Groups && p.Groups == Groups) {
-				if (p.Area == null && Area == null || p.Area != null && p.Area.Equals(area)) {
-					if (p.Payload == Payload && p.Weight == Weight) {
-	          return p.Distance == Distance;
+			if (other.Endpoints == Endpoints && (object) other.Tag == (object) Tag && other.Slot == Slot && other.MatchMode == MatchMode && other.CargoId == CargoId && other.Label == Label && other.CargoType == CargoType && other.Priority == Priority && other.Order == Order && other.Groups == Groups && other.Groups == Groups) {
+				if (other.Area == null && Area == null || other.Area != null && other.Area.Equals(area)) {
+					if (other.Payload == Payload && other.Weight == Weight) {
+	          return other.Distance == Distance;
 					}
 				}
 			}
@@ -355,89 +355,89 @@ namespace App.Routing {
     /// 64-bit mask of the groups it may share a vehicle with, then switches CanShareWith to the
     /// mask lookup.
     /// </summary>
-    internal static void AssignGroups(RouteStop[] plist) { 
-      bool[] done = new bool[plist.Length];
-      int gp = 0;
-      List<RouteCandidate> rep = new List<RouteCandidate>();
-      for (int i = 0; i < plist.Length; i++) {
+    internal static void AssignGroups(RouteStop[] stops) { 
+      bool[] done = new bool[stops.Length];
+      int groupCount = 0;
+      List<RouteCandidate> representatives = new List<RouteCandidate>();
+      for (int i = 0; i < stops.Length; i++) {
         if (!done[i]) {
-          RouteCandidate p1 = plist[i].GetRestrictions();
-          if (p1 != null) {
-            rep.Add(p1);
-            p1.groupIndex = gp;
-            for (int j = i + 1; j < plist.Length; j++) {
-              RouteCandidate p2 = plist[j].GetRestrictions();
-              if (p2 != null) {
+          RouteCandidate representative = stops[i].GetRestrictions();
+          if (representative != null) {
+            representatives.Add(representative);
+            representative.groupIndex = groupCount;
+            for (int j = i + 1; j < stops.Length; j++) {
+              RouteCandidate other = stops[j].GetRestrictions();
+              if (other != null) {
                 // Every pair is checked both ways because one mask bit has to stand for sharing in
                 // both directions.
-                if (p1.CanShareWith(p2) != p2.CanShareWith(p1)) {
+                if (representative.CanShareWith(other) != other.CanShareWith(representative)) {
                   throw new RenroRo.Shared.InvalidOperationRouteException(StringTable.GetEntry793() + i + StringTable.CachedString638() + j + StringTable.GetEntry794());
                 }
                 // Equivalence here ignores endpoints and priority, so those never split a group.
-                if (!done[j] && p1.EquivalentTo(p2, false, false)) {
-                  p2.groupIndex = gp;
+                if (!done[j] && representative.EquivalentTo(other, false, false)) {
+                  other.groupIndex = groupCount;
                   done[j] = true;
                 }
               }
             }
-            gp++;
+            groupCount++;
           }
         } 
       }
       // Group indices are bit positions in a ulong, so at most 64 groups (0 to 63) fit.
-      if (gp > 63) {
+      if (groupCount > 63) {
         throw new RenroRo.Shared.InvalidOperationRouteException(StringTable.GetEntry795());
       }
       // The representative stands for its whole group. Example: if it can share with stops in
       // groups 0 and 2, every member of its group gets mask 5. Under Phase.Different a group's own
       // bit stays clear, because its members share one slot.
-      for (int i = 0; i < gp; i++) {
-        RouteCandidate p1 = (RouteCandidate) rep[i];
-        ulong bits = 0;
-        for (int j = 0; j < plist.Length; j++) {
-          if (p1.CanShareWith(plist[j].GetRestrictions())) {
-            bits |= (((ulong)1) << plist[j].GetRestrictions().groupIndex);
+      for (int i = 0; i < groupCount; i++) {
+        RouteCandidate representative = (RouteCandidate) representatives[i];
+        ulong mask = 0;
+        for (int j = 0; j < stops.Length; j++) {
+          if (representative.CanShareWith(stops[j].GetRestrictions())) {
+            mask |= (((ulong)1) << stops[j].GetRestrictions().groupIndex);
           }
         }
-        for (int j = 0; j < plist.Length; j++) {
-          if (plist[j].GetRestrictions().groupIndex == i) {
-            plist[j].GetRestrictions().groupMask = bits;
+        for (int j = 0; j < stops.Length; j++) {
+          if (stops[j].GetRestrictions().groupIndex == i) {
+            stops[j].GetRestrictions().groupMask = mask;
           }
         }
       }
       // Must run last: while the masks above are built, CanShareWith has to evaluate the rules,
       // not half-filled masks.
-      for (int i = 0; i < plist.Length; i++) {
-        plist[i].GetRestrictions().cached = true;
+      for (int i = 0; i < stops.Length; i++) {
+        stops[i].GetRestrictions().cached = true;
       }
     }
 
-    public bool AllowsEndpoint(RouteSegment z) {
+    public bool AllowsEndpoint(RouteSegment segment) {
       // A missing segment is allowed only when no endpoint list restricts the item.
-      if (z == null) {
+      if (segment == null) {
         return endpoints == null;
       }
-      RoutingTable c = z.Location;
+      RoutingTable table = segment.Location;
       // The zone's area must lie within the candidate's area when both are given.
-      if (area != null && c != null && c.Area != null && !c.Area.IsAtMost(area)) {
+      if (area != null && table != null && table.Area != null && !table.Area.IsAtMost(area)) {
         return false;
       }
       if (endpoints != null) {
-        bool b = false;
+        bool found = false;
         for (int i = 0; i < endpoints.Length; i++) {
           // Endpoints match by reference, not by value.
-          if ((object) endpoints[i] == (object) z) {
-            b = true;
+          if ((object) endpoints[i] == (object) segment) {
+            found = true;
             break;
           }
         }
-        if (!b) {
+        if (!found) {
           return false;
         }
       }
       // A zone whose entries do not cover this item refuses it; -1 and rule indices are both
       // accepted.
-      return c.FindRuleIndex(this) != -2;
+      return table.FindRuleIndex(this) != -2;
     }
 
     /// <summary> Returns true if this port can be grouped in the same vehicle with the argument port </summary> 
@@ -540,7 +540,7 @@ namespace App.Routing {
     /// <summary>
     /// Determines whether the given port is equal to this one with regards to grouping information exclusively 
     /// </summary> 
-    public bool EquivalentTo(RouteCandidate another, bool vgroup, bool vaval) {
+    public bool EquivalentTo(RouteCandidate another, bool compareEndpoints, bool comparePriority) {
       if ((object) another == (object) this) {
         return true;
       }
@@ -556,7 +556,7 @@ namespace App.Routing {
       if ((another.groups == null) != (groups == null)) {
         return false;
       }
-      if (vaval) {
+      if (comparePriority) {
         if (another.priority != priority) {
           return false;
         }
@@ -567,20 +567,21 @@ namespace App.Routing {
         }
 			  // Grouping rules compare as sets of cargo id and rule pairs, ignoring order.
 			  for (int i = 0; i < another.groups.Length; i++) {
-				  bool b = false;
+				  bool found = false;
 				  for (int j = 0; j < groups.Length; j++) {
 					  if (another.groups[i].CargoID == groups[j].CargoID && another.groups[i].Rule == groups[j].Rule) {
-						  b = true;
+						  found = true;
 						  break;
 					  }
 				  }
-				  if (!b) {
+				  if (!found) {
 					  return false;
 				  }
 			  }
       }
-      // vgroup adds the endpoint sets, compared by reference; vaval adds priority.
-      if (vgroup) {
+      // compareEndpoints adds the endpoint sets, compared by reference; comparePriority adds
+      // priority.
+      if (compareEndpoints) {
         if ((another.endpoints == null) != (endpoints == null)) {
           return false;
         }
@@ -589,14 +590,14 @@ namespace App.Routing {
             return false;
           }
           for (int i = 0; i < another.endpoints.Length; i++) {
-            bool b = false;
+            bool found = false;
             for (int j = 0; j < endpoints.Length; j++) {
               if ((object) another.endpoints[i] == (object) endpoints[j]) {
-                b = true;
+                found = true;
                 break;
               }
             }
-            if (!b) {
+            if (!found) {
               return false;
             }
           }
@@ -660,30 +661,30 @@ namespace App.Routing {
     public RoutingRule() {
     }
 
-    public RoutingRule(BinaryMode p, RouteTag[] c, double dbl1, double dbl2, int i) : base() {
-      Lower = dbl1;
-      Upper = dbl2;
-      Depth = i;
-      Zone = p;
+    public RoutingRule(BinaryMode zone, RouteTag[] tags, double lower, double upper, int depth) : base() {
+      Lower = lower;
+      Upper = upper;
+      Depth = depth;
+      Zone = zone;
       // A rule needs at least one tag, since Applies can only match through one.
-      if (c == null || c.Length == 0) {
+      if (tags == null || tags.Length == 0) {
         throw new RenroRo.Shared.InvalidArgumentRouteException(StringTable.GetEntry802());
       }
-      Tags = c;
+      Tags = tags;
     }
 
     /// <summary> Returns true if this vehicle class restriction is applicable to the supplied port</summary> 
-    public bool Applies(RouteCandidate p) {
+    public bool Applies(RouteCandidate candidate) {
       // Items without a tag never fall under a rule.
-      if (p.Tag == null) {
+      if (candidate.Tag == null) {
         return false;
       }
       // The rule's area must lie within the item's area when both are set.
-      if (p.Area != null && Area != null && !Area.IsAtMost(p.Area)) {
+      if (candidate.Area != null && Area != null && !Area.IsAtMost(candidate.Area)) {
         return false;
       }
       for (int i = 0; i < Tags.Length; i++) {
-        if (p.Tag.Id == Tags[i].Id) {
+        if (candidate.Tag.Id == Tags[i].Id) {
           return true;
         }
       } 
@@ -732,24 +733,24 @@ namespace App.Routing {
     public RoutingTable() : base () {
     }
 
-    public RoutingTable(double dbl1, double dbl2, int i, SortedTriple rs) : base() {
-      Lower = dbl1;
-      Upper = dbl2;
-      Depth = i;
-      if (rs != null) {
-        Area = new SortedTriple(rs);
+    public RoutingTable(double lower, double upper, int depth, SortedTriple area) : base() {
+      Lower = lower;
+      Upper = upper;
+      Depth = depth;
+      if (area != null) {
+        Area = new SortedTriple(area);
       }
     }
 
-    public RoutingTable(double dbl1, double dbl2, int i) : base() {
-      Lower = dbl1;
-      Upper = dbl2;
-      Depth = i;
+    public RoutingTable(double lower, double upper, int depth) : base() {
+      Lower = lower;
+      Upper = upper;
+      Depth = depth;
       Area = null;
     }
 
-    public RoutingRule RuleFor(RouteCandidate p) {
-      int i = FindRuleIndex(p);
+    public RoutingRule RuleFor(RouteCandidate candidate) {
+      int i = FindRuleIndex(candidate);
       if (i >= 0) {
         return Rules[i];
       }
@@ -761,8 +762,8 @@ namespace App.Routing {
     /// listed in Tags), the index of the first applying rule, or -2 when the zone has entries but
     /// none fits.
     /// </summary>
-    public int FindRuleIndex(RouteCandidate p) {
-      if (p.Tag == null) {
+    public int FindRuleIndex(RouteCandidate candidate) {
+      if (candidate.Tag == null) {
         return -1;
       }
       if (Tags == null && Rules == null) {
@@ -771,14 +772,14 @@ namespace App.Routing {
       // A tag listed here exempts the item from the rules, even if one of them would apply.
       if (Tags != null) {
         for (int i = 0; i < Tags.Length; i++) {
-          if (Tags[i].Id == p.Tag.Id) {
+          if (Tags[i].Id == candidate.Tag.Id) {
             return -1;
           }
         }
       }
       if (Rules != null) {
         for (int i = 0; i < Rules.Length; i++) {
-          if (Rules[i].Applies(p)) {
+          if (Rules[i].Applies(candidate)) {
             return i;
           }
         }
@@ -786,22 +787,22 @@ namespace App.Routing {
       return -2;
     }
 
-    public bool TryGetCost(RouteCandidate p, out double lat, out double lon, out int ss) {
-      int i = FindRuleIndex(p);
+    public bool TryGetCost(RouteCandidate candidate, out double lower, out double upper, out int depth) {
+      int i = FindRuleIndex(candidate);
       // No applicable entry: all outputs become -1 and the call reports false.
       if (i == -2) {
-        lat = lon = -1;
-        ss = -1;
+        lower = upper = -1;
+        depth = -1;
         return false;
       }
       if (i == -1) {
-        lat = Lower;
-        lon = Upper;
-        ss = Depth;
+        lower = Lower;
+        upper = Upper;
+        depth = Depth;
       } else {
-        lat = (double) Rules[i].Lower;
-        lon = (double) Rules[i].Upper;
-        ss = (int) Rules[i].Depth;
+        lower = (double) Rules[i].Lower;
+        upper = (double) Rules[i].Upper;
+        depth = (int) Rules[i].Depth;
       }
       return true;
     }
