@@ -117,7 +117,7 @@ namespace Routing {
       if (other == null) {
         return false;
       }
-      return (object) other == (object) this || other.id == id;
+      return other == this || other.id == id;
     }
 
     public override int GetHashCode() {
@@ -201,7 +201,7 @@ namespace App.Routing {
         return false;
       }
 			// Arrays and the tag are compared by reference, the area by value.
-			if (other.Endpoints == Endpoints && (object) other.Tag == (object) Tag && other.Slot == Slot && other.MatchMode == MatchMode && other.CargoId == CargoId && other.Label == Label && other.CargoType == CargoType && other.Priority == Priority && other.Order == Order && other.Groups == Groups && other.Groups == Groups) {
+			if (other.Endpoints == Endpoints && other.Tag == Tag && other.Slot == Slot && other.MatchMode == MatchMode && other.CargoId == CargoId && other.Label == Label && other.CargoType == CargoType && other.Priority == Priority && other.Order == Order && other.Groups == Groups && other.Groups == Groups) {
 				if (other.Area == null && Area == null || other.Area != null && other.Area.Equals(area)) {
 					if (other.Payload == Payload && other.Weight == Weight) {
 	          return other.Distance == Distance;
@@ -392,7 +392,7 @@ namespace App.Routing {
       // groups 0 and 2, every member of its group gets mask 5. Under Phase.Different a group's own
       // bit stays clear, because its members share one slot.
       for (int i = 0; i < groupCount; i++) {
-        RouteCandidate representative = (RouteCandidate) representatives[i];
+        RouteCandidate representative = representatives[i];
         ulong mask = 0;
         for (int j = 0; j < stops.Length; j++) {
           if (representative.CanShareWith(stops[j].GetRestrictions())) {
@@ -426,7 +426,7 @@ namespace App.Routing {
         bool found = false;
         for (int i = 0; i < endpoints.Length; i++) {
           // Endpoints match by reference, not by value.
-          if ((object) endpoints[i] == (object) segment) {
+          if (endpoints[i] == segment) {
             found = true;
             break;
           }
@@ -541,7 +541,7 @@ namespace App.Routing {
     /// Determines whether the given port is equal to this one with regards to grouping information exclusively 
     /// </summary> 
     public bool EquivalentTo(RouteCandidate another, bool compareEndpoints, bool comparePriority) {
-      if ((object) another == (object) this) {
+      if (another == this) {
         return true;
       }
       if (another.matchMode != matchMode) {
@@ -592,7 +592,7 @@ namespace App.Routing {
           for (int i = 0; i < another.endpoints.Length; i++) {
             bool found = false;
             for (int j = 0; j < endpoints.Length; j++) {
-              if ((object) another.endpoints[i] == (object) endpoints[j]) {
+              if (another.endpoints[i] == endpoints[j]) {
                 found = true;
                 break;
               }
@@ -800,9 +800,9 @@ namespace App.Routing {
         upper = Upper;
         depth = Depth;
       } else {
-        lower = (double) Rules[i].Lower;
-        upper = (double) Rules[i].Upper;
-        depth = (int) Rules[i].Depth;
+        lower = Rules[i].Lower;
+        upper = Rules[i].Upper;
+        depth = Rules[i].Depth;
       }
       return true;
     }
