@@ -236,10 +236,10 @@ namespace Routing
                 }
                 try
                 {
-                    ResultBucket tempGenerations;
+                    ResultBucket bucket;
                     if (this.singleBucket)
                     {
-                        tempGenerations = this.buckets[0];
+                        bucket = this.buckets[0];
                     }
                     else
                     {
@@ -249,9 +249,9 @@ namespace Routing
                         {
                             this.nextBucket = 0;
                         }
-                        tempGenerations = this.buckets[this.nextBucket++];
+                        bucket = this.buckets[this.nextBucket++];
                     }
-                    if (tempGenerations == null)
+                    if (bucket == null)
                     {
                         result = null;
                     }
@@ -264,12 +264,12 @@ namespace Routing
                         case TimingType.SecondsSinceLastImprovement:
                         case TimingType.IterationsSinceLastImprovement:
                         {
-                            int num = 0;
+                            int routeCount = 0;
                             // Starts high and narrows toward MinRoutes + 3 as progress grows. With
                             // Min 10 and Max 20, progress 0 gives 8 + 3 + 10 = 21, progress 0.5
                             // gives 17 and progress 1 gives 13.
-                            num = (int)((tempGenerations.MaxRoutes - tempGenerations.MinRoutes - 2) * (1.0 - progress)) + 3;
-                            num += tempGenerations.MinRoutes;
+                            routeCount = (int)((bucket.MaxRoutes - bucket.MinRoutes - 2) * (1.0 - progress)) + 3;
+                            routeCount += bucket.MinRoutes;
                             this.generationIndex = (int)(progress * this.maxBuckets);
                             if (this.generationIndex < 1)
                             {
@@ -280,13 +280,13 @@ namespace Routing
                                 this.generationIndex = this.maxBuckets - 1;
                             }
                             // Keeps the index inside Results and not below the stored minimum.
-                            if (num >= tempGenerations.Results.Length)
+                            if (routeCount >= bucket.Results.Length)
                             {
-                                num = tempGenerations.Results.Length - 1;
+                                routeCount = bucket.Results.Length - 1;
                             }
-                            if (num < tempGenerations.MinRoutes)
+                            if (routeCount < bucket.MinRoutes)
                             {
-                                num = tempGenerations.MinRoutes;
+                                routeCount = bucket.MinRoutes;
                             }
                             this.iterations++;
                             if (this.timing.TimeType == TimingType.NumberOfIterations || this.timing.TimeType == TimingType.IterationsSinceLastImprovement)
@@ -301,17 +301,17 @@ namespace Routing
                             }
                             // Moves up to the next route count that has a result not yet marked in
                             // flags.
-                            while (num < tempGenerations.Results.Length && (tempGenerations.Results[num] == null || this.flags.IsMarked(tempGenerations.Results[num])))
+                            while (routeCount < bucket.Results.Length && (bucket.Results[routeCount] == null || this.flags.IsMarked(bucket.Results[routeCount])))
                             {
-                                num++;
+                                routeCount++;
                             }
-                            if (num == tempGenerations.Results.Length || tempGenerations.Results[num] == null)
+                            if (routeCount == bucket.Results.Length || bucket.Results[routeCount] == null)
                             {
                                 result = null;
                             }
                             else
                             {
-                                result = tempGenerations.Results[num].CloneResult(pool, false);
+                                result = bucket.Results[routeCount].CloneResult(pool, false);
                             }
                             break;
                         }
@@ -390,23 +390,23 @@ namespace Routing
                     {
                         this.buckets[0] = new ResultBucket(result, ref history, pool, this.singleBucket);
                     }
-                    ResultBucket tempGenerations = this.buckets[0];
+                    ResultBucket bucket = this.buckets[0];
                     // Keeps the best result per route count. NrRoutes must be below
                     // Results.Length.
-                    if (tempGenerations.Results[result.NrRoutes] == null || RouteSearch.CompareFull(result, tempGenerations.Results[result.NrRoutes]) == -1)
+                    if (bucket.Results[result.NrRoutes] == null || RouteSearch.CompareFull(result, bucket.Results[result.NrRoutes]) == -1)
                     {
-                        if (tempGenerations.Results[result.NrRoutes] != null)
+                        if (bucket.Results[result.NrRoutes] != null)
                         {
-                            pool.Return(ref tempGenerations.Results[result.NrRoutes]);
+                            pool.Return(ref bucket.Results[result.NrRoutes]);
                         }
-                        tempGenerations.Results[result.NrRoutes] = result.CloneResult(pool, false);
-                        if (tempGenerations.MinRoutes > result.NrRoutes)
+                        bucket.Results[result.NrRoutes] = result.CloneResult(pool, false);
+                        if (bucket.MinRoutes > result.NrRoutes)
                         {
-                            tempGenerations.MinRoutes = result.NrRoutes;
+                            bucket.MinRoutes = result.NrRoutes;
                         }
-                        if (tempGenerations.MaxRoutes < result.NrRoutes)
+                        if (bucket.MaxRoutes < result.NrRoutes)
                         {
-                            tempGenerations.MaxRoutes = result.NrRoutes;
+                            bucket.MaxRoutes = result.NrRoutes;
                         }
                     }
                 }
@@ -424,18 +424,18 @@ namespace Routing
                         }
                         else
                         {
-                            int num = this.bucketCount;
+                            int count = this.bucketCount;
                             if (this.bucketCount == this.maxBuckets)
                             {
                                 // Frees the worst bucket first, so the shift below can't overflow
                                 // the array.
                                 this.buckets[this.bucketCount - 1].Release(pool);
                                 this.buckets[this.bucketCount - 1] = null;
-                                num--;
+                                count--;
                                 this.liveBuckets--;
                             }
-                            i = num;
-                            for (int j = 0; j < num; j++)
+                            i = count;
+                            for (int j = 0; j < count; j++)
                             {
                                 // A duplicate of an existing best is dropped. If the last slot was
                                 // freed above, the count shrinks to match.
@@ -453,7 +453,7 @@ namespace Routing
                                     break;
                                 }
                             }
-                            for (int k = num - 1; k >= i; k--)
+                            for (int k = count - 1; k >= i; k--)
                             {
                                 // Bounds the shift so it never writes past the last slot.
                                 if (k < this.maxBuckets - 1)
