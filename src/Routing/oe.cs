@@ -195,9 +195,7 @@ namespace Routing
                 result = 1.0;
                 break;
             default:
-                string str = StringTable.GetString189();
-                TimingType timeType = this.timing.TimeType;
-                throw new InvalidArgumentRouteException(str + timeType.ToString());
+                throw new InvalidArgumentRouteException(StringTable.GetString189() + this.timing.TimeType.ToString());
             }
             // Latches the finish. After a watch reset or an iteration cut pushes the measure back
             // below the limit, the search still stays done.
@@ -319,9 +317,7 @@ namespace Routing
                         // done.
                         default:
                         {
-                            string str = StringTable.GetString190();
-                            TimingType timeType = this.timing.TimeType;
-                            throw new InvalidArgumentRouteException(str + timeType.ToString());
+                            throw new InvalidArgumentRouteException(StringTable.GetString190() + this.timing.TimeType.ToString());
                         }
                         }
                     }
