@@ -37,11 +37,11 @@ namespace Routing
             return this.intBuffer[0];
         }
 
-        public void ReadInt32Array(int count, int[] input)
+        public void ReadInt32Array(int count, int[] values)
         {
-            int len = 4 * count;
+            int byteCount = 4 * count;
             int offset = 0;
-            while (offset < len)
+            while (offset < byteCount)
             {
                 if (this.bufferPosition >= this.bufferLength)
                     FillBuffer();
@@ -54,20 +54,20 @@ namespace Routing
                 // A value may be split across two fills; BlockCopy works in byte offsets, so the
                 // tail lands correctly. For example, count 3 is 12 bytes: with an 8-byte buffer
                 // they are copied as 8 then 4.
-                int bytes = Math.Min(len - offset, bufferLength - bufferPosition);
+                int bytes = Math.Min(byteCount - offset, bufferLength - bufferPosition);
 
-                Buffer.BlockCopy(buffer, bufferPosition, input, offset, bytes);
+                Buffer.BlockCopy(buffer, bufferPosition, values, offset, bytes);
 
                 offset += bytes;
                 bufferPosition += bytes;
             }
         }
 
-        public void ReadDoubleArray(int count, double[] input)
+        public void ReadDoubleArray(int count, double[] values)
         {
-            int len = 8 * count;
+            int byteCount = 8 * count;
             int offset = 0;
-            while (offset < len)
+            while (offset < byteCount)
             {
                 if (this.bufferPosition >= this.bufferLength)
                     FillBuffer();
@@ -75,9 +75,9 @@ namespace Routing
                 if (bufferLength == 0)
                     throw new FileIORouteException(StringTable.GetString72());
 
-                int bytes = Math.Min(len - offset, bufferLength - bufferPosition);
+                int bytes = Math.Min(byteCount - offset, bufferLength - bufferPosition);
 
-                Buffer.BlockCopy(buffer, bufferPosition, input, offset, bytes);
+                Buffer.BlockCopy(buffer, bufferPosition, values, offset, bytes);
 
                 offset += bytes;
                 bufferPosition += bytes;
@@ -90,25 +90,25 @@ namespace Routing
         /// </summary>
         public Array ReadArray(int count, Type type)
         {
-            int q;
+            int elementSize;
             if (type == typeof(Int32))
-                q = 4;
+                elementSize = 4;
             else if (type == typeof(Int64))
-                q = 8;
+                elementSize = 8;
             else if (type == typeof(UInt32))
-                q = 4;
+                elementSize = 4;
             else if (type == typeof(Int16))
-                q = 2;
+                elementSize = 2;
             else if (type == typeof(UInt16))
-                q = 2;
+                elementSize = 2;
             else if (type == typeof(Char))
-                q = 2;
+                elementSize = 2;
             else if (type == typeof(Byte))
-                q = 1;
+                elementSize = 1;
             else if (type == typeof(float))
-                q = 4;
+                elementSize = 4;
             else if (type == typeof(double))
-                q = 8;
+                elementSize = 8;
             else
                 throw new InvalidArgumentRouteException(StringTable.GetString73() + type.ToString());
 
@@ -117,9 +117,9 @@ namespace Routing
             // filled.
             Array result = Array.CreateInstance(type, count + reservedCount);
 
-            int len = q * count;
+            int byteCount = elementSize * count;
             int offset = 0;
-            while (offset < len)
+            while (offset < byteCount)
             {
                 if (this.bufferPosition >= this.bufferLength)
                     FillBuffer();
@@ -127,7 +127,7 @@ namespace Routing
                 if (bufferLength == 0)
                     throw new FileIORouteException(StringTable.GetString72());
 
-                int bytes = Math.Min(len - offset, bufferLength - bufferPosition);
+                int bytes = Math.Min(byteCount - offset, bufferLength - bufferPosition);
 
                 Buffer.BlockCopy(buffer, bufferPosition, result, offset, bytes);
 

@@ -40,38 +40,38 @@ namespace Routing
         }
 
         /// <summary>
-        /// The third argument is an element count starting at start, not an end index. For an int
-        /// array with start 2 and end 3, 12 bytes are copied from byte offset 8. The element type
-        /// is taken from element 0, and a null or empty array writes nothing.
+        /// count elements are written, beginning at element start. For an int array with start 2
+        /// and count 3, 12 bytes are copied from byte offset 8. The element type is taken from
+        /// element 0, and a null or empty array writes nothing.
         /// </summary>
-        public void Write(Array array, int start, int end)
+        public void Write(Array array, int start, int count)
         {
             if (array == null || array.Length == 0)
                 return;
 
-            int q;
+            int elementSize;
             if (array.GetValue(0) is Byte)
-                q = 1;
+                elementSize = 1;
             else if (array.GetValue(0) is Int16)
-                q = 2;
+                elementSize = 2;
             else if (array.GetValue(0) is UInt16)
-                q = 2;
+                elementSize = 2;
             else if (array.GetValue(0) is Char)
-                q = 2;
+                elementSize = 2;
             else if (array.GetValue(0) is Int32)
-                q = 4;
+                elementSize = 4;
             else if (array.GetValue(0) is UInt32)
-                q = 4;
+                elementSize = 4;
             else if (array.GetValue(0) is Int64)
-                q = 8;
+                elementSize = 8;
             else if (array.GetValue(0) is float)
-                q = 4;
+                elementSize = 4;
             else if (array.GetValue(0) is double)
-                q = 8;
+                elementSize = 8;
             else
                 throw new InvalidArgumentRouteException(StringTable.GetString74() + array.GetValue(0).GetType().ToString());
 
-            int length = q * end;
+            int length = elementSize * count;
             // ">=" flushes even when the data would exactly fill the buffer.
             if (length + position >= capacity)
                 Flush();
@@ -82,7 +82,7 @@ namespace Routing
                 buffer = new byte[length];
                 capacity = buffer.Length;
             }
-            Buffer.BlockCopy(array, start * q, buffer, position, length);
+            Buffer.BlockCopy(array, start * elementSize, buffer, position, length);
             position += length;
         }
 
