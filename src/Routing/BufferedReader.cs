@@ -146,9 +146,8 @@ namespace Routing
         private void FillBuffer()
         {
             bufferPosition = 0;
-            int byteLen = this.buffer.Length;
             // Read may return fewer bytes than requested, and returns 0 at end of stream.
-            bufferLength = reader.Read(buffer, 0, byteLen);
+            bufferLength = reader.Read(buffer, 0, this.buffer.Length);
         }
 
         public void SeekBackUnread()
