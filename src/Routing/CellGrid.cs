@@ -160,8 +160,8 @@ namespace Routing
             this.maxY = maxY;
             // Example: minX 0, maxX 12 and 6 columns give cellWidth 2.0, so column 2 spans 4.0 to
             // 6.0.
-            this.cellWidth = (maxX - minX) / (double) horizontalDivisions;
-            this.cellHeight = (maxY - minY) / (double) verticalDivisions;
+            this.cellWidth = (maxX - minX) / horizontalDivisions;
+            this.cellHeight = (maxY - minY) / verticalDivisions;
             this.blockedCount = 0;
         }
 
@@ -173,7 +173,7 @@ namespace Routing
             // Truncates toward zero, then clamps, so points left of or beyond the grid map to the
             // edge columns. With 6 columns over 0..12, x = 5 gives 2, and x = 12 gives 6, which is
             // clamped to 5.
-            int column = (int) ((double) this.columns * (x - this.minX) / (this.maxX - this.minX));
+            int column = (int) (this.columns * (x - this.minX) / (this.maxX - this.minX));
             if (column >= this.columns)
             {
                 column = this.columns - 1;
@@ -191,7 +191,7 @@ namespace Routing
         public int RowAt(double y)
         {
             // Same rule as ColumnAt; y = maxY lands in the last row.
-            int row = (int) ((double) this.rows * (y - this.minY) / (this.maxY - this.minY));
+            int row = (int) (this.rows * (y - this.minY) / (this.maxY - this.minY));
             if (row >= this.rows)
             {
                 row = this.rows - 1;
@@ -207,13 +207,13 @@ namespace Routing
         /// X coordinate at the center of grid.
         /// </summary>
         /// <param name="i">Grid Index</param>
-        public double CenterX(int i) { return this.minX + ((double) i + 0.5) * this.cellWidth; }
+        public double CenterX(int i) { return this.minX + (i + 0.5) * this.cellWidth; }
 
         /// <summary>
         /// Y coordinate at the center of grid.
         /// </summary>
         /// <param name="j">Grid Index</param>
-        public double CenterY(int j) { return this.minY + ((double) j + 0.5) * this.cellHeight; }
+        public double CenterY(int j) { return this.minY + (j + 0.5) * this.cellHeight; }
 
         /// <summary>
         /// Retrieves the bounds of a grid cell
@@ -222,10 +222,10 @@ namespace Routing
         {
             // Cell i + 1 starts exactly where cell i ends, so adjacent cells share their borders.
             // There is no range check on i or j.
-            x1 = this.minX + (double) i * this.cellWidth;
-            y1 = this.minY + (double) j * this.cellHeight;
-            x2 = this.minX + (double) (i + 1) * this.cellWidth;
-            y2 = this.minY + (double) (j + 1) * this.cellHeight;
+            x1 = this.minX + i * this.cellWidth;
+            y1 = this.minY + j * this.cellHeight;
+            x2 = this.minX + (i + 1) * this.cellWidth;
+            y2 = this.minY + (j + 1) * this.cellHeight;
         }
 
         /// <summary>
@@ -380,7 +380,7 @@ namespace Routing
                 {
                     // Cells are tested against the map one rectangle at a time and only while
                     // Empty, so states set earlier are kept.
-                    if (this.bounds.IsOpenArea((double) column * this.cellWidth + this.minX, (double) row * this.cellHeight + this.minY, (double) (column + 1) * this.cellWidth + this.minX, (double) (row + 1) * this.cellHeight + this.minY))
+                    if (this.bounds.IsOpenArea(column * this.cellWidth + this.minX, row * this.cellHeight + this.minY, (column + 1) * this.cellWidth + this.minX, (row + 1) * this.cellHeight + this.minY))
                     {
                         this.cells[column, row] = CellState.Open;
                     }
@@ -397,7 +397,7 @@ namespace Routing
                         // 15000.
                         if (count + 4 >= stack.Length)
                         {
-                            Array.Resize<int>(ref stack, (int) ((double) stack.Length * 1.5));
+                            Array.Resize<int>(ref stack, (int) (stack.Length * 1.5));
                         }
                         if (column < this.columns - 1 && this.cells[column + 1, row] == CellState.Empty)
                         {
@@ -426,8 +426,8 @@ namespace Routing
         public void Classify()
         {
             // These are the same values as cellWidth and cellHeight.
-            double width = (this.maxX - this.minX) / (double) this.columns;
-            double height = (this.maxY - this.minY) / (double) this.rows;
+            double width = (this.maxX - this.minX) / this.columns;
+            double height = (this.maxY - this.minY) / this.rows;
             // Resets the counter and reclassifies every cell, overwriting whatever FloodFill or
             // ClearInteriorCells left.
             this.blockedCount = 0;
@@ -435,7 +435,7 @@ namespace Routing
             {
                 for (int j = 0; j < this.rows; j++)
                 {
-                    if (this.bounds.IsOpenArea((double) i * width + this.minX, (double) j * height + this.minY, (double) (i + 1) * width + this.minX, (double) (j + 1) * height + this.minY))
+                    if (this.bounds.IsOpenArea(i * width + this.minX, j * height + this.minY, (i + 1) * width + this.minX, (j + 1) * height + this.minY))
                     {
                         this.cells[i, j] = CellState.Open;
                     }
