@@ -54,28 +54,28 @@ namespace Routing
         /// Strings are taken in the given order without sorting, so callers must pass them already
         /// in comparer order for lookups to work.
         /// </summary>
-        public CharArrayTable(string[] ss)
+        public CharArrayTable(string[] strings)
         {
-            this.entries = new char[ss.Length][];
-            this.count = ss.Length;
-            for (int i = 0; i < ss.Length; i++)
+            this.entries = new char[strings.Length][];
+            this.count = strings.Length;
+            for (int i = 0; i < strings.Length; i++)
             {
-                this.entries[i] = ss[i].ToCharArray();
-                this.totalLength += ss[i].Length;
+                this.entries[i] = strings[i].ToCharArray();
+                this.totalLength += strings[i].Length;
             }
             this.comparer = new CharArrayTable.CharArrayComparer();
         }
 
         /// <summary>
-        /// The array is adopted without copying, with no spare slots, and str is trusted as the
-        /// total length.
+        /// The array is adopted without copying, with no spare slots, and totalLength is trusted as
+        /// the total length.
         /// </summary>
-        public CharArrayTable(char[][] cs, int str)
+        public CharArrayTable(char[][] arrays, int totalLength)
         {
-            this.entries = cs;
-            this.count = cs.Length;
+            this.entries = arrays;
+            this.count = arrays.Length;
             this.comparer = new CharArrayTable.CharArrayComparer();
-            this.totalLength = str;
+            this.totalLength = totalLength;
         }
 
         /// <summary>
@@ -88,9 +88,9 @@ namespace Routing
             this.entries = null;
         }
 
-        public char[] Intern(char[] ch)
+        public char[] Intern(char[] chars)
         {
-            int index = Array.BinarySearch<char[]>(this.entries, 0, this.count, ch, this.comparer);
+            int index = Array.BinarySearch<char[]>(this.entries, 0, this.count, chars, this.comparer);
             if (index < 0)
             {
                 index = ~index;
@@ -100,35 +100,35 @@ namespace Routing
                 if (++this.count >= this.entries.Length)
                     Array.Resize<char[]>(ref this.entries, this.entries.Length + CharArrayTable.GrowStep);
                 Array.Copy(this.entries, index, this.entries, index + 1, this.count - index - 1);
-                this.entries[index] = ch;
-                this.totalLength += ch.Length;
-                return ch;
+                this.entries[index] = chars;
+                this.totalLength += chars.Length;
+                return chars;
             }
             return this.entries[index];
         }
 
-        public char[] Intern(string st)
+        public char[] Intern(string text)
         {
-            return this.Intern(st.ToCharArray());
+            return this.Intern(text.ToCharArray());
         }
 
         /// <summary>
-        /// chars is the number of arrays taken from chs, not a character count; null entries are
-        /// skipped. Array.Sort is unstable, so which of two equal arrays survives deduplication is
-        /// undefined, and an interned instance can be replaced.
+        /// arrayCount is the number of arrays taken from arrays, not a character count; null
+        /// entries are skipped. Array.Sort is unstable, so which of two equal arrays survives
+        /// deduplication is undefined, and an interned instance can be replaced.
         /// </summary>
-        public void AddRange(char[][] chs, int chars)
+        public void AddRange(char[][] arrays, int arrayCount)
         {
-            if (chs == null || chs.Length == 0 || chars == 0)
+            if (arrays == null || arrays.Length == 0 || arrayCount == 0)
                 return;
 
-            // Grows by chars, which may exceed what is needed once nulls are skipped.
-            if (this.count + chars >= this.entries.Length)
-                Array.Resize<char[]>(ref this.entries, this.entries.Length + chars);
+            // Grows by arrayCount, which may exceed what is needed once nulls are skipped.
+            if (this.count + arrayCount >= this.entries.Length)
+                Array.Resize<char[]>(ref this.entries, this.entries.Length + arrayCount);
 
-            for (int i = 0; i < chars; i++)
-                if (chs[i] != null)
-                    this.entries[this.count++] = chs[i];
+            for (int i = 0; i < arrayCount; i++)
+                if (arrays[i] != null)
+                    this.entries[this.count++] = arrays[i];
 
             Array.Sort<char[]>(this.entries, 0, this.count, this.comparer);
             int index = 0;
@@ -146,39 +146,39 @@ namespace Routing
 
         /// <summary>
         /// Both tables must be in comparer order. On ties this table's array is kept, and the
-        /// result reserves GrowStep spare slots for later Intern calls. list is left unchanged.
+        /// result reserves GrowStep spare slots for later Intern calls. other is left unchanged.
         /// </summary>
-        public void Merge(CharArrayTable list)
+        public void Merge(CharArrayTable other)
         {
-            if (list == null || list.count == 0)
+            if (other == null || other.count == 0)
                 return;
 
-            char[][] res = new char[list.count + this.count + CharArrayTable.GrowStep][];
-            int indexThis = 0, indexList = 0, index = 0, chars = 0;
-            while (indexThis < this.count || indexList < list.count)
+            char[][] merged = new char[other.count + this.count + CharArrayTable.GrowStep][];
+            int indexThis = 0, indexOther = 0, index = 0, chars = 0;
+            while (indexThis < this.count || indexOther < other.count)
             {
-                char[] temp = null;
-                if (indexThis < this.count && indexList < list.count)
+                char[] next = null;
+                if (indexThis < this.count && indexOther < other.count)
                 {
-                    int resultCompare = CompareChars(this.entries[indexThis], list.entries[indexList]);
+                    int resultCompare = CompareChars(this.entries[indexThis], other.entries[indexOther]);
                     if (resultCompare < 0)
-                        temp = this.entries[indexThis++];
+                        next = this.entries[indexThis++];
                     else if (resultCompare > 0)
-                        temp = list.entries[indexList++];
+                        next = other.entries[indexOther++];
                     else
-                        temp = this.entries[indexThis++];
+                        next = this.entries[indexThis++];
                 }
                 else if (indexThis < this.count)
-                    temp = this.entries[indexThis++];
-                else if (indexList < list.count)
-                    temp = list.entries[indexList++];
+                    next = this.entries[indexThis++];
+                else if (indexOther < other.count)
+                    next = other.entries[indexOther++];
 
-                if (index != 0 && (CompareChars(res[index - 1], temp) == 0))
+                if (index != 0 && (CompareChars(merged[index - 1], next) == 0))
                     continue;
-                res[index++] = temp;
-                chars += temp.Length;
+                merged[index++] = next;
+                chars += next.Length;
             }
-            this.entries = res;
+            this.entries = merged;
             this.totalLength = chars;
             this.count = index;
         }
@@ -195,21 +195,21 @@ namespace Routing
 
         public int TotalLength() { return totalLength; }
 
-        public int IndexOf(string st)
+        public int IndexOf(string text)
         {
-            return this.IndexOf(st.ToCharArray());
+            return this.IndexOf(text.ToCharArray());
         }
 
-        public int IndexOf(char[] ch)
+        public int IndexOf(char[] chars)
         {
             // A miss returns -1 rather than the insertion point that BinarySearch encodes.
-            int index = Array.BinarySearch<char[]>(this.entries, 0, this.count, ch, this.comparer);
+            int index = Array.BinarySearch<char[]>(this.entries, 0, this.count, chars, this.comparer);
             return index < 0 ? -1 : index;
         }
 
-        public char[] Find(char[] ch)
+        public char[] Find(char[] chars)
         {
-            int index = Array.BinarySearch<char[]>(this.entries, 0, this.count, ch, this.comparer);
+            int index = Array.BinarySearch<char[]>(this.entries, 0, this.count, chars, this.comparer);
             return index < 0 ? null : entries[index];
         }
 
