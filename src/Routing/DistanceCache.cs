@@ -53,7 +53,7 @@ namespace Routing
             
             public RouteOptions Options;
             
-            public App.Routing.RoadGraph Vehicle;
+            public App.Routing.RoadGraph Network;
             
             private MatrixEntry probe = new MatrixEntry(0, 0);
             
@@ -62,7 +62,7 @@ namespace Routing
                 // Holds its own Clone() of the options, which GetProfile compares with Equals to
                 // match this profile.
                 Options = calculator.Options.Clone();
-                Vehicle = calculator.Network;
+                Network = calculator.Network;
                 entries = new List<MatrixEntry>();
                 comparer = new EntryComparer();
             }
@@ -117,8 +117,7 @@ namespace Routing
                 {
                     entries.Sort(new Comparison<MatrixEntry>(CompareEntries));
 
-                    List<MatrixEntry> lst;
-                    lst = lst = new List<MatrixEntry>();
+                    List<MatrixEntry> unique = new List<MatrixEntry>();
                     for (int i = 0; i < entries.Count; i++)
                     {
                         while (i < entries.Count - 1 &&
@@ -126,9 +125,9 @@ namespace Routing
                         {
                             i++;
                         }
-                        lst.Add(entries[i]);
+                        unique.Add(entries[i]);
                     }
-                    entries = lst;
+                    entries = unique;
                     sorted = true;
                 }
             }
@@ -140,15 +139,15 @@ namespace Routing
             }
 
             
-            public void Store(int from, int to, double dist, double tm)
+            public void Store(int from, int to, double distance, double time)
             {
                 // Diagonal pairs are never stored. TryGet and Contains answer them directly, with
                 // zero distance and time.
                 if (from == to) return;
                 probe.From = from;
                 probe.To = to;
-                probe.Time = tm;
-                probe.Distance = dist;
+                probe.Time = time;
+                probe.Distance = distance;
                 // MatrixEntry is a struct, so Add copies probe, and reusing probe afterwards does
                 // not alter stored entries.
                 entries.Add(probe);
@@ -176,14 +175,14 @@ namespace Routing
 
                 // BinarySearch needs the list ordered by the same rule as the Sort in Normalize,
                 // so EntryComparer and CompareEntries must stay identical.
-                int n = entries.BinarySearch(probe, comparer);
-                if (n < 0)
+                int index = entries.BinarySearch(probe, comparer);
+                if (index < 0)
                 {
                     distance = time = -1;
                     return false;
                 }
-                time = entries[n].Time;
-                distance = entries[n].Distance;
+                time = entries[index].Time;
+                distance = entries[index].Distance;
                 return true;
             }
 
@@ -201,8 +200,8 @@ namespace Routing
                 probe.Time = -1;
                 probe.Distance = -1;
 
-                int n = entries.BinarySearch(probe, comparer);
-                if (n < 0)
+                int index = entries.BinarySearch(probe, comparer);
+                if (index < 0)
                 {
                     return false;
                 }
@@ -292,10 +291,10 @@ namespace Routing
             {
                 for (int j = i + 1; j < stops.Length; j++)
                 {
-                    var x2 = profile.Contains(stops[i].NodeIndex, stops[j].NodeIndex);
-                    var y2 = profile.Contains(stops[j].NodeIndex, stops[i].NodeIndex);
+                    var forward = profile.Contains(stops[i].NodeIndex, stops[j].NodeIndex);
+                    var backward = profile.Contains(stops[j].NodeIndex, stops[i].NodeIndex);
 
-                    if (!x2 || !y2)
+                    if (!forward || !backward)
                     {
                         return false;
                     }
@@ -306,11 +305,11 @@ namespace Routing
         
         private double[][] ComputeDistanceMatrix(App.Routing.FleetRouteCalculator calculator, RouteStop[] stops, ProfileCache profile)
         {
-            var dst = calculator.GetAccuracyMatrix(stops, DistanceMatrixAccuracy.Accurate);
-            if (dst == null) return null;
-            for (int i = 0; i < dst.Length; i++)
+            var matrix = calculator.GetAccuracyMatrix(stops, DistanceMatrixAccuracy.Accurate);
+            if (matrix == null) return null;
+            for (int i = 0; i < matrix.Length; i++)
             {
-                for (int j = 0; j < dst[i].Length; j++)
+                for (int j = 0; j < matrix[i].Length; j++)
                 {
                     if (i == j)
                     {
@@ -322,27 +321,27 @@ namespace Routing
                     // is asked again on each call.
                     if (calculator.Options.GetRouteKind() == ComputeMode.Distance)
                     {
-                        profile.Store(stops[i].NodeIndex, stops[j].NodeIndex, dst[i][j], -1d);
+                        profile.Store(stops[i].NodeIndex, stops[j].NodeIndex, matrix[i][j], -1d);
                     }
                     else
                     {
                         if (calculator.Options.GetRouteKind() == ComputeMode.Shortest)
                         {
-                            profile.Store(stops[i].NodeIndex, stops[j].NodeIndex, -1d, dst[i][j]);
+                            profile.Store(stops[i].NodeIndex, stops[j].NodeIndex, -1d, matrix[i][j]);
                         }
                     }
                 }
             }
-            return dst;
+            return matrix;
         }
         
         private Coordinate[][] ComputePairMatrix(App.Routing.FleetRouteCalculator calculator, RouteStop[] stops, ProfileCache profile)
         {
-            var dst = calculator.GetCostPairMatrixForRouteAccuracy(stops, DistanceMatrixAccuracy.Accurate);
-            if (dst == null) return null;
-            for (int i = 0; i < dst.Length; i++)
+            var matrix = calculator.GetCostPairMatrixForRouteAccuracy(stops, DistanceMatrixAccuracy.Accurate);
+            if (matrix == null) return null;
+            for (int i = 0; i < matrix.Length; i++)
             {
-                for (int j = 0; j < dst[i].Length; j++)
+                for (int j = 0; j < matrix[i].Length; j++)
                 {
                     if (i == j)
                     {
@@ -352,11 +351,11 @@ namespace Routing
                     // BuildPairMatrix reads them back in the same order.
                     if (calculator.Options.GetRouteKind() == ComputeMode.Best)
                     {
-                        profile.Store(stops[i].NodeIndex, stops[j].NodeIndex, dst[i][j].X, dst[i][j].Y);
+                        profile.Store(stops[i].NodeIndex, stops[j].NodeIndex, matrix[i][j].X, matrix[i][j].Y);
                     }
                 }
             }
-            return dst;
+            return matrix;
         }
         
         /// <summary>
@@ -369,7 +368,7 @@ namespace Routing
             ProfileCache profile = null;
             for (int i = 0; i < profiles.Count; i++)
             {
-                if (profiles[i].Vehicle == calculator.Network && calculator.Options.Equals(profiles[i].Options))
+                if (profiles[i].Network == calculator.Network && calculator.Options.Equals(profiles[i].Options))
                 {
                     profile = profiles[i];
                 }
@@ -391,21 +390,21 @@ namespace Routing
         {
             var result = new double[stops.Length][];
             {
-                double d1, d2;
+                double distance, time;
                 
                 for (int i = 0; i < result.Length; i++)
                 {
                     result[i] = new double[stops.Length];
                     for (int j = 0; j < result[i].Length; j++)
                     {
-                        profile.TryGet(stops[i].NodeIndex, stops[j].NodeIndex, out d1, out d2);
+                        profile.TryGet(stops[i].NodeIndex, stops[j].NodeIndex, out distance, out time);
                         if (mode == ComputeMode.Distance)
                         {
-                            result[i][j] = d1;
+                            result[i][j] = distance;
                         }
                         else if (mode == ComputeMode.Shortest)
                         {
-                            result[i][j] = d2;
+                            result[i][j] = time;
                         }
                     }
                 }
@@ -421,17 +420,17 @@ namespace Routing
         {
             var result = new Coordinate[stops.Length][];
             {
-                double d1, d2;
+                double distance, time;
                 
                 for (int i = 0; i < result.Length; i++)
                 {
                     result[i] = new Coordinate[stops.Length];
                     for (int j = 0; j < result[i].Length; j++)
                     {
-                        profile.TryGet(stops[i].NodeIndex, stops[j].NodeIndex, out d1, out d2);
+                        profile.TryGet(stops[i].NodeIndex, stops[j].NodeIndex, out distance, out time);
 
-                        result[i][j].X = d1;
-                        result[i][j].Y = d2;
+                        result[i][j].X = distance;
+                        result[i][j].Y = time;
                     }
                 }
             }
@@ -456,8 +455,8 @@ namespace Routing
         /// <summary>
         /// Trims until the summed entry count is at most MaxEntries, always taking from
         /// profiles[0], the earliest-created profile still held. When the excess is larger than
-        /// that profile, the whole profile is dropped. Otherwise only the last z entries of its
-        /// current list are removed. Example: with a limit of 10, a total of 14 and a first profile
+        /// that profile, the whole profile is dropped. Otherwise only that many entries are removed
+        /// from the end of its current list. Example: with a limit of 10, a total of 14 and a first profile
         /// holding 3, that profile is dropped (total 11), then the next profile loses its last
         /// entry.
         /// </summary>
@@ -467,18 +466,18 @@ namespace Routing
 
             while (count > maxEntries)
             {
-                int z = count - maxEntries;
-                if (z > profiles[0].EntryCount)
+                int excess = count - maxEntries;
+                if (excess > profiles[0].EntryCount)
                 {
                     count -= profiles[0].EntryCount;
                     profiles.RemoveAt(0);
                 }
                 else
                 {
-                    // When z equals the profile's whole size, this branch empties the profile but
-                    // keeps it in the list.
-                    profiles[0].RemoveRange(profiles[0].EntryCount - z, z);
-                    count -= z;
+                    // When excess equals the profile's whole size, this branch empties the profile
+                    // but keeps it in the list.
+                    profiles[0].RemoveRange(profiles[0].EntryCount - excess, excess);
+                    count -= excess;
                 }
             }
         }
@@ -497,11 +496,11 @@ namespace Routing
             {
                 return ComputePairMatrix(calculator, stops, profile);
             }
-            var dst = BuildPairMatrix(profile, stops);
+            var matrix = BuildPairMatrix(profile, stops);
             // Trim runs only on this cached path. Entries stored by ComputePairMatrix or
             // ComputeDistanceMatrix can stay above the limit until a later cache hit.
             Trim();
-            return dst;
+            return matrix;
 
         }
 
@@ -519,9 +518,9 @@ namespace Routing
             {
                 return ComputeDistanceMatrix(calculator, stops, profile);
             }
-            var dst = BuildDistanceMatrix(calculator.Options.GetRouteKind(), profile, stops);
+            var matrix = BuildDistanceMatrix(calculator.Options.GetRouteKind(), profile, stops);
             Trim();
-            return dst;
+            return matrix;
         }
         
         /// <summary>
@@ -727,8 +726,8 @@ namespace Routing
                 }
                 App.Routing.RoadGraph network = Vehicle;
                 var km = network.DistanceGrid.ConvertDistance(TotalDistance, network.ElevationUnit, Unit.Kilometer);
-                var n = ServiceTime.TotalSeconds / 3600d;
-                return network.DistanceGrid.ConvertSpeed(km / n, SpeedUnit.KmPerHour, network.SpeedMeasure());
+                var hours = ServiceTime.TotalSeconds / 3600d;
+                return network.DistanceGrid.ConvertSpeed(km / hours, SpeedUnit.KmPerHour, network.SpeedMeasure());
             }
         }
 
