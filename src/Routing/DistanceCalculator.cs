@@ -521,20 +521,20 @@ namespace Routing
         /// gives infinity, or NaN if the distance is also 0.
         /// </summary>
         public double ComputeTravelTime( double distance, double speed ) {
-            double d = 0; // meters
+            double meters = 0;
 
             switch ( distanceUnit ) {
                     case Unit.Kilometer:
-                        d = distance * 1000;
+                        meters = distance * 1000;
                         break;
                     case Unit.Mile:
-                        d = distance * 1000 * KmPerMileFactor;
+                        meters = distance * 1000 * KmPerMileFactor;
                         break;
                     case Unit.Yard:
-                        d = distance * MetersPerYardFactor;
+                        meters = distance * MetersPerYardFactor;
                         break;
                     case Unit.Meter:
-                        d = distance;
+                        meters = distance;
                         break;
                     default:
                         throw new InvalidArgumentRouteException( StringTable.GetString40() + distanceUnit.ToString() );
@@ -542,16 +542,16 @@ namespace Routing
 
             switch ( speedUnit ) {
                 case SpeedUnit.KmPerHour:
-                    return d * 3.6 / speed;
+                    return meters * 3.6 / speed;
 
                 case SpeedUnit.MilesPerHour:
-                    return 3.6 * d / (speed * KmPerMileFactor);
+                    return 3.6 * meters / (speed * KmPerMileFactor);
 
                 case SpeedUnit.YardsPerSecond:
-                    return d / (speed * MetersPerYardFactor);
+                    return meters / (speed * MetersPerYardFactor);
 
                 case SpeedUnit.MetersPerSecond:
-                    return d / speed;
+                    return meters / speed;
 
                 default:
                     throw new InvalidArgumentRouteException( StringTable.GetString41() + speedUnit.ToString() );
@@ -583,11 +583,11 @@ namespace Routing
         }
 
         public double GetRouteDistance( RoadGraph graph, int from, int to ) {
-            double x; double y;
-            graph.GetNodeCoordinates( from, out x, out y );
-            double c1; double c2;
-            graph.GetNodeCoordinates( to, out c1, out c2 );
-            return ComputeDistance( method, distanceUnit, x, y, c1, c2 );
+            double fromX; double fromY;
+            graph.GetNodeCoordinates( from, out fromX, out fromY );
+            double toX; double toY;
+            graph.GetNodeCoordinates( to, out toX, out toY );
+            return ComputeDistance( method, distanceUnit, fromX, fromY, toX, toY );
         }
 
         public double GetDistanceToPoint( RoadGraph graph, int node, double px, double py ) {
@@ -640,12 +640,12 @@ namespace Routing
             if ( count == 0 )
                 return 0;
 
-            double g = 0;
+            double length = 0;
 
             for ( int i = 0; i < count-1; i++ )
-                g += ComputeDistance( distanceMethod, distanceUnit, points[i].X, points[i].Y, points[i+1].X, points[i+1].Y );
+                length += ComputeDistance( distanceMethod, distanceUnit, points[i].X, points[i].Y, points[i+1].X, points[i+1].Y );
 
-            return g;
+            return length;
         }
 
         /**
@@ -914,14 +914,14 @@ namespace Routing
 
             for ( int i = 0; i < ids.Length; ++i )
             {
-                int link_index;
+                int segment_index;
 
-                double tmp_x, tmp_y;
+                double near_x, near_y;
 
                 // Get the distance from this link:
 
                 double this_distance =
-                    FindNearestOnSegments( graph, x, y, ids[i], out link_index, out tmp_x, out tmp_y );
+                    FindNearestOnSegments( graph, x, y, ids[i], out segment_index, out near_x, out near_y );
 
                 // If it's closest, update our list:
 
@@ -929,9 +929,9 @@ namespace Routing
                 {
                     min_distance = this_distance;
                     linkId = ids[i];
-                    segmentIndex = link_index;
-                    nearestX = tmp_x;
-                    nearestY = tmp_y;
+                    segmentIndex = segment_index;
+                    nearestX = near_x;
+                    nearestY = near_y;
                 }
             }
 
@@ -967,17 +967,17 @@ namespace Routing
 
             for ( int i = 0; i < routes.Count; ++i ) {
                 int link_id;
-                int link_index;
+                int segment_index;
                 double px;
                 double py;
-                double this_distance = FindNearestInRoute( graph, x, y, routes[i], out link_id, out link_index, out px, out py );
+                double this_distance = FindNearestInRoute( graph, x, y, routes[i], out link_id, out segment_index, out px, out py );
 
                 // Strict < keeps the first route on ties. With no routes, the result is
                 // double.MaxValue, links is null and the ids are -1.
                 if ( this_distance < min_distance ) {
                     min_distance = this_distance;
                     linkId = link_id;
-                    segmentIndex = link_index;
+                    segmentIndex = segment_index;
                     closest_x = px;
                     closest_y = py;
                     links = routes[i];
@@ -1363,12 +1363,12 @@ namespace Routing
 
             if ( y > 90d ) y = 90d;
             if ( y < -90.0 ) y = -90;
-            double c = ConvertDistance( distance, distanceUnit, Unit.Meter );
+            double meters = ConvertDistance( distance, distanceUnit, Unit.Meter );
 
             // Degrees moved = 0.1 * meters / (meters per 0.1 degree). For example, 1000 m with a
             // factor of 11100 m moves about 0.009 degrees. The factor is taken at the starting
             // latitude only.
-            y = y + 0.1 * c / northFactors[( int ) ((y < 0 ? -y : y) * 10)];
+            y = y + 0.1 * meters / northFactors[( int ) ((y < 0 ? -y : y) * 10)];
 
             if ( y > 90d ) y = 90d;
             if ( y < -90d ) y = -90;
@@ -1732,21 +1732,21 @@ namespace Routing
             if ( from == to )
                 return TurnType.UTurn;
 
-            double x, y;
+            double fromX, fromY;
             
             // Both neighbours come from the link shape next to via, and via's own coordinates form
             // the corner of the turn.
-            GetLinkPointNear( graph, graph.FindLinkBetween( from, via ), via, out x, out y );
+            GetLinkPointNear( graph, graph.FindLinkBetween( from, via ), via, out fromX, out fromY );
 
-            double c1, c2;
+            double viaX, viaY;
 
-            graph.GetNodeCoordinates( via, out c1, out c2 );
+            graph.GetNodeCoordinates( via, out viaX, out viaY );
 
-            double x2, y2;
+            double toX, toY;
 
-            GetLinkPointNear( graph, graph.FindLinkBetween( via, to ), via, out x2, out y2 );
+            GetLinkPointNear( graph, graph.FindLinkBetween( via, to ), via, out toX, out toY );
 
-            return GetTurnType( x, y, c1, c2, x2, y2 );
+            return GetTurnType( fromX, fromY, viaX, viaY, toX, toY );
         }
 
         /// <summary>
@@ -1764,25 +1764,25 @@ namespace Routing
             // The pairs are tried in the order start/start, start/end, end/start, end/end. The
             // first shared node is the corner and the other two ends become from and to. Links
             // joined at both ends use the first match, and links sharing no node throw.
-            int d = graph.GetStartNode( from_link );
-            int g = graph.GetEndNode( from_link );
-            int h = graph.GetStartNode( to_link );
-            int i = graph.GetEndNode( to_link );
+            int fromStart = graph.GetStartNode( from_link );
+            int fromEnd = graph.GetEndNode( from_link );
+            int toStart = graph.GetStartNode( to_link );
+            int toEnd = graph.GetEndNode( to_link );
 
             // Find the node that the two links share:
-            if ( d == h ) {
-                return GetTurnTypeAtNode( graph, g, d, i );
+            if ( fromStart == toStart ) {
+                return GetTurnTypeAtNode( graph, fromEnd, fromStart, toEnd );
             }
-            if ( d == i ) {
-                return GetTurnTypeAtNode( graph, g, d, h );
+            if ( fromStart == toEnd ) {
+                return GetTurnTypeAtNode( graph, fromEnd, fromStart, toStart );
 
             }
-            if ( g == h ) {
-                return GetTurnTypeAtNode( graph, d, g, i );
+            if ( fromEnd == toStart ) {
+                return GetTurnTypeAtNode( graph, fromStart, fromEnd, toEnd );
 
             }
-            if ( g == i ) {
-                return GetTurnTypeAtNode( graph, d, g, h );
+            if ( fromEnd == toEnd ) {
+                return GetTurnTypeAtNode( graph, fromStart, fromEnd, toStart );
             }
 
             throw new InvalidLinkRouteException( StringTable.GetString49() );
@@ -1849,37 +1849,35 @@ namespace Routing
             return ang;
         }
 
-        public double GetBearingDegrees( double aa_ptx2, double aa_pty2, double aa_x1, double aa_y1, bool aa_degrees ) {
-            return ComputeBearing( aa_ptx2, aa_pty2, aa_x1, aa_y1, aa_degrees );
+        public double GetBearingDegrees( double x1, double y1, double x2, double y2, bool degrees ) {
+            return ComputeBearing( x1, y1, x2, y2, degrees );
         }
 
         public double GetBearingForEdge( RoadGraph graph, int link, bool degrees) {
-            int f1 = graph.GetStartNode( link );
-            int f2 = graph.GetEndNode( link );
+            int startNode = graph.GetStartNode( link );
+            int endNode = graph.GetEndNode( link );
 
             double x1, y1;
-            graph.GetNodeCoordinates( f1, out x1, out y1 );
+            graph.GetNodeCoordinates( startNode, out x1, out y1 );
             double x2, y2;
-            graph.GetNodeCoordinates( f2, out x2, out y2 );
+            graph.GetNodeCoordinates( endNode, out x2, out y2 );
 
             return GetBearingDegrees(x1, y1, x2, y2, degrees);
         }
 
         public double GetBearingBetween( RoadGraph graph, int from_link, int to_link, bool degrees ) {
-            int i, o, r;
-            graph.GetAdjacentLinkEnds( from_link, to_link, out i, out o, out r );
+            int fromNode, viaNode, toNode;
+            graph.GetAdjacentLinkEnds( from_link, to_link, out fromNode, out viaNode, out toNode );
 
-            double lat1, lon1;
-            // GetNodeCoordinates returns x then y, so these pairs hold x and y in that order,
-            // which is how GetAngleDifference takes them.
-            graph.GetNodeCoordinates( i, out lat1, out lon1);
+            double fromX, fromY;
+            graph.GetNodeCoordinates( fromNode, out fromX, out fromY);
 
-            double latM, lonM;
-            graph.GetNodeCoordinates( o, out latM, out lonM);
+            double viaX, viaY;
+            graph.GetNodeCoordinates( viaNode, out viaX, out viaY);
 
-            double lat2, lon2;
-            graph.GetNodeCoordinates( r, out lat2, out lon2);
-            return GetAngleDifference( lat1, lon1, latM, lonM, lat2, lon2, degrees );
+            double toX, toY;
+            graph.GetNodeCoordinates( toNode, out toX, out toY);
+            return GetAngleDifference( fromX, fromY, viaX, viaY, toX, toY, degrees );
         }
 
         public double GetBearingForLinks( RouteLink from, RouteLink to, bool degrees) {
@@ -1931,42 +1929,42 @@ namespace Routing
         }
         
         public double GetAngleAtNode( RoadGraph graph, int from, int via, int to, bool degrees ) {
-            int interx = graph.FindLinkBetween( from, via );
-            int interz = graph.FindLinkBetween( via, to );
+            int fromLink = graph.FindLinkBetween( from, via );
+            int toLink = graph.FindLinkBetween( via, to );
 
-            double lat1, lon1;
-            double lat2, lon2;
+            double fromX, fromY;
+            double toX, toY;
 
             // The neighbour points come from the link shape next to via, as in GetTurnTypeAtNode.
-            GetLinkPointNear( graph, interx, via, out lat1, out lon1 );
-            GetLinkPointNear( graph, interz, via, out lat2, out lon2 );
+            GetLinkPointNear( graph, fromLink, via, out fromX, out fromY );
+            GetLinkPointNear( graph, toLink, via, out toX, out toY );
 
-            double x1, y1;
-            graph.GetNodeCoordinates( via, out x1, out y1 );
+            double viaX, viaY;
+            graph.GetNodeCoordinates( via, out viaX, out viaY );
 
-            return GetAngleDifference(lat1, lon1,
-                                          x1, y1,
-                                          lat2, lon2, degrees );
+            return GetAngleDifference(fromX, fromY,
+                                          viaX, viaY,
+                                          toX, toY, degrees );
         }
 
         public double GetAngleAtEdge( RoadGraph graph, int from_link, int to_link, bool degrees ) {
-            int h;
-            int i;
-            int o;
-            graph.GetAdjacentLinkEnds( from_link, to_link, out h, out i, out o );
+            int fromNode;
+            int viaNode;
+            int toNode;
+            graph.GetAdjacentLinkEnds( from_link, to_link, out fromNode, out viaNode, out toNode );
 
-            double lat1, lon1;
-            GetLinkPointNear( graph, graph.FindLinkBetween( h, i ), i, out lat1, out lon1 );
+            double fromX, fromY;
+            GetLinkPointNear( graph, graph.FindLinkBetween( fromNode, viaNode ), viaNode, out fromX, out fromY );
 
-            double x1, y1;
-            graph.GetNodeCoordinates( i, out x1, out y1 );
+            double viaX, viaY;
+            graph.GetNodeCoordinates( viaNode, out viaX, out viaY );
 
-            double lat2, lon2;
-            GetLinkPointNear( graph, graph.FindLinkBetween( i, o ), i, out lat2, out lon2 );
+            double toX, toY;
+            GetLinkPointNear( graph, graph.FindLinkBetween( viaNode, toNode ), viaNode, out toX, out toY );
 
-            return GetAngleDifference(lat1, lon1,
-                                          x1, y1,
-                                          lat2, lon2, degrees);
+            return GetAngleDifference(fromX, fromY,
+                                          viaX, viaY,
+                                          toX, toY, degrees);
         }
 
         /// <summary>
