@@ -503,7 +503,7 @@ namespace Routing
             // in radians, which is turned into degrees and then into meters with the same factor
             // as x. Latitude 0 gives y = 0; at ±90 y is unbounded.
             y = Math.Log( Math.Tan( (90 + lat) * 0.008726646259971648 ) ) /
-                 0.0174532925199432955;
+                 DegreesToRadians;
             y = y * 111319.49077777777;
         }
 
@@ -1261,9 +1261,9 @@ namespace Routing
             double aa_b = 6.356752314245e+6;
             double aa_f = 0.0033528106647474805;
 
-            double aa_L = (x2 - x1) * 0.0174532925199432955;
-            double aa_U1 = Math.Atan( (1 - aa_f) * Math.Tan( y1 * 0.0174532925199432955 ) );
-            double aa_U2 = Math.Atan( (1 - aa_f) * Math.Tan( y2 * 0.0174532925199432955 ) );
+            double aa_L = (x2 - x1) * DegreesToRadians;
+            double aa_U1 = Math.Atan( (1 - aa_f) * Math.Tan( y1 * DegreesToRadians ) );
+            double aa_U2 = Math.Atan( (1 - aa_f) * Math.Tan( y2 * DegreesToRadians ) );
 
             double aa_sinU1 = Math.Sin( aa_U1 );
             double aa_cosU1 = Math.Cos( aa_U1 );
@@ -1462,11 +1462,11 @@ namespace Routing
 
             // The distance is divided by the radius in meters as it is, so it must be given in
             // meters whatever the distance unit.
-            double angular_distance = distance / 6371000.0;
-            double lat1 = y * 0.0174532925199432955;
-            double lon1 = x * 0.0174532925199432955;
+            double angular_distance = distance / EarthRadiusMeters;
+            double lat1 = y * DegreesToRadians;
+            double lon1 = x * DegreesToRadians;
 
-            double dest_bearing = bearing * 0.0174532925199432955;
+            double dest_bearing = bearing * DegreesToRadians;
 
             double lat2 = lat1 + angular_distance * Math.Cos( dest_bearing );
             double Dlat = lat2 - lat1;
@@ -1483,13 +1483,13 @@ namespace Routing
             // Passing a pole reflects the latitude back, so 95 degrees becomes 85.
             if (Math.Abs(lat2) > 1.5707963267948966)
             {
-                lat2 = lat2 > 0 ? 3.141592653589793 - lat2 : -(3.141592653589793 - lat2);
+                lat2 = lat2 > 0 ? Math.PI - lat2 : -(Math.PI - lat2);
             }
 
-            double lon2 = (lon1 + Dlon + 3.141592653589793) % 6.283185307179586 - 3.141592653589793;
+            double lon2 = (lon1 + Dlon + Math.PI) % 6.283185307179586 - Math.PI;
 
-            latitude = (lat2) * 57.29577951308232;
-            longitude = (lon2) * 57.29577951308232;
+            latitude = (lat2) * RadiansToDegrees;
+            longitude = (lon2) * RadiansToDegrees;
         }
 
         /// <summary>
@@ -1497,11 +1497,11 @@ namespace Routing
         /// is in meters and bearing is in degrees clockwise from north.
         /// </summary>
         private void GetGreatCircleDestination( double x,  double y,  double distance,  double bearing, out double lat, out double lon ) {
-            double lat1 = y * 0.0174532925199432955;
-            double lon1 = x * 0.0174532925199432955;
+            double lat1 = y * DegreesToRadians;
+            double lon1 = x * DegreesToRadians;
 
-            double angular_distance = distance / 6371000.0;
-            double dest_bearing = bearing * 0.0174532925199432955;
+            double angular_distance = distance / EarthRadiusMeters;
+            double dest_bearing = bearing * DegreesToRadians;
 
             double lat2 = Math.Asin( Math.Sin(lat1)*Math.Cos(angular_distance) +
                 Math.Cos(lat1)*Math.Sin(angular_distance)*Math.Cos(dest_bearing));
@@ -1511,8 +1511,8 @@ namespace Routing
 
             double lon3 = (lon1+lon2+Math.PI) % (2*Math.PI) - Math.PI;
 
-            lat = lat2 * 57.29577951308232;
-            lon = lon3 * 57.29577951308232;
+            lat = lat2 * RadiansToDegrees;
+            lon = lon3 * RadiansToDegrees;
         }
 
         public CompassPoint GetCompassDirection( NetworkNode from, NetworkNode to ) {
@@ -1563,7 +1563,7 @@ namespace Routing
         }
 
         private double AtanDegrees( double value ) {
-            return Math.Atan( value ) * 57.29577951308232;
+            return Math.Atan( value ) * RadiansToDegrees;
         }
 
         // Returns the turn made at (x2,y2) when coming from (x1,y1)
@@ -1656,7 +1656,7 @@ namespace Routing
                 angDiff += 360;
 
             // Then compare it to pre-set angles:
-            if ( angDiff < 25.714285714285715 )
+            if ( angDiff < TurnSectorDegrees )
                 return TurnType.Straight;
             // angDiff is the incoming minus the outgoing heading, so a clockwise change (a right
             // turn) is positive. The circle is cut into 14 sectors of 360/14 = 25.714 degrees.
