@@ -213,8 +213,6 @@ namespace Routing
             northFactors = new double[901];
             eastFactors = new double[901];
 
-            Watch watch = new Watch();
-
             // CALCULATE FACTORS FOR ALL LATITUDES
             for ( int lat = 0; lat < northFactors.Length; lat++ ) // 0 to 90 step .1
             {
@@ -223,8 +221,6 @@ namespace Routing
                 northFactors[lat] = GetGeodesicDistance( 0, latitude - .05, 0, latitude + .05 );
                 eastFactors[lat] = GetGeodesicDistance( -.05, latitude, .05, latitude );
             }
-
-            double elapsed = watch.Seconds;
 
             // AUTOMATICALLY DETERMINE DIST_PER_X/Y FROM LATLONG COORDINATES
             if ( computeScales ) {
@@ -700,9 +696,7 @@ namespace Routing
             if ( x1 == x2 && y1 == y2 )
                 return 0.0;
 
-            Unit cu = coordinateUnit;
-
-            if ( cu == Unit.LatLong ) {
+            if ( coordinateUnit == Unit.LatLong ) {
                 y1 = Math.Max( -90, Math.Min( 90, y1 ) );
                 y2 = Math.Max( -90, Math.Min( 90, y2 ) );
 
@@ -1322,9 +1316,7 @@ namespace Routing
 
             // The result is in meters whatever the calculator's distance unit is, so callers
             // convert it.
-            double aa_s = aa_b * aa_LA * (aa_sigma - aa_deltaSigma);
-
-            return aa_s;
+            return aa_b * aa_LA * (aa_sigma - aa_deltaSigma);
         }
 
         // Distance from (px,py) to the segment (x1,y1)-(x2,y2), and to the line through it.
@@ -1842,8 +1834,7 @@ namespace Routing
             }
 
             if ( degrees ) {
-                double r = ang * 180 / Math.PI;
-                return r;
+                return ang * 180 / Math.PI;
             }
 
             return ang;
