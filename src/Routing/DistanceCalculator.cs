@@ -1251,72 +1251,72 @@ namespace Routing
         private double GetGeodesicDistance( double x1, double y1, double x2, double y2 )
         {
             // These are the WGS84 semi-major axis, semi-minor axis and flattening.
-            double aa_a = 6.378137e+6;
-            double aa_b = 6.356752314245e+6;
-            double aa_f = 0.0033528106647474805;
+            double a = 6.378137e+6;
+            double b = 6.356752314245e+6;
+            double f = 0.0033528106647474805;
 
-            double aa_L = (x2 - x1) * DegreesToRadians;
-            double aa_U1 = Math.Atan( (1 - aa_f) * Math.Tan( y1 * DegreesToRadians ) );
-            double aa_U2 = Math.Atan( (1 - aa_f) * Math.Tan( y2 * DegreesToRadians ) );
+            double L = (x2 - x1) * DegreesToRadians;
+            double U1 = Math.Atan( (1 - f) * Math.Tan( y1 * DegreesToRadians ) );
+            double U2 = Math.Atan( (1 - f) * Math.Tan( y2 * DegreesToRadians ) );
 
-            double aa_sinU1 = Math.Sin( aa_U1 );
-            double aa_cosU1 = Math.Cos( aa_U1 );
-            double aa_sinU2 = Math.Sin( aa_U2 );
-            double aa_cosU2 = Math.Cos( aa_U2 );
+            double sinU1 = Math.Sin( U1 );
+            double cosU1 = Math.Cos( U1 );
+            double sinU2 = Math.Sin( U2 );
+            double cosU2 = Math.Cos( U2 );
 
-            double aa_lambda = aa_L;
-            double aa_lambdaP;
-            int aa_iterLimit = 100;
-            double aa_cosSqAlpha, aa_sinSigma, aa_cos2SigmaM, aa_cosSigma, aa_sigma,
-                   aa_uSq, aa_LA, aa_LB;
+            double lambda = L;
+            double lambdaP;
+            int iterLimit = 100;
+            double cosSqAlpha, sinSigma, cos2SigmaM, cosSigma, sigma,
+                   uSq, LA, LB;
 
             // This iterates on lambda until it changes by at most 1e-12 radians or 100 passes have
             // run.
             do {
-                double aa_sinLambda = Math.Sin( aa_lambda );
-                double aa_cosLambda = Math.Cos( aa_lambda );
-                aa_sinSigma = Math.Sqrt( (aa_cosU2 * aa_sinLambda) * (aa_cosU2 * aa_sinLambda) +
-                                         (aa_cosU1 * aa_sinU2 - aa_sinU1 * aa_cosU2 * aa_cosLambda) *
-                                         (aa_cosU1 * aa_sinU2 - aa_sinU1 * aa_cosU2 * aa_cosLambda) );
+                double sinLambda = Math.Sin( lambda );
+                double cosLambda = Math.Cos( lambda );
+                sinSigma = Math.Sqrt( (cosU2 * sinLambda) * (cosU2 * sinLambda) +
+                                         (cosU1 * sinU2 - sinU1 * cosU2 * cosLambda) *
+                                         (cosU1 * sinU2 - sinU1 * cosU2 * cosLambda) );
 
                 // For coincident points sinSigma is zero and would be divided by below.
-                if ( aa_sinSigma == 0 )
+                if ( sinSigma == 0 )
                     return 0;
 
-                aa_cosSigma = (aa_sinU1 * aa_sinU2) + (aa_cosU1 * aa_cosU2 * aa_cosLambda);
-                aa_sigma = Math.Atan2( aa_sinSigma, aa_cosSigma );
-                double aa_sinAlpha = (aa_cosU1 * aa_cosU2 * aa_sinLambda) / aa_sinSigma;
-                aa_cosSqAlpha = 1 - aa_sinAlpha * aa_sinAlpha;
-                aa_cos2SigmaM = aa_cosSigma - ((2 * aa_sinU1) * aa_sinU2) / aa_cosSqAlpha;
+                cosSigma = (sinU1 * sinU2) + (cosU1 * cosU2 * cosLambda);
+                sigma = Math.Atan2( sinSigma, cosSigma );
+                double sinAlpha = (cosU1 * cosU2 * sinLambda) / sinSigma;
+                cosSqAlpha = 1 - sinAlpha * sinAlpha;
+                cos2SigmaM = cosSigma - ((2 * sinU1) * sinU2) / cosSqAlpha;
                 // cosSqAlpha is zero when both points lie on the equator, which makes this NaN. In
                 // that case the equatorial value 0 is used.
-                if ( Double.IsNaN( aa_cos2SigmaM ) )
-                    aa_cos2SigmaM = 0;
-                double aa_C1 = (aa_f / 16) * aa_cosSqAlpha * (4 + aa_f * (4 - 3 * aa_cosSqAlpha));
+                if ( Double.IsNaN( cos2SigmaM ) )
+                    cos2SigmaM = 0;
+                double C1 = (f / 16) * cosSqAlpha * (4 + f * (4 - 3 * cosSqAlpha));
         
-                aa_lambdaP = aa_lambda;
-                aa_lambda = aa_L + (1 - aa_C1) * aa_f * aa_sinAlpha * (aa_sigma + aa_C1 * aa_sinSigma *
-                            (aa_cos2SigmaM + aa_C1 * aa_cosSigma * (-1 + 2 * aa_cos2SigmaM * aa_cos2SigmaM)));
+                lambdaP = lambda;
+                lambda = L + (1 - C1) * f * sinAlpha * (sigma + C1 * sinSigma *
+                            (cos2SigmaM + C1 * cosSigma * (-1 + 2 * cos2SigmaM * cos2SigmaM)));
             }
-            while ( Math.Abs( aa_lambda - aa_lambdaP ) > 1e-12 && --aa_iterLimit > 0 );
+            while ( Math.Abs( lambda - lambdaP ) > 1e-12 && --iterLimit > 0 );
 
             // There was no convergence in 100 passes, which can happen for nearly antipodal
             // points. The fallback is Automatic in meters, and since Automatic never selects
             // Geodesic, this cannot call back into this method.
-            if ( aa_iterLimit == 0 )
+            if ( iterLimit == 0 )
                 return ComputeDistance( DistanceMethod.Automatic, Unit.Meter, x1, y1, x2, y2 );
 
-            aa_uSq = aa_cosSqAlpha * (aa_a * aa_a - aa_b * aa_b) / (aa_b * aa_b);
-            aa_LA = 1 + aa_uSq / 16384 * (4096 + aa_uSq * (-768 + aa_uSq * (320 - 175 * aa_uSq)));
-            aa_LB = aa_uSq / 1024 * (256 + aa_uSq * ( -128 + aa_uSq * ( 74 - 47 * aa_uSq)));
+            uSq = cosSqAlpha * (a * a - b * b) / (b * b);
+            LA = 1 + uSq / 16384 * (4096 + uSq * (-768 + uSq * (320 - 175 * uSq)));
+            LB = uSq / 1024 * (256 + uSq * ( -128 + uSq * ( 74 - 47 * uSq)));
 
-            double aa_deltaSigma = aa_LB * aa_sinSigma * (aa_cos2SigmaM + aa_LB / 4 * (aa_cosSigma *
-                    (-1 + 2 * aa_cos2SigmaM * aa_cos2SigmaM) - aa_LB / 6 * aa_cos2SigmaM * (-3 + 4 * aa_sinSigma * aa_sinSigma) *
-                    (-3 + 4 * aa_cos2SigmaM * aa_cos2SigmaM)));
+            double deltaSigma = LB * sinSigma * (cos2SigmaM + LB / 4 * (cosSigma *
+                    (-1 + 2 * cos2SigmaM * cos2SigmaM) - LB / 6 * cos2SigmaM * (-3 + 4 * sinSigma * sinSigma) *
+                    (-3 + 4 * cos2SigmaM * cos2SigmaM)));
 
             // The result is in meters whatever the calculator's distance unit is, so callers
             // convert it.
-            return aa_b * aa_LA * (aa_sigma - aa_deltaSigma);
+            return b * LA * (sigma - deltaSigma);
         }
 
         // Distance from (px,py) to the segment (x1,y1)-(x2,y2), and to the line through it.
