@@ -509,8 +509,8 @@ namespace RenroRo.Shared
         {
             // obj must be a boxed PointD; null or any other type throws on the cast. IsFixed is
             // ignored, in line with the == operator.
-            var ds = (PointD)obj;
-            return ds.X == X && ds.Y == Y;
+            var other = (PointD)obj;
+            return other.X == X && other.Y == Y;
         }
 
         public override int GetHashCode()
