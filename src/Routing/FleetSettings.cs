@@ -518,7 +518,7 @@ namespace RenroRo.Shared
             // Equal points always get equal hashes because only X and Y are used. Swapped
             // coordinates collide, and any point with a zero coordinate hashes to 0; e.g. (2, 3)
             // gives 6000.
-            return (int) (X * Y * 1000 % 2147483647);
+            return (int) (X * Y * 1000 % int.MaxValue);
         }
 
         public override string ToString()
