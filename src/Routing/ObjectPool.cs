@@ -20,7 +20,7 @@ namespace Routing
         private const int Capacity = 1000;
         public ObjectPool()
         {
-            this.items = new T0[1000];
+            this.items = new T0[Capacity];
         }
         public void Clear()
         {
@@ -36,7 +36,7 @@ namespace Routing
             if (item == null) {
                 return;
             }
-            if (this.count >= 1000)
+            if (this.count >= Capacity)
             {
                 item = default(T0);
                 this.DroppedCount++;
