@@ -7,10 +7,10 @@ namespace Routing
     /// Fixed store of at most 1000 reusable objects, taken last in, first out. It has no locking of
     /// its own.
     /// </summary>
-    internal class ObjectPool<T0> where T0 : class, new()
+    internal class ObjectPool<T> where T : class, new()
     {        
         private int count;
-        private T0[] items;
+        private T[] items;
         public int MissCount;
         public int HitCount;
         public int ReturnCount;
@@ -20,25 +20,25 @@ namespace Routing
         private const int Capacity = 1000;
         public ObjectPool()
         {
-            this.items = new T0[Capacity];
+            this.items = new T[Capacity];
         }
         public void Clear()
         {
-            this.items = new T0[Capacity];
+            this.items = new T[Capacity];
             this.count = 0;
         }
         /// <summary>
         /// Clears the caller's reference whether or not the item is kept. When the pool is full,
         /// the item is simply dropped.
         /// </summary>
-        public void Return(ref T0 item)
+        public void Return(ref T item)
         {
             if (item == null) {
                 return;
             }
             if (this.count >= Capacity)
             {
-                item = default(T0);
+                item = default(T);
                 this.DroppedCount++;
             }
             else
@@ -55,27 +55,26 @@ namespace Routing
                 {
                     this.PeakCount = this.count;
                 }
-                item = default(T0);
+                item = default(T);
             }
         }
         /// <summary>
         /// Returns null on an empty pool, so the caller has to allocate.
         /// </summary>
-        public T0 Take()
+        public T Take()
         {
-            T0 result;
+            T result;
             if (this.count == 0)
             {
                 this.MissCount++;
-                result = default(T0);
+                result = default(T);
             }
             else
             {
                 this.HitCount++;
                 this.count--;
-                T0 t = this.items[this.count];
-                this.items[this.count] = default(T0);;
-                result = t;
+                result = this.items[this.count];
+                this.items[this.count] = default(T);
             }
             return result;
         }
