@@ -30,8 +30,8 @@ namespace Routing
 		public void Add(short tag, short first, short second)
 		{
 			this.Tag = tag;
-			this.FirstValues[(int)this.Count] = first;
-			this.SecondValues[(int)this.Count] = second;
+			this.FirstValues[this.Count] = first;
+			this.SecondValues[this.Count] = second;
 			this.Count += 1;
 		}
 	}
