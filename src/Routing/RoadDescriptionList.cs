@@ -225,7 +225,7 @@ namespace Routing
 					for (int j = 0; j < items[i].Shape.Length; j++)
 					{
 						if (points.Count != 0 && 
-							points[points.Count - 1].Equals((object)items[i].Shape[j]))
+							points[points.Count - 1].Equals(items[i].Shape[j]))
 						{
 							continue;
 						}
@@ -354,8 +354,7 @@ namespace Routing
 		/// </summary>
 		private void AddBreak(List<RoadDescription> list, RouteVisit visit, DistanceCalculator.TurnType turnType, double startKm, double time, ref double segmentTime, ref double timeOffset)
 		{
-			RoadDescription item = new RoadDescription(StringTable.GetString249(), 0, 0.0, visit.GetArrivalTime(), new PointD[1] { visit.GetPosition() }, turnType.ToString(), startKm, visit.GetOffsetTime(), RoadDescriptionType.DriverBreak);
-			list.Add(item);
+			list.Add(new RoadDescription(StringTable.GetString249(), 0, 0.0, visit.GetArrivalTime(), new PointD[1] { visit.GetPosition() }, turnType.ToString(), startKm, visit.GetOffsetTime(), RoadDescriptionType.DriverBreak));
 			segmentTime += visit.ArrivalSeconds;
 			timeOffset += visit.ArrivalSeconds;
 		}
@@ -396,7 +395,7 @@ namespace Routing
 			{
 				for (int j = 0; j < items[i].Shape.Length; j++)
 				{
-					hash += (double)(i + 1) * (items[i].Shape[j].X + 1.9934542334 * items[i].Shape[j].Y);
+					hash += (i + 1) * (items[i].Shape[j].X + 1.9934542334 * items[i].Shape[j].Y);
 				}
 				hash += (i + 1) * ((long)(duration * 15.0) + (long)(distance * 203.0) + (long)(cost + 97734.0));
 			}
