@@ -399,7 +399,7 @@ namespace Routing
 				}
 				hash += (i + 1) * ((long)(duration * 15.0) + (long)(distance * 203.0) + (long)(cost + 97734.0));
 			}
-			return (int)(hash % 2147483647.0);
+			return (int)(hash % int.MaxValue);
 		}
 
 		/// <summary>

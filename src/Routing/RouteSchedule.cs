@@ -225,7 +225,7 @@ namespace Routing
 
         public override int GetHashCode()
         {
-            return (int)(this.WeightedScore() % 2147483647.0);
+            return (int)(this.WeightedScore() % int.MaxValue);
         }
     }
 }
