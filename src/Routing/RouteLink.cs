@@ -146,8 +146,7 @@ namespace Routing
         {
             // This changes the graph: the link is split, and the node created at the split point
             // is returned.
-            NetworkNode node = NetworkNode.Create(network, network.SplitLink(id, length));
-            return node;
+            return NetworkNode.Create(network, network.SplitLink(id, length));
         }
 
         /// <summary>
