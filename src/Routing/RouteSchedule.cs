@@ -55,62 +55,62 @@ namespace Routing
         /// <summary>
         /// One step of the rules for the leg driven from driveStart to driveEnd and the stop at its
         /// end; called until it returns None. time is the clock at the end of the stop's service,
-        /// opening the stop's window start (or -1), stepState the driving since the last break and
-        /// carry the part of the leg already stepped over (both kept from call to call), inRest true
-        /// once the leg's driving is counted. A break on the road moves driveEnd and time on, less
-        /// the waiting it uses up; a break at the stop adds to time only the part that does not fit
-        /// into the service, and credit returns the part that does. restTime grows by every break;
-        /// stepResult is its start on the clock shifted by shift.
+        /// opening the stop's window start (or -1), drivenSinceBreak the driving since the last
+        /// break and carry the part of the leg already stepped over (both kept from call to call),
+        /// legCounted true once the leg's driving is counted. A break on the road moves driveEnd and
+        /// time on, less the waiting it uses up; a break at the stop adds to time only the part
+        /// that does not fit into the service, and credit returns the part that does. restTime
+        /// grows by every break; breakStart is its start on the clock shifted by shift.
         /// </summary>
         public StepKind ComputeStep(double shift, double opening, double driveStart, ref double driveEnd, ref double time,
-            ref double stepState, ref bool inRest, ref double restTime, ref double wait, ref double carry,
-            out double stepResult, out StepPlacement placement, out double credit)
+            ref double drivenSinceBreak, ref bool legCounted, ref double restTime, ref double wait, ref double carry,
+            out double breakStart, out StepPlacement placement, out double credit)
         {
-            stepResult = 0d;
+            breakStart = 0d;
             placement = StepPlacement.Driving;
             credit = 0d;
-            if (!inRest && this.drivingLimit > 0d && this.breakDuration > 0d)
+            if (!legCounted && this.drivingLimit > 0d && this.breakDuration > 0d)
             {
                 double ahead = driveEnd - driveStart - carry;
-                if (stepState + ahead > this.drivingLimit)
+                if (drivenSinceBreak + ahead > this.drivingLimit)
                 {
-                    double until = Math.Max(0d, this.drivingLimit - stepState);
+                    double until = Math.Max(0d, this.drivingLimit - drivenSinceBreak);
                     double used = opening >= 0d ? Math.Min(this.breakDuration, Math.Max(0d, opening - driveEnd)) : 0d;
-                    stepResult = driveStart + carry + until + shift;
+                    breakStart = driveStart + carry + until + shift;
                     carry += until + this.breakDuration;
                     driveEnd += this.breakDuration;
                     time += this.breakDuration - used;
                     wait -= used;
                     restTime += this.breakDuration;
-                    stepState = 0d;
+                    drivenSinceBreak = 0d;
                     return StepKind.Break;
                 }
-                stepState += ahead;
+                drivenSinceBreak += ahead;
                 carry = 0d;
-                inRest = true;
+                legCounted = true;
                 double waiting = opening >= 0d ? Math.Max(0d, opening - driveEnd) : 0d;
                 double service = time - driveEnd - waiting;
-                if (stepState > 0d && (waiting >= this.breakDuration || service >= this.breakDuration || stepState >= this.drivingLimit))
+                if (drivenSinceBreak > 0d && (waiting >= this.breakDuration || service >= this.breakDuration || drivenSinceBreak >= this.drivingLimit))
                 {
                     restTime += this.breakDuration;
-                    stepState = 0d;
+                    drivenSinceBreak = 0d;
                     if (waiting >= this.breakDuration)
                     {
                         placement = StepPlacement.Waiting;
                         wait -= this.breakDuration;
-                        stepResult = driveEnd + shift;
+                        breakStart = driveEnd + shift;
                     }
                     else
                     {
                         placement = StepPlacement.During;
                         credit = Math.Min(this.breakDuration, Math.Max(0d, service));
                         time += this.breakDuration - credit;
-                        stepResult = driveEnd + waiting + shift;
+                        breakStart = driveEnd + waiting + shift;
                     }
                     return StepKind.Break;
                 }
             }
-            inRest = false;
+            legCounted = false;
             carry = 0d;
             return StepKind.None;
         }

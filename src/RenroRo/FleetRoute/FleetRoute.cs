@@ -1562,10 +1562,10 @@ namespace RenroRo.FleetRoute
         {
             double time = 0d;
             double leg, gap;
-            double stepState = 0d;
+            double drivenSinceBreak = 0d;
             double driveEnd, driveStart, serviceTime;
             double breakTime = 0d;
-            double stepResult;
+            double breakStart;
             double shift = 0d;
             double carry = 0d;
             double restCredit = 0d;
@@ -1579,7 +1579,7 @@ namespace RenroRo.FleetRoute
             float deadline, opening;
             RouteSchedule.StepKind step;
             RouteSchedule.StepPlacement placement;
-            bool inRest = false;
+            bool legCounted = false;
             // shiftStart needs both statistics tracking and slack tracking. It takes over slack
             // tracking, so trackSlack is cleared and the final slack is the shift.
             bool shiftStart = options.TrackStatistics & trackSlack;
@@ -1768,8 +1768,8 @@ namespace RenroRo.FleetRoute
                         double credit;
 
                         step = options.Evaluator.ComputeStep(shift, (double)(nd[to].shiftsOpening ? opening : -1f), driveStart,
-                            ref driveEnd, ref time, ref stepState, ref inRest, ref restTime, ref wait, ref carry,
-                            out stepResult, out placement, out credit);
+                            ref driveEnd, ref time, ref drivenSinceBreak, ref legCounted, ref restTime, ref wait, ref carry,
+                            out breakStart, out placement, out credit);
 
                         restCredit += credit;
 
