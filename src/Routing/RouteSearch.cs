@@ -25,23 +25,23 @@ namespace Routing
         private bool mIsRunning;
         private int mParallelism;
         private int mGeneration;
-        private int mSwapCount;
+        private int mRoundCount;
         private int mMergeCount;
         private int mFlaggedRounds;
         private int mUnflaggedRounds;
         private int mFailedRounds;
         private FleetResult mBestResult;
-        private FleetSearch mAlgorithmPool;
+        private FleetSearch mFleetSearch;
         private ResultFlagTable mTerminator;
-        private SolutionPool mSchedule;
-        private SingleInstanceGuard mNeighborhood;
+        private SolutionPool mSolutionPool;
+        private SingleInstanceGuard mWorkers;
         private FleetCalculationOptions mMainSettings;
-        private FleetRouteCalculator mNullCapacityInitialization;
-        private ObjectPool<FleetResult> mAllOptimalResults;
+        private FleetRouteCalculator mInsertionCalculator;
+        private ObjectPool<FleetResult> mResultPool;
         internal bool penaltyEnabled;
         internal bool keepBestOnly;
         internal bool useExactDistances;
-        private int mExtraNrTries;
+        private int mRemovalCount;
         private Watch mProgressWatch;
         private FleetResult[] mSnapshots;
         private short mSearchDepth = 1;
@@ -61,9 +61,9 @@ namespace Routing
             new SearchStep(SearchPhase.Primary, MoveKind.Half, false, false, true, true, false, false, false)
         };
 
-        internal RouteSearch(FleetSearch pool, FleetCalculationOptions mainSettings)
+        internal RouteSearch(FleetSearch fleetSearch, FleetCalculationOptions mainSettings)
         {
-            mAlgorithmPool = pool;
+            mFleetSearch = fleetSearch;
             mParallelism = 1;
             mMainSettings = mainSettings;
         }
@@ -73,44 +73,44 @@ namespace Routing
         /// </summary>
         internal void Release()
         {
-            mAlgorithmPool = null;
+            mFleetSearch = null;
             if (mTerminator != null)
                 mTerminator.Reset();
             mTerminator = null;
-            if (mSchedule != null)
-                mSchedule.Reset(mAllOptimalResults);
-            mSchedule = null;
-            if (mAllOptimalResults != null)
-                mAllOptimalResults.Clear();
-            mAllOptimalResults = null;
-            mNullCapacityInitialization = null;
+            if (mSolutionPool != null)
+                mSolutionPool.Reset(mResultPool);
+            mSolutionPool = null;
+            if (mResultPool != null)
+                mResultPool.Clear();
+            mResultPool = null;
+            mInsertionCalculator = null;
         }
 
         /// <summary>
-        /// The clone shares the pool, settings, terminator, schedule and neighborhood, copies the
-        /// counters as starting values, and gets its own result pool. CollectHistory, ForceFeasible
-        /// and Generation are not copied and start at false and 0.
+        /// The clone shares the fleet search, settings, terminator, solution pool and workers,
+        /// copies the counters as starting values, and gets its own result pool. CollectHistory,
+        /// ForceFeasible and Generation are not copied and start at false and 0.
         /// </summary>
         internal RouteSearch Clone()
         {
-            RouteSearch thread = new RouteSearch(mAlgorithmPool, mMainSettings);
-            thread.mTerminator = mTerminator;
-            thread.mSchedule = mSchedule;
-            thread.mNeighborhood = mNeighborhood;
-            thread.Parallelism = Parallelism;
-            thread.mMergeCount = mMergeCount;
-            thread.useExactDistances = useExactDistances;
-            thread.mMainSettings = mMainSettings;
-            thread.mSwapCount = mSwapCount;
-            thread.mFlaggedRounds = mFlaggedRounds;
-            thread.mUnflaggedRounds = mUnflaggedRounds;
-            thread.mFailedRounds = mFailedRounds;
-            thread.keepBestOnly = keepBestOnly;
-            thread.penaltyEnabled = penaltyEnabled;
-            thread.mNullCapacityInitialization = null;
-            thread.mAllOptimalResults = new ObjectPool<FleetResult>();
-            thread.mSearchDepth = mSearchDepth;
-            return thread;
+            RouteSearch copy = new RouteSearch(mFleetSearch, mMainSettings);
+            copy.mTerminator = mTerminator;
+            copy.mSolutionPool = mSolutionPool;
+            copy.mWorkers = mWorkers;
+            copy.Parallelism = Parallelism;
+            copy.mMergeCount = mMergeCount;
+            copy.useExactDistances = useExactDistances;
+            copy.mMainSettings = mMainSettings;
+            copy.mRoundCount = mRoundCount;
+            copy.mFlaggedRounds = mFlaggedRounds;
+            copy.mUnflaggedRounds = mUnflaggedRounds;
+            copy.mFailedRounds = mFailedRounds;
+            copy.keepBestOnly = keepBestOnly;
+            copy.penaltyEnabled = penaltyEnabled;
+            copy.mInsertionCalculator = null;
+            copy.mResultPool = new ObjectPool<FleetResult>();
+            copy.mSearchDepth = mSearchDepth;
+            return copy;
         }
 
         internal FleetCalculationOptions Problem { get { return mMainSettings; } }
@@ -118,12 +118,12 @@ namespace Routing
         internal FleetResult BestResult { get { return mBestResult; } }
         internal SingleInstanceGuard Neighborhood
         {
-            get { return mNeighborhood; }
+            get { return mWorkers; }
             // Without a neighborhood the search runs as a single worker.
-            set { if (value == null) mParallelism = 1; mNeighborhood = value; }
+            set { if (value == null) mParallelism = 1; mWorkers = value; }
         }
         internal ResultFlagTable Terminator { get { return mTerminator; } set { mTerminator = value; } }
-        internal SolutionPool Schedule { get { return mSchedule; } set { mSchedule = value; } }
+        internal SolutionPool Schedule { get { return mSolutionPool; } set { mSolutionPool = value; } }
 
         internal bool IsTimeBounded
         {
@@ -144,113 +144,115 @@ namespace Routing
 
         internal bool StopRequested { get { return mStopSearch; } set { mStopSearch = value; } }
         internal int MergeCount { get { return mMergeCount; } set { mMergeCount = value; } }
-        internal int SwapCount { get { return mSwapCount; } set { mSwapCount = value; } }
+        internal int SwapCount { get { return mRoundCount; } set { mRoundCount = value; } }
 
-        public int CreatedResults { get { return mAllOptimalResults.HitCount; } }
-        public int RecycledResults { get { return mAllOptimalResults.MissCount; } }
+        public int CreatedResults { get { return mResultPool.HitCount; } }
+        public int RecycledResults { get { return mResultPool.MissCount; } }
 
         /// <summary>
         /// Adds this worker's merges, rounds, flagged, unflagged and failed rounds to the caller's
         /// totals.
         /// </summary>
-        internal void AccumulateCounters(ref int a1, ref int a2, ref int a3, ref int a4, ref int a5)
+        internal void AccumulateCounters(ref int merges, ref int rounds, ref int flaggedRounds, ref int unflaggedRounds, ref int failedRounds)
         {
-            a1 = a1 + mMergeCount;
-            a2 = a2 + mSwapCount;
-            a3 = a3 + mFlaggedRounds;
-            a4 = a4 + mUnflaggedRounds;
-            a5 = a5 + mFailedRounds;
+            merges = merges + mMergeCount;
+            rounds = rounds + mRoundCount;
+            flaggedRounds = flaggedRounds + mFlaggedRounds;
+            unflaggedRounds = unflaggedRounds + mUnflaggedRounds;
+            failedRounds = failedRounds + mFailedRounds;
         }
 
         /// <summary>
-        /// As InsertBestNode calls it, fromRouteIndex holds the node being moved and oldFromEndNode
-        /// holds the route it leaves. The first successful insertion clones input into output and
-        /// later insertions edit that clone, so input itself is never changed here.
+        /// node is the stop being moved and fromRoute the route it leaves. The first successful
+        /// insertion clones input into output and later insertions edit that clone, so input itself
+        /// is never changed here.
         /// </summary>
-        private bool AddNode0AndMax(FleetResult input, ref FleetResult output, ObjectPool<FleetResult> allopts, short fromRouteIndex, short oldFromEndNode, bool addBoth, SampleBuffer mn, double maxnewdelta, ref double newdelta)
+        private bool AddNode0AndMax(FleetResult input, ref FleetResult output, ObjectPool<FleetResult> pool, short node, short fromRoute, bool addBoth, SampleBuffer buffer, double budget, ref double insertionCost)
         {
-            double d1;
-            short minindex1 = -1, minindex2 = -1;
-            FleetRouteCalculator cci = null;
-            double ld = mMainSettings.MinTimeCost;
-            short routeIndex;
+            double bestCost;
+            short bestPosition = -1, bestRoute = -1;
+            FleetRouteCalculator calculator = null;
+            double durationLimit = mMainSettings.MinTimeCost;
+            short neighbor;
 
-            FleetRoute[] routes1 = output.Routes;
-            int[] ali1 = output.NodeLocations;
+            FleetRoute[] routes = output.Routes;
+            int[] nodeLocations = output.NodeLocations;
 
-            d1 = Infinity;
-            int np1 = 0;
-            short[] res = mMainSettings.IndexMatrix[fromRouteIndex];
-            short maxres = (short)(res.Length / 4);
+            bestCost = Infinity;
+            int found = 0;
+            short[] neighbors = mMainSettings.IndexMatrix[node];
+            short maxFound = (short)(neighbors.Length / 4);
 
-            if (np1 < 2 && !addBoth)
+            if (found < 2 && !addBoth)
                 return false;
 
-            for (int i = 0; i < res.Length; i++)
+            for (int i = 0; i < neighbors.Length; i++)
             {
-                routeIndex = res[i];
+                neighbor = neighbors[i];
                 // NodeLocations packs two values per node. The low 16 bits give the route index
-                // and the high 16 bits give eni; for example 0x00030002 yields route 2 and eni 3.
-                short rrI = (short)(ali1[routeIndex] & 0xFFFF);
+                // and the high 16 bits the position on it; for example 0x00030002 yields route 2
+                // and position 3.
+                short route = (short)(nodeLocations[neighbor] & 0xFFFF);
 
                 // Index 0 and the route the node leaves are never insertion targets.
-                if (rrI == oldFromEndNode || routeIndex == 0)
+                if (route == fromRoute || neighbor == 0)
                     continue;
 
                 if (useExactDistances)
-                    ld = routes1[rrI].GetDurationLimit(mMainSettings);
+                    durationLimit = routes[route].GetDurationLimit(mMainSettings);
 
-                if (routes1[rrI].CanAllowCargo(mMainSettings, null, fromRouteIndex, true, true, FleetRoute.CargoAllowedOperations.NodeAddCheck, -1))
+                if (routes[route].CanAllowCargo(mMainSettings, null, node, true, true, FleetRoute.CargoAllowedOperations.NodeAddCheck, -1))
                 {
-                    short eni = (short)(ali1[routeIndex] >> 16);
+                    short neighborPosition = (short)(nodeLocations[neighbor] >> 16);
 
-                    if (mMainSettings.Schedule != null && cci == null)
+                    if (mMainSettings.Schedule != null && calculator == null)
                     {
                         // The calculator is built once per instance and then reused. Clone leaves
                         // it null, so every copy builds its own.
-                        if (mNullCapacityInitialization == null)
-                            mNullCapacityInitialization = new FleetRouteCalculator(mMainSettings);
-                        cci = mNullCapacityInitialization;
+                        if (mInsertionCalculator == null)
+                            mInsertionCalculator = new FleetRouteCalculator(mMainSettings);
+                        calculator = mInsertionCalculator;
                     }
 
-                    double d4 = routes1[rrI].FindBestInsertion(mMainSettings, fromRouteIndex, eni, cci, ld, out short bi1);
+                    double cost = routes[route].FindBestInsertion(mMainSettings, node, neighborPosition, calculator, durationLimit, out short position);
 
-                    if (bi1 != -1 && d4 < d1)
+                    if (position != -1 && cost < bestCost)
                     {
-                        np1++;
-                        d1 = d4;
-                        minindex1 = bi1;
-                        minindex2 = rrI;
+                        found++;
+                        bestCost = cost;
+                        bestPosition = position;
+                        bestRoute = route;
                     }
                 }
 
                 // With addBoth the scan stops after the first route that yields a position, so the
                 // order of entries in IndexMatrix decides which route gets the node.
-                if (addBoth && np1 > 0 || !addBoth && np1 > maxres)
+                if (addBoth && found > 0 || !addBoth && found > maxFound)
                     break;
             }
 
-            // When no route offered a position, d1 is still Infinity and minindex2 is -1. This
-            // budget test is what keeps that case out of the insert branch. With normal removal
-            // savings, even the relaxed 5e+99 threshold from ImproveSolution still fails here.
-            if (newdelta + d1 < maxnewdelta)
+            // When no route offered a position, bestCost is still Infinity and bestRoute is -1.
+            // This budget test is what keeps that case out of the insert branch. With normal
+            // removal savings, even the relaxed 5e+99 threshold from ImproveSolution still fails
+            // here.
+            if (insertionCost + bestCost < budget)
             {
-                newdelta += d1;
+                insertionCost += bestCost;
                 if (input == output)
                 {
-                    output = input.CloneResult(allopts, true);
-                    routes1 = output.Routes;
+                    output = input.CloneResult(pool, true);
+                    routes = output.Routes;
                 }
-                routes1[minindex2].AddNode(output, minindex2, fromRouteIndex, minindex1, d1);
-                output.AddToCost(d1);
+                routes[bestRoute].AddNode(output, bestRoute, node, bestPosition, bestCost);
+                output.AddToCost(bestCost);
             }
             else
             {
-                // Any clone made by an earlier insertion goes back to the pool. newdelta =
+                // Any clone made by an earlier insertion goes back to the pool. insertionCost =
                 // double.MaxValue marks the whole block move as rejected.
                 if (input != output)
-                    allopts.Return(ref output);
-                newdelta = double.MaxValue;
+                    pool.Return(ref output);
+                insertionCost = double.MaxValue;
                 return false;
             }
             return true;
@@ -260,75 +262,75 @@ namespace Routing
         /// Scans every route except the one the node leaves and uses the cheapest FindBestPosition.
         /// A stop request returns false at once.
         /// </summary>
-        private bool AddAllMax(FleetResult input, ref FleetResult output, ObjectPool<FleetResult> allopts, short fromRouteIndex, short oldFromEndNode, SampleBuffer mn, double maxnewdelta, ref double newdelta)
+        private bool AddAllMax(FleetResult input, ref FleetResult output, ObjectPool<FleetResult> pool, short node, short fromRoute, SampleBuffer buffer, double budget, ref double insertionCost)
         {
-            double d1 = Infinity;
-            short np1 = output.NrRoutes;
-            short minindex1 = -1, minindex2 = -1;
-            FleetRouteCalculator cci = null;
-            double ld = mMainSettings.MinTimeCost;
-            FleetRoute[] routes1 = output.Routes;
+            double bestCost = Infinity;
+            short routeCount = output.NrRoutes;
+            short bestPosition = -1, bestRoute = -1;
+            FleetRouteCalculator calculator = null;
+            double durationLimit = mMainSettings.MinTimeCost;
+            FleetRoute[] routes = output.Routes;
 
-            for (short i = 0; i < np1; i++)
+            for (short i = 0; i < routeCount; i++)
             {
-                if (i == oldFromEndNode)
+                if (i == fromRoute)
                     continue;
                 if (mStopSearch)
                     return false;
 
                 if (useExactDistances)
-                    ld = routes1[i].GetDurationLimit(mMainSettings);
+                    durationLimit = routes[i].GetDurationLimit(mMainSettings);
 
-                if (routes1[i].CanAllowCargo(mMainSettings, null, fromRouteIndex, true, true, FleetRoute.CargoAllowedOperations.NodeAddCheck, -1))
+                if (routes[i].CanAllowCargo(mMainSettings, null, node, true, true, FleetRoute.CargoAllowedOperations.NodeAddCheck, -1))
                 {
-                    if (mMainSettings.Schedule != null && cci == null)
+                    if (mMainSettings.Schedule != null && calculator == null)
                     {
-                        if (mNullCapacityInitialization == null)
-                            mNullCapacityInitialization = new FleetRouteCalculator(mMainSettings);
-                        cci = mNullCapacityInitialization;
+                        if (mInsertionCalculator == null)
+                            mInsertionCalculator = new FleetRouteCalculator(mMainSettings);
+                        calculator = mInsertionCalculator;
                     }
 
-                    double d4 = routes1[i].FindBestPosition(mMainSettings, fromRouteIndex, cci, ld, out short bi1);
+                    double cost = routes[i].FindBestPosition(mMainSettings, node, calculator, durationLimit, out short position);
 
-                    if (bi1 != -1 && d4 < d1)
+                    if (position != -1 && cost < bestCost)
                     {
-                        d1 = d4;
-                        minindex1 = bi1;
-                        minindex2 = i;
+                        bestCost = cost;
+                        bestPosition = position;
+                        bestRoute = i;
                     }
                 }
             }
 
-            if (newdelta + d1 < maxnewdelta)
+            if (insertionCost + bestCost < budget)
             {
-                newdelta += d1;
+                insertionCost += bestCost;
                 if (input == output)
                 {
-                    output = input.CloneResult(allopts, true);
-                    routes1 = output.Routes;
+                    output = input.CloneResult(pool, true);
+                    routes = output.Routes;
                 }
-                routes1[minindex2].AddNode(output, minindex2, fromRouteIndex, minindex1, d1);
-                output.AddToCost(d1);
+                routes[bestRoute].AddNode(output, bestRoute, node, bestPosition, bestCost);
+                output.AddToCost(bestCost);
             }
             else
             {
                 if (input != output)
-                    allopts.Return(ref output);
-                newdelta = double.MaxValue;
+                    pool.Return(ref output);
+                insertionCost = double.MaxValue;
                 return false;
             }
             return true;
         }
 
         /// <summary>
-        /// Takes a block of i2 consecutive stops, starting at position i3, out of route
-        /// fromRouteIndex and reinserts each stop elsewhere. A move is kept only if the removal
-        /// delta plus all insertion costs beats the current threshold. Accepted results go to best,
-        /// which may tighten that threshold.
+        /// Takes a block of blockSize consecutive stops, starting at position blockStart, out of
+        /// route fromRouteIndex and reinserts each stop elsewhere. A move is kept only if the
+        /// removal delta plus all insertion costs beats the current threshold. Accepted results go
+        /// to best, which may tighten that threshold.
         /// </summary>
-        private void InsertBestNode(FleetResult input, short fromRouteIndex, double mostminnewdelta,
-            SampleBuffer mn, MoveKind insertionType, bool isRandomized, bool boost, bool addBoth,
-            bool store, BranchResult best, ObjectPool<FleetResult> allopts)
+        private void InsertBestNode(FleetResult input, short fromRouteIndex, double threshold,
+            SampleBuffer buffer, MoveKind insertionType, bool isRandomized, bool boost, bool addBoth,
+            bool store, BranchResult best, ObjectPool<FleetResult> pool)
         {
             // Full moves run only while there are more routes than VehicleCount. With VehicleCount
             // 0 this guard skips nothing.
@@ -346,146 +348,147 @@ namespace Routing
                     return;
             }
 
-            short i2, i3, oldFromEndNode;
-            short jstep, np3;
-            double mostminnewdelta1, mostminnewdelta2, newdelta;
-            bool removed;
-            short[] ai1 = input.Routes[fromRouteIndex].Nodes;
-            FleetRoute[] routes1 = input.Routes;
-            // minl counts the stops between the two end nodes, at positions 1..minl. For NodeCount
-            // 7 (minl 5): Full takes one block of 5, Half takes sizes 2 then 1, Tail takes sizes 4
-            // down to 1, and Single takes size 1.
-            short minl = (short)(routes1[fromRouteIndex].NodeCount - 2);
+            short blockSize, blockStart, position;
+            short step, stepLimit;
+            double removalDelta, budgetDelta, insertionCost;
+            bool allPlaced;
+            short[] nodes = input.Routes[fromRouteIndex].Nodes;
+            FleetRoute[] routes = input.Routes;
+            // stopCount counts the stops between the two end nodes, at positions 1..stopCount. For
+            // NodeCount 7 (stopCount 5): Full takes one block of 5, Half takes sizes 2 then 1, Tail
+            // takes sizes 4 down to 1, and Single takes size 1.
+            short stopCount = (short)(routes[fromRouteIndex].NodeCount - 2);
 
-            short ip2, ip1;
+            short minBlockSize, maxBlockSize;
             switch (insertionType)
             {
                 case MoveKind.Full:
-                    ip2 = minl;
-                    ip1 = minl;
+                    minBlockSize = stopCount;
+                    maxBlockSize = stopCount;
                     break;
                 case MoveKind.Half:
-                    ip2 = 1;
-                    ip1 = (short)((minl - 1) / 2);
+                    minBlockSize = 1;
+                    maxBlockSize = (short)((stopCount - 1) / 2);
                     break;
                 case MoveKind.Tail:
-                    ip2 = 1;
-                    ip1 = (short)(minl - 1);
+                    minBlockSize = 1;
+                    maxBlockSize = (short)(stopCount - 1);
                     break;
                 case MoveKind.Single:
-                    ip2 = 1;
-                    ip1 = 1;
+                    minBlockSize = 1;
+                    maxBlockSize = 1;
                     // Single returns when the route has at most one stop.
-                    if (ip1 >= minl)
+                    if (maxBlockSize >= stopCount)
                         return;
                     break;
                 default:
                     throw new InvalidArgumentRouteException(Resources.StringTable.GetString168());
             }
-            for (i2 = ip1; i2 >= ip2; i2--)
+            for (blockSize = maxBlockSize; blockSize >= minBlockSize; blockSize--)
             {
-                // The block i3..i3+i2-1 never passes minl. For minl 5 and i2 2 the starts run from
-                // 1 to 4.
-                for (i3 = 1; i3 <= 1 + minl - i2; i3++)
+                // The block blockStart..blockStart+blockSize-1 never passes stopCount. For
+                // stopCount 5 and blockSize 2 the starts run from 1 to 4.
+                for (blockStart = 1; blockStart <= 1 + stopCount - blockSize; blockStart++)
                 {
-                    // np3 = 2 lets jstep take only the value 1, so blocks are always contiguous.
-                    np3 = 2;
+                    // stepLimit = 2 lets step take only the value 1, so blocks are always
+                    // contiguous.
+                    stepLimit = 2;
 
-                    for (jstep = 1; jstep < np3; jstep++)
+                    for (step = 1; step < stepLimit; step++)
                     {
-                        FleetResult p = input;
+                        FleetResult candidate = input;
                         if (mStopSearch)
                             return;
 
-                        // Only Full reaches i2 == minl, so the whole route and its full cost go.
-                        // mostminnewdelta2, the figure tested against the threshold and used for
-                        // the reinsertion budget, also subtracts GetMaxCostLimit. RemoveRoute
+                        // Only Full reaches blockSize == stopCount, so the whole route and its full
+                        // cost go. budgetDelta, the figure tested against the threshold and used
+                        // for the reinsertion budget, also subtracts GetMaxCostLimit. RemoveRoute
                         // below receives the same sum.
-                        if (i2 == minl)
+                        if (blockSize == stopCount)
                         {
-                            mostminnewdelta2 = mostminnewdelta1 = -routes1[fromRouteIndex].ComputeTotalCost(mMainSettings);
-                            mostminnewdelta2 -= routes1[fromRouteIndex].GetMaxCostLimit(mMainSettings);
+                            budgetDelta = removalDelta = -routes[fromRouteIndex].ComputeTotalCost(mMainSettings);
+                            budgetDelta -= routes[fromRouteIndex].GetMaxCostLimit(mMainSettings);
                         }
                         else
                         {
-                            mostminnewdelta2 = mostminnewdelta1 = routes1[fromRouteIndex].EvaluateRemove(mMainSettings, i3, i2, jstep);
+                            budgetDelta = removalDelta = routes[fromRouteIndex].EvaluateRemove(mMainSettings, blockStart, blockSize, step);
 
-                            if ((mMainSettings.UseCache && !routes1[fromRouteIndex].CheckAdjacentPrecedence(mMainSettings, i3, i2)) ||
-                                (routes1[fromRouteIndex].CargoCount > 0 && !mMainSettings.OptimizeDistance && routes1[fromRouteIndex].IsFeasibleRange(mMainSettings, i3, i2, -1, -1)))
+                            if ((mMainSettings.UseCache && !routes[fromRouteIndex].CheckAdjacentPrecedence(mMainSettings, blockStart, blockSize)) ||
+                                (routes[fromRouteIndex].CargoCount > 0 && !mMainSettings.OptimizeDistance && routes[fromRouteIndex].IsFeasibleRange(mMainSettings, blockStart, blockSize, -1, -1)))
                                 continue;
                         }
 
-                        // The removal alone must beat the threshold. What remains, mostminnewdelta
-                        // - mostminnewdelta2, is the budget for all reinsertions together.
+                        // The removal alone must beat the threshold. What remains, threshold
+                        // - budgetDelta, is the budget for all reinsertions together.
                         // Example: threshold -1e-07 and removal delta -12 leave a budget just
                         // under 12.
-                        if (mostminnewdelta2 < mostminnewdelta)
+                        if (budgetDelta < threshold)
                         {
-                            newdelta = 0;
-                            // On odd mExtraNrTries the block is reinserted from its last stop
+                            insertionCost = 0;
+                            // On odd mRemovalCount the block is reinserted from its last stop
                             // backward, otherwise front to back. The counter rises after every
                             // completed removal, so the order alternates between successes.
-                            if (jstep == 1 && !isRandomized && (mExtraNrTries & 1) > 0)
+                            if (step == 1 && !isRandomized && (mRemovalCount & 1) > 0)
                             {
-                                for (oldFromEndNode = (short)(i3 + i2 - 1); oldFromEndNode >= i3; oldFromEndNode--)
+                                for (position = (short)(blockStart + blockSize - 1); position >= blockStart; position--)
                                 {
                                     if (boost
-                                    ? this.AddNode0AndMax(input, ref p, allopts, ai1[oldFromEndNode], fromRouteIndex, addBoth, mn, mostminnewdelta - mostminnewdelta2, ref newdelta)
-                                    : this.AddAllMax(input, ref p, allopts, ai1[oldFromEndNode], fromRouteIndex, mn, mostminnewdelta - mostminnewdelta2, ref newdelta)
+                                    ? this.AddNode0AndMax(input, ref candidate, pool, nodes[position], fromRouteIndex, addBoth, buffer, threshold - budgetDelta, ref insertionCost)
+                                    : this.AddAllMax(input, ref candidate, pool, nodes[position], fromRouteIndex, buffer, threshold - budgetDelta, ref insertionCost)
                                     ) continue;
                                     break;
                                 }
-                                removed = oldFromEndNode < i3;
+                                allPlaced = position < blockStart;
                             }
                             else
                             {
-                                for (oldFromEndNode = i3; oldFromEndNode < i3 + i2; oldFromEndNode += jstep)
+                                for (position = blockStart; position < blockStart + blockSize; position += step)
                                 {
                                     if (boost
-                                    ? this.AddNode0AndMax(input, ref p, allopts, ai1[oldFromEndNode], fromRouteIndex, addBoth, mn, mostminnewdelta - mostminnewdelta2, ref newdelta)
-                                    : this.AddAllMax(input, ref p, allopts, ai1[oldFromEndNode], fromRouteIndex, mn, mostminnewdelta - mostminnewdelta2, ref newdelta)
+                                    ? this.AddNode0AndMax(input, ref candidate, pool, nodes[position], fromRouteIndex, addBoth, buffer, threshold - budgetDelta, ref insertionCost)
+                                    : this.AddAllMax(input, ref candidate, pool, nodes[position], fromRouteIndex, buffer, threshold - budgetDelta, ref insertionCost)
                                     ) continue;
                                     break;
                                 }
-                                removed = oldFromEndNode >= i3 + i2;
+                                allPlaced = position >= blockStart + blockSize;
                             }
                             // A break above means some stop found no place within the budget, and
                             // the candidate is dropped.
-                            if (!removed)
+                            if (!allPlaced)
                                 continue;
 
-                            mExtraNrTries++;
+                            mRemovalCount++;
                             if (insertionType == MoveKind.Full)
-                                p.RemoveRoute(fromRouteIndex, mostminnewdelta1 - routes1[fromRouteIndex].GetMaxCostLimit(mMainSettings));
+                                candidate.RemoveRoute(fromRouteIndex, removalDelta - routes[fromRouteIndex].GetMaxCostLimit(mMainSettings));
                             else
                             {
-                                p.Routes[fromRouteIndex].RemoveNodes(p, fromRouteIndex, i3, i2, jstep, mostminnewdelta1);
-                                p.AddToCost(mostminnewdelta1);
+                                candidate.Routes[fromRouteIndex].RemoveNodes(candidate, fromRouteIndex, blockStart, blockSize, step, removalDelta);
+                                candidate.AddToCost(removalDelta);
                             }
                             if (store)
-                                p.CalculateCostIncludingPenalty(mn, true, true, 1);
+                                candidate.CalculateCostIncludingPenalty(buffer, true, true, 1);
                             // A false return means best did not keep the candidate, so it still
                             // belongs here.
-                            if (!best.TryAccept(p, fromRouteIndex))
-                                allopts.Return(ref p);
+                            if (!best.TryAccept(candidate, fromRouteIndex))
+                                pool.Return(ref candidate);
                             // When best uses deltas, later blocks must now come within 1% of the
                             // best improvement found so far.
-                            mostminnewdelta = best.Threshold;
+                            threshold = best.Threshold;
                         }
                     }
                 }
             }
         }
 
-        private BranchResult CrossRoundAll(FleetResult input, double maxnewdelta, MoveKind insertionType, bool boost, bool addBoth, bool store, SampleBuffer mn)
+        private BranchResult CrossRoundAll(FleetResult input, double threshold, MoveKind insertionType, bool boost, bool addBoth, bool store, SampleBuffer buffer)
         {
             // One BranchResult spans all source routes, so a threshold tightened on one route
             // carries to the next. Its depth parameter receives mParallelism and its delta flag
             // receives mCollectHistory.
-            BranchResult best = new BranchResult(mTerminator, input, mAllOptimalResults, mSchedule, maxnewdelta, mParallelism, mCollectHistory);
+            BranchResult best = new BranchResult(mTerminator, input, mResultPool, mSolutionPool, threshold, mParallelism, mCollectHistory);
 
             for (short i = 0; i < input.NrRoutes && !mStopSearch; i++)
-                InsertBestNode(input, i, best.Threshold, mn, insertionType, false, boost, addBoth, store, best, mAllOptimalResults);
+                InsertBestNode(input, i, best.Threshold, buffer, insertionType, false, boost, addBoth, store, best, mResultPool);
             return best;
         }
 
@@ -495,49 +498,49 @@ namespace Routing
         /// per route the node count, StopIndex and node sequence, so results of equal cost still
         /// get a fixed order.
         /// </summary>
-        internal static int CompareFull(FleetResult input, FleetResult real)
+        internal static int CompareFull(FleetResult input, FleetResult other)
         {
-            if (input.NrRoutes < real.NrRoutes)
+            if (input.NrRoutes < other.NrRoutes)
             {
-                if (IsValidCheck(real))
+                if (IsValidCheck(other))
                     return -1;
             }
-            else if (input.NrRoutes > real.NrRoutes && IsValidCheck(input))
+            else if (input.NrRoutes > other.NrRoutes && IsValidCheck(input))
                 return 1;
 
             double inputCost = input.TotalCost;
-            double realCost = real.TotalCost;
+            double otherCost = other.TotalCost;
 
-            if (inputCost < realCost)
+            if (inputCost < otherCost)
                 return -1;
-            if (inputCost > realCost) 
+            if (inputCost > otherCost) 
                 return 1;
 
-            if (input.NrRoutes < real.NrRoutes)
+            if (input.NrRoutes < other.NrRoutes)
                 return -1;
-            if (input.NrRoutes > real.NrRoutes)
+            if (input.NrRoutes > other.NrRoutes)
                 return 1;
 
             // detailed check
             for (int i = 0; i < input.NrRoutes; i++)
             {
                 // Reached only with equal route counts, and the inner loop only with equal node
-                // counts, so indexing into real stays in range.
-                if (input.Routes[i].NrNodes < real.Routes[i].NrNodes)
+                // counts, so indexing into other stays in range.
+                if (input.Routes[i].NrNodes < other.Routes[i].NrNodes)
                     return -1;
-                if (input.Routes[i].NrNodes > real.Routes[i].NrNodes)
+                if (input.Routes[i].NrNodes > other.Routes[i].NrNodes)
                     return 1;
 
-                if (input.Routes[i].StopIndex < real.Routes[i].StopIndex)
+                if (input.Routes[i].StopIndex < other.Routes[i].StopIndex)
                     return -1;
-                if (input.Routes[i].StopIndex > real.Routes[i].StopIndex)
+                if (input.Routes[i].StopIndex > other.Routes[i].StopIndex)
                     return 1;
 
                 for (int j = 0; j < input.Routes[i].NrNodes; j++)
                 {
-                    if (input.Routes[i].Nodes[j] < real.Routes[i].Nodes[j])
+                    if (input.Routes[i].Nodes[j] < other.Routes[i].Nodes[j])
                         return -1;
-                    if (input.Routes[i].Nodes[j] > real.Routes[i].Nodes[j])
+                    if (input.Routes[i].Nodes[j] > other.Routes[i].Nodes[j])
                         return 1;
                 }
             }
@@ -548,27 +551,27 @@ namespace Routing
         /// Same as CompareFull without the per-route tie-break. Equal cost and equal route count
         /// give 0.
         /// </summary>
-        internal static int CompareByCost(FleetResult input, FleetResult real)
+        internal static int CompareByCost(FleetResult input, FleetResult other)
         {
-            if (input.NrRoutes < real.NrRoutes)
+            if (input.NrRoutes < other.NrRoutes)
             {
-                if (IsValidCheck(real))
+                if (IsValidCheck(other))
                     return -1;
             }
-            else if (input.NrRoutes > real.NrRoutes && IsValidCheck(input))
+            else if (input.NrRoutes > other.NrRoutes && IsValidCheck(input))
                 return 1;
 
             double inputCost = input.TotalCost;
-            double realCost = real.TotalCost;
+            double otherCost = other.TotalCost;
 
-            if (inputCost < realCost)
+            if (inputCost < otherCost)
                 return -1;
-            if (inputCost > realCost)
+            if (inputCost > otherCost)
                 return 1;
 
-            if (input.NrRoutes < real.NrRoutes)
+            if (input.NrRoutes < other.NrRoutes)
                 return -1;
-            if (input.NrRoutes > real.NrRoutes)
+            if (input.NrRoutes > other.NrRoutes)
                 return 1;
             return 0;
         }
@@ -578,14 +581,14 @@ namespace Routing
         /// VehicleCount. Example: with VehicleCount 5, a 6-route result beats a 7-route one before
         /// cost is compared.
         /// </summary>
-        private static bool IsValidCheck(FleetResult r1)
+        private static bool IsValidCheck(FleetResult result)
         {
-            return r1.Options.AllowPartialService || (r1.Options.VehicleCount > 0 &&
-                r1.NrRoutes > r1.Options.VehicleCount);
+            return result.Options.AllowPartialService || (result.Options.VehicleCount > 0 &&
+                result.NrRoutes > result.Options.VehicleCount);
         }
 
         // property Results
-        public ObjectPool<FleetResult> ResultPool { get { return mAllOptimalResults; } set { mAllOptimalResults = value; } }
+        public ObjectPool<FleetResult> ResultPool { get { return mResultPool; } set { mResultPool = value; } }
         public bool CollectHistory { get { return mCollectHistory; } set { mCollectHistory = value; } }
         public bool ForceFeasible { get { return mForceFeasible; } set { mForceFeasible = value; } }
         public short SearchDepth { get { return mSearchDepth; } set { mSearchDepth = value; } }
@@ -668,7 +671,7 @@ namespace Routing
                     }
                 }
                 // Counts rounds, not route swaps.
-                mSwapCount++;
+                mRoundCount++;
 
                 if (branch != null && branch.HasResult)
                 {
@@ -677,17 +680,17 @@ namespace Routing
                     branch.ReleaseExcept(current);
                     // Intermediate results go back to the pool, but never the caller's input.
                     if (previous != input)
-                        mAllOptimalResults.Return(ref previous);
+                        mResultPool.Return(ref previous);
 
                     FleetResult shared = null;
                     if (!IsTimeBounded && mParallelism > 1)
                     {
                         // Storing this worker's result and fetching the others' best happen under
-                        // one lock on mAlgorithmPool.
-                        lock (mAlgorithmPool)
+                        // one lock on mFleetSearch.
+                        lock (mFleetSearch)
                         {
-                            mAlgorithmPool.StoreWorkerResult(current, this);
-                            shared = mAlgorithmPool.GetBestExcluding(this);
+                            mFleetSearch.StoreWorkerResult(current, this);
+                            shared = mFleetSearch.GetBestExcluding(this);
                         }
                     }
                     if (mTerminator != null)
@@ -710,13 +713,13 @@ namespace Routing
                         if (interval == 1 || (interval > mParallelism && current.NrRoutes % interval == mGeneration || interval <= mParallelism && current.NrRoutes % interval == 0))
                         {
                             if (mMainSettings.PreferShortRoutes)
-                                mSchedule.Offer(current, ref mSnapshots, mAllOptimalResults);
+                                mSolutionPool.Offer(current, ref mSnapshots, mResultPool);
                             else
                             {
                                 // mSnapshots holds one copy per route count, and the old copy
                                 // returns to the pool before it is replaced.
                                 if (mSnapshots[current.NrRoutes] != null)
-                                    mAllOptimalResults.Return(ref mSnapshots[current.NrRoutes]);
+                                    mResultPool.Return(ref mSnapshots[current.NrRoutes]);
                                 mSnapshots[current.NrRoutes] = current.CloneResult(ResultPool, false);
                             }
                         }
@@ -730,21 +733,21 @@ namespace Routing
                         if (shared != null && shared.TotalCost * 1.005 < current.TotalCost && partialStreak > 10 && CompareFull(shared, current) == -1)
                         {
                             partialStreak = 0;
-                            mAllOptimalResults.Return(ref current);
-                            current = shared.CloneResult(mAllOptimalResults, true);
+                            mResultPool.Return(ref current);
+                            current = shared.CloneResult(mResultPool, true);
                         }
                     }
 
                     if (IsTimeBounded)
-                        progress = mSchedule.Progress;
+                        progress = mSolutionPool.Progress;
                     else
                         progress = Math.Min(1d, 1d - (double)current.NrRoutes / (double)initialRouteCount);
 
-                    if (mProgressWatch != null && mProgressWatch.Seconds > mAlgorithmPool.ProgressInterval)
+                    if (mProgressWatch != null && mProgressWatch.Seconds > mFleetSearch.ProgressInterval)
                     {
                         mProgressWatch.Reset();
                         // The reported copy is made without a pool, so it is never recycled.
-                        mAlgorithmPool.ReportProgress(current.CloneResult((ObjectPool<FleetResult>)null, false), progress, false, mAllOptimalResults);
+                        mFleetSearch.ReportProgress(current.CloneResult((ObjectPool<FleetResult>)null, false), progress, false, mResultPool);
                     }
                     if (mMainSettings.AllowCapacityOverflow && mMainSettings.Timing.TimeType == TimingType.CalculationTime && progress >= 1d)
                         mStopSearch = true;
@@ -805,21 +808,21 @@ namespace Routing
                 branch.ReleaseExcept(current);
             if (mTerminator != null)
                 mTerminator.SetFlags(current, true, true);
-            return current == input ? input.CloneResult(mAllOptimalResults, true) : current;
+            return current == input ? input.CloneResult(mResultPool, true) : current;
         }
 
         private FleetResult CalculateProgress(FleetResult input)
         {
-            // Timed runs restart from results handed out by mSchedule until it runs dry or reports
-            // finished. Untimed parallel runs restart from other workers' best, and otherwise one
-            // round is run. The returned copy belongs to no pool.
-            FleetResult realBest = input.CloneResult(mAllOptimalResults, true);
-            FleetResult bestCurr = realBest;
+            // Timed runs restart from results handed out by mSolutionPool until it runs dry or
+            // reports finished. Untimed parallel runs restart from other workers' best, and
+            // otherwise one round is run. The returned copy belongs to no pool.
+            FleetResult bestSoFar = input.CloneResult(mResultPool, true);
+            FleetResult start = bestSoFar;
             FleetResult output;
-            FleetResult prev = null;
+            FleetResult previousStart = null;
             double progress = 1;
 
-            if (mAlgorithmPool.ProgressReporter != null)
+            if (mFleetSearch.ProgressReporter != null)
                 mProgressWatch = new Watch();
 
             if (IsTimeBounded)
@@ -827,7 +830,7 @@ namespace Routing
                 if (!mMainSettings.PreferShortRoutes)
                 {
                     mSnapshots = new FleetResult[input.NrRoutes + 1];
-                    mSnapshots[input.NrRoutes] = input.CloneResult(mAllOptimalResults, false);
+                    mSnapshots[input.NrRoutes] = input.CloneResult(mResultPool, false);
                 }
             }
             else
@@ -838,7 +841,7 @@ namespace Routing
             {
                 if (mTerminator != null && mTerminator.IsMarked(input))
                     break;
-                output = this.ImproveSolution(bestCurr, input.NrRoutes);
+                output = this.ImproveSolution(start, input.NrRoutes);
                 if (output == null)
                 {
                     mFailedRounds++;
@@ -849,139 +852,139 @@ namespace Routing
                 {
                     // An equal result is taken only while mBestResult is null, so a first round
                     // that merely matches the input still sets it.
-                    if (CompareFull(output, realBest) == -1 || mBestResult == null && CompareFull(output, realBest) == 0)
+                    if (CompareFull(output, bestSoFar) == -1 || mBestResult == null && CompareFull(output, bestSoFar) == 0)
                     {
-                        mAllOptimalResults.Return(ref realBest);
-                        realBest = output;
+                        mResultPool.Return(ref bestSoFar);
+                        bestSoFar = output;
                         ResultPool.Return(ref mBestResult);
-                        mBestResult = realBest.CloneResult(mAllOptimalResults, true);
+                        mBestResult = bestSoFar.CloneResult(mResultPool, true);
                     }
 
                     if (IsTimeBounded && !mMainSettings.PreferShortRoutes)
                     {
-                        mSchedule.Offer(output, ref mSnapshots, mAllOptimalResults);
-                        mSnapshots[input.NrRoutes] = input.CloneResult(mAllOptimalResults, false);
+                        mSolutionPool.Offer(output, ref mSnapshots, mResultPool);
+                        mSnapshots[input.NrRoutes] = input.CloneResult(mResultPool, false);
                     }
                 }
 
                 if (IsTimeBounded)
-                    progress = mSchedule.CalculateProgress(out finished);
+                    progress = mSolutionPool.CalculateProgress(out finished);
                 else
                     finished = true;
-                mAlgorithmPool.ReportProgress(mBestResult, progress, false, mAllOptimalResults);
+                mFleetSearch.ReportProgress(mBestResult, progress, false, mResultPool);
 
                 mMergeCount++;
                 if (IsTimeBounded)
                 {
-                    mAllOptimalResults.Return(ref prev);
+                    mResultPool.Return(ref previousStart);
                     // The previous start goes back to the pool first, and a null next result ends
                     // the timed search.
-                    bestCurr = prev = mSchedule.NextResult(mAllOptimalResults);
-                    if (bestCurr == null)
+                    start = previousStart = mSolutionPool.NextResult(mResultPool);
+                    if (start == null)
                         break;
                 }
                 else if (mParallelism > 1)
                 {
-                    mAlgorithmPool.CountActiveWorkers();
-                    FleetResult value;
-                    lock (mAlgorithmPool)
+                    mFleetSearch.CountActiveWorkers();
+                    FleetResult shared;
+                    lock (mFleetSearch)
                     {
-                        value = mAlgorithmPool.GetBestExcluding(this);
-                        mAlgorithmPool.StoreWorkerResult(null, this);
+                        shared = mFleetSearch.GetBestExcluding(this);
+                        mFleetSearch.StoreWorkerResult(null, this);
                     }
                     // A result from another worker means another round, used without a copy,
                     // because ImproveSolution never returns its input to the pool. No result ends
                     // the loop.
-                    if (value != null)
+                    if (shared != null)
                     {
-                        bestCurr = value;
+                        start = shared;
                         finished = false;
                     }
                 }
                 // AddNode0AndMax reads NodeLocations, so it is rebuilt for a start result that
                 // lacks it.
-                if (bestCurr != null && mMainSettings.UsePriorities && bestCurr.NodeLocations == null)
-                    bestCurr.UpdateNodeLocations();
+                if (start != null && mMainSettings.UsePriorities && start.NodeLocations == null)
+                    start.UpdateNodeLocations();
 
                 // A cost at or below TimeWeight cancels every worker in the pool.
-                if (realBest != null && realBest.TotalCost <= mMainSettings.TimeWeight)
-                    mAlgorithmPool.Cancel();
+                if (bestSoFar != null && bestSoFar.TotalCost <= mMainSettings.TimeWeight)
+                    mFleetSearch.Cancel();
             }
             while (!finished && !mStopSearch);
 
-            return realBest.CloneResult((ObjectPool<FleetResult>)null, false);
+            return bestSoFar.CloneResult((ObjectPool<FleetResult>)null, false);
         }
 
         /// <summary>
-        /// Returns a copy of d where arc j to k is Infinity when k's due time is still missed. This
-        /// assumes leaving j at its ready time, travelling at the largest speed factor (at least 1,
-        /// or StartOffset if larger), and serving j. Example: ready 100, distance 60, factor 2 and
-        /// service 10 give 140, so a due time of 130 blocks the arc. The diagonal stays 0, and
-        /// Constraints needs an entry for every row.
+        /// Returns a copy of matrix where arc j to k is Infinity when k's due time is still missed.
+        /// This assumes leaving j at its ready time, travelling at the largest speed factor (at
+        /// least 1, or StartOffset if larger), and serving j. Example: ready 100, distance 60,
+        /// factor 2 and service 10 give 140, so a due time of 130 blocks the arc. The diagonal stays
+        /// 0, and Constraints needs an entry for every row.
         /// </summary>
-        internal double[][] ApplyPenaltyMatrix(double[][] d)
+        internal double[][] ApplyPenaltyMatrix(double[][] matrix)
         {
             if (!penaltyEnabled || mMainSettings.AllowOvertime)
-                return d;
-            double maxEm1 = 1;
+                return matrix;
+            double maxSpeedFactor = 1;
             if (mMainSettings.Vehicles != null)
             {
                 for (int i = 0; i < mMainSettings.Vehicles.Length; i++)
                 {
-                    double t = mMainSettings.Vehicles[i].Duration;
-                    if (t > maxEm1)
-                        maxEm1 = t;
+                    double factor = mMainSettings.Vehicles[i].Duration;
+                    if (factor > maxSpeedFactor)
+                        maxSpeedFactor = factor;
                 }
             }
-            if (mMainSettings.StartOffset > maxEm1)
-                maxEm1 = mMainSettings.StartOffset;
+            if (mMainSettings.StartOffset > maxSpeedFactor)
+                maxSpeedFactor = mMainSettings.StartOffset;
 
-            double[][] d2 = new double[d.Length][];
-            for (int j = 0; j < d2.Length; j++)
+            double[][] result = new double[matrix.Length][];
+            for (int j = 0; j < result.Length; j++)
             {
-                d2[j] = new double[d[j].Length];
-                for (int k = 0; k < d2[j].Length; k++)
+                result[j] = new double[matrix[j].Length];
+                for (int k = 0; k < result[j].Length; k++)
                 {
                     if (j == k)
                         continue;
                     if (!mMainSettings.Constraints[k].IgnoreTimeWindow && !mMainSettings.Constraints[j].IgnoreTimeWindow &&
                         mMainSettings.Constraints[k].HasDueTime &&
                         mMainSettings.Constraints[j].HasReadyTime &&
-                        mMainSettings.Constraints[j].ReadyTime + d[j][k] / maxEm1 + mMainSettings.Constraints[j].ServiceTime > mMainSettings.Constraints[k].DueTime)
-                        d2[j][k] = Infinity;
+                        mMainSettings.Constraints[j].ReadyTime + matrix[j][k] / maxSpeedFactor + mMainSettings.Constraints[j].ServiceTime > mMainSettings.Constraints[k].DueTime)
+                        result[j][k] = Infinity;
                     else
-                        d2[j][k] = d[j][k];
+                        result[j][k] = matrix[j][k];
                 }
             }
-            return d2;
+            return result;
         }
 
         /// <summary>
         /// Same rule applied to X. Coordinate is a value type here, so a blocked arc keeps default
         /// values in its other fields.
         /// </summary>
-        internal Coordinate[][] ApplyPenaltyMatrixArcs(Coordinate[][] doubleInts)
+        internal Coordinate[][] ApplyPenaltyMatrixArcs(Coordinate[][] matrix)
         {
             if (!penaltyEnabled || mMainSettings.AllowOvertime)
-                return doubleInts;
-            double maxEm1 = 1;
+                return matrix;
+            double maxSpeedFactor = 1;
             if (mMainSettings.Vehicles != null)
             {
                 for (int i = 0; i < mMainSettings.Vehicles.Length; i++)
                 {
-                    double t = mMainSettings.Vehicles[i].Duration;
-                    if (t > maxEm1)
-                        maxEm1 = t;
+                    double factor = mMainSettings.Vehicles[i].Duration;
+                    if (factor > maxSpeedFactor)
+                        maxSpeedFactor = factor;
                 }
             }
-            if (mMainSettings.StartOffset > maxEm1)
-                maxEm1 = mMainSettings.StartOffset;
+            if (mMainSettings.StartOffset > maxSpeedFactor)
+                maxSpeedFactor = mMainSettings.StartOffset;
 
-            Coordinate[][] d2 = new Coordinate[doubleInts.Length][];
-            for (int j = 0; j < d2.Length; j++)
+            Coordinate[][] result = new Coordinate[matrix.Length][];
+            for (int j = 0; j < result.Length; j++)
             {
-                d2[j] = new Coordinate[doubleInts[j].Length];
-                for (int k = 0; k < d2[j].Length; k++)
+                result[j] = new Coordinate[matrix[j].Length];
+                for (int k = 0; k < result[j].Length; k++)
                 {
                     if (j == k)
                         continue;
@@ -989,21 +992,21 @@ namespace Routing
                         mMainSettings.Constraints[k].HasDueTime &&
                         mMainSettings.Constraints[j].HasReadyTime &&
                         mMainSettings.Constraints[j].ReadyTime + 
-                        doubleInts[j][k].X
-                        / maxEm1 + mMainSettings.Constraints[j].ServiceTime > mMainSettings.Constraints[k].DueTime)
-                        d2[j][k].X = Infinity;
+                        matrix[j][k].X
+                        / maxSpeedFactor + mMainSettings.Constraints[j].ServiceTime > mMainSettings.Constraints[k].DueTime)
+                        result[j][k].X = Infinity;
                     else
-                        d2[j][k] = doubleInts[j][k];
+                        result[j][k] = matrix[j][k];
                 }
             }
-            return d2;
+            return result;
         }
 
         internal FleetResult Solve(FleetResult input)
         {
             // Timed runs need a SolutionPool. If interrupted, mBestResult is returned as is and
             // may be null; mIsRunning is cleared on every exit.
-            if (mSchedule == null && IsTimeBounded)
+            if (mSolutionPool == null && IsTimeBounded)
                 throw new InternalErrorRouteException(Resources.StringTable.GetString188());
             try
             {
@@ -1043,11 +1046,11 @@ namespace Routing
             public double BaseThreshold;
             public double BaseCost;
             public ObjectPool<FleetResult> Pool;
-            public SolutionPool Schedule;
+            public SolutionPool Solutions;
             public double BestCost = -1d;
             public double AltCost = -1d;
 
-            public BranchResult(ResultFlagTable terminator, FleetResult input, ObjectPool<FleetResult> pool, SolutionPool schedule, double threshold, int depth, bool delta)
+            public BranchResult(ResultFlagTable terminator, FleetResult input, ObjectPool<FleetResult> pool, SolutionPool solutions, double threshold, int depth, bool delta)
             {
                 mTerminator = terminator;
                 Input = input;
@@ -1057,7 +1060,7 @@ namespace Routing
                 Empty = true;
                 BaseThreshold = threshold;
                 Pool = pool;
-                Schedule = schedule;
+                Solutions = solutions;
                 Depth = depth;
                 useDelta = delta;
                 BaseCost = input.TotalCost;
