@@ -741,7 +741,7 @@ namespace Routing
                     if (IsTimeBounded)
                         progress = mSolutionPool.Progress;
                     else
-                        progress = Math.Min(1d, 1d - (double)current.NrRoutes / (double)initialRouteCount);
+                        progress = Math.Min(1d, 1d - (double)current.NrRoutes / initialRouteCount);
 
                     if (mProgressWatch != null && mProgressWatch.Seconds > mFleetSearch.ProgressInterval)
                     {

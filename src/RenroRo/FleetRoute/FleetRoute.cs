@@ -1051,16 +1051,16 @@ namespace RenroRo.FleetRoute
                 calculator = new FleetRouteCalculator(options);
 
             calculator.Route = this;
-            calculator.Weight = (double)TotalVolume;
+            calculator.Weight = TotalVolume;
 
             if (calculator.Stats == null)
             {
-                calculator.Stats = new Measurement((double)TotalWeight, (double)TotalVolume, totalOrder);
+                calculator.Stats = new Measurement(TotalWeight, TotalVolume, totalOrder);
             }
             else
             {
-                calculator.Stats.Distance = (double)TotalWeight;
-                calculator.Stats.Weight = (double)TotalVolume;
+                calculator.Stats.Distance = TotalWeight;
+                calculator.Stats.Weight = TotalVolume;
                 calculator.Stats.Order = totalOrder;
             }
 
@@ -1767,7 +1767,7 @@ namespace RenroRo.FleetRoute
                         double previousRest = restTime;
                         double credit;
 
-                        step = options.Evaluator.ComputeStep(shift, (double)(nd[to].shiftsOpening ? opening : -1f), driveStart,
+                        step = options.Evaluator.ComputeStep(shift, nd[to].shiftsOpening ? opening : -1f, driveStart,
                             ref driveEnd, ref time, ref drivenSinceBreak, ref legCounted, ref restTime, ref wait, ref carry,
                             out breakStart, out placement, out credit);
 
@@ -1811,7 +1811,7 @@ namespace RenroRo.FleetRoute
                         feasible = false;
 
                         if (options.AllowOvertime)
-                            AddLateness(options, (double)deadline, time, ref lateness, ref slack);
+                            AddLateness(options, deadline, time, ref lateness, ref slack);
                         else
                             return 1e+100;
                     }
@@ -2093,7 +2093,7 @@ namespace RenroRo.FleetRoute
                 weightFactor = table.Upper / load;
 
             if (cargo.order + totalOrder > 0)
-                orderFactor = (double)table.Depth / (double)(cargo.order + totalOrder);
+                orderFactor = (double)table.Depth / (cargo.order + totalOrder);
 
             return distanceFactor * weightFactor * orderFactor;
         }
@@ -2129,7 +2129,7 @@ namespace RenroRo.FleetRoute
                 weightUsage = TotalVolume / table.Upper;
 
             if (table.Depth > 0)
-                orderUsage = (double)totalOrder / (double)table.Depth;
+                orderUsage = (double)totalOrder / table.Depth;
 
             return distanceUsage * weightUsage * orderUsage;
         }
