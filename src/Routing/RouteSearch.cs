@@ -646,7 +646,7 @@ namespace Routing
                         // progress. With UsesCostCheck, 5e+99 also lets worse-cost moves through
                         // in two cases: the result passes IsValidCheck, or KeepHistory is set with
                         // vehicles and unassigned stops.
-                        double threshold = -1e-07;
+                        double threshold = SearchConstants.Tolerance;
                         if (step.UsesCostCheck)
                         {
                             if (IsValidCheck(current))

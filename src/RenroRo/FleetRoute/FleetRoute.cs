@@ -2701,7 +2701,7 @@ namespace RenroRo.FleetRoute
             // Moves one node to the place with the largest saving. best starts at -1e-07, so only
             // real gains count. Routes of 4 nodes or fewer are left as they are.
             double[][] costMatrix = options.CostMatrix;
-            double best = -1e-07;
+            double best = SearchConstants.Tolerance;
             double insertCost, removeGain, cheapest;
             int from = -1;
             int to = -1;
@@ -2916,7 +2916,7 @@ namespace RenroRo.FleetRoute
                 // keep it going.
                 if (change != 0d)
                     total += change;
-            } while (repeat && change < -1e-07);
+            } while (repeat && change < SearchConstants.Tolerance);
 
             return total;
         }
@@ -2928,7 +2928,7 @@ namespace RenroRo.FleetRoute
             // false). Each is removed from a trial copy and its nodes are put back one by one,
             // last first, at their best positions. Only gains below -1e-07 count.
             FleetCalculationOptions options = result.Options;
-            double best = -1e-07;
+            double best = SearchConstants.Tolerance;
             double delta, cost;
             short start, maxLength, i, k, length, pos;
             short last = (short)(NodeCount - 2);
