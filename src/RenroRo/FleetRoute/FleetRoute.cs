@@ -59,27 +59,27 @@ namespace RenroRo.FleetRoute
         {
             // Grows by 20% plus 2 beyond what is asked: length 10 plus 1 node gives 15. The cap of
             // Constraints.Length + 2 holds every node once plus two endpoints.
-            int nrArr = (int)((Nodes.Length + nrNodesToAdd) * 1.2 + 2);
+            int newLength = (int)((Nodes.Length + nrNodesToAdd) * 1.2 + 2);
 
-            if (nrArr > options.Constraints.Length + 2)
-                nrArr = options.Constraints.Length + 2;//Its not possible to have more then this number of nodes
+            if (newLength > options.Constraints.Length + 2)
+                newLength = options.Constraints.Length + 2;//Its not possible to have more then this number of nodes
 
-            Array.Resize(ref Nodes, nrArr);
+            Array.Resize(ref Nodes, newLength);
         }
 
         public override bool Equals(Object obj)
         {
             // Only StopIndex and the used part of Nodes are compared. Cost and loads are ignored.
-            FleetRoute b = (FleetRoute)obj;
+            FleetRoute other = (FleetRoute)obj;
 
-            if (b.StopIndex != StopIndex)
+            if (other.StopIndex != StopIndex)
                 return false;
 
-            if (b.NodeCount != NodeCount)
+            if (other.NodeCount != NodeCount)
                 return false;
 
             for (int j = 0; j < NodeCount; j++)
-                if (b.Nodes[j] != Nodes[j])
+                if (other.Nodes[j] != Nodes[j])
                     return false;
 
             return true;
@@ -89,12 +89,12 @@ namespace RenroRo.FleetRoute
         {
             // Weighted by position so that order matters: nodes 0, 5, 0 give 123 + 2 * 5 = 133.
             // Leaving StopIndex out still gives equal routes equal hashes.
-            int r = 123;
+            int hash = 123;
 
             for (int j = 0; j < NodeCount; j++)
-                r += (j + 1) * Nodes[j];
+                hash += (j + 1) * Nodes[j];
 
-            return r;
+            return hash;
         }
 
         public void Copy(ref FleetRoute dest, bool copyCompartments)
@@ -170,35 +170,35 @@ namespace RenroRo.FleetRoute
         internal FleetRoute InsertNodeAt(FleetCalculationOptions options, short[] newNodeIndexes,
                                short nodeIndexToAdd, int appendIndex)
         {
-            FleetRoute r = this;
+            FleetRoute result = this;
 
             if (options.Constraints[nodeIndexToAdd].HaveBaseType(options))
-                r.CargoCount++;
+                result.CargoCount++;
 
-            short cnt = 0;
+            short count = 0;
 
             for (int i = 0; i < NodeCount; i++)
             {
                 if (i == appendIndex)
-                    newNodeIndexes[cnt++] = nodeIndexToAdd;
+                    newNodeIndexes[count++] = nodeIndexToAdd;
 
-                newNodeIndexes[cnt++] = Nodes[i];
+                newNodeIndexes[count++] = Nodes[i];
             }
 
-            r.Nodes = newNodeIndexes;
+            result.Nodes = newNodeIndexes;
 
-            r.NodeCount = cnt;
-            r.cachedHash = uint.MaxValue;
-            r.Cost = -1;
+            result.NodeCount = count;
+            result.cachedHash = uint.MaxValue;
+            result.Cost = -1;
 
             if (Compartments != null)
             {
-                r.Compartments = new RoutePoint[Compartments.Length];
+                result.Compartments = new RoutePoint[Compartments.Length];
                 for (int i = 0; i < Compartments.Length; i++)
-                    r.Compartments[i] = Compartments[i];
+                    result.Compartments[i] = Compartments[i];
             }
 
-            return r;
+            return result;
         }
 
         private string FailReason(string message)
@@ -278,16 +278,16 @@ namespace RenroRo.FleetRoute
         private void AddCargo(FleetCalculationOptions options, short nodeIndex)
         {
             RouteCandidate cargo = options.Constraints[nodeIndex].cargo;
-            int compInd = -1;
+            int compartment = -1;
             RoutingTable table = GetVehicle(options);
 
             if (options.ForceFullSearch)
-                compInd = table.FindRuleIndex(cargo);
+                compartment = table.FindRuleIndex(cargo);
 
             // Loading adds and unloading subtracts, so the totals are the net load.
             bool loading = cargo.CargoType == ToggleState.Off;
 
-            if (compInd == -1)
+            if (compartment == -1)
             {
                 // Masks only narrow. The AND keeps the groups that every node on the route allows.
                 if (options.BalanceLoad)
@@ -306,12 +306,12 @@ namespace RenroRo.FleetRoute
             }
 
             if (options.BalanceLoad)
-                Compartments[compInd].Key &= cargo.GroupMask;
+                Compartments[compartment].Key &= cargo.GroupMask;
 
-            ChangeCompartment(compInd, cargo, loading);
+            ChangeCompartment(compartment, cargo, loading);
 
             //Cargo in a shared compartment also counts for the route totals
-            if (table.Rules[compInd].Zone == 0)
+            if (table.Rules[compartment].Zone == 0)
                 ChangeTotals(cargo, loading);
         }
 
@@ -328,22 +328,22 @@ namespace RenroRo.FleetRoute
                 if (Nodes[i] != 0)
                 {
                     RouteCandidate cargo = options.Constraints[Nodes[i]].cargo;
-                    int compInd = -1;
+                    int compartment = -1;
                     if (options.ForceFullSearch)
-                        compInd = table.FindRuleIndex(cargo);
+                        compartment = table.FindRuleIndex(cargo);
 
                     bool loading = cargo.CargoType == ToggleState.Off;
 
-                    if (compInd == -1)
+                    if (compartment == -1)
                     {
                         // The direction is inverted so that removal undoes what AddCargo applied.
                         ChangeTotals(cargo, !loading);
                     }
                     else
                     {
-                        ChangeCompartment(compInd, cargo, !loading);
+                        ChangeCompartment(compartment, cargo, !loading);
 
-                        if (table.Rules[compInd].Zone == 0)
+                        if (table.Rules[compartment].Zone == 0)
                             ChangeTotals(cargo, !loading);
                     }
                 }
@@ -366,14 +366,14 @@ namespace RenroRo.FleetRoute
                     if (Nodes[i] != 0 && (i < startIndex || i >= startIndex + nrNodesToRemove))
                     {
                         RouteCandidate cargo = options.Constraints[Nodes[i]].cargo;
-                        int compInd = -1;
+                        int compartment = -1;
                         if (options.ForceFullSearch)
-                            compInd = table.FindRuleIndex(cargo);
+                            compartment = table.FindRuleIndex(cargo);
 
-                        if (compInd == -1)
+                        if (compartment == -1)
                             groupMask &= cargo.GroupMask;
                         else
-                            Compartments[compInd].Key &= cargo.GroupMask;
+                            Compartments[compartment].Key &= cargo.GroupMask;
                     }
                 }
             }
@@ -487,14 +487,14 @@ namespace RenroRo.FleetRoute
                     order = new LoadTracker(routingRule.Depth);
                 }
 
-                // col runs up to NodeCount inclusive, so an insertion at the end (insertPos ==
-                // NodeCount) is still counted. Nodes[col] is only read below NodeCount, and
-                // starting at 1 leaves out Nodes[0]. The inserted node is counted before the node
-                // it displaces. A removeStart of -1 excludes nothing, and an insertPos of -1 never
+                // position runs up to NodeCount inclusive, so an insertion at the end (insertPos
+                // == NodeCount) is still counted. Nodes[position] is only read below NodeCount,
+                // and starting at 1 leaves out Nodes[0]. The inserted node is counted before the
+                // node it displaces. A removeStart of -1 excludes nothing, and an insertPos of -1 never
                 // matches.
-                for (short col = 1; col <= NodeCount; col++)
+                for (short position = 1; position <= NodeCount; position++)
                 {
-                    if (col == insertPos)
+                    if (position == insertPos)
                     {
                         RouteCandidate cargo = rules[insertNode].cargo;
                         if (CountsForRule(table, cargo, rule) &&
@@ -502,9 +502,9 @@ namespace RenroRo.FleetRoute
                             return false;
                     }
 
-                    if (col < NodeCount && (col < removeStart || col >= removeStart + removeLength) && Nodes[col] != 0)
+                    if (position < NodeCount && (position < removeStart || position >= removeStart + removeLength) && Nodes[position] != 0)
                     {
-                        RouteCandidate cargo = rules[Nodes[col]].cargo;
+                        RouteCandidate cargo = rules[Nodes[position]].cargo;
                         if (CountsForRule(table, cargo, rule) &&
                             !AddToTrackers(cargo, tracked, ref distance, ref weight, ref order))
                             return false;
@@ -518,17 +518,17 @@ namespace RenroRo.FleetRoute
         /// <summary>
         /// Returns false when nodeToAdd may not join or stay on this route, by endpoint, stop
         /// count, compartment, area, vehicle type, group or capacity. Node 0 is always allowed.
-        /// operation decides how capacity is checked. nodeIndex is the position for a range check
-        /// and is negative when there is none.
+        /// operation decides how capacity is checked. position is where a range check looks, and
+        /// is negative when there is none.
         /// </summary>
         internal bool CanAllowCargo(FleetCalculationOptions options, RoutingTable table,
-            short nodeToAdd, bool checkCapacity, bool haveLoadingScheme, CargoAllowedOperations operation, short nodeIndex)
+            short nodeToAdd, bool checkCapacity, bool haveLoadingScheme, CargoAllowedOperations operation, short position)
         {
             if (nodeToAdd == 0)
                 return true;
 
-            bool removeFcheck = false;
-            bool fastRemove = false;
+            bool needsRangeCheck = false;
+            bool useRangeCheck = false;
 
             RouteSegment vehicle = StopIndex < 0 ? null : options.Vehicles[StopIndex];
             RouteCandidate cargo = options.Constraints[nodeToAdd].cargo;
@@ -537,21 +537,21 @@ namespace RenroRo.FleetRoute
                 return false;
 
             // Counts only the stops between the two endpoints.
-            int maxNrNodes = NodeCount - 2;//SetUp and Takedown is always there
+            int stopCount = NodeCount - 2;//SetUp and Takedown is always there
 
             // With a loading scheme, a vehicle Order other than -1 limits the stops. Adding is
             // refused once the route already holds Order stops. Example: Order 3 with 3 stops
             // refuses a fourth.
-            if (haveLoadingScheme && operation == CargoAllowedOperations.NodeAddCheck && vehicle != null && vehicle.Order != -1 && vehicle.Order <= maxNrNodes)
+            if (haveLoadingScheme && operation == CargoAllowedOperations.NodeAddCheck && vehicle != null && vehicle.Order != -1 && vehicle.Order <= stopCount)
                 return false;
 
             if (checkCapacity)
             {
-                // removeFcheck tells whether the route holds cargo nodes after the operation, and
-                // so whether the full range check is needed.
+                // needsRangeCheck tells whether the route holds cargo nodes after the operation,
+                // and so whether the full range check is needed.
                 if (operation == CargoAllowedOperations.NodeAddCheck)
                 {
-                    removeFcheck = CargoCount > 0 || options.Constraints[nodeToAdd].HaveBaseType(options);
+                    needsRangeCheck = CargoCount > 0 || options.Constraints[nodeToAdd].HaveBaseType(options);
                 }
                 else if (operation == CargoAllowedOperations.NodeRemoveCheck)
                 {
@@ -560,56 +560,56 @@ namespace RenroRo.FleetRoute
                     {
                         // Removing a cargo node leaves CargoCount - 1. Example: with CargoCount 1
                         // that is 0, so no range check is made.
-                        short start = CargoCount;
+                        short remaining = CargoCount;
 
                         if (options.Constraints[nodeToAdd].HaveBaseType(options))
-                            start--;
+                            remaining--;
 
-                        removeFcheck = start > 0;
+                        needsRangeCheck = remaining > 0;
                     }
                     else
-                        removeFcheck = false;
+                        needsRangeCheck = false;
                 }
                 else if (operation == CargoAllowedOperations.ExistingNodeCheck)
                 {
-                    removeFcheck = CargoCount > 0;
+                    needsRangeCheck = CargoCount > 0;
                 }
                 else
                     throw new InvalidArgumentRouteException(Resources.StringTable.GetString148() + operation.ToString());
             }
 
-            // A range check needs a position. When it would be needed and nodeIndex is negative,
+            // A range check needs a position. When it would be needed and position is negative,
             // capacity is not checked at all. OptimizeDistance also turns it off.
-            if (options.OptimizeDistance || removeFcheck && nodeIndex < 0)
+            if (options.OptimizeDistance || needsRangeCheck && position < 0)
                 checkCapacity = false;
 
-            if (operation == CargoAllowedOperations.NodeRemoveCheck && !removeFcheck)
+            if (operation == CargoAllowedOperations.NodeRemoveCheck && !needsRangeCheck)
                 checkCapacity = false;
 
-            // fastRemove selects IsFeasibleRange. Otherwise only NodeAddCheck has the incremental
-            // check below, and the other operations pass.
-            fastRemove = (checkCapacity && !(nodeIndex < 0)) & removeFcheck;
+            // useRangeCheck selects IsFeasibleRange. Otherwise only NodeAddCheck has the
+            // incremental check below, and the other operations pass.
+            useRangeCheck = (checkCapacity && !(position < 0)) & needsRangeCheck;
 
             RoutingRule rule = null;
             if (table == null)
                 table = GetVehicle(options);
-            int ind = table.FindRuleIndex(cargo);
+            int ruleIndex = table.FindRuleIndex(cargo);
 
             // -2 refuses the cargo outright. -1 means no compartment, so the vehicle's own area
             // and totals apply.
-            if (ind == -2)
+            if (ruleIndex == -2)
                 return false;
 
             if (haveLoadingScheme)
             {
                 SortedTriple area;
-                if (ind == -1)
+                if (ruleIndex == -1)
                 {
                     area = table.Area;
                 }
                 else
                 {
-                    rule = table.Rules[ind];
+                    rule = table.Rules[ruleIndex];
                     area = rule.Area;
                 }
 
@@ -653,16 +653,16 @@ namespace RenroRo.FleetRoute
 
             if (checkCapacity)
             {
-                if (fastRemove)
+                if (useRangeCheck)
                 {
                     if (operation == CargoAllowedOperations.NodeAddCheck)
                     {
-                        if (!IsFeasibleRange(options, -1, -1, nodeToAdd, nodeIndex))
+                        if (!IsFeasibleRange(options, -1, -1, nodeToAdd, position))
                             return false;
                     }
                     else if (operation == CargoAllowedOperations.NodeRemoveCheck)
                     {
-                        if (!IsFeasibleRange(options, nodeIndex, 1, -1, -1))
+                        if (!IsFeasibleRange(options, position, 1, -1, -1))
                             return false;
                     }
                     else if (!IsFeasibleRange(options, -1, -1, -1, -1))
@@ -670,7 +670,7 @@ namespace RenroRo.FleetRoute
                 }
                 else if (operation == CargoAllowedOperations.NodeAddCheck)
                 {
-                    if (ind == -1)
+                    if (ruleIndex == -1)
                     {
                         // These follow the pairing in ChangeTotals: TotalVolume with weight
                         // against Upper, TotalWeight with distance against Lower, and totalOrder
@@ -685,18 +685,18 @@ namespace RenroRo.FleetRoute
                     else
                     {
                         if (rule == null)
-                            rule = table.Rules[ind];
+                            rule = table.Rules[ruleIndex];
 
                         if (rule == null)
                             return false;
 
                         // Compartment loads: Y against Upper, X against Lower and Index against
                         // Depth. A null Compartments array counts as empty.
-                        if (rule.Upper < cargo.weight + (Compartments == null ? 0d : Compartments[ind].Y))
+                        if (rule.Upper < cargo.weight + (Compartments == null ? 0d : Compartments[ruleIndex].Y))
                             return false;
-                        if (rule.Lower < cargo.distance + (Compartments == null ? 0d : Compartments[ind].X))
+                        if (rule.Lower < cargo.distance + (Compartments == null ? 0d : Compartments[ruleIndex].X))
                             return false;
-                        if (rule.Depth < cargo.order + (Compartments == null ? 0 : Compartments[ind].Index))
+                        if (rule.Depth < cargo.order + (Compartments == null ? 0 : Compartments[ruleIndex].Index))
                             return false;
 
                         //Always check the total as well..
@@ -727,11 +727,11 @@ namespace RenroRo.FleetRoute
             // Zero priorities are ignored, and the others must not rise: 5, 3, 0, 1 is valid and
             // 3, 5 is not.
             int wantedPriority = 0;
-            ConstraintRule[] nd = options.Constraints;
+            ConstraintRule[] constraints = options.Constraints;
 
             for (int i = 0; i < NodeCount; i++)
             {
-                RouteCandidate cargo = nd[Nodes[i]].cargo;
+                RouteCandidate cargo = constraints[Nodes[i]].cargo;
                 if (cargo != null && cargo.Priority != 0)
                 {
                     if (wantedPriority != 0 && cargo.Priority > wantedPriority)
@@ -749,12 +749,12 @@ namespace RenroRo.FleetRoute
         {
             // Non-zero priorities must not rise along the route. Only the nearest prioritised node
             // on each side is compared, and the left walk stops before position 0.
-            ConstraintRule[] nd = options.Constraints;
+            ConstraintRule[] constraints = options.Constraints;
 
             if (node == 0)
                 return true;
 
-            RouteCandidate cargo = nd[node].cargo;
+            RouteCandidate cargo = constraints[node].cargo;
 
             if (cargo != null && cargo.Priority != 0)
             {
@@ -763,9 +763,9 @@ namespace RenroRo.FleetRoute
 
                 while (--p > 0)
                 {
-                    if (nd[Nodes[p]].cargo.Priority != 0)
+                    if (constraints[Nodes[p]].cargo.Priority != 0)
                     {
-                        if (nd[Nodes[p]].cargo.Priority >= priority)
+                        if (constraints[Nodes[p]].cargo.Priority >= priority)
                             break;
                         return false;
                     }
@@ -776,9 +776,9 @@ namespace RenroRo.FleetRoute
 
                 while (++p < NodeCount)
                 {
-                    if (Nodes[p] != 0 && nd[Nodes[p]].cargo.Priority != 0)
+                    if (Nodes[p] != 0 && constraints[Nodes[p]].cargo.Priority != 0)
                     {
-                        if (nd[Nodes[p]].cargo.Priority <= priority)
+                        if (constraints[Nodes[p]].cargo.Priority <= priority)
                             break;
                         return false;
                     }
@@ -823,19 +823,19 @@ namespace RenroRo.FleetRoute
                 return true;
 
             int last = count - 2;
-            ConstraintRule[] nd = options.Constraints;
+            ConstraintRule[] constraints = options.Constraints;
 
             if (inserting)
             {
-                if (pos == 1 && Nodes[1] != node && nd[Nodes[1]].cargoFlow == ScanMode.First)
+                if (pos == 1 && Nodes[1] != node && constraints[Nodes[1]].cargoFlow == ScanMode.First)
                     return false;
-                if (pos == last + 1 && nd[Nodes[last]].cargoFlow == ScanMode.Last)
+                if (pos == last + 1 && constraints[Nodes[last]].cargoFlow == ScanMode.Last)
                     return false;
             }
 
-            if (nd[node].cargoFlow != ScanMode.None)
+            if (constraints[node].cargoFlow != ScanMode.None)
             {
-                switch (nd[node].cargoFlow)
+                switch (constraints[node].cargoFlow)
                 {
                     case ScanMode.First:
                         if (pos != 1)
@@ -864,7 +864,7 @@ namespace RenroRo.FleetRoute
                             return false;
                         break;
                     default:
-                        throw new InvalidArgumentRouteException(Resources.StringTable.GetString149() + nd[node].cargoFlow.ToString());
+                        throw new InvalidArgumentRouteException(Resources.StringTable.GetString149() + constraints[node].cargoFlow.ToString());
                 }
             }
             return true;
@@ -1083,17 +1083,17 @@ namespace RenroRo.FleetRoute
             if (calculator.Vehicles == null || count != calculator.Vehicles.Length)
                 calculator.Vehicles = new RouteStop[count];
 
-            int cnt = 0;
+            int filled = 0;
             for (int i = 0; i < NodeCount; i++)
             {
                 if (!skip || i != skipPos)
                 {
                     if (Nodes[i] == 0)
-                        calculator.Vehicles[cnt] = options.EquipmentKind.GetDepot();
+                        calculator.Vehicles[filled] = options.EquipmentKind.GetDepot();
                     else
-                        calculator.Vehicles[cnt] = options.EquipmentKind.GetStops()[Nodes[i] - 1];
+                        calculator.Vehicles[filled] = options.EquipmentKind.GetStops()[Nodes[i] - 1];
 
-                    cnt++;
+                    filled++;
                 }
             }
 
@@ -1273,13 +1273,13 @@ namespace RenroRo.FleetRoute
                 }
                 else
                 {
-                    ConstraintRule[] nd = options.Constraints;
-                    double serviceTotal = nd[Nodes[1]].serviceTime;
+                    ConstraintRule[] constraints = options.Constraints;
+                    double serviceTotal = constraints[Nodes[1]].serviceTime;
 
                     for (int j = 1; j < NodeCount - 1; j++)
                     {
                         Cost += costMatrix[Nodes[j]][Nodes[j + 1]];
-                        serviceTotal += nd[Nodes[j + 1]].serviceTime;
+                        serviceTotal += constraints[Nodes[j + 1]].serviceTime;
                     }
 
                     if (options.ReportProgress)
@@ -1327,13 +1327,13 @@ namespace RenroRo.FleetRoute
                     }
                     else
                     {
-                        ConstraintRule[] nd = options.Constraints;
-                        double serviceTotal = nd[Nodes[1]].serviceTime;
+                        ConstraintRule[] constraints = options.Constraints;
+                        double serviceTotal = constraints[Nodes[1]].serviceTime;
 
                         for (int j = 1; j < NodeCount - 1; j++)
                         {
                             total += LegCost(costMatrix, segments, Nodes[j], Nodes[j + 1]);
-                            serviceTotal += nd[Nodes[j + 1]].serviceTime;
+                            serviceTotal += constraints[Nodes[j + 1]].serviceTime;
                         }
 
                         if (options.ReportProgress)
@@ -1373,7 +1373,7 @@ namespace RenroRo.FleetRoute
                 options.Evaluator == null && options.Solver != ComputeMode.SegmentBased)
             {
                 double[][] costMatrix = options.CostMatrix;
-                ConstraintRule[] nd = options.Constraints;
+                ConstraintRule[] constraints = options.Constraints;
                 double total = 0d;
                 int prev = 0;
                 int next = 1;
@@ -1395,7 +1395,7 @@ namespace RenroRo.FleetRoute
                     total += costMatrix[Nodes[prev]][Nodes[next]];
 
                     if (addService)
-                        serviceTotal += nd[Nodes[next]].serviceTime;
+                        serviceTotal += constraints[Nodes[next]].serviceTime;
 
                     prev = next;
                     next = prev + 1;
@@ -1455,7 +1455,7 @@ namespace RenroRo.FleetRoute
                 double[][] costMatrix = options.CostMatrix;
                 double total = 0d;
                 bool addService = !(UnloadingCount == 0 || options.TimeWindowCost == TimeWindowCostOptions.TravelCost);
-                ConstraintRule[] nd = options.Constraints;
+                ConstraintRule[] constraints = options.Constraints;
                 double serviceTotal = 0d;
 
                 for (int i = 0; i < NodeCount - 1; i++)
@@ -1467,7 +1467,7 @@ namespace RenroRo.FleetRoute
                     total += costMatrix[Nodes[from]][Nodes[to]];
 
                     if (addService)
-                        serviceTotal += nd[Nodes[to]].serviceTime;
+                        serviceTotal += constraints[Nodes[to]].serviceTime;
                 }
 
                 if (options.ReportProgress)
@@ -1571,7 +1571,7 @@ namespace RenroRo.FleetRoute
             double restCredit = 0d;
             double[][] costMatrix = options.CostMatrix;
             Coordinate[][] segments = options.SegmentMatrix;
-            ConstraintRule[] nd = options.Constraints;
+            ConstraintRule[] constraints = options.Constraints;
             short from, to;
             short prevIndex = 0;
             short nextIndex = 1;
@@ -1697,16 +1697,16 @@ namespace RenroRo.FleetRoute
                 travel = travel + leg;
                 driveEnd = time - shift;
 
-                deadline = nd[to].endTime;
-                opening = nd[to].startTime;
+                deadline = constraints[to].endTime;
+                opening = constraints[to].startTime;
 
                 //Time windows that repeat every day are moved forward to the next day
-                if (deadline < time && nd[to].repeatsDaily && nd[to].hasDeadline)
+                if (deadline < time && constraints[to].repeatsDaily && constraints[to].hasDeadline)
                 {
                     do
                     {
                         deadline += 86400f;
-                        if (nd[to].shiftsOpening)
+                        if (constraints[to].shiftsOpening)
                             opening += 86400f;
                     } while (deadline < time);
                 }
@@ -1738,7 +1738,7 @@ namespace RenroRo.FleetRoute
                     leading = false;
                 }
 
-                serviceTime = nd[to].serviceTime;
+                serviceTime = constraints[to].serviceTime;
 
                 if (options.Evaluator != null)
                 {
@@ -1767,7 +1767,7 @@ namespace RenroRo.FleetRoute
                         double previousRest = restTime;
                         double credit;
 
-                        step = options.Evaluator.ComputeStep(shift, nd[to].shiftsOpening ? opening : -1f, driveStart,
+                        step = options.Evaluator.ComputeStep(shift, constraints[to].shiftsOpening ? opening : -1f, driveStart,
                             ref driveEnd, ref time, ref drivenSinceBreak, ref legCounted, ref restTime, ref wait, ref carry,
                             out breakStart, out placement, out credit);
 
@@ -1804,7 +1804,7 @@ namespace RenroRo.FleetRoute
 
                 // A missed deadline makes the route infeasible. With overtime the lateness is
                 // charged and slack drops to zero. Without overtime the route is rejected.
-                if (nd[to].hasDeadline)
+                if (constraints[to].hasDeadline)
                 {
                     if (deadline < time)
                     {
@@ -2005,52 +2005,52 @@ namespace RenroRo.FleetRoute
         //costChange = how to change the Cost
         public void RemoveNodes(FleetResult res, short routeIndex, short nodeIndex, short nrNodesToRemove, short delta, double costChange)
         {
-            // actMove is the next position to drop and steps by delta inside [nodeIndex; nodeIndex
-            // + nrNodesToRemove). Example: nodeIndex 2, nrNodesToRemove 4 and delta 2 drop
+            // nextRemoval is the next position to drop and steps by delta inside [nodeIndex;
+            // nodeIndex + nrNodesToRemove). Example: nodeIndex 2, nrNodesToRemove 4 and delta 2 drop
             // positions 2 and 4.
             short i;
-            short actMove = nodeIndex;
-            short cnt = nodeIndex;
-            short cntRemoved = 0;
+            short nextRemoval = nodeIndex;
+            short kept = nodeIndex;
+            short removedCount = 0;
 
-            FleetCalculationOptions p = res.Options;
-            ConstraintRule[] nodes = p.Constraints;
+            FleetCalculationOptions options = res.Options;
+            ConstraintRule[] constraints = options.Constraints;
 
-            RemoveCargo(p, nodeIndex, nrNodesToRemove);
+            RemoveCargo(options, nodeIndex, nrNodesToRemove);
 
             for (i = nodeIndex; i < NodeCount; i++)
             {
-                if (i == actMove && actMove < nodeIndex + nrNodesToRemove)
+                if (i == nextRemoval && nextRemoval < nodeIndex + nrNodesToRemove)
                 {
-                    actMove += delta;
+                    nextRemoval += delta;
 
                     // Counters are only lowered while they are positive.
-                    if (LoadingCount > 0 && nodes[Nodes[i]].IsLoading())
+                    if (LoadingCount > 0 && constraints[Nodes[i]].IsLoading())
                         LoadingCount--;
-                    if (UnloadingCount > 0 && nodes[Nodes[i]].IsUnloading())
+                    if (UnloadingCount > 0 && constraints[Nodes[i]].IsUnloading())
                         UnloadingCount--;
-                    if (CargoCount > 0 && nodes[Nodes[i]].HaveBaseType(p))
+                    if (CargoCount > 0 && constraints[Nodes[i]].HaveBaseType(options))
                         CargoCount--;
 
-                    cntRemoved++;
+                    removedCount++;
                 }
                 else
                 {
-                    Nodes[cnt] = Nodes[i];
+                    Nodes[kept] = Nodes[i];
 
                     // Each entry packs the route into the low 16 bits and the position above them.
                     // Route 3 at position 5 gives 3 | (5 << 16) = 327683. A negative routeIndex
                     // leaves the table alone.
-                    if (res.NodeLocations != null && routeIndex >= 0 && Nodes[cnt] != 0)
-                        res.NodeLocations[Nodes[cnt]] = routeIndex | (cnt << 16);
+                    if (res.NodeLocations != null && routeIndex >= 0 && Nodes[kept] != 0)
+                        res.NodeLocations[Nodes[kept]] = routeIndex | (kept << 16);
 
-                    cnt++;
+                    kept++;
                 }
             }
 
-            NodeCount -= cntRemoved;
+            NodeCount -= removedCount;
             // Revision counts node changes since the last Optimize.
-            Revision += cntRemoved;
+            Revision += removedCount;
 
             if (Cost != -1)
                 Cost += costChange;
@@ -2140,16 +2140,16 @@ namespace RenroRo.FleetRoute
         /// </summary>
         public void AddNodes(FleetResult res, short routeIndex, short[] nodeArr, int offSet, short nrNodesToAdd, short startIndex, double costChange)
         {
-            FleetCalculationOptions p = res.Options;
+            FleetCalculationOptions options = res.Options;
 
-            // The test keeps at least one spare slot after the new nodes.
+            // The test keeps at least one spare slot after the new constraints.
             if (Nodes == null || Nodes.Length <= NodeCount + nrNodesToAdd)
-                IncreaseNodeArraySize(p, nrNodesToAdd);
+                IncreaseNodeArraySize(options, nrNodesToAdd);
 
             if (res.NodeLocations != null && routeIndex >= 0)
             {
                 // Shifting runs from the end backwards so that the moved range does not overwrite
-                // itself. Moved nodes get their new positions in the table.
+                // itself. Moved constraints get their new positions in the table.
                 for (int i = NodeCount + nrNodesToAdd - 1; i >= startIndex + nrNodesToAdd; i--)
                 {
                     Nodes[i] = Nodes[i - nrNodesToAdd];
@@ -2163,17 +2163,17 @@ namespace RenroRo.FleetRoute
                     Nodes[i] = Nodes[i - nrNodesToAdd];
             }
 
-            ConstraintRule[] nodes = p.Constraints;
+            ConstraintRule[] constraints = options.Constraints;
 
             for (int i = 0; i < nrNodesToAdd; i++)
             {
                 Nodes[i + startIndex] = nodeArr[i + offSet];
-                AddCargo(p, nodeArr[i + offSet]);
-                if (nodes[nodeArr[i + offSet]].IsLoading())
+                AddCargo(options, nodeArr[i + offSet]);
+                if (constraints[nodeArr[i + offSet]].IsLoading())
                     LoadingCount++;
-                if (nodes[nodeArr[i + offSet]].IsUnloading())
+                if (constraints[nodeArr[i + offSet]].IsUnloading())
                     UnloadingCount++;
-                if (nodes[nodeArr[i + offSet]].HaveBaseType(p))
+                if (constraints[nodeArr[i + offSet]].HaveBaseType(options))
                     CargoCount++;
 
                 if (res.NodeLocations != null && routeIndex >= 0)
@@ -2215,13 +2215,13 @@ namespace RenroRo.FleetRoute
             Nodes[nodeIndex] = node;
             NodeCount++;
 
-            ConstraintRule[] nodes = res.Options.Constraints;
+            ConstraintRule[] constraints = res.Options.Constraints;
             AddCargo(res.Options, node);
-            if (nodes[node].IsLoading())
+            if (constraints[node].IsLoading())
                 LoadingCount++;
-            if (nodes[node].IsUnloading())
+            if (constraints[node].IsUnloading())
                 UnloadingCount++;
-            if (nodes[node].HaveBaseType(res.Options))
+            if (constraints[node].HaveBaseType(res.Options))
                 CargoCount++;
 
             //Since we are just moving around an existing route
@@ -2247,7 +2247,7 @@ namespace RenroRo.FleetRoute
             if (Nodes == null || Nodes.Length <= NodeCount)
                 IncreaseNodeArraySize(res.Options, 1);
 
-            ConstraintRule[] nodes = res.Options.Constraints;
+            ConstraintRule[] constraints = res.Options.Constraints;
             // AddCargo reads only the constraint and the loads, so calling it before the shift
             // gives the same result.
             AddCargo(res.Options, node);
@@ -2271,11 +2271,11 @@ namespace RenroRo.FleetRoute
 
             NodeCount++;
 
-            if (nodes[node].IsLoading())
+            if (constraints[node].IsLoading())
                 LoadingCount++;
-            if (nodes[node].IsUnloading())
+            if (constraints[node].IsUnloading())
                 UnloadingCount++;
-            if (nodes[node].HaveBaseType(res.Options))
+            if (constraints[node].HaveBaseType(res.Options))
                 CargoCount++;
 
             Cost = -1;//Update the cost after our change
@@ -2572,8 +2572,8 @@ namespace RenroRo.FleetRoute
                 && options.Evaluator == null && !(options.TimeWindowCost == TimeWindowCostOptions.MoneyCost);
             position = -1;
             double cost;
-            ConstraintRule[] nd = options.Constraints;
-            bool checkRange = !options.OptimizeDistance && (CargoCount > 0 || nd[node].HaveBaseType(options));
+            ConstraintRule[] constraints = options.Constraints;
+            bool checkRange = !options.OptimizeDistance && (CargoCount > 0 || constraints[node].HaveBaseType(options));
             bool accepted = true;
             bool prepared = false;
             double[][] costMatrix = options.CostMatrix;
@@ -2631,7 +2631,7 @@ namespace RenroRo.FleetRoute
                         position = -1;
 
                     if (options.TimeWindowCost != TimeWindowCostOptions.TravelCost)
-                        best += nd[node].serviceTime;
+                        best += constraints[node].serviceTime;
 
                     if (maxCost > 0d)
                     {
