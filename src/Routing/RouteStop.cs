@@ -332,42 +332,42 @@ namespace Routing
 		/// </summary>
 		public static RouteStop[] CreateFromIndicesWithLabels(RoadGraph graph, int[] nodeIndices, StopKind kind, string label, string code)
 		{
-			RouteStop[] array = new RouteStop[nodeIndices.Length];
+			RouteStop[] stops = new RouteStop[nodeIndices.Length];
 			for (int j = 0; j < nodeIndices.Length; j++)
 			{
-				array[j] = new RouteStop(graph, nodeIndices[j], kind, label, code);
+				stops[j] = new RouteStop(graph, nodeIndices[j], kind, label, code);
 			}
-			return array;
+			return stops;
 		}
 
 		public static RouteStop[][] CreateJaggedFromIndices(RoadGraph graph, int[][] nodeIndices, StopKind kind, string label, string code)
 		{
-			RouteStop[][] array = new RouteStop[nodeIndices.Length][];
+			RouteStop[][] stops = new RouteStop[nodeIndices.Length][];
 			for (int j = 0; j < nodeIndices.Length; j++)
 			{
-				array[j] = CreateFromIndicesWithLabels(graph, nodeIndices[j], kind, label, code);
+				stops[j] = CreateFromIndicesWithLabels(graph, nodeIndices[j], kind, label, code);
 			}
-			return array;
+			return stops;
 		}
 
 		public static RouteStop[] CreateFromNodesWithLabels(RoadGraph graph, NetworkNode[] nodes, StopKind kind, string label, string code)
 		{
-			RouteStop[] array = new RouteStop[nodes.Length];
+			RouteStop[] stops = new RouteStop[nodes.Length];
 			for (int j = 0; j < nodes.Length; j++)
 			{
-				array[j] = new RouteStop(graph, nodes[j].Index, kind, label, code);
+				stops[j] = new RouteStop(graph, nodes[j].Index, kind, label, code);
 			}
-			return array;
+			return stops;
 		}
 
 		public static RouteStop[][] CreateJaggedFromNodes(RoadGraph graph, NetworkNode[][] nodes, StopKind kind, string label, string code)
 		{
-			RouteStop[][] array = new RouteStop[nodes.Length][];
+			RouteStop[][] stops = new RouteStop[nodes.Length][];
 			for (int j = 0; j < nodes.Length; j++)
 			{
-				array[j] = CreateFromNodesWithLabels(graph, nodes[j], kind, label, code);
+				stops[j] = CreateFromNodesWithLabels(graph, nodes[j], kind, label, code);
 			}
-			return array;
+			return stops;
 		}
 
 		[XmlIgnore]
