@@ -10,8 +10,8 @@ using Resources;
 namespace Routing {
 	#region Internal classes
 	internal class LoadTestRunner {
-		private string[] nodeNames;
-		private string[] languages;
+		private string[] networkNames;
+		private string[] folders;
 		private RoadGraph[] datasets;
 		private Int32 minWaypoints = 1;
 		private Int32 maxWaypoints = 30;
@@ -43,17 +43,17 @@ namespace Routing {
 		[ThreadStatic]
 		private static Random random;
 
-		public LoadTestRunner(SingleInstanceGuard network, string[] cultures, string[] languages) {
-			nodeNames = cultures;
-			this.languages = languages;
-			datasets = new RoadGraph[cultures.Length];
-			guard = network;
+		public LoadTestRunner(SingleInstanceGuard guard, string[] networkNames, string[] folders) {
+			this.networkNames = networkNames;
+			this.folders = folders;
+			datasets = new RoadGraph[networkNames.Length];
+			this.guard = guard;
 
-			for (int i = 0; i < cultures.Length; ++i) {
-				// Cultures beyond the end of the language list reuse the last language. With 3
-				// cultures and 1 language, all three use languages[0].
-				int j = i >= this.languages.Length ? this.languages.Length - 1 : i;
-				datasets[i] = new RoadGraph(this.languages[j], cultures[i]);
+			for (int i = 0; i < networkNames.Length; ++i) {
+				// Networks beyond the end of the folder list reuse the last folder. With 3
+				// networks and 1 folder, all three load from folders[0].
+				int j = i >= this.folders.Length ? this.folders.Length - 1 : i;
+				datasets[i] = new RoadGraph(this.folders[j], networkNames[i]);
 			}
 		}
 
@@ -78,16 +78,16 @@ namespace Routing {
 			random = new Random(seed);
 			// The +1 makes maxThreads inclusive, so the defaults give 1 to 8 threads. The count is
 			// then capped by the guard's capacity.
-			Int32 n = random.Next(minThreads, maxThreads + 1);
-			n = Math.Min(n, guard.Capacity());
+			Int32 threadCount = random.Next(minThreads, maxThreads + 1);
+			threadCount = Math.Min(threadCount, guard.Capacity());
 
-			Thread[] threads = new Thread[n];
-			for (Int32 i = 0; i < n; ++i) {
+			Thread[] threads = new Thread[threadCount];
+			for (Int32 i = 0; i < threadCount; ++i) {
 				threads[i] = new Thread(DoStressThread);
 				threads[i].Start();
 			}
 
-			for (Int32 i = 0; i < n; ++i)
+			for (Int32 i = 0; i < threadCount; ++i)
 				threads[i].Join();
 
 			return string.Concat(
@@ -247,8 +247,8 @@ namespace Routing {
 		private void DoRouteTest(Boolean withWaypoints, Boolean fullOptions) {
 			Int32 i = random.Next(0, datasets.Length);
 			RoadGraph graph = datasets[i];
-			App.Routing.FleetRouteCalculator network = new App.Routing.FleetRouteCalculator(guard, RandomSlot(guard), graph);
-			RandomizeOptions(network, fullOptions);
+			App.Routing.FleetRouteCalculator calculator = new App.Routing.FleetRouteCalculator(guard, RandomSlot(guard), graph);
+			RandomizeOptions(calculator, fullOptions);
 
 			// Nodes are chosen and routes computed only while the read lock is held. The finally
 			// block releases it even when the calculation throws.
@@ -266,12 +266,12 @@ namespace Routing {
 
 					// Waypoint routes always run without a cost model, even when RandomizeOptions
 					// set one for full options.
-					network.Options.SetCostModel((CostModel) null);
+					calculator.Options.SetCostModel((CostModel) null);
 
-					if (network.CalculateNodeRoute(origin, destination, waypoints, TravelingSalesmanSolver.TourKind.YankedTo) == null)
+					if (calculator.CalculateNodeRoute(origin, destination, waypoints, TravelingSalesmanSolver.TourKind.YankedTo) == null)
 						Interlocked.Increment(ref failureCount);
 				}
-				else if (network.GetDistanceBetweenNodes(origin, destination) == null) {
+				else if (calculator.GetDistanceBetweenNodes(origin, destination) == null) {
 					Interlocked.Increment(ref failureCount);
 				}
 
@@ -313,22 +313,22 @@ namespace Routing {
 
 			Int32 i = random.Next(0, datasets.Length);
 			RoadGraph graph = datasets[i];
-			App.Routing.FleetRouteCalculator network = new App.Routing.FleetRouteCalculator(guard, RandomSlot(guard), graph);
-			RandomizeOptions(network, true);
+			App.Routing.FleetRouteCalculator calculator = new App.Routing.FleetRouteCalculator(guard, RandomSlot(guard), graph);
+			RandomizeOptions(calculator, true);
 
 			// Between minTrips and maxTrips stops, inclusive, 10 to 50 by default. The stops are
 			// filled inside the lock because RandomNode reads the graph.
-			RouteStop[] fleets = new RouteStop[random.Next(minTrips, maxTrips + 1)];
+			RouteStop[] stops = new RouteStop[random.Next(minTrips, maxTrips + 1)];
 			graph.LockHandle.EnterReadLock();
 
 			try {
-				for (Int32 j = 0; j < fleets.Length; ++j) {
-					fleets[j] = new RouteStop(graph, RandomNode(graph), RouteStop.StopKind.Position);
+				for (Int32 j = 0; j < stops.Length; ++j) {
+					stops[j] = new RouteStop(graph, RandomNode(graph), RouteStop.StopKind.Position);
 					// Each stop gets a restriction value between 5 and 15.
-					fleets[j].SetRestrictions(new RouteCandidate(ToggleState.seconds, random.NextDouble() * 10 + 5, 0, 0));
+					stops[j].SetRestrictions(new RouteCandidate(ToggleState.seconds, random.NextDouble() * 10 + 5, 0, 0));
 				}
 
-				RouteStop destination = new RouteStop(graph, RandomNode(graph), RouteStop.StopKind.Start);
+				RouteStop depot = new RouteStop(graph, RandomNode(graph), RouteStop.StopKind.Start);
 
 				RenroRo.Shared.FleetRouteType routeType;
 
@@ -345,10 +345,10 @@ namespace Routing {
 				}
 
 				// The first routing table value lies between 500 and 1500.
-				App.Routing.FleetRouteCalculator.FleetRouteOptions focus = new App.Routing.FleetRouteCalculator.FleetRouteOptions(
-					destination, fleets, routeType, new RoutingTable(random.NextDouble() * 1000 + 500, 0, 0));
+				App.Routing.FleetRouteCalculator.FleetRouteOptions request = new App.Routing.FleetRouteCalculator.FleetRouteOptions(
+					depot, stops, routeType, new RoutingTable(random.NextDouble() * 1000 + 500, 0, 0));
 
-				if (network.CalculateRoute(focus) == null)
+				if (calculator.CalculateRoute(request) == null)
 					Interlocked.Increment(ref failureCount);
 			}
 			finally {
@@ -361,20 +361,20 @@ namespace Routing {
 
 			Int32 i = random.Next(0, datasets.Length);
 			RoadGraph graph = datasets[i];
-			App.Routing.FleetRouteCalculator network = new App.Routing.FleetRouteCalculator(guard, RandomSlot(guard), graph);
-			RandomizeOptions(network, true);
+			App.Routing.FleetRouteCalculator calculator = new App.Routing.FleetRouteCalculator(guard, RandomSlot(guard), graph);
+			RandomizeOptions(calculator, true);
 
-			IsochroneCalculator focus = new IsochroneCalculator(network);
+			IsochroneCalculator areas = new IsochroneCalculator(calculator);
 
-			focus.ConsiderTerrain = random.Next(0, 2) == 0;
-			focus.ScaleMode = IsochroneCalculator.ScaleMode2.SimpleFill;
-			focus.PrimaryRange = 10.0;
+			areas.ConsiderTerrain = random.Next(0, 2) == 0;
+			areas.ScaleMode = IsochroneCalculator.ScaleMode2.SimpleFill;
+			areas.PrimaryRange = 10.0;
 			// Spacing is a whole number from 0 to 4, and smoothing below is 0 to 19.
-			focus.Spacing = (double) random.Next(0, 5);
-			focus.IncludeOutside = random.Next(0, 2) == 0;
-			focus.CloseEdges = random.Next(0, 2) == 0;
-			focus.MergeShapes = random.Next(0, 2) == 0;
-			focus.Smoothing = random.Next(0, 20);
+			areas.Spacing = (double) random.Next(0, 5);
+			areas.IncludeOutside = random.Next(0, 2) == 0;
+			areas.CloseEdges = random.Next(0, 2) == 0;
+			areas.MergeShapes = random.Next(0, 2) == 0;
+			areas.Smoothing = random.Next(0, 20);
 
 			// Draws 1 to 9 source nodes, since the upper bound is exclusive.
 			var points = new NetworkNode[random.Next(1, 10)];
@@ -385,17 +385,17 @@ namespace Routing {
 				for (Int32 j = 0; j < points.Length; ++j)
 					points[j] = RandomNode(graph);
 
-				focus.SourceNodes = points;
+				areas.SourceNodes = points;
 
 				if (random.Next(0, 3) == 0) {
 					// The early return still passes through the finally block, so the lock is
 					// released.
-					if (focus.ShapesForLevels(new[] { 600.0, 1200.0, 1800.0 }) == null) {
+					if (areas.ShapesForLevels(new[] { 600.0, 1200.0, 1800.0 }) == null) {
 						Interlocked.Increment(ref failureCount);
 						return;
 					}
 				}
-				else if (focus.ShapesForLevel(random.NextDouble() * 3600) == null) {
+				else if (areas.ShapesForLevel(random.NextDouble() * 3600) == null) {
 					Interlocked.Increment(ref failureCount);
 				}
 			}
@@ -409,10 +409,10 @@ namespace Routing {
 
 			Int32 i = random.Next(0, datasets.Length);
 			RoadGraph graph = datasets[i];
-			App.Routing.FleetRouteCalculator network = new App.Routing.FleetRouteCalculator(guard, RandomSlot(guard), graph);
-			RandomizeOptions(network, true);
+			App.Routing.FleetRouteCalculator calculator = new App.Routing.FleetRouteCalculator(guard, RandomSlot(guard), graph);
+			RandomizeOptions(calculator, true);
 
-			IsochroneCalculator focus = new IsochroneCalculator(network);
+			IsochroneCalculator areas = new IsochroneCalculator(calculator);
 
 			var colors = new SimpleColor[3];
 			var positions = new[] { 0.0, 0.5, 1.0 };
@@ -422,10 +422,10 @@ namespace Routing {
 			colors[2] = new SimpleColor(255, 0, 0);
 
 			var gradient = new DrawGradient(colors, positions);
-			// The gradient spans 0 to d, with d from 1000 to 2800. Blue sits at 0, green at the
-			// midpoint and red at d.
-			var d = random.NextDouble() * 1800 + 1000;
-			var color = new DrawColor(gradient, 0.0, d);
+			// The gradient spans 0 to maxValue, with maxValue from 1000 to 2800. Blue sits at 0,
+			// green at the midpoint and red at maxValue.
+			var maxValue = random.NextDouble() * 1800 + 1000;
+			var color = new DrawColor(gradient, 0.0, maxValue);
 			var points = new NetworkNode[random.Next(1, 10)];
 
 			graph.LockHandle.EnterReadLock();
@@ -442,9 +442,9 @@ namespace Routing {
 				for (Int32 j = 0; j < points.Length; ++j)
 					points[j] = RandomNode(graph);
 
-				focus.SourceNodes = points;
+				areas.SourceNodes = points;
 
-				if (focus.RenderArea(color, viewCoords, false) == null)
+				if (areas.RenderArea(color, viewCoords, false) == null)
 					Interlocked.Increment(ref failureCount);
 			}
 			finally {
@@ -519,7 +519,7 @@ namespace Routing {
 		}
 
 		public string[] NodeNames {
-			get { return nodeNames; }
+			get { return networkNames; }
 		}
 
 		public RoadGraph[] Datasets {
@@ -567,26 +567,26 @@ namespace Routing {
 			queue = new CircularQueue<CacheEntry>(QueueCapacity);
 		}
 
-		public void Store(RouteOptions tool, Int32 origin, Int32 destination, Double cost) {
+		public void Store(RouteOptions options, Int32 origin, Int32 destination, Double cost) {
 			lock (queue) {
-				Double speed = tool.ComputeFingerprint();
-				CacheEntry m = Find(speed, origin, destination);
+				Double fingerprint = options.ComputeFingerprint();
+				CacheEntry entry = Find(fingerprint, origin, destination);
 				Int64 ticks = Watch.GetTicks();
 
 				// A matching entry is updated in place and keeps its place in the queue, so
 				// eviction order follows first insertion, not the last store.
-				if (m != null) {
-					m.storedTicks = ticks;
-					m.cost = cost;
-					m.profileKey = speed;
+				if (entry != null) {
+					entry.storedTicks = ticks;
+					entry.cost = cost;
+					entry.profileKey = fingerprint;
 				}
 				else {
-					CacheEntry n = new CacheEntry();
-					n.originId = origin;
-					n.destinationId = destination;
-					n.storedTicks = ticks;
-					n.cost = cost;
-					n.profileKey = speed;
+					CacheEntry newEntry = new CacheEntry();
+					newEntry.originId = origin;
+					newEntry.destinationId = destination;
+					newEntry.storedTicks = ticks;
+					newEntry.cost = cost;
+					newEntry.profileKey = fingerprint;
 
 					// The queue is trimmed once it holds QueueCapacity - 1 entries, so the cache
 					// never holds more than 4095 entries. At 4095, storing a new pair first drops
@@ -594,7 +594,7 @@ namespace Routing {
 					if (queue.Count >= QueueCapacity - 1)
 						queue.Dequeue();
 
-					queue.Enqueue(n);
+					queue.Enqueue(newEntry);
 				}
 			}
 		}
@@ -603,34 +603,35 @@ namespace Routing {
 		/// The caller must hold the lock on queue, as Store and GetCachedValue do.
 		/// </summary>
 		private CacheEntry Find(Double key, Int32 origin, Int32 destination) {
-			Int32 i, j;
-			// The loop reads j entries starting at index i and wraps to 0 at the end of the array.
-			CacheEntry[] m = queue.GetArray(out i, out j);
+			Int32 index, remaining;
+			// The loop reads remaining entries starting at index and wraps to 0 at the end of the
+			// array.
+			CacheEntry[] entries = queue.GetArray(out index, out remaining);
 
-			while (j-- > 0) {
-				CacheEntry n = m[i];
+			while (remaining-- > 0) {
+				CacheEntry entry = entries[index];
 
 				// The fingerprint is matched by exact double equality, so options that differ in
 				// any way that changes ComputeFingerprint never share an entry.
-				if (n.profileKey == key && n.originId == origin && n.destinationId == destination)
-					return n;
+				if (entry.profileKey == key && entry.originId == origin && entry.destinationId == destination)
+					return entry;
 
-				if (++i >= m.Length)
-					i = 0;
+				if (++index >= entries.Length)
+					index = 0;
 			}
 
 			return null;
 		}
 
-		public Double LookupCost(RouteOptions tool, Int32 origin, Int32 destination) {
-			return GetCachedValue(tool.ComputeFingerprint(), origin, destination);
+		public Double LookupCost(RouteOptions options, Int32 origin, Int32 destination) {
+			return GetCachedValue(options.ComputeFingerprint(), origin, destination);
 		}
 
-		public Double GetCachedValue(Double speed, Int32 origin, Int32 destination) {
+		public Double GetCachedValue(Double fingerprint, Int32 origin, Int32 destination) {
 			lock (queue) {
-				CacheEntry store = Find(speed, origin, destination);
+				CacheEntry entry = Find(fingerprint, origin, destination);
 				// A result of -1 means no entry was found for this fingerprint and node pair.
-				return store != null ? store.cost : -1;
+				return entry != null ? entry.cost : -1;
 			}
 		}
 
@@ -725,17 +726,17 @@ namespace Routing {
 
 		public override string ToString() {
 			// Rounds to whole seconds before formatting, so 83.6 s prints as 00:01:24.
-			TimeSpan a = TimeSpan.FromSeconds(Math.Round(Elapsed.TotalSeconds));
-			TimeSpan b = TimeSpan.FromSeconds(Math.Round(Duration.TotalSeconds));
+			TimeSpan roundedElapsed = TimeSpan.FromSeconds(Math.Round(Elapsed.TotalSeconds));
+			TimeSpan roundedDuration = TimeSpan.FromSeconds(Math.Round(Duration.TotalSeconds));
 
 			// Driver breaks print only the times, without name or road code.
 			if (DescriptionType == RoadDescriptionType.DriverBreak)
-				return DescriptionType.ToString() + StringTable.GetString235() + a.ToString() + StringTable.GetString236() + b.ToString();
+				return DescriptionType.ToString() + StringTable.GetString235() + roundedElapsed.ToString() + StringTable.GetString236() + roundedDuration.ToString();
 			else {
 				// A null name, or one equal to string 113, is replaced by string 238.
 				return DescriptionType.ToString() + StringTable.GetString237() +
 					(Name == null || Name == StringTable.GetString113() ? StringTable.GetString238() : Name) +
-					StringTable.GetString239() + RoadCode + StringTable.GetString240() + a.ToString() + StringTable.GetString241() + b.ToString();
+					StringTable.GetString239() + RoadCode + StringTable.GetString240() + roundedElapsed.ToString() + StringTable.GetString241() + roundedDuration.ToString();
 			}
 		}
 	}
