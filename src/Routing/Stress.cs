@@ -370,7 +370,7 @@ namespace Routing {
 			areas.ScaleMode = IsochroneCalculator.ScaleMode2.SimpleFill;
 			areas.PrimaryRange = 10.0;
 			// Spacing is a whole number from 0 to 4, and smoothing below is 0 to 19.
-			areas.Spacing = (double) random.Next(0, 5);
+			areas.Spacing = random.Next(0, 5);
 			areas.IncludeOutside = random.Next(0, 2) == 0;
 			areas.CloseEdges = random.Next(0, 2) == 0;
 			areas.MergeShapes = random.Next(0, 2) == 0;
