@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Reflection;
 
 using Resources;
 using RenroRo.Network;
@@ -11,7 +10,6 @@ namespace Routing
     /// <summary>
     /// This class is used to map a bounding box into a grid, which indexes will be stored inside an array
     /// </summary>
-    [DefaultMember("Item")]
     internal class CellGrid
     {
         /// <summary>

@@ -359,25 +359,21 @@ namespace Routing
 			timeOffset += visit.ArrivalSeconds;
 		}
 
-		[global::System.Runtime.CompilerServices.SpecialName]
 		public List<RoadDescription> GetSteps()
 		{
 			return items;
 		}
 
-		[global::System.Runtime.CompilerServices.SpecialName]
 		public double GetCost()
 		{
 			return cost;
 		}
 
-		[global::System.Runtime.CompilerServices.SpecialName]
 		public double GetDuration()
 		{
 			return duration;
 		}
 
-		[global::System.Runtime.CompilerServices.SpecialName]
 		public double GetDistance()
 		{
 			return distance;
@@ -480,7 +476,6 @@ namespace Routing
 
 		public int Count
 		{
-			[global::System.Runtime.CompilerServices.SpecialName]
 			get
 			{
 				return items.Count;
@@ -489,7 +484,6 @@ namespace Routing
 
 		public bool IsReadOnly
 		{
-			[global::System.Runtime.CompilerServices.SpecialName]
 			get
 			{
 				return false;

@@ -383,13 +383,11 @@ namespace Routing
 			}
 		}
 
-		[global::System.Runtime.CompilerServices.SpecialName]
 		public StopKind GetKind()
 		{
 			return kind;
 		}
 
-		[global::System.Runtime.CompilerServices.SpecialName]
 		public void SetKind(StopKind value)
 		{
 			kind = value;
@@ -433,73 +431,61 @@ namespace Routing
 			}
 		}
 
-		[global::System.Runtime.CompilerServices.SpecialName]
 		public double GetX()
 		{
 			return Node.X;
 		}
 
-		[global::System.Runtime.CompilerServices.SpecialName]
 		public double GetY()
 		{
 			return Node.Y;
 		}
 
-		[global::System.Runtime.CompilerServices.SpecialName]
 		public string GetLabel()
 		{
 			return label;
 		}
 
-		[global::System.Runtime.CompilerServices.SpecialName]
 		public void SetLabel(string value)
 		{
 			label = value;
 		}
 
-		[global::System.Runtime.CompilerServices.SpecialName]
 		public string GetCode()
 		{
 			return code;
 		}
 
-		[global::System.Runtime.CompilerServices.SpecialName]
 		public void SetCode(string value)
 		{
 			code = value;
 		}
 
-		[global::System.Runtime.CompilerServices.SpecialName]
 		public int GetPriority()
 		{
 			return priority;
 		}
 
-		[global::System.Runtime.CompilerServices.SpecialName]
 		public void SetPriority(int value)
 		{
 			priority = value;
 		}
 
-		[global::System.Runtime.CompilerServices.SpecialName]
 		public ScanMode GetCategory()
 		{
 			return category;
 		}
 
-		[global::System.Runtime.CompilerServices.SpecialName]
 		public void SetCategory(ScanMode value)
 		{
 			category = value;
 		}
 
-		[global::System.Runtime.CompilerServices.SpecialName]
 		public int GetSequence()
 		{
 			return sequence;
 		}
 
-		[global::System.Runtime.CompilerServices.SpecialName]
 		public void SetSequence(int value)
 		{
 			sequence = value;
@@ -543,7 +529,6 @@ namespace Routing
 			}
 		}
 
-		[global::System.Runtime.CompilerServices.SpecialName]
 		public DateTime GetTimeWindowEnd()
 		{
 			return timeWindowEnd;
@@ -553,7 +538,6 @@ namespace Routing
 		/// Only Scheduled and Timed stops may hold a window bound. Zero is always accepted so the
 		/// bound can be cleared.
 		/// </summary>
-		[global::System.Runtime.CompilerServices.SpecialName]
 		public void SetTimeWindowEnd(DateTime value)
 		{
 			if (kind != StopKind.Scheduled && kind != StopKind.Timed && value.Ticks != 0)
@@ -563,13 +547,11 @@ namespace Routing
 			timeWindowEnd = value;
 		}
 
-		[global::System.Runtime.CompilerServices.SpecialName]
 		public DateTime GetTimeWindowStart()
 		{
 			return timeWindowStart;
 		}
 
-		[global::System.Runtime.CompilerServices.SpecialName]
 		public void SetTimeWindowStart(DateTime value)
 		{
 			if (kind != StopKind.Scheduled && kind != StopKind.Timed && value.Ticks != 0)
@@ -579,7 +561,6 @@ namespace Routing
 			timeWindowStart = value;
 		}
 
-		[global::System.Runtime.CompilerServices.SpecialName]
 		public DateTime GetPlannedTime()
 		{
 			return plannedTime;
@@ -589,7 +570,6 @@ namespace Routing
 		/// Only Waypoint and Start stops may carry a planned time; a route's departure is read from
 		/// its Start stop. Zero is always accepted.
 		/// </summary>
-		[global::System.Runtime.CompilerServices.SpecialName]
 		public void SetPlannedTime(DateTime value)
 		{
 			if (kind != StopKind.Waypoint && kind != StopKind.Start && value.Ticks != 0)
@@ -651,7 +631,6 @@ namespace Routing
 			}
 		}
 
-		[global::System.Runtime.CompilerServices.SpecialName]
 		public RouteCandidate GetRestrictions()
 		{
 			return restrictions;
@@ -661,7 +640,6 @@ namespace Routing
 		/// Non-Scheduled stops accept only null or restrictions with zero distance, weight and
 		/// order.
 		/// </summary>
-		[global::System.Runtime.CompilerServices.SpecialName]
 		public void SetRestrictions(RouteCandidate value)
 		{
 			if (kind != StopKind.Scheduled && value != null && (value.Distance != 0.0 || value.Weight != 0.0 || value.Order != 0))
@@ -684,13 +662,11 @@ namespace Routing
 			}
 		}
 
-		[global::System.Runtime.CompilerServices.SpecialName]
 		public bool GetLocked()
 		{
 			return locked;
 		}
 
-		[global::System.Runtime.CompilerServices.SpecialName]
 		public void SetLocked(bool value)
 		{
 			locked = value;
