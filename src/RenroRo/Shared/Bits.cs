@@ -6,8 +6,8 @@ namespace RenroRo.Shared
     /// </summary>
     public class Bits
     {
-        private int dx;
-        private int dy;
+        private int length;
+        private int setCount;
         private int firstBitSet;
         private int lastBitSet;
         private uint[] array;
@@ -16,19 +16,19 @@ namespace RenroRo.Shared
         {
             // One word per 32 bits plus one, so both 64 and 70 bits take 3 words.
             array = new uint[1 + length / 32];
-            dx = length;
-            dy = 0;
+            this.length = length;
+            setCount = 0;
             firstBitSet = lastBitSet = -1;
         }
 
         public int Length
         {
-            get { return dx; }
+            get { return length; }
         }
 
         public int NrBitsSet
         {
-            get { return dy; }
+            get { return setCount; }
         }
 
         public int FirstBitSet
@@ -58,10 +58,10 @@ namespace RenroRo.Shared
                     if (lastBitSet == -1 || lastBitSet < index)
                         lastBitSet = index;
                 
-                    if (!this[index]) dy++;
+                    if (!this[index]) setCount++;
                     array[index >> 5] |= (uint)((int)1 << (index & 31));
                 }
-                else if (this[index]) { array[index >> 5] &= ~(uint)((int)1 << (index & 31)); dy--; }
+                else if (this[index]) { array[index >> 5] &= ~(uint)((int)1 << (index & 31)); setCount--; }
             }
         }
 
@@ -77,7 +77,7 @@ namespace RenroRo.Shared
             for (int t = 0; t < min; t++)
                 newBits[t] = array[t];
 
-            dx = newSize;
+            length = newSize;
             array = newBits;
         }
 
@@ -86,7 +86,7 @@ namespace RenroRo.Shared
             for (int t = 0; t < array.Length; t++)
                 array[t] = 0;
 
-            dy = 0;
+            setCount = 0;
             firstBitSet = lastBitSet = -1;
         }
 
@@ -98,7 +98,7 @@ namespace RenroRo.Shared
             for (int t = 0; t < array.Length; t++)
                 dest.array[t] = array[t];
 
-            dest.dy = dy;
+            dest.setCount = setCount;
             dest.firstBitSet = firstBitSet;
             dest.lastBitSet = lastBitSet;
         }
