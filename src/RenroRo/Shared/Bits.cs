@@ -45,7 +45,7 @@ namespace RenroRo.Shared
         {
             // index >> 5 picks the word and index & 31 the bit within it. Bit 31 is tested as
             // unsigned, so the > 0 test still holds.
-            get { return (array[index >> 5] & (uint)((int)1 << (index & 31))) > 0; }
+            get { return (array[index >> 5] & (uint)(1 << (index & 31))) > 0; }
 
             set
             {
@@ -59,9 +59,9 @@ namespace RenroRo.Shared
                         lastBitSet = index;
                 
                     if (!this[index]) setCount++;
-                    array[index >> 5] |= (uint)((int)1 << (index & 31));
+                    array[index >> 5] |= (uint)(1 << (index & 31));
                 }
-                else if (this[index]) { array[index >> 5] &= ~(uint)((int)1 << (index & 31)); setCount--; }
+                else if (this[index]) { array[index >> 5] &= ~(uint)(1 << (index & 31)); setCount--; }
             }
         }
 
