@@ -6,39 +6,39 @@ namespace RenroRo.Shared
     /// </summary>
     public class BoolGrid
     {
-        int residualWidth, residualHeight;
-        int residualQuantaWidth, residualQuantaHeight;
+        int paddedWidth, paddedHeight;
+        int requestedWidth, requestedHeight;
         int sizeInQuanta;
-        int firstBitSetIndex, lastBitSetindex;
+        int firstBitSetIndex, lastBitSetIndex;
         ulong[] array;
 
         public BoolGrid(int width, int height)
         {
-            residualWidth = residualQuantaWidth = width;
-            residualHeight = residualQuantaHeight = height;
+            paddedWidth = requestedWidth = width;
+            paddedHeight = requestedHeight = height;
 
             // Both sides are rounded up to a multiple of 64, so a 100 × 70 grid is stored as 128 ×
             // 128 in 256 words. Width and Height still report the requested sizes.
-            if ((residualWidth % 64) != 0)
-                residualWidth += 64 - (residualWidth % 64);
+            if ((paddedWidth % 64) != 0)
+                paddedWidth += 64 - (paddedWidth % 64);
 
-            if ((residualHeight % 64) != 0)
-                residualHeight += 64 - (residualHeight % 64);
+            if ((paddedHeight % 64) != 0)
+                paddedHeight += 64 - (paddedHeight % 64);
 
-            sizeInQuanta = (residualWidth * residualHeight) / 64;
+            sizeInQuanta = (paddedWidth * paddedHeight) / 64;
             array = new ulong[sizeInQuanta];
             firstBitSetIndex = -1;
-            lastBitSetindex = -1;
+            lastBitSetIndex = -1;
         }
 
         public int Width
         {
-            get { return residualQuantaWidth; }
+            get { return requestedWidth; }
         }
 
         public int Height
         {
-            get { return residualQuantaHeight; }
+            get { return requestedHeight; }
         }
 
         /// <summary>
@@ -48,21 +48,21 @@ namespace RenroRo.Shared
         {
             if (freeMemory)
             {
-                residualWidth = residualHeight = sizeInQuanta = 0;
+                paddedWidth = paddedHeight = sizeInQuanta = 0;
                 array = null;
             }
             else
             {
                 // Only the words between the first and last ever set are cleared; this relies on
                 // Set keeping that range.
-                if (firstBitSetIndex != -1 && lastBitSetindex != -1)
+                if (firstBitSetIndex != -1 && lastBitSetIndex != -1)
                 {
-                    for (int t = firstBitSetIndex; t <= lastBitSetindex; t++)
+                    for (int t = firstBitSetIndex; t <= lastBitSetIndex; t++)
                         array[t] = 0;
                 }
             }
 
-            firstBitSetIndex = lastBitSetindex = -1;
+            firstBitSetIndex = lastBitSetIndex = -1;
         }
 
         public void SetAll(bool value)
@@ -70,16 +70,16 @@ namespace RenroRo.Shared
             if (value)
             {
                 firstBitSetIndex = 0;
-                lastBitSetindex = sizeInQuanta - 1;
+                lastBitSetIndex = sizeInQuanta - 1;
 
                 for (int t = 0; t < sizeInQuanta; t++)
                     array[t] = ulong.MaxValue;
             }
             else
             {
-                if (firstBitSetIndex != -1 && lastBitSetindex != -1)
+                if (firstBitSetIndex != -1 && lastBitSetIndex != -1)
                 {
-                    for (int t = firstBitSetIndex; t <= lastBitSetindex; t++)
+                    for (int t = firstBitSetIndex; t <= lastBitSetIndex; t++)
                         array[t] = 0;
                 }
             }
@@ -94,36 +94,36 @@ namespace RenroRo.Shared
         {
             // Finds the correct bucket by multiplying the x component by the height and then adding the y component,
             // both divided by 64 (right binary shifted by 6).
-            int vectorToCheck = ((xIndex * residualHeight) >> 6) + (yIndex >> 6);
+            int word = ((xIndex * paddedHeight) >> 6) + (yIndex >> 6);
 
             // Mask the lower 6 bits to get the bit position within the bucket...
-            int powerShift = yIndex & 63;
+            int bit = yIndex & 63;
         
             if (value)
             {
                 // Combine the bit to be set with the unsigned long value to flip that bit to 1 and then store back into the unsigned long....
-                array[vectorToCheck] |= 1UL << powerShift;
+                array[word] |= 1UL << bit;
 
-                if (vectorToCheck < firstBitSetIndex || firstBitSetIndex == -1)
-                    firstBitSetIndex = vectorToCheck;
+                if (word < firstBitSetIndex || firstBitSetIndex == -1)
+                    firstBitSetIndex = word;
 
-                // lastBitSetindex starts at -1, so the first set always updates it.
-                if (vectorToCheck > lastBitSetindex)
-                    lastBitSetindex = vectorToCheck;
+                // lastBitSetIndex starts at -1, so the first set always updates it.
+                if (word > lastBitSetIndex)
+                    lastBitSetIndex = word;
             
             }
-            else array[vectorToCheck] &= ~(1UL << powerShift);
+            else array[word] &= ~(1UL << bit);
         }
 
         public bool Get(int xIndex, int yIndex)
         {
             // Coordinates inside the padding are stored like any other cell.
-            return (array[((xIndex * residualHeight) >> 6) + (yIndex >> 6)] & (1UL << (yIndex & 63))) != 0;
+            return (array[((xIndex * paddedHeight) >> 6) + (yIndex >> 6)] & (1UL << (yIndex & 63))) != 0;
         }
 
         public bool this[int xIndex, int yIndex]
         {
-            get { return (array[((xIndex * residualHeight) >> 6) + (yIndex >> 6)] & (1UL << (yIndex & 63))) != 0; }
+            get { return (array[((xIndex * paddedHeight) >> 6) + (yIndex >> 6)] & (1UL << (yIndex & 63))) != 0; }
             set { Set(xIndex, yIndex, value); }
         }
     }
