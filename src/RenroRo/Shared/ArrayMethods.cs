@@ -7,7 +7,7 @@ namespace RenroRo.Shared
     {
         public static void Fill<T>(T[] array, T value)
         {
-            int remainder,
+            int index,
                 length = array.Length;
 
             // The do-while below always runs at least once, so without this return an empty array
@@ -15,7 +15,7 @@ namespace RenroRo.Shared
             if (length == 0)
                 return;
 
-            remainder = 0;
+            index = 0;
 
             // The first pass writes length mod 8 items, or a full 8 when that is zero, and every
             // later pass writes 8. For length 19 the passes write 3, 8 and 8.
@@ -27,7 +27,7 @@ namespace RenroRo.Shared
             do
             {
                 for (int t = 0; t < blockSize; t++)
-                    array[remainder++] = value;
+                    array[index++] = value;
 
                 blockSize = 8;
             }
@@ -39,12 +39,12 @@ namespace RenroRo.Shared
         /// </summary>
         public static void Fill<T>(T[] array, T value, int length)
         {
-            int remainder;
+            int index;
 
             if (length == 0)
                 return;
 
-            remainder = 0;
+            index = 0;
 
             int blockSize = length & 7;
 
@@ -54,7 +54,7 @@ namespace RenroRo.Shared
             do
             {
                 for (int t = 0; t < blockSize; t++)
-                    array[remainder++] = value;
+                    array[index++] = value;
 
                 blockSize = 8;
             }
