@@ -28,7 +28,7 @@ namespace RenroRo.Shared
         public void QuickSort()
         {
             // An empty array gives the range 0..-1, which returns at once without sorting.
-            cshQuickSort(0, Length - 1);
+            QuickSortRange(0, Length - 1);
         }
 
         /// <summary>
@@ -37,7 +37,7 @@ namespace RenroRo.Shared
         /// </summary>
         /// <param name="left">Left index of the array</param>
         /// <param name="right">Right index of the array</param>
-        private void cshQuickSort(int left, int right)
+        private void QuickSortRange(int left, int right)
         {
             // Ranges of at most 10 elements are insertion sorted. This also guarantees that the
             // partitioning below always works on at least 11 elements.
@@ -56,9 +56,9 @@ namespace RenroRo.Shared
             // The pivot is swapped to the right end so the scan covers left..right-1. It is
             // swapped back into its final place after the loop.
             var pivot = this[medianIndex];
-            long hlp = this[medianIndex];
+            long swap = this[medianIndex];
             this[medianIndex] = this[right];
-            this[right] = hlp;
+            this[right] = swap;
 
             for (; ; )
             {
@@ -71,19 +71,19 @@ namespace RenroRo.Shared
 
                 if (i >= j) break;
 
-                hlp = this[i];
+                swap = this[i];
                 this[i] = this[j];
-                this[j] = hlp;
+                this[j] = swap;
             }
 
             // i is the pivot's final position: everything left of it is <= pivot and everything
             // right of it is >= pivot.
-            hlp = this[i];
+            swap = this[i];
             this[i] = this[right];
-            this[right] = hlp;        // restore pivot
+            this[right] = swap;        // restore pivot
 
-            cshQuickSort(left, i - 1);     // call recursively
-            cshQuickSort(i + 1, right);
+            QuickSortRange(left, i - 1);     // call recursively
+            QuickSortRange(i + 1, right);
         }
 
         /// <summary>
@@ -122,25 +122,25 @@ namespace RenroRo.Shared
             // The three candidates are the quarter, middle and three-quarter points; e.g. left 0
             // and right 100 give 25, 50 and 75. The index holding the middle value of the three is
             // returned.
-            int center = (int)((right - left) * 0.25) + left;
-            int median = (int)((left + right) * 0.5);
-            int qCenter = (int)((right - left) * 0.75) + left;
+            int quarter = (int)((right - left) * 0.25) + left;
+            int middle = (int)((left + right) * 0.5);
+            int threeQuarter = (int)((right - left) * 0.75) + left;
 
-            if (this[center] < this[median])
+            if (this[quarter] < this[middle])
             {
-                if (this[median] <= this[qCenter])
-                    return median;
-                else if (this[center] < this[qCenter])
-                    return qCenter;
+                if (this[middle] <= this[threeQuarter])
+                    return middle;
+                else if (this[quarter] < this[threeQuarter])
+                    return threeQuarter;
                 else
-                    return center;
+                    return quarter;
             }
-            else if (this[center] <= this[qCenter])
-                return center;
-            else if (this[median] < this[qCenter])
-                return qCenter;
+            else if (this[quarter] <= this[threeQuarter])
+                return quarter;
+            else if (this[middle] < this[threeQuarter])
+                return threeQuarter;
             else
-                return median;
+                return middle;
         }
 
         /// <summary>
