@@ -32,12 +32,12 @@ namespace RenroRo.Shared
             get
             {
                 // A single subtraction wraps correctly only while index is below the capacity.
-                int ArrayIndex = index + firstInLine;
+                int arrayIndex = index + firstInLine;
 
-                if (ArrayIndex >= array.Length)
-                    ArrayIndex -= array.Length;
+                if (arrayIndex >= array.Length)
+                    arrayIndex -= array.Length;
 
-                return array[ArrayIndex];
+                return array[arrayIndex];
             }
         }
 
@@ -54,41 +54,41 @@ namespace RenroRo.Shared
                 if (count < 1)
                     return null;
 
-                int ArrayIndex = firstInLine + count - 1;
+                int arrayIndex = firstInLine + count - 1;
 
-                if (ArrayIndex >= array.Length)
-                    ArrayIndex -= array.Length;
+                if (arrayIndex >= array.Length)
+                    arrayIndex -= array.Length;
 
-                return array[ArrayIndex];
+                return array[arrayIndex];
             }
         }
 
-        public void Enqueue(T task)
+        public void Enqueue(T item)
         {
-            int ArrayIndex;
+            int arrayIndex;
 
             // A full queue throws rather than overwriting the oldest item.
             if (count >= array.Length)
                 throw new InvalidOperationRouteException(Resources.StringTable.GetString279());
 
-            ArrayIndex = count + firstInLine;
+            arrayIndex = count + firstInLine;
 
-            if (ArrayIndex >= array.Length)
-                ArrayIndex -= array.Length;
+            if (arrayIndex >= array.Length)
+                arrayIndex -= array.Length;
 
-            array[ArrayIndex] = task;
+            array[arrayIndex] = item;
             count++;
         }
 
         public T Dequeue()
         {
-            T task;
+            T item;
 
             if (count < 1)
                 return null;
 
             count--;
-            task = array[firstInLine];
+            item = array[firstInLine];
             // Nulling the slot drops the queue's reference to the dequeued item.
             array[firstInLine] = null;
             firstInLine++;
@@ -96,40 +96,40 @@ namespace RenroRo.Shared
             if (firstInLine >= array.Length)
                 firstInLine -= array.Length;
 
-            return task;
+            return item;
         }
 
-        public void Remove(T task)
+        public void Remove(T item)
         {
-            int ArrayIndex = firstInLine;
+            int arrayIndex = firstInLine;
 
             // Compares references and removes every occurrence. t is stepped back so the slot, now
             // holding the next item, is checked again.
             for (int t = 0; t < count; t++)
             {
-                if (ArrayIndex >= array.Length)
-                    ArrayIndex -= array.Length;
+                if (arrayIndex >= array.Length)
+                    arrayIndex -= array.Length;
 
-                if (array[ArrayIndex] == task)
+                if (array[arrayIndex] == item)
                 {
-                    RemoveSlot(ArrayIndex);
+                    RemoveSlot(arrayIndex);
                     count--;
                     t--;
                 }
-                else ArrayIndex++;
+                else arrayIndex++;
             }
         }
 
         public void RemoveAT(int index)
         {
-            int ArrayIndex = index + firstInLine;
+            int arrayIndex = index + firstInLine;
 
-            if (ArrayIndex >= array.Length)
-                ArrayIndex -= array.Length;
+            if (arrayIndex >= array.Length)
+                arrayIndex -= array.Length;
 
-            if (ArrayIndex >= 0 && index < count)
+            if (arrayIndex >= 0 && index < count)
             {
-                RemoveSlot(ArrayIndex);
+                RemoveSlot(arrayIndex);
                 count--;
             }
             else throw new ArgumentOutOfRangeRouteException(Resources.StringTable.GetString280());
