@@ -26,7 +26,7 @@ namespace RenroRo.Shared
         private T[][] parts;
 
         // value to use as a default. This is set to null until the DefaultValue is assigned
-        // and the bnrDefaultValue flag is set.
+        // and the hasDefaultValue flag is set.
         private T defaultValue;
 
         // how many partitions are currently allocated (within the array)
@@ -42,7 +42,7 @@ namespace RenroRo.Shared
         private int allocatedParts;
 
         // does the user want to place a default value instead of null
-        private bool bnrDefaultValue;
+        private bool hasDefaultValue;
 
         /// <summary>
         /// The outer array stays null here; the first write through the indexer creates it on the
@@ -101,7 +101,7 @@ namespace RenroRo.Shared
             cntAccess = dynArray.cntAccess;
             allocatedParts = dynArray.allocatedParts;
             defaultValue = dynArray.defaultValue;
-            bnrDefaultValue = dynArray.bnrDefaultValue;
+            hasDefaultValue = dynArray.hasDefaultValue;
             parts = new T[nrParts][];
             for (var i = 0; i < nrParts; i++)
             {
@@ -158,7 +158,7 @@ namespace RenroRo.Shared
             set
             {
                 defaultValue = value;
-                bnrDefaultValue = true;
+                hasDefaultValue = true;
             }
         }
 
@@ -210,7 +210,7 @@ namespace RenroRo.Shared
                     T[] part = new T[PartitionCount];
 
                     // default the array to a default value (like -1 or double.NaN)
-                    if (bnrDefaultValue)
+                    if (hasDefaultValue)
                         for (int i = 0; i < PartitionCount; i++)
                             part[i] = defaultValue;
                     parts[outerIndex] = part;
@@ -336,7 +336,7 @@ namespace RenroRo.Shared
             allocatedParts = 0;
             cntAccess = 0;
             defaultValue = new T();
-            bnrDefaultValue = false;
+            hasDefaultValue = false;
         }
 
         /// <summary>
