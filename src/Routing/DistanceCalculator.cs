@@ -855,7 +855,7 @@ namespace Routing
         //
         //
 
-        public double FindNearestOnRoute( RoadGraph graph, double x, double y, Route2 route, out RouteLink output,
+        public double FindNearestOnRoute( RoadGraph graph, double x, double y, Route2 route, out RouteLink nearestLink,
                                out int segmentIndex, out double nearestX, out double nearestY) {
 
             int linkId;
@@ -863,14 +863,14 @@ namespace Routing
             double dist = FindNearestInRoute( graph, x, y, route,
                                  out linkId, out segmentIndex, out nearestX, out nearestY );
 
-            // A negative linkId means no link matched (a single-node or empty route), so output is
-            // null.
+            // A negative linkId means no link matched (a single-node or empty route), so
+            // nearestLink is null.
             if ( linkId >= 0 ) {
-                output = RouteLink.FromId( graph, linkId );
+                nearestLink = RouteLink.FromId( graph, linkId );
                 return dist;
             }
             else {
-                output = null;
+                nearestLink = null;
                 return dist;
             }
         }
@@ -932,32 +932,32 @@ namespace Routing
             return min_distance;
         }
 
-        public double FindNearestOnRoutes( RoadGraph graph, double x, double y, RouteChain routes, out Route2 links, out RouteLink output,
+        public double FindNearestOnRoutes( RoadGraph graph, double x, double y, RouteChain routes, out Route2 nearestRoute, out RouteLink nearestLink,
                                out int segmentIndex, out double closest_x, out double closest_y) {
 
             int linkId;
 
             double dist = FindNearestInRoutes( graph, x, y, routes,
-                                 out links, out linkId, out segmentIndex, out closest_x, out closest_y );
+                                 out nearestRoute, out linkId, out segmentIndex, out closest_x, out closest_y );
 
             if ( linkId >= 0 )
             {
-                output = RouteLink.FromId( graph, linkId );
+                nearestLink = RouteLink.FromId( graph, linkId );
                 return dist;
             }
             else
             {
-                output = null;
+                nearestLink = null;
                 return dist;
             }
         }
 
-        public double FindNearestInRoutes( RoadGraph graph, double x, double y, RouteChain routes, out Route2 links, out int linkId, out int segmentIndex, out double closest_x, out double closest_y) {
+        public double FindNearestInRoutes( RoadGraph graph, double x, double y, RouteChain routes, out Route2 nearestRoute, out int linkId, out int segmentIndex, out double closest_x, out double closest_y) {
 
             double min_distance = double.MaxValue;
             linkId = segmentIndex = -1;
             closest_x = closest_y = 0;
-            links = null;
+            nearestRoute = null;
 
             for ( int i = 0; i < routes.Count; ++i ) {
                 int link_id;
@@ -967,14 +967,14 @@ namespace Routing
                 double this_distance = FindNearestInRoute( graph, x, y, routes[i], out link_id, out segment_index, out px, out py );
 
                 // Strict < keeps the first route on ties. With no routes, the result is
-                // double.MaxValue, links is null and the ids are -1.
+                // double.MaxValue, nearestRoute is null and the ids are -1.
                 if ( this_distance < min_distance ) {
                     min_distance = this_distance;
                     linkId = link_id;
                     segmentIndex = segment_index;
                     closest_x = px;
                     closest_y = py;
-                    links = routes[i];
+                    nearestRoute = routes[i];
                 }
             }
 
