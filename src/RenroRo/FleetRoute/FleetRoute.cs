@@ -2238,7 +2238,7 @@ namespace RenroRo.FleetRoute
         }
 
         //Insert node at a given position
-        //res = needed for the nodeToRouteIndex table
+        //res = needed for the NodeLocations table
         //routeIndex = the route index of this route
         //node = the node to be added
         //nodeIndex = position in the route
