@@ -168,8 +168,8 @@ namespace Routing
 					while ( nearby.Length < 1 + (int)( 1.5 * targetLinks - existingLinks ) && nearby.Length < nodeCount );
 
 					List<NetworkNode> candidates = new List<NetworkNode>( nearby );
-					int linkIndex = existingLinks;
-					while ( linkIndex < targetLinks && candidates.Count > 0 )
+					int nodeLinkCount = existingLinks;
+					while ( nodeLinkCount < targetLinks && candidates.Count > 0 )
 					{
 						NetworkNode neighbor = candidates[random.Next( candidates.Count )];
 						if ( neighbor.Index == nodes[i].Index )
@@ -190,7 +190,7 @@ namespace Routing
 						{
 							neighbor.AddLink( nodes[i], distance ).Weight = (ushort)random.Next( 30, 110 );
 						}
-						linkIndex++;
+						nodeLinkCount++;
 					}
 				}
 			}
