@@ -58,13 +58,13 @@ namespace Routing
 
         private double firstTime;
 
-        private double waitTime;
+        private double lateness;
 
         private double totalCost;
 
-        private double startTime;
+        private double extraCost;
 
-        private double endTime;
+        private double slack;
 
         private bool useCapacity;
 
@@ -142,15 +142,15 @@ namespace Routing
                 // load of heavy stats...
                 if (this.useSplitting)
                 {
-                    bool res;
+                    bool feasible;
                     // With capacity, startIndex is passed as a short, so values above 32767 wrap.
                     // Without capacity, every index argument is -1.
                     if (this.useCapacity)
-                        this.route.ComputeTimeline(this.options, this.options.UseTimeWindows, -1, -1, -1, -1, (short)this.startIndex, 1, out res, out this.firstCost, out this.firstTime, out this.secondCost, out this.waitTime, out this.secondTime, out this.startTime, out this.endTime);
+                        this.route.ComputeTimeline(this.options, this.options.UseTimeWindows, -1, -1, -1, -1, (short)this.startIndex, 1, out feasible, out this.firstCost, out this.firstTime, out this.secondCost, out this.lateness, out this.secondTime, out this.extraCost, out this.slack);
                     else
-                        this.route.ComputeTimeline(this.options, this.options.UseTimeWindows, -1, -1, -1, -1, -1, -1, out res, out this.firstCost, out this.firstTime, out this.secondCost, out this.waitTime, out this.secondTime, out this.startTime, out this.endTime);
+                        this.route.ComputeTimeline(this.options, this.options.UseTimeWindows, -1, -1, -1, -1, -1, -1, out feasible, out this.firstCost, out this.firstTime, out this.secondCost, out this.lateness, out this.secondTime, out this.extraCost, out this.slack);
                     // The total sums both costs and both times; for example, 10 + 5 + 3 + 2 = 20.
-                    // waitTime, startTime and endTime are fetched but not added.
+                    // lateness, extraCost and slack are fetched but not added.
                     this.totalCost = this.firstCost + this.secondCost + this.firstTime + this.secondTime;
 
                     // Returns early so the simpler branch below does not overwrite the timeline
