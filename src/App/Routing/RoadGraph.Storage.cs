@@ -141,9 +141,10 @@ namespace App.Routing
                             removedInline = false;
                             int shift = 0;
                             // The bound is re-read on every pass. Once the link is found, shift
-                            // becomes 1 and the bound drops by one, so i + shift stays inside the
-                            // node's block. Example: Marker 7 means four pool entries; removing
-                            // the second one copies the third and fourth down one place.
+                            // becomes 1 and the bound drops by one; a link in the block's last slot
+                            // has nothing after it to copy. Example: Marker 7 means four pool
+                            // entries; removing the second one copies the third and fourth down one
+                            // place.
                             for (int i = Nodes[nodeIndex].Index; i < Nodes[nodeIndex].Index + Nodes[nodeIndex].Marker - (3 + shift); i++)
                             {
                                 if (AdjacencyPool[i] == linkIndex)
