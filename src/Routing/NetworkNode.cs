@@ -126,12 +126,12 @@ namespace Routing
 
 		public void Delete()
 		{
-			graph.ClearNodeLinksByIndex( index );
+			graph.RemoveNode( index );
 		}
 
 		public void Connect( int neighborIndex )
 		{
-			graph.RemoveLinkBetween( index, neighborIndex );
+			graph.AddLink( index, neighborIndex, graph.DistanceGrid.GetRouteDistance( graph, index, neighborIndex ) );
 		}
 
 		public void Connect( NetworkNode neighbor )
@@ -218,7 +218,7 @@ namespace Routing
 
 		public void ClearLinks()
 		{
-			graph.RemoveNode( index );
+			graph.ClearNodeLinksByIndex( index );
 		}
 
 		[XmlIgnore]public RoadGraph Graph

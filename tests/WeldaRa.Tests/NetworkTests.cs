@@ -252,6 +252,27 @@ namespace WeldaRa.Tests
         }
 
         [Fact]
+        public void NodeAndLinkHandlesConnectClearAndDelete()
+        {
+            RoadGraph graph = NewGraph(200);
+            int a = graph.AddNodeAtPoint(0, 0), b = graph.AddNodeAtPoint(100, 0), c = graph.AddNodeAtPoint(200, 0);
+            NetworkNode node = NetworkNode.Create(graph, a);
+            node.Connect(b);
+            node.Connect(NetworkNode.Create(graph, c));
+            Assert.Equal(100, graph.GetLinkLength(graph.FindLinkBetween(a, b)), 9);
+            Assert.Equal(200, graph.GetLinkLength(graph.FindLinkBetween(a, c)), 9);
+
+            RouteLink.FromId(graph, graph.FindLinkBetween(a, c)).Remove();
+            Assert.Equal(-1, graph.FindLinkBetween(a, c));
+            node.ClearLinks();
+            Assert.True(graph.IsNodeActive(a));
+            Assert.Equal(0, graph.GetNodeLinkCount(a));
+            NetworkNode.Create(graph, b).Delete();
+            Assert.False(graph.IsNodeActive(b));
+            Assert.True(graph.IsNodeActive(c));
+        }
+
+        [Fact]
         public void CompactAfterRemovingNodeWithoutLinks()
         {
             // a(0,0) - b(100,0) - c(200,0) and a lone node at (50,50) between a and b in index order.
@@ -377,6 +398,10 @@ namespace WeldaRa.Tests
                 Assert.False(tiled.LoadCell(0, 0, false));
                 tiled.LoadRegion(0, 0, 1000, 1000, false);
                 Assert.Equal(TotalLength(graph), TotalLength(tiled), 6);
+                // Every cell lies within 2000 m of (250, 250).
+                RoadGraph near = new RoadGraph(dir, "tiled");
+                Assert.True(near.HasCellNear(250, 250, 2000, false));
+                Assert.Equal(TotalLength(graph), TotalLength(near), 6);
             });
         }
 
@@ -453,6 +478,8 @@ namespace WeldaRa.Tests
             graph.AddLink(a, b, 800);
             graph.AddLink(b, c, 900);
             Assert.Equal(0.85 * 100 / 1.5, graph.EstimateCoveredArea(0, 0, 2000, 1000, true), 9);
+            // A box without roads has no coverage to scale by.
+            Assert.Equal(0, graph.EstimateCoveredArea(1500, 0, 2000, 1000, true));
 
             // Metre coordinates, kilometre lengths: a radius of 1200 map units is 1.2 km.
             RoadGraph km = new RoadGraph(new DistanceCalculator(Unit.Meter, Unit.Kilometer, SpeedUnit.KmPerHour), 0, 0, 2000, 2000);

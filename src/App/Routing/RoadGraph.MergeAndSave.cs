@@ -716,7 +716,8 @@ namespace App.Routing
             int nodeCount = bounds.GetObjects(ref nodes, minX, minY, maxX, maxY);
             double density = MeasureRoadLength(nodes, nodeCount, width * height);
 
-            if (correctForCoverage)
+            // Only corrected when some road length was measured.
+            if (correctForCoverage && density > 0d)
             {
                 // The coverage grid has between 10 and 100 cells per side, about 1.5 cells per
                 // kilometre. Example: 20 km × 10 km gives 45.

@@ -27,9 +27,12 @@ namespace App.Routing
             this.rwLock.EnterReadLock();
             try {
                 // halfWidth and halfHeight give the half-width and half-height of the search box
-                // around the point. The box is clipped to the network bounds so both corners map to
-                // valid cell indices.
-                this.calculator.GetScalesAt(x, y, out double halfWidth, out double halfHeight);
+                // around the point: maxDistance in map units, through the distance per map unit
+                // there. The box is clipped to the network bounds so both corners map to valid
+                // cell indices.
+                this.calculator.GetScalesAt(x, y, out double xScale, out double yScale);
+                double halfWidth = maxDistance / xScale;
+                double halfHeight = maxDistance / yScale;
                 double minX = x - halfWidth;
                 double minY = y - halfHeight;
                 double maxX = x + halfWidth;
