@@ -125,6 +125,12 @@ namespace WeldaRa.Tests
             // An enclosed block is filled with one value, the mean of the roads around it.
             Assert.Equal(iso.ValueAt(4100, 4100), iso.ValueAt(4900, 4900));
             Assert.InRange(iso.ValueAt(4500, 4500), 50, 150);
+
+            // Panned to another box of the same size, the render is that of a new calculator.
+            IsochroneCalculator fresh = new IsochroneCalculator(new FleetRouteCalculator(graph));
+            fresh.SetSourceIndex(Centre);
+            iso.RenderBox(color, 40, 40, 0, 0, 4000, 4000, false);
+            Assert.Equal(fresh.RenderBox(color, 40, 40, 4000, 4000, 8000, 8000, false), iso.RenderBox(color, 40, 40, 4000, 4000, 8000, 8000, false));
         }
 
         [Fact]
@@ -151,6 +157,10 @@ namespace WeldaRa.Tests
             bands[0].GetBounds(out a, out b, out c, out d);
             bands[1].GetBounds(out e, out f, out g, out h);
             Assert.True(e < a && f < b && c < g && d < h);
+
+            // The bands again after ContourAtLevel: searched with the allowance as before.
+            iso.ShapesForLevels(new double[] { 150, 350 })[1].GetBounds(out a, out b, out c, out d);
+            Assert.Equal(new[] { e, f, g, h }, new[] { a, b, c, d });
         }
 
         [Fact]

@@ -1874,6 +1874,7 @@ internal sealed class ContourGrid : ContourBase, IDisposable, IProgressProducer
 				}
 				if (groupCount == 3)
 				{
+					point.IsFixed = false;
 					if (here == -1)
 					{
 						point.IsFixed = below != left && below != belowLeft && left != belowLeft;
@@ -1890,7 +1891,6 @@ internal sealed class ContourGrid : ContourBase, IDisposable, IProgressProducer
 					{
 						point.IsFixed = here != left && here != below && left != below;
 					}
-					point.IsFixed = false;
 				}
 				else if (groupCount == 4)
 				{
@@ -3075,15 +3075,15 @@ internal sealed class ContourGrid : ContourBase, IDisposable, IProgressProducer
 			bool spansBreaks;
 			bool aboveBreaks;
 			// Custom breaks require breaks to be set. A region whose lowest bounding value lies
-			// above the last break stays unfilled.
+			// above the last break stays unfilled, and one inside a single band gets the flat fill.
 			if (useCustomBreaks && !exactLevels && !dirty)
 			{
-				spansBreaks = false;
+				spansBreaks = true;
 				for (int l = 0; l < breaks.Length; l++)
 				{
-					if (minValue < ((l == 0) ? 0.0 : breaks[l - 1]) || maxValue > breaks[l])
+					if (minValue >= ((l == 0) ? 0.0 : breaks[l - 1]) && maxValue <= breaks[l])
 					{
-						spansBreaks = true;
+						spansBreaks = false;
 					}
 				}
 				aboveBreaks = minValue > breaks[breaks.Length - 1];

@@ -713,9 +713,9 @@ namespace App.Routing
 
 		/// <summary>
 		/// Builds or reuses the route search and contour grid for one level and viewport. The grid
-		/// is reused only if the options, size, bounds and build flags all match the previous call
-		/// and the level is not higher. A lower level can be cut from a grid built for a higher
-		/// one.
+		/// is reused only if the options, size, bounds and build flags all match the previous call,
+		/// the level is not higher and the stored route reaches the level with its allowance. A
+		/// lower level can be cut from a grid built for a higher one.
 		/// </summary>
 		private void Prepare(double level, double[] levels, int width, int height, double minX, double minY, double maxX, double maxY, bool buildGrid, bool fitToRoute)
 		{
@@ -735,7 +735,7 @@ namespace App.Routing
 				{
 					this.contourGrid = null;
 				}
-				if (this.contourGrid != null && this.cachedOptions != null && this.cachedOptions.Equals(this.engine.Options) && level <= this.lastLevel && width == this.lastWidth && height == this.lastHeight && minX == this.lastMinX && minY == this.lastMinY && maxX == this.lastMaxX && maxY == this.lastMaxY && buildGrid == this.lastBuildGrid && fitToRoute == this.lastFitToRoute)
+				if (this.contourGrid != null && this.cachedOptions != null && this.cachedOptions.Equals(this.engine.Options) && level <= this.lastLevel && width == this.lastWidth && height == this.lastHeight && minX == this.lastMinX && minY == this.lastMinY && maxX == this.lastMaxX && maxY == this.lastMaxY && buildGrid == this.lastBuildGrid && fitToRoute == this.lastFitToRoute && this.ExtendedLimit(level) <= this.cachedRoute.OriginalMaxThreshold)
 				{
 					return;
 				}
@@ -746,6 +746,11 @@ namespace App.Routing
 					// Stores a clone, so a later change made to the engine's options in place
 					// still shows up as a mismatch on the next call.
 					this.cachedOptions = this.engine.Options.Clone();
+				}
+				// A grid for other bounds is built anew, as only its size is compared below.
+				if (minX != this.lastMinX || minY != this.lastMinY || maxX != this.lastMaxX || maxY != this.lastMaxY)
+				{
+					this.contourGrid = null;
 				}
 				this.lastLevel = level;
 				this.lastMinX = minX;
