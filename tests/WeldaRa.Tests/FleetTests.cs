@@ -2,11 +2,15 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using App.Routing;
 using RenroRo.Network;
 using RenroRo.Shared;
 using Routing;
 using Xunit;
+using FleetResult = RenroRo.FleetRoute.FleetResult;
+using FleetRoute = RenroRo.FleetRoute.FleetRoute;
 using FleetRouteCalculator = App.Routing.FleetRouteCalculator;
 using TourKind = App.Routing.TravelingSalesmanSolver.TourKind;
 
@@ -206,6 +210,18 @@ namespace WeldaRa.Tests
             }
             Assert.All(request.Destinations, d => Assert.Equal(RouteStop.StopKind.Destination, d.GetKind()));
 
+            // Limits of zero are no limits: the plan is the one without them.
+            Func<RouteList, double> total = plan => plan.Cast<RouteChain>().Sum(c => Enumerable.Range(0, c.Count).Sum(i => c[i].TotalCost()));
+            double free = total(calc.CalculateRoute(request));
+            request.TimeLimitA = request.TimeLimitB = TimeSpan.Zero;
+            Assert.Equal(free, total(calc.CalculateRoute(request)), 6);
+
+            // Money cost under the Fastest route kind, which has no segment matrix.
+            var money = Request(graph);
+            money.TimeWindowCost = TimeWindowCostOptions.MoneyCost;
+            money.Vehicles = new SegmentList(Enumerable.Range(0, 3).Select(v => new RouteSegment(new RoutingTable(30, 0, 0)) { Profile = new CostFunction(Unit.Meter, 1, 36) }).ToArray());
+            Assert.Equal(8, Served(calc, calc.CalculateRoute(money)).Count);
+
             // A stop heavier than every vehicle: no plan, and the reason is left in LastError.
             var big = new RouteStop(graph, 115, new RouteCandidate(ToggleState.Off, 20, 0, 0), TimeSpan.Zero, new DateTime(0L), new DateTime(0L));
             request.Destinations = request.Destinations.Concat(new[] { big }).ToArray();
@@ -280,6 +296,79 @@ namespace WeldaRa.Tests
             request.TimeLimitB = TimeSpan.FromMinutes(9);
             Assert.Null(calc.CalculateRoute(request));
             Assert.NotNull(calc.LastError);
+        }
+
+        [Fact]
+        public void RouteEditsChangeCostAndLoadsAsARecount()
+        {
+            // One vehicle takes all eight stops, with 2 min of service each and no windows, priced
+            // in money.
+            RoadGraph graph = Network(21);
+            RouteStop[] stops = new[] { 12, 25, 38, 51, 64, 77, 90, 103 }.Select((id, i) => new RouteStop(graph, id, new RouteCandidate(ToggleState.Off, 1 + i % 3, 0, 0),
+                TimeSpan.FromMinutes(2), new DateTime(0L), new DateTime(0L))).ToArray();
+            var request = new FleetRouteCalculator.FleetRouteOptions(new RouteStop(graph, 0, RouteStop.StopKind.Start), stops, FleetRouteType.TwoWay, new RoutingTable(0, 0, 0));
+            request.Vehicles = new SegmentList(new[] { new RouteSegment(new RoutingTable(100, 0, 0)) { Profile = new CostFunction(Unit.Meter, 0, 36) } });
+            request.TimeWindowCost = TimeWindowCostOptions.MoneyCost;
+            FleetResult result = new FleetRouteCalculator(graph, ComputeMode.Fastest).CalculateRoute(request).Result;
+            FleetCalculationOptions options = result.Options;
+            FleetRoute route = result.Routes[0];
+            Assert.Equal(10, route.NodeCount);
+            Func<FleetRoute, double> recount = r =>
+            {
+                r.Cost = -1;
+                return r.ComputeTotalCost(options);
+            };
+
+            // Each stop taken out and put back where FindBestPosition says: the change it gives is
+            // the whole change, service times included.
+            FleetRoute trial = default;
+            for (short k = 1; k < 9; k++)
+            {
+                route.Copy(ref trial, true);
+                trial.RemoveNodes(result, -1, k, 1, 1, 0d);
+                trial.Cost = -1;
+                double without = trial.ComputeTotalCost(options);
+                short position;
+                double added = trial.FindBestPosition(options, route.Nodes[k], null, 0d, out position);
+                trial.AddNode(result, -1, route.Nodes[k], position);
+                Assert.Equal(without + added, recount(trial), 6);
+            }
+
+            // Every second stop of positions 2 to 6 goes: 2, 4 and 6.
+            options.TimeWindowCost = TimeWindowCostOptions.TotalCost;
+            double change = route.EvaluateRemove(options, 2, 5, 2);
+            route.Copy(ref trial, true);
+            trial.RemoveNodes(result, -1, 2, 5, 2, 0d);
+            Assert.Equal(new[] { route.Nodes[3], route.Nodes[5], route.Nodes[7] }, trial.Nodes.Skip(2).Take(3));
+            Assert.Equal(recount(route) + change, recount(trial), 6);
+            Assert.Equal(Enumerable.Range(1, 5).Sum(k => options.Constraints[trial.Nodes[k]].cargo.Distance), trial.TotalWeight, 3);
+
+            // A copy without compartments leaves the original's.
+            route.Compartments = new RoutePoint[1];
+            route.Copy(ref trial, false);
+            Assert.NotNull(route.Compartments);
+            Assert.Null(trial.Compartments);
+        }
+
+        [Fact]
+        public void CancelledTourReturnsNullAndHandsTheLocksBack()
+        {
+            RoadGraph graph = Network(11);
+            var calc = new FleetRouteCalculator(graph);
+            NetworkNode[] nodes = Enumerable.Range(0, 20).Select(i => NetworkNode.Create(graph, 5 * i)).ToArray();
+            Task cancel = Task.Run(() =>
+            {
+                Thread.Sleep(300);
+                calc.Cancel();
+            });
+            // The solver's search budget is 0.3 s for each of its searches.
+            Assert.Null(calc.CalculateNodeRouteWithLimits(nodes, TourKind.RoundTrip, 0.3, 1));
+            Assert.Equal(0, graph.LockHandle.TotalReadCount);
+            cancel.Wait();
+
+            // Routed in the given order, without the solver: still null while cancelled.
+            calc.Options.SetEnableCaching(false);
+            Assert.Null(calc.CalculateNodeRoute(nodes[0], nodes[1], nodes.Skip(2).ToArray(), TourKind.OpenEnd));
         }
 
         [Fact]

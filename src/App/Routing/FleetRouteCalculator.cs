@@ -2190,12 +2190,14 @@ namespace App.Routing
                             try
                             {
                                 // Thread.Abort may throw or be refused. Any exception is ignored,
-                                // and the call returns null either way.
+                                // and the call returns null either way, once the solver has handed
+                                // this thread's read locks back.
                                 solverThread.Abort();
                             }
                             catch
                             {
                             }
+                            solverThread.Join();
                             return null;
                         }
 
@@ -2285,7 +2287,12 @@ namespace App.Routing
                     _progress.RaiseEvent(this, StringTable.GetEntry895(), 1d, true, null);
                 }
 
-                // One unroutable leg fails the whole tour.
+                // A cancelled calculation gives no chain, and one unroutable leg fails the whole
+                // tour.
+                if (results == null)
+                {
+                    return null;
+                }
                 for (int i = 0; i < results.Count; i++)
                 {
                     if (results[i] == null)

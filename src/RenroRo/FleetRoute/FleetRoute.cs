@@ -115,7 +115,7 @@ namespace RenroRo.FleetRoute
                     dest.Compartments[i] = Compartments[i];
             }
             else
-                Compartments = null;
+                dest.Compartments = null;
         }
 
         /// <summary>
@@ -317,15 +317,16 @@ namespace RenroRo.FleetRoute
 
         /// <summary>
         /// This must run before the nodes leave the array, since it reads Nodes[startIndex] up to
-        /// startIndex + nrNodesToRemove. Node 0 carries no cargo and is skipped.
+        /// startIndex + nrNodesToRemove. Only every delta'th of them goes, as in RemoveNodes. Node
+        /// 0 carries no cargo and is skipped.
         /// </summary>
-        private void RemoveCargo(FleetCalculationOptions options, short startIndex, short nrNodesToRemove)
+        private void RemoveCargo(FleetCalculationOptions options, short startIndex, short nrNodesToRemove, short delta)
         {
             RoutingTable table = GetVehicle(options);
 
             for (short i = startIndex; i < startIndex + nrNodesToRemove; i++)
             {
-                if (Nodes[i] != 0)
+                if (Nodes[i] != 0 && (i - startIndex) % delta == 0)
                 {
                     RouteCandidate cargo = options.Constraints[Nodes[i]].cargo;
                     int compartment = -1;
@@ -363,7 +364,7 @@ namespace RenroRo.FleetRoute
 
                 for (int i = 0; i < NodeCount; i++)
                 {
-                    if (Nodes[i] != 0 && (i < startIndex || i >= startIndex + nrNodesToRemove))
+                    if (Nodes[i] != 0 && (i < startIndex || i >= startIndex + nrNodesToRemove || (i - startIndex) % delta != 0))
                     {
                         RouteCandidate cargo = options.Constraints[Nodes[i]].cargo;
                         int compartment = -1;
@@ -1424,8 +1425,8 @@ namespace RenroRo.FleetRoute
             double restTime, double extraCost)
         {
             // Any of these gives the 1e+100 marker: an infeasible timeline without overtime, a
-            // wait above MaxDuration or travel above MaxLoad.
-            if (!feasible && !options.AllowOvertime || (wait > options.MaxDuration || travel > options.MaxLoad))
+            // wait above MaxDuration or travel above MaxLoad. A limit of 0 or less is no limit.
+            if (!feasible && !options.AllowOvertime || (options.MaxDuration > 0d && wait > options.MaxDuration || options.MaxLoad > 0d && travel > options.MaxLoad))
                 return 1e+100;
 
             if (checkDuration && !IsWithinDurationSum(options, travel, wait, service))
@@ -1513,22 +1514,23 @@ namespace RenroRo.FleetRoute
                             // i is advanced here so that the replaced leg Nodes[pos - 1] to
                             // Nodes[pos] is not counted. The leg after it is added here because
                             // the loop's own step skips it. Example with pos 2 and NodeCount 4:
-                            // the legs are 0-1, 1-new, new-2 and 2-3.
+                            // the legs are 0-1, 1-new, new-2 and 2-3. As on the other paths, each
+                            // leg adds the service of the node it reaches.
                             total += costMatrix[Nodes[i++]][node] + costMatrix[node][Nodes[i]];
 
                             if (i < NodeCount - 1)
                                 total += costMatrix[Nodes[i]][Nodes[i + 1]];
 
                             if (addService)
-                                serviceTotal += options.Constraints[node].serviceTime;
+                                serviceTotal += options.Constraints[node].serviceTime + options.Constraints[Nodes[i]].serviceTime;
                         }
                         else
                         {
                             total += costMatrix[Nodes[i]][Nodes[i + 1]];
                         }
 
-                        if (addService)
-                            serviceTotal += options.Constraints[Nodes[i]].serviceTime;
+                        if (addService && i < NodeCount - 1)
+                            serviceTotal += options.Constraints[Nodes[i + 1]].serviceTime;
                     }
 
                     if (options.ReportProgress)
@@ -1968,7 +1970,7 @@ namespace RenroRo.FleetRoute
 
                 // Each visited node is treated on its own: its two legs are replaced by the
                 // shortcut between its neighbours.
-                for (int i = start; i < length; i += step)
+                for (int i = start; i < start + length; i += step)
                 {
                     change -= costMatrix[Nodes[i - 1]][Nodes[i]];
 
@@ -2016,7 +2018,7 @@ namespace RenroRo.FleetRoute
             FleetCalculationOptions options = res.Options;
             ConstraintRule[] constraints = options.Constraints;
 
-            RemoveCargo(options, nodeIndex, nrNodesToRemove);
+            RemoveCargo(options, nodeIndex, nrNodesToRemove, delta);
 
             for (i = nodeIndex; i < NodeCount; i++)
             {
@@ -2354,9 +2356,9 @@ namespace RenroRo.FleetRoute
         private static bool LegsOpen(FleetCalculationOptions options, double[][] costMatrix, Coordinate[][] segments,
             short from, short node, short to)
         {
-            // 1e+100 marks a closed leg. MoneyCost reads X of the segment matrix.
-            return options.TimeWindowCost == TimeWindowCostOptions.MoneyCost && segments[from][node].X != 1e+100 && segments[node][to].X != 1e+100
-                || options.TimeWindowCost != TimeWindowCostOptions.MoneyCost && costMatrix[from][node] != 1e+100 && costMatrix[node][to] != 1e+100;
+            // 1e+100 marks a closed leg. The segment-based solver reads X of the segment matrix.
+            return options.Solver == ComputeMode.SegmentBased && segments[from][node].X != 1e+100 && segments[node][to].X != 1e+100
+                || options.Solver != ComputeMode.SegmentBased && costMatrix[from][node] != 1e+100 && costMatrix[node][to] != 1e+100;
         }
 
         private bool AcceptedBySchedule(FleetCalculationOptions options, short node, int pos,
@@ -2473,7 +2475,7 @@ namespace RenroRo.FleetRoute
                         ScaleByCompartment(options, ref best);
 
                     // The route's travel after insertion may not pass MaxLoad, as in CombineCost.
-                    if (options.MaxLoad < 1e+100 && ComputeCostByOption(options, TimeWindowCostOptions.TravelCost) + best > options.MaxLoad)
+                    if (options.MaxLoad > 0d && options.MaxLoad < 1e+100 && ComputeCostByOption(options, TimeWindowCostOptions.TravelCost) + best > options.MaxLoad)
                         position = -1;
 
                     // The node's service is added unless only travel counts.
@@ -2627,7 +2629,7 @@ namespace RenroRo.FleetRoute
                         ScaleByCompartment(options, ref best);
 
                     // The route's travel after insertion may not pass MaxLoad, as in CombineCost.
-                    if (options.MaxLoad < 1e+100 && ComputeCostByOption(options, TimeWindowCostOptions.TravelCost) + best > options.MaxLoad)
+                    if (options.MaxLoad > 0d && options.MaxLoad < 1e+100 && ComputeCostByOption(options, TimeWindowCostOptions.TravelCost) + best > options.MaxLoad)
                         position = -1;
 
                     if (options.TimeWindowCost != TimeWindowCostOptions.TravelCost)
